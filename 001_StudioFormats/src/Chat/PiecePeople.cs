@@ -1,0 +1,10 @@
+namespace Studio.Formats.Chat;
+
+/// <summary>
+/// Which people are listed on a chat piece.
+/// </summary>
+public enum PiecePeople
+{
+    Everyone,
+    Writers,
+}

@@ -1,0 +1,11 @@
+namespace Studio.Formats;
+
+/// <summary>
+/// The kinds of exported folder.
+/// </summary>
+public enum FolderKind
+{
+    Images,
+    Text,
+    Natives,
+}

@@ -1,0 +1,5 @@
+using Studio.Core.Model;
+
+namespace Studio.Formats.Metadata;
+
+public sealed record MetadataField(string Name, FieldType Type, MetadataGroups Group, string Source);

@@ -1,0 +1,23 @@
+namespace Studio.Formats.Transcripts;
+
+/// <summary>
+/// Columns a transcript designation table can hold.
+/// </summary>
+public enum DesignationColumn
+{
+    Ref,
+    Type,
+    Party,
+    Kind,
+    Range,
+    From,
+    To,
+    Lines,
+    Duration,
+    Testimony,
+    RespondsTo,
+    Basis,
+    Ruling,
+    Note,
+    Exhibits,
+}

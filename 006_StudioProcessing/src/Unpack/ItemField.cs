@@ -1,0 +1,7 @@
+namespace Studio.Processing.Unpack;
+
+/// <summary>
+/// One item field: the name the reader stored the value under, and the label it's shown
+/// under. <c>Long</c> marks fields that hold long values.
+/// </summary>
+public sealed record ItemField(string Name, string Label, bool Long = false);

@@ -1,0 +1,22 @@
+using System.Reflection;
+using Studio.Core.Naming;
+using Studio.Imaging.Formats.Scripts;
+using Studio.Formats.Formats.Scripts;
+using Studio.Formats.Pdf;
+using Studio.Scripting;
+
+namespace Studio.Imaging.Scripts;
+
+/// <summary>
+/// Registers the scripts built into this assembly and the sample page renderer.
+/// </summary>
+public static class ImagingScripts
+{
+    public static void Register()
+    {
+        // Adds every script in this assembly to the built-in list, then sets the sample page
+        // renderer.
+        ScriptLibrary.AddBuiltIn(typeof(ImagingScripts).Assembly);
+        SamplePageRenderer.Use();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Studio.Relativity.Export;
+
+public enum ExistingDocumentAction
+{
+    /// <summary>
+    /// Update is the default, value 0.
+    /// </summary>
+    Update,
+    Skip,
+}
