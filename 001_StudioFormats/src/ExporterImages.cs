@@ -86,7 +86,7 @@ public static partial class Exporter
                 ? "@" + name.ToUpperInvariant() + " " + value
                 : "@C " + name + " " + value);
         }
-        if (o.SummationFullText != SummationFullText.Off)
+        if (o.SummationFullText != SummationFullText.None)
             // FULLTEXT means the full text of this one page or of the whole document.
             w.WriteLine(o.SummationFullText == SummationFullText.Page ? "@FULLTEXT PAGE" : "@FULLTEXT DOC");
         // @D @I sets the folder for the file names after it, and is written again only when

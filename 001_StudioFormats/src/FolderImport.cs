@@ -23,16 +23,6 @@ public enum FolderKind
     Text
 }
 
-/// <summary>What decides which files make one document together.</summary>
-public enum FolderNaming
-{
-    /// <summary>The folder's name. What a folder of PDFs is, one per matter folder.</summary>
-    FolderName,
-
-    /// <summary>A prefix and a running number, assigned to what the folder holds.</summary>
-    Series
-}
-
 /// <summary>What it takes to read one folder of a disk into a project.</summary>
 public sealed class FolderImportSettings
 {

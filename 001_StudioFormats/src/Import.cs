@@ -2,19 +2,6 @@ using Studio.Core.Model;
 
 namespace Studio.Formats;
 
-/// <summary>How a column's cell is used in the column mapping.</summary>
-public enum ColumnRole
-{
-    Field,
-    String,
-    CreatedFile,
-    ModifiedFile,
-    AccessedFile,
-    Length,
-    Skip,
-    Custom,
-}
-
 /// <summary>
 /// One column of the header and how it is read.
 /// </summary>

@@ -213,7 +213,7 @@ public static class Importer
                 var found = "";
                 // A blank match value is treated as not found. It never reaches the lookup, so
                 // blank values across many documents cannot count as ambiguous.
-                var outcome = match.Length == 0 ? OverlayLookup.Outcome.Missing : lookup!.Find(match, out found);
+                var outcome = match.Length == 0 ? OverlayLookup.Outcome.NotFound : lookup!.Find(match, out found);
                 if (outcome == OverlayLookup.Outcome.Ambiguous)
                 {
                     result.BadRecords.Add(new BadRecord(record.LineNumber, $"More than one document has {lookup!.MatchName} {match}, so it's not clear which to update.", values));
@@ -251,7 +251,7 @@ public static class Importer
             /// it twice. The add-only check below skips repeats for the same reason.
             /// </summary>
             var exists = repeat || writer.Contains(key);
-            if (exists && !repeat && settings.Mode == ImportMode.AddOnly)
+            if (exists && !repeat && settings.Mode == ImportMode.Append)
             {
                 result.BadRecords.Add(new BadRecord(record.LineNumber, key + " is already in the project.", values));
                 continue;
@@ -443,7 +443,7 @@ public static class Importer
             // The key is the only value an image row has to show in a rejection.
             var values = new[] { key };
 
-            if (exists && settings.Mode == ImportMode.AddOnly)
+            if (exists && settings.Mode == ImportMode.Append)
             {
                 result.BadRecords.Add(new BadRecord(imageDoc.LineNumber, key + " is already in the project.", values));
                 continue;

@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace Studio.Formats;
 
-/// <summary>The three things that can be linked to the rows of an import.</summary>
-public enum LinkedKind { Text, Images, Natives }
-
 /// <summary>
 /// Builds one <see cref="PathResolver"/> per linked kind from the import settings.
 /// <para>

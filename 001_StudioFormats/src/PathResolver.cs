@@ -172,8 +172,9 @@ internal sealed class PathResolver
         // Only a path that is fully qualified in this host's terms is tested as written.
         string? fallback;
         string[] parts;
-        if (Path.IsPathFullyQualified(p))
+        if (Path.IsPathFullyQualified(Native(p)))
         {
+            p = Native(p);
             if (_preferChosen)
             {
                 // The root is cut off so only the tail is searched; for "C:\a\b.tif" the parts are
@@ -225,7 +226,7 @@ internal sealed class PathResolver
             {
                 foreach (var x in _bases)
                 {
-                    var cand = Path.GetFullPath(Path.Combine(x, relative));
+                    var cand = Path.GetFullPath(Path.Combine(x, Native(relative)));
                     if (FileExists(cand))
                     {
                         return cand;
@@ -234,7 +235,7 @@ internal sealed class PathResolver
 
                 Missing++;
                 // This miss returns early, so the fallback below is never used for a ".." path.
-                return Path.GetFullPath(Path.Combine(_bases.FirstOrDefault() ?? "", relative));
+                return Path.GetFullPath(Path.Combine(_bases.FirstOrDefault() ?? "", Native(relative)));
             }
         }
 
@@ -253,7 +254,7 @@ internal sealed class PathResolver
         // Nothing resolved: return the path as the spreadsheet wrote it (with the
         // first configured base applied when it was relative), so the caller records
         // what it was given rather than a guessed location.
-        return fallback ?? Path.GetFullPath(Path.Combine(_bases.FirstOrDefault() ?? "", string.Join('\\', parts)));
+        return fallback ?? Path.GetFullPath(Path.Combine(_bases.FirstOrDefault() ?? "", string.Join(Path.DirectorySeparatorChar, parts)));
     }
 
     // Searches the chosen folders only.
@@ -350,7 +351,7 @@ internal sealed class PathResolver
             return null;
         }
 
-        var rest = string.Join('\\', parts[drop..]);
+        var rest = string.Join(Path.DirectorySeparatorChar, parts[drop..]);
         try
         {
             // GetFullPath also folds any ".." left in the tail; a path it rejects counts as not
@@ -378,8 +379,11 @@ internal sealed class PathResolver
         return unc ? @"\\" + tail : tail;
     }
 
+    /// <summary>A path written with Windows separators, in this host's separators.</summary>
+    private static string Native(string p) => p.Replace('\\', Path.DirectorySeparatorChar);
+
     private static string[] Split(string s) =>
-        s.Split('\\', StringSplitOptions.RemoveEmptyEntries).Where(x => x != ".").ToArray();
+        s.Split(['\\', Path.DirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries).Where(x => x != ".").ToArray();
 
     // The file is only tested once its directory is known to exist.
     private bool FileExists(string path)

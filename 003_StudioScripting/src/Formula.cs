@@ -468,7 +468,7 @@ public sealed class Formula
     private static DateTime? Date(object? v) => v switch
     {
         DateTime d => d,
-        string s when ValueParser.TryDate(s, DateOrder.MonthDayYear, out DateTime parsed) => parsed,
+        string s when ValueParser.TryDate(s, DateOrder.MonthFirst, out DateTime parsed) => parsed,
         _ => null,
     };
 

@@ -77,7 +77,7 @@ public static class LiveFormulas
         if (formulas.Count == 0)
             return new Work(0, [], []);
 
-        var context = new ScriptContext(project, "Calculated fields", rows, cancellationToken: cancel);
+        var context = new ScriptContext(project, "Calculated fields", rows, cancel: cancel);
         var done = 0;
         var filled = new List<string>();
         foreach (var formula in Ordered(formulas))

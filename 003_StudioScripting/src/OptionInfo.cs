@@ -48,15 +48,15 @@ public sealed class OptionInfo
         { Kind = OptionKind.NumberMap; return; }
         // A picker beats the property's type, so a string with a FieldPicker is a Field, not Text.
         // Any type not listed throws when the options are first read.
-        Kind = Field != null ? (IsList(type) ? OptionKind.FieldList : OptionKind.Field)
+        Kind = Field != null ? (IsList(type) ? OptionKind.Fields : OptionKind.Field)
              : property.GetCustomAttribute<FolderPickerAttribute>() != null ? OptionKind.Folder
              : File != null ? OptionKind.File
              : type == typeof(string) ? (property.GetCustomAttribute<MultiLineAttribute>() == null
-                 ? OptionKind.Text : OptionKind.MultiLine)
-             : IsList(type) ? OptionKind.Names
-             : type == typeof(bool) ? OptionKind.Flag
-             : type == typeof(int) || type == typeof(long) ? OptionKind.Whole
-             : type == typeof(decimal) || type == typeof(double) ? OptionKind.Number
+                 ? OptionKind.Text : OptionKind.LongText)
+             : IsList(type) ? OptionKind.TextList
+             : type == typeof(bool) ? OptionKind.YesNo
+             : type == typeof(int) || type == typeof(long) ? OptionKind.WholeNumber
+             : type == typeof(decimal) || type == typeof(double) ? OptionKind.Decimal
              : type == typeof(DateOnly) ? OptionKind.Date
              : type == typeof(DateTime) ? OptionKind.DateTime
              : type.IsEnum ? OptionKind.Choice

@@ -9,7 +9,10 @@ namespace Studio.Scripting;
 [AttributeUsage(AttributeTargets.Class, Inherited = false)]
 public sealed class ScriptAttribute(string name) : Attribute
 {
-    public string Name { get; } = name;
+    /// <summary>For <c>[Script(Name = …)]</c>.</summary>
+    public ScriptAttribute() : this("") { }
+
+    public string Name { get; init; } = name;
     /// <summary>
     /// A script with no category set is listed under Other Tools.
     /// </summary>

@@ -15,8 +15,8 @@ public sealed class ScriptContext
     private readonly IProgress<ScriptProgress>? _progress;
 
     internal ScriptContext(Project project, string scriptName,
-        IReadOnlyCollection<long>? scope, IProgress<ScriptProgress>? progress, CancellationToken cancel,
-        string? outputFolder)
+        IReadOnlyCollection<long>? scope, IProgress<ScriptProgress>? progress = null, CancellationToken cancel = default,
+        string? outputFolder = null)
     {
         Project = project;
         ScriptName = scriptName;
@@ -24,7 +24,7 @@ public sealed class ScriptContext
         Cancel = cancel;
         foreach (var field in project.Fields.All)
         {
-            _fields[field.Name] = new ScriptField(field.Name, field.Type, isNew: false);
+            _fields[field.Name] = new ScriptField(field.Name, field.Type, IsNew: false);
         }
 
         // A null scope means the whole project; duplicate row IDs in the scope collapse in the
@@ -191,7 +191,7 @@ public sealed class ScriptContext
             throw new ArgumentException($"{name} is a built-in column name; pick another name.");
         }
 
-        _fields[name] = new ScriptField(name, type, isNew: true);
+        _fields[name] = new ScriptField(name, type, IsNew: true);
         // Adding a field the script just removed puts it back.
         _removedFields.RemoveAll(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
         return name;

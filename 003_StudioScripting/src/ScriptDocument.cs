@@ -404,7 +404,7 @@ public sealed class ScriptDocument
                     : null,
             // A text field keeps the words, so what was typed is what a report or a filter sees.
             _ when type.IsText() => text.Length == 0 ? null : text,
-            _ => ValueParser.TryParse(type, text, out var parsed, out var reason)
+            _ => ValueParser.TryParse(type, text, DateOrder.MonthFirst, ';', out var parsed, out var reason)
                     ? parsed
                     : throw new ArgumentException($"“{Shorten(text)}” can't go in {field} ({type.DisplayName()}): {reason}"),
         },

@@ -8,7 +8,7 @@ namespace Studio.Scripting;
 /// </summary>
 public sealed class ScriptEntry
 {
-    internal ScriptEntry(Type type, ScriptSource source, string? filePath)
+    internal ScriptEntry(Type type, ScriptSource source, string? filePath = null)
     {
         Type = type;
         // A class without the attribute still gets an entry, named from its type name through

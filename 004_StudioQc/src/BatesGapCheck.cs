@@ -1,7 +1,44 @@
+using System.ComponentModel;
 using Studio.Core.Model;
 using Studio.Core.Storage;
 
 namespace Studio.Qc;
+
+/// <summary>Options for <see cref="BatesGapCheck"/>.</summary>
+public sealed class BatesGapCheckOptions
+{
+    /// <summary>Report pages missing inside a document?</summary>
+    [DisplayName("Find pages missing inside documents")]
+    public bool CheckInsideDocuments { get; set; } = true;
+
+    /// <summary>Report pages missing between one document and the next?</summary>
+    [DisplayName("Find pages missing between documents")]
+    public bool CheckBetweenDocuments { get; set; } = true;
+
+    /// <summary>Report page numbers that go backwards?</summary>
+    [DisplayName("Find page numbers that go backwards")]
+    public bool ReportOutOfOrder { get; set; } = true;
+
+    /// <summary>Note where the prefix (or suffix) of the numbers changes?</summary>
+    [DisplayName("Note prefix changes")]
+    public bool ReportPrefixChanges { get; set; } = true;
+
+    /// <summary>Report where the number of digits changes?</summary>
+    [DisplayName("Find padding changes")]
+    [Description("Report where the number of digits changes, e.g. ABC0099 followed by ABC00100.")]
+    public bool ReportPaddingChanges { get; set; } = true;
+
+    /// <summary>Note pages whose identifier has no number?</summary>
+    [DisplayName("Note pages without a number")]
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    public bool ReportUnnumberedPages { get; set; }
+
+    /// <summary>Read the documents in Bates order rather than project order?</summary>
+    [DisplayName("Sort documents by Bates number first")]
+    [Description("Read the documents in Bates order rather than in the order they are in the project.")]
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    public bool OrderByBates { get; set; }
+}
 
 /// <summary>
 /// Looks for gaps and jumps in the page numbering: missing pages inside a document, missing

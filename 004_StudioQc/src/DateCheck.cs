@@ -36,7 +36,7 @@ public sealed class DateCheckOptions
 
     /// <summary>How an all-numeric date is read: month/day/year, or day/month/year.</summary>
     [DisplayName("Read all-numeric dates as")]
-    public DateOrder DateOrder { get; set; } = DateOrder.MonthDayYear;
+    public DateOrder DateOrder { get; set; } = DateOrder.MonthFirst;
 }
 
 /// <summary>
@@ -183,7 +183,7 @@ public sealed partial class DateCheck : QcCheck<DateCheckOptions>
                     findings.Problem(
                         $"{field.Name} looks like a date but isn't a real one: “{QcHelpers.Clip(value)}”.",
                         doc.DocId,
-                        detail: $"Read as {(o.DateOrder is DateOrder.MonthDayYear ? "month first" : "day first")}.");
+                        detail: $"Read as {(o.DateOrder is DateOrder.MonthFirst ? "month first" : "day first")}.");
                 }
                 else
                 {

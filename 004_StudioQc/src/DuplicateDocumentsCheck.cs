@@ -2,19 +2,6 @@ using System.ComponentModel;
 
 namespace Studio.Qc;
 
-/// <summary>Where a hash comes from.</summary>
-public enum HashSource
-{
-    /// <summary>A hash field when one exists, otherwise the natives.</summary>
-    Automatic,
-
-    /// <summary>A field holding each document's hash value.</summary>
-    Field,
-
-    /// <summary>Each document's native files, hashed here.</summary>
-    Native
-}
-
 /// <summary>Options for <see cref="DuplicateDocumentsCheck"/>.</summary>
 public sealed class DuplicateDocumentsCheckOptions
 {

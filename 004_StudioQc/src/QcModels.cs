@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace Studio.Qc;
 
-/// <summary>How serious a finding is. Problems and warnings count as issues; infos do not.</summary>
-public enum QcSeverity { Info, Warning, Problem }
-
 public static class QcSeverityExtensions
 {
     public static string DisplayName(this QcSeverity severity) => severity switch

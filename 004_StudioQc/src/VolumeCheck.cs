@@ -133,7 +133,7 @@ public sealed class VolumeCheck : QcCheck<VolumeCheckOptions>
             var verdicts = new List<string>();
             // Excel workbooks are left out of the automatic comparison.
             foreach (var import in Importer.SourcesOf(c).Where(
-                         s => s.DataFile is not null && s.ImageFile is not null && DataFiles.KindFromExtension(s.DataFile) != DataFileKind.ExcelWorkbook))
+                         s => s.DataFile is not null && s.ImageFile is not null && DataFiles.KindFromExtension(s.DataFile) != DataFileKind.Excel))
             {
                 if (!File.Exists(import.DataFile) || !File.Exists(import.ImageFile))
                     findings.Warning("The load files the project was brought in from aren't there any more, so they weren't compared.",

@@ -68,7 +68,7 @@ public sealed class SeatKeeper : IDisposable
 		// A saved lease is used only if its signature checks against the pinned key, it names this
 		// key, machine and user, and it still covers now; otherwise the keeper starts with no
 		// lease.
-		if (ReadSavedLease() is { } saved) _now = _now with { State = saved.KeptOffline ? SeatState.Borrowed : SeatState.Current, Lease = saved };
+		if (ReadSavedLease() is { } saved) _now = _now with { State = saved.KeptOffline ? SeatState.Borrowed : SeatState.Held, Lease = saved };
 	}
 
 	/// <summary>
@@ -79,7 +79,7 @@ public sealed class SeatKeeper : IDisposable
 		status.License is { } l
 		&& !status.IsOffline
 		&& l.Kind != LicenseKind.Evaluation
-		&& status.State is EntitlementState.Valid or EntitlementState.Withdrawn;
+		&& status.State is EntitlementState.Licensed or EntitlementState.Expired;
 
 	/// <summary>
 	/// What to show when no seat is asked for, per <see cref="EntitlementState"/>.
@@ -188,7 +188,7 @@ public sealed class SeatKeeper : IDisposable
 		if (_now.State is SeatState.Borrowed || _now.Lease is { KeptOffline: true })
 			return;
 		// Only a seat being got, held, or still covered by its lease is given back.
-		if (_now.State is not (SeatState.Starting or SeatState.Current or SeatState.Unreachable)) return;
+		if (_now.State is not (SeatState.Starting or SeatState.Held or SeatState.Unreachable)) return;
 		DeleteSavedLease();
 		// The check-in is sent without the stop token, which is already cancelled. Wait gives up
 		// after the given time; the seat then lapses on the server.
@@ -204,7 +204,7 @@ public sealed class SeatKeeper : IDisposable
 		{
 			// Holding a seat: renew it. Otherwise: check one out.
 			SeatAnswer answer = _now.Lease is not null
-				&& _now.State is SeatState.Current or SeatState.Borrowed or SeatState.Unreachable
+				&& _now.State is SeatState.Held or SeatState.Borrowed or SeatState.Unreachable
 				? await _client.HeartbeatAsync(_who, SafeIdle(), _stop.Token).ConfigureAwait(false)
 				: await _client.CheckoutAsync(_who, _stop.Token).ConfigureAwait(false);
 			return Apply(answer);
@@ -219,7 +219,7 @@ public sealed class SeatKeeper : IDisposable
 	/// </summary>
 	public TimeSpan NextStepIn() => _now.State switch
 	{
-		SeatState.Current or SeatState.Borrowed => RenewEvery,
+		SeatState.Held or SeatState.Borrowed => RenewEvery,
 		SeatState.Refused or SeatState.TrialEnded => EndedRetryEvery,
 		_ => RetryEvery,
 	};
@@ -271,7 +271,7 @@ public sealed class SeatKeeper : IDisposable
 			// An Ok answer with a lease always carries its text; the file holds the signed text so
 			// ReadSavedLease can check it again on the next start.
 			SaveLease(answer.LeaseText!);
-			return Set(new SeatSnapshot(cur.KeptOffline ? SeatState.Borrowed : SeatState.Current, cur, answer.Seats, answer.Holders, null));
+			return Set(new SeatSnapshot(cur.KeptOffline ? SeatState.Borrowed : SeatState.Held, cur, answer.Seats, answer.Holders, null));
 		}
 
 		// Ok without a lease leaves the lease and state as they were; only the count and holders

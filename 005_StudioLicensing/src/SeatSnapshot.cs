@@ -18,7 +18,7 @@ public sealed record SeatSnapshot(SeatState State, SeatLease? Lease, int Seats, 
 	/// Whether changes may be written: while no seat is needed, while one is being got, and while
 	/// one is held, borrowed or still covered by its lease.
 	/// </summary>
-	public bool CanEdit => State is SeatState.NotNeeded or SeatState.Starting or SeatState.Current or SeatState.Borrowed or SeatState.Unreachable;
+	public bool CanEdit => State is SeatState.NotNeeded or SeatState.Starting or SeatState.Held or SeatState.Borrowed or SeatState.Unreachable;
 
 	/// <summary>Whether the license floats between computers at all. Not when no seat is needed
 	/// or the trial has ended.</summary>

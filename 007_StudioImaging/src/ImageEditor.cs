@@ -99,7 +99,7 @@ public static class ImageEditor
             image.SelectActiveFrame(FrameDimension.Page, Math.Clamp(page, 0, image.GetFrameCount(FrameDimension.Page) - 1));
         // Read before the conversion to RGB, which loses the 1-bit format the edit needs to know
         // about.
-        var paleSource = !colour && image.PixelFormat == PixelFormat.Format1bppIndexed;
+        var paleSource = !colour && RasterEditor.IsBilevel(image);
         using var sourceRgb = RasterEditor.ToRgb(image);
         using var edited = RasterEditor.Apply(sourceRgb, edit, paleIsLight: paleSource);
         // Previews are only ever shrunk, never enlarged: a 2800×1400 page at 1400 gives scale 0.5

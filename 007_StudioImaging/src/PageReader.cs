@@ -94,7 +94,7 @@ public sealed class PageReader : IDisposable
 
         // The bilevel test reads the selected frame's own pixel format, so each page of a mixed
         // TIFF is judged on its own.
-        return new PagePicture(RasterEditor.ToRgb(image), image.PixelFormat == ImagePixelFormat.Format1bppIndexed);
+        return new PagePicture(RasterEditor.ToRgb(image), RasterEditor.IsBilevel(image));
     }
 
     // <summary>

@@ -81,7 +81,7 @@ public static class SamplePageRenderer
         using var stream = new MemoryStream();
         // The bilevel copy loses the resolution set on the colour bitmap, so it is set again
         // before saving; without it the TIFF would not say 200 DPI.
-        bilevel.Save(stream, RasterEditor.Codec("image/tiff"), RasterEditor.TiffParams(true));
+        RasterEditor.SaveTiff(bilevel, stream);
         return stream.ToArray();
     }
 

@@ -26,11 +26,11 @@ internal static class ChatCommands
             "" => ChatSourceKind.Unknown,
             "rsmf" => ChatSourceKind.Rsmf,
             "slack" => ChatSourceKind.Slack,
-            "teams" => ChatSourceKind.TeamsNative,
-            "google" => ChatSourceKind.Google,
+            "teams" => ChatSourceKind.Teams,
+            "google" => ChatSourceKind.GoogleChat,
             "csv" => ChatSourceKind.Csv,
-            "pst" or "teams-pst" => ChatSourceKind.Pst,
-            "imazing" => ChatSourceKind.IMazingToolkit,
+            "pst" or "teams-pst" => ChatSourceKind.TeamsPst,
+            "imazing" => ChatSourceKind.IMazing,
             var k => throw new UsageException($"--kind '{k}' isn't one of rsmf, slack, teams, google, csv, pst or imazing."),
         };
         if (kind == ChatSourceKind.Unknown && ChatReaders.Detect(sourceArg) == ChatSourceKind.Unknown)
@@ -41,7 +41,7 @@ internal static class ChatCommands
         var numbering = ((o.Value("numbers") ?? "new").ToLowerInvariant()) switch
         {
             "new" => ChatNumbering.New,
-            "file" or "files" or "file-names" => ChatNumbering.FromFileNames,
+            "file" or "files" or "file-names" => ChatNumbering.FileNames,
             "continue" or "next" => ChatNumbering.Continue,
             var n => throw new UsageException($"--numbers '{n}' isn't one of new, file-names or continue."),
         };
@@ -88,18 +88,18 @@ internal static class ChatCommands
                 "rsmf" => ChatOutput.Rsmf,
                 "html" => ChatOutput.Html,
                 "txt" or "text" => ChatOutput.Text,
-                "eml" => ChatOutput.EmailPerConversation,
-                "eml-each" => ChatOutput.EmailPerMessage,
+                "eml" => ChatOutput.EmlBatched,
+                "eml-each" => ChatOutput.EmlEach,
                 var o2 => throw new UsageException($"--as '{o2}' isn't one of rsmf, html, txt, eml or eml-each."),
             };
         }
         var split = ((o.Value("split") ?? "none").ToLowerInvariant()) switch
         {
             "none" => ChatSplit.None,
-            "day" => ChatSplit.ByDay,
-            "week" => ChatSplit.ByWeek,
-            "month" => ChatSplit.ByMonth,
-            "year" => ChatSplit.ByYear,
+            "day" => ChatSplit.Day,
+            "week" => ChatSplit.Week,
+            "month" => ChatSplit.Month,
+            "year" => ChatSplit.Year,
             var s => throw new UsageException($"--split '{s}' isn't one of none, day, week, month or year."),
         };
         // Times are shown in UTC unless --time-zone is given. "local" means this computer's zone,

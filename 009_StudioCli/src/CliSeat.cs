@@ -66,9 +66,9 @@ internal static class CliSeat
     internal static string Refusal(SeatSnapshot s)
     {
         var parts = new List<string> { (s.Headline ?? "There's no Valvarex seat for you right now.") + " Nothing was changed." };
-        // Holder names are listed only for a crowded or timed-out seat, and only when the server
+        // Holder names are listed only for a full or taken seat, and only when the server
         // named some.
-        if ((s.State == SeatState.Crowded || s.State == SeatState.TimedOut) && s.Holders.Count > 0)
+        if ((s.State == SeatState.Full || s.State == SeatState.Taken) && s.Holders.Count > 0)
         {
             parts.Add(s.Holders.Count == 1 ? "This person has it now:" : "These people have them now:");
             parts.AddRange(s.HolderLines().Select(l => "  " + l));
@@ -78,9 +78,9 @@ internal static class CliSeat
         {
             parts.Add(s.State switch
             {
-                SeatState.Lapsed => "Renew at valvarex.com/account. If you've been sent a new key, enter it in Valvarex under File > License.",
-                SeatState.Stale => "Sign in at valvarex.com/account for your current key and enter it in Valvarex under File > License.",
-                SeatState.Unlicensed => "Enter your license key in Valvarex under File > License, or buy seats at valvarex.com.",
+                SeatState.Ended => "Renew at valvarex.com/account. If you've been sent a new key, enter it in Valvarex under File > License.",
+                SeatState.Refused => "Sign in at valvarex.com/account for your current key and enter it in Valvarex under File > License.",
+                SeatState.TrialEnded => "Enter your license key in Valvarex under File > License, or buy seats at valvarex.com.",
                 _ => "Check the internet connection and try again. Valvarex needs to reach valvarex.com for a seat.",
             });
         }

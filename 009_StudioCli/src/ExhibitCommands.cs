@@ -133,7 +133,7 @@ internal static class ExhibitCommands
         // reports that the project wasn't changed.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancel.Cancel(); };
         ScriptRunResult result;
-        try { result = ScriptRunner.Run(project, script, targets, progress, cancel.Token, "Stamp exhibits", keepBackup: !o.Flag("no-backup")); }
+        try { result = ScriptRunner.Run(project, script, targets, progress, cancel.Token, "Stamp exhibits", backup: !o.Flag("no-backup")); }
         catch (ScriptFailedException e) { throw new InvalidOperationException(e.Message, e); }
         catch (OperationCanceledException) { Console.WriteLine(); Console.Error.WriteLine("Stopped. The project wasn't changed."); return 1; }
 

@@ -189,7 +189,7 @@ internal static partial class ScriptCommands
         // The project is opened only once the script and its options have been resolved, so a bad
         // name or setting fails before the project is touched.
         using var project = Project.Open(path);
-        var result = Run(() => ScriptRunner.Run(project, script, cancellation: CancellationToken.None, progress: ConsoleProgress(entry.Name), scriptName: entry.Name, backup: !o.Flag("no-backup")));
+        var result = Run(() => ScriptRunner.Run(project, script, cancel: CancellationToken.None, progress: ConsoleProgress(entry.Name), name: entry.Name, backup: !o.Flag("no-backup")));
 
         Print(result);
         SaveReport(result, o.Value("report"));

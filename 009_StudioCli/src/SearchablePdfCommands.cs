@@ -98,7 +98,7 @@ internal static class SearchablePdfCommands
         {
             result = ScriptRunner.Run(projectHandle, script, rows,
                 progress: progress, cancel: cancel.Token,
-                actionName: "Make PDFs",
+                name: "Make PDFs",
                 backup: !o.Flag("no-backup"));
         }
         catch (ScriptFailedException e) { throw new InvalidOperationException(e.Message, e); }

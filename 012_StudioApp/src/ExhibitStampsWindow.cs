@@ -1018,7 +1018,7 @@ public partial class ExhibitStampsWindow : Window
             ScriptRunResult result = await Task.Run(() =>
             {
                 using Project project = Project.Open(this._projectPath);
-                return ScriptRunner.Run(project, script, rows, progress, token, undoLabel: "Stamp exhibits");
+                return ScriptRunner.Run(project, script, rows, progress, token, name: "Stamp exhibits");
             });
 
             this.Result = result;

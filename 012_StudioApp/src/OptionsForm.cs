@@ -75,7 +75,7 @@ public sealed class OptionsForm : StackPanel
     {
         var stack = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
         // A checkbox carries its own label; a label above the box would say everything twice.
-        if (option.Kind != OptionKind.Bool)
+        if (option.Kind != OptionKind.YesNo)
             stack.Children.Add(new TextBlock { Text = option.Label + (option.Required ? " *" : ""), Style = Res<Style>("FormLabel") });
         stack.Children.Add(Editor(option));
         if (option.Help.Length > 0)
@@ -106,7 +106,7 @@ public sealed class OptionsForm : StackPanel
     {
         switch (o.Kind)
         {
-            case OptionKind.Bool:
+            case OptionKind.YesNo:
                 // A value that is not a bool, including null, starts the box unchecked.
                 var check = new CheckBox { Content = o.Label, IsChecked = Get(o) as bool? ?? false, Margin = new Thickness(0, 2, 0, 0) };
                 check.Checked += (_, _) => Set(o, true);
@@ -169,7 +169,7 @@ public sealed class OptionsForm : StackPanel
                 return new Border { BorderBrush = Res<System.Windows.Media.Brush>("Line"), BorderThickness = new Thickness(1),
                     Background = System.Windows.Media.Brushes.White, Child = new ScrollViewer { Content = panel, MaxHeight = 170, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
 
-            case OptionKind.Strings:
+            case OptionKind.TextList:
                 var list = TextBox(string.Join(Environment.NewLine, OptionValues(Get(o))), multi: true);
                 // Splitting on '\n' and trimming '\r' accepts both line-ending styles. Blank lines
                 // are dropped, so an empty box writes an empty list.
@@ -177,7 +177,7 @@ public sealed class OptionsForm : StackPanel
                 AutomationName(list, o);
                 return list;
 
-            case OptionKind.Counts:
+            case OptionKind.NumberMap:
                 var dictionary = Get(o) as System.Collections.IDictionary;
                 var lines = dictionary != null
                     ? dictionary.Keys.Cast<object>().Select(k => $"{k} = {dictionary[k]}")
@@ -217,7 +217,7 @@ public sealed class OptionsForm : StackPanel
                 AutomationName(counts, o);
                 return counts;
 
-            case OptionKind.Path:
+            case OptionKind.Folder:
             case OptionKind.File:
                 var path = TextBox(Get(o) as string ?? "", multi: false);
                 path.TextChanged += (_, _) => Set(o, path.Text.Trim());
@@ -227,7 +227,7 @@ public sealed class OptionsForm : StackPanel
                 {
                     // Filling the box goes through the TextChanged handler above, so the chosen
                     // path is trimmed and written like a typed one.
-                    string? result = o.Kind == OptionKind.Path ? PickFolder(path.Text) : PickFile(o.File!, path.Text);
+                    string? result = o.Kind == OptionKind.Folder ? PickFolder(path.Text) : PickFile(o.File!, path.Text);
                     if (result != null) path.Text = result;
                 };
                 var row = new DockPanel();
@@ -237,7 +237,7 @@ public sealed class OptionsForm : StackPanel
                 return row;
 
             case OptionKind.Date:
-            case OptionKind.NullableDate:
+            case OptionKind.DateTime:
                 var picker = new DatePicker { Height = 28 };
                 var date = Get(o);
                 picker.SelectedDate = date is DateOnly d ? d.ToDateTime(TimeOnly.MinValue)
@@ -259,8 +259,8 @@ public sealed class OptionsForm : StackPanel
                 AutomationName(picker, o);
                 return picker;
 
-            case OptionKind.Integer:
-            case OptionKind.Number:
+            case OptionKind.WholeNumber:
+            case OptionKind.Decimal:
                 var box = TextBox(Convert.ToString(Get(o), System.Globalization.CultureInfo.CurrentCulture) ?? "", multi: false);
                 box.Width = 160;
                 box.HorizontalAlignment = HorizontalAlignment.Left;
@@ -286,7 +286,7 @@ public sealed class OptionsForm : StackPanel
                     }
                     catch (Exception ex) when (ex is FormatException or OverflowException or InvalidCastException)
                     {
-                        Error(o, o.Kind == OptionKind.Integer ? "Type a whole number." : "Type a number.");
+                        Error(o, o.Kind == OptionKind.WholeNumber ? "Type a whole number." : "Type a number.");
                     }
                 };
                 AutomationName(box, o);
@@ -294,7 +294,7 @@ public sealed class OptionsForm : StackPanel
 
             default:
             {
-                var textBox = TextBox(Get(o) as string ?? "", multi: o.Kind == OptionKind.Multiline);
+                var textBox = TextBox(Get(o) as string ?? "", multi: o.Kind == OptionKind.LongText);
                 textBox.TextChanged += (_, _) => Set(o, textBox.Text);
                 AutomationName(textBox, o);
                 return textBox;

@@ -96,7 +96,7 @@ public partial class TextFromNativesWindow : Window
             ScriptRunResult result = await Task.Run(() =>
             {
                 using Project target = Project.Open(_projectPath);
-                return ScriptRunner.Run(target, script, scope?.Rows, progress, token, origin: "Text from natives");
+                return ScriptRunner.Run(target, script, scope?.Rows, progress, token, name: "Text from natives");
             });
             Result = result;
             ShowFinished(result);

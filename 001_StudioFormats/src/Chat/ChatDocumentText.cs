@@ -61,7 +61,7 @@ public static class ChatDocumentText
             {
                 ChatEventType.Join => $"{who} joined",
                 ChatEventType.Leave => $"{who} left",
-                ChatEventType.Notice => "Notice: " + e.Body,
+                ChatEventType.System => "Notice: " + e.Body,
                 _ => ( who.Length > 0 ? who : "Unknown" ) + ": " + ( e.Deleted ? "(deleted) " : "" ) + e.Body
             } );
 

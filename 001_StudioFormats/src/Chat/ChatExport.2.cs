@@ -84,7 +84,7 @@ public static class ChatExport
             {
                 string path = Path.Combine(s.Folder, file + ".html");
                 File.WriteAllText(path, ChatHtml.Page(set, slice, s.TimeZone,
-                    resolveAttachment: a => a.Path == null ? null : new Uri(a.Path).AbsoluteUri),
+                    link: a => a.Path == null ? null : new Uri(a.Path).AbsoluteUri),
                     new UTF8Encoding(false));
                 made.Add(path);
             }

@@ -12,7 +12,7 @@ public sealed class ChatImportSettings
     /// </summary>
     public TimeZoneInfo TimeZone { get; set; } = TimeZoneInfo.Utc;
     public string? AttachmentFolder { get; set; }
-    public ChatTimeSplit? Split { get; set; }
+    public ChatTimeSplit Split { get; set; }
 }
 
 /// <summary>What the import made. DocIds are the documents written, summary is the one line

@@ -47,7 +47,7 @@ internal static partial class SlackReader
         var dir = !byId ? ChatText.Str(d["name"]) ?? id : id;
         var display = !byId && ChatText.Str(d["name"]) is { } n ? (type == ChatConversationType.Group ? "#" + n : n)
           : string.Join(", ", members.Select(m => names.GetValueOrDefault(m, m)));
-        var conv = new ChatConversation { Id = id, Display = display, Platform = "Slack", Type = type };
+        var conv = new ChatConversation { Id = id, Name = display, Platform = "Slack", Type = type };
         conv.Participants.AddRange(members);
         conv.Custom.Add(new("folder", dir));
         c.Conversations.Add(conv);
@@ -81,7 +81,7 @@ internal static partial class SlackReader
           names[user] = c.Person(user)!.Name;
         }
         var ev = new ChatEvent { Id = ts, Conversation = conv.Id, Participant = user, Timestamp = ChatText.UnixTime(ts), Body = Plain(ChatText.Str(m["text"]) ?? "", names),
-          Type = subtype switch { "channel_join" or "group_join" => ChatEventType.Joined, "channel_leave" or "group_leave" => ChatEventType.Left, _ => ChatEventType.Message } };
+          Type = subtype switch { "channel_join" or "group_join" => ChatEventType.Join, "channel_leave" or "group_leave" => ChatEventType.Leave, _ => ChatEventType.Message } };
         // A thread root carries its own ts as thread_ts, so only replies get a parent.
         if (ChatText.Str(m["thread_ts"]) is { } thread && thread != ts) ev.Parent = thread;
         if (m["edited"] is JsonObject edited) ev.Edits.Add(new(ChatText.Str(edited["user"]) ?? user ?? "", ChatText.UnixTime(ChatText.Str(edited["ts"])), null, null));
@@ -175,7 +175,7 @@ internal static class TeamsReader
       {
         conv = new ChatConversation
         {
-          Id = id, Display = ChatText.Str(doc?["topic"]) ?? ChatText.Str(doc?["displayName"]) ?? Path.GetFileNameWithoutExtension(path),
+          Id = id, Name = ChatText.Str(doc?["topic"]) ?? ChatText.Str(doc?["displayName"]) ?? Path.GetFileNameWithoutExtension(path),
           Platform = "Microsoft Teams", Type = channel != null ? ChatConversationType.Group : ChatConversationType.Direct
         };
         c.Conversations.Add(conv);

@@ -24,7 +24,7 @@ public sealed class PieceSettings
     /// </summary>
     public string Prefix { get; init; } = "CHAT";
     public int Digits { get; init; } = 6;
-    public PieceNumbering? Numbering { get; init; }
+    public PieceNumbering Numbering { get; init; }
 
     // Where the piece lands.
     public required string Folder { get; init; }

@@ -237,7 +237,7 @@ public static class ChatPieces
         var subset = new ChatConversation
         {
             Id = newId,
-            Display = conversation.Display,
+            Name = conversation.Name,
             Platform = conversation.Platform,
             Type = conversation.Type,
             Custodian = conversation.Custodian,

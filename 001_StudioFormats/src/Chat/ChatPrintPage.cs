@@ -94,8 +94,8 @@ public static class ChatPrintPage
             if (e.Type != ChatEventType.Message)
             {
                 // Events other than join and leave show their body as the note.
-                var note = e.Type == ChatEventType.Joined ? N(e.Participant) + " joined"
-                         : e.Type == ChatEventType.Left ? N(e.Participant) + " left" : e.Body;
+                var note = e.Type == ChatEventType.Join ? N(e.Participant) + " joined"
+                         : e.Type == ChatEventType.Leave ? N(e.Participant) + " left" : e.Body;
                 sb.Append("<div class=\"ev\">").Append(E(note)).Append("<span class=\"t\">").Append(E(t)).Append("</span></div>");
                 continue;
             }

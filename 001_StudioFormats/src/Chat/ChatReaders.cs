@@ -154,7 +154,7 @@ public static class ChatReaders
         {
             // AddPerson is relied on to return the existing participant for an id; missing account
             // and avatar details are then filled in, never replaced.
-            ChatParticipant q = into.AddPerson(p.Id, p.Display, p.Email);
+            ChatParticipant q = into.AddPerson(p.Id, p.Name, p.Email);
             q.AccountId ??= p.AccountId;
             q.AvatarPath ??= p.AvatarPath;
         }
@@ -188,7 +188,7 @@ public static class ChatReaders
             into.Conversations.Add(new ChatConversation
             {
                 Id = c.Id + "_" + n,
-                Display = c.Display,
+                Name = c.Name,
                 Platform = c.Platform,
                 Type = c.Type,
                 Participants = c.Participants,

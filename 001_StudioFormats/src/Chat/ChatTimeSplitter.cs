@@ -114,7 +114,7 @@ public static class ChatTimeSplitter
                 var piece = new ChatConversation
                 {
                     Id = $"{conv.Id}@{i + 1:D3}",
-                    Display = $"{conv.Name} ({label})",
+                    Name = $"{conv.Name} ({label})",
                     Platform = conv.Platform, Type = conv.Type,
                     Participants = conv.Participants.ToList(), Custodian = conv.Custodian,
                     Custom = conv.Custom.ToList(), SourceFile = conv.SourceFile,
@@ -190,7 +190,7 @@ public static class ChatTimeSplitter
         List<ChatEvent> events, ChatTimeSplit split, TimeZoneInfo zone, int maxMessages)
     {
         var blocks = new List<(string Label, List<ChatEvent> Events)>();
-        if (split == ChatTimeSplit.Off)
+        if (split == ChatTimeSplit.None)
         {
             blocks.Add(("", events));
         }

@@ -38,7 +38,7 @@ internal static class CsvChatReader
             var conv = set.Conversations.FirstOrDefault(c => c.Id == convName);
             if (conv is null)
             {
-                conv = new ChatConversation { Id = convName, Display = convName, Platform = Get(cPlatform, ref r) ?? "Chat" };
+                conv = new ChatConversation { Id = convName, Name = convName, Platform = Get(cPlatform, ref r) ?? "Chat" };
                 set.Conversations.Add(conv);
             }
             string? sender = Get(cEmail, ref r) ?? Get(cSender, ref r);

@@ -40,7 +40,7 @@ internal static partial class GoogleChatReader
             var conv = new ChatConversation
             {
                 Id = dirName,
-                Display = ChatText.Str(info?["name"])
+                Name = ChatText.Str(info?["name"])
                           ?? string.Join(", ", memberNodes
                               .Select(m => ChatText.Str(m["name"]) ?? ChatText.Str(m["email"]))
                               .OfType<string>()),
@@ -49,7 +49,7 @@ internal static partial class GoogleChatReader
                     ? ChatConversationType.Direct : ChatConversationType.Group,
             };
             conv.Participants.AddRange(memberNodes.Select(m => ChatText.Str(m["email"]) ?? ChatText.Str(m["name"])).OfType<string>());
-            if (conv.Display.Length == 0) conv.Display = dirName;
+            if (conv.Name.Length == 0) conv.Name = dirName;
             set.Conversations.Add(conv);
 
             var messages = s.ReadJson(messagesPath);

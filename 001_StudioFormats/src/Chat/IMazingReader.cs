@@ -132,7 +132,7 @@ internal static partial class IMazingReader
                         conversation = new ChatConversation
                         {
                             Id = conversationName,
-                            Display = conversationName,
+                            Name = conversationName,
                             Platform = platform,
                             Custodian = OwnerId,
                         };
@@ -218,7 +218,7 @@ internal static partial class IMazingReader
             // The owner counts as a sender here, so two other people sending in one chat makes it
             // a group.
             if (set.Events.Where(e => e.Conversation == c.Id).Select(e => e.Participant).Distinct().Count() > 2)
-                c.Type = ChatConversationType.GroupChat;
+                c.Type = ChatConversationType.Group;
         }
         set.FillParticipants();
         // The owner is put first in every chat, even one where they never sent a message.
@@ -265,6 +265,22 @@ internal static partial class IMazingReader
         // iPhone". Names with another first part fall back to "Phone owner".
         return parts.Length >= 2 && (parts[0].Equals("Messages", StringComparison.OrdinalIgnoreCase)
             || parts[0].Equals("WhatsApp", StringComparison.OrdinalIgnoreCase)) ? parts[1] : "Phone owner";
+    }
+
+    /// <summary>
+    /// The sheet's column names, trimmed and lower-cased, from the first row that has all the needed
+    /// ones (exports put a title above the table); the reader is left on that row. Null when no row does.
+    /// </summary>
+    private static string[]? FindHeader(IExcelDataReader reader)
+    {
+        while (reader.Read())
+        {
+            var header = new string[reader.FieldCount];
+            for (int i = 0; i < header.Length; i++)
+                header[i] = (reader.GetValue(i) is { } v ? Text(v) : null)?.ToLowerInvariant() ?? "";
+            if (Needed.All(header.Contains)) return header;
+        }
+        return null;
     }
 
     private static string? Text(object o) => o switch

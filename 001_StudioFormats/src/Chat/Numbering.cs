@@ -1,8 +1,5 @@
 namespace Studio.Formats.Chat;
 
-/// <summary>How generated numbers are assigned.</summary>
-public enum ChatNumbering { New, Preset }
-
 /// <summary>Numbering settings: the mode, the prefix and the number of digits.</summary>
 public sealed record ChatNumberPlan(ChatNumbering Mode, string Prefix = "CHAT", int Digits = 6)
 {

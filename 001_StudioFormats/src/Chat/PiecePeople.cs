@@ -6,5 +6,5 @@ namespace Studio.Formats.Chat;
 public enum PiecePeople
 {
     Everyone,
-    Writers,
+    OnlyListed,
 }

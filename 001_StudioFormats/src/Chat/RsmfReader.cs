@@ -65,7 +65,7 @@ public static partial class RsmfReader
             var conv = new ChatConversation
             {
                 Id = cid,
-                Display = ChatText.Str(node!["display"]) ?? "",
+                Name = ChatText.Str(node!["display"]) ?? "",
                 Platform = ChatText.Str(node!["platform"]) ?? "",
                 Type = string.Equals(ChatText.Str(node!["type"]), "channel", StringComparison.OrdinalIgnoreCase)
                     ? ChatConversationType.Channel : ChatConversationType.Direct,
@@ -91,7 +91,7 @@ public static partial class RsmfReader
                 {
                     "join" => ChatEventType.Join,
                     "leave" => ChatEventType.Leave,
-                    "disclaimer" => ChatEventType.Disclaimer,
+                    "disclaimer" => ChatEventType.System,
                     _ => ChatEventType.Message,
                 },
                 Conversation = ChatText.Str(node!["conversation"]) ?? defaultConversation,

@@ -99,7 +99,7 @@ public static class TeamsPstReader
     public static ChatSet Build(IEnumerable<PstItem> items)
     {
         var set = new ChatSet();
-        // Messages without a time sort last, so a conversation's Display and the event order
+        // Messages without a time sort last, so a conversation's Name and the event order
         // follow the earliest dated message.
         foreach (var m in items.OrderBy(i => i.Sent ?? DateTime.MaxValue))
         {
@@ -114,7 +114,7 @@ public static class TeamsPstReader
                 conv = new ChatConversation
                 {
                     Id = key,
-                    Display = string.IsNullOrWhiteSpace(m.Topic) ? "" : m.Topic.Trim(),
+                    Name = string.IsNullOrWhiteSpace(m.Topic) ? "" : m.Topic.Trim(),
                     Platform = "Microsoft Teams",
                     Type = ChatConversationType.Room,
                 };
@@ -153,8 +153,8 @@ public static class TeamsPstReader
             set.Events.Add(ev);
         }
         // Conversations without a topic are named after their participants.
-        foreach (var conv in set.Conversations.Where(c => c.Display.Length == 0))
-            conv.Display = conv.Participants.Count == 0 ? "Teams chat"
+        foreach (var conv in set.Conversations.Where(c => c.Name.Length == 0))
+            conv.Name = conv.Participants.Count == 0 ? "Teams chat"
                  : string.Join(", ", conv.Participants.Select(p => set.Person(p)?.Name ?? p));
         return set;
     }

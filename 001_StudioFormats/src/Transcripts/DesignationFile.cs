@@ -2,7 +2,6 @@ using System.Globalization;
 using Studio.Core.Reporting;
 using Studio.Core.Storage;
 using Studio.Core.Transcripts;
-using Studio.Formats.Spreadsheets;
 
 namespace Studio.Formats.Transcripts;
 

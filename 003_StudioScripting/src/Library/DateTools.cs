@@ -23,7 +23,7 @@ internal static class DateHelpers
             // Text goes through the shared parser with month first, so "03/04/2021" reads as March
             // 4, never April 3.
             case string text:
-                return ValueParser.TryDate(text.Trim(), DateOrder.MonthDayYear, out value);
+                return ValueParser.TryDate(text.Trim(), DateOrder.MonthFirst, out value);
             default: return false;
         }
     }

@@ -244,7 +244,7 @@ public sealed class ParseEmlMessages : Script<ParseEmlMessages.Options>
                 // Repeated headers, such as several Received lines, are grouped by name regardless
                 // of case and joined with "; " into a single field.
                 foreach (IGrouping<string, (string name, string value)> group in
-                         messageMime.Headers.GroupBy(h => h.name, StringComparer.OrdinalIgnoreCase))
+                         messageMime.Headers.GroupBy(h => h.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     bool listed = wantedHeaders.Contains(group.Key);
                     if (settings.Headers == HeaderMode.OnlyListed && !listed) continue;

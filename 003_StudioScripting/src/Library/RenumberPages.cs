@@ -37,9 +37,9 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
         {
             foreach (string problem in base.Check(context))
                 yield return problem;
-            foreach (string problem in ScriptHelpers.CheckTextOutput(context, OldFirstField, "Keep the old first page number in"))
+            foreach (string problem in SharedImages.CheckTextOutput(context, OldFirstField, "Keep the old first page number in"))
                 yield return problem;
-            foreach (string problem in ScriptHelpers.CheckTextOutput(context, OldLastField, "Keep the old last page number in"))
+            foreach (string problem in SharedImages.CheckTextOutput(context, OldLastField, "Keep the old last page number in"))
                 yield return problem;
 
             if (string.IsNullOrWhiteSpace(StartingNumber))
@@ -110,7 +110,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
         var newIds = new List<(ScriptDocument document, string docId)>();
         var imageMoves = new List<(ScriptDocument document, string from, string to)>();
         // A file used by more than one document (a single placeholder image is the usual case) can't be renamed to one of them.
-        Dictionary<string, int>? imageUsers = options.RenameImages ? ScriptHelpers.ImageUsers(context) : null;
+        Dictionary<string, int>? imageUsers = options.RenameImages ? SharedImages.ImageUsers(context) : null;
         // A shared image shows up once in the notes and the report, even when several chosen
         // documents point to it.
         var reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -137,7 +137,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
                 Page page = document.Pages[i];
                 if (options.RenameImages && page.ImagePath != null && handled.Add(page.ImagePath))
                 {
-                    int users = ScriptHelpers.SharedBy(imageUsers!, page.ImagePath);
+                    int users = SharedImages.SharedBy(imageUsers!, page.ImagePath);
                     if (users > 1)
                     {
                         if (reported.Add(page.ImagePath))

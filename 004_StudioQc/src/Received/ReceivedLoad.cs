@@ -42,10 +42,9 @@ public sealed class ReceivedLoad
     public List<PathRemap> PathRemaps { get; set; } = new();
 
     /// <summary>
-    /// Auto leaves day-versus-month order to be worked out on load; a production whose dates are
-    /// known to be ambiguous should have this fixed rather than guessed twice.
+    /// Month first unless the production is known to write its dates day first.
     /// </summary>
-    public DateOrder DateOrder { get; set; } = DateOrder.Auto;
+    public DateOrder DateOrder { get; set; } = DateOrder.MonthFirst;
 
     /// <summary>On when a range was given and the volume has no image companion — one page
     /// per agreed Bates value, read in the same order.</summary>
@@ -77,7 +76,7 @@ public sealed class ReceivedLoad
         Sheet = s.Sheet,
         // Only where there is a load file: the profile exists to interpret one, and
         // recording an empty one otherwise would say more than was agreed.
-        Chars = s.DataKind == DataFileKind.DelimitedText && s.DataFile != null
+        Chars = s.DataKind == DataFileKind.Delimited && s.DataFile != null
             ? CharsProfile.From(s.DataFormat)
             : null,
         Columns = s.Columns.Select(c => new ReceivedColumn
@@ -120,7 +119,7 @@ public sealed class ReceivedLoad
         NativesFolder = NativesFolder,
         TextFolder = TextFolder,
         PathRemaps = PathRemaps.ToList(),
-        Mode = ImportMode.NewStudio,     // chosen when actually loading, into the new studio
+        Mode = ImportMode.Append,     // chosen when actually loading, into the new studio
         DateOrder = DateOrder,
         PagesFromBatesRange = PagesFromBatesRange,
         LinkImages = LinkImages,
@@ -133,4 +132,14 @@ public sealed class ReceivedLoad
     /// <summary>The field names the received volume carries.</summary>
     public IReadOnlyList<string> Header =>
         [.. Columns.OrderBy(c => c.Index).Select(c => c.Source)];
+}
+
+/// <summary>One column of a received load file, as the import mapped it.</summary>
+public sealed class ReceivedColumn
+{
+    public int Index { get; set; }
+    public string Source { get; set; } = "";
+    public ColumnRole Role { get; set; }
+    public string FieldName { get; set; } = "";
+    public Studio.Core.Model.FieldType FieldType { get; set; } = Studio.Core.Model.FieldType.Text;
 }

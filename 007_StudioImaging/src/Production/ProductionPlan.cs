@@ -150,10 +150,8 @@ public sealed class ProductionPlaceholder
         // The folder is created before saving, since the save needs it to exist. The path must
         // have a directory part.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // The encoder parameters are disposed after the save; they must stay alive until it
-        // finishes.
-        using var encoder = RasterEditor.TiffParams(true);
-        page.Save(path, RasterEditor.Codec("image/tiff"), encoder);
+        // Saved as a Group 4 TIFF.
+        RasterEditor.SaveTiff(page, path);
     }
 }
 

@@ -397,8 +397,7 @@ public sealed class MakePlaceholders : Script<MakePlaceholders.Options>
 
     private static void Save(System.Drawing.Bitmap page, string path)
     {
-        using var p = RasterEditor.TiffParams(true);
-        page.Save(path, RasterEditor.Codec("image/tiff")!, p);
+        RasterEditor.SaveTiff(page, path);
     }
 
     /// <summary>

@@ -172,7 +172,7 @@ public static class PhoneImport
                 person.Email = p.Email;
             }
             if (set.Person(ownerKey) is { } owner && custodian.Length > 0)
-                owner.Display = custodian;
+                owner.Name = custodian;
 
             // -------------------------------------------------- conversations
             var convs = new Dictionary<string, (ChatConversation Conversation, List<ChatEvent> Events)>();
@@ -183,7 +183,7 @@ public static class PhoneImport
                 var c = new ChatConversation
                 {
                     Id = prefix + conv.Id,
-                    Display = conv.Display,
+                    Name = conv.Name,
                     Platform = conv.Platform,
                     Type = conv.Type,
                     Participants = [.. conv.Participants.Select(Key).Distinct()],
@@ -199,7 +199,7 @@ public static class PhoneImport
                 {
                     var others = c.Participants.Where(p => p != ownerKey).Select(p => Name(set, p)).ToList();
                     if (others.Count > 0)
-                        c.Display = string.Join(", ", others.Take(4)) + (others.Count > 4 ? $" and {others.Count - 4} more" : "");
+                        c.Name = string.Join(", ", others.Take(4)) + (others.Count > 4 ? $" and {others.Count - 4} more" : "");
                 }
 
                 // The people filter looks only at those other than the owner. Otherwise every
@@ -295,7 +295,7 @@ public static class PhoneImport
                     var split = new ChatConversation
                     {
                         Id = pieces.Count == 1 ? conv.Id : $"{conv.Id}@{n + 1:D3}",
-                        Display = pieces.Count == 1 || part.Length == 0 ? conv.Name : $"{conv.Name} ({part})",
+                        Name = pieces.Count == 1 || part.Length == 0 ? conv.Name : $"{conv.Name} ({part})",
                         Platform = conv.Platform,
                         Type = conv.Participants.Count > 2 ? ChatConversationType.Group : conv.Type,
                         Participants = [.. conv.Participants],
@@ -360,7 +360,7 @@ public static class PhoneImport
                 }
             }
 
-            if (o.CallMode == PhoneCallMode.Documents)
+            if (o.CallMode == PhoneCallMode.OwnDocuments)
             {
                 foreach (var c in calls)
                     plan.Documents.Add(new PhoneDocument
@@ -468,7 +468,7 @@ public static class PhoneImport
 
         var c = new ChatConversation
         {
-            Id = id, Display = "Calls with " + Name(set, who), Platform = "Phone",
+            Id = id, Name = "Calls with " + Name(set, who), Platform = "Phone",
             Participants = [owner], Custodian = owner,
         };
         if (who.Length > 0) c.Participants.Add(who);

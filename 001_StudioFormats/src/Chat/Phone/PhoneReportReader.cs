@@ -599,7 +599,7 @@ public static class PhoneReportReader
       ChatConversation convo = new()
       {
         Id = "chat-" + id,
-        Display = F(m, "Name")?.Trim() ?? "",
+        Name = F(m, "Name")?.Trim() ?? "",
         Platform = AppName(source),
         Custodian = OwnerId,
       };
@@ -877,16 +877,16 @@ public static class PhoneReportReader
       {
         if (p.Id == OwnerId)
         {
-          p.Display = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner";
+          p.Name = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner";
           p.AccountId = _x.OwnerIds.FirstOrDefault();
         }
         else
-          p.Display = _contactNames.GetValueOrDefault(p.Id) ?? _partyNames.GetValueOrDefault(p.Id) ?? p.AccountId ?? p.Id;
+          p.Name = _contactNames.GetValueOrDefault(p.Id) ?? _partyNames.GetValueOrDefault(p.Id) ?? p.AccountId ?? p.Id;
       }
       // The owner is always listed as a person, even in a report where no message comes from the
       // phone holder.
       if (_x.Chat.Person(OwnerId) is null)
-        _x.Chat.Participants.Add(new ChatParticipant { Id = OwnerId, Display = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner", AccountId = _x.OwnerIds.FirstOrDefault() });
+        _x.Chat.Participants.Add(new ChatParticipant { Id = OwnerId, Name = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner", AccountId = _x.OwnerIds.FirstOrDefault() });
 
       // People in the conversations — a handful of apps do not say who the others in a chat
       // are, and the conversation column reads "1:1" forever without this.
@@ -897,14 +897,14 @@ public static class PhoneReportReader
         if (!c.Participants.Contains(OwnerId)) c.Participants.Add(OwnerId);
         // AutoNamed.Add is false for an id that has already been named, so a conversation is never
         // named twice.
-        if (c.Display.Length == 0 && _x.AutoNamed.Add(c.Id))
+        if (c.Name.Length == 0 && _x.AutoNamed.Add(c.Id))
           // A conversation the extraction could not name is named after who was in it, and the
           // count of people is said so the list says what it is.
           {
             var ids = c.Participants.Where(p => p != OwnerId).Select(p =>
               _x.Chat.Person(p)?.Name ?? p).ToList();
             // The app is left out when there are people to name: it already shows in its own column.
-            c.Display = ids.Count == 0
+            c.Name = ids.Count == 0
               ? c.Platform + " (no one else named)"
               : string.Join(", ", ids.Take(4)) + (ids.Count > 4 ? $" and {ids.Count - 4} more" : "");
           }

@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using Studio.Formats.Attachments;
-using Studio.Formats.Textual;
 
 namespace Studio.Formats.Natives.Sheets;
 

@@ -45,7 +45,7 @@ internal static partial class MediaViewer
         var length = Length(path);
         var playable = Playable.Contains(Path.GetExtension(path));
         return playable
-            ? new NativeRendering(NativeMode.NoPreview, null, length.HasValue ? "Length " + ViewerKit.Duration(length.Value) : null)
+            ? new NativeRendering(NativeMode.None, null, length.HasValue ? "Length " + ViewerKit.Duration(length.Value) : null)
             : ViewerKit.Info(path,
                 Path.GetExtension(path).ToLowerInvariant() is ".mov" or ".qt"
                     ? "QuickTime movies can't always be played in the viewer, so this one isn't. Use the open button above to play it in its own program."

@@ -1,0 +1,21 @@
+namespace Studio.Core.Storage;
+
+/// <summary>
+/// What to read with each document besides its id, family and field values (those always come).
+/// The parts name the same part in several ways; each such name is the same member.
+/// </summary>
+[Flags]
+public enum DocumentParts
+{
+    None = 0,
+    Header = None, Core = None, Fields = None, FieldsOnly = None, Metadata = None,
+    /// <summary>The pages.</summary>
+    Pages = 1,
+    Images = Pages, PagesOnly = Pages,
+    /// <summary>The linked files: native, text and source.</summary>
+    Files = 2,
+    Native = Files, Text = Files, TextFiles = Files, FilesAndTags = Files,
+    Statuses = 4,
+    ChildLinks = 8,
+    All = Pages | Files | Statuses | ChildLinks,
+}

@@ -1,0 +1,198 @@
+using Studio.Core.Model;
+
+namespace Studio.Core.Storage;
+
+/// <summary>A column of the document grid: a field, or one of the document's own columns (DocId, BegBates ...).</summary>
+public sealed record GridColumn(string FieldName)
+{
+    public static GridColumn Field(string name) => new(name);
+}
+
+/// <summary>The order grid rows come in: load order, or by a column.</summary>
+public sealed record GridSort(GridColumn? Column = null, bool Descending = false)
+{
+    public static GridSort LoadOrder { get; } = new();
+}
+
+public enum FilterOp { Equals, Contains }
+
+/// <summary>A filter over the grid's rows.</summary>
+public abstract record FilterNode;
+
+/// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item).</summary>
+public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false) : FilterNode;
+
+/// <summary>Rows whose value in the column equals or contains the text (case ignored; any of a multiple choice's values).</summary>
+public sealed record FilterCondition(GridColumn? Column, FilterOp Op, string? Value) : FilterNode;
+
+/// <summary>A fixed set of rows.</summary>
+public sealed record RowSetFilter(IReadOnlyCollection<long> Rows, string Description) : FilterNode;
+
+/// <summary>The rows in a folder and the folders under it.</summary>
+public sealed record FolderFilter(long FolderId) : FilterNode;
+
+/// <summary>A grid row: the document's own columns and its values in the order of <see cref="FieldStore.All"/>.</summary>
+public sealed record GridRow(long RowId, string DocId, string? ParentDocId, string? BegBates, string? EndBates, object?[] Values);
+
+/// <summary>One value of a column and how many documents hold it (null: how many hold none).</summary>
+public sealed record TallyItem(object? Value, long Count);
+
+/// <summary>The documents as a grid of rows and columns: row ids in order, rows, and column tallies.</summary>
+public sealed class GridStore
+{
+    private readonly Project _project;
+
+    internal GridStore(Project project) => _project = project;
+
+    /// <summary>The row ids that pass the filter, in the order asked for.</summary>
+    public long[] RowIds(GridSort sort, FilterNode? filter = null)
+    {
+        var rows = new List<long>();
+        using (var command = _project.Command("SELECT id FROM documents ORDER BY load_order, id"))
+        using (var reader = command.ExecuteReader())
+            while (reader.Read()) rows.Add(reader.GetInt64(0));
+        if (filter is not null)
+        {
+            var passing = Match(filter);
+            rows = rows.Where(passing.Contains).ToList();
+        }
+        if (sort.Column is { } column)
+        {
+            var values = ColumnValues(column);
+            var ordered = rows.OrderBy(r => values.GetValueOrDefault(r), Comparer<object?>.Create(CompareValues));
+            rows = (sort.Descending ? ordered.Reverse() : ordered).ToList();
+        }
+        return rows.ToArray();
+    }
+
+    /// <summary>The rows for these ids, in the order given (ids not in the project are left out).</summary>
+    public IReadOnlyList<GridRow> Rows(IEnumerable<long> rowIds)
+    {
+        var ids = rowIds.ToList();
+        var fields = _project.Fields.All;
+        var index = fields.Select((f, i) => (f.Id, i)).ToDictionary(x => x.Id, x => x.i);
+        var rows = new Dictionary<long, GridRow>();
+        foreach (var chunk in ids.Distinct().Chunk(500))
+        {
+            var list = System.Text.Json.JsonSerializer.Serialize(chunk);
+            using (var command = _project.Command("SELECT id, doc_id, parent_doc_id, beg_bates, end_bates FROM documents WHERE id IN (SELECT value FROM json_each($ids))", ("$ids", list)))
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                    rows[reader.GetInt64(0)] = new GridRow(reader.GetInt64(0), reader.GetString(1),
+                        reader.IsDBNull(2) ? null : reader.GetString(2), reader.IsDBNull(3) ? null : reader.GetString(3),
+                        reader.IsDBNull(4) ? null : reader.GetString(4), new object?[fields.Count]);
+            using (var command = _project.Command("SELECT document_id, field_id, value FROM document_values WHERE document_id IN (SELECT value FROM json_each($ids))", ("$ids", list)))
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                    if (rows.TryGetValue(reader.GetInt64(0), out var row) && index.TryGetValue(reader.GetInt64(1), out var i))
+                        row.Values[i] = ValueCodec.Decode(fields[i].Type, reader.GetValue(2));
+        }
+        return ids.Where(rows.ContainsKey).Select(id => rows[id]).ToList();
+    }
+
+    /// <summary>Each value the column holds with how many documents hold it, most first.</summary>
+    public IReadOnlyList<TallyItem> Tally(GridColumn column)
+    {
+        var values = ColumnValues(column);
+        var total = (long)_project.Scalar("SELECT COUNT(*) FROM documents")!;
+        var counts = new Dictionary<string, (object Value, long Count)>();
+        foreach (var value in values.Values)
+        {
+            if (value is null) continue;
+            var key = value is string[] many ? "\u0001" + string.Join('\u0002', many) : value.GetType().Name + ":" + ValueCodec.Text(value);
+            counts[key] = counts.TryGetValue(key, out var c) ? (c.Value, c.Count + 1) : (value, 1);
+        }
+        var items = counts.Values.OrderByDescending(c => c.Count).Select(c => new TallyItem(c.Value, c.Count)).ToList();
+        long blank = total - values.Values.Count(v => v is not null);
+        if (blank > 0) items.Add(new TallyItem(null, blank));
+        return items;
+    }
+
+    /// <summary>Each row's family root: the row at the top of its chain of parents.</summary>
+    public IReadOnlyDictionary<long, long> FamilyRoots()
+    {
+        var rowOf = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        var parentOf = new Dictionary<long, string?>();
+        using (var command = _project.Command("SELECT id, doc_id, parent_doc_id FROM documents"))
+        using (var reader = command.ExecuteReader())
+            while (reader.Read())
+            {
+                rowOf[reader.GetString(1)] = reader.GetInt64(0);
+                parentOf[reader.GetInt64(0)] = reader.IsDBNull(2) ? null : reader.GetString(2);
+            }
+        var roots = new Dictionary<long, long>();
+        foreach (var row in parentOf.Keys)
+        {
+            long at = row;
+            var seen = new HashSet<long> { at };
+            while (parentOf[at] is { } parent && rowOf.TryGetValue(parent, out var up) && seen.Add(up)) at = up;
+            roots[row] = at;
+        }
+        return roots;
+    }
+
+    /// <summary>The rows a filter lets through.</summary>
+    internal HashSet<long> Match(FilterNode filter)
+    {
+        switch (filter)
+        {
+            case RowSetFilter set:
+                return [.. set.Rows];
+            case FolderFilter folder:
+                return _project.Folders.RowsUnder(folder.FolderId);
+            case FilterGroup group:
+                HashSet<long>? result = null;
+                foreach (var item in group.Items)
+                {
+                    var rows = Match(item);
+                    if (result is null) result = rows;
+                    else if (group.Any) result.UnionWith(rows);
+                    else result.IntersectWith(rows);
+                }
+                return result ?? [.. RowIds(GridSort.LoadOrder)];
+            case FilterCondition condition:
+                var wanted = condition.Value?.Trim() ?? "";
+                var passing = new HashSet<long>();
+                if (condition.Column is null) return passing;
+                foreach (var (row, value) in ColumnValues(condition.Column))
+                {
+                    var texts = value is string[] many ? many : [ValueCodec.Text(value)];
+                    if (texts.Any(t => condition.Op == FilterOp.Contains
+                            ? t.Contains(wanted, StringComparison.OrdinalIgnoreCase)
+                            : t.Trim().Equals(wanted, StringComparison.OrdinalIgnoreCase)))
+                        passing.Add(row);
+                }
+                return passing;
+            default:
+                throw new NotSupportedException($"A {filter.GetType().Name} can't be used here.");
+        }
+    }
+
+    /// <summary>Every row's value in the column (null where it has none).</summary>
+    private Dictionary<long, object?> ColumnValues(GridColumn column)
+    {
+        var values = new Dictionary<long, object?>();
+        string? own = column.FieldName.ToLowerInvariant() switch
+        {
+            "docid" => "doc_id", "parentdocid" => "parent_doc_id", "begbates" => "beg_bates", "endbates" => "end_bates", _ => null
+        };
+        var field = own is null ? _project.Fields.Get(column.FieldName) : null;
+        using (var command = _project.Command("SELECT id FROM documents"))
+        using (var reader = command.ExecuteReader())
+            while (reader.Read()) values[reader.GetInt64(0)] = null;
+        using (var command = own is not null
+                   ? _project.Command($"SELECT id, {own} FROM documents")
+                   : _project.Command("SELECT document_id, value FROM document_values WHERE field_id = $f", ("$f", field!.Id)))
+        using (var reader = command.ExecuteReader())
+            while (reader.Read())
+                values[reader.GetInt64(0)] = field is null ? (reader.IsDBNull(1) ? null : reader.GetString(1)) : ValueCodec.Decode(field.Type, reader.GetValue(1));
+        return values;
+    }
+
+    private static int CompareValues(object? a, object? b)
+    {
+        if (a is null || b is null) return a is null ? (b is null ? 0 : 1) : -1;
+        if (a.GetType() == b.GetType() && a is IComparable comparable) return comparable.CompareTo(b);
+        return NaturalOrder.Instance.Compare(ValueCodec.Text(a), ValueCodec.Text(b));
+    }
+}

@@ -1,0 +1,138 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Studio.Core.Model;
+using Studio.Core.Samples;
+using Studio.Core.Storage;
+
+namespace Studio.Tests;
+
+public sealed class CoreStorageTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
+
+    public CoreStorageTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    private string File(string name) => Path.Combine(_folder, name);
+
+    [Fact]
+    public void NewProjectOpensAgainWithItsNameCountsAndCreationEntry()
+    {
+        var path = File("case.begwb");
+        using (var created = Project.Create(path, "Smith"))
+            Assert.Equal("Smith", created.Name);
+
+        using var project = Project.Open(path);
+        Assert.Equal("Smith", project.Name);
+        Assert.Equal(0, project.Documents.Count);
+        Assert.Equal(0, project.Documents.PageCount);
+        var entry = Assert.Single(project.History.Recent(10));
+        Assert.Equal("Created the project", entry.Action);
+
+        Assert.Throws<IOException>(() => Project.Create(path));
+        Assert.Throws<FileNotFoundException>(() => Project.Open(File("nothing.begwb")));
+        System.IO.File.WriteAllText(File("text.begwb"), "not a project");
+        Assert.Throws<InvalidDataException>(() => Project.Open(File("text.begwb")));
+    }
+
+    [Fact]
+    public void WorkspaceLockRefusesALiveHolderAndTakesAStaleOne()
+    {
+        var path = File("held.begwb");
+        Project.Create(path).Dispose();
+        void HeldBy(int process) => System.IO.File.WriteAllText(path + ".lock", JsonSerializer.Serialize(
+            new WorkspaceOwner("Pat", "pat", Environment.MachineName, "another-session", process, DateTime.UtcNow)));
+
+        HeldBy(Environment.ProcessId);
+        Assert.Null(WorkspaceLock.TryAcquire(path, out var owner, exclusive: false));
+        Assert.Equal("Pat", owner!.Name);
+        Assert.False(owner.IsThisSession);
+
+        using var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
+        gone.WaitForExit();
+        HeldBy(gone.Id);
+        var taken = WorkspaceLock.TryAcquire(path, out owner, exclusive: false);
+        Assert.NotNull(taken);
+        Assert.True(WorkspaceLock.ReadOwner(path)!.IsThisSession);
+        taken!.Release();
+        Assert.Null(WorkspaceLock.ReadOwner(path));
+    }
+
+    [Fact]
+    public void PageNumbersSplitAroundTheLastDigitsAndCountOnInTheSameWidth()
+    {
+        var n = PageNumber.Parse("ABC.000099.001");
+        Assert.Equal("ABC.000099.", n.Prefix);
+        Assert.Equal(1, n.Number);
+        Assert.Equal(3, n.Digits);
+
+        var page = PageNumber.Parse("SMITH0099A");
+        Assert.Equal("SMITH0100A", page.Next().ToString());
+        Assert.Equal("SMITH0097A", page.Next(-2).ToString());
+        Assert.True(page.SameSeries(PageNumber.Parse("smith1234a")));
+        Assert.False(page.SameSeries(PageNumber.Parse("JONES0001A")));
+
+        var none = PageNumber.Parse("COVER");
+        Assert.False(none.HasNumber);
+        Assert.Equal("COVER", none.ToString());
+        Assert.Throws<InvalidOperationException>(() => none.Next());
+    }
+
+    [Fact]
+    public void WritesKeepTypedValuesSettleParentsByFirstPageAndDropWhenNotCompleted()
+    {
+        using var project = Project.Create(File("write.begwb"));
+        project.Fields.Add("Sent", FieldType.Date);
+        project.Fields.Add("Tags", FieldType.MultiChoice);
+        using (var writer = project.Documents.BeginWrite("Loaded"))
+        {
+            var parent = new Document("DOC1") { ["Sent"] = new DateOnly(2020, 5, 1), ["Tags"] = new[] { "Hot", "Key" }, ["Pages"] = 2L };
+            parent.Pages.AddRange([new Page { Identifier = "ABC001" }, new Page { Identifier = "ABC002" }]);
+            writer.Add(parent);
+            writer.Add(new Document("DOC2") { ParentDocId = "ABC001" });
+            writer.Add(new Document("DOC3") { ParentDocId = "NOWHERE" });
+            var summary = writer.Complete();
+            Assert.Equal(2, summary.PagesWritten);
+            Assert.Equal(1, summary.UnresolvedParents);
+        }
+
+        using (var dropped = project.Documents.BeginWrite("Never kept"))
+            dropped.Remove("DOC1");
+
+        var doc = project.Documents.Find("doc1")!;
+        Assert.Equal(new DateOnly(2020, 5, 1), doc["Sent"]);
+        Assert.Equal(["Hot", "Key"], (string[])doc["Tags"]!);
+        Assert.Equal(2L, doc["Pages"]);
+        Assert.Equal(FieldType.Integer, project.Fields.Get("Pages").Type);
+        Assert.Equal("ABC002", doc.EndBates);
+        Assert.Equal("DOC1", project.Documents.Find("DOC2")!.ParentDocId);
+        Assert.Equal(1, project.Documents.OrphanCount);
+        Assert.Equal("Loaded", project.History.Recent(1)[0].Action);
+    }
+
+    [Fact]
+    public void SampleSetRepeatsForItsSeedAndGoesToAVolumeAndAProject()
+    {
+        var options = new SampleOptions { DocumentCount = 20, Seed = 7, Defects = true };
+        var set = SampleGenerator.Generate(options);
+        var again = SampleGenerator.Generate(options);
+        Assert.Equal(set.Documents.Select(d => d.DocId), again.Documents.Select(d => d.DocId));
+        Assert.Equal(4, set.Defects.Count);
+
+        var volume = SampleWriter.WriteVolume(set, File("out"), files: true);
+        Assert.Equal(set.PageCount - 1, volume.FilesWritten);
+        Assert.Equal(set.PageCount, System.IO.File.ReadAllLines(volume.ImageFile).Length);
+        Assert.Equal(21, System.IO.File.ReadAllLines(volume.DataFile).Length);
+
+        using var project = Project.Create(File("sample.begwb"));
+        var summary = SampleWriter.WriteToProject(set, project);
+        Assert.Equal(20, summary.Added);
+        Assert.Equal(set.PageCount, project.Documents.PageCount);
+        var first = project.Documents.All(DocumentParts.Pages)[0];
+        Assert.True(System.IO.File.Exists(first.Pages[0].ImagePath));
+    }
+}
