@@ -126,7 +126,7 @@ public static class EdrmXml
         if (string.IsNullOrWhiteSpace(Attr(r, "FileName")))
             return null;
         var dir = Attr(r, "FilePath") ?? "";
-        return dir.Length == 0 ? Attr(r, "FileName")! : dir.TrimEnd('\\', '/') + "\\" + Attr(r, "FileName");
+        return dir.Length == 0 ? Attr(r, "FileName")! : dir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar + Attr(r, "FileName");
     }
 
     private static string TagName(string raw) => raw.TrimStart('#').Trim();
@@ -378,8 +378,10 @@ public static class EdrmXml
             foreach (var (path, pages) in files)
             {
                 _xml.WriteStartElement("ExternalFile");
-                _xml.WriteAttributeString("FilePath", Clean(Path.GetDirectoryName(path) ?? ""));
-                _xml.WriteAttributeString("FileName", Clean(Path.GetFileName(path)));
+                // Split at the last separator of either kind: a load file's paths are Windows paths.
+                var cut = path.LastIndexOfAny(['\\', '/']);
+                _xml.WriteAttributeString("FilePath", Clean(cut < 0 ? "" : path[..cut]));
+                _xml.WriteAttributeString("FileName", Clean(path[(cut + 1)..]));
                 if (pages is > 1)
                     _xml.WriteAttributeString("PageCount", pages.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 _xml.WriteEndElement();

@@ -507,7 +507,7 @@ public static partial class Exporter
             // that is kept as it is.
             return Path.IsPathFullyQualified(relative) ? relative
                 // Relative to the load file, so the volume name isn't repeated in the path.
-                : ".\\" + relative;
+                : ".\\" + relative.Replace('/', '\\');
         }
 
         private static string Safe(string name)

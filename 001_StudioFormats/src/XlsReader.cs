@@ -50,7 +50,7 @@ public sealed class XlsReader : IRecordReader
             }
             return new XlsReader(stream, reader);
         }
-        catch (Exception ex) when (ex is ExcelReaderException or NotSupportedException)
+        catch (Exception ex) when (ex is ExcelDataReader.Exceptions.ExcelReaderException or NotSupportedException)
         {
             stream.Dispose();
             // Excel reader errors and unsupported formats both surface as InvalidDataException, so

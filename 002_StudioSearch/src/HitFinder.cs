@@ -140,3 +140,6 @@ public static class HitFinder
         }
     }
 }
+
+/// <summary>One hit in a text: where it starts and how many characters it covers.</summary>
+public readonly record struct TextHit(int Start, int Length);

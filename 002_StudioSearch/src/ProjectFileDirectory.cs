@@ -157,6 +157,8 @@ internal sealed class ProjectFileDirectory : BaseDirectory
 			}
 	}
 
+	public override bool FileExists(string name) => Find(name) is not null;
+
 	/// <summary>
 	/// An unfinished file's length of -1 is reported as 0.
 	/// </summary>

@@ -319,7 +319,7 @@ public static partial class QueryParser
 
             // The span runs from the first operand to the end of the last one, so an error inside
             // an OR can point at the whole group.
-            return items.Count == 1 ? items[0] : new OrNode(items, items[0].Position, Span(items[0], items[^1]).Length);
+            return items.Count == 1 ? items[0] : new OrNode([.. items], items[0].Position, Span(items[0], items[^1]).Length);
         }
 
         private QueryNode ParseAnd()
@@ -371,7 +371,7 @@ public static partial class QueryParser
         private static QueryNode Wrap(List<QueryNode> items)
         {
             var (position, length) = Span(items[0], items[^1]);
-            return new AndNode(items, position, length);
+            return new AndNode([.. items], position, length);
         }
 
         // "a W/2 b" and "a pre/2 b"; a NOT right before the connector negates it.
@@ -825,7 +825,7 @@ public static partial class QueryParser
             {
                 // The distance is slop + 1. For "budget meeting"~5 that gives NearNode(budget,
                 // meeting, 6): five words in between plus the step to the next word.
-                node = new NearNode(node, items[i], t.Slop + 1, pre: false, negated: false, t.Position, t.Length);
+                node = new NearNode(node, items[i], t.Slop + 1, InOrder: false, Exclude: false, t.Position, t.Length);
             }
 
             // The nodes chain to the left, so "a b c"~2 is ((a near b) near c), each at distance
@@ -898,7 +898,7 @@ public static partial class QueryParser
             }
 
             // One remaining word is returned on its own instead of as a one-item PhraseNode.
-            return items.Count == 1 ? items[0]! : new PhraseNode(items, position, length);
+            return items.Count == 1 ? items[0]! : new PhraseNode([.. items], position, length);
         }
 
         /// <summary>A word inside a phrase, common words dropped.</summary>

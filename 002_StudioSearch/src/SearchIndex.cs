@@ -21,6 +21,8 @@ namespace Studio.Search;
 public sealed class SearchIndex : IDisposable
 {
     internal const string FormatVersion = "1";
+    /// <summary>The field that holds every document's text and field values together.</summary>
+    internal const string BodyField = QueryCompiler.Body;
 
     internal const string BusyMessage = "The search index is being updated somewhere else (another window or the command line). Try again when that finishes.";
     private const string RowKey = "_row";

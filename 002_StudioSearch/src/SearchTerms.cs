@@ -19,6 +19,9 @@ public sealed record TermReportLine(string Term, long Documents, long Unique, lo
 /// <param name="Searched">Documents in the index, for a reader who wants to know what the percentages are of.</param>
 public sealed partial record TermReportResult(IReadOnlyList<TermReportLine> Lines, long AnyTerm, long? AnyTermWithFamily, long Searched)
 {
+    /// <summary>Whether families were read, so the report has a documents-with-family column.</summary>
+    public bool HasFamilies => AnyTermWithFamily is not null;
+
     /// <summary>
     /// The report as a file of its own: term, documents, unique hits, then documents with family where
     /// the report has families to count.

@@ -21,6 +21,9 @@ public static class BuiltInSource
     /// the files they come from, in a namespace of its own. Null when no source for the
     /// script's type ships with its assembly.
     /// </summary>
+    /// <summary>Whether the script's source comes with the program, so it can be copied.</summary>
+    public static bool Has(ScriptEntry entry) => FindClass(entry.Type) is not null;
+
     public static string CopyOf(ScriptEntry entry)
     {
         (CompilationUnitSyntax Root, ClassDeclarationSyntax Type, IReadOnlyList<SourceFile> Files)? found = FindClass(entry.Type);

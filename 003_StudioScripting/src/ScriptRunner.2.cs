@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Studio.Core.Attributes;
 using Studio.Core.Model;
 
 namespace Studio.Scripting;

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using Studio.Core.Attributes;
 using Studio.Core.Model;
 using Studio.Core.Storage;
 using Model = Studio.Core.Model;

@@ -240,7 +240,7 @@ public sealed class FamilyCheck : QcCheck<FamilyCheckOptions>
                 findings.Warning(
                     $"This attachment ({childBeg}) is numbered before its parent {parent.DocId} ({parentBeg}).",
                     docId: node.DocId,
-                    reference: childBeg.ToString());
+                    page: childBeg.ToString());
             }
         }
 
@@ -297,7 +297,7 @@ public sealed class FamilyCheck : QcCheck<FamilyCheckOptions>
                     findings.Warning(
                         $"This document ({other.Beg}) is numbered inside the family of {fam.Key} ({start.Prefix}{Pad(from, start)}{start.Suffix} – {start.Prefix}{Pad(to, start)}{start.Suffix}) but isn't part of it.",
                         docId: other.DocId,
-                        reference: other.Beg!.ToString());
+                        page: other.Beg!.ToString());
                 }
             }
         }
@@ -332,12 +332,12 @@ public sealed class FamilyCheck : QcCheck<FamilyCheckOptions>
                 if (begField != null && !string.IsNullOrEmpty(only.BegAttach) && !IsPage(only.BegAttach, only.Beg))
                 {
                     problems++;
-                    findings.Warning($"{begField.Name} is {only.BegAttach}, but this document isn't linked to a family.", docId: only.DocId, reference: only.Beg?.ToString());
+                    findings.Warning($"{begField.Name} is {only.BegAttach}, but this document isn't linked to a family.", docId: only.DocId, page: only.Beg?.ToString());
                 }
                 if (endField != null && !string.IsNullOrEmpty(only.EndAttach) && !IsPage(only.EndAttach, only.End))
                 {
                     problems++;
-                    findings.Warning($"{endField.Name} is {only.EndAttach}, but this document isn't linked to a family.", docId: only.DocId, reference: only.Beg?.ToString());
+                    findings.Warning($"{endField.Name} is {only.EndAttach}, but this document isn't linked to a family.", docId: only.DocId, page: only.Beg?.ToString());
                 }
                 continue;
             }
@@ -369,7 +369,7 @@ public sealed class FamilyCheck : QcCheck<FamilyCheckOptions>
                             ? $"{begField.Name} is blank, but this document's family starts at {start}."
                             : $"{begField.Name} is {member.BegAttach}, but this document's family starts at {start}.",
                         docId: member.DocId,
-                        reference: member.Beg?.ToString(),
+                        page: member.Beg?.ToString(),
                         detail: "Family of " + fam.Key);
                 }
                 if (endField != null && expectedEnd is PageNumber end && !IsPage(member.EndAttach, end))
@@ -380,7 +380,7 @@ public sealed class FamilyCheck : QcCheck<FamilyCheckOptions>
                             ? $"{endField.Name} is blank, but this document's family ends at {end}."
                             : $"{endField.Name} is {member.EndAttach}, but this document's family ends at {end}.",
                         docId: member.DocId,
-                        reference: member.Beg?.ToString(),
+                        page: member.Beg?.ToString(),
                         detail: "Family of " + fam.Key);
                 }
             }

@@ -170,7 +170,7 @@ internal static class QcPdfWriter
             _pages.Add(_page);
             _g = XGraphics.FromPdfPage(_page);
             // The header decides where the content starts. The first page gets the fuller header.
-            _y = _frame.DrawHeader(_g, _page, Margin, first: _pages.Count == 1);
+            _y = _frame.DrawHeader(_g, _page, Margin, firstPage: _pages.Count == 1);
         }
 
         public void Finish()

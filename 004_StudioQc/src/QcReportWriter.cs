@@ -122,8 +122,8 @@ public static class QcReportWriter
         foreach (var finding in Ordered(report))
             csv.Write(Row(finding, names));
         foreach (var result in report.Results.Where(r => r.NotListed > 0))
-            csv.Write("", result.CheckName, "", "",
-                $"{result.NotListed:N0} more findings were counted but not listed.");
+            csv.Write(["", result.CheckName, "", "",
+                $"{result.NotListed:N0} more findings were counted but not listed."]);
     }
 
     public static void WriteHtml(QcReport report, string path,

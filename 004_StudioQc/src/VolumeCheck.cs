@@ -120,6 +120,9 @@ public sealed class VolumeCheck : QcCheck<VolumeCheckOptions>
             }
         }
 
+        // The load files the project came from (or that were named) belong to the volume too.
+        foreach (var file in Importer.SourcesOf(c).SelectMany(s => new[] { s.DataFile, s.ImageFile }).Append(o.DataFile).Append(o.ImageLoadFile))
+            if (!string.IsNullOrWhiteSpace(file)) referenced.Add(NormalisePath(file));
         var extra = o.FindExtraFiles ? FindExtra(context, findings, referenced, linkedFolders) : null;
         var extraTotal = extra?.Extra.Sum() ?? 0;
         var comparison = new List<(string Label, long Count)>();

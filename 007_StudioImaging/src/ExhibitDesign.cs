@@ -39,6 +39,9 @@ public sealed class ExhibitDesign
     /// <summary>Where the sticker sits on the page, as fractions of the width and height (top-left corner). Set both to use them instead of <see cref="Place"/>.</summary>
     public decimal? AtTop { get; set; }
 
+    /// <summary>Whether the sticker was moved to a place of its own: both <see cref="AtLeft"/> and <see cref="AtTop"/> are set.</summary>
+    public bool Dragged => AtLeft is not null && AtTop is not null;
+
     /// <summary>Which pages get the sticker.</summary>
     public ExhibitPages Pages { get; set; }
 

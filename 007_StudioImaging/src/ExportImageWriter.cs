@@ -74,10 +74,10 @@ public sealed class ExportImageWriter : IExportImageWriter
         return extras.Count == 0 ? how : $"{how} ({string.Join(", ", extras)})";
     }
 
-    public void Write(IReadOnlyList<(string Path, int Pages)> pages, string target, Document doc,
+    public void Write(IReadOnlyList<(string, int)> pages, string target, Document doc,
         IReadOnlyList<int> pageIndexes, Action<string, string>? process)
     {
-        var sources = pages.Select(p => new PageSource(p.Path, p.Pages)).ToList();
+        var sources = pages.Select(p => new PageSource(p.Item1, p.Item2)).ToList();
 
         // Every file written along the way, whether or not it survived to target: none of them
         // is left behind.
@@ -175,7 +175,7 @@ public sealed class ExportImageWriter : IExportImageWriter
     /// when asked.</summary>
     private void FinishPdf(string source, string target, Document doc, IReadOnlyList<int> pageIndexes)
     {
-        PdfFonts.UseWindowsFonts();
+        Formats.Reporting.PdfReportFrame.UseWindowsFonts();
         // The source is read fully into memory before it is opened, so its file handle isn't held
         // while the result is saved.
         using var stream = new MemoryStream(File.ReadAllBytes(source));
@@ -233,7 +233,7 @@ public sealed class ExportImageWriter : IExportImageWriter
         var placed = StampLayout.Place(stamp.Spot, (float)left, (float)top, (float)right, (float)bottom, widths, (float)line).ToList();
         // The 2-pt pad on the width and the 1-pt insets below give the text a one-point margin
         // inside its box.
-        float minX = placed.Min(s => s.X), top2 = placed[0].Top, maxW = widths.Max() + 2;
+        float minX = placed.Min(s => s.X), top2 = placed[0].Y, maxW = widths.Max() + 2;
         double area = lines.Count * line + 2;
         // Layout measures from the top down, while PDF measures from the bottom up, so the top is
         // flipped against the page height and offset by the media box origin.

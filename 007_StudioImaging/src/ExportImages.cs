@@ -147,6 +147,42 @@ public sealed class ExportImages : Formats.IExportImageProcessor
         ImageConverter.WriteEditedJpeg(new PageSource(source, frame), edit.IsEmpty ? null : edit, target, reader);
     }
 
+    /// <summary>Copies one image file of a document to <paramref name="target"/> with each of its pages'
+    /// redactions, clean-up, stamps and exhibit stamp; <paramref name="pageIndexes"/> gives the document
+    /// page each frame of the file is. A file with nothing to change is copied as it is.</summary>
+    public void Process(string source, string target, Document doc, IReadOnlyList<int> pageIndexes)
+    {
+        // The edit is written beside the target first, so a failure leaves no half-written file.
+        var temp = Temp(target);
+        try
+        {
+            using var reader = new PageReader(0f);
+            var changed = ImageEditor.Process(source, temp, frame =>
+            {
+                var pageIndex = frame < pageIndexes.Count ? pageIndexes[frame] : -1;
+                var exhibit = ExhibitFor(doc, pageIndex);
+                // Only the stamps that depend on the page's shape need it measured.
+                var wide = !LandscapeAsPortrait && StampOn is StampPages.Portrait or StampPages.Landscape
+                    && reader.Describe(new PageSource(source, frame)) is var d && d.Width > d.Height;
+                return new PageEdit
+                {
+                    Redactions = RedactionsFor(doc, pageIndex),
+                    CleanUp = CleanUp,
+                    Stamps = StampsFor(doc, pageIndex, wide),
+                    Stickers = exhibit is null ? [] : [exhibit],
+                    Style = Style,
+                    EdgeGaps = EdgeGaps,
+                };
+            });
+            if (changed == 0) File.Copy(source, target, true);
+            else File.Move(temp, target, true);
+        }
+        finally
+        {
+            TryDelete(temp);
+        }
+    }
+
     /// <summary>The chosen changes in words, separated by semicolons.</summary>
     public string Describe()
     {

@@ -152,9 +152,9 @@ public sealed record PageEdit
         // Only the middle spots widen the left and right bands. Corner stamps are counted in the
         // top or bottom band instead.
         return new Edges(
-            top: ThicknessOf(list.Where(s => s.Spot is StampSpot.TopCentre or StampSpot.TopLeft or StampSpot.TopRight)),
-            right: ReachOf(StampSpot.MiddleRight),
-            bottom: ThicknessOf(list.Where(s => s.Spot is StampSpot.BottomLeft or StampSpot.BottomCentre or StampSpot.BottomRight)),
-            left: ReachOf(StampSpot.MiddleLeft));
+            Top: ThicknessOf(list.Where(s => s.Spot is StampSpot.TopCentre or StampSpot.TopLeft or StampSpot.TopRight)),
+            Right: ReachOf(StampSpot.MiddleRight),
+            Bottom: ThicknessOf(list.Where(s => s.Spot is StampSpot.BottomLeft or StampSpot.BottomCentre or StampSpot.BottomRight)),
+            Left: ReachOf(StampSpot.MiddleLeft));
     }
 }

@@ -27,7 +27,9 @@ internal static class PdfEditor
             Edit(pdf.Pages[i], edit);
             changed++;
         }
-        if (changed > 0) pdf.Save(target);
+        if (changed == 0) return 0;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))!);
+        pdf.Save(target);
         return changed;
     }
 

@@ -47,6 +47,8 @@ internal static class RasterEditor
                 pages.Add(page);
             }
             if (changed == 0) return 0;
+            // The target's folder is made as it's needed, as a script's output folder may be new.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))!);
             switch (Path.GetExtension(target).ToLowerInvariant())
             {
                 case ".tif" or ".tiff":
@@ -93,8 +95,7 @@ internal static class RasterEditor
             }
 
             var turn = edit.RotationFor(current.Width, current.Height);
-            if (turn != 0)
-                current.RotateFlip(turn switch { 90 => RotateFlipType.Rotate90FlipNone, 180 => RotateFlipType.Rotate180FlipNone, _ => RotateFlipType.Rotate270FlipNone });
+            if (turn != 0) Replace(ref current, Turn(current, turn));
 
             if (edit.CleanUp is { IsEmpty: false } cleanUp) Replace(ref current, ImageCleanUp.Apply(current, cleanUp));
             if (!edit.Trim.IsZero) Replace(ref current, Trim(current, edit.Trim, edit.CutTrim));
@@ -377,6 +378,22 @@ internal static class RasterEditor
         using var font = new Font("Arial", Math.Max(1f, size), FontStyle.Bold, GraphicsUnit.Pixel);
         using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
         g.DrawString(box.Label, font, box.Fill.IsDark ? Brushes.White : Brushes.Black, rect, format);
+    }
+
+    /// <summary>The page turned clockwise by a quarter, half or three quarters, drawn onto a new page
+    /// (libgdiplus's RotateFlip corrupts memory on 24-bit pages).</summary>
+    private static Bitmap Turn(Bitmap page, int degrees)
+    {
+        var sideways = degrees is 90 or 270;
+        int width = sideways ? page.Height : page.Width, height = sideways ? page.Width : page.Height;
+        var turned = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+        turned.SetResolution(sideways ? DpiY(page) : DpiX(page), sideways ? DpiX(page) : DpiY(page));
+        using var g = Graphics.FromImage(turned);
+        g.Clear(Color.White);
+        g.TranslateTransform(width / 2f, height / 2f);
+        g.RotateTransform(degrees);
+        g.DrawImage(page, new Rectangle(-page.Width / 2, -page.Height / 2, page.Width, page.Height));
+        return turned;
     }
 
     private static Bitmap Trim(Bitmap page, Edges trim, bool cut)

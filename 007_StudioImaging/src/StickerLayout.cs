@@ -90,8 +90,8 @@ internal static class StickerLayout
             var updown = (float)Math.Max(0, sticker.UpDown) * perInchY;
             // Spot is read as a 3×3 grid. The value % 3 picks the column (0 left, 1 middle, 2
             // right) and the value / 3 picks the row, so the middle cell centres both ways.
-            x = (int)sticker.Spot % 3 switch { 0 => across, 1 => (pageWidth - width) / 2 + across, _ => pageWidth - across - width };
-            y = (int)sticker.Spot / 3 switch { 0 => updown, 1 => (pageHeight - height) / 2 + updown, _ => pageHeight - updown - height };
+            x = ((int)sticker.Spot % 3) switch { 0 => across, 1 => (pageWidth - width) / 2 + across, _ => pageWidth - across - width };
+            y = ((int)sticker.Spot / 3) switch { 0 => updown, 1 => (pageHeight - height) / 2 + updown, _ => pageHeight - updown - height };
         }
 
         // Kept on the page, so the requested spot holds while it can. Clamping only, never flipping.

@@ -20,7 +20,7 @@ internal static class CharOptions
             case "xlsx" or "excel":         // the one layout that isn't a text file
                 return (DelimitedFormat.Concordance, ".xlsx", DataFileKind.Excel);
             case "xml" or "edrm":          // EDRM XML Load File
-                return (DelimitedFormat.Concordance, ".xml", DataFileKind.Xml);
+                return (DelimitedFormat.Concordance, ".xml", DataFileKind.EdrmXml);
         }
         // Only names the switch hasn't already taken reach the presets, so a preset whose key is
         // "dat" or "txt" is never picked here.

@@ -20,7 +20,7 @@ internal static class ExhibitCommands
         {
             string kind = ExhibitDesign.IsBuiltIn(style.Name) ? "built-in" : "saved";
             string numbering = style.Numbering == ExhibitNumbering.Letters ? "letters"
-                : style.Numbering == ExhibitNumbering.FromNumberField ? "from " + style.NumberField : "numbers";
+                : style.Numbering == ExhibitNumbering.FromField ? "from " + style.NumberField : "numbers";
             string box = style.Border switch { StickerBorder.None => "no outline", StickerBorder.Rounded => "rounded box",
                 StickerBorder.Double => "double box", _ => "box" };
             string fill = style.Fill.Equals("none", StringComparison.OrdinalIgnoreCase) ? "no background" : style.Fill + " background";
@@ -82,7 +82,7 @@ internal static class ExhibitCommands
         if (o.Flag("every-page")) settings.Pages = ExhibitPages.EveryPage;
         // If both --every-page and --first-page are given, the later check wins, so the result is
         // first page only.
-        if (o.Flag("first-page")) settings.Pages = ExhibitPages.FirstPageOnly;
+        if (o.Flag("first-page")) settings.Pages = ExhibitPages.FirstPage;
         if (o.Flag("no-jpeg")) settings.ColourAsJpeg = false;
         if (o.Value("size") is { } size)
             settings.Size = decimal.TryParse(size.Trim().TrimEnd('%'), System.Globalization.NumberStyles.Number,
@@ -95,7 +95,7 @@ internal static class ExhibitCommands
 
         if (o.Value("from-field") is { } field)
         {
-            settings.Numbering = ExhibitNumbering.FromNumberField;
+            settings.Numbering = ExhibitNumbering.FromField;
             settings.NumberField = field;
         }
 

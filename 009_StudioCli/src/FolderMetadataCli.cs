@@ -37,8 +37,8 @@ internal static class FolderMetadataCli
             groups |= piece.ToLowerInvariant() switch
             {
                 "all" => MetadataGroups.All,
-                "file" or "files" => MetadataGroups.Files,
-                "doc" or "document" or "documents" => MetadataGroups.Documents,
+                "file" or "files" => MetadataGroups.File,
+                "doc" or "document" or "documents" => MetadataGroups.Document,
                 "email" or "emails" => MetadataGroups.Email,
                 _ => throw new UsageException(
                     $"--metadata takes file, document, email or all (or several, such as file,email), not '{piece}'.")
@@ -54,9 +54,9 @@ internal static class FolderMetadataCli
     /// </summary>
     public static FolderImportResult Run(Project project, FolderImportSettings settings)
     {
-        // Only backup folders with metadata wanted get progress and Ctrl+C handling; every other
+        // Only folders of natives with metadata wanted get progress and Ctrl+C handling; every other
         // import runs as before.
-        if (settings.Metadata == MetadataGroups.None || settings.Kind != FolderKind.Backup)
+        if (settings.Metadata == MetadataGroups.None || settings.Kind != FolderKind.Natives)
             return FolderImport.Run(project, settings);
 
         using var cancel = new CancellationTokenSource();

@@ -349,7 +349,7 @@ public static class Program
         };
         // --number is read after --by-folder, so when both are given the numbered series is the
         // naming used.
-        if (o.Flag("by-folder")) settings.Naming = FolderNaming.ByFolder;
+        if (o.Flag("by-folder")) settings.Naming = FolderNaming.FolderName;
         if (o.Value("number") is { } number)
         {
             // The digits at the end are counted, so "DOC000001" gives 6 digits, the prefix "DOC",
@@ -429,8 +429,8 @@ public static class Program
             settings.Sheet = o.Value("sheet");
             // Only line-based data files use the detected characters, adjusted by the character
             // options; every other kind is given the Concordance format.
-            settings.DataFormat = settings.DataKind == DataFileKind.Lines
-                ? CharOptions.Apply(o, DelimitedFormat.Detect(data))
+            settings.DataFormat = settings.DataKind == DataFileKind.Delimited
+                ? CharOptions.Apply(o, DelimitedFormat.Detect(data), writing: false)
                 : DelimitedFormat.Concordance;
             // This probe reads at most 500 rows so column types can be suggested; Importer.Run
             // reads the file again from the beginning.
@@ -442,7 +442,7 @@ public static class Program
             // With --text-types the remaining columns are not guessed, so new fields come in as
             // text.
             settings.Columns = ImportSettings.SuggestColumns(header, sample, dateOrder, workspace,
-                suggestRemaining: !o.Flag("text-types"));
+                guessTypes: !o.Flag("text-types"));
             // Field names: kept as they are in the load file unless turned into capitals.
             if (o.Flag("capital-names"))
                 foreach (var column in settings.Columns
@@ -493,7 +493,7 @@ public static class Program
             // fails.
             if (o.Value("save-mapping") is { } saveAs)
                 Console.WriteLine("Mapping saved: " + LoadFileProfiles.Save(ImportProfile.From(saveAs, settings)));
-            Console.WriteLine("Data file: " + (settings.DataKind == DataFileKind.Lines
+            Console.WriteLine("Data file: " + (settings.DataKind == DataFileKind.Delimited
                 ? settings.DataFormat.ToString()
                 : DataFiles.Describe(settings.DataKind)));
             foreach (var column in settings.Columns)
@@ -523,7 +523,7 @@ public static class Program
         {
             // Bad rows are written in the same format they were read in, so the saved file can be
             // fixed and imported again.
-            using var writer = DelimitedWriter.Create(badPath, settings.DataKind == DataFileKind.Lines ? settings.DataFormat : DelimitedFormat.Concordance);
+            using var writer = DelimitedWriter.Create(badPath, settings.DataKind == DataFileKind.Delimited ? settings.DataFormat : DelimitedFormat.Concordance);
             if (result.Header is not null) writer.Write(result.Header);
             foreach (var bad in result.BadRecords) writer.Write(bad.Values);
             Console.WriteLine($"  Records not brought in saved to {badPath}");
@@ -617,8 +617,8 @@ public static class Program
             settings.DataKind = kind;
         }
         // A spreadsheet's characters are only changed when --encoding is given.
-        settings.DataFormat = settings.DataKind == DataFileKind.Lines || o.Value("encoding") != null
-            ? CharOptions.Apply(o, settings.DataFormat, keep: true)
+        settings.DataFormat = settings.DataKind == DataFileKind.Delimited || o.Value("encoding") != null
+            ? CharOptions.Apply(o, settings.DataFormat, writing: true)
             : settings.DataFormat;
 
         // Like the layout, the image list defaults to an Opticon file unless a profile supplies
@@ -633,9 +633,9 @@ public static class Program
                     // it leaves the image list empty.
                     case "none": break;   // send just the files, leave out the picture list
                     case "opt": images.Add(ImageFileKind.Opticon); break;
-                    case "lfp": images.Add(ImageFileKind.Lfp); break;
-                    case "dii": images.Add(ImageFileKind.Dii); break;
-                    case "oll": images.Add(ImageFileKind.Oll); break;
+                    case "lfp": images.Add(ImageFileKind.Ipro); break;
+                    case "dii": images.Add(ImageFileKind.Summation); break;
+                    case "oll": images.Add(ImageFileKind.TrialDirector); break;
                     // lst is not an image load file; it turns on the control list alongside the
                     // others.
                     case "lst": settings.WriteControlList = true; break;
@@ -691,7 +691,7 @@ public static class Program
         ExportImageArgs(o, settings);
         if (o.Value("save-profile") is { } saveAs)
             Console.WriteLine("Export profile saved: " + LoadFileProfiles.Save(
-                ExportProfile.From(saveAs, settings, includeColumns: o.Value("columns") != null || o.Value("profile") != null)));
+                ExportProfile.From(saveAs, settings, keepColumns: o.Value("columns") != null || o.Value("profile") != null)));
         // Copied images carry exhibit stamps and marked redactions, unless told
         // otherwise; say how many documents would be affected when nothing
         // will be copied.
@@ -826,9 +826,9 @@ public static class Program
         // page IDs instead.
         FileNaming Naming(string option, string value) => value.ToLowerInvariant() switch
         {
-            "keep" => FileNaming.KeepOriginal,
-            "docid" => FileNaming.UseDocId,
-            "pattern" => FileNaming.UsePattern,
+            "keep" => FileNaming.Keep,
+            "docid" => FileNaming.DocId,
+            "pattern" => FileNaming.Pattern,
             var other => throw new UsageException($"--{option} takes keep, docid or pattern, not '{other}'.")
         };
         if (o.Value("images-folder") is { } imagesName) v.ImagesFolder = imagesName;
@@ -843,8 +843,8 @@ public static class Program
         if (o.Value("name-images") is { } imageNaming)
             v.ImageNaming = imageNaming.ToLowerInvariant() switch
             {
-                "keep" => FileNaming.KeepOriginal,
-                "page" or "pageid" or "bates" => FileNaming.UsePageId,
+                "keep" => FileNaming.Keep,
+                "page" or "pageid" or "bates" => FileNaming.PageId,
                 var other => throw new UsageException($"--name-images takes keep or page, not '{other}'.")
             };
         if (o.Value("name-natives") is { } nativeNaming) v.NativeNaming = Naming("name-natives", nativeNaming);
@@ -854,8 +854,8 @@ public static class Program
             v.NamePattern = pattern;
             // A name pattern switches natives and text to pattern naming unless a naming was given
             // for them explicitly.
-            if (o.Value("name-natives") == null) v.NativeNaming = FileNaming.UsePattern;
-            if (o.Value("name-text") == null) v.TextNaming = FileNaming.UsePattern;
+            if (o.Value("name-natives") == null) v.NativeNaming = FileNaming.Pattern;
+            if (o.Value("name-text") == null) v.TextNaming = FileNaming.Pattern;
         }
         if (o.Value("natives-only") is { } onlyTypes) v.NativeOnly = VolumeOptions.ParseExtensions(onlyTypes);
         if (o.Value("natives-skip") is { } skipTypes) v.NativeSkip = VolumeOptions.ParseExtensions(skipTypes);

@@ -35,9 +35,9 @@ internal static class RelativityCommands
             string kind = c.Platform == RelativityPlatform.RelativityOne ? "RelativityOne" : "Relativity Server";
             string auth = c.Auth switch
             {
-                RelativityAuthKind.UsernamePassword => "user name and password",
-                RelativityAuthKind.BrowserSignIn => "browser sign-in, app only",
-                RelativityAuthKind.EmbeddedSignIn => "Relativity's login page, app only",
+                RelativityAuthKind.Password => "user name and password",
+                RelativityAuthKind.Browser => "browser sign-in, app only",
+                RelativityAuthKind.WebLogin => "Relativity's login page, app only",
                 _ => "client ID and secret",
             };
             Console.WriteLine(c.Name);
@@ -129,9 +129,9 @@ internal static class RelativityCommands
             VolumeName = o.Value("volume") ?? "LOAD001",
             Mode = (o.Value("mode")?.ToLowerInvariant()) switch
             {
-                "append" or null => LoadMode.CreateNew,
-                "overlay" => LoadMode.Overwrite,
-                "both" => LoadMode.NewAndOverwrite,
+                "append" or null => LoadMode.Append,
+                "overlay" => LoadMode.Overlay,
+                "both" => LoadMode.AppendOverlay,
                 _ => throw new UsageException("--mode must be append, overlay or both (not '" + o.Value("mode")?.ToLowerInvariant() + "')."),
             },
             Fields = matched.Select(m => new LoadFieldMapping(m.Key, m.Value)).ToList(),
@@ -205,7 +205,7 @@ internal static class RelativityCommands
             ProjectKeyField = o.Value("project-key"),
             ArtifactIdField = project.Fields.Find("Relativity Artifact ID") != null && !o.Flag("no-links") ? "Relativity Artifact ID" : null,
             Fields = names.Select(f => new OverlayFieldMapping(f.Name, matched[f.Name])).ToList(),
-            Blanks = o.Flag("clear-blanks") ? BlankValueAction.Clear : BlankValueAction.Keep,
+            Blanks = o.Flag("clear-blanks") ? BlankValueAction.Clear : BlankValueAction.LeaveAlone,
             MergeMultipleChoices = o.Flag("merge"),
         };
 
@@ -244,7 +244,7 @@ internal static class RelativityCommands
             MatchBy = (o.Value("by")?.ToLowerInvariant()) switch
             {
                 "identifier" or null => ProductionMatch.Identifier,
-                "bates" => ProductionMatch.BatesNumber,
+                "bates" => ProductionMatch.BeginBates,
                 _ => throw new UsageException("--by must be identifier or bates (not '" + o.Value("by")?.ToLowerInvariant() + "')."),
             },
             ProjectKeyField = o.Value("project-key"),

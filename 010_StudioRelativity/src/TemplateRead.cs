@@ -24,7 +24,7 @@ public static class WorkspaceTemplate
     // Single-object and file fields relate to other objects or to files, which don't survive the round trip.
 
     private static bool Usable(RelativityField f)
-        => f.Type is not (RelativityFieldType.FileIcon or RelativityFieldType.User
+        => f.Type is not (RelativityFieldType.File or RelativityFieldType.User
                         or RelativityFieldType.SingleObject or RelativityFieldType.MultipleObject);
 
     /// <summary>Reads a workspace's fields, their choices and its coding layouts into a project template.</summary>
@@ -53,7 +53,7 @@ public static class WorkspaceTemplate
                 continue;                                    // Control's own columns, not the matter's
 
             IReadOnlyList<string>? values = null;
-            if (field.Type is RelativityFieldType.SingleChoice or RelativityFieldType.MultiChoice)
+            if (field.Type is RelativityFieldType.SingleChoice or RelativityFieldType.MultipleChoice)
             {
                 progress?.Report("Reading the choices of " + field.Name);
                 var choices = await client.ListChoicesAsync(workspace.ArtifactId, field, cancel);

@@ -7,6 +7,7 @@ using ExcelDataReader.Exceptions;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using UglyToad.PdfPig.Exceptions;
+using CompoundFile = Studio.Formats.Natives.CompoundFile;
 
 namespace Studio.Natives;
 

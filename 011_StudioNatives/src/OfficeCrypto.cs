@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using CompoundFile = Studio.Formats.Natives.CompoundFile;
 
 namespace Studio.Natives;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using CompoundFile = Studio.Formats.Natives.CompoundFile;
 
 namespace Studio.Natives;
 

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 using Studio.Imaging;
+using CompoundFile = Studio.Formats.Natives.CompoundFile;
 
 namespace Studio.Natives;
 

@@ -157,8 +157,8 @@ internal sealed class ChatExportWindow : Window
         if (_rsmf.IsChecked == true) outputs |= ChatOutput.Rsmf;
         if (_html.IsChecked == true) outputs |= ChatOutput.Html;
         if (_text.IsChecked == true) outputs |= ChatOutput.Text;
-        if (_emlBatch.IsChecked == true) outputs |= ChatOutput.Eml;
-        if (_emlEach.IsChecked == true) outputs |= ChatOutput.EmlMessages;
+        if (_emlBatch.IsChecked == true) outputs |= ChatOutput.EmlBatched;
+        if (_emlEach.IsChecked == true) outputs |= ChatOutput.EmlEach;
 
         var settings = new ChatExportSettings
         {

@@ -97,8 +97,8 @@ internal static class ChatPieceDialog
         var numberings = new[]
         {
             (PieceNumbering.Suffix, "The original's number with a suffix"),
-            (PieceNumbering.Fresh, "A new number"),
-            (PieceNumbering.FromSettings, "The next number in this workspace")
+            (PieceNumbering.New, "A new number"),
+            (PieceNumbering.Continue, "The next number in this workspace")
         };
         var numberRadios = new List<(RadioButton Radio, PieceNumbering Mode, TextBlock Note)>();
         foreach (var (mode, text) in numberings)

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using Studio.Core;
-using Studio.Core.ErrorReports;
 
 namespace Studio.App;
 

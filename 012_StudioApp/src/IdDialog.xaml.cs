@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Media = System.Windows.Media;
-using Studio.Core.ErrorReports;
 
 namespace Studio.App;
 

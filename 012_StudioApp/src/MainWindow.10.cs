@@ -25,7 +25,6 @@ using System.Xml.XPath;
 using FluentAPI = Fluent;
 using Microsoft.Win32;
 using Studio.Core;
-using Studio.Core.Auth;
 using Studio.App.Pages;
 using Studio.Core.Storage;
 using Studio.Imaging;

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Studio.App.Pages;
 using Studio.Core;
 using Studio.Core.Storage;
-using Studio.Core.Review;
 using Studio.Core.Sets;
 using Studio.Media;
 using NaturalKind = Studio.App.Pages.NaturalKind;

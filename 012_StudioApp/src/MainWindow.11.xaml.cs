@@ -9,11 +9,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Studio.Core;
-using Studio.Core.Formats;
 using Studio.Core.Model;
-using Studio.Core.Native;
 using Studio.Core.Storage;
-using Studio.App.Dialogs;
 using Microsoft.Win32;
 using Microsoft.Data.Sqlite;
 

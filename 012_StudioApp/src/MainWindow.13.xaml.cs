@@ -5,14 +5,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using AvalonEdit = ICSharpCode.AvalonEdit;
 using Fluent;
-using Studio.App.Dialogs;
 using Studio.Core;
-using Studio.Core.Grid;
-using Studio.Core.Jobs;
-using Studio.Core.Licensing;
-using Studio.PII;
-using Studio.Core.Project;
-using Studio.Core.Tagging;
 using Studio.Formats;
 using Studio.Imaging;
 using Studio.Relativity;
@@ -363,7 +356,7 @@ public partial class MainWindow : RibbonWindow
     {
         PositionText = new WpfControls.TextBlock();
         TotalText = new WpfControls.TextBlock();
-        DocNavStrip = Stack(
+        DocNavStrip = SideBySide(
             LinkButton(First_Click),
             LinkButton(Previous_Click),
             PositionText,
@@ -381,18 +374,18 @@ public partial class MainWindow : RibbonWindow
 
         // JobsList sits inside JobsStrip so the strip can be shown or hidden as a whole while
         // entries are added to the list.
-        JobsList = Stack();
-        JobsStrip = Stack(JobsList);
+        JobsList = SideBySide();
+        JobsStrip = SideBySide(JobsList);
 
         CheckedGlyph = new WpfControls.TextBlock();
         CheckedText = new WpfControls.TextBlock();
         // The glyph and text share one border, so the pill is shown or hidden as a unit.
-        CheckedPill = new WpfControls.Border { Child = Stack(CheckedGlyph, CheckedText) };
+        CheckedPill = new WpfControls.Border { Child = SideBySide(CheckedGlyph, CheckedText) };
         StatusText = new WpfControls.TextBlock();
 
         StatusBarHost = new WpfControls.Border
         {
-            Child = Stack(DocNavStrip, ListCountText, UpdateBadge, FooterText, JobsStrip, CheckedPill, StatusText)
+            Child = SideBySide(DocNavStrip, ListCountText, UpdateBadge, FooterText, JobsStrip, CheckedPill, StatusText)
         };
     }
 
@@ -413,7 +406,7 @@ public partial class MainWindow : RibbonWindow
         // GoToPopup, placed in the same stack, hosts the GoToList suggestions.
         TopBar = new WpfControls.Border
         {
-            Child = Stack(
+            Child = SideBySide(
                 Layered(GoToBox, GoToHint),
                 GoToPopup,
                 LinkButton(UserMenu_Click),
@@ -442,7 +435,7 @@ public partial class MainWindow : RibbonWindow
         Workbench.ColumnDefinitions.Add(PropertiesSplitColumn);
         Workbench.ColumnDefinitions.Add(PropertiesColumn);
 
-        ExplorerSwitch = Stack();
+        ExplorerSwitch = SideBySide();
         ExplorerTree = new WpfControls.TreeView();
         // The close link docks at the top and ExplorerTree, added last, fills the pane.
         ExplorerPane = new WpfControls.Border
@@ -479,7 +472,7 @@ public partial class MainWindow : RibbonWindow
         FilterDescText = new WpfControls.TextBlock();
         FilterStrip = new WpfControls.Border
         {
-            Child = Stack(
+            Child = SideBySide(
                 HoldNote,
                 HoldRowsCheck,
                 FilterOnCheck,
@@ -491,7 +484,7 @@ public partial class MainWindow : RibbonWindow
                 FilterDescText)
         };
 
-        BrowserTabs = Stack();
+        BrowserTabs = SideBySide();
         BrowserMode = new WpfControls.ComboBox();
         BrowserMode.SelectionChanged += BrowserMode_Changed;
         ConditionsPanel = new WpfControls.Border();
@@ -562,7 +555,7 @@ public partial class MainWindow : RibbonWindow
         // in the top bar.
         GridBar = new WpfControls.Border
         {
-            Child = Stack(BrowsePaneButton, Layered(FindBox, FindHint), FindClear, GridViewerToggle)
+            Child = SideBySide(BrowsePaneButton, Layered(FindBox, FindHint), FindClear, GridViewerToggle)
         };
 
         GroupShowAllLink = LinkButton(GroupShowAll_Click);
@@ -574,7 +567,7 @@ public partial class MainWindow : RibbonWindow
         GroupBand = new WpfControls.Border
         {
             Child = TopDown(
-                Stack(GroupShowAllLink, GroupSortLink, LinkButton(StopGrouping_Click), GroupTitle, GroupCountText),
+                SideBySide(GroupShowAllLink, GroupSortLink, LinkButton(StopGrouping_Click), GroupTitle, GroupCountText),
                 GroupTree)
         };
 
@@ -660,7 +653,7 @@ public partial class MainWindow : RibbonWindow
     /// <summary>
     /// Stacks always run horizontally. Vertical arrangement is done through TopDown instead.
     /// </summary>
-    private static WpfControls.StackPanel Stack(params UIElement[] children)
+    private static WpfControls.StackPanel SideBySide(params UIElement[] children)
     {
         var panel = new WpfControls.StackPanel { Orientation = WpfControls.Orientation.Horizontal };
         foreach (var child in children)

@@ -1,19 +1,7 @@
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
-using Studio.Converters.Msg;
 using Studio.Core;
-using Studio.Core.Comparison;
-using Studio.Core.Documents;
-using Studio.Core.Jobs;
-using Studio.Core.Merging;
-using Studio.Core.Production;
-using Studio.Core.Queries;
-using Studio.Core.Reviews;
-using Studio.App.Viewers;
-using Studio.Core.Studies;
 using Studio.Core.Transcripts;
-using Studio.Core.Review;
-using Studio.Core.Security;
 using Studio.Qc;
 using System.IO;
 using System.Text.Json;
@@ -25,15 +13,10 @@ using System.Windows.Threading;
 using System.Formats.Tar;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using Studio.Core.Imaging;
-using Studio.Core.Cloud;
-using Studio.Core.Formats;
 using Studio.Core.PrivilegeLogs;
 using Studio.Core.Sets;
-using Studio.Core.Transfers;
 using Studio.Imaging;
 using Studio.Relativity;
-using Studio.Core.Relativity;
 using Studio.Search;
 using StudioFormats = Studio.Core.Formats;
 using Fluent;
@@ -99,9 +82,6 @@ public partial class MainWindow : RibbonWindow
         /// </summary>
         public List<(SetItem Item, string SetName)> Productions { get; } = new();
     }
-
-    // One received choice: its kind and its value.
-    private sealed record ReceivedPick(string Kind, string Value);
 
     // One step of the search bar's scope - what it is limited to, shown beside the box.
     private sealed record BarScope(long? Id, string Text)

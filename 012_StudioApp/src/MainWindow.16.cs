@@ -3,24 +3,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using Studio.Search;
-using Studio.Core.Evidence;
-using Studio.Core.Export;
 using Studio.Relativity;
 using Studio.Core.Sets;
 using Studio.Formats;
-using Studio.Core.Indexing;
-using Studio.Core.Settings;
 using Studio.Imaging;
-using Studio.Core.IO;
-using Studio.Core.Licensing;
-using Studio.Core.Mappings;
 using Studio.Natives;
-using Studio.Core.Productions;
-using Studio.Core.Projects;
-using Studio.Core.Redaction;
 using Studio.Scripting;
-using Studio.Core.Tracking;
-using Studio.Core.Verify;
 
 namespace Studio.App;
 

@@ -2,10 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Fluent;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Search;
 using Microsoft.Web.WebView2.Wpf;
 using Studio.Formats;
 using Studio.Qc;
@@ -23,9 +19,4 @@ public partial class MainWindow : RibbonWindow {
     private sealed record ProducedVolume(string Key, Dictionary<string, Core.Model.Document> ByDocId);
     private sealed record ViewColumn(string Name, double Width);
     private sealed record ColumnView(List<ViewColumn> Columns);
-    /// <summary>
-    /// Header, sort key, value getter and width for one grid column. Value turns a GridRow into the
-    /// displayed text.
-    /// </summary>
-    private sealed record ColumnDef(string Header, Core.Storage.GridSort Sort, Func<Core.Storage.GridRow, string> Value, double Width, ColumnInfo Info);
 }

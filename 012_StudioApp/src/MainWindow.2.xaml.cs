@@ -16,13 +16,7 @@ namespace Studio.App;
 /// </summary>
 public partial class MainWindow : RibbonWindow
 {
-    private const string Docs = "Documents", Set = "Setup";
-
-    private bool _browserChanging;
-
     private Project? _project;
-
-    private GridSort _sort;
 
     private static string ScratchFolder { get; } = AppEnvironment.UserDataPath();
     private void BuildSearchesBrowser()
@@ -204,9 +198,9 @@ public partial class MainWindow : RibbonWindow
         // stops the import.
         return choice switch
         {
-            0 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.FileName, "CHAT", 6),
-            1 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.Generate, "CHAT", 6),
-            2 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.ContinueFromWorkspace, "CHAT", 6),
+            0 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.FileNames, "CHAT", 6),
+            1 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.New, "CHAT", 6),
+            2 => new Studio.Formats.Chat.ChatNumberPlan(Studio.Formats.Chat.ChatNumbering.Continue, "CHAT", 6),
             _ => null,
         };
     }
@@ -243,7 +237,7 @@ public partial class MainWindow : RibbonWindow
         if (!CheckChatSource(source)) return;
         // Phone extractions take their own path, which also handles numbering and placement, so
         // none of the questions below are asked for them.
-        if (Studio.Formats.Chat.ChatReaders.Detect(source) == Studio.Formats.Chat.ChatSourceKind.Phones)
+        if (Studio.Formats.Chat.ChatReaders.Detect(source) == Studio.Formats.Chat.ChatSourceKind.Phone)
         {
             await BringInPhones(source, createsWorkspace: true);
             return;
@@ -300,7 +294,7 @@ public partial class MainWindow : RibbonWindow
         var source = PickChatSource();
         if (source == null) return;
         if (!CheckChatSource(source)) return;
-        if (Studio.Formats.Chat.ChatReaders.Detect(source) == Studio.Formats.Chat.ChatSourceKind.Phones)
+        if (Studio.Formats.Chat.ChatReaders.Detect(source) == Studio.Formats.Chat.ChatSourceKind.Phone)
         {
             await BringInPhones(source, createsWorkspace: false);
             return;

@@ -135,12 +135,6 @@ public partial class MainWindow : RibbonWindow
             "or the Fields panel brings it back.";
     }
 
-    private void ShowEveryColumn()
-    {
-        FieldsPanel.ShowEvery();
-        StatusText.Text = "Showing every column";
-    }
-
     // --- copying and filling ------------------------------------------------
 
     /// <summary>

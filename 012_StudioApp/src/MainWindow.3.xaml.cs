@@ -15,17 +15,9 @@ using Microsoft.Win32;
 using Studio.App.Pages;
 using Studio.Core.Model;
 using Studio.Core.Storage;
-using Studio.Core.Backup;
 using Studio.Core.Chat;
 using Studio.Core.Clawbacks;
-using Studio.Core.Export;
-using Studio.Core.Families;
-using Studio.Core.Filter;
-using Studio.Core.Import;
-using Studio.Core.Search;
 using Studio.Core.Sets;
-using Studio.Core.Sort;
-using Studio.Core.Validation;
 using Studio.Formats;
 using Studio.Formats.Chat;
 using Studio.Imaging;
@@ -34,7 +26,6 @@ using Studio.Natives;
 using Studio.Processing;
 using Studio.Relativity;
 using Studio.Scripting;
-using Studio.Scripting.Exchange;
 
 namespace Studio.App;
 
@@ -183,10 +174,10 @@ namespace Studio.App;
 			(string Text, ChatTimeSplit Split)[] splits =
 			[
 				("Don't split: one document for each conversation", ChatTimeSplit.None),
-				("Every 4 hours", ChatTimeSplit.FourHours),
-				("Every 8 hours", ChatTimeSplit.EightHours),
-				("Every 12 hours", ChatTimeSplit.TwelveHours),
-				("Every day (24 hours)", ChatTimeSplit.Day),
+				("Every 4 hours", ChatTimeSplit.Hours4),
+				("Every 8 hours", ChatTimeSplit.Hours8),
+				("Every 12 hours", ChatTimeSplit.Hours12),
+				("Every day (24 hours)", ChatTimeSplit.Hours24),
 				("Every week, Monday to Sunday", ChatTimeSplit.Week),
 			];
 			var split = new ComboBox { ItemsSource = splits.Select(s => s.Text).ToList(), SelectedIndex = 0, Height = 28,

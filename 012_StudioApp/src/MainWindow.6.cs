@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using Studio.Imaging;
 using Studio.App.Pages;
 
-using ControlzEx.Theming;
 
 namespace Studio.App;
 

@@ -7,19 +7,12 @@ using System.Windows.Media.Media3D;
 
 using Studio.App.Pages;
 using Studio.Core;
-using Studio.Core.Convert;
-using Studio.Core.Dates;
 using Studio.Core.Model;
 using Studio.Core.Storage;
 using Studio.Core.Workspaces;
-using Studio.Discovery;
-using Studio.Natives.Appraisal;
-using Studio.Natives.Tiff;
 using Studio.Qc;
 using Studio.Relativity;
 using Studio.Search;
-using Studio.Tagging;
-using Studio.Verification;
 using Microsoft.Win32;
 
 namespace Studio.App;

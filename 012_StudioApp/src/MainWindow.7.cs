@@ -267,13 +267,6 @@ namespace Studio.App
             return panel;
         }
 
-        private static UIElement Stack(params UIElement[] items)
-        {
-            var panel = new StackPanel();
-            foreach (var item in items) panel.Children.Add(item);
-            return panel;
-        }
-
         // Runs a document command from the document page, once that page is showing.
         private void FromPage(RoutedEventHandler command)
         {

@@ -10,7 +10,6 @@ using Studio.Core.Storage;
 using Studio.Relativity;
 using Studio.Scripting;
 using Studio.Search;
-using Studio.Search.Dtsearch;
 
 namespace Studio.App;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using ControlzEx.Theming;
 using Fluent;
 using Microsoft.Win32;
 using Studio.App.Pages;

@@ -8,15 +8,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Studio.App.Pages;
-using Studio.Core.Exports;
-using Studio.Core.Imports;
 using Studio.Core.Model;
 using Studio.Core.Sets;
 using Studio.Core.Storage;
-using Studio.Core.Values;
-using Studio.Quality;
 using Studio.Search;
-using Studio.Work;
 
 namespace Studio.App;
 

@@ -47,7 +47,7 @@ public partial class MainWindow {
         if (conv == null) yield break;
         var chat = project.Chat.Conversations().FirstOrDefault(c => c.Id == conv);
         if (chat is null) yield break;
-        var people = project.Chat.People().Where(p => p.ConversationId == chat.Id).Select(p => p.Name).ToList();
+        var people = project.Chat.People().Where(p => chat.Participants.Contains(p.Id)).Select(p => p.Name).ToList();
         // No people falls back to the chat name; three or more names two, e.g. five people read
         // "A, B and 3 more".
         string with = people.Count == 0 ? chat.Name

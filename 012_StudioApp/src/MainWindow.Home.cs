@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Data.Sqlite;
 using Studio.App.Pages;
-using Studio.App.Setup;
 using Studio.Core.Storage;
 
 namespace Studio.App;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Fluent;
 using Studio.App.Pages;
-using Studio.App.Pages.SetKinds;
 using Studio.Core.Storage;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;

@@ -13,7 +13,6 @@ using Studio.Core.Storage;
 using Studio.Natives;
 using Studio.Processing;
 using Studio.Qc;
-using Studio.QcUi;
 
 namespace Studio.App;
 

@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Studio.App.Pages;
-using Studio.Core.Models;
 using Studio.Core.Storage;
 using Studio.Qc.Received;
 

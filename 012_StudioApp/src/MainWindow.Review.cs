@@ -13,7 +13,6 @@ using Studio.Core.Reporting;
 using Studio.Core.Storage;
 using Studio.Formats;
 using Studio.Imaging;
-using Studio.Imaging.Native;
 using Studio.Natives;
 
 namespace Studio.App;

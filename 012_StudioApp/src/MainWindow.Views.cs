@@ -3,11 +3,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Studio.App.Controls;
 using Studio.App.Pages;
-using Studio.App.Setup;
-using Studio.Core.Exchanges.Loadfiles;
-using Studio.Core.Exchange;
 using Studio.Core.Storage;
 
 namespace Studio.App
@@ -31,8 +27,6 @@ namespace Studio.App
             public Func<string, FrameworkElement>? OpenItem { get; init; }
         }
 
-        private sealed partial record ExplorerPage;
-
         private sealed record ExplorerKindItem(SetKind Kind, long Id);
 
         private sealed record SavedSearchFolderNode(long? Id);
@@ -52,20 +46,5 @@ namespace Studio.App
 
         private sealed record GroupNode(IReadOnlyList<object?> Path, string Text, long Count, List<GroupNode> Children);
 
-        private sealed class ValueRow(TallyItem item)
-        {
-            public TallyItem Item { get; } = item;
-            /// <summary>
-            /// Text is worked out once when the row is built; it does not change if the value is
-            /// shown differently later.
-            /// </summary>
-            public string Text { get; } = ValueText(item.Value);
-            public CheckBox? Box { get; set; }
-            /// <summary>
-            /// Blank covers both a null value and an empty string, so the two sort and filter as
-            /// one blank entry; whitespace-only text is not counted as blank.
-            /// </summary>
-            public bool IsBlank => Item.Value is null || (Item.Value is string text && text.Length == 0);
-        }
     }
 }

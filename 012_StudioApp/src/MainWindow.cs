@@ -224,7 +224,6 @@ public partial class MainWindow : Fluent.RibbonWindow
     private const string ViewFilter = "Column sets (*.idview)|*.idview";
     private Studio.Core.Workspaces.Workspace _workspace;
     private const string ProjectFilter = "Begdocs workspace (*.begwb)|*.begwb;*.idwb";
-    private Project _project;
     private List<ColumnDef> _columns;
     private bool _systemShown;
     private VirtualRows _rows;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ControlzEx.Theming;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using Studio.App.Pages;

@@ -4,12 +4,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Studio.Core;
-using Studio.Core.Delivery;
 using Studio.Core.Reporting;
 using Studio.Core.Workspaces;
-using Studio.Processing.Text;
 using Studio.Scripting;
-using Widgets;
 
 namespace Studio.App;
 

@@ -645,9 +645,9 @@ internal sealed class PhoneImportWindow : Window
         // plan currently shown.
         Plan = PhoneImport.Plan(_phones, options);
         var plan = Plan;
-        var conversations = plan.Documents.Count(d => d.Kind == PhoneDocKind.Chat);
+        var conversations = plan.Documents.Count(d => d.Kind == PhoneDocKind.Messages);
         var summary = new List<string> { $"{Plural(plan.Documents.Count, "document")}: {conversations:N0} of messages ({plan.MessagesKept:N0} messages)" };
-        foreach (var group in plan.Documents.Where(d => d.Kind != PhoneDocKind.Chat).GroupBy(d => d.KindName))
+        foreach (var group in plan.Documents.Where(d => d.Kind != PhoneDocKind.Messages).GroupBy(d => d.KindName))
         {
             summary.Add(Plural(group.Count(), group.Key.ToLowerInvariant()));
         }
@@ -758,11 +758,11 @@ internal sealed class PhoneImportWindow : Window
         }
 
         // Index 1, "Every day", and any unexpected index fall to Day, the default shown.
-        options.Split = _split.SelectedIndex switch { 0 => PhoneSplit.Hour, 2 => PhoneSplit.Week, 3 => PhoneSplit.None, _ => PhoneSplit.Day };
+        options.Split = _split.SelectedIndex switch { 0 => PhoneSplit.Hour, 2 => PhoneSplit.Week, 3 => PhoneSplit.Whole, _ => PhoneSplit.Day };
         // Zero turns the run-together rule off; when on, a message within an hour of the one
         // before stays in the same piece past the split line.
         options.QuietGap = _quiet.IsChecked == true ? TimeSpan.FromHours(1) : TimeSpan.Zero;
-        options.CallMode = _callsChat.IsChecked == true ? PhoneCallMode.InChat : PhoneCallMode.OwnDocument;
+        options.CallMode = _callsChat.IsChecked == true ? PhoneCallMode.InChat : PhoneCallMode.OwnDocuments;
         options.Calls = _calls.IsChecked == true;
         options.Voicemail = _voicemail.IsChecked == true;
         options.Emails = _emails.IsChecked == true;

@@ -16,16 +16,6 @@ namespace Studio.App;
 public partial class RelativityWindow : Window
 {
     /// <summary>
-    /// One workspace's schema and document sources, loaded together so the pages draw from a single
-    /// snapshot.
-    /// </summary>
-    private sealed record WorkspaceData(
-        RelativityWorkspace Workspace,
-        IReadOnlyList<RelativityField> Fields,
-        IReadOnlyList<RelativitySavedSearch> Searches,
-        IReadOnlyList<RelativityProduction> Productions);
-
-    /// <summary>
     /// Render redraws the result page; the optional buttons hang off it.
     /// </summary>
     private sealed class PageResult(Action render)

@@ -8,21 +8,15 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using Studio.App.Dialog;
-using Studio.App.UserInterface.Controls;
 using Studio.Core.Storage;
 using Studio.Core.Model;
 using Studio.Core.Reporting;
 using Studio.Formats;
 using Studio.Relativity;
 using Studio.Relativity.Connections;
-using Studio.Relativity.Exporting;
-using Studio.Relativity.Fields;
 using Studio.Relativity.Helpers;
 using Studio.Relativity.Http;
-using Studio.Relativity.Loading;
 using Studio.Relativity.Production;
-using Studio.Relativity.Syncing;
 
 namespace Studio.App;
 

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Studio.Core.Collaboration;
-using Studio.Core.Media;
 using Studio.Core.Workspaces;
 
 namespace Studio.App;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Studio.Core.Model;
 using Studio.Core.Reporting;
-using Studio.Core.Search;
 using Studio.Core.Storage;
 using Studio.Formats;
 

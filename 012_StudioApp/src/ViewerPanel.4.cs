@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Studio.App.Ui;
 using Studio.Formats;
 using Studio.Formats.Natives;
 using Studio.Relativity;
@@ -590,15 +589,4 @@ public partial class ViewerPanel : UserControl
         DockPanel.SetDock(element, dock);
         return element;
     }
-
-    private sealed partial record Member(
-        long Id,
-        string Name,
-        DateTime? LastSeen,
-        string Email,
-        string Role,
-        long Reviewed,
-        bool? Active,
-        long Coded,
-        bool IsYou);
 }

@@ -1,7 +1,6 @@
 // Stand-in for the XstReader PST library, which no registry serves. Debian's readpst (pst-utils)
-// unpacks the PST into one .eml per item in a folder tree, and MimeKit reads each back. readpst
-// writes the mail-like items (notes, meetings, reports) and passes over item classes it doesn't
-// know, so every message here is reported with the class IPM.Note.
+// unpacks the PST into one .eml per item in a folder tree, and MimeKit reads each back. readpst's
+// output doesn't keep an item's message class, so every message here reports the mail class IPM.Note.
 using System.Diagnostics;
 using MimeKit;
 

@@ -121,18 +121,49 @@ public sealed class CoreStorageTests : IDisposable
         var set = SampleGenerator.Generate(options);
         var again = SampleGenerator.Generate(options);
         Assert.Equal(set.Documents.Select(d => d.DocId), again.Documents.Select(d => d.DocId));
-        Assert.Equal(4, set.Defects.Count);
+        Assert.Equal(["Bates gap", "Duplicate page", "Missing image", "Bad date", "Orphan attachment"], set.Defects.Select(d => d.Kind));
+        var pageIds = set.Documents.SelectMany(d => d.Pages).Select(p => p.Identifier).ToList();
+        Assert.Equal(pageIds.Count - 1, pageIds.Distinct().Count());
 
         var volume = SampleWriter.WriteVolume(set, File("out"), files: true);
-        Assert.Equal(set.PageCount - 1, volume.FilesWritten);
-        Assert.Equal(set.PageCount, System.IO.File.ReadAllLines(volume.ImageFile).Length);
+        Assert.Equal(pageIds.Count - 1 + 20, volume.FilesWritten);
+        Assert.Equal(pageIds.Count, System.IO.File.ReadAllLines(volume.ImageFile).Length);
         Assert.Equal(21, System.IO.File.ReadAllLines(volume.DataFile).Length);
 
         using var project = Project.Create(File("sample.begwb"));
         var summary = SampleWriter.WriteToProject(set, project);
         Assert.Equal(20, summary.Added);
         Assert.Equal(set.PageCount, project.Documents.PageCount);
-        var first = project.Documents.All(DocumentParts.Pages)[0];
+        var first = project.Documents.All(DocumentParts.All)[0];
         Assert.True(System.IO.File.Exists(first.Pages[0].ImagePath));
+        Assert.True(System.IO.File.Exists(first.TextFiles[0].Path));
+    }
+
+    [Fact]
+    public void FoldersConditionsAndSavedSearchesPickTheirRows()
+    {
+        using var project = Project.Create(File("grid.begwb"));
+        using (var writer = project.Documents.BeginWrite("Loaded"))
+        {
+            writer.Add(new Document("A") { ["Custodian"] = "Smith\\Mail", ["Note"] = "salt" });
+            writer.Add(new Document("B") { ["Custodian"] = "Jones", ["Note"] = "altered" });
+            writer.Add(new Document("C") { ["Custodian"] = "smith", ["Note"] = "ALT" });
+            writer.Complete();
+        }
+        Assert.Equal(3, project.Folders.PlaceNew(0, null, "Custodian"));
+        var smith = project.Folders.All().Single(f => f.Name == "Smith");
+        Assert.Equal(2, project.Folders.All().Count(f => f.ParentId is null));
+        Assert.Equal(@"Smith\Mail", project.Folders.PathOf(project.Folders.All().Single(f => f.ParentId == smith.Id).Id));
+
+        var rows = project.Grid.RowIds(GridSort.LoadOrder);
+        Assert.Equal([rows[0], rows[2]], project.Grid.RowIds(GridSort.LoadOrder, project.Folders.Filter(smith.Id)));
+        var alt = new FilterCondition(GridColumn.Field("Note"), FilterOp.Equals, "alt");
+        Assert.Equal([rows[2]], project.Grid.RowIds(GridSort.LoadOrder, alt));
+        Assert.Equal(rows, project.Grid.RowIds(GridSort.LoadOrder, alt with { Op = FilterOp.Contains }));
+
+        var conditions = FilterJson.Read(FilterJson.Write(new FilterGroup([project.Folders.Filter(smith.Id), alt with { Op = FilterOp.Contains }])));
+        var id = project.SavedSearches.Save(new SavedSearch { Name = "Smith alt", Conditions = conditions });
+        Assert.Equal([rows[0], rows[2]], project.Grid.RowIds(GridSort.LoadOrder, project.SavedSearches.Filter(id)));
+        Assert.Equal(["A", "C"], project.Grid.Rows(project.SavedSearches.Run(project.SavedSearches.Find("smith ALT")!)).Select(r => r.DocId));
     }
 }

@@ -150,6 +150,21 @@ public sealed class TranscriptTests : IDisposable
     }
 
     [Fact]
+    public void Reports_are_written_as_pdf_and_xlsx()
+    {
+        var (project, t) = Loaded();
+        using var _ = project;
+        var type = project.Transcripts.AddType("Plaintiff", "#2F6FD0", DesignationKind.Designation, "Plaintiff");
+        project.Transcripts.AddDesignation(t.Id, type.Id, LineRange.Of(new(2, 1), new(2, 6)), "");
+        project.Transcripts.AddNote(t.Id, LineRange.Of(new(2, 3), new(2, 4)), "key", "#FFE08A");
+        Assert.Equal(1, TranscriptReports.DesignationReport(project, t.Id, Path.Combine(_dir, "d.pdf")));
+        Assert.Equal(1, TranscriptReports.DesignationReport(project, t.Id, Path.Combine(_dir, "d.xlsx")));
+        Assert.Equal(3, TranscriptReports.AnnotatedTranscript(project, t.Id, Path.Combine(_dir, "a.pdf")));
+        Assert.Equal(2, TranscriptReports.ExhibitIndex(project, t.Id, Path.Combine(_dir, "e.xlsx")));
+        Assert.Equal("%PDF", File.ReadAllText(Path.Combine(_dir, "a.pdf"))[..4]);
+    }
+
+    [Fact]
     public void Exhibits_are_found_with_the_index_and_linked_from_a_folder()
     {
         var (project, t) = Loaded();

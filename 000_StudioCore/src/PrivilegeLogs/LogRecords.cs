@@ -112,7 +112,7 @@ public sealed record FillOptions
     /// <summary>Values that mean privileged; empty counts any value saying privilege, withhold or redact (but not "not").</summary>
     public IReadOnlyList<string> PrivilegedValues { get; init; } = [];
     public string RedactedField { get; init; } = "";
-    public bool RedactionBoxesMeanRedacted { get; init; } = true;
+    public bool RedactionBoxesMeanRedacted { get; init; }
     public string PrivilegeTypeField { get; init; } = "";
     public string DescriptionField { get; init; } = "";
     public string CategoryField { get; init; } = "";

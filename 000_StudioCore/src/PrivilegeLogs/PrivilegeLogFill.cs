@@ -72,7 +72,7 @@ public sealed partial class PrivilegeLogFill(Project project, FillOptions settin
     };
 
     /// <summary>The row ids of documents with redactions drawn on them.</summary>
-    internal static HashSet<long> RedactedRows(Project project) => [];
+    internal static IReadOnlySet<long> RedactedRows(Project project) => project.Redactions.Documents();
 
     /// <summary>Attachments logged on their own take their parent row's description; returns how many changed.</summary>
     public static int DeriveAttachmentDescriptions(PrivilegeLogStore log)
@@ -97,7 +97,7 @@ public sealed partial class PrivilegeLogFill(Project project, FillOptions settin
 
         var docs = project.Documents.All(DocumentParts.All);
         var byDocId = docs.ToDictionary(d => d.DocId, StringComparer.OrdinalIgnoreCase);
-        var boxes = o.RedactionBoxesMeanRedacted ? RedactedRows(project) : [];
+        var boxes = o.RedactionBoxesMeanRedacted ? RedactedRows(project) : new HashSet<long>();
         bool Privileged(Document d) => o.PrivilegedField.Length > 0 && Tagged(Text(d[o.PrivilegedField]), o.PrivilegedValues);
         bool Redacted(Document d) => (o.RedactedField.Length > 0 && Tagged(Text(d[o.RedactedField]), [])) || boxes.Contains(d.RowId);
         var tagged = docs.Where(d => Privileged(d) || Redacted(d)).ToList();
@@ -146,6 +146,7 @@ public sealed partial class PrivilegeLogFill(Project project, FillOptions settin
             var refreshed = fresh with
             {
                 Id = old.Id, ControlNumber = old.ControlNumber, Topic = old.Topic, Note = old.Note, ClawedBack = old.ClawedBack,
+                Derived = old.Derived, ParentEntryId = old.ParentEntryId,
                 Description = fresh.Description.Length > 0 ? fresh.Description : old.Description,
                 Category = fresh.Category.Length > 0 ? fresh.Category : old.Category,
             };

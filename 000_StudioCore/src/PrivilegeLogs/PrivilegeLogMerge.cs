@@ -7,7 +7,7 @@ public sealed record MergeItem(long EntryId, string Label, string Field, MergeAc
     string ChangedBy, string Machine, bool? UseTheirs = null);
 
 /// <summary>What merging a returned package would do. Conflicts are fields changed on both sides since it was sent.</summary>
-public sealed record MergePlan(PackageLog Package, MergeItem[] Items, bool AlreadyMerged)
+public sealed record MergePlan(PackageLog Package, IReadOnlyList<MergeItem> Items, bool AlreadyMerged)
 {
     public int Conflicts => Items.Count(i => i.Action == MergeAction.Conflict);
 }
@@ -43,6 +43,16 @@ public static class PrivilegeLogMerge
         ("Why withdrawn", e => e.WithdrawnWhy, (e, v) => e with { WithdrawnWhy = v }),
     ];
 
+    /// <summary>The fields of a person the reviewer can change; a merge item for one carries the person's id.</summary>
+    private static readonly (string Name, Func<LogPerson, string> Get, Func<LogPerson, string, LogPerson> Set)[] PersonFields =
+    [
+        ("Person's name", p => p.Name, (p, v) => p with { Name = v }),
+        ("Emails", p => string.Join("; ", p.Emails), (p, v) => p with { Emails = v.Split("; ", StringSplitOptions.RemoveEmptyEntries) }),
+        ("Organization", p => p.Organization, (p, v) => p with { Organization = v }),
+        ("Role", p => p.Role, (p, v) => p with { Role = v }),
+        ("Attorney", p => p.IsAttorney ? "Yes" : "No", (p, v) => p with { IsAttorney = v == "Yes" }),
+    ];
+
     public static MergePlan Plan(Project project, PackageLog package)
     {
         var log = project.PrivilegeLog;
@@ -66,11 +76,25 @@ public static class PrivilegeLogMerge
                 items.Add(new(theirs.Id, label, name, m == b ? MergeAction.Changed : MergeAction.Conflict, m, t, package.ReturnedBy, package.ReturnedMachine));
             }
         }
-        var sentPeople = package.SentPeople.Select(p => p.Id).ToHashSet();
-        var known = new PeopleList(log.People());
-        foreach (var person in package.People.Where(p => !sentPeople.Contains(p.Id)))
-            if (known.Find(new PrivilegeText.Address(person.Name, person.Emails.FirstOrDefault() ?? "")) is null)
-                items.Add(new(0, person.Name, "Person", MergeAction.Added, "", string.Join("; ", person.Emails), package.ReturnedBy, package.ReturnedMachine));
+        var sentPeople = package.SentPeople.ToDictionary(p => p.Id);
+        var people = log.People().ToDictionary(p => p.Id);
+        var known = new PeopleList(people.Values);
+        foreach (var person in package.People)
+        {
+            if (!sentPeople.TryGetValue(person.Id, out var before))
+            {
+                if (known.Find(new PrivilegeText.Address(person.Name, person.Emails.FirstOrDefault() ?? "")) is null)
+                    items.Add(new(0, person.Name, "Person", MergeAction.Added, "", string.Join("; ", person.Emails), package.ReturnedBy, package.ReturnedMachine));
+                continue;
+            }
+            if (!people.TryGetValue(person.Id, out var here)) continue;
+            foreach (var (name, get, _) in PersonFields)
+            {
+                string b = get(before), t = get(person), m = get(here);
+                if (t == b || t == m) continue;
+                items.Add(new(person.Id, here.Name, name, m == b ? MergeAction.Changed : MergeAction.Conflict, m, t, package.ReturnedBy, package.ReturnedMachine));
+            }
+        }
         var merged = log.GetSetting("merged:" + package.PackageId);
         return new MergePlan(package, [.. items], merged.Length > 0 && merged == package.ReturnedUtc.ToString("O"));
     }
@@ -90,6 +114,8 @@ public static class PrivilegeLogMerge
         var changed = new Dictionary<long, LogEntry>();
         var added = new List<LogEntry>();
         var people = new List<LogPerson>();
+        var herePeople = log.People().ToDictionary(p => p.Id);
+        var changedPeople = new Dictionary<long, LogPerson>();
         int taken = 0, conflictsTheirs = 0, conflictsMine = 0;
         foreach (var item in plan.Items)
         {
@@ -102,6 +128,13 @@ public static class PrivilegeLogMerge
                 continue;
             }
             if (item.Action == MergeAction.Conflict && item.UseTheirs == false) { conflictsMine++; continue; }
+            if (PersonFields.FirstOrDefault(f => f.Name == item.Field) is { Set: { } setPerson })
+            {
+                if (!herePeople.TryGetValue(item.EntryId, out var person)) continue;
+                changedPeople[item.EntryId] = setPerson(changedPeople.GetValueOrDefault(item.EntryId, person), item.Theirs);
+                if (item.Action == MergeAction.Conflict) conflictsTheirs++; else taken++;
+                continue;
+            }
             if (!mine.ContainsKey(item.EntryId)) continue;
             var entry = changed.TryGetValue(item.EntryId, out var c) ? c : mine[item.EntryId];
             changed[item.EntryId] = Fields.First(f => f.Name == item.Field).Set(entry, item.Theirs) with { Edited = true };
@@ -111,7 +144,7 @@ public static class PrivilegeLogMerge
         {
             var note = $"Merged package {OfflinePackages.Short(package.PackageId)} returned by {package.ReturnedBy}";
             if (changed.Count + added.Count > 0) log.Save([.. changed.Values, .. added], "Offline review", note, package.ReturnedBy, package.ReturnedMachine);
-            if (people.Count > 0) log.SavePeople(people, note);
+            if (people.Count + changedPeople.Count > 0) log.SavePeople([.. changedPeople.Values, .. people], note);
             log.PutSetting("merged:" + package.PackageId, package.ReturnedUtc.ToString("O"));
             transaction.Commit();
         }

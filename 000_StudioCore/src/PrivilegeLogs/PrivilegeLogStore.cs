@@ -26,7 +26,7 @@ public sealed class PrivilegeLogStore
         if (!_ready)
         {
             _ready = true;
-            Command("""
+            using var create = Command("""
                 CREATE TABLE IF NOT EXISTS privilege_entries (id INTEGER PRIMARY KEY AUTOINCREMENT, control_number TEXT NOT NULL DEFAULT '',
                     released_at TEXT, superseded_at TEXT, redacted_at TEXT, json TEXT NOT NULL);
                 CREATE TABLE IF NOT EXISTS privilege_settings (key TEXT PRIMARY KEY, json TEXT NOT NULL);
@@ -35,9 +35,16 @@ public sealed class PrivilegeLogStore
                 CREATE TABLE IF NOT EXISTS privilege_served (id INTEGER PRIMARY KEY AUTOINCREMENT, json TEXT NOT NULL);
                 CREATE TABLE IF NOT EXISTS privilege_history (id INTEGER PRIMARY KEY AUTOINCREMENT, at TEXT NOT NULL, source TEXT NOT NULL,
                     note TEXT NOT NULL, by TEXT NOT NULL, machine TEXT NOT NULL, rows INTEGER NOT NULL);
-                """).ExecuteNonQuery();
+                """);
+            create.ExecuteNonQuery();
         }
         return _project.Command(sql, values);
+    }
+
+    private int Execute(string sql, params (string Name, object? Value)[] values)
+    {
+        using var command = Command(sql, values);
+        return command.ExecuteNonQuery();
     }
 
     private List<T> Read<T>(string sql, Func<SqliteDataReader, T> row, params (string Name, object? Value)[] values)
@@ -80,7 +87,7 @@ public sealed class PrivilegeLogStore
     // ----- rows -----
 
     /// <summary>How many rows the log holds, withdrawn ones included.</summary>
-    public int Count => Convert.ToInt32(Command("SELECT COUNT(*) FROM privilege_entries").ExecuteScalar());
+    public int Count => Read("SELECT COUNT(*) FROM privilege_entries", r => r.GetInt32(0))[0];
 
     /// <summary>The rows in log order. With <paramref name="matchable"/> the withdrawn rows come too, so they can be matched again.</summary>
     public List<LogEntry> Entries(bool matchable = false) =>
@@ -117,7 +124,7 @@ public sealed class PrivilegeLogStore
 
     internal void Delete(IEnumerable<long> ids)
     {
-        foreach (var id in ids) Command("DELETE FROM privilege_entries WHERE id = $id", ("$id", id)).ExecuteNonQuery();
+        foreach (var id in ids) Execute("DELETE FROM privilege_entries WHERE id = $id", ("$id", id));
     }
 
     /// <summary>Gives every row without a log number the next one under the protocol, in log order. Returns how many were numbered.</summary>
@@ -153,7 +160,7 @@ public sealed class PrivilegeLogStore
             }
             else
             {
-                Command("UPDATE privilege_people SET json = $j WHERE id = $id", ("$id", p.Id), ("$j", json)).ExecuteNonQuery();
+                Execute("UPDATE privilege_people SET json = $j WHERE id = $id", ("$id", p.Id), ("$j", json));
                 saved.Add(p);
             }
         }
@@ -164,7 +171,7 @@ public sealed class PrivilegeLogStore
 
     public void DeletePeople(IEnumerable<long> ids)
     {
-        foreach (var id in ids) Command("DELETE FROM privilege_people WHERE id = $id", ("$id", id)).ExecuteNonQuery();
+        foreach (var id in ids) Execute("DELETE FROM privilege_people WHERE id = $id", ("$id", id));
     }
 
     /// <summary>Joins people who are the same person: the first keeps its name and takes the others' addresses and names.</summary>
@@ -198,11 +205,11 @@ public sealed class PrivilegeLogStore
             using var insert = Command("INSERT INTO privilege_templates (name, text) VALUES ($n, $t) RETURNING id", ("$n", template.Name), ("$t", template.Text));
             return template with { Id = Convert.ToInt64(insert.ExecuteScalar()) };
         }
-        Command("UPDATE privilege_templates SET name = $n, text = $t WHERE id = $id", ("$id", template.Id), ("$n", template.Name), ("$t", template.Text)).ExecuteNonQuery();
+        Execute("UPDATE privilege_templates SET name = $n, text = $t WHERE id = $id", ("$id", template.Id), ("$n", template.Name), ("$t", template.Text));
         return template;
     }
 
-    public void DeleteTemplate(long id) => Command("DELETE FROM privilege_templates WHERE id = $id", ("$id", id)).ExecuteNonQuery();
+    public void DeleteTemplate(long id) => Execute("DELETE FROM privilege_templates WHERE id = $id", ("$id", id));
 
     /// <summary>Adds the starting set of templates, the first time only.</summary>
     public void AddStartingTemplates()
@@ -226,14 +233,10 @@ public sealed class PrivilegeLogStore
     }
 
     internal void AddHistory(string source, string note, int rows, string? by = null, string? machine = null) =>
-        Command("INSERT INTO privilege_history (at, source, note, by, machine, rows) VALUES ($at, $s, $n, $b, $m, $r)",
+        Execute("INSERT INTO privilege_history (at, source, note, by, machine, rows) VALUES ($at, $s, $n, $b, $m, $r)",
             ("$at", DateTime.UtcNow.ToString("O")), ("$s", source), ("$n", note), ("$b", by ?? Environment.UserName),
-            ("$m", machine ?? Environment.MachineName), ("$r", rows)).ExecuteNonQuery();
+            ("$m", machine ?? Environment.MachineName), ("$r", rows));
 
-    /// <summary>The recorded changes, newest first.</summary>
-    public IReadOnlyList<(DateTime At, string Source, string Note, string By, string Machine)> History() =>
-        Read("SELECT at, source, note, by, machine FROM privilege_history ORDER BY id DESC",
-            r => (DateTime.Parse(r.GetString(0), null, System.Globalization.DateTimeStyles.RoundtripKind), r.GetString(1), r.GetString(2), r.GetString(3), r.GetString(4)));
 
     internal string GetSetting(string key) => Setting<string>(key, "");
     internal void PutSetting(string key, string value) => SetSetting(key, value);

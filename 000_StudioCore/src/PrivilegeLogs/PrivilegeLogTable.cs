@@ -5,7 +5,7 @@ namespace Studio.Core.PrivilegeLogs;
 
 /// <summary>A log laid out for saving: its title, headers and rows, and how many documents the rows cover.</summary>
 public sealed record LogTable(string Title, LogEdition Edition, LogProtocol Protocol, IReadOnlyList<string> Headers,
-    IReadOnlyList<IReadOnlyList<string>> Rows, int DocumentCount, string Note)
+    IReadOnlyList<IReadOnlyList<string>> Rows, int DocumentCount)
 {
     public static string EditionName(LogEdition edition) => edition switch
     {
@@ -24,7 +24,7 @@ public static class PrivilegeLogTable
         DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString(format.Length > 0 ? format : "yyyy-MM-dd", CultureInfo.InvariantCulture) : date;
 
     /// <summary>The rows of an edition: <paramref name="picked"/> (row ids) limits them when given.</summary>
-    public static List<LogEntry> RowsOf(Project project, LogEdition edition, IEnumerable<long>? picked = null)
+    internal static List<LogEntry> RowsOf(Project project, LogEdition edition, IEnumerable<long>? picked = null)
     {
         var log = project.PrivilegeLog;
         var servedIds = log.Served().SelectMany(s => s.Rows).Select(e => e.Id).ToHashSet();
@@ -63,7 +63,7 @@ public static class PrivilegeLogTable
             cells.Add(line);
         }
         var title = LogTable.EditionName(edition) + (protocol.ProducingParty.Length > 0 ? " of " + protocol.ProducingParty : "");
-        return new LogTable(title, edition, protocol, headers, cells, rows.Sum(e => Math.Max(1, e.DocumentIds.Count)), "");
+        return new LogTable(title, edition, protocol, headers, cells, rows.Sum(e => Math.Max(1, e.DocumentIds.Count)));
     }
 
     /// <summary>Records an edition as served, with its rows as they stand, so later editions can say what changed.</summary>

@@ -11,7 +11,7 @@ public sealed class SampleOptions
     public int Seed { get; set; } = 1;
     public string Prefix { get; set; } = "SAMPLE";
     public string Volume { get; set; } = "VOL001";
-    /// <summary>Plant the problems a QC run should find (gaps, missing images, bad dates, orphans).</summary>
+    /// <summary>Plant the problems a QC run should find (gaps, duplicate pages, missing images, bad dates, orphans).</summary>
     public bool Defects { get; set; }
 }
 
@@ -38,8 +38,12 @@ public sealed class SampleSet
     /// <summary>What each page says, by page id.</summary>
     public Dictionary<string, SamplePageContent> Content { get; } = new(StringComparer.OrdinalIgnoreCase);
     public long PageCount => Documents.Sum(d => (long)d.Pages.Count);
-    /// <summary>The volume folder once written; pages link to their images there.</summary>
+    /// <summary>The volume folder once written.</summary>
     public string? VolumeFolder { get; internal set; }
+    /// <summary>The folder the volume and its load files went in: the set's file paths are relative to it.</summary>
+    internal string? Root { get; set; }
+    /// <summary>Whether the volume was written with its images and text files.</summary>
+    internal bool FilesWritten { get; set; }
 }
 
 /// <summary>Makes sample productions for trying out loading, QC and export.</summary>
@@ -74,8 +78,8 @@ public static class SampleGenerator
 
         // Where the planted problems go: spread through the set, one of each kind.
         int n = options.DocumentCount;
-        var plant = options.Defects && n >= 5
-            ? new Dictionary<int, string> { [n / 5] = "Bates gap", [2 * n / 5] = "Missing image", [3 * n / 5] = "Bad date", [4 * n / 5] = "Orphan attachment" }
+        var plant = options.Defects && n >= 6
+            ? new Dictionary<int, string> { [n / 6] = "Bates gap", [2 * n / 6] = "Duplicate page", [3 * n / 6] = "Missing image", [4 * n / 6] = "Bad date", [5 * n / 6] = "Orphan attachment" }
             : [];
 
         for (int i = 0; i < n; i++)
@@ -118,7 +122,10 @@ public static class SampleGenerator
             }
 
             int pages = 1 + (random.Next(4) == 0 ? random.Next(2, 9) : random.Next(0, 3));
+            // The last page of this document is the first page of the next as well.
+            if (defect == "Duplicate page") pages = Math.Max(pages, 2);
             var body = Letter(random, author, topic, pages);
+            var batch = ((i / 1000) + 1).ToString("0000", CultureInfo.InvariantCulture);
             for (int p = 0; p < pages; p++)
             {
                 var pageId = Id(number++);
@@ -126,9 +133,15 @@ public static class SampleGenerator
                 {
                     Identifier = pageId,
                     Volume = options.Volume,
-                    ImagePath = Path.Combine("IMAGES", ((i / 1000) + 1).ToString("0000", CultureInfo.InvariantCulture), pageId + ".tif"),
+                    ImagePath = Path.Combine(options.Volume, "IMAGES", batch, pageId + ".tif"),
                 });
                 set.Content[pageId] = new SamplePageContent(pageId, p + 1, pages, subject, body[p]);
+            }
+            document.Files.Add(new LinkedFile(FileKind.Text, Path.Combine(options.Volume, "TEXT", batch, docId + ".txt")));
+            if (defect == "Duplicate page")
+            {
+                number--;
+                set.Defects.Add(new SampleDefect(defect, docId, $"its last page {Id(number)} is the first page of the next document too"));
             }
             if (defect == "Missing image")
             {

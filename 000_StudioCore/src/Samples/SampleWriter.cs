@@ -14,23 +14,26 @@ public static class SampleWriter
     private const char Delimiter = '\u0014', Quote = 'þ';
 
     /// <summary>
-    /// Writes the volume folder: a Concordance DAT and an Opticon OPT, and with <paramref name="files"/>
-    /// the page images (drawn by the registered <see cref="SamplePage.Renderer"/>, else left blank).
+    /// Writes a Concordance DAT and an Opticon OPT into <paramref name="folder"/>, beside the volume folder they
+    /// point into; with <paramref name="files"/> the volume gets the page images (drawn by the registered
+    /// <see cref="SamplePage.Renderer"/>, else left blank) and each document's text.
     /// </summary>
     public static SampleVolume WriteVolume(SampleSet set, string folder, bool files, IProgress<long>? progress = null)
     {
-        var volume = Path.GetFullPath(Path.Combine(folder, set.Options.Volume));
+        var root = Path.GetFullPath(folder);
+        var volume = Path.Combine(root, set.Options.Volume);
         Directory.CreateDirectory(volume);
-        var dataFile = Path.Combine(volume, set.Options.Volume + ".dat");
-        var imageFile = Path.Combine(volume, set.Options.Volume + ".opt");
+        var dataFile = Path.Combine(root, set.Options.Volume + ".dat");
+        var imageFile = Path.Combine(root, set.Options.Volume + ".opt");
 
         using (var dat = new StreamWriter(dataFile, false, new UTF8Encoding(true)))
         {
             string Row(IEnumerable<string> values) => string.Join(Delimiter, values.Select(v => Quote + v.Replace(Quote.ToString(), "") + Quote));
-            dat.Write(Row(new[] { "BegBates", "EndBates", "ParentDocID" }.Concat(SampleGenerator.Fields.Select(f => f.Name))) + "\r\n");
+            dat.Write(Row(new[] { "BegBates", "EndBates", "ParentDocID" }.Concat(SampleGenerator.Fields.Select(f => f.Name)).Append("TextPath")) + "\r\n");
             foreach (var d in set.Documents)
                 dat.Write(Row(new[] { d.Pages[0].Identifier, d.Pages[^1].Identifier, d.ParentDocId ?? "" }
-                    .Concat(SampleGenerator.Fields.Select(f => d.Values.GetValueOrDefault(f.Name) as string ?? ""))) + "\r\n");
+                    .Concat(SampleGenerator.Fields.Select(f => d.Values.GetValueOrDefault(f.Name) as string ?? ""))
+                    .Append(d.TextFiles[0].Path.Replace('/', '\\'))) + "\r\n");
         }
 
         int written = 0;
@@ -43,13 +46,24 @@ public static class SampleWriter
                     opt.Write(string.Join(',', page.Identifier, set.Options.Volume, page.ImagePath!.Replace('/', '\\'),
                         p == 0 ? "Y" : "", "", "", p == 0 ? d.Pages.Count.ToString(CultureInfo.InvariantCulture) : "") + "\r\n");
                     if (!files || set.MissingImages.Contains(page.Identifier)) continue;
-                    var target = Path.Combine(volume, page.ImagePath!);
+                    var target = Path.Combine(root, page.ImagePath!);
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     File.WriteAllBytes(target, SamplePage.Renderer is { } render ? render(set.Content[page.Identifier]) : BlankTiff());
                     written++;
                     progress?.Report(written);
                 }
+        if (files)
+            foreach (var d in set.Documents)
+            {
+                var target = Path.Combine(root, d.TextFiles[0].Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.WriteAllLines(target, d.Pages.SelectMany(p => set.Content[p.Identifier].Lines), new UTF8Encoding(false));
+                written++;
+                progress?.Report(written);
+            }
         set.VolumeFolder = volume;
+        set.Root = root;
+        set.FilesWritten = files;
         return new SampleVolume(volume, dataFile, imageFile, written);
     }
 
@@ -64,8 +78,11 @@ public static class SampleWriter
             if (writer.Contains(source.DocId)) continue;
             var document = new Document(source.DocId) { ParentDocId = source.ParentDocId };
             foreach (var (k, v) in source.Values) document.Values[k] = v;
-            document.Pages.AddRange(source.Pages.Select(p => set.VolumeFolder is null ? p
-                : p with { ImagePath = Path.Combine(set.VolumeFolder, p.ImagePath!) }));
+            document.Pages.AddRange(source.Pages.Select(p => set.Root is null ? p
+                : p with { ImagePath = Path.Combine(set.Root, p.ImagePath!) }));
+            // Text is linked once the volume holds it.
+            if (set.Root is not null && set.FilesWritten)
+                document.Files.AddRange(source.TextFiles.Select(f => f with { Path = Path.Combine(set.Root, f.Path) }));
             writer.Add(document);
             if (++done % 100 == 0) progress?.Report(done);
         }

@@ -15,7 +15,9 @@ public enum DocumentParts
     /// <summary>The linked files: native, text and source.</summary>
     Files = 2,
     Native = Files, Text = Files, TextFiles = Files, FilesAndTags = Files,
-    Statuses = 4,
+    /// <summary>Everything a script's view of a document reads: its pages and files as they stand.</summary>
+    Statuses = 4 | Pages | Files,
+    /// <summary>The family links (the parent is always read).</summary>
     ChildLinks = 8,
     All = Pages | Files | Statuses | ChildLinks,
 }

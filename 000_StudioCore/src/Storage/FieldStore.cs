@@ -19,8 +19,15 @@ public sealed class FieldStore
     /// <summary>Every field, in the order they were added.</summary>
     public IReadOnlyList<Field> All => _all ??= Read();
 
-    public Field? Find(string name) =>
-        All.FirstOrDefault(f => string.Equals(f.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase));
+    private void Forget() => (_all, _byName) = (null, null);
+
+    public Field? Find(string name)
+    {
+        _byName ??= All.ToDictionary(f => f.Name, StringComparer.OrdinalIgnoreCase);
+        return name is not null && _byName.TryGetValue(name.Trim(), out var field) ? field : null;
+    }
+
+    private Dictionary<string, Field>? _byName;
 
     public bool Contains(string name) => Find(name) is not null;
 
@@ -40,7 +47,7 @@ public sealed class FieldStore
         _project.Execute("INSERT INTO fields (name, type, locked) VALUES ($name, $type, $locked)",
             ("$name", name), ("$type", (int)type), ("$locked", locked ? 1 : 0));
         var field = new Field(_project.Connection.LastInsertRowId(), name, type, locked);
-        _all = null;
+        Forget();
         return field;
     }
 
@@ -53,13 +60,13 @@ public sealed class FieldStore
         _project.Execute("DELETE FROM field_choices WHERE field_id = $id", ("$id", field.Id));
         _project.Execute("DELETE FROM fields WHERE id = $id", ("$id", field.Id));
         transaction.Commit();
-        _all = null;
+        Forget();
     }
 
     public void SetLocked(string name, bool locked)
     {
         _project.Execute("UPDATE fields SET locked = $locked WHERE id = $id", ("$locked", locked ? 1 : 0), ("$id", Get(name).Id));
-        _all = null;
+        Forget();
     }
 
     /// <summary>Adds a choice to a choice field's list (once, case ignored).</summary>
@@ -107,12 +114,12 @@ public sealed class FieldStore
         }
         _project.Execute("UPDATE fields SET type = $type WHERE id = $id", ("$type", (int)to), ("$id", field.Id));
         transaction.Commit();
-        _all = null;
+        Forget();
         return field with { Type = to };
     }
 
     /// <summary>Forgets what was read, after another store changed the fields table.</summary>
-    internal void Reload() => _all = null;
+    internal void Reload() => Forget();
 
     private List<Field> Read()
     {

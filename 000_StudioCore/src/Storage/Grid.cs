@@ -17,6 +17,12 @@ public sealed record GridSort(GridColumn? Column = null, bool Descending = false
 public enum FilterOp { Equals, Contains }
 
 /// <summary>A filter over the grid's rows.</summary>
+[System.Text.Json.Serialization.JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(FilterGroup), "group")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(FilterCondition), "condition")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(RowSetFilter), "rows")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(FolderFilter), "folder")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(SavedSearchFilter), "search")]
 public abstract record FilterNode;
 
 /// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item).</summary>
@@ -140,6 +146,8 @@ public sealed class GridStore
                 return [.. set.Rows];
             case FolderFilter folder:
                 return _project.Folders.RowsUnder(folder.FolderId);
+            case SavedSearchFilter search:
+                return _project.SavedSearches.Rows(search);
             case FilterGroup group:
                 HashSet<long>? result = null;
                 foreach (var item in group.Items)

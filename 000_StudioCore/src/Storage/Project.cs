@@ -27,6 +27,9 @@ public sealed partial class Project : IDisposable
         Folders = new FolderStore(this);
         Grid = new GridStore(this);
         Edits = new EditStore(this);
+        NativeRedactions = new NativeRedactionStore(this);
+        CodingLayouts = new CodingLayoutRepository(this);
+        SavedSearches = new SavedSearchStore(this);
     }
 
     public DocumentStore Documents { get; }
@@ -36,6 +39,9 @@ public sealed partial class Project : IDisposable
     public GridStore Grid { get; }
     public EditStore Edits { get; }
     public Journal Journal { get; } = new();
+    public NativeRedactionStore NativeRedactions { get; }
+    public CodingLayoutRepository CodingLayouts { get; }
+    public SavedSearchStore SavedSearches { get; }
 
     /// <summary>The name people know the project by.</summary>
     public string Name => GetMeta("name") ?? Path.GetFileNameWithoutExtension(FilePath);
@@ -276,6 +282,8 @@ public sealed partial class Project : IDisposable
             _project._depth--;
             if (_project._depth == 0) _project.Execute("ROLLBACK");
             else _project.Execute("ROLLBACK TO " + _name + "; RELEASE " + _name);
+            // Fields added inside are gone again.
+            _project.Fields.Reload();
         }
     }
 }

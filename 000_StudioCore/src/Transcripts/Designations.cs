@@ -27,8 +27,8 @@ public sealed record Designation(long Id, long TranscriptId, long TypeId, LineRa
 /// <summary>A counter or an objection answering a designation; an objection may have no range of its own.</summary>
 public sealed record DesignationResponse(long Id, long DesignationId, long TypeId, DesignationKind Kind, LineRange? Range, string Basis, string Note);
 
-/// <summary>The ruling on an objection; a ruling sustained in part names the lines it cut out.</summary>
-public sealed record DesignationRuling(long ResponseId, RulingOutcome Outcome, LineRange? Excluded, string Basis, string Note)
+/// <summary>The ruling on an objection, with the day it was made; a ruling sustained in part names the lines it cut out.</summary>
+public sealed record DesignationRuling(long ResponseId, RulingOutcome Outcome, LineRange? Excluded, string Note, string RuledOn)
 {
     public static string Describe(RulingOutcome outcome) => outcome switch
     {

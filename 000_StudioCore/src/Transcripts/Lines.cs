@@ -14,11 +14,11 @@ public readonly record struct PageLine(int Page, int Line) : IComparable<PageLin
 
     public override string ToString() => Page.ToString(CultureInfo.InvariantCulture) + ":" + Line.ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>Reads "12:4" (or "12.4"); spaces around the parts are ignored.</summary>
+    /// <summary>Reads "12:4"; spaces around the parts are ignored.</summary>
     public static bool TryParse(string? text, out PageLine at)
     {
         at = default;
-        var parts = (text ?? "").Split(':', '.');
+        var parts = (text ?? "").Split(':');
         if (parts.Length != 2
             || !int.TryParse(parts[0].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var page)
             || !int.TryParse(parts[1].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var line)
@@ -65,7 +65,13 @@ public sealed record TranscriptLine(int Page, int Line, string Text, string? Clo
     /// <summary>The text as one plain line: tabs become spaces, other control characters go.</summary>
     public string Flat => new(Text.Replace("\t", "    ").Where(c => !char.IsControl(c)).ToArray());
 
+    /// <summary>The printed rows of the line, for the page view to wrap: the line is one row.</summary>
+    public IReadOnlyList<string> Rows => [Flat];
+
     public double? VideoSeconds => TimeMs / 1000.0;
+
+    /// <summary>The video time by the name the player uses.</summary>
+    public long? VideoMs => TimeMs;
 }
 
 /// <summary>A video a transcript is synced to.</summary>

@@ -107,14 +107,15 @@ public sealed partial class TranscriptStore
     private string DocIdOf(long? rowId) => rowId is null ? ""
         : Query("SELECT doc_id FROM documents WHERE id = $0", r => r.GetString(0), rowId).FirstOrDefault() ?? "";
 
-    /// <summary>The document holding a Bates number: the one with that page, else the one whose range takes it in.</summary>
+    /// <summary>The document holding a Bates number: the one with that page, else the one named for it or whose range takes it in.</summary>
     public Document? FindBates(string bates)
     {
         var docId = Query("SELECT d.doc_id FROM pages p JOIN documents d ON d.id = p.document_id WHERE p.identifier = $0 COLLATE NOCASE",
                 r => r.GetString(0), bates.Trim()).FirstOrDefault()
             ?? Query("""
-                SELECT doc_id FROM documents WHERE length(beg_bates) = length($0) AND upper(beg_bates) <= upper($0) AND upper(end_bates) >= upper($0)
-                ORDER BY beg_bates
+                SELECT doc_id FROM documents WHERE doc_id = $0
+                    OR (length(beg_bates) = length($0) AND upper(beg_bates) <= upper($0) AND upper(end_bates) >= upper($0))
+                ORDER BY doc_id <> $0, beg_bates
                 """, r => r.GetString(0), bates.Trim()).FirstOrDefault();
         return docId is null ? null : _project.Documents.Find(docId);
     }
@@ -130,6 +131,15 @@ public sealed partial class TranscriptStore
             .Where(v => v.Key.Length > 0).GroupBy(v => v.Key).ToDictionary(g => g.Key, g => g.First());
         return wanted.Where(w => byKey.ContainsKey(w.Key))
             .Select(w => new ExhibitMatch(w.Key, w.Label, byKey[w.Key].Row, byKey[w.Key].DocId, "")).ToList();
+    }
+
+    /// <summary>Documents stamped as an exhibit, matched by the label on the stamp.</summary>
+    public IReadOnlyList<ExhibitMatch> MatchByStamps(IReadOnlyList<(string Key, string Label)> wanted)
+    {
+        var stamped = _project.ExhibitStamps.All().OrderBy(s => s.Key)
+            .GroupBy(s => ExhibitFinder.Normalize(s.Value.Label)).ToDictionary(g => g.Key, g => g.First().Key);
+        return wanted.Where(w => stamped.ContainsKey(w.Key))
+            .Select(w => new ExhibitMatch(w.Key, w.Label, stamped[w.Key], DocIdOf(stamped[w.Key]), "")).ToList();
     }
 
     /// <summary>Files in the folder named for an exhibit ("Exhibit 12.pdf", "PX012.pdf").</summary>

@@ -35,12 +35,12 @@ public sealed partial class TranscriptStore
             [designationId, typeId, (int)kind, .. Ends(range), basis, note]), designationId, typeId, kind, range, basis, note);
 
     /// <summary>Records (or replaces) the ruling on an objection.</summary>
-    public void SetRuling(long responseId, RulingOutcome outcome, LineRange? excluded, string basis, string note)
+    public void SetRuling(long responseId, RulingOutcome outcome, LineRange? excluded, string note, string ruledOn)
         => Exec("INSERT OR REPLACE INTO designation_rulings VALUES ($0, $1, $2, $3, $4, $5, $6, $7)",
-            [responseId, (int)outcome, .. Ends(excluded), basis, note]);
+            [responseId, (int)outcome, .. Ends(excluded), note, ruledOn]);
 
     private Dictionary<long, DesignationRuling> Rulings(long transcriptId) => Query("""
-        SELECT g.response_id, g.outcome, g.from_page, g.from_line, g.to_page, g.to_line, g.basis, g.note
+        SELECT g.response_id, g.outcome, g.from_page, g.from_line, g.to_page, g.to_line, g.note, g.ruled_on
         FROM designation_rulings g JOIN designation_responses r ON r.id = g.response_id JOIN designations d ON d.id = r.designation_id
         WHERE d.transcript_id = $0
         """, r => new DesignationRuling(r.GetInt64(0), (RulingOutcome)r.GetInt32(1), Range(r, 2), r.GetString(6), r.GetString(7)), transcriptId)

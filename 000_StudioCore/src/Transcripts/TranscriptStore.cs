@@ -37,7 +37,7 @@ public sealed partial class TranscriptStore
             type_id INTEGER NOT NULL, kind INTEGER NOT NULL, from_page INTEGER, from_line INTEGER, to_page INTEGER, to_line INTEGER,
             basis TEXT NOT NULL, note TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS designation_rulings (response_id INTEGER PRIMARY KEY, outcome INTEGER NOT NULL,
-            from_page INTEGER, from_line INTEGER, to_page INTEGER, to_line INTEGER, basis TEXT NOT NULL, note TEXT NOT NULL);
+            from_page INTEGER, from_line INTEGER, to_page INTEGER, to_line INTEGER, note TEXT NOT NULL, ruled_on TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS transcript_notes (id INTEGER PRIMARY KEY, transcript_id INTEGER NOT NULL,
             from_page INTEGER NOT NULL, from_line INTEGER NOT NULL, to_page INTEGER NOT NULL, to_line INTEGER NOT NULL,
             text TEXT NOT NULL, color TEXT NOT NULL, issue_ids TEXT NOT NULL);

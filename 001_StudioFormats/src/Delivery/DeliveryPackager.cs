@@ -130,7 +130,7 @@ public static class DeliveryPackager
                 + (options.Password is null ? ", with no password." : ", locked with AES-256 (the password is sent separately)."),
             "",
         };
-        lines.AddRange(made.Select(p => $"{Path.GetFileName(p.Path)}  {p.Files:N0} files  {p.Bytes.ToString(CultureInfo.InvariantCulture)} bytes  SHA-256 {p.Sha256}"));
+        lines.AddRange(made.Select(p => $"{Path.GetFileName(p.Path)}  {p.Files:N0} file{(p.Files == 1 ? "" : "s")}  {p.Bytes.ToString(CultureInfo.InvariantCulture)} bytes  SHA-256 {p.Sha256}"));
         using (var stream = File.OpenRead(manifest)) lines.Add($"{Path.GetFileName(manifest)}  SHA-256 {Hex(SHA256.HashData(stream))}");
         File.WriteAllLines(receipt, lines, new UTF8Encoding(false));
 

@@ -38,9 +38,9 @@ public sealed class PdfReportFrame
     readonly XFont _small = new("Arial", 7.5);
     readonly XFont _meta = new("Arial", 8.5);
 
-    /// <summary>Lets PDFsharp find installed Windows fonts, so that "Arial" resolves. It runs only
-    /// once. It does nothing off Windows, and nothing once font resolution can no longer be
-    /// changed.</summary>
+    /// <summary>Lets PDFsharp find installed Windows fonts, so that "Arial" resolves; off Windows it
+    /// takes them from <see cref="LinuxFonts"/>. It runs only once. It does nothing once font
+    /// resolution can no longer be changed.</summary>
     public static void UseWindowsFonts()
     {
         lock (FontLock)
@@ -50,23 +50,48 @@ public sealed class PdfReportFrame
                 return;
             }
 
-            // The flag is set before the platform check, so a call on a platform other than
-            // Windows also counts as done and is never retried.
             _fontsReady = true;
-            if (!OperatingSystem.IsWindows())
-            {
-                return;
-            }
             try
             {
                 // PDFsharp throws InvalidOperationException once font resolution has been used,
                 // and it is ignored here. A later call then has no effect.
-                GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                if (OperatingSystem.IsWindows())
+                {
+                    GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                }
+                else
+                {
+                    GlobalFontSettings.FontResolver = new LinuxFonts();
+                }
             }
             catch (InvalidOperationException)
             {
             }
         }
+    }
+
+    /// <summary>Off Windows, PDFsharp finds no installed fonts. The faces the code names come from
+    /// Debian's metric-compatible Liberation fonts (fonts-liberation); any other from DejaVu Sans
+    /// (fonts-dejavu).</summary>
+    sealed class LinuxFonts : IFontResolver
+    {
+        const string Liberation = "/usr/share/fonts/truetype/liberation/", DejaVu = "/usr/share/fonts/truetype/dejavu/";
+
+        public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
+        {
+            var family = familyName.Trim().ToLowerInvariant() switch
+            {
+                "arial" or "helvetica" => "LiberationSans",
+                "times new roman" or "times" => "LiberationSerif",
+                "courier new" or "courier" => "LiberationMono",
+                _ => null,
+            };
+            return new FontResolverInfo(family is null
+                ? DejaVu + "DejaVuSans" + (bold && italic ? "-BoldOblique" : bold ? "-Bold" : italic ? "-Oblique" : "") + ".ttf"
+                : Liberation + family + "-" + (bold && italic ? "BoldItalic" : bold ? "Bold" : italic ? "Italic" : "Regular") + ".ttf");
+        }
+
+        public byte[]? GetFont(string faceName) => File.ReadAllBytes(faceName);
     }
 
     public void SetInfo(PdfDocument doc)

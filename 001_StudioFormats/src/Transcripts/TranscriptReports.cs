@@ -266,7 +266,7 @@ public static class TranscriptReports
                         : r.Answer ? XColor.FromArgb(68, 68, 68) : XColors.Black)
                     .ToList();
             // No row is cut short.
-            pdf.Row(r.Cells, columns, header: false, rows: int.MaxValue, colours: colours);
+            pdf.Row(r.Cells, columns, header: false, colors: colours);
         }
         // The table header is still printed above this note.
         if (rows.Count == 0) pdf.Note("No designations yet.");

@@ -51,7 +51,7 @@ public static class AnalyticsFields
     // The names currently in use: the cached names if all of them still
     // exist, else the wanted names if all exist with their wanted types,
     // else null.
-    private static string[]? Names(Project project, string key, (string, FieldType)[] wanted)
+    private static string[]? Names(Project project, string key, (string Name, FieldType Type)[] wanted)
     {
         // Cached names are stored newline-joined in wanted order; anything other than four parts
         // is treated as absent.

@@ -89,7 +89,7 @@ internal static partial class HelpersA
 
     /// <summary>The output field's display name, creating a field of the given type when it
     /// doesn't exist yet.</summary>
-    public static string Output(ScriptContext context, string name, FieldType newType) =>
+    public static string Output(ScriptContext context, string name, FieldType newType = FieldType.Text) =>
         context.HasField(name) ? context.Fields.First(f => string.Equals(f.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)).Name : context.AddField(name, newType);
 
     /// <summary>Writes the value when it fits its field, else notes the document and moves on

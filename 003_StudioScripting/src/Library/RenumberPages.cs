@@ -81,7 +81,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
                     // Rebuilding the number with the start's prefix and padding matters because
                     // the number alone matches across prefixes: with a start of ABC000001, a page
                     // XYZ000005 has number 5 but isn't ABC000005.
-                    var wouldBe = first; wouldBe.Number = n;
+                    var wouldBe = first with { Number = n };
                     if (!string.Equals(page.Identifier.Trim(), wouldBe.ToString(), StringComparison.OrdinalIgnoreCase)) continue;
                     clashes++;
                     // Only the first clash is kept as an example; the count still covers all of

@@ -67,6 +67,144 @@ public sealed class ConvertImages : Script<ConvertImages.Options>
 
     }
 
+    public override void Run(ScriptContext context)
+    {
+        var o = Settings;
+        var perDocument = o.To is Output.Pdf or Output.MultiTiff;
+        var root = ImagePaths.CommonFolder([.. context.Documents.SelectMany(d => d.Pages).Select(p => p.ImagePath)
+            .Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => Path.GetFullPath(p!))]);
+        // The new files go beside the originals when they replace them, otherwise under the output
+        // folder laid out the way the case's folder is.
+        string FolderFor(string source) => o.ReplaceOriginals ? Path.GetDirectoryName(source)!
+            : Path.Combine(Path.GetFullPath(o.OutputFolder), ImagePaths.RelativeFolder(root, source));
+
+        using var reader = new PageReader(o.PdfDpi);
+        var jobs = new List<Job>();
+        long noPages = 0, missing = 0;
+        foreach (var doc in context.Documents)
+        {
+            var sources = ImagePaths.Sources(doc);
+            if (sources.Count == 0 || sources.Any(s => s is null)) { noPages++; continue; }
+            if (sources.Select(s => s!.Path).FirstOrDefault(p => !File.Exists(p)) is { } gone)
+            {
+                missing++;
+                context.Note(doc, "The image can't be found, so the pages weren't converted: " + gone);
+                continue;
+            }
+            var name = ImagePaths.SafeName(doc.BegBates ?? doc.DocId);
+            var files = new List<(int[] Pages, PageSource[] Sources, string Target, string[] Targets)>();
+            if (perDocument)
+            {
+                var target = Path.Combine(FolderFor(sources[0]!.Path), name + (o.To == Output.Pdf ? ".pdf" : ".tif"));
+                files.Add(([.. Enumerable.Range(0, sources.Count)], [.. sources!], target, []));
+            }
+            else
+            {
+                for (var i = 0; i < sources.Count; i++)
+                {
+                    var page = ImagePaths.SafeName(string.IsNullOrWhiteSpace(doc.Pages[i].Identifier) ? $"{name}_{i + 1:0000}" : doc.Pages[i].Identifier);
+                    files.Add(([i], [sources[i]!], Path.Combine(FolderFor(sources[i]!.Path), page + (o.To == Output.Jpeg ? ".jpg" : ".tif")), []));
+                }
+            }
+            jobs.Add(new Job(doc, files));
+        }
+
+        long written = 0, asJpeg = 0, failed = 0;
+        var old = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var job in jobs)
+        {
+            context.Step();
+            context.ThrowIfCancelled();
+            var paths = new string?[job.Document.Pages.Count];
+            try
+            {
+                foreach (var (pages, sources, target, _) in job.Files)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (o.To == Output.Pdf)
+                    {
+                        var file = rn(target);
+                        ImageConverter.WritePdf(sources, file, o.Colour, reader);
+                        foreach (var p in pages) paths[p] = file;
+                        written++;
+                        continue;
+                    }
+                    if (o.To == Output.Jpeg)
+                    {
+                        var file = rn(target);
+                        ImageConverter.WriteJpeg(sources[0], file, reader);
+                        paths[pages[0]] = file;
+                        written++;
+                        continue;
+                    }
+                    // TIFFs: with Automatic colour, a page with colour becomes a JPEG of its own,
+                    // named after its page, and the rest stay black and white.
+                    var tiffPages = new List<int>();
+                    for (var k = 0; k < pages.Length; k++)
+                    {
+                        if (o.Colour == PageColour.Keep && InColour(reader, sources[k]))
+                        {
+                            var page = job.Document.Pages[pages[k]].Identifier;
+                            var jpeg = rn(Path.Combine(Path.GetDirectoryName(target)!,
+                                ImagePaths.SafeName(string.IsNullOrWhiteSpace(page) ? $"{Path.GetFileNameWithoutExtension(target)}_{k + 1:0000}" : page) + ".jpg"));
+                            ImageConverter.WriteJpeg(sources[k], jpeg, reader);
+                            paths[pages[k]] = jpeg;
+                            asJpeg++;
+                        }
+                        else tiffPages.Add(k);
+                    }
+                    if (tiffPages.Count == 0) continue;
+                    var tiff = rn(target);
+                    ImageConverter.WriteTiff([.. tiffPages.Select(k => sources[k])], tiff, o.Colour == PageColour.Colour ? PageColour.Colour : PageColour.BlackAndWhite, reader);
+                    foreach (var k in tiffPages) paths[pages[k]] = tiff;
+                    written++;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException
+                                        or System.Runtime.InteropServices.ExternalException or OutOfMemoryException or PdfSharp.Pdf.IO.PdfReaderException)
+            {
+                failed++;
+                context.Note(job.Document, "The pages couldn't be converted: " + ex.Message);
+                foreach (var made in paths.OfType<string>().Distinct()) try { File.Delete(made); } catch (IOException) { }
+                continue;
+            }
+            for (var i = 0; i < paths.Length; i++)
+            {
+                if (paths[i] is not { } path) continue;
+                if (job.Document.Pages[i].ImagePath is { } before) old.Add(Path.GetFullPath(before));
+                job.Document.Pages[i] = job.Document.Pages[i] with { ImagePath = path };
+            }
+        }
+
+        // Replacing the originals deletes the old files no document shows any more.
+        long deleted = 0;
+        if (o.ReplaceOriginals && written + asJpeg > 0)
+        {
+            context.MarkFilesChanged();
+            var inUse = new HashSet<string>(context.AllDocuments.Where(d => !d.IsRemoved).SelectMany(d => d.Pages)
+                .Select(p => p.ImagePath).OfType<string>().Select(Path.GetFullPath), StringComparer.OrdinalIgnoreCase);
+            foreach (var file in old.Where(f => !inUse.Contains(f)))
+            {
+                try { File.Delete(file); deleted++; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { context.Note($"The old image couldn't be deleted ({ex.Message}): {file}"); }
+            }
+        }
+
+        context.Report.Line($"{ImagePaths.Count(written, "file")} written for {ImagePaths.Count(jobs.Count - failed, "document")}"
+            + (o.ReplaceOriginals ? $"; {ImagePaths.Count(deleted, "old image")} deleted." : $", saved in {Path.GetFullPath(o.OutputFolder)}."));
+        if (asJpeg > 0) context.Report.Line($"{ImagePaths.Count(asJpeg, "page")} with color saved as JPEGs.");
+        if (noPages > 0) context.Report.Line($"{ImagePaths.Count(noPages, "document")} had pages without images and weren't converted.");
+        if (missing > 0) context.Report.Line($"{ImagePaths.Count(missing, "document")} had images that couldn't be found; see the notes.");
+        if (failed > 0) context.Report.Line($"{ImagePaths.Count(failed, "document")} couldn't be converted; see the notes.");
+    }
+
+    /// <summary>Whether a page has colour in it.</summary>
+    private static bool InColour(PageReader reader, PageSource source)
+    {
+        using var picture = reader.Read(source);
+        return !picture.Bilevel && RasterEditor.HasColour(picture.Bitmap);
+    }
+
     /// <summary>
     /// One document and the files its pages are saved to. Each file holds a group of pages; a group
     /// with per-page targets (single-page output) lists them besides its main target.

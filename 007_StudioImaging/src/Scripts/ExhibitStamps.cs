@@ -154,7 +154,7 @@ public sealed partial class ExhibitStamps : ImageScript<ExhibitStamps.Options>
     {
         // Page numbers are compared as text, so only a page whose value is exactly "1" is stamped
         // when only first pages are chosen.
-        if (_design.Pages == ExhibitPages.FirstOnly && value("Page") != "1") return null;
+        if (_design.Pages == ExhibitPages.FirstPage && value("Page") != "1") return null;
 
         // During a run the label comes from _labels by DocID; in a preview it is the exact label,
         // the document's number field, or the start plus PreviewPosition, with a negative position

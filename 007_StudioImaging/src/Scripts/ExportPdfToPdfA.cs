@@ -2,8 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using Studio.Formats.Pdf;
-using Studio.Imaging.Formats.Scripts;
 using Studio.Scripting.Library;
 using Studio.Imaging.Searchable;
 using Studio.Scripting;

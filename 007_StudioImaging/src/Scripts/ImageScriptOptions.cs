@@ -1,7 +1,4 @@
 using Studio.Core.Model;
-using Studio.Core.Naming;
-using Studio.Imaging.Formats.Scripts;
-using Studio.Imaging.Formats.Scripts.Outputs;
 using Studio.Scripting;
 
 namespace Studio.Imaging.Scripts;

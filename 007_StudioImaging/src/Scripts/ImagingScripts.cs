@@ -1,8 +1,4 @@
 using System.Reflection;
-using Studio.Core.Naming;
-using Studio.Imaging.Formats.Scripts;
-using Studio.Formats.Formats.Scripts;
-using Studio.Formats.Pdf;
 using Studio.Scripting;
 
 namespace Studio.Imaging.Scripts;

@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Globalization;
 
-using Studio.Core.Clawbacks;
 using Studio.Core.Model;
-using Studio.Formats.Mutation;
 using Studio.Scripting;
 
 namespace Studio.Imaging.Scripts;

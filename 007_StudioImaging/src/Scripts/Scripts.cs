@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
-using Studio.Core.Bates;
-using Studio.Core.Format;
-using Studio.Core.IO;
 using Studio.Core.Model;
 using Studio.Scripting;
 

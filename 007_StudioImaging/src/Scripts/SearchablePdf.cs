@@ -18,7 +18,7 @@ public static class SearchablePdf
     {
         // Registers the Windows font folder with PdfSharp so the XFont("Arial", ...) built in
         // DrawHiddenWords resolves to an installed font.
-        PdfFonts.UseWindowsFonts();
+        Formats.Reporting.PdfReportFrame.UseWindowsFonts();
 
         using PdfDocument document = new();
         document.Info.Creator = "Valvarex";

@@ -1,4 +1,3 @@
-using Studio.Utils.Windows;
 using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;

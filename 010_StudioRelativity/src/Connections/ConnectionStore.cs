@@ -18,9 +18,6 @@ public sealed class DpapiSecretProtector : ISecretProtector
     /// </summary>
     public string Protect(string secret)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("Saved Relativity secrets are protected with Windows, so they can only be saved on Windows.");
-
         // Base64 makes the protected bytes safe to store as a JSON string.
         return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), Entropy, DataProtectionScope.CurrentUser));
     }
@@ -30,9 +27,6 @@ public sealed class DpapiSecretProtector : ISecretProtector
     /// </summary>
     public string Unprotect(string protectedSecret)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("Saved Relativity secrets are protected with Windows, so they can only be read on Windows.");
-
         byte[] bytes;
         // Text that isn't Base64 is reported as a CryptographicException, so TryUnprotect treats
         // it like any other secret it can't unlock.

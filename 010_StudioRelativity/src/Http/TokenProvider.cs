@@ -74,7 +74,7 @@ internal sealed class TokenProvider
                 // Login details are checked on every request here, since no token is fetched that
                 // would check them once.
                 var problems = _profile.Validate();
-                if (problems.Count > 0) throw new RelativityException(string.Join(" ", problems), details: null, status: null);
+                if (problems.Count > 0) throw new RelativityException(string.Join(" ", problems), detail: null, status: null);
                 // Only the user name is trimmed; the password goes as typed, since spaces can be
                 // part of it.
                 var credentials = Encoding.UTF8.GetBytes(_profile.UserName.Trim() + ":" + _profile.Password);
@@ -126,7 +126,7 @@ internal sealed class TokenProvider
     private async Task<(string Token, TimeSpan Lifetime)> FetchAsync(CancellationToken cancel)
     {
         var problems = _profile.Validate();
-        if (problems.Count > 0) throw new RelativityException(string.Join(" ", problems), details: null, status: null);
+        if (problems.Count > 0) throw new RelativityException(string.Join(" ", problems), detail: null, status: null);
 
         // Browser sign-in is renewed in the same place, so a token about to run out is traded for a new one without anything
         // else having to know how it was got.
@@ -148,7 +148,7 @@ internal sealed class TokenProvider
         using var response = await _http.SendAsync(() => new HttpRequestMessage(HttpMethod.Post, _http.Url(TokenPath))
         {
             Content = new FormUrlEncodedContent(form),
-        }, attachAuth: false, what: "sign in to Relativity", cancel).ConfigureAwait(false);
+        }, authenticate: false, action: "sign in to Relativity", cancel).ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync(cancel).ConfigureAwait(false);
 
         if (!response.IsSuccessStatusCode)
@@ -165,7 +165,7 @@ internal sealed class TokenProvider
                     : response.StatusCode == HttpStatusCode.NotFound
                         ? "Relativity's sign-in service wasn't found at this address. Check the host address."
                         : "Relativity's sign-in service had a problem. Try again in a few minutes.",
-                details: detail,
+                detail: detail,
                 status: response.StatusCode);
         }
 

@@ -26,7 +26,7 @@ internal static class ObjectValues
 
     // Any scalar as text: a number as the JSON writes it, a boolean as "Yes" or "No", a linked object by its name and a
     // list as its names joined together.
-    public static string? String(JsonNode? node) => node switch
+    public static string? String(this JsonNode? node) => node switch
     {
         null => null,
         JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
@@ -130,17 +130,17 @@ internal static class ObjectValues
         switch (target)
         {
             case FieldType.Text:
-            case FieldType.Critical:
+            case FieldType.LongText:
                 value = String(node);
                 return true;
-            case FieldType.SingleObject:
+            case FieldType.SingleChoice:
                 // A single-object field sent as an array keeps only its first non-blank name.
                 value = node is JsonArray ? Names(node)?.FirstOrDefault() : String(node);
                 return true;
-            case FieldType.Multiple:
+            case FieldType.MultiChoice:
                 value = Names(node);
                 return true;
-            case FieldType.Whole:
+            case FieldType.WholeNumber:
                 value = Long(node);
                 // Blank text is an empty cell; any other value that fails to parse makes the
                 // conversion report false.
@@ -148,7 +148,7 @@ internal static class ObjectValues
             case FieldType.Decimal:
                 value = Decimal(node);
                 return value is not null || IsBlank(node);
-            case FieldType.Yes:
+            case FieldType.YesNo:
                 value = Bool(node);
                 return value is not null || IsBlank(node);
             case FieldType.DateTime:

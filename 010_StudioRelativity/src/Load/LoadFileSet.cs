@@ -22,14 +22,14 @@ internal static class LoadFileSet
             OutputFolder = folder,
             VolumeName = options.VolumeName,
             WriteData = true,
-            DataKind = DataFileKind.Concordance,
+            DataKind = DataFileKind.Delimited,
             DataFormat = DelimitedFormat.Concordance with { Encoding = new UTF8Encoding( true ) },
             DataExtension = ".dat",
             DateFormat = "yyyy-MM-dd",
             TimeFormat = "HH:mm:ss",
             YesText = "Yes",
             NoText = "No",
-            ImageFiles = options.LoadImages && preview.Images > 0 ? [ImageFileKind.OpticonOpt] : [],
+            ImageFiles = options.LoadImages && preview.Images > 0 ? [ImageFileKind.Opticon] : [],
             CopyFiles = true,
             CopyNatives = options.LoadNatives,
             CopyImages = options.LoadImages,
@@ -39,7 +39,7 @@ internal static class LoadFileSet
 
         settings.OnlyDocIds = options.OnlyDocIds;
 
-        settings.Columns = preview.Columns.Select( c => new ExportColumn( c.Name, c.Field ) ).ToList();
+        settings.Columns = preview.Columns.Select( c => new ExportColumn( c.Column, c.Source ) ).ToList();
 
         var written = Exporter.Run( project, settings, progress, cancel );
         if( written.Cancelled )

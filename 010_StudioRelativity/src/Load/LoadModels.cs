@@ -170,7 +170,7 @@ public sealed class LoadPreview
     /// Kept internal alongside Rows.
     /// </summary>
     internal List<bool> Exists { get; } = [];
-    public List<( string Field, string Name, string Type )> Columns { get; } = [];
+    public List<( string Column, string Source, string? Field )> Columns { get; } = [];
 }
 
 public sealed record LoadPreviewRow(

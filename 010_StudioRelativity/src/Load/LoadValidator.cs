@@ -47,7 +47,7 @@ internal static class LoadValidator
 			problems.Add($"More than one column is set to go into “{duplicate.First().Target.Name}”. Choose one.");
 
 		// An identifier key needs no mapped column because the DocID already fills it.
-		if (options.Mode != LoadMode.Add && options.OverlayKeyField is { IsIdentifier: false } overlayField
+		if (options.Mode != LoadMode.Append && options.OverlayKeyField is { IsIdentifier: false } overlayField
 			&& options.Fields.All(m => m.Target.ArtifactId != overlayField.ArtifactId))
 			problems.Add($"Documents are matched on “{overlayField.Name}”, so send a column into it too.");
 
@@ -123,7 +123,7 @@ internal static class LoadValidator
 		if (problems.Count > 0) return preview;
 
 		// Updates are matched on a field's value, not its ArtifactId, so the key is any Document field.
-		var matchField = options.Mode == LoadMode.Add
+		var matchField = options.Mode == LoadMode.Append
 			? identifier
 			: (options.OverlayKeyField is { } overlayKey && documentFields.TryGetValue(overlayKey.ArtifactId, out var chosenKey)
 				? chosenKey
@@ -298,12 +298,12 @@ internal static class LoadValidator
 					preview.Rows[i] = preview.Rows[i] with
 					{
 						Action = preview.Exists[i]
-							? (options.Mode == LoadMode.Add ? "Already there" : "Update")
+							? (options.Mode == LoadMode.Append ? "Already there" : "Update")
 							: (options.Mode == LoadMode.Overlay ? "Not there (skipped)" : "New"),
 					};
 
 				// In Add mode, documents already there are reported as ones Relativity rejects.
-				if (options.Mode == LoadMode.Add && preview.AlreadyThere > 0)
+				if (options.Mode == LoadMode.Append && preview.AlreadyThere > 0)
 					preview.Warnings.Add($"{Plural.Of(preview.AlreadyThere!.Value, "document")} " +
 						$"{(preview.AlreadyThere == 1 ? "is" : "are")} already in the workspace. Adding new documents only, " +
 						$"Relativity turns these down. To change them, choose to update the ones already there.");

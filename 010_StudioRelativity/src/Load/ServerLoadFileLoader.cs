@@ -1,7 +1,6 @@
 using Studio.Core.Storage;
 using Studio.Formats;
 using Studio.Relativity.Connections;
-using Studio.Relativity.Imaging;
 using System.Text;
 
 namespace Studio.Relativity.Load;

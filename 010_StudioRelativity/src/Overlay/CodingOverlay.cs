@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
-using Studio.Core.Golden;
 using Studio.Core.Model;
 using Studio.Core.Storage;
 using Studio.Formats;

@@ -171,7 +171,7 @@ public sealed class ProductionCheck
 			// When the production is matched by the project's own key, check the Bates range Studio has against
 			// the one Relativity produced it under; when it is matched by the first Bates number, only the end
 			// of the range can differ.
-			if (options.MatchBy == ProductionMatch.ProducedIdentifier && record.BegBates is not null
+			if (options.MatchBy == ProductionMatch.Identifier && record.BegBates is not null
 				&& (!SameBates(document.BeginBates, record.BegBates) || !SameBates(document.EndBates, record.EndBates)))
 			{
 				result.BatesMismatches.Add(new BatesMismatch(record.DocId, document.BeginBates, document.EndBates, record.BegBates, record.EndBates));

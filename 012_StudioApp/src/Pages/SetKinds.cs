@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Studio.App.Controls;
 
 namespace Studio.App.Pages;
 

@@ -1,5 +1,4 @@
 using System;
-using Studio.Controls;
 
 namespace Studio.App.Pages;
 

@@ -39,7 +39,7 @@ public static class IosDatabaseReader
             Sha256 = File.Exists(path) ? PhoneReportReader.Hash(path, cancel) : "",
             Device = "iPhone",
         };
-        x.SuggestedCustodian = PhoneText.CustodianFromName(loose ? Path.GetDirectoryName(Path.GetFullPath(path))! : path);
+        x.SuggestedCustodian = PhoneText.CustodianFromName(path);
         var media = attachmentFolder == null ? null : Path.Combine(attachmentFolder, "ios");
 
         if (loose)
@@ -152,7 +152,7 @@ public static class IosDatabaseReader
     {
         string key = PhoneText.Key(handle ?? "");
         if (key.Length == 0) return null;
-        ChatParticipant p = x.Chat.AddPerson(key, name);
+        ChatParticipant p = x.Chat.AddPerson(key, name ?? handle);
         p.AccountId ??= handle;
         if (handle!.Contains('@') && !handle.Contains("whatsapp", StringComparison.OrdinalIgnoreCase)) p.Email ??= handle;
         return key;

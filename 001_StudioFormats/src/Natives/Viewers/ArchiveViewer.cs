@@ -112,5 +112,23 @@ internal static class ArchiveViewer
         return false;
     }
 
+    /// <summary>The archive's facts and a table of its entries, folders first marked as such.</summary>
+    public static NativeRendering Render(string path)
+    {
+        var items = new List<Item>();
+        var more = IsZip(path) ? Zip(path, items) : Other(path, items);
+        var files = items.Where(i => !i.Folder).ToList();
+        var body = new System.Text.StringBuilder(ViewerKit.Facts(path,
+            [("Files", files.Count.ToString("N0") + (more ? "+" : "")), ("Unpacked", ViewerKit.Size(files.Where(f => f.Size > 0).Sum(f => f.Size)))]));
+        body.Append("<table class='facts'><tr><th>Name</th><th>Size</th><th>Changed</th></tr>");
+        foreach (var i in items)
+            body.Append($"<tr><td>{ViewerKit.E(i.Path + (i.Folder ? "/" : ""))}{(i.Locked ? " (locked)" : "")}</td>")
+                .Append($"<td class='num'>{(i.Folder ? "" : ViewerKit.Size(i.Size))}</td>")
+                .Append($"<td class='when'>{(i.Changed is { } t ? ViewerKit.When(t) : "")}</td></tr>");
+        body.Append("</table>");
+        return ViewerKit.Html(System.IO.Path.GetFileName(path), body.ToString(),
+            more ? $"Only the first {MaxEntries:N0} entries are listed." : null);
+    }
+
     private sealed record Item(string Path, long Size, DateTime? Changed, bool Folder, bool Locked);
 }

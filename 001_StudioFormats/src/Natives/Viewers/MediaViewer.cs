@@ -50,7 +50,7 @@ internal static partial class MediaViewer
                 Path.GetExtension(path).ToLowerInvariant() is ".mov" or ".qt"
                     ? "QuickTime movies can't always be played in the viewer, so this one isn't. Use the open button above to play it in its own program."
                     : "This kind of recording can't be played in the viewer. Use the open button above to play it in its own program.",
-                detail: null,
+                extra: null,
                 length.HasValue ? [new("Length", ViewerKit.Duration(length.Value))] : null);
     }
 

@@ -1,6 +1,6 @@
-namespace Studio.Natives;
-
 using System.Buffers.Binary;
+
+namespace Studio.Formats.Natives;
 
 /// <summary>Reads the old-format (OLE2 / "compound") files Word, Excel and PowerPoint use through 2003.</summary>
 /// <remarks>
@@ -8,7 +8,7 @@ using System.Buffers.Binary;
 /// a mini-FAT that packs them into 64-byte sectors inside one of the directory's own streams. This reads the parts
 /// Office puts things in.
 /// </remarks>
-internal sealed class CompoundFile
+public sealed class CompoundFile
 {
     private static readonly byte[] Signature = [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1];
 
@@ -23,11 +23,13 @@ internal sealed class CompoundFile
     private readonly byte[] _miniStream;
     private readonly List<(string Name, int Type, uint Start, long Size)> _entries;
     private readonly List<int> _top;
+    private readonly List<(int Index, uint Left, uint Right, uint Child)> _parsed;
+    private readonly Dictionary<uint, int> _index;
 
     /// <summary>True when the bytes open as a compound file at all.</summary>
     public static bool Looks(ReadOnlySpan<byte> head) => head.Length >= 8 && head[..8].SequenceEqual(Signature);
 
-    private CompoundFile(byte[] data)
+    public CompoundFile(byte[] data)
     {
         _data = data;
         _entries = [];
@@ -68,7 +70,7 @@ internal sealed class CompoundFile
 
         // The directory: a chain of 128-byte entries, each naming a stream, a folder, or the whole file's mini-stream.
         byte[] directory = Chain(firstDir, long.MaxValue);
-        var parsed = new List<(int Index, uint Left, uint Right, uint Child)>();
+        var parsed = _parsed = [];
         for (int i = 0; i + 128 <= directory.Length; i += 128)
         {
             var entry = directory.AsSpan(i, 128);
@@ -89,7 +91,7 @@ internal sealed class CompoundFile
         }
 
         // The root's direct children, found by walking their sibling tree.
-        var index = parsed.Select((x, i) => (x, i)).ToDictionary(k => (uint)k.x.Index, k => k.i);
+        var index = _index = parsed.Select((x, i) => (x, i)).ToDictionary(k => (uint)k.x.Index, k => k.i);
         // The sibling walk only runs when the first kept entry is the root; otherwise _top stays
         // empty and the top-level lookups fall back to searching every entry.
         if (parsed.Count > 0 && _entries[0].Type == 5)
@@ -120,6 +122,34 @@ internal sealed class CompoundFile
     }
 
     public static CompoundFile Open(byte[] data) => new(data);
+
+    /// <summary>The root storage, with every storage and stream under it as a tree.</summary>
+    public CompoundEntry Root => _root ??= _entries.Count > 0 && _entries[0].Type == 5
+        ? Entry(0, [])
+        : new CompoundEntry(this, "Root Entry", false, 0, 0, []);
+
+    private CompoundEntry? _root;
+
+    /// <summary>An entry and, for a storage, its children: the sibling tree under its child pointer.</summary>
+    private CompoundEntry Entry(int i, HashSet<uint> seen)
+    {
+        var children = new List<CompoundEntry>();
+        var stack = new Stack<uint>([_parsed[i].Child]);
+        while (stack.Count > 0)
+        {
+            uint at = stack.Pop();
+            // The seen set stops a damaged tree from looping.
+            if (at >= 0xFFFFFFFA || !seen.Add(at) || !_index.TryGetValue(at, out int j)) continue;
+            children.Add(Entry(j, seen));
+            stack.Push(_parsed[j].Left);
+            stack.Push(_parsed[j].Right);
+        }
+        var (name, type, start, size) = _entries[i];
+        return new CompoundEntry(this, name, type == 2, start, size, children);
+    }
+
+    /// <summary>A stream's bytes from its first sector and size.</summary>
+    internal byte[] ReadStream(uint start, long size) => Read((string.Empty, 2, start, size));
 
     /// <summary>The names of every stream stored anywhere in the file.</summary>
     public IEnumerable<string> Names => _entries.Where(e => e.Type == 2).Select(e => e.Name);

@@ -1,0 +1,175 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using BitMiracle.LibTiff.Classic;
+using PdfSharp.Pdf.IO;
+using Studio.Core.Model;
+using Studio.Core.Storage;
+using Studio.Formats;
+using Studio.Imaging;
+using Studio.Imaging.Scripts;
+using Studio.Scripting;
+
+namespace Studio.Tests;
+
+/// <summary>Page images as the export and the image scripts change them: stamps, redactions, exhibit
+/// stamps, and the TIFF and PDF they are saved as.</summary>
+public sealed class ImagingTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "imaging-tests-" + Guid.NewGuid().ToString("N"));
+
+    public ImagingTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    private string Path_(string name) => Path.Combine(_folder, name);
+
+    /// <summary>A project with one document of two black-and-white letter pages at 100 dpi, each a line
+    /// of text at the top.</summary>
+    private Project Sample()
+    {
+        var project = Project.Create(Path_("case.begwb"));
+        var doc = new Document("DOC001");
+        for (var i = 0; i < 2; i++)
+        {
+            using var page = new Bitmap(850, 1100, PixelFormat.Format24bppRgb);
+            page.SetResolution(100, 100);
+            using (var g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Page " + (i + 1), new Font("Arial", 24), Brushes.Black, 100, 100);
+            }
+            using var bits = RasterEditor.ToBilevel(page);
+            var path = Path_($"p{i + 1}.tif");
+            RasterEditor.SaveTiff(bits, path);
+            doc.Pages.Add(new Page { Identifier = $"ABC{i + 1:0000000}", ImagePath = path });
+        }
+        using var writer = project.Documents.BeginWrite("test pages");
+        writer.Add(doc);
+        writer.Complete();
+        return project;
+    }
+
+    private List<string> Export(Project project, IExportImageProcessor? processor, IExportImageWriter? writer = null)
+    {
+        var output = Path_("out");
+        Exporter.Run(project, new ExportSettings { OutputFolder = output, CopyFiles = true, Columns = [new ExportColumn("DocID", "DocID")], ImageProcessor = processor, ImageWriter = writer });
+        return [.. Directory.GetFiles(output, "*", SearchOption.AllDirectories)
+            .Where(f => f.Split(Path.DirectorySeparatorChar).Contains("IMAGES")).Order(StringComparer.Ordinal)];
+    }
+
+    /// <summary>The share of dark pixels in a box of a page, given in inches.</summary>
+    private static double Dark(string file, int frame, double left, double top, double width, double height)
+    {
+        using var reader = new PageReader(100);
+        using var picture = reader.Read(new PageSource(file, frame));
+        var bitmap = picture.Bitmap;
+        var dpi = bitmap.HorizontalResolution;
+        int x0 = (int)(left * dpi), y0 = (int)(top * dpi), x1 = (int)((left + width) * dpi), y1 = (int)((top + height) * dpi);
+        long dark = 0;
+        for (var y = y0; y < y1; y++)
+            for (var x = x0; x < x1; x++)
+                if (bitmap.GetPixel(x, y).GetBrightness() < 0.5f) dark++;
+        return dark / (double)((x1 - x0) * (y1 - y0));
+    }
+
+    [Fact]
+    public void ExportStampsThePageIdInTheChosenCorner()
+    {
+        using var project = Sample();
+        Assert.Equal(0, Dark(Path_("p1.tif"), 0, 6.5, 10.2, 2, 0.55));
+
+        var images = Export(project, new ExportImages { Stamps = new Dictionary<StampSpot, string> { [StampSpot.BottomRight] = "[Page ID]" } });
+
+        Assert.Equal(2, images.Count);
+        foreach (var image in images) Assert.InRange(Dark(image, 0, 6.5, 10.2, 2, 0.55), 0.01, 0.5);
+        // Only the asked-for corner is written on.
+        Assert.Equal(0, Dark(images[0], 0, 0, 10.2, 2, 0.55));
+    }
+
+    [Fact]
+    public void TiffPerDocumentIsOneGroup4FileHoldingEveryPage()
+    {
+        using var project = Sample();
+
+        var images = Export(project, null, new ExportImageWriter(ExportImageFormat.MultiPageTiff));
+
+        var file = Assert.Single(images);
+        using var tiff = Tiff.Open(file, "r");
+        Assert.Equal(2, tiff.NumberOfDirectories());
+        for (short page = 0; page < 2; page++)
+        {
+            tiff.SetDirectory(page);
+            Assert.Equal(Compression.CCITTFAX4, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+            Assert.Equal(1, tiff.GetField(TiffTag.BITSPERSAMPLE)[0].ToInt());
+        }
+        Assert.InRange(Dark(file, 1, 0.9, 0.9, 2, 0.6), 0.01, 0.6);
+    }
+
+    [Fact]
+    public void PdfPerDocumentHasAPageForEachImageAndCarriesTheStamps()
+    {
+        using var project = Sample();
+        var stamps = new ExportImages { Stamps = new Dictionary<StampSpot, string> { [StampSpot.TopRight] = "[Page ID]" } };
+
+        var images = Export(project, stamps, new ExportImageWriter(ExportImageFormat.Pdf));
+
+        var file = Assert.Single(images);
+        using (var pdf = PdfReader.Open(file, PdfDocumentOpenMode.Import))
+            Assert.Equal(2, pdf.PageCount);
+        Assert.InRange(Dark(file, 1, 6.5, 0.2, 2, 0.5), 0.005, 0.5);
+    }
+
+    [Fact]
+    public void RedactionBoxesAreBlackedOutOnTheirPageUnlessLeftOut()
+    {
+        using var project = Sample();
+        var doc = project.Documents.Find("DOC001")!;
+        Assert.NotNull(project.Redactions.Add(doc.RowId, 0, 0.1, 0.4, 0.5, 0.1, "", "drawn", "", ""));
+
+        var images = Export(project, ExportImages.WithMarks(null, project, exhibits: true, exhibitsInColour: true, redactions: true));
+
+        // The box is 0.85 by 4.4 inches from the top left, 4.25 wide and 1.1 high, on the first page only.
+        Assert.True(Dark(images[0], 0, 0.9, 4.5, 4.1, 0.9) > 0.99);
+        Assert.Equal(0, Dark(images[1], 0, 0.9, 4.5, 4.1, 0.9));
+
+        // Leaving redactions out hands the export no changes, so the pages are copied as they are.
+        Assert.Null(ExportImages.WithMarks(null, project, exhibits: true, exhibitsInColour: true, redactions: false));
+    }
+
+    [Fact]
+    public void ExhibitStampIsDrawnOnTheFirstPageOfTheStampedDocument()
+    {
+        using var project = Sample();
+        var doc = project.Documents.Find("DOC001")!;
+        var style = new ExhibitMarkStyle().ToJson();
+        project.ExhibitStamps.SetMany([(doc.RowId, "12", style)], "12");
+        var sticker = ExhibitMarks.StickerFor(new ExhibitMark("12", style), doc, 0)!;
+        var (left, top, right, bottom) = ExhibitStamps.Box(sticker, 8.5, 11)!.Value;
+
+        var images = Export(project, ExportImages.WithMarks(null, project, exhibits: true, exhibitsInColour: false, redactions: false));
+
+        Assert.InRange(Dark(images[0], 0, left, top, right - left, bottom - top), 0.02, 0.9);
+        Assert.Equal(0, Dark(images[1], 0, left, top, right - left, bottom - top));
+    }
+
+    [Fact]
+    public void BrandImagesScriptSavesStampedCopiesAndPointsThePagesAtThem()
+    {
+        using var project = Sample();
+        var script = new BrandImages();
+        script.Settings.BottomRight = "[Page ID]";
+        script.Settings.OutputFolder = Path_("branded");
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        var pages = project.Documents.Find("DOC001")!.Pages;
+        Assert.All(pages, p => Assert.StartsWith(Path_("branded"), p.ImagePath));
+        Assert.InRange(Dark(pages[1].ImagePath!, 0, 6.5, 10.2, 2, 0.55), 0.01, 0.5);
+        Assert.Equal(0, Dark(Path_("p2.tif"), 0, 6.5, 10.2, 2, 0.55));
+    }
+}

@@ -1,0 +1,95 @@
+using Studio.Core.Model;
+using Studio.Core.Reporting;
+using Studio.Core.Samples;
+using Studio.Core.Storage;
+using Studio.Qc;
+
+namespace Studio.Tests;
+
+/// <summary>Quality control over a made-up production: planted faults are found and reported, a clean set passes.</summary>
+public sealed class QcTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "qc-tests-" + Guid.NewGuid().ToString("N"));
+
+    public QcTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    /// <summary>A sample volume on disk (with, when asked, its planted Bates gap, duplicate page and missing image) in a new project.</summary>
+    private (Project Project, SampleSet Set, SampleVolume Volume) Sample(bool defects)
+    {
+        var set = SampleGenerator.Generate(new SampleOptions { DocumentCount = 20, Defects = defects, Seed = 7 });
+        var volume = SampleWriter.WriteVolume(set, _folder, files: true);
+        var project = Project.Create(Path.Combine(_folder, "case.begwb"));
+        SampleWriter.WriteToProject(set, project);
+        return (project, set, volume);
+    }
+
+    [Fact]
+    public void PlantedGapDuplicatePageAndMissingImageAreFoundAndReported()
+    {
+        var (project, set, _) = Sample(defects: true);
+        using var _ = project;
+        var report = QcRunner.Run(project, QcChecks.CreateAll().Where(c => c.OnByDefault));
+        Assert.False(report.Passed);
+        var findings = report.Results.SelectMany(r => r.Findings.Select(f => (r.CheckName, f.Message, f.DocId, f.Page))).ToList();
+        var missing = set.MissingImages.Single();
+        Assert.Contains(findings, f => f.CheckName == "Bates gaps" && f.Message.StartsWith("Gap between", StringComparison.Ordinal));
+        Assert.Contains(findings, f => f.CheckName == "Volume check" && f.Page == missing);
+        var duplicate = set.Documents.Single(d => d.DocId == set.Defects.Single(x => x.Kind == "Duplicate page").DocId).Pages[^1].Identifier;
+        Assert.Contains(findings, f => f.CheckName == "Duplicate Bates numbers" && f.Message.Contains(duplicate, StringComparison.Ordinal));
+
+        foreach (var extension in new[] { ".xlsx", ".csv", ".html", ".pdf" })
+        {
+            var file = Path.Combine(_folder, "Reports", "QC report" + extension);
+            QcReportWriter.Write(report, file, WorkspaceBranding.Resolve(project), ReportContext.For("QC report", project) with { RunOn = report.RunAt });
+            string written = extension switch
+            {
+                ".pdf" => string.Concat(UglyToad.PdfPig.PdfDocument.Open(file).GetPages().Select(p => p.Text)),
+                ".xlsx" => Cells(file),
+                _ => File.ReadAllText(file),
+            };
+            Assert.Contains(missing, written);
+        }
+    }
+
+    private static string Cells(string xlsx)
+    {
+        using var stream = File.OpenRead(xlsx);
+        using var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(stream);
+        var cells = new System.Text.StringBuilder();
+        do
+            while (reader.Read())
+                for (int i = 0; i < reader.FieldCount; i++) cells.Append(reader.GetValue(i)).Append(' ');
+        while (reader.NextResult());
+        return cells.ToString();
+    }
+
+    [Fact]
+    public void OneCheckCanRunAlone()
+    {
+        var (project, _, _) = Sample(defects: true);
+        using var __ = project;
+        var report = QcRunner.Run(project, [QcChecks.Create("bates-gaps")!]);
+        var result = Assert.Single(report.Results);
+        Assert.Equal(QcCheckStatus.FoundIssues, result.Status);
+        Assert.Equal(1, result.ProblemCount);
+    }
+
+    [Fact]
+    public void CleanSetPassesEveryDefaultCheck()
+    {
+        var (project, _, volume) = Sample(defects: false);
+        using var _ = project;
+        var checks = QcChecks.CreateAll().Where(c => c.OnByDefault).ToList();
+        // As `qc --dat --opt` names them: the load files are compared, and aren't extra files.
+        foreach (var check in checks.OfType<VolumeCheck>())
+            (check.Options.DataFile, check.Options.ImageLoadFile) = (volume.DataFile, volume.ImageFile);
+        var report = QcRunner.Run(project, checks);
+        Assert.True(report.Passed, string.Join(Environment.NewLine,
+            report.Results.SelectMany(r => r.Findings.Select(f => $"{r.CheckName}: {f.Severity} {f.Message} {f.DocId} {f.Page} {f.Detail}")).Take(10)));
+    }
+}
