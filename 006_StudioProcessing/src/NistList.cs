@@ -88,6 +88,24 @@ public sealed class NistList : IDisposable
         catch (JsonException) { return null; }
     }
 
+    /// <summary>Whether the SHA-1 (hex) is on the list: a binary search over the sorted hashes.</summary>
+    public bool Contains(string sha1)
+    {
+        if (_view == null || !Key.TryParse(sha1, out var wanted)) return false;
+        var b = new byte[HashSize];
+        long low = 0, high = Count - 1;
+        while (low <= high)
+        {
+            var mid = low + (high - low) / 2;
+            _view.ReadArray(HeaderSize + mid * HashSize, b, 0, HashSize);
+            Key.TryParse(Convert.ToHexString(b), out var at);
+            var order = at.CompareTo(wanted);
+            if (order == 0) return true;
+            if (order < 0) low = mid + 1; else high = mid - 1;
+        }
+        return false;
+    }
+
     public void Dispose()
     {
         _view?.Dispose();

@@ -16,7 +16,7 @@ public sealed class ProcessingProfile
     // How things are numbered.
     public string DocIdPrefix { get; set; } = "DOC";
     public int DocIdDigits { get; set; } = 7;
-    public AttachmentNumbering AttachmentNumbers { get; set; } = AttachmentNumbering.AfterParent;
+    public AttachmentNumbering AttachmentNumbers { get; set; } = AttachmentNumbering.NextNumber;
     public string SuffixSeparator { get; set; } = ".";
     public int SuffixDigits { get; set; } = 4;
 
@@ -49,6 +49,20 @@ public sealed class ProcessingProfile
     // How the exported files are foldered on disk.
     public bool FolderPerCustodian { get; set; }
     public bool KeepSourceFolders { get; set; }
+
+    /// <summary>What's wrong with the profile, in words; empty when it can be saved.</summary>
+    public List<string> Problems()
+    {
+        var problems = new List<string>();
+        if (string.IsNullOrWhiteSpace(Name)) problems.Add("Give the profile a name.");
+        if (DocIdPrefix.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || DocIdPrefix.Contains('\\'))
+            problems.Add("The DocID prefix can't hold characters a file name can't.");
+        if (DocIdDigits is < 1 or > 12) problems.Add("DocIDs take 1 to 12 digits.");
+        if (SuffixDigits is < 1 or > 6) problems.Add("Suffixes take 1 to 6 digits.");
+        if (!TimeZoneInfo.TryFindSystemTimeZoneById(TimeZone, out _)) problems.Add($"There's no time zone {TimeZone}.");
+        if (MaxDepth < 0) problems.Add("The depth can't be below 0.");
+        return problems;
+    }
 
     /// <summary>This profile's settings, as the processing settings it stands for.</summary>
     public void ApplyTo(ProcessingSettings s)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -78,5 +79,32 @@ namespace Studio.Processing
         /// callers never need a null check.
         /// </summary>
         public static ProcessingSettings FromJson(string json) => JsonSerializer.Deserialize<ProcessingSettings>(json, Json) ?? new ProcessingSettings();
+
+        /// <summary>What stops these settings from running, in words; empty when they can run.</summary>
+        public List<string> Validate()
+        {
+            var problems = new List<string>();
+            if (string.IsNullOrWhiteSpace(JobName)) problems.Add("Give the job a name.");
+            if (Sources.Count == 0) problems.Add("Add at least one source folder or file.");
+            foreach (var source in Sources)
+                if (!Directory.Exists(source.Path) && !File.Exists(source.Path))
+                    problems.Add($"There's no folder or file {source.Path}.");
+            if (string.IsNullOrWhiteSpace(OutputFolder)) problems.Add("Choose an output folder.");
+            else
+                foreach (var source in Sources.Where(s => Directory.Exists(s.Path)))
+                {
+                    var output = Full(OutputFolder);
+                    var folder = Full(source.Path);
+                    if (output.Equals(folder, StringComparison.OrdinalIgnoreCase)
+                        || output.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        problems.Add($"The output folder can't be inside the source {source.Path}.");
+                }
+            if (!TimeZoneInfo.TryFindSystemTimeZoneById(TimeZone, out _)) problems.Add($"There's no time zone {TimeZone}.");
+            if (DocIdDigits is < 1 or > 12) problems.Add("DocIDs take 1 to 12 digits.");
+            if (DateFrom is { } from && DateTo is { } to && from > to) problems.Add("The date range ends before it starts.");
+            if (DeNist && !File.Exists(NistList.PathOrDefault(NistListPath)))
+                problems.Add("There's no NIST list yet. Import or download one, or turn deNIST off.");
+            return problems;
+        }
     }
 }

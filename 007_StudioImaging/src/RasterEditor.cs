@@ -181,8 +181,8 @@ internal static class RasterEditor
             || image.GetPropertyItem(277)?.Value is not { Length: >= 2 } samples || BitConverter.ToUInt16(samples, 0) == 1);
     }
 
-    /// <summary>Whether the picture has colour in it, not just greys: more than one pixel in a thousand
-    /// whose red, green and blue differ by more than a little.</summary>
+    /// <summary>Whether the picture has colour in it, not just greys: more than one pixel in five thousand
+    /// whose red, green and blue differ by more than a little (a small coloured stamp counts).</summary>
     public static bool HasColour(Bitmap picture)
     {
         using var rgb = picture.PixelFormat == PixelFormat.Format24bppRgb ? null : ToRgb(picture);
@@ -199,10 +199,10 @@ internal static class RasterEditor
                 {
                     int i = x * 3, b = row[i], g = row[i + 1], r = row[i + 2];
                     seen++;
-                    if (Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 48) coloured++;
+                    if (Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 60) coloured++;
                 }
             }
-            return coloured * 1000 > seen;
+            return coloured * 5000 > seen;
         }
         finally
         {

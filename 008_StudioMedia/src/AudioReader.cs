@@ -45,7 +45,24 @@ public static class AudioReader
             try { return new WaveFileReader(path); }
             catch (FormatException) { /* fall through */ }
         }
-        return new MediaFoundationReader(path);
+        return OperatingSystem.IsWindows() ? new MediaFoundationReader(path) : Decoded(path);
+    }
+
+    /// <summary>Off Windows there is no Media Foundation: FFmpeg decodes the sound into a 16 kHz mono WAV, read from memory.</summary>
+    private static WaveStream Decoded(string path)
+    {
+        var wav = Path.Combine(Path.GetTempPath(), "idwb-read-" + Guid.NewGuid().ToString("N") + ".wav");
+        try
+        {
+            var (code, _) = FfmpegTool.RunAsync(["-y", "-hide_banner", "-i", path, "-vn", "-ac", "1", "-ar", SampleRate.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "-c:a", "pcm_s16le", wav], null, null, null, CancellationToken.None).GetAwaiter().GetResult();
+            if (code != 0 || !File.Exists(wav)) throw new FormatException("The recording's sound can't be read.");
+            return new WaveFileReader(new MemoryStream(File.ReadAllBytes(wav)));
+        }
+        finally
+        {
+            try { File.Delete(wav); } catch (IOException) { }
+        }
     }
 
     /// <summary>Averages all channels to one.</summary>

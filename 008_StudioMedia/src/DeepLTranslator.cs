@@ -23,7 +23,9 @@ public sealed class DeepLTranslator : IDisposable
         // it.
         _http = handler == null ? new HttpClient() : new HttpClient(handler, false);
         // Free keys only work on the free host and paid keys only on the paid one.
-        _http.BaseAddress = new Uri(IsFreeKey(key) ? "https://api-free.deepl.com/" : "https://api.deepl.com/");
+        // IDWB_DEEPL_URL, read beside the key, points the client at another address (the stand-in, on a test machine).
+        _http.BaseAddress = new Uri(Environment.GetEnvironmentVariable("IDWB_DEEPL_URL") is { Length: > 0 } url ? url
+            : IsFreeKey(key) ? "https://api-free.deepl.com/" : "https://api.deepl.com/");
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("DeepL-Auth-Key", key.Trim());
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(
             "Valvarex/1.0");

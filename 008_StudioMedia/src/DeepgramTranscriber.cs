@@ -26,7 +26,8 @@ public sealed class DeepgramTranscriber : ISpeechEngine
         // A caller's handler is left undisposed when this client is disposed, so the caller keeps
         // ownership of it.
         _http = handler is null ? new() : new(handler, false);
-        _http.BaseAddress = new("https://api.deepgram.com/");
+        // IDWB_DEEPGRAM_URL, read beside the key, points the client at another address (the stand-in, on a test machine).
+        _http.BaseAddress = new(Environment.GetEnvironmentVariable("IDWB_DEEPGRAM_URL") is { Length: > 0 } url ? url : "https://api.deepgram.com/");
         _http.DefaultRequestHeaders.Authorization = new("Token", key.Trim());
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Valvarex/1.0");
         // Uploads and transcription of long recordings can take many minutes; the default timeout

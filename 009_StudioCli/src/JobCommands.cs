@@ -17,7 +17,7 @@ internal static class JobCommands
         if (!File.Exists(path)) Project.Create(path).Dispose();
 
         // openProject is true when the project is already open in a workspace.
-        ProcessingSettings settings = ProcessCommands.Settings(o, openProject: Studio.Core.Workspaces.Workspace.Peek(path) is not null);
+        ProcessingSettings settings = ProcessCommands.Settings(o, workspace: Studio.Core.Workspaces.Workspace.Peek(path) is not null);
 
         long id;
         try { id = BackgroundJobs.Create(path, settings); }
@@ -78,7 +78,7 @@ internal static class JobCommands
         int done;
         try
         {
-            done = ProcessingHelper.Run(folder, log, stop.Token, throughOneJob: o.Flag("once"));
+            done = ProcessingHelper.Run(folder, log, stop.Token, untilIdle: o.Flag("once"));
         }
         catch (OperationCanceledException) { done = 0; }
 

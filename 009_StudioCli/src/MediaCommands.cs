@@ -15,7 +15,7 @@ internal static class MediaCommands
 
         foreach (LocalModel m in ModelStore.All)
         {
-            Console.WriteLine($"  {m.Id,-28} {(m.Use == ModelUse.Transcribe ? "transcribe" : "translate"),-11} {m.SizeText,8}  {(ModelStore.IsDownloaded(m) ? "downloaded" : "not downloaded")}  {m.Name}");
+            Console.WriteLine($"  {m.Id,-28} {(m.Use == ModelUse.Transcription ? "transcribe" : "translate"),-11} {m.SizeText,8}  {(ModelStore.IsDownloaded(m) ? "downloaded" : "not downloaded")}  {m.Name}");
         }
 
         return Ok;
@@ -142,7 +142,7 @@ internal static class MediaCommands
 
         // The model is checked, and downloaded if needed, before the project is opened, so a bad
         // --model or a missing download fails without touching the project.
-        LocalModel? local = deepgram ? null : ModelAsync(o, ModelUse.Transcribe, "whisper-base").GetAwaiter().GetResult();
+        LocalModel? local = deepgram ? null : ModelAsync(o, ModelUse.Transcription, "whisper-base").GetAwaiter().GetResult();
 
         // --burn-in also turns on MakeVideo, so either flag needs FFmpeg, and FFmpeg is fetched
         // only then.
@@ -178,7 +178,7 @@ internal static class MediaCommands
             }
         });
 
-        MediaRunResult r = TranscribeRun.RunAsync(project, Docs(o), settings, progress).GetAwaiter().GetResult();
+        MediaRunResult r = TranscribeRun.RunAsync(project, Docs(o), settings, progress, CancellationToken.None).GetAwaiter().GetResult();
         Print(r, "Transcribed");
         // Returns Ok even when some documents failed or the run stopped; those show up only in the
         // printed counts.
@@ -218,7 +218,7 @@ internal static class MediaCommands
             }
         });
 
-        MediaRunResult r = TranslateRun.RunAsync(project, Docs(o), settings, progress).GetAwaiter().GetResult();
+        MediaRunResult r = TranslateRun.RunAsync(project, Docs(o), settings, progress, CancellationToken.None).GetAwaiter().GetResult();
         Print(r, "Translated");
         return Ok;
     }

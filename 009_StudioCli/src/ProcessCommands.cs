@@ -77,8 +77,8 @@ internal static class ProcessCommands
             Dedupe = (o.Value("dedupe") ?? "global").ToLowerInvariant() switch
             {
                 "global" => DedupeScope.Global,
-                "custodian" => DedupeScope.PerCustodian,
-                "none" or "off" => DedupeScope.Off,
+                "custodian" => DedupeScope.Custodian,
+                "none" or "off" => DedupeScope.None,
                 var other => throw new UsageException($"--dedupe is global, custodian or none, not '{other}'.")
             },
             DeNist = o.Flag("denist"),

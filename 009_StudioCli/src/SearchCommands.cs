@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Studio.Core;
 using Studio.Core.Reporting;
 using Studio.Core.Storage;
 using Studio.Search;

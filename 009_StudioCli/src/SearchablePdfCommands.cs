@@ -25,10 +25,10 @@ internal static class SearchablePdfCommands
 
         var script = new MakeSearchablePdfs();
 
-        if (o.Flag("plain")) script.Settings.Make = MakeSearchablePdfs.Kind.PlainText;
+        if (o.Flag("plain")) script.Settings.Make = MakeSearchablePdfs.Kind.PicturesOnly;
         // Careful reading is always set unless --fast is given, whatever the script's own default
         // is.
-        script.Settings.Quality = o.Flag("fast") ? MakeSearchablePdfs.Reading.Rough : MakeSearchablePdfs.Reading.Careful;
+        script.Settings.Quality = o.Flag("fast") ? MakeSearchablePdfs.Reading.Fast : MakeSearchablePdfs.Reading.Accurate;
         var languages = o.Value("languages");
         if (languages != null) script.Settings.Languages = languages;
 
@@ -36,7 +36,7 @@ internal static class SearchablePdfCommands
         var from = (o.Value("from") ?? "both").ToLowerInvariant();
         script.Settings.Source = from switch
         {
-            "both" or "images-or-native" => MakeSearchablePdfs.From.ImagesFallBackToNative,
+            "both" or "images-or-native" => MakeSearchablePdfs.From.ImagesOrNative,
             "images"                     => MakeSearchablePdfs.From.Images,
             "native" or "natives"        => MakeSearchablePdfs.From.Native,
             _ => throw new UsageException($"--from '{from}' isn't one of: both, images, native."),
@@ -45,14 +45,14 @@ internal static class SearchablePdfCommands
         var outDir = o.Value("out");
         // The folder is made absolute here, so a relative --out points to the folder the command
         // was started in.
-        if (outDir != null) { script.Settings.Where = MakeSearchablePdfs.SaveTo.OtherFolder; script.Settings.OutputFolder = Path.GetFullPath(outDir); }
+        if (outDir != null) { script.Settings.Where = MakeSearchablePdfs.SaveTo.Folder; script.Settings.OutputFolder = Path.GetFullPath(outDir); }
 
         var link = (o.Value("link") ?? "none").ToLowerInvariant();
         script.Settings.LinkAs = link switch
         {
-            "none"   => MakeSearchablePdfs.Link.None,
-            "native" => MakeSearchablePdfs.Link.ByControlNumber,
-            "images" => MakeSearchablePdfs.Link.ByFileName,
+            "none"   => MakeSearchablePdfs.Link.Nothing,
+            "native" => MakeSearchablePdfs.Link.Native,
+            "images" => MakeSearchablePdfs.Link.Images,
             _ => throw new UsageException($"--link '{link}' isn't one of: none, native, images."),
         };
 

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Studio.Core.Storage;
+using Studio.Relativity.Http;
 using Studio.Relativity.Json;
 using Studio.Formats;
 

@@ -12,7 +12,7 @@ internal static partial class FilterText
     /// <summary>Whether the handler for a format is registered at all.</summary>
     public static bool Has(string extension)
     {
-        if (string.IsNullOrEmpty(extension)) return false;
+        if (string.IsNullOrEmpty(extension) || !OperatingSystem.IsWindows()) return false;
         using var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(extension + @"\PersistentHandler");
         return (key?.GetValue(null) as string) is { Length: > 0 };
     }

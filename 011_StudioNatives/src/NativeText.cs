@@ -7,6 +7,7 @@ using ExcelDataReader.Exceptions;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using UglyToad.PdfPig.Exceptions;
+using Studio.Formats.Natives;
 using CompoundFile = Studio.Formats.Natives.CompoundFile;
 
 namespace Studio.Natives;
@@ -464,6 +465,13 @@ public static class NativeText
         // A filter can't be asked for a password, so it reads only what opens without one.
         if (!options.WindowsFilters || !FilterText.Has(extension))
         {
+            // With no Windows filter for mail (always so off Windows), an email is read by the viewer's own reader.
+            if (extension.ToLowerInvariant() is ".eml" or ".msg")
+            {
+                var mail = extension.Equals(".msg", StringComparison.OrdinalIgnoreCase) ? EmailReader.ReadMsg(path) : EmailReader.ReadEml(path);
+                return Done($"From: {mail.From}\nTo: {mail.To}\nCc: {mail.Cc}\nSubject: {mail.Subject}\nSent: {mail.Sent:u}\n\n"
+                    + (mail.BodyText.Length > 0 ? mail.BodyText : EmailReader.HtmlToText(mail.BodyHtml)), password, null, kind);
+            }
             return Fail(NativeTextStatus.NotSupported,
                 "There's no reader for "
                 + (extension.Length > 0 ? extension.ToUpperInvariant().TrimStart('.') : "files with no extension")

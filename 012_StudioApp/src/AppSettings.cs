@@ -157,7 +157,7 @@ public sealed class AppSettings {
         // Copies the lists so later edits to these settings don't reach the import rules until the
         // next Apply.
         ImportSettings.ExtraNames[ColumnRole.NativePath] = ExtraNativeNames.ToList();
-        ImportSettings.ExtraNames[ColumnRole.ExtractedTextPath] = ExtraTextNames.ToList();
+        ImportSettings.ExtraNames[ColumnRole.TextPath] = ExtraTextNames.ToList();
 
         // The log folder is null unless detailed logging is on; a blank LogFolder uses the folder
         // of the error log.

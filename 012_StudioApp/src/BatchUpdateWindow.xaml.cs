@@ -86,7 +86,7 @@ public partial class BatchUpdateWindow : Window
         }
         if (field.Type.IsChoice())
         {
-            actions.Add(new(BatchAction.AddChoice, "Add choices"));
+            actions.Add(new(BatchAction.AppendChoice, "Add choices"));
             actions.Add(new(BatchAction.RemoveChoice, "Remove choices"));
             actions.Add(new(BatchAction.RenameChoice, "Rename a choice"));
         }
@@ -127,14 +127,14 @@ public partial class BatchUpdateWindow : Window
         ValueLabel.Text = action switch
         {
             BatchAction.Append or BatchAction.Prepend => "Text to add",
-            BatchAction.AddChoice => "Choices to add",
+            BatchAction.AppendChoice => "Choices to add",
             BatchAction.RemoveChoice => "Choices to remove",
             BatchAction.RenameChoice => "Choice to rename",
             _ => "New value",
         };
         ValueHint.Text = action == BatchAction.RenameChoice
             ? "Every document with this choice gets the new name instead."
-            : (action is BatchAction.AddChoice or BatchAction.RemoveChoice || field.Type == FieldType.MultiChoice)
+            : (action is BatchAction.AppendChoice or BatchAction.RemoveChoice || field.Type == FieldType.MultiChoice)
               ? "Separate several choices with semicolons."
             : field.Type == FieldType.Date ? "A date, for example 03/31/2024. Leave empty to make it blank."
             : field.Type == FieldType.DateTime ? "A date and time, for example 03/31/2024 14:05."
@@ -160,10 +160,10 @@ public partial class BatchUpdateWindow : Window
                 // Set parses the text into the field's own type, reading dates as month/day/year
                 // and splitting multiple choices on ';'. When parsing fails, its message becomes
                 // the problem shown.
-                if (!ValueParser.TryParse(field.Type, text, DateOrder.MonthDayYear, ';', out value, out problem)) return null;
+                if (!ValueParser.TryParse(field.Type, text, DateOrder.MonthFirst, ';', out value, out problem)) return null;
                 break;
             case BatchAction.Append or BatchAction.Prepend
-                 or BatchAction.AddChoice or BatchAction.RemoveChoice:
+                 or BatchAction.AppendChoice or BatchAction.RemoveChoice:
                 if (text.Trim().Length == 0) { problem = "Type the text to use."; return null; }
                 value = text;
                 break;

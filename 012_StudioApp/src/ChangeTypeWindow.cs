@@ -168,7 +168,7 @@ internal sealed class ChangeTypeWindow : Window
                     "Leave some values blank?",
                     $"{preview.WontConvert:N0} values don't fit {NewType.DisplayName()} and will be left blank. " +
                     "This can't be undone.",
-                    primary: "Change the type", cancel: "Cancel") != IdDialogResult.Primary)
+                    primary: "Change the type", cancel: "Cancel") != IdDialogChoice.Primary)
             return;
 
         try

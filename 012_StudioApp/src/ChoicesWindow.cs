@@ -171,7 +171,7 @@ internal sealed class ChoicesWindow : Window
         long uses = _items.Where(i => sel.Contains((string)i.Value!)).Sum(i => i.Count);
         if (uses > 0 && IdDialog.Show(this, IdDialogKind.Warning, "Delete these values?",
                 $"They'll be taken off {uses:N0} documents. Undo brings them back.",
-                primary: "Delete", cancel: "Cancel") != IdDialogResult.Primary)
+                primary: "Delete", cancel: "Cancel") != IdDialogChoice.Primary)
             return;
 
         Run(sel, null, "Deleted");

@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Fluent;
 using Studio.App.Pages;
 using Studio.Core.Model;
 using Studio.Core.Storage;

@@ -143,7 +143,7 @@ internal sealed partial class CodingPanel : UserControl
         if (_dirty && _project is not null && _rowId is { } old && rowId != old && project == _project &&
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Question, "Save the tags on " + _docId + "?",
                 "You changed it and moved to another document.", primary: "Save", secondary: "Don't save") ==
-            IdDialogResult.Primary)
+            IdDialogChoice.Primary)
             SaveValues(old, _docId!);
 
         // Compare before assigning _project, or a project change would never be seen and the

@@ -20,7 +20,7 @@ public sealed class ColumnRow : INotifyPropertyChanged
         Example  = example;
         // The existing field is kept only for a column that creates a field; for any other role
         // CanChangeType and TypeTip act as if no field matched.
-        _existing = mapping.Role == ColumnRole.CreateField ? existing : null;
+        _existing = mapping.Role == ColumnRole.Field ? existing : null;
         // A column brought in for its own role shows the file's name in the grid, so any stored
         // field name is cleared and never saved with it.
         if (UsesColumnName) mapping.FieldName = "";   // the grid displays the name; it isn't kept
@@ -46,11 +46,11 @@ public sealed class ColumnRow : INotifyPropertyChanged
 
             // A new field needs a name, and naming it after its own column is the likely
             // intent - so say so. Leaving a field role clears the name it was given by default.
-            if ((value is ColumnRole.CreateField or ColumnRole.Duplicate) &&
+            if ((value is ColumnRole.Field or ColumnRole.Duplicate) &&
                 Mapping.FieldName.Trim().Length == 0)
                 FieldName = DefaultName;
-            else if (value is not (ColumnRole.CreateField or ColumnRole.Duplicate) &&
-                     was is ColumnRole.CreateField or ColumnRole.Duplicate &&
+            else if (value is not (ColumnRole.Field or ColumnRole.Duplicate) &&
+                     was is ColumnRole.Field or ColumnRole.Duplicate &&
                      Mapping.FieldName.Trim() == DefaultName)
                 FieldName = "";
 
@@ -85,7 +85,7 @@ public sealed class ColumnRow : INotifyPropertyChanged
     public IReadOnlyList<Choice<FieldType>> TypeChoices => Types;
 
     /// <summary>False when the column isn't brought in at all.</summary>
-    public bool CanName => Mapping.Role != ColumnRole.Ignore;
+    public bool CanName => Mapping.Role != ColumnRole.Skip;
 
     /// <summary>
     /// False once the column matches a field that's already in the workspace: such a
@@ -118,7 +118,7 @@ public sealed class ColumnRow : INotifyPropertyChanged
     /// the grid shows the file's own name for it.
     /// </summary>
     public bool UsesColumnName =>
-        Mapping.Role is not (ColumnRole.CreateField or ColumnRole.Duplicate or ColumnRole.Ignore);
+        Mapping.Role is not (ColumnRole.Field or ColumnRole.Duplicate or ColumnRole.Skip);
 
     /// <summary>The name the grid shows: the file's own for those columns, otherwise the field name.</summary>
     public string NameText
@@ -138,7 +138,7 @@ public sealed class ColumnRow : INotifyPropertyChanged
         set { Mapping.FieldName = value; Changed(nameof(FieldName)); Changed(nameof(NameText)); Changed(nameof(CanChangeType)); Changed(nameof(PlaceholderVisibility)); }
     }
 
-    public string NamePlaceholder => Mapping.Role == ColumnRole.Ignore
+    public string NamePlaceholder => Mapping.Role == ColumnRole.Skip
         ? "Not brought in"
         : "Type a field name";
 

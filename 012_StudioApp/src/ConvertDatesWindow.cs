@@ -86,9 +86,9 @@ internal sealed class ConvertDatesWindow : Window
 
         _order = new ComboBox();
         _order.Items.Add(new ComboBoxItem { Content = "Month first (03/05/2024)",
-            Tag = DateOrder.MonthDayYear });
+            Tag = DateOrder.MonthFirst });
         _order.Items.Add(new ComboBoxItem { Content = "Day first (05/03/2024)",
-            Tag = DateOrder.DayMonthYear });
+            Tag = DateOrder.DayFirst });
 
         _format = new ComboBox();
         _format.Items.Add(CustomLabel);
@@ -258,8 +258,8 @@ internal sealed class ConvertDatesWindow : Window
         // With no clear guess, the order the user last picked stays as it is.
         if (guess is { } got)
         {
-            _order.SelectedIndex = got == DateOrder.MonthDayYear ? 0 : 1;
-            _orderHint.Text = got == DateOrder.MonthDayYear
+            _order.SelectedIndex = got == DateOrder.MonthFirst ? 0 : 1;
+            _orderHint.Text = got == DateOrder.MonthFirst
                 ? "These look month first."
                 : "These look day first.";
         }
@@ -347,7 +347,7 @@ internal sealed class ConvertDatesWindow : Window
             }
         }
         return new Settings(f.Name, f.Type, target, Order, Format,
-            _keepTime.IsChecked == true ? DateTimePart.Both : DateTimePart.None,
+            _keepTime.IsChecked == true ? DateTimePart.Keep : DateTimePart.Drop,
             _excel.IsChecked == true);
     }
 

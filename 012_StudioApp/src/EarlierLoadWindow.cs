@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Collections.Generic;
 using System.Windows.Automation;
 using System.Windows.Controls;

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using Studio.Core;
+using Studio.Core.ErrorReports;
 
 namespace Studio.App;
 

@@ -119,10 +119,10 @@ internal sealed class ExhibitSettings
         ExhibitDesign next = design.Copy();
         // A label made only of ASCII letters counts on as letters, and anything else as a number.
         // That way "B" follows on with letters even when the design was set to number.
-        next.Numbering = value.All(char.IsAsciiLetter) ? ExhibitNumbering.Letter : ExhibitNumbering.Number;
+        next.Numbering = value.All(char.IsAsciiLetter) ? ExhibitNumbering.Letters : ExhibitNumbering.Numbers;
 
         // A number that was typed with its zeros keeps them, so that the counter sorts.
-        if (next.Numbering == ExhibitNumbering.Number)
+        if (next.Numbering == ExhibitNumbering.Numbers)
         {
             // Zeros are kept only when the label was typed with a leading zero: "007" gives at
             // least three digits, so the next label is "008", while "7" keeps the design's own

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 
 namespace Studio.App;
@@ -32,9 +33,9 @@ public partial class ExhibitStampsWindow : Window
 
     private static readonly (StampSpot C, string Where)[] Spots =
     [
-        (StampSpot.TopLeft, "Top left"), (StampSpot.TopCenter, "Top center"), (StampSpot.TopRight, "Top right"),
-        (StampSpot.MiddleLeft, "Middle left"), (StampSpot.Center, "Center"), (StampSpot.MiddleRight, "Middle right"),
-        (StampSpot.BottomLeft, "Bottom left"), (StampSpot.BottomCenter, "Bottom center"), (StampSpot.BottomRight, "Bottom right"),
+        (StampSpot.TopLeft, "Top left"), (StampSpot.TopCentre, "Top center"), (StampSpot.TopRight, "Top right"),
+        (StampSpot.MiddleLeft, "Middle left"), (StampSpot.Centre, "Center"), (StampSpot.MiddleRight, "Middle right"),
+        (StampSpot.BottomLeft, "Bottom left"), (StampSpot.BottomCentre, "Bottom center"), (StampSpot.BottomRight, "Bottom right"),
     ];
 
     private static readonly (string Name, StickerBorder Value)[] Borders =
@@ -447,7 +448,7 @@ public partial class ExhibitStampsWindow : Window
         // goes ahead without asking.
         if (replacing && !string.Equals(name, offered, StringComparison.OrdinalIgnoreCase)
             && IdDialog.Show(this, IdDialogKind.Warning, "Replace the saved style?", "There's already a style called “" + name + "”. Replace it with these settings?",
-                "Replace it", null, "Cancel", null) != IdDialogResult.Action1)
+                "Replace it", null, "Cancel", null) != IdDialogChoice.Primary)
             return;
 
         design.Name = name;
@@ -472,7 +473,7 @@ public partial class ExhibitStampsWindow : Window
         if (this.PickedStyle is not { } style || ExhibitDesign.IsBuiltIn(style.Name))
             return;
         if (IdDialog.Show(this, IdDialogKind.Warning, "Delete this style?", "“" + style.Name + "” is taken off the list. Pages already stamped with it aren't changed.",
-                "Delete it", null, "Cancel", null) != IdDialogResult.Action1)
+                "Delete it", null, "Cancel", null) != IdDialogChoice.Primary)
             return;
 
         // The first style in the list is selected then; the boxes keep their settings.
@@ -980,7 +981,7 @@ public partial class ExhibitStampsWindow : Window
         string areWhat = (scope?.Text ?? "the documents").ToLowerInvariant();
         if (replace && IdDialog.Show(this, IdDialogKind.Warning, "Replace the original images?",
                 "The images of " + areWhat + " are stamped where they are. The originals can't be got back afterwards, and Undo can't change them back.\n\nTo keep the originals, save to a new folder instead.",
-                "Replace them", null, "Cancel", null) != IdDialogResult.Action1)
+                "Replace them", null, "Cancel", null) != IdDialogChoice.Primary)
             return;
 
         // The settings are remembered before the run, so they are kept even if it fails.

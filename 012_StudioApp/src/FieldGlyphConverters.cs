@@ -21,11 +21,11 @@ public sealed class FieldKindGlyph : IValueConverter
             FieldType.WholeDocument => "\uE721",    // Search
             FieldType.LongText => "\uE7C3",         // Rich Text
             FieldType.YesNo => "\uE73E",            // CheckMark
-            FieldType.Number or FieldType.Decimal => "\uE8EF",  // Numbers
+            FieldType.Integer or FieldType.Decimal => "\uE8EF",  // Numbers
             FieldType.Date or FieldType.DateTime => "\uE787",   // Calendar
             FieldType.Time => "\uE823",             // Clock
             FieldType.Choice => "\uE8FD",           // RadioBtnOn
-            FieldType.Choices => "\uE762",          // CheckList
+            FieldType.MultiValue => "\uE762",          // CheckList
             _ => "\uE8D2"                           // Text and anything else
         } : "\uE8D2";
 
@@ -50,13 +50,13 @@ public sealed class FieldKindText : IValueConverter
             FieldType.WholeDocument => "Words in the documents",
             FieldType.LongText => "Long text",
             FieldType.YesNo => "Yes / no",
-            FieldType.Number => "Number",
+            FieldType.Integer => "Number",
             FieldType.Decimal => "Decimal",
             FieldType.Date => "Date",
             FieldType.DateTime => "Date and time",
             FieldType.Time => "Time",
             FieldType.Choice => "Choice",
-            FieldType.Choices => "Choices",
+            FieldType.MultiValue => "Choices",
             _ => "Text"
         } : "Text";
 

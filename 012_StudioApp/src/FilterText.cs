@@ -13,8 +13,8 @@ public static class FilterText
     /// </summary>
     public static string OpText(FilterOp op, Studio.Core.Model.FieldType type) => op switch
     {
-        FilterOp.Equals => type == Studio.Core.Model.FieldType.Choices ? "has" : "is",
-        FilterOp.NotEquals => type == Studio.Core.Model.FieldType.Choices ? "doesn't have" : "is not",
+        FilterOp.Equals => type == Studio.Core.Model.FieldType.MultiValue ? "has" : "is",
+        FilterOp.NotEquals => type == Studio.Core.Model.FieldType.MultiValue ? "doesn't have" : "is not",
         FilterOp.Contains => "contains",
         FilterOp.NotContains => "doesn't contain",
         FilterOp.StartsWith => "starts with",
@@ -50,7 +50,7 @@ public static class FilterText
     {
         problem = null;
         // The wording ops take the text as it's written, whatever the column's type is.
-        if (TakesText(op) || column.Type == Studio.Core.Model.FieldType.Choices)
+        if (TakesText(op) || column.Type == Studio.Core.Model.FieldType.MultiValue)
         {
             value = text.Trim();
             // Trimmed text that comes out empty is rejected through Blank, which sets the same
@@ -58,7 +58,7 @@ public static class FilterText
             return value is string s && s.Length > 0 || Blank(out problem);
         }
         // Dates are read in day-month-year order, and `;` is the list separator.
-        if (!ValueParser.TryParse(column.Type, text, DateOrder.DayMonthYear,
+        if (!ValueParser.TryParse(column.Type, text, DateOrder.DayFirst,
                 ';', out value, out problem))
             return false;
         // The parser can succeed with no value, as with empty text; a comparison needs something
@@ -107,11 +107,11 @@ public static class FilterText
             _ => (isText ? FilterOp.Contains : FilterOp.Equals, s),
         };
         // On a choices field a sign means "is" and "isn't", not arithmetic — which would never parse.
-        if (column.Type == Studio.Core.Model.FieldType.Choices && op is FilterOp.GreaterThan or FilterOp.GreaterOrEqual or FilterOp.LessThan or FilterOp.LessOrEqual)
+        if (column.Type == Studio.Core.Model.FieldType.MultiValue && op is FilterOp.GreaterThan or FilterOp.GreaterOrEqual or FilterOp.LessThan or FilterOp.LessOrEqual)
         { problem = "Choices can't be compared as more or less."; return false; }
         // A bare word on a choices field becomes Contains on the whole text, not on rest; only a
         // leading "=" keeps Equals.
-        if (column.Type == Studio.Core.Model.FieldType.Choices && op == FilterOp.Equals && !s.StartsWith('='))
+        if (column.Type == Studio.Core.Model.FieldType.MultiValue && op == FilterOp.Equals && !s.StartsWith('='))
             (op, rest) = (FilterOp.Contains, s);   // a bare value is "has"
         // Only a bare value on a non-text column is tried as a range; "=a..b" stays a single
         // value, and text columns keep ".." as words. Split with a limit of 2, so "1..5..9" reads

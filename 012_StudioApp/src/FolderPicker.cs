@@ -51,7 +51,7 @@ internal sealed class FolderPicker : Window
         panel.Children.Add(_tree);
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         row.Children.Add(ToolUi.Button("New folder…", (_, _) => NewHere(project)));
-        row.Children.Add(ToolUi.Button("OK", (_, _) => Done(), isPrimary: true));
+        row.Children.Add(ToolUi.Button("OK", (_, _) => Done(), primary: true));
         row.Children.Add(ToolUi.Button("Cancel", (_, _) => Close()));
         panel.Children.Add(row);
         Content = panel;

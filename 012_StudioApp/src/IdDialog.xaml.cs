@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Media = System.Windows.Media;
+using Studio.Core.ErrorReports;
 
 namespace Studio.App;
+
+// Inside the namespace, so Media means WPF's, not Studio.Media.
+using Media = System.Windows.Media;
 
 public partial class IdDialog : Window
 {

@@ -60,13 +60,13 @@ public partial class ImageNativesWindow : Window
 
 		Fill(FitCombo, 0,
 			new Choice<ImageNatives.Fit>("As saved in the file", ImageNatives.Fit.AsSaved),
-			new Choice<ImageNatives.Fit>("All columns on one page wide", ImageNatives.Fit.AllColumnsOnOne),
-			new Choice<ImageNatives.Fit>("Each sheet on one page", ImageNatives.Fit.EachSheetOnOne));
+			new Choice<ImageNatives.Fit>("All columns on one page wide", ImageNatives.Fit.OnePageWide),
+			new Choice<ImageNatives.Fit>("Each sheet on one page", ImageNatives.Fit.OnePagePerSheet));
 
 		Fill(HeadingsCombo, 0,
 			new Choice<ImageNatives.Setting>("As saved in the file", ImageNatives.Setting.AsSaved),
-			new Choice<ImageNatives.Setting>("Yes", ImageNatives.Setting.Yes),
-			new Choice<ImageNatives.Setting>("No", ImageNatives.Setting.No));
+			new Choice<ImageNatives.Setting>("Yes", ImageNatives.Setting.On),
+			new Choice<ImageNatives.Setting>("No", ImageNatives.Setting.Off));
 
 		Fill(OrderCombo, 0,
 			new Choice<ImageNatives.Order>("As saved in the file", ImageNatives.Order.AsSaved),
@@ -135,10 +135,10 @@ public partial class ImageNativesWindow : Window
 		// spaces never form part of the path.
 		o.OutputFolder = FolderBox.Text.Trim();
 
-		o.Documents = AllRadio.IsChecked == true ? ImageNatives.Which.AllDocuments : ImageNatives.Which.MissingImages;
+		o.Documents = AllRadio.IsChecked == true ? ImageNatives.Which.All : ImageNatives.Which.NoImages;
 		o.Dpi = Picked<int>(DpiCombo);
-		o.Color = BlackWhiteRadio.IsChecked == true ? ImageNatives.Colors.BlackAndWhiteOnly : ImageNatives.Colors.LikeTheFile;
-		o.Office = OfficeRadio.IsChecked == true ? ImageNatives.OfficeChoice.Yes : ImageNatives.OfficeChoice.WithoutOffice;
+		o.Color = BlackWhiteRadio.IsChecked == true ? ImageNatives.Colors.BlackAndWhite : ImageNatives.Colors.Automatic;
+		o.Office = OfficeRadio.IsChecked == true ? ImageNatives.OfficeChoice.WhenInstalled : ImageNatives.OfficeChoice.Never;
 		o.TrackedChanges = TrackedCheck.IsChecked == true;
 		o.SpeakerNotes = NotesCheck.IsChecked == true;
 		o.HiddenSlides = HiddenSlidesCheck.IsChecked == true;

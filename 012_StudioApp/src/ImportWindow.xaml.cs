@@ -367,7 +367,7 @@ public partial class ImportWindow : Window
         try
         {
             var kind = DataFiles.KindFromExtension(path);
-            if (kind == DataFileKind.Xml && !EdrmXml.Looks(path))
+            if (kind == DataFileKind.EdrmXml && !EdrmXml.Looks(path))
             {
                 IdDialog.Show(this, IdDialogKind.Problem, "That XML file isn't an EDRM XML load file.",
                     "Only EDRM XML (with Document entries and their Tags) can be brought in. Check that it's the right file.");
@@ -403,7 +403,7 @@ public partial class ImportWindow : Window
             LoadPreview();
 
             // An image file with the same name next to the data file is picked up too.
-            if (ImagePathBox.Text.Length == 0 && kind != DataFileKind.Xml)
+            if (ImagePathBox.Text.Length == 0 && kind != DataFileKind.EdrmXml)
             {
                 string stem = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path));
                 var found = new[] { ".opt", ".lfp", ".dii" }.Select(x => stem + x).FirstOrDefault(File.Exists);
@@ -573,7 +573,7 @@ public partial class ImportWindow : Window
         DataSummaryText.Text = _kind switch
         {
             DataFileKind.Excel => $"{_header.Length} columns. Excel workbook, sheet “{SheetCombo.SelectedItem}”. {Size(bytes)}.",
-            DataFileKind.Xml => $"{_header.Length} columns (the fields found in the XML). EDRM XML: page images and families come from the file itself. {Size(bytes)}.",
+            DataFileKind.EdrmXml => $"{_header.Length} columns (the fields found in the XML). EDRM XML: page images and families come from the file itself. {Size(bytes)}.",
             _ => $"{_header.Length} columns. {_format}. {Size(bytes)}.",
         };
 
@@ -613,7 +613,7 @@ public partial class ImportWindow : Window
         ColumnsGrid.ItemsSource = _columns;
 
         ModeAppend.IsChecked = profile.Mode == ImportMode.Append;
-        ModeOverlay.IsChecked = profile.Mode == ImportMode.OverlayOnly;
+        ModeOverlay.IsChecked = profile.Mode == ImportMode.Overlay;
         ModeBoth.IsChecked = profile.Mode == ImportMode.AppendAndOverlay;
         DayFirst.IsChecked = profile.DateOrder == DateOrder.DayFirst;
         MonthFirst.IsChecked = !(profile.DateOrder == DateOrder.DayFirst);
@@ -659,7 +659,7 @@ public partial class ImportWindow : Window
                     ? ValueParser.GuessType(_samples.Select(r => c.Mapping.Index < r.Length ? r[c.Mapping.Index] : ""), DateFirst())
                     : FieldType.Text;
 
-            bool named = c.Role is ColumnRole.Field or ColumnRole.Family;
+            bool named = c.Role is ColumnRole.Field or ColumnRole.GroupId;
             // Case is only changed on names that are new to the workspace, so existing field names
             // keep their spelling. Unticking capitals restores the default name only if the
             // current name is still its upper-case form; hand-edited names are left alone.
@@ -786,7 +786,7 @@ public partial class ImportWindow : Window
             FolderField = ReadFolderFieldBox.Text.Trim(),
             DescriptionField = ReadDescriptionFieldBox.Text.Trim(),
         },
-        Mode = ModeOverlay.IsChecked == true ? ImportMode.OverlayOnly :
+        Mode = ModeOverlay.IsChecked == true ? ImportMode.Overlay :
                ModeBoth.IsChecked == true ? ImportMode.AppendAndOverlay : ImportMode.Append,
         DateOrder = DateFirst(),
         PagesFromBatesRange = PagesFromRangeCheck.IsChecked == true,
@@ -866,12 +866,12 @@ public partial class ImportWindow : Window
             int newFields = mapped.Count(c => _project.Fields.Find(c.FieldName) == null);
             lines.Add($"• Documents from {Path.GetFileName(s.DataFile)}, with {mapped.Count} field{(mapped.Count == 1 ? "" : "s")}" +
                       (newFields > 0 ? $" ({newFields} new to this workspace)." : "."));
-            int ignored = s.Columns.Count(c => c.Role == ColumnRole.Ignore);
+            int ignored = s.Columns.Count(c => c.Role == ColumnRole.Skip);
             if (ignored > 0) lines.Add($"• {ignored} column{(ignored == 1 ? " is" : "s are")} left out.");
         }
         lines.Add(s.ImageFile != null
             ? $"• Pages from {Path.GetFileName(s.ImageFile)}."
-            : s.DataKind == DataFileKind.Xml ? "• Pages from the images listed in the XML."
+            : s.DataKind == DataFileKind.EdrmXml ? "• Pages from the images listed in the XML."
             : s.Columns.Any(c => c.Role == ColumnRole.EndBates) && s.PagesFromBatesRange
                 ? "• Pages counted from each BegBates to EndBates (no images)."
                 : "• One page per document, named by its first page number (no images).");
@@ -892,7 +892,7 @@ public partial class ImportWindow : Window
         ReadyText.Text = string.Join(Environment.NewLine, lines);
 
         DatesCard.Visibility = s.DataFile == null ? Visibility.Collapsed : Visibility.Visible;
-        PagesCard.Visibility = s.DataFile == null || s.ImageFile != null || s.DataKind == DataFileKind.Xml ? Visibility.Collapsed : Visibility.Visible;
+        PagesCard.Visibility = s.DataFile == null || s.ImageFile != null || s.DataKind == DataFileKind.EdrmXml ? Visibility.Collapsed : Visibility.Visible;
         CheckLinkedFiles(s);
         DescribeFamilies(s);
     }
@@ -902,7 +902,7 @@ public partial class ImportWindow : Window
     // ---------------------------------------------------------------- linked files
 
     private (ComboBox Combo, ColumnRole Role)[] LinkedCombos() =>
-        [(NativeColumnCombo, ColumnRole.Native), (TextColumnCombo, ColumnRole.Text), (GroupColumnCombo, ColumnRole.Family)];
+        [(NativeColumnCombo, ColumnRole.NativePath), (TextColumnCombo, ColumnRole.TextPath), (GroupColumnCombo, ColumnRole.GroupId)];
 
     private void FillLinkedColumns()
     {
@@ -914,7 +914,7 @@ public partial class ImportWindow : Window
             // -1 stands for "None". It matches no column index, so picking it only takes the role
             // away from whichever column held it.
             var choices = new List<Choice<int>> { new(-1, "None") };
-            choices.AddRange(_columns.Where(c => c.Role is ColumnRole.Field or ColumnRole.Ignore or ColumnRole.Family or ColumnRole.Native or ColumnRole.Text)
+            choices.AddRange(_columns.Where(c => c.Role is ColumnRole.Field or ColumnRole.Skip or ColumnRole.GroupId or ColumnRole.NativePath or ColumnRole.TextPath)
                 .Select(c => new Choice<int>(c.Mapping.Index, c.Mapping.SourceName)));
             foreach (var (combo, role) in LinkedCombos())
             {
@@ -960,12 +960,12 @@ public partial class ImportWindow : Window
     /// </summary>
     private void DescribeFamilies(ImportSettings s)
     {
-        FamiliesCard.Visibility = s.DataFile == null || s.DataKind == DataFileKind.Xml ? Visibility.Collapsed : Visibility.Visible;
+        FamiliesCard.Visibility = s.DataFile == null || s.DataKind == DataFileKind.EdrmXml ? Visibility.Collapsed : Visibility.Visible;
         string? col(ColumnRole role) => s.Columns.FirstOrDefault(c => c.Role == role)?.SourceName;
         var other = new[] { col(ColumnRole.SecondFamily), col(ColumnRole.ThirdFamily) }.Where(n => n != null).ToList();
         string extra = other.Count > 0 ? " Families also come from " + string.Join(" and ", other) + ", which are used first." : "";
 
-        var group = s.Columns.FirstOrDefault(c => c.Role == ColumnRole.Family);
+        var group = s.Columns.FirstOrDefault(c => c.Role == ColumnRole.GroupId);
         if (group == null)
         {
             FamiliesCheck.Text = other.Count > 0 ? "Families come from " + string.Join(" and ", other) + "." : "Documents won't be linked into families.";
@@ -1025,8 +1025,8 @@ public partial class ImportWindow : Window
             if (list.Count == 0)
             {
                 text.Foreground = (Brush)FindResource("TextMuted");
-                text.Text = kind == LinkedKind.Image ? (s.ImageFile != null || s.DataKind == DataFileKind.Xml ? "No image paths in the first documents." : "")
-                    : s.Columns.Any(c => c.Role == (kind == LinkedKind.Native ? ColumnRole.Native : ColumnRole.Text))
+                text.Text = kind == LinkedKind.Images ? (s.ImageFile != null || s.DataKind == DataFileKind.EdrmXml ? "No image paths in the first documents." : "")
+                    : s.Columns.Any(c => c.Role == (kind == LinkedKind.Natives ? ColumnRole.NativePath : ColumnRole.TextPath))
                         ? "No " + noun + " paths in the first rows." : "No " + noun + " files will be linked.";
                 return;
             }
@@ -1041,8 +1041,8 @@ public partial class ImportWindow : Window
                 : found == 0 ? $"Spot check: none of {samples} could be found, for example {missed}. Choose the folder they're in now."
                 : $"Spot check: {found:N0} of {samples} were found. One that wasn't: {missed}";
         }
-        Show(NativesCheck, LinkedKind.Native, Paths(ColumnRole.Native), "native");
-        Show(TextCheck, LinkedKind.Text, Paths(ColumnRole.Text), "text");
+        Show(NativesCheck, LinkedKind.Natives, Paths(ColumnRole.NativePath), "native");
+        Show(TextCheck, LinkedKind.Text, Paths(ColumnRole.TextPath), "text");
 
         // Images: the first page of the first documents, from the image file or the XML.
         var imagePaths = new List<(string, string?)>();
@@ -1051,17 +1051,17 @@ public partial class ImportWindow : Window
             if (s.ImageFile != null)
                 imagePaths.AddRange(ImageLoadFile.Read(s.ImageFile, s.ImageKind, [], s.ImageRead).Take(50)
                     .SelectMany(d => d.Pages.Take(1)).Select(p => (p.ImagePath ?? "", p.Volume)));
-            else if (s.DataKind == DataFileKind.Xml && s.DataFile != null)
+            else if (s.DataKind == DataFileKind.EdrmXml && s.DataFile != null)
                 imagePaths.AddRange(EdrmXml.ReadImages(s.DataFile).Take(50).Select(d => (d.Pages[0].ImagePath ?? "", (string?)null)));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or XmlException) { }
         ImagesSourceText.Text = s.ImageFile != null ? Path.GetFileName(s.ImageFile)
-            : s.DataKind == DataFileKind.Xml ? "The XML file" : "No image file";
+            : s.DataKind == DataFileKind.EdrmXml ? "The XML file" : "No image file";
         ImagesSourceText.ToolTip = s.ImageFile;
         // The images folder stays editable if a folder was already typed, even with no image paths
         // found.
         ImagesFolderBox.IsEnabled = ImagesBrowse.IsEnabled = imagePaths.Count > 0 || s.ImagesFolder != null;
-        Show(ImagesCheck, LinkedKind.Image, imagePaths, "image");
+        Show(ImagesCheck, LinkedKind.Images, imagePaths, "image");
     }
 
     /// <summary>
@@ -1216,13 +1216,13 @@ public partial class ImportWindow : Window
         string path = DataPathBox.Text;
         // XML rejects are written as Concordance DAT, because the XML layout can't be written
         // back.
-        string ext = _kind == DataFileKind.Xml ? ".dat" : Path.GetExtension(path);
+        string ext = _kind == DataFileKind.EdrmXml ? ".dat" : Path.GetExtension(path);
         var dialog = new SaveFileDialog
         {
             Title = "Save the records that weren't brought in",
             FileName = Path.GetFileNameWithoutExtension(path) + "_not_loaded" + ext,
             InitialDirectory = Folder(path),
-            Filter = (_kind == DataFileKind.Xml ? "DAT file" : "Same type as the data file") + "|*" + ext + "|All files (*.*)|*.*",
+            Filter = (_kind == DataFileKind.EdrmXml ? "DAT file" : "Same type as the data file") + "|*" + ext + "|All files (*.*)|*.*",
         };
         if (dialog.ShowDialog(this) != true) return;
 

@@ -134,7 +134,7 @@ internal sealed class LicensePage : FilePage
         lead.Text = status.State switch
         {
             EntitlementState.Licensed => status.IsOffline ? "Licensed on this computer" : "Licensed",
-            EntitlementState.Ended => "This license has ended",
+            EntitlementState.Expired => "This license has ended",
             EntitlementState.WrongMachine => "This key is for a different computer",
             _ => "License",
         };
@@ -173,13 +173,13 @@ internal sealed class LicensePage : FilePage
         facts.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
         facts.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Fact("Licensed to", license.Licensee);
-        Fact("Kind", license.Kind == LicenseKind.Trial ? "Free trial" : status.IsOffline ? "Offline key for this computer" : "Subscription");
+        Fact("Kind", license.Kind == LicenseKind.Evaluation ? "Free trial" : status.IsOffline ? "Offline key for this computer" : "Subscription");
         // An offline key is bound to one computer, so a seat count means nothing there and is left
         // out.
         if (!status.IsOffline)
             Fact("Seats", license.Seats == 1 ? "1 person at a time" : $"{license.Seats} people at a time");
         if (license.Expires is { } expires)
-            Fact(status.State == EntitlementState.Ended ? "Ended" : "Works through", expires.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture));
+            Fact(status.State == EntitlementState.Expired ? "Ended" : "Works through", expires.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture));
         if (status.IsOffline)
             Fact("Internet", "Not needed. This key never checks in.");
         Fact("Key", license.Id);
@@ -222,7 +222,7 @@ internal sealed class LicensePage : FilePage
         });
         var line = seat.State switch
         {
-            SeatState.Acquiring => "Asking valvarex.example for a seat…",
+            SeatState.Starting => "Asking valvarex.example for a seat…",
             SeatState.Held => "You have a seat. It renews on its own while Valvarex is open and goes back when you close it.",
             SeatState.Borrowed when seat.Lease is { } b
                 => "Your seat is kept for working offline until " + b.Expires.ToLocalTime().ToString("dddd, MMMM d 'at' h:mm tt", CultureInfo.InvariantCulture) + ". Nobody else can use it until then, unless you give it back.",
@@ -230,8 +230,8 @@ internal sealed class LicensePage : FilePage
         };
         // The line is shown in the strong colour when editing isn't possible or a borrowed seat
         // was lost, so it stands out.
-        Add(Text(line, muted: seat.CanEdit && seat.State != SeatState.BorrowedLost));
-        if (seat.Seats > 0 && seat.State != SeatState.Acquiring)
+        Add(Text(line, muted: seat.CanEdit && seat.State != SeatState.Unreachable));
+        if (seat.Seats > 0 && seat.State != SeatState.Starting)
         {
             Add(Text($"{seat.Holders.Count} of {seat.Seats} {(seat.Seats == 1 ? "seat" : "seats")} in use:"));
             var now = DateTimeOffset.UtcNow;
@@ -257,7 +257,7 @@ internal sealed class LicensePage : FilePage
         }
 
         var actions = new WrapPanel();
-        if (!seat.CanEdit || seat.State == SeatState.BorrowedLost)
+        if (!seat.CanEdit || seat.State == SeatState.Unreachable)
             actions.Children.Add(Action("Try again", async () => await Seats.TryAgainAsync(), primary: true));
         if (seat.State == SeatState.Held)
         {
@@ -306,7 +306,7 @@ internal sealed class LicensePage : FilePage
         // Borrowed is the only success; any other state gets the warning below.
         if (outcome.State == SeatState.Borrowed) return;
 
-        var unreachable = outcome.State is SeatState.BorrowedLost or SeatState.Offline;
+        var unreachable = outcome.State is SeatState.Unreachable or SeatState.NoConnection;
         IdDialog.Show(Window.GetWindow(this), IdDialogKind.Warning,
             "Your seat couldn't be kept for offline work.",
             unreachable
@@ -356,7 +356,7 @@ internal sealed class LicensePage : FilePage
         _keyBox.Clear();
         Seats.Restart();
         Refresh();
-        if (status.State == EntitlementState.Ended)
+        if (status.State == EntitlementState.Expired)
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Warning, "This license has ended", status.Problem ?? "", "OK");
         else
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Information, "Thanks, you're licensed", status.Summary, "OK");

@@ -183,14 +183,14 @@ public partial class MainWindow
 
         Dictionary<StampSpot, string> stamps = new()
         {
-            [StampSpot.HeaderLeft] = item["brand_left_header"], [StampSpot.HeaderCenter] = item["brand_center_header"], [StampSpot.HeaderRight] = item["brand_right_header"],
-            [StampSpot.FooterLeft] = item["brand_left_footer"], [StampSpot.FooterCenter] = item["brand_center_footer"], [StampSpot.FooterRight] = item["brand_right_footer"],
+            [StampSpot.TopLeft] = item["brand_left_header"], [StampSpot.TopCentre] = item["brand_center_header"], [StampSpot.TopRight] = item["brand_right_header"],
+            [StampSpot.BottomLeft] = item["brand_left_footer"], [StampSpot.BottomCentre] = item["brand_center_footer"], [StampSpot.BottomRight] = item["brand_right_footer"],
         };
 
         return new ProductionPlan
         {
-            Name = item.Name, RedactNative = NativeProductionHook.For(p), OutputFolder = output, VolumeName = volume,
-            Numbering = item["numbering"] switch { "Document level" => NumberingMode.Document, "Original page numbers" or "Existing production numbers" => NumberingMode.OriginalPage, "From a field" => NumberingMode.Field, _ => NumberingMode.Sequential },
+            Name = item.Name, RedactNative = Studio.Natives.SpreadsheetProductionHook.For(p), OutputFolder = output, VolumeName = volume,
+            Numbering = item["numbering"] switch { "Document level" => NumberingMode.DocumentLevel, "Original page numbers" or "Existing production numbers" => NumberingMode.Original, "From a field" => NumberingMode.FromField, _ => NumberingMode.PageLevel },
             Prefix = item["prefix"], Suffix = item["suffix"],
             Start = StartFor(items.All(SetKinds.ProductionSet.Key), item), Digits = int.TryParse(item["digits"], out int digits) ? digits : 7,
             PageNumbers = item["page_numbers"] == "Yes", Separator = item["separator"],
@@ -265,16 +265,16 @@ public partial class MainWindow
 
         if (ph.Header.Trim().Length > 0)
         {
-            t.Blocks.Add(new() { Text = ph.Header, Spot = StampSpot.HeaderCenter, Size = 11 });
+            t.Blocks.Add(new() { Text = ph.Header, Spot = StampSpot.TopCentre, Size = 11 });
         }
 
         // The wording is always added, even when blank, and keeps the placeholder's font size in
         // bold; header and footer are fixed at 11 points.
-        t.Blocks.Add(new() { Text = ph.Wording, Spot = StampSpot.Center, Size = ph.FontSize, Bold = true });
+        t.Blocks.Add(new() { Text = ph.Wording, Spot = StampSpot.Centre, Size = ph.FontSize, Bold = true });
 
         if (ph.Footer.Trim().Length > 0)
         {
-            t.Blocks.Add(new() { Text = ph.Footer, Spot = StampSpot.FooterRight, Size = 11 });
+            t.Blocks.Add(new() { Text = ph.Footer, Spot = StampSpot.BottomRight, Size = 11 });
         }
 
         return t;
@@ -512,7 +512,7 @@ public partial class MainWindow
             // Yes/No fields compare against a boolean, so only "Yes" in any case matches true and
             // every other value matches false.
             object match = field.Type == FieldType.YesNo ? value.Equals("Yes", StringComparison.OrdinalIgnoreCase) : value;
-            filter = new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equal, match, null);
+            filter = new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, match, null);
             return true;
         }
 

@@ -16,9 +16,11 @@ using Microsoft.Data.Sqlite;
 
 using Studio.Licensing;
 
-using Media = System.Windows.Media;
 
 namespace Studio.App;
+
+// Inside the namespace, so Media means WPF's, not Studio.Media.
+using Media = System.Windows.Media;
 
 // The grid: sortable, resizable, with any fields hidden
 public partial class MainWindow : Fluent.RibbonWindow
@@ -41,7 +43,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             new ColumnDef("DocID", GridSort.By(BuiltInColumn.DocId), r => r.DocId, 110, new(GridColumn.BuiltIn(BuiltInColumn.DocId), FieldType.Text)),
             new ColumnDef("BegBates", GridSort.By(BuiltInColumn.BegBates), r => r.BegBates, 110, new(GridColumn.BuiltIn(BuiltInColumn.BegBates), FieldType.Text)),
             new ColumnDef("EndBates", GridSort.By(BuiltInColumn.EndBates), r => r.EndBates, 110, new(GridColumn.BuiltIn(BuiltInColumn.EndBates), FieldType.Text)),
-            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.BuiltIn(BuiltInColumn.PageCount), FieldType.Number)),
+            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.BuiltIn(BuiltInColumn.PageCount), FieldType.Integer)),
             new ColumnDef("ParentDocID", GridSort.By(BuiltInColumn.ParentDocId), r => r.ParentDocId, 110, new(GridColumn.BuiltIn(BuiltInColumn.ParentDocId), FieldType.Text)),
         ];
         for (int i = 0; i < fields.Count; i++)
@@ -151,7 +153,7 @@ public partial class MainWindow : Fluent.RibbonWindow
     private static double WidthFor(FieldType type) => type switch
     {
         FieldType.Flag => 70,
-        FieldType.Number or FieldType.Decimal => 90,
+        FieldType.Integer or FieldType.Decimal => 90,
         FieldType.Date or FieldType.YesNo => 85,
         FieldType.DateTime => 135,
         FieldType.LongText => 220,

@@ -524,7 +524,7 @@ public partial class MainWindow
             .Concat(producing() ? ["a production"] : []));
         if (IdDialog.Show(this, IdDialogKind.Warning, "Something is still running.",
             (names.Length > 0 ? names : "A tool") + " is open. It has to stop before you hand over, and anything it hasn't finished will need to be run again.",
-            okText: "Stop it and hand over", cancelText: "Not now") is not IdDialogResult.OK)
+            okText: "Stop it and hand over", cancelText: "Not now") is not IdDialogChoice.Primary)
         {
             return false;
         }
@@ -681,7 +681,7 @@ public partial class MainWindow
                 noAnswer ? who + " hasn't answered." : who + "'s copy of Begdocs has stopped answering.",
                 (noAnswer ? "They may be away from their desk. " : "It may have closed unexpectedly, or the computer may be asleep. ") +
                 "If you take over and " + who + " is still working in it, changes they make after this won't be saved. Only take over if you're sure they've stopped.",
-                okText: "Take over", cancelText: "Keep looking") == IdDialogResult.OK)
+                okText: "Take over", cancelText: "Keep looking") == IdDialogChoice.Primary)
         {
             StartEditing(force: true);
         }

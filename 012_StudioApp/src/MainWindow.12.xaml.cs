@@ -12,7 +12,7 @@ using System.CodeDom.Compiler;
 
 namespace Studio.App;
 
-public partial class MainWindow : RibbonWindow, IComponentConnector
+public partial class MainWindow : RibbonWindow
 {
     private void GoTo(int index)
     {

@@ -151,7 +151,7 @@ public partial class MainWindow
                 + ". They're deleted too. The documents aren't changed, and Undo in Change History " +
                   "brings it all back.";
         if (IdDialog.Show(this, IdDialogKind.Question, "Delete the folder “" + folder.Name + "”?",
-                detail, "Delete", null, "Cancel") != IdDialogResult.First)
+                detail, "Delete", null, "Cancel") != IdDialogChoice.Primary)
             return;
         SearchFolderChange(() => _project.SavedSearches.DeleteFolder(folder.Id),
             "Deleted the folder.");
@@ -255,7 +255,7 @@ public partial class MainWindow
         if (_project is null || BlockedWhileReadOnly(null)) return;
         if (IdDialog.Show(this, IdDialogKind.Question, "Delete “" + search.Name + "”?",
                 "The documents aren't changed. Undo in Change History brings the search back.",
-                "Delete", null, "Cancel") != IdDialogResult.First) return;
+                "Delete", null, "Cancel") != IdDialogChoice.Primary) return;
         SearchFolderChange(() => _project.SavedSearches.Delete(search.Id),
             "Deleted “" + search.Name + "”.");
     }
@@ -320,8 +320,8 @@ public partial class MainWindow
     internal static bool IsProducing => Producing.Count > 0;
 
     static bool NeedsKey(SeatSnapshot s)
-        => s.State is SeatState.KeyRevalidationOverdue or SeatState.SignInNeeded
-            or SeatState.TrialOver;
+        => s.State is SeatState.Ended or SeatState.Refused
+            or SeatState.TrialEnded;
 
     void OpenLicensePage()
     {
@@ -353,7 +353,7 @@ public partial class MainWindow
         else if (s.CanEdit && _toldNoSeat)
         {
             _toldNoSeat = false;
-            if (s.State is SeatState.Working or SeatState.RenewalLapsed)
+            if (s.State is SeatState.Held or SeatState.Unreachable)
                 StatusText.Text = "You have a Valvarex seat again. You can make changes.";
         }
     }
@@ -458,7 +458,7 @@ public partial class MainWindow
 
     static string NoSeatMessage(SeatSnapshot s) => s.State switch
     {
-        SeatState.KeyOutOfSeats or SeatState.KeyInactive
+        SeatState.Full or SeatState.Taken
         when s.Holders.Count > 0 =>
             (s.Holders.Count == 1
                  ? "This person has it now:\n"
@@ -466,18 +466,18 @@ public partial class MainWindow
             + string.Join("\n", s.HolderLines().Select(l => "•  " + l))
             + "\n\nYou can still open workspaces and look at them, but not change anything. "
             + "Valvarex keeps checking and switches to editing when a seat is free.",
-        SeatState.KeyOutOfSeats or SeatState.KeyInactive
+        SeatState.Full or SeatState.Taken
             => "You can still open workspaces and look at them, but not change anything. " +
                "Valvarex keeps checking and switches to editing when a seat is free.",
-        SeatState.KeyRevalidationOverdue
+        SeatState.Ended
             => "You can still open workspaces and look at them, but not change anything. " +
                "Renew at seats.example/account. If you've been sent a new key, enter it under " +
                "File > License.",
-        SeatState.SignInNeeded
+        SeatState.Refused
             => "You can still open workspaces and look at them, but not change anything. " +
                "Sign in at seats.example/account for your current key and enter it under " +
                "File > License.",
-        SeatState.TrialOver
+        SeatState.TrialEnded
             => "The 7-day free trial on this computer is over. " +
                "You can still open workspaces and look at them, but not change anything. " +
                "Enter your license key under File > License, or buy seats at seats.example.",
@@ -493,7 +493,7 @@ public partial class MainWindow
     {
         // The bar shows only while looking for a seat and BarText has something to say. In every
         // other state it is hidden.
-        var line = s.State == SeatState.LookingForSeat ? s.BarText() : null;
+        var line = s.State == SeatState.NoConnection ? s.BarText() : null;
         if (line is null)
         {
             if (_seatBar is not null) _seatBar.Visibility = Visibility.Collapsed;

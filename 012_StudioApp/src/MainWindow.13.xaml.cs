@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using AvalonEdit = ICSharpCode.AvalonEdit;
 using Fluent;
 using Studio.Core;
 using Studio.Formats;

@@ -15,7 +15,6 @@ using Studio.Core.Storage;
 using Studio.Core.Workspaces;
 using Studio.Licensing;
 using Studio.Media;
-using static Studio.App.Pages.SetKinds.ProductionSet;
 
 namespace Studio.App;
 

@@ -18,7 +18,6 @@ using Studio.Core.Sets;
 using Studio.Imaging;
 using Studio.Relativity;
 using Studio.Search;
-using StudioFormats = Studio.Core.Formats;
 using Fluent;
 
 namespace Studio.App;

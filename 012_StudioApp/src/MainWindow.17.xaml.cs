@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Fluent;
 using Studio.App.Pages;
-using AvalonEdit = ICSharpCode.AvalonEdit;
 using System.Windows.Automation;
 using Microsoft.Data.Sqlite;
 using Studio.Core.Sets;
@@ -31,42 +30,51 @@ public partial class MainWindow : RibbonWindow
 {
     /// <summary>Shares a set item and its store with the actions on the item's page.</summary>
     private sealed partial class SetItemPage {
+        public MainWindow owner;
+        public Studio.Core.Sets.ItemStore store;
+        public Studio.Core.Sets.SetItem item;
+        public Studio.App.Pages.SetKind kind;
+        public System.Windows.RoutedEventHandler run;
+        /// <summary>Redraws the item's page after a change.</summary>
+        public System.Action refresh;
+        /// <summary>Readies the run before its window opens.</summary>
+        public System.Action prepare;
         internal void CopyItem() {
             Studio.Core.Sets.SetItem copy = store.Copy(item);
-            hhv.ShowPage(kind.Page, true);
-            hhv.OpenKindItem(kind, copy, false);
+            owner.ShowPage(kind.Page, true);
+            owner.OpenKindItem(kind, copy, false);
         }
         internal void Stage() {
             store.Save(item.With("staged", "Yes").With("status", "Staged"), "Staged");
-            hhw();
+            refresh();
         }
         internal void OpenProduction() {
             store.AddHistory(item.Id, "Opened the production window");
-            hhv.FromPage(new System.Windows.RoutedEventHandler(hhv.Export_Click));
+            owner.FromPage(new System.Windows.RoutedEventHandler(owner.Export_Click));
         }
         internal void Unstage() {
             store.Save(item.With("staged", "No").With("status", ""), "Unstaged");
-            hhw();
+            refresh();
         }
         internal void OpenPackage() {
-            hhv.FromPage(new System.Windows.RoutedEventHandler(hhv.Package_Click));
+            owner.FromPage(new System.Windows.RoutedEventHandler(owner.Package_Click));
         }
         internal void OpenRun() {
             store.AddHistory(item.Id, "Opened the run window");
-            hhx();
-            run(hhv, new System.Windows.RoutedEventArgs());
+            prepare();
+            run(owner, new System.Windows.RoutedEventArgs());
         }
         internal void ShowTermReport() {
-            hhv.RunTermReport(item, false);
+            owner.RunTermReport(item, false);
         }
         internal void RerunTermReport() {
-            hhv.RunTermReport(item, true);
+            owner.RunTermReport(item, true);
         }
         internal void MakeBatches() {
-            hhv.MakeBatches(item);
+            owner.MakeBatches(item);
         }
         internal void PurgeBatches() {
-            hhv.PurgeBatches(item);
+            owner.PurgeBatches(item);
         }
     }
     /// <summary>Matches a saved search by the name that follows the prefix.</summary>
@@ -343,7 +351,7 @@ public partial class MainWindow : RibbonWindow
         internal void Stop() {
             // Stop only goes ahead when the primary button is chosen. Closing the dialog or
             // choosing "Keep going" both count as no.
-            if (IdDialog.Show(owner, IdDialogKind.Question, "Stop " + job.Name + "?", "It stops after the file it's on, and the documents it saved are taken back out. The files it was reading aren't touched.", "Stop it", null, "Keep going", null) != IdDialogResult.Primary) {
+            if (IdDialog.Show(owner, IdDialogKind.Question, "Stop " + job.Name + "?", "It stops after the file it's on, and the documents it saved are taken back out. The files it was reading aren't touched.", "Stop it", null, "Keep going", null) != IdDialogChoice.Primary) {
                 return;
             }
             Act(stopAction ??= StopJob);
@@ -529,13 +537,13 @@ public partial class MainWindow : RibbonWindow
             // A combo box with nothing selected falls back to 7 digits. A suffix with nothing
             // selected falls back to 4 below.
             b.DocIdDigits = (int)(digits.SelectedItem ?? 7);
-            b.AttachmentNumbers = suffix.IsChecked == true ? Studio.Processing.AttachmentNumbering.Suffix : Studio.Processing.AttachmentNumbering.Sequential;
+            b.AttachmentNumbers = suffix.IsChecked == true ? Studio.Processing.AttachmentNumbering.ParentSuffix : Studio.Processing.AttachmentNumbering.NextNumber;
             b.SuffixSeparator = separator.Text;
             b.SuffixDigits = (int)(suffixDigits.SelectedItem ?? 4);
             b.DeNist = deNist.IsChecked == true;
             b.KeepFamiliesWhole = whole.IsChecked == true;
-            b.OnlyTypes = MainWindow.brq(only.Text);
-            b.ExcludeTypes = MainWindow.brq(exclude.Text);
+            b.OnlyTypes = MainWindow.ExtensionList(only.Text);
+            b.ExcludeTypes = MainWindow.ExtensionList(exclude.Text);
             // With no zone selected, the profile gets "UTC".
             b.TimeZone = (zone.SelectedItem as System.TimeZoneInfo)?.Id ?? "UTC";
             b.Ocr = ocr.IsChecked == true;
@@ -568,11 +576,11 @@ public partial class MainWindow : RibbonWindow
             // A suffixed attachment becomes the parent's id plus the separator and a 1..6 digit
             // counter, such as ABC0000001.0001 with "." and 4 digits. Sequential numbering gives
             // the next number instead, ABC0000002.
-            string c = a.AttachmentNumbers == Studio.Processing.AttachmentNumbering.Suffix ? b + a.SuffixSeparator + 1.ToString(new string('0', System.Math.Clamp(a.SuffixDigits, 1, 6)), System.Globalization.CultureInfo.InvariantCulture) : a.DocIdPrefix + 2.ToString(new string('0', System.Math.Clamp(a.DocIdDigits, 1, 12)), System.Globalization.CultureInfo.InvariantCulture);
+            string c = a.AttachmentNumbers == Studio.Processing.AttachmentNumbering.ParentSuffix ? b + a.SuffixSeparator + 1.ToString(new string('0', System.Math.Clamp(a.SuffixDigits, 1, 6)), System.Globalization.CultureInfo.InvariantCulture) : a.DocIdPrefix + 2.ToString(new string('0', System.Math.Clamp(a.DocIdDigits, 1, 12)), System.Globalization.CultureInfo.InvariantCulture);
             example.Text = b + " (an email), " + c + " (its attachment)";
             // Controls that depend on another setting are enabled to match it, every time the
             // preview updates.
-            suffixRow.IsEnabled = a.AttachmentNumbers == Studio.Processing.AttachmentNumbering.Suffix;
+            suffixRow.IsEnabled = a.AttachmentNumbers == Studio.Processing.AttachmentNumbering.ParentSuffix;
             language.IsEnabled = a.Ocr;
         }
         internal void OnTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) {

@@ -97,12 +97,12 @@ public partial class MainWindow
             OutputFolder = folder,
             Stamps = new Dictionary<StampSpot, string>
             {
-                [StampSpot.HeaderLeft] = ProdSetting(produced, "brand_left_header"),
-                [StampSpot.HeaderCenter] = ProdSetting(produced, "brand_center_header"),
-                [StampSpot.HeaderRight] = ProdSetting(produced, "brand_right_header"),
-                [StampSpot.FooterLeft] = ProdSetting(produced, "brand_left_footer"),
-                [StampSpot.FooterCenter] = ProdSetting(produced, "brand_center_footer"),
-                [StampSpot.FooterRight] = ProdSetting(produced, "brand_right_footer"),
+                [StampSpot.TopLeft] = ProdSetting(produced, "brand_left_header"),
+                [StampSpot.TopCentre] = ProdSetting(produced, "brand_center_header"),
+                [StampSpot.TopRight] = ProdSetting(produced, "brand_right_header"),
+                [StampSpot.BottomLeft] = ProdSetting(produced, "brand_left_footer"),
+                [StampSpot.BottomCentre] = ProdSetting(produced, "brand_center_footer"),
+                [StampSpot.BottomRight] = ProdSetting(produced, "brand_right_footer"),
             },
             Font = ProdSetting(produced, "font"),
             FontSize = double.TryParse(ProdSetting(produced, "font_size"), NumberStyles.Number,
@@ -199,11 +199,11 @@ public partial class MainWindow
             $"Privilege log: {result.LogAdded:N0} added, {result.LogUpdated:N0} updated.",
             "The production's history notes the clawback.",
         };
-        if (IdDialog.Show(this, result.Problems.Count > 0 ? IdDialogKind.Warning : IdDialogKind.Success,
+        if (IdDialog.Show(this, result.Problems.Count > 0 ? IdDialogKind.Warning : IdDialogKind.Information,
             done.Name + " is done", string.Join(Environment.NewLine, details),
             primaryText: "Write the letter", secondaryText: "Close",
             body: result.Problems.Count > 0 ? string.Join(Environment.NewLine, result.Problems) : null)
-            == IdDialogResult.Primary)
+            == IdDialogChoice.Primary)
         {
             ClawbackLetter(done);
         }

@@ -267,7 +267,7 @@ public partial class MainWindow : RibbonWindow
                 string t = values[i].Trim();
                 // An empty or all-space cell clears the field instead of going through the parser.
                 if (t.Length == 0) { edits.Add((row.Row.RowId, field.Name, null)); continue; }
-                if (Studio.Formats.ValueParser.TryParse(field.Type, t, Studio.Formats.DateOrder.Mdy, ';',
+                if (Studio.Formats.ValueParser.TryParse(field.Type, t, Studio.Formats.DateOrder.MonthFirst, ';',
                     out object? value, out string? why))
                     edits.Add((row.Row.RowId, field.Name, value));
                 else if (problems.Count < 5)

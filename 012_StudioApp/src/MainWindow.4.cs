@@ -367,7 +367,7 @@ public partial class MainWindow
     }
 
     /// <summary>Whether a column holds more than one value.</summary>
-    private static bool ListsValues(ColumnInfo info) => info.Type is FieldType.Choices
+    private static bool ListsValues(ColumnInfo info) => info.Type is FieldType.MultiValue
         or FieldType.Members or FieldType.People;
 
     /// <summary>
@@ -407,7 +407,7 @@ public partial class MainWindow
     {
         FieldType.Date or FieldType.DateTime => "MM/DD/YYYY",
         FieldType.Time => "HH:MM",
-        FieldType.Number or FieldType.Currency => "A number",
+        FieldType.Integer or FieldType.Decimal => "A number",
         _ => "Type the text",
     };
 

@@ -266,7 +266,7 @@ public partial class MainWindow
                 case FilterCondition { Op: FilterOp.OneOf, Values: { } many }:
                     foreach (object? v in many) picked.Add(ValueText(v));
                     break;
-                case FilterCondition { Op: FilterOp.Blank }: picked.Add(ValueText(null)); break;
+                case FilterCondition { Op: FilterOp.IsBlank }: picked.Add(ValueText(null)); break;
             }
         }
         Walk(node);
@@ -464,7 +464,7 @@ public partial class MainWindow
             else
                 parts.Add(new FilterCondition(info.Column, FilterOp.OneOf, null) { Values = values });
         }
-        if (chosen.Any(r => r.IsBlank)) parts.Add(new FilterCondition(info.Column, FilterOp.Blank));
+        if (chosen.Any(r => r.IsBlank)) parts.Add(new FilterCondition(info.Column, FilterOp.IsBlank));
         // Example: values "a" and "b" plus the blank row give two parts, OneOf(a, b) and Blank,
         // wrapped in one group with All set. A single part is returned bare. No chosen rows give
         // an empty group.

@@ -354,7 +354,7 @@ public partial class MainWindow
         {
             DocumentFolder folder => (DocumentFolders.FilterFor(_project, folder), folder.Name),
             FieldValueNode { Value: null } value => (new FilterCondition(
-                GridColumn.Field(value.Field), FilterOp.IsNull, null) as FilterNode,
+                GridColumn.Field(value.Field), FilterOp.IsBlank, null) as FilterNode,
                 value.Field + ": " + value.Label),
             FieldValueNode value => (new FilterCondition(
                 GridColumn.Field(value.Field), FilterOp.Equals, value.Value) as FilterNode,

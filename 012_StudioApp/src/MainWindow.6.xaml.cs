@@ -114,7 +114,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         var where = folder.ParentId is { } p ? "“" + _project.Folders.Get(p)?.Name + "”" : "the top of the workspace";
         var warn = docs == 0 ? "The folder and any folders inside it are deleted. Undo puts them back."
             : $"Its {FilterText.Count(docs, "document")} move up to {where}. No documents are deleted, and Undo puts the folder back.";
-        if (IdDialog.Show(this, IdDialogKind.Question, "Delete the folder “" + folder.Name + "”?", warn, "Delete", null, "Cancel") != IdDialogResult.Primary) return;
+        if (IdDialog.Show(this, IdDialogKind.Question, "Delete the folder “" + folder.Name + "”?", warn, "Delete", null, "Cancel") != IdDialogChoice.Primary) return;
 
         // When the open folder is deleted, the view moves to its parent so it never points at a
         // folder that no longer exists.
@@ -412,7 +412,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         {
             // Empty pieces are dropped and the rest trimmed. "; a ;b" matches on "a".
             var first = text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault();
-            node = new FilterCondition(info.Column, keep ? FilterOp.Is : FilterOp.IsNot, first);
+            node = new FilterCondition(info.Column, keep ? FilterOp.Equals : FilterOp.NotEquals, first);
         }
         else if (!FilterText.TryQuick(info, (keep ? "=" : "<>") + text, out node, out note)) node = null;
 

@@ -95,7 +95,7 @@ public partial class MainWindow
             // words but StepState.Running as its kind, and "Produced with problems" or "Didn't
             // finish" turn a produced one into "Needs attention" and Problem.
             job.State = live != null ? "Producing" : produced ? needs ? "Needs attention" : "Produced" : staged ? "Staged" : item["status"] == "Stopped" ? "Stopped" : "Not run yet";
-            job.StateKind = live != null ? StepState.Running : produced ? needs ? StepState.Problem : StepState.Done : staged ? StepState.Running : StepState.Pending;
+            job.StateKind = live != null ? StepState.Running : produced ? needs ? StepState.Failed : StepState.Done : staged ? StepState.Running : StepState.NotStarted;
 
             // While a run is live, its current step is added as the last log line, with "12,345 of
             // 40,000" style progress only when the total is known (above zero).
@@ -144,7 +144,7 @@ public partial class MainWindow
             More = more,
             Locked = locked,
             State = hadErrors ? "Needs attention" : locked ? status.Length > 0 ? status : "Done" : "Not run yet",
-            StateKind = hadErrors ? StepState.Problem : locked ? StepState.Done : StepState.Pending,
+            StateKind = hadErrors ? StepState.Failed : locked ? StepState.Done : StepState.NotStarted,
             Log = log,
             Documents = () => JobDocumentsTab(item, () => ShowJobDocuments(kind, item)),
             Errors = () => JobErrorsTab(item),
@@ -173,17 +173,17 @@ public partial class MainWindow
 
             return
             [
-                new SetStep("Stage", staged ? StepState.Done : StepState.Pending,
+                new SetStep("Stage", staged ? StepState.Done : StepState.NotStarted,
                     item["doc_count"] is { Length: > 0 } docs
                         ? $"{docs} documents from {sources:N0} data source{(sources == 1 ? "" : "s")}" : ""),
-                new SetStep("Number and image", produced ? StepState.Done : StepState.Pending,
+                new SetStep("Number and image", produced ? StepState.Done : StepState.NotStarted,
                     N("image_count", "images") + (item["placeholder_count"] is { Length: > 0 } placeholders && placeholders != "0"
                         ? ", " + item["placeholder_count"] + " " + (item["placeholder_count"] == "1" ? "placeholder" : "placeholders") : "")),
-                new SetStep("Export", produced ? StepState.Done : StepState.Pending,
+                new SetStep("Export", produced ? StepState.Done : StepState.NotStarted,
                     item["first_number"] is { Length: > 0 } first ? first + " - " + item["last_number"]
                         : staged && item["will_first"] is { Length: > 0 } willFirst ? "Will be " + willFirst + " - " + item["will_last"] : ""),
                 new SetStep("Write numbers back",
-                    item.Flag("written_back") ? StepState.Done : item["write_back"] == "No" ? StepState.Skipped : StepState.Pending, ""),
+                    item.Flag("written_back") ? StepState.Done : item["write_back"] == "No" ? StepState.Skipped : StepState.NotStarted, ""),
             ];
         }
 
@@ -192,11 +192,11 @@ public partial class MainWindow
             var imaging = kind == SetKinds.ImagingSet;
             return
             [
-                new SetStep("Pick documents", ran ? StepState.Done : StepState.Pending, N("doc_count", "documents")),
+                new SetStep("Pick documents", ran ? StepState.Done : StepState.NotStarted, N("doc_count", "documents")),
                 new SetStep(imaging ? "Make images" : "Read the pages",
-                    hadErrors ? StepState.Problem : ran ? StepState.Done : StepState.Pending,
+                    hadErrors ? StepState.Failed : ran ? StepState.Done : StepState.NotStarted,
                     N(imaging ? "image_count" : "page_count", imaging ? "images" : "pages")),
-                new SetStep("Errors", hadErrors ? StepState.Problem : ran ? StepState.Done : StepState.Pending,
+                new SetStep("Errors", hadErrors ? StepState.Failed : ran ? StepState.Done : StepState.NotStarted,
                     item["error_count"] is { Length: > 0 } errors ? errors + " documents" : ran ? "None" : ""),
             ];
         }
@@ -206,7 +206,7 @@ public partial class MainWindow
             return
             [
                 new SetStep("Terms", StepState.Done, CellText(kind, item, "term_count") + " terms"),
-                new SetStep("Count hits", ran ? StepState.Done : StepState.Pending, N("hit_docs", "documents with hits")),
+                new SetStep("Count hits", ran ? StepState.Done : StepState.NotStarted, N("hit_docs", "documents with hits")),
             ];
         }
 
@@ -214,8 +214,8 @@ public partial class MainWindow
         {
             return
             [
-                new SetStep("Pick documents", ran ? StepState.Done : StepState.Pending, N("doc_count", "documents")),
-                new SetStep("Make batches", ran ? StepState.Done : StepState.Pending, N("batch_count", "batches")),
+                new SetStep("Pick documents", ran ? StepState.Done : StepState.NotStarted, N("doc_count", "documents")),
+                new SetStep("Make batches", ran ? StepState.Done : StepState.NotStarted, N("batch_count", "batches")),
             ];
         }
 
@@ -340,7 +340,7 @@ public partial class MainWindow
         // The profiles, placeholders and redaction sets it names, any of which may have
         // been deleted since.
         foreach (var field in kind.Fields.Where(f => f.From is ChoiceSource.ImagingProfiles
-            or ChoiceSource.OcrProfiles or ChoiceSource.Placeholders or ChoiceSource.Redactions))
+            or ChoiceSource.OcrProfiles or ChoiceSource.Placeholders or ChoiceSource.RedactionSets))
         {
             var name = item[field.Key];
             // An empty choice is allowed here; whether it's required is checked above.

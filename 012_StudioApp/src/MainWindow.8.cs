@@ -247,9 +247,9 @@ public partial class MainWindow
             bool produced = item.Flag("produced");
             steps = new SetStep[]
             {
-                new("Stage", staged ? StepState.Done : StepState.Wait, ""),
-                new("Produce", produced ? StepState.Done : StepState.Wait, ""),
-                new("Write numbers back", item.Flag("written_back") ? StepState.Done : item["write_back"] == "No" ? StepState.Skip : StepState.Wait, ""),
+                new("Stage", staged ? StepState.Done : StepState.NotStarted, ""),
+                new("Produce", produced ? StepState.Done : StepState.NotStarted, ""),
+                new("Write numbers back", item.Flag("written_back") ? StepState.Done : item["write_back"] == "No" ? StepState.Skipped : StepState.NotStarted, ""),
             };
             summary.AddRange(ProductionSummary(item));
         }

@@ -1,5 +1,6 @@
 namespace Studio.App;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -269,7 +270,7 @@ public partial class MainWindow
             {
                 // When a job is stopped, the steps it never reached show as skipped instead of
                 // pending.
-                steps.Add((label, job.State == JobState.Canceled ? Pages.StepState.Skipped : Pages.StepState.Pending, "Not yet"));
+                steps.Add((label, job.State == JobState.Canceled ? Pages.StepState.Skipped : Pages.StepState.NotStarted, "Not yet"));
             }
         }
 

@@ -63,7 +63,7 @@ public partial class MainWindow
             && IdDialog.Show(this, IdDialogKind.Warning, "Build the search index?",
                 $"To search, the text of all {_project.Documents.Count:N0} documents is read and indexed first. This can take a long time. " +
                 "The index is saved inside the workspace file, which grows by roughly a third of the size of the text.",
-                "Build the index", null, "Not now", null) != IdDialogResult.Primary)
+                "Build the index", null, "Not now", null) != IdDialogChoice.Primary)
             return;
         _barGo.IsEnabled = false;
         // Kept so a failed search can put the previous status back.

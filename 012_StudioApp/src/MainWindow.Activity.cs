@@ -53,7 +53,7 @@ public partial class MainWindow
             var ask = IdDialog.Show(this, IdDialogKind.Warning, "Build the search index?",
                 $"To count the terms, the text of all {_project.Documents.Count:N0} documents is read and indexed first. This can take a long time.",
                 "Build the index", null, "Not now");
-            if (ask != IdDialogResult.Primary)
+            if (ask != IdDialogChoice.Primary)
             {
                 return;
             }
@@ -278,7 +278,7 @@ public partial class MainWindow
         {
             var again = IdDialog.Show(this, IdDialogKind.Warning, "Make the batches again?",
                 "This set already has batches. Making them again replaces them.", "Make again", null, "Cancel");
-            if (again != IdDialogResult.Primary)
+            if (again != IdDialogChoice.Primary)
             {
                 return;
             }
@@ -370,7 +370,7 @@ public partial class MainWindow
     {
         var go = IdDialog.Show(this, IdDialogKind.Warning, "Remove the batches?",
             "The documents stay as they are; only this set's batches go.", "Remove batches", null, "Cancel");
-        if (go != IdDialogResult.Primary)
+        if (go != IdDialogChoice.Primary)
         {
             return;
         }

@@ -27,7 +27,7 @@ public partial class MainWindow {
         // Rows are deduplicated across findings; with none, the show-documents button is left out.
         var rows = check.Findings.SelectMany(f => f.RowIds).Distinct().ToList();
         // Findings that still allow export show a warning, otherwise an error.
-        if (IdDialog.Show(this, check.CanExport ? IdDialogKind.Warning : IdDialogKind.Error,
+        if (IdDialog.Show(this, check.CanExport ? IdDialogKind.Warning : IdDialogKind.Problem,
                 check.CanExport ? "Ready, with things to look at" : "Fix these before exporting", summary,
                 "Close", rows.Count > 0 ? "Show those documents" : null, null, FindingsText(check.Findings)) == IdDialogChoice.Secondary)
             await ShowRowsInList(rows, "documents in " + item.Name + " to look at");

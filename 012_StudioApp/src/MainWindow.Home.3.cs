@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Globalization;
 using System.IO;
 using System.Windows.Automation;

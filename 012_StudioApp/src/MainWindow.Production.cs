@@ -68,19 +68,19 @@ namespace Studio.App
             // The document count is added only when ProductionDocumentCount gives a number; with
             // no count the caption stops at the sources, e.g. "3 sources" rather than "3 sources,
             // 0 documents".
-            states.Add(("Data sources", sources.Count > 0 ? StepState.Done : StepState.Pending,
+            states.Add(("Data sources", sources.Count > 0 ? StepState.Done : StepState.NotStarted,
                 $"{(sources.Count == 1 ? "1 source" : $"{sources.Count:N0} sources")}{(ProductionDocumentCount(sources) is long n ? $", {n:N0} documents" : "")}"));
             // Produced implies staged here, so a produced item still shows Stage as done even if
             // the staged flag is off.
-            states.Add(("Stage", staged || produced ? StepState.Done : StepState.Pending, staged || produced ? "Checked and locked" : "Not yet"));
+            states.Add(("Stage", staged || produced ? StepState.Done : StepState.NotStarted, staged || produced ? "Checked and locked" : "Not yet"));
             // A running production takes its caption from the current step name, so the track and
             // the advice box below name the same step.
-            states.Add(("Produce", running != null ? StepState.Running : produced ? (trouble ? StepState.Failed : StepState.Done) : StepState.Pending,
+            states.Add(("Produce", running != null ? StepState.Running : produced ? (trouble ? StepState.Failed : StepState.Done) : StepState.NotStarted,
                 running?.Step ?? (!produced ? "Not yet" : trouble ? "With problems" : "Done")));
             // A written_back flag wins over the setting, so a production written back before
             // write_back was set to "No" still shows Done.
             states.Add(("Numbers written back",
-                item.Flag("written_back") ? StepState.Done : ProdSetting(item, "write_back") == "No" ? StepState.Skipped : StepState.Pending,
+                item.Flag("written_back") ? StepState.Done : ProdSetting(item, "write_back") == "No" ? StepState.Skipped : StepState.NotStarted,
                 item.Flag("written_back") ? "Done" : ProdSetting(item, "write_back") == "No" ? "Turned off" : "After producing"));
             var track = StepTrack(states);
             var pane = new System.Windows.Controls.StackPanel();
@@ -215,7 +215,7 @@ namespace Studio.App
                     Width = 28, Height = 28, CornerRadius = new CornerRadius(14),
                     Background = fill, BorderBrush = ring, BorderThickness = new Thickness(2),
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    Child = state == StepState.Pending
+                    Child = state == StepState.NotStarted
                         ? new System.Windows.Controls.TextBlock { Text = glyph, Foreground = ink, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                         : Ui.Glyph(glyph, 12, ink)
                 };

@@ -50,6 +50,14 @@ public partial class MainWindow
         // "Dup".
         var who = "Profile" + Guid.NewGuid().ToString("N")[..8];
 
+        // The controls, handed to a ProfileEditor below, which reads them back into a profile and saves it.
+        TextBox nameBox, descriptionBox, prefix, separator, only, exclude;
+        ComboBox digits, suffixDigits, zone, language, depth;
+        RadioButton suffix, whole, dCustodian, dNone;
+        CheckBox deNist, ocr, inline, archives, embedded, pictures, bcc, earlier, fill, perCustodian, keepFolders;
+        TextBlock example, problems;
+        StackPanel suffixRow;
+
         // Basics.
         nameBox = Input(p.Name, "Profile name", width: 320);
         // The Standard profile's name cannot be edited. Copying it is the way to make a profile
@@ -71,7 +79,7 @@ public partial class MainWindow
 
         // Both numbering choices share one group, so choosing one clears the other.
         var numberNext = Radio("The next number, straight after their parent", who + "Num", p.AttachmentNumbers == AttachmentNumbering.NextNumber);
-        suffix = Radio("Their family's number with a suffix", who + "Num", p.AttachmentNumbers == AttachmentNumbering.SuffixFamily,
+        suffix = Radio("Their family's number with a suffix", who + "Num", p.AttachmentNumbers == AttachmentNumbering.ParentSuffix,
             toolTip: "Only the top document of each family takes a number; its attachments add a suffix to it.");
         separator = Input(p.SuffixSeparator, "Suffix separator", width: 60);
 
@@ -165,8 +173,8 @@ public partial class MainWindow
             ("How many levels deep", depth) });
 
         // Duplicates.
-        var dups = Radio("Keep one copy across everyone", who + "Dup", p.Dedupe == DedupeScope.WholeMatter);
-        dCustodian = Radio("Keep one copy for each custodian", who + "Dup", p.Dedupe == DedupeScope.PerCustodian);
+        var dups = Radio("Keep one copy across everyone", who + "Dup", p.Dedupe == DedupeScope.Global);
+        dCustodian = Radio("Keep one copy for each custodian", who + "Dup", p.Dedupe == DedupeScope.Custodian);
         dNone = Radio("Keep every copy", who + "Dup", p.Dedupe == DedupeScope.None);
         fill = Check("Fill in who else had each kept document, and where", p.FillDuplicateFields,
             toolTip: "Fills All Custodians, Duplicate Custodians and Duplicate File Paths on the copy that is kept.");
@@ -192,31 +200,40 @@ public partial class MainWindow
         problems = new TextBlock { Foreground = Ui.Brush("Danger"), TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
 
+        var editor = new ProfileEditor
+        {
+            p = p, owner = this, nameBox = nameBox, descriptionBox = descriptionBox, prefix = prefix, digits = digits, suffix = suffix,
+            separator = separator, suffixDigits = suffixDigits, deNist = deNist, whole = whole, only = only, exclude = exclude, zone = zone,
+            ocr = ocr, language = language, inline = inline, depth = depth, archives = archives, embedded = embedded, pictures = pictures,
+            bcc = bcc, earlier = earlier, dCustodian = dCustodian, dNone = dNone, fill = fill, perCustodian = perCustodian,
+            keepFolders = keepFolders, example = example, suffixRow = suffixRow, problems = problems,
+        };
+
         // Only the numbering fields and the OCR box are watched, because these are the ones that
         // change the example or the problems shown.
         foreach (var box in new[] { prefix, separator })
-            box.TextChanged += (_, _) => OnChanged();
+            box.TextChanged += (_, _) => editor.UpdateExample();
         foreach (var box in new[] { digits, suffixDigits })
-            box.SelectionChanged += (_, _) => OnChanged();
+            box.SelectionChanged += (_, _) => editor.UpdateExample();
         foreach (ToggleLike toggle in new ToggleLike[] {
             new ToggleLike(numberNext), new ToggleLike(suffix), new ToggleLike(ocr) })
-            toggle.Changed += OnChanged;
+            toggle.Changed += editor.UpdateExample;
 
         // The handler runs once for the starting values, before any edit can fire it.
-        OnChanged();
-        currentName = savedName;
+        editor.UpdateExample();
+        editor.currentName = savedName;
 
         var buttons = ButtonRow(
-            Ui.Primary("Save", SaveProcessingProfile, "Keep these choices. Jobs that already ran aren't changed."),
+            Ui.Primary("Save", editor.Save, "Keep these choices. Jobs that already ran aren't changed."),
             Ui.Secondary("Back to profiles", () => { var r = shown; ShowGroup(ProcessingGroup); RestoreShown(r); },
                 "Go back to the list of profiles."));
         buttons.Margin = new Thickness(0, 0, 0, 12);
 
         var actions = new RibbonAction[]
         {
-            new("Profile", "Save", "\uE74E", "Keep these choices.", SaveProcessingProfile, ImageHint: true),
-            new("Profile", "Copy", "\uE8C8", "Make a new profile with these choices.", CopyProcessingProfile),
-            new("Profile", "Make default", "\uE734", "New jobs start from this profile.", MakeDefaultProfile)
+            new("Profile", "Save", "\uE74E", "Keep these choices.", editor.Save, ImageHint: true),
+            new("Profile", "Copy", "\uE8C8", "Make a new profile with these choices.", editor.Duplicate),
+            new("Profile", "Make default", "\uE734", "New jobs start from this profile.", editor.MakeDefault)
         };
         var page = CardsPageWithActions(actions,
             Ui.Card(savedName == null ? "New processing profile" : p.Name, Stack(problems, basics),

@@ -35,7 +35,7 @@ public partial class MainWindow
         if (r.Load is not null)
         {
             if (IdDialog.Show(this, IdDialogKind.Warning, r.Tag + " is already loaded",
-                    "Loading it again brings its documents in a second time.", "Load again", null, "Cancel") != IdDialogResult.Primary)
+                    "Loading it again brings its documents in a second time.", "Load again", null, "Cancel") != IdDialogChoice.Primary)
                 return;
         }
         // Start the window with the volume's own data and image files.
@@ -243,7 +243,7 @@ public partial class MainWindow
         if (record is null || IdDialog.Show(this, IdDialogKind.Information,
                 "Log this as a received production?",
                 $"Did the other side send these {added:N0} documents? Logging them adds the volume to Received, marks its documents with it and checks it for problems. You can also do this later from Received.",
-                "Log it", null, "Not now") != IdDialogResult.Primary)
+                "Log it", null, "Not now") != IdDialogChoice.Primary)
         {
             OfferCopyInAsync("The load file brought in documents whose files are kept elsewhere. ");
             return;
@@ -395,7 +395,7 @@ public partial class MainWindow
         // An unchecked production may still get a letter, but only after the user confirms it will
         // list no problems.
         if (r.CheckedAt is null && IdDialog.Show(this, IdDialogKind.Warning, "Not checked yet",
-                r.Tag + " hasn't been checked, so the letter has no problems listed.", "Draft it anyway", null, "Cancel") != IdDialogResult.Primary)
+                r.Tag + " hasn't been checked, so the letter has no problems listed.", "Draft it anyway", null, "Cancel") != IdDialogChoice.Primary)
             return;
         var win = new DeficiencyLetterWindow(r) { Owner = this };
         win.ShowDialog();

@@ -453,7 +453,7 @@ public partial class MainWindow
                         // Anything but the primary choice, including closing the dialog, keeps the
                         // production.
                         if (IdDialog.Show(this, IdDialogKind.Warning, "Remove " + r.Tag + " from the list?",
-                                "Its details, check results and letter are taken off this list. Its documents stay in Documents.", "Remove", null, "Keep it", null) != IdDialogResult.Primary)
+                                "Its details, check results and letter are taken off this list. Its documents stay in Documents.", "Remove", null, "Keep it", null) != IdDialogChoice.Primary)
                             return;
                         s.Delete(r.Id);
                         ReceivedChanged();
@@ -595,7 +595,7 @@ public partial class MainWindow
         if (isNew && saved.Folder.Length > 0 && Directory.Exists(saved.Folder)
             && IdDialog.Show(this, IdDialogKind.Information, "Load " + saved.Tag + " now?",
                     "Its documents go into Documents, marked with this production, and then it's checked.",
-                    "Load now", null, "Later", null) == IdDialogResult.Primary)
+                    "Load now", null, "Later", null) == IdDialogChoice.Primary)
             LoadReceived(saved.Id);
     }
 
@@ -603,7 +603,7 @@ public partial class MainWindow
     private static List<long> RowsOf(Studio.Core.Storage.Project project, string tag)
         => project.Grid.RowIds(Studio.Core.Storage.GridSort.LoadOrder,
             new Studio.Core.Storage.FilterCondition(Studio.Core.Storage.GridColumn.Field("Received production"),
-                Studio.Core.Storage.FilterOp.Is, tag, null), false).ToList();
+                Studio.Core.Storage.FilterOp.Equals, tag, null), false).ToList();
 
     #endregion
 }

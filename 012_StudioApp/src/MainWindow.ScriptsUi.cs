@@ -233,7 +233,7 @@ namespace Studio.App
       }
       if (ask && IdDialog.Show(this, IdDialogKind.Question, $"Undo {backup.Label}?",
             "The workspace goes back to exactly how it was before that. Any changes made since then are undone too.",
-            "Undo", null, "Cancel") != IdDialogResult.Primary)
+            "Undo", null, "Cancel") != IdDialogChoice.Primary)
         return;
       var path = _project.FilePath;
       // The grid is unbound before the project is disposed so it stops reading rows from a closed

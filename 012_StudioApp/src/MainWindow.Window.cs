@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Controls.Primitives;
 using Studio.Core.Model;
 using Studio.Core.Storage;
@@ -270,12 +271,12 @@ public partial class MainWindow
 
         var picked = window.ChosenValues;
         var values = picked.Where(v => v != null).ToList();
-        FilterNode node = new FilterCondition(window.ChosenColumn.Column, FilterOp.IsOneOf, null, null) { Values = values };
+        FilterNode node = new FilterCondition(window.ChosenColumn.Column, FilterOp.OneOf, null, null) { Values = values };
         // A null among the picked values stands for blank cells. It is matched with IsEmpty,
         // because IsOneOf is only given the non-null values.
         if (picked.Any(v => v == null))
         {
-            FilterNode blank = new FilterCondition(window.ChosenColumn.Column, FilterOp.IsEmpty, null, null);
+            FilterNode blank = new FilterCondition(window.ChosenColumn.Column, FilterOp.IsBlank, null, null);
             // If blank was the only pick, the empty IsOneOf is dropped and the blank test stands
             // alone.
             node = values.Count > 0 ? FilterGroup.AnyOf(node, blank) : blank;

@@ -250,7 +250,7 @@ public partial class MainWindow
 				return folder is null ? null : _project.Grid.Count(_project.Folders.Filter(folder.Id));
 			}
 			if (tab.FieldValue is { } pair && _project.Fields.Find(pair.Item1) is not null)
-				return _project.Grid.Count(new FilterCondition(GridColumn.Field(pair.Item1), FilterOp.Is, pair.Item2));
+				return _project.Grid.Count(new FilterCondition(GridColumn.Field(pair.Item1), FilterOp.Equals, pair.Item2));
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or SqliteException) { }
 		return null;

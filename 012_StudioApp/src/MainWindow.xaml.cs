@@ -229,8 +229,8 @@ public partial class MainWindow : RibbonWindow
         if (_project is null || field is null) { return; }
         RememberFilter();
         _filter = value is null
-            ? new FilterCondition(GridColumn.Field(field), FilterOp.IsNotEmpty, null)
-            : new FilterCondition(GridColumn.Field(field), FilterOp.Equal, value);
+            ? new FilterCondition(GridColumn.Field(field), FilterOp.IsNotBlank, null)
+            : new FilterCondition(GridColumn.Field(field), FilterOp.Equals, value);
         _includeFamilies = families;
         if (await Resort(_sort, "Filtering…", true)) { StatusText.Text = $"{_rows.Count:N0} documents shown"; }
     }
@@ -423,10 +423,10 @@ public partial class MainWindow : RibbonWindow
                 {
                     // There is one count query per choice, plus one for "(Not set)". A field with
                     // many choices makes this expand slower.
-                    long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equal, value));
+                    long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, value));
                     node.Items.Add(new TreeViewItem { Header = TreeHeader("", label, count), Tag = new FieldValueNode(field.Name, value, label) });
                 }
-                long unset = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.IsEmpty, null));
+                long unset = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.IsBlank, null));
                 // "(Not set)" carries a null value, which matches the IsEmpty filter used for its
                 // count.
                 node.Items.Add(new TreeViewItem { Header = TreeHeader("", "(Not set)", unset), Tag = new FieldValueNode(field.Name, null, "(Not set)") });

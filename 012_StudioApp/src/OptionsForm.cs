@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Studio.Core.Model;
@@ -117,7 +118,7 @@ public sealed class OptionsForm : StackPanel
             case OptionKind.Choice:
                 var combo = new ComboBox { Height = 28, VerticalContentAlignment = VerticalAlignment.Center,
                     DisplayMemberPath = nameof(ChoiceItem.Text) };
-                var items = o.Choices.Select(c => new ChoiceItem(c.Value, c.Text)).ToList();
+                var items = o.Choices.Select(c => new ChoiceItem(c.Value, c.Label)).ToList();
                 combo.ItemsSource = items;
                 // Equals compares by value, so a stored value of a different boxed type from the
                 // choice's Value matches no row and leaves the box empty.

@@ -151,7 +151,7 @@ public partial class PackageWindow : Window
             {
                 if (IdDialog.Show(this, IdDialogKind.Warning, "Replace the package?",
                     $"There's already a package called {options.Name} in {options.OutputFolder}. Making it again replaces it.",
-                    "Replace", null, "Cancel") != IdDialogResult.Primary) return;
+                    "Replace", null, "Cancel") != IdDialogChoice.Primary) return;
                 // DeliveryOptions is rebuilt field by field rather than changed in place. Any
                 // field added to it later has to be copied here too, or a replaced package
                 // silently loses it.
@@ -289,7 +289,7 @@ public partial class PackageWindow : Window
         if (PasswordArea.Visibility == Visibility.Visible && CopyButton.Content as string != "Copied"
             && IdDialog.Show(this, IdDialogKind.Warning, "Leave without the password?",
                 "The password isn't saved anywhere. Once you leave this page it can't be shown again.",
-                "Leave", null, "Stay") != IdDialogResult.Primary) return;
+                "Leave", null, "Stay") != IdDialogChoice.Primary) return;
         // Resets the label for the next run, where "Copied" would otherwise skip the question.
         CopyButton.Content = "Copy";
         ShowSetupPage();
@@ -323,7 +323,7 @@ public partial class PackageWindow : Window
             && CopyButton.Content as string != "Copied"
             && IdDialog.Show(this, IdDialogKind.Warning, "Close without the password?",
                 "The password isn't saved anywhere. Once this window closes it can't be shown again.",
-                "Close", null, "Stay") != IdDialogResult.Primary)
+                "Close", null, "Stay") != IdDialogChoice.Primary)
         { e.Cancel = true; return; }
 
         base.OnClosing(e);

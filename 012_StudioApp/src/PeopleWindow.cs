@@ -49,7 +49,7 @@ internal sealed class PeopleWindow : Window
 
         _domains = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         var panel = new StackPanel { Margin = new Thickness(18) };
-        panel.Children.Add(ToolUi.Note("One line per person, with every name and address they appear under, so the log names them the same way every time. Tick Attorney for anyone acting as a lawyer; give dates (yyyy-mm-dd) if they only acted as one for a while. Names are marked on the log as the protocol says.", marginTop: 0));
+        panel.Children.Add(ToolUi.Note("One line per person, with every name and address they appear under, so the log names them the same way every time. Tick Attorney for anyone acting as a lawyer; give dates (yyyy-mm-dd) if they only acted as one for a while. Names are marked on the log as the protocol says.", top: 0));
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 6) };
         buttons.Children.Add(ToolUi.Button("Find people on the log", (_, _) => Gather()));
         buttons.Children.Add(ToolUi.Button("Join picked", (_, _) => Join()));
@@ -72,7 +72,7 @@ internal sealed class PeopleWindow : Window
         var log = _project.PrivilegeLog;
         var protocol = log.Protocol;
         // Domains come from every entry, coded or not, while gathering uses only coded entries.
-        var saved = PeopleList.Domains(log.Entries(onlyCoded: false), protocol);
+        var saved = PeopleList.Domains(log.Entries(matchable: true), protocol);
         // Only domains on neither the client's nor counsel's list count as outside; the rest are
         // summarised by the protocol's lists.
         var outside = saved.Where(l => l.Side == PeopleList.DomainSide.Unknown).ToList();
@@ -96,8 +96,8 @@ internal sealed class PeopleWindow : Window
         // names into them. Lines with no name are left out, so an address-only line isn't carried
         // into the gathered list.
         var before = _rows.Where(r => r.Name.Trim().Length > 0).Select(r => r.ToPerson()).ToList();
-        var gathered = _project.PrivilegeLog.Entries(onlyCoded: true);
-        var people = PeopleList.Gather(gathered, before);
+        var gathered = _project.PrivilegeLog.Entries();
+        var people = before.Concat(PeopleList.Gather(gathered, before)).ToList();
         Load(people);
         IdDialog.Show(this, IdDialogKind.Information,
             people.Count == before.Count ? "No one new on the log" : $"Found {people.Count - before.Count:N0} more people",

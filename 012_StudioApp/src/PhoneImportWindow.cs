@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -314,7 +315,7 @@ internal sealed class PhoneImportWindow : Window
         var apps = new WrapPanel();
         // Apps are grouped by name across all phones, so one app on two phones is a single box
         // whose count is the sum; the busiest apps come first.
-        foreach (var (name, count) in _phones.SelectMany(p => p.Apps()).GroupBy(a => a.Name).Select(g => (g.Key, g.Sum(x => x.Messages))).OrderByDescending(a => a.Item2))
+        foreach (var (name, count) in _phones.SelectMany(p => p.Apps()).GroupBy(a => a.App).Select(g => (g.Key, g.Sum(x => x.Count))).OrderByDescending(a => a.Item2))
         {
             // The boxes are kept between rebuilds so an app the reviewer cleared stays cleared
             // when the page is shown again.
@@ -379,7 +380,7 @@ internal sealed class PhoneImportWindow : Window
             $"{Plural(x.Chat.Conversations.Count, "conversation")}, {Plural(x.Chat.Events.Count, "message")}, " +
             $"{Plural(x.Calls.Count, "call")}, {Plural(x.Voicemails.Count, "voicemail")}, {Plural(x.Emails.Count, "email")}",
             first is { } start && last is { } end ? $"From {Day(start, zone)} to {Day(end, zone)}" : "No dates found",
-            "Apps: " + string.Join(", ", x.Apps().Select(a => $"{a.Name} {a.Messages:N0}"))];
+            "Apps: " + string.Join(", ", x.Apps().Select(a => $"{a.App} {a.Count:N0}"))];
 
         if (x.Missing.Count > 0)
         {

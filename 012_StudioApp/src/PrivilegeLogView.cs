@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -440,7 +441,7 @@ internal sealed class PrivilegeLogView : DockPanel, IRibbonActions
         // The already-merged question comes before the empty-plan check. A repeat package
         // therefore asks for confirmation even when nothing has changed since.
         if (plan!.AlreadyMerged && IdDialog.Show(_owner, IdDialogKind.Question, "This package was merged before",
-            "Merging it again only brings in what changed since. Go on?", "Merge", null, "Cancel", null) != IdDialogResult.Yes)
+            "Merging it again only brings in what changed since. Go on?", "Merge", null, "Cancel", null) != IdDialogChoice.Primary)
         {
             return;
         }
@@ -517,7 +518,7 @@ internal sealed class PrivilegeLogView : DockPanel, IRibbonActions
             // OfflineInfo may return null, in which case the path and sender show as blanks in the
             // message.
             var copy = OfflinePackages.OfflineInfo(_project);
-            IdDialog.Show(_owner, IdDialogKind.Success, "Saved to the package", $"Your changes are in {copy?.PackagePath}. Send that file back to {copy?.CreatedBy}.", "OK", null, null, null);
+            IdDialog.Show(_owner, IdDialogKind.Information, "Saved to the package", $"Your changes are in {copy?.PackagePath}. Send that file back to {copy?.CreatedBy}.", "OK", null, null, null);
         }
     }
 

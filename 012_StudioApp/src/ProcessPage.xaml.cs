@@ -156,8 +156,8 @@ namespace Studio.App
                 .FirstOrDefault(z => z.Id == p.TimeZone);
             if (zone is not null) ZoneCombo.SelectedItem = zone;
             DedupeGlobal.IsChecked = p.Dedupe == DedupeScope.Global;
-            DedupeCustodian.IsChecked = p.Dedupe == DedupeScope.PerCustodian;
-            DedupeNone.IsChecked = p.Dedupe == DedupeScope.Off;
+            DedupeCustodian.IsChecked = p.Dedupe == DedupeScope.Custodian;
+            DedupeNone.IsChecked = p.Dedupe == DedupeScope.None;
             NistCheck.IsChecked = p.DeNist;
             TypesBox.Text = string.Join(", ", p.ExcludeTypes);
             OcrCheck.IsChecked = p.Ocr;
@@ -534,7 +534,7 @@ namespace Studio.App
                 Folder = (FolderCombo.SelectedItem as Choice<string>)?.Value ?? "",
                 FolderPerCustodian = CustodianFoldersCheck.IsChecked == true,
                 TimeZone = (ZoneCombo.SelectedItem as TimeZoneInfo)?.Id ?? "UTC",
-                Dedupe = DedupeCustodian.IsChecked == true ? DedupeScope.PerCustodian : DedupeNone.IsChecked == true ? DedupeScope.Off : DedupeScope.Global,
+                Dedupe = DedupeCustodian.IsChecked == true ? DedupeScope.Custodian : DedupeNone.IsChecked == true ? DedupeScope.None : DedupeScope.Global,
                 DeNist = NistCheck.IsChecked == true,
                 DateFrom = DatesCheck.IsChecked == true ? FromPicker.SelectedDate : null,
                 DateTo = DatesCheck.IsChecked == true ? ToPicker.SelectedDate : null,

@@ -198,7 +198,7 @@ internal sealed class ProductionViewerWindow : Window
 
     private static List<Produced> ReadVolume(string? dat, string? opt)
     {
-        var pagesByName = new Dictionary<string, IReadOnlyList<Page>>(StringComparer.OrdinalIgnoreCase);
+        var pagesByName = new Dictionary<string, IReadOnlyList<Studio.Core.Model.Page>>(StringComparer.OrdinalIgnoreCase);
         var imageOrder = new List<string>();
         if (opt is not null)
         {

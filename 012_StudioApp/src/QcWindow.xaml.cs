@@ -265,12 +265,12 @@ public partial class QcWindow : Window
         SummaryList.ItemsSource = report.Results.Select(r => new SummaryRow(
             r,
             r.CheckName,
-            r.Status == QcCheckStatus.Error ? r.Error ?? r.Summary : r.Summary + (r.NotListed > 0 ? $" ({r.NotListed:N0} more not listed)" : ""),
+            r.Status == QcCheckStatus.Failed ? r.Error ?? r.Summary : r.Summary + (r.NotListed > 0 ? $" ({r.NotListed:N0} more not listed)" : ""),
             QcCheckResult.Describe(r.Status),
             r.Status switch
             {
-                QcCheckStatus.Ok => green,
-                QcCheckStatus.Error or QcCheckStatus.Skipped => grey,
+                QcCheckStatus.Passed => green,
+                QcCheckStatus.Failed or QcCheckStatus.Cancelled => grey,
                 _ => r.ProblemCount > 0 ? red : amber
             }))
             .ToList();

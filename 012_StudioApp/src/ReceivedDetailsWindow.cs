@@ -1,3 +1,4 @@
+using System.IO;
 using Studio.App.Pages;
 using Studio.Qc.Received;
 using System.Windows;

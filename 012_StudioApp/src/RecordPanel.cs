@@ -198,7 +198,7 @@ public sealed class RecordPanel : UserControl
             return;
 
         // Dates are read day-month-year and list items are split on ';'.
-        if (!ValueParser.TryParse(field.Type, box.Text, DateOrder.Dmy, ';', out object? value, out string? error))
+        if (!ValueParser.TryParse(field.Type, box.Text, DateOrder.DayFirst, ';', out object? value, out string? error))
         {
             // On a parse failure the typed text stays in the box and `original` is unchanged, so
             // Esc still restores the stored value. The red border stays until a save succeeds.
@@ -210,7 +210,7 @@ public sealed class RecordPanel : UserControl
 
         try
         {
-            _project.Edits.SetCell(row, field.Name, value);
+            _project.Edits.SetCells([(row, field.Name, value)]);
             // `original` moves only after SetCell succeeds. If it throws, the box still differs
             // from `original`, so leaving it again retries the save.
             original = box.Text;

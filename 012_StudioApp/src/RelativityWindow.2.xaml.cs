@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
@@ -155,7 +156,7 @@ public partial class RelativityWindow : Window
     private void GetImagesCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         GetProductionPanel.Visibility = Vis(
-            GetImagesCombo.SelectedItem is Choice<ImageDownload> { Value: ImageDownload.Production });
+            GetImagesCombo.SelectedItem is Choice<ImageDownload> { Value: ImageDownload.Produced });
     }
 
     private void GetBrowse_Click(object sender, RoutedEventArgs e)
@@ -220,7 +221,7 @@ public partial class RelativityWindow : Window
     /// <summary>Fills in the loading page for the workspace.</summary>
     private void FillLoadPage(WorkspaceData ws)
     {
-        bool desktop = _profile?.Platform == RelativityPlatform.Desktop;
+        bool desktop = _profile?.Platform == RelativityPlatform.Server;
         LoadDescription.Text = _client is null ? "" : RelativityLoaders.For(_client).Description;
         LoadServerPathHint.Text = desktop
             ? "Leave blank when the Relativity Desktop Client runs on this computer. Otherwise enter the folder's network path, for example \\\\fileserver\\loads\\Matter1."
@@ -396,7 +397,7 @@ public partial class RelativityWindow : Window
 
     private void LoadModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        LoadMultiPanel.Visibility = Vis(LoadModeCombo.SelectedItem is Choice<LoadMode> { Value: LoadMode.Add or LoadMode.Update });
+        LoadMultiPanel.Visibility = Vis(LoadModeCombo.SelectedItem is Choice<LoadMode> { Value: LoadMode.Append or LoadMode.Overlay });
     }
 
     private void LoadBrowse_Click(object sender, RoutedEventArgs e)

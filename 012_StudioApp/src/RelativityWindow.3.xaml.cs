@@ -50,9 +50,9 @@ public partial class RelativityWindow : Window
                 ? null : LoadServerPathBox.Text.Trim(),
             VolumeName = string.IsNullOrWhiteSpace(LoadVolumeBox.Text) ? "LOAD001" : LoadVolumeBox.Text.Trim(),
             Mode = (LoadModeCombo.SelectedItem as Choice<LoadMode>)?.Value
-                ?? LoadMode.AddOnly,
+                ?? LoadMode.Append,
             MultiChoiceOverlay = (LoadMultiCombo.SelectedItem as Choice<MultiChoiceOverlay>)?.Value
-                ?? MultiChoiceOverlay.Replace,
+                ?? MultiChoiceOverlay.ReplaceAll,
             IdentifierField = PickedField(LoadIdentifierCombo),
             Fields = _loadRows.Where(r => r.Target is not null)
                 .Select(r => new LoadFieldMapping(r.Source, r.Target)).ToList(),
@@ -177,7 +177,7 @@ public partial class RelativityWindow : Window
         if (loader.LoadsDirectly && IdDialog.Show(this, IdDialogKind.Question,
             $"Load into “{workspace}”?",
             $"{Plural(preview.Documents, "document")} go into Relativity now. A load can't be undone from here.",
-            "Load", null, "Not yet", null) != IdDialogResult.Primary)
+            "Load", null, "Not yet", null) != IdDialogChoice.Primary)
             return;
         await RunBusyAsync(loader.LoadsDirectly ? "Loading into Relativity" : "Writing the load files",
             "The load didn't finish", async (token, progress) =>
@@ -284,7 +284,7 @@ public partial class RelativityWindow : Window
         [
             new(null, "DocID"),
             .. _projectFields
-                .Where(f => f.Item2 is FieldType.FixedLength or FieldType.WholeNumber &&
+                .Where(f => f.Item2 is FieldType.Text or FieldType.WholeNumber &&
                     !string.Equals(f.Item1, LinkField, StringComparison.OrdinalIgnoreCase))
                 .Select(f => new Choice<string>(f.Item1, f.Item1))
         ];
@@ -358,7 +358,7 @@ public partial class RelativityWindow : Window
                 ? LinkField : null,
             Fields = chosen.Select(r => new OverlayFieldMapping(r.Source, r.Target)).ToList(),
             Blanks = OverlayBlankClear.IsChecked == true
-                ? BlankValueAction.ClearInRelativity : BlankValueAction.Ignore,
+                ? BlankValueAction.Clear : BlankValueAction.LeaveAlone,
             MergeMultipleChoices = OverlayMerge.IsChecked == true
         };
         Scope scope = PickedScope(OverlayScopeCombo);
@@ -405,7 +405,7 @@ public partial class RelativityWindow : Window
         // be restored from this window.
         if (IdDialog.Show(this, IdDialogKind.Warning, $"Change coding in “{workspace}”?",
             $"{preview.Summary} The values already in Relativity are replaced and can't be put back from here.",
-            "Send", null, "Not yet", null) != IdDialogResult.Primary)
+            "Send", null, "Not yet", null) != IdDialogChoice.Primary)
             return;
         await RunBusyAsync("Updating Relativity", "The update didn't finish", async (token, progress) =>
         {

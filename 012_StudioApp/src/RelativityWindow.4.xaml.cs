@@ -38,10 +38,10 @@ public partial class RelativityWindow : Window
         // How to sign in.
         AuthCombo.ItemsSource = new List<Choice<RelativityAuthKind>>
         {
-            new(RelativityAuthKind.LoginPage, "Relativity's login page (works with codes, no setup)"),
-            new(RelativityAuthKind.ClientSecret, "Client ID and secret"),
-            new(RelativityAuthKind.UserPassword, "User name and password"),
-            new(RelativityAuthKind.OAuth, "OAuth2 sign-in page (needs a client ID)"),
+            new(RelativityAuthKind.WebLogin, "Relativity's login page (works with codes, no setup)"),
+            new(RelativityAuthKind.ClientCredentials, "Client ID and secret"),
+            new(RelativityAuthKind.Password, "User name and password"),
+            new(RelativityAuthKind.Browser, "OAuth2 sign-in page (needs a client ID)"),
         };
         AuthCombo.SelectedIndex = 0;
         SetUpStaticChoices();

@@ -50,9 +50,9 @@ public partial class RelativityWindow : Window
         public string Kind => (Profile.Platform == RelativityPlatform.RelativityOne ? "RelativityOne" : "Relativity Server")
             + " · " + (Profile.Auth switch
             {
-                RelativityAuthKind.OAuth => "user name and password",
-                RelativityAuthKind.BrowserSso => "sign in through Relativity's page",
-                RelativityAuthKind.BrowserLogin => "Relativity's login page",
+                RelativityAuthKind.Password => "user name and password",
+                RelativityAuthKind.Browser => "sign in through Relativity's page",
+                RelativityAuthKind.WebLogin => "Relativity's login page",
                 _ => "client ID and secret",
             });
 

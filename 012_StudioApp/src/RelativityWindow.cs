@@ -94,7 +94,7 @@ public partial class RelativityWindow
         CheckCodingList.ItemsSource = _codingItems;
         ApplyFilter(CheckCodingList, CheckSearch.Text);
 
-        CheckPrivilegeCombo.ItemsSource = FieldChoices(ws.Fields.Where(f => f.Type is RelativityFieldType.SingleObject or RelativityFieldType.YesnoField or RelativityFieldType.SingleChoice or RelativityFieldType.MultipleChoice), "Don't check privilege");
+        CheckPrivilegeCombo.ItemsSource = FieldChoices(ws.Fields.Where(f => f.Type is RelativityFieldType.SingleObject or RelativityFieldType.YesNo or RelativityFieldType.SingleChoice or RelativityFieldType.MultipleChoice), "Don't check privilege");
         // The field used last time is chosen again by name; where it isn't in this workspace, the
         // matcher's guess is used, and where neither finds one, the match is on a null ID and
         // picks the entry whose value is null.
@@ -132,7 +132,7 @@ public partial class RelativityWindow
         var remembered = new HashSet<string>(_recent.WithheldValues, StringComparer.OrdinalIgnoreCase);
         // A yes/no field has nothing to tick or type: Yes alone marks privilege, so the withheld
         // list stays empty for it.
-        if (chosen.Type == RelativityFieldType.YesnoField)
+        if (chosen.Type == RelativityFieldType.YesNo)
         {
             CheckWithheldLabel.Visibility = Visibility.Collapsed;
             CheckWithheldHint.Text = "Documents coded Yes count as privileged.";
@@ -206,7 +206,7 @@ public partial class RelativityWindow
             WorkspaceId = _ws.Workspace.ArtifactId,
             ProductionId = production.ArtifactId,
             IdentifierField = _ws.Identifier,
-            MatchBy = CheckByBates.IsChecked == true ? ProductionMatch.Bates : ProductionMatch.Identifier,
+            MatchBy = CheckByBates.IsChecked == true ? ProductionMatch.BeginBates : ProductionMatch.Identifier,
             ProjectKeyField = CheckByBates.IsChecked == true ? null : PickedText(CheckProjectKeyCombo),
             PrivilegeField = PickedField(CheckPrivilegeCombo),
             WithheldValues = WithheldValues(),

@@ -34,7 +34,7 @@ public partial class RelativityWindow
     // First throws if the auth kind is not in the list; the list is expected to hold every
     // RelativityAuthKind.
     AuthCombo.SelectedItem = ((List<Choice<RelativityAuthKind>>)AuthCombo.ItemsSource)
-        .First(c => c.Value == (profile?.Auth ?? RelativityAuthKind.SecretKey));
+        .First(c => c.Value == (profile?.Auth ?? RelativityAuthKind.ClientCredentials));
     ConnClientId.Text = profile?.ClientId ?? "";
     ConnUser.Text = profile?.UserName ?? "";
     // Blank here means "keep the saved one" on save, see UsableProfile.
@@ -46,14 +46,14 @@ public partial class RelativityWindow
 }
     private void AuthCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
 {
-    var kind = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value ?? RelativityAuthKind.SecretKey;
-    UserPanel.Visibility = Vis(kind == RelativityAuthKind.UserPassword);
-    SecretPanel.Visibility = Vis(kind == RelativityAuthKind.SecretKey);
-    ClientIdPanel.Visibility = Vis(kind == RelativityAuthKind.SecretKey || kind == RelativityAuthKind.Implicit);
-    BrowserPanel.Visibility = Vis(kind == RelativityAuthKind.Implicit);
+    var kind = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value ?? RelativityAuthKind.ClientCredentials;
+    UserPanel.Visibility = Vis(kind == RelativityAuthKind.Password);
+    SecretPanel.Visibility = Vis(kind == RelativityAuthKind.ClientCredentials);
+    ClientIdPanel.Visibility = Vis(kind == RelativityAuthKind.ClientCredentials || kind == RelativityAuthKind.Browser);
+    BrowserPanel.Visibility = Vis(kind == RelativityAuthKind.Browser);
     WebLoginHint.Visibility = Vis(kind == RelativityAuthKind.WebLogin);
     RedirectText.Text = "http://relativityimplicit/";
-    ClientIdHint.Text = kind == RelativityAuthKind.Implicit
+    ClientIdHint.Text = kind == RelativityAuthKind.Browser
         ? "The ID of the Implicit OAuth2 client your administrator set up (see below)."
         : "Your Relativity administrator sets this up in Relativity (OAuth2 Client Manager).";
     UpdateSecretHint();
@@ -63,10 +63,10 @@ public partial class RelativityWindow
     // Can run before the named element exists, e.g. when SelectionChanged fires while the window
     // is still loading.
     if (SecretHint is null) return;
-    var isPassword = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value == RelativityAuthKind.UserPassword;
+    var isPassword = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value == RelativityAuthKind.Password;
     var auth = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value;
     // These sign-in kinds store no secret in the form, so there is nothing to hint.
-    if (auth is RelativityAuthKind.Implicit or RelativityAuthKind.WebLogin)
+    if (auth is RelativityAuthKind.Browser or RelativityAuthKind.WebLogin)
     {
         SecretHint.Visibility = Visibility.Collapsed;
         return;
@@ -109,7 +109,7 @@ public partial class RelativityWindow
     Name = ConnName.Text.Trim(),
     Host = ConnHost.Text.Trim(),
     Platform = PlatformServer.IsChecked == true ? RelativityPlatform.Server : RelativityPlatform.RelativityOne,
-    Auth = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value ?? RelativityAuthKind.SecretKey,
+    Auth = (AuthCombo.SelectedItem as Choice<RelativityAuthKind>)?.Value ?? RelativityAuthKind.ClientCredentials,
     ClientId = ConnClientId.Text.Trim(),
     ClientSecret = ConnSecret.Password.Length == 0 ? null : ConnSecret.Password,
     UserName = string.IsNullOrWhiteSpace(ConnUser.Text) ? null : ConnUser.Text.Trim(),
@@ -202,7 +202,7 @@ public partial class RelativityWindow
     var name = _editing.Name;
     if (IdDialog.Show(this, IdDialogKind.Warning, $"Delete “{name}”?",
                 "The connection and its saved secret are removed from this computer. Nothing changes in Relativity.",
-                "Delete", cancelText: "Keep it") != IdDialogResult.Primary) return;
+                "Delete", cancelText: "Keep it") != IdDialogChoice.Primary) return;
     try { _store.Delete(name); }
     catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
     {
@@ -226,8 +226,8 @@ private void SetUpStaticChoices()
     GetImagesCombo.ItemsSource = new List<Choice<ImageDownload>>
     {
         new(ImageDownload.None, "Don't download images"),
-        new(ImageDownload.Inline, "The documents' own images"),
-        new(ImageDownload.Production, "Produced images from a production")
+        new(ImageDownload.Original, "The documents' own images"),
+        new(ImageDownload.Produced, "Produced images from a production")
     };
     GetImagesCombo.SelectedIndex = 0;
 
@@ -241,16 +241,16 @@ private void SetUpStaticChoices()
 
     LoadModeCombo.ItemsSource = new List<Choice<LoadMode>>
     {
-        new(LoadMode.InsertIfNew, "Add new documents only"),
-        new(LoadMode.UpdateIfExists, "Update the ones already there only"),
-        new(LoadMode.InsertAndUpdate, "Update the ones there and add the rest")
+        new(LoadMode.Append, "Add new documents only"),
+        new(LoadMode.Overlay, "Update the ones already there only"),
+        new(LoadMode.AppendOverlay, "Update the ones there and add the rest")
     };
     LoadModeCombo.SelectedIndex = 0;
     LoadMultiCombo.ItemsSource = new List<Choice<MultiChoiceOverlay>>
     {
-        new(MultiChoiceOverlay.Merge, "As each field is set up in Relativity"),
-        new(MultiChoiceOverlay.Append, "Add to the values already there"),
-        new(MultiChoiceOverlay.Replace, "Replace the values already there")
+        new(MultiChoiceOverlay.UseRelativityDefaults, "As each field is set up in Relativity"),
+        new(MultiChoiceOverlay.MergeAll, "Add to the values already there"),
+        new(MultiChoiceOverlay.ReplaceAll, "Replace the values already there")
     };
     LoadMultiCombo.SelectedIndex = 0;
     LoadStagingBox.Text = _recent.StagingFolder ?? "";
@@ -284,7 +284,7 @@ private void SetUpStaticChoices()
     GetTickedOnly.IsChecked = false;
     // Parent candidates are limited to fixed-length and long text fields; FieldMatcher picks a
     // default.
-    var parents = ws.Fields.Where(f => f.Type is RelativityFieldType.FixedLength or RelativityFieldType.LongText);
+    var parents = ws.Fields.Where(f => f.Type is RelativityFieldType.FixedLengthText or RelativityFieldType.LongText);
     GetParentCombo.ItemsSource = FieldChoices(parents, "None");
     var parent = FieldMatcher.FindParent(ws.Fields);
     Select(GetParentCombo, c => c.Value?.ArtifactId == parent?.ArtifactId);
@@ -310,7 +310,7 @@ private void FillGetFields(IReadOnlyList<RelativityField> fields)
     ApplyFilter(GetFieldList, GetSearch.Text);
     UpdateGetCount();
 
-    var single = fields.Where(f => f.Type == RelativityFieldType.FixedLength).ToList();
+    var single = fields.Where(f => f.Type == RelativityFieldType.FixedLengthText).ToList();
     GetIdentifierCombo.ItemsSource = FieldChoices(
         single, fields.Any(f => f.IsIdentifier) ? null : "Work it out automatically");
     Select(GetIdentifierCombo, c => c.Value?.IsIdentifier ?? false);

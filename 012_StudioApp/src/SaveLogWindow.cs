@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
@@ -77,7 +78,7 @@ sealed class SaveLogWindow : Window
 						if(mark.IsChecked == true)
 							PrivilegeLogTable.MarkServed(project, kind, note.Text.Trim(), rows);
 						// Index 0 is the first button, "Open it".
-						if(IdDialog.Show(this, IdDialogKind.Success, "The log is saved",
+						if(IdDialog.Show(this, IdDialogKind.Information, "The log is saved",
 							$"{table.Rows.Count:N0} rows covering {table.DocumentCount:N0} documents, in {dialog.FileName}." +
 							(mark.IsChecked == true ? " It's remembered as served." : ""),
 							"Open it", null, "Close") == 0)

@@ -189,7 +189,7 @@ public partial class ScriptsWindow : Window
 		FavoriteButton.Content = item.IsFavorite ? "★ Remove from favorites" : "☆ Add to favorites";
 
 		// Only scripts someone added can be edited and deleted.
-		bool own = entry.Source is ScriptSource.User or ScriptSource.Shared or ScriptSource.SharedLocal
+		bool own = entry.Source is ScriptSource.User or ScriptSource.Shared or ScriptSource.Computer
 		           && entry.FilePath != null;
 		EditScriptButton.Visibility = own ? Visibility.Visible : Visibility.Collapsed;
 		DeleteScriptButton.Visibility = own ? Visibility.Visible : Visibility.Collapsed;
@@ -206,7 +206,7 @@ public partial class ScriptsWindow : Window
 			{
 				ScriptSource.User => "Your script",
 				ScriptSource.Shared => "Shared script",
-				ScriptSource.SharedLocal => "For everyone on this computer",
+				ScriptSource.Computer => "For everyone on this computer",
 				_ => "Comes with Begdocs"
 			},
 			"Version " + entry.Version
@@ -596,7 +596,7 @@ public partial class ScriptsWindow : Window
 		{
 			ScriptSource.User => "Your script · " + Entry.Description,
 			ScriptSource.Shared => "Shared script · " + Entry.Description,
-			ScriptSource.SharedLocal => "For everyone on this computer · " + Entry.Description,
+			ScriptSource.Computer => "For everyone on this computer · " + Entry.Description,
 			_ => Entry.Description
 		};
 	}

@@ -15,7 +15,7 @@ internal static class Seats
     public static event System.Action<SeatSnapshot>? Changed;
 
     private static SeatKeeper? _keeper;
-    private static SeatSnapshot _current = new(SeatState.WithoutSeat, null, 0, System.Array.Empty<SeatHolder>());
+    private static SeatSnapshot _current = new(SeatState.Starting, null, 0, System.Array.Empty<SeatHolder>(), null);
 
     /// <summary>What the seat says — for the title bar and the chip.</summary>
     public static SeatSnapshot Current => _current;
@@ -49,9 +49,9 @@ internal static class Seats
         // A missing saved key becomes an empty key here rather than null.
         SeatIdentity identity = new(
             Key: LicenseCheck.ReadSaved() ?? "",
-            MachineCode: MachineCode.Current,
+            Machine: MachineCode.Current,
             User: System.Environment.UserName,
-            Machine: System.Environment.MachineName,
+            Computer: System.Environment.MachineName,
             Session: WorkspaceLock.ProcessSession,
             Version: AppUpdater.CurrentVersion.ToString())
         { KeyId = status.License.Id };

@@ -69,7 +69,7 @@ sealed class SendForReviewWindow : Window
                     IncludeImages = images.IsChecked == true,
                     Note = note.Text.Trim()
                 });
-                IdDialog.Show(this, IdDialogKind.Success, "The package is ready",
+                IdDialog.Show(this, IdDialogKind.Information, "The package is ready",
                     $"{info.Entries:N0} rows, package {OfflinePackages.Short(info.PackageId)}, in {dialog.FileName}. "
                     + $"It can be opened until {info.ExpiresUtc.ToLocalTime():MMMM d, yyyy}.");
                 DialogResult = true;

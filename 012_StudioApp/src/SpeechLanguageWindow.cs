@@ -53,7 +53,7 @@ internal sealed partial class SpeechLanguageWindow : Window
         _use = use;
         _projectPath = projectPath;
         _docIds = docIds;
-        bool transcribe = use == ModelUse.Transcribe;
+        bool transcribe = use == ModelUse.Transcription;
         ToolUi.Setup(this, transcribe ? "Transcribe" : "Translate", 660);
         Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/begdocs.ico"));
 
@@ -268,11 +268,11 @@ internal sealed partial class SpeechLanguageWindow : Window
     /// </remarks>
     internal static (bool Deepgram, LocalModel? Model)? ReadyEngine(string? picked, bool deepgram, Func<LocalModel, bool> downloaded)
     {
-        var local = ModelStore.For(ModelUse.Transcribe).ToList();
+        var local = ModelStore.For(ModelUse.Transcription).ToList();
         // Deepgram is never matched as a local model here; it is handled by the deepgram flag
         // below. The comparison ignores case.
         if (picked != null && !picked.Equals(DeepgramChoice, StringComparison.OrdinalIgnoreCase)
-            && ModelStore.Find(picked) is { Use: ModelUse.Transcribe } chosen && downloaded(chosen))
+            && ModelStore.Find(picked) is { Use: ModelUse.Transcription } chosen && downloaded(chosen))
             return (false, chosen);
         // With Deepgram available, it is preferred over any downloaded model that wasn't the one
         // picked.

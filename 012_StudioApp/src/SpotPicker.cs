@@ -21,10 +21,10 @@ internal sealed class SpotPicker : Border
     /// </summary>
     internal static readonly (StampSpot Spot, string Name)[] Spots =
     [
-        (StampSpot.TopLeft, "Top left"), (StampSpot.TopCenter, "Top center"),
+        (StampSpot.TopLeft, "Top left"), (StampSpot.TopCentre, "Top center"),
         (StampSpot.TopRight, "Top right"), (StampSpot.MiddleLeft, "Middle left"),
-        (StampSpot.Middle, "Middle"), (StampSpot.MiddleRight, "Middle right"),
-        (StampSpot.BottomLeft, "Bottom left"), (StampSpot.BottomCenter, "Bottom center"),
+        (StampSpot.Centre, "Middle"), (StampSpot.MiddleRight, "Middle right"),
+        (StampSpot.BottomLeft, "Bottom left"), (StampSpot.BottomCentre, "Bottom center"),
         (StampSpot.BottomRight, "Bottom right"),
     ];
 
@@ -32,7 +32,7 @@ internal sealed class SpotPicker : Border
     /// <summary>
     /// Middle is lit until a caller sets another spot.
     /// </summary>
-    private StampSpot _spot = StampSpot.Middle;
+    private StampSpot _spot = StampSpot.Centre;
 
     /// <summary>Raised when the reader picks a spot.</summary>
     public event EventHandler? SpotChanged;

@@ -111,7 +111,7 @@ sealed class StorageLocationsEditor : StackPanel
             buttons.Children.Add(Small("Retire", () =>
             {
                 var reply = IdDialog.Show(Window.GetWindow(this), IdDialogKind.Question, $"Retire {location.Name}?", "New workspaces can't go there any more. Workspaces already there stay where they are and keep working, and you can move them to another location.", "Retire", null, "Cancel");
-                if (reply == IdDialogResult.Primary)
+                if (reply == IdDialogChoice.Primary)
                 {
                     Do(() => StorageLocations.Retire(location.Id));
                 }

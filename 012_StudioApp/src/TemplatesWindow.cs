@@ -161,7 +161,7 @@ internal sealed class TemplatesWindow : Window
             return;
         }
 
-        if (IdDialog.Show(this, IdDialogKind.Question, $"Delete the template “{t.Name}”?", "Workspaces made from it aren't changed.", "Delete", secondary: "Cancel") != IdDialogResult.Primary)
+        if (IdDialog.Show(this, IdDialogKind.Question, $"Delete the template “{t.Name}”?", "Workspaces made from it aren't changed.", "Delete", secondary: "Cancel") != IdDialogChoice.Primary)
         {
             return;
         }
@@ -215,7 +215,7 @@ internal sealed class TemplatesWindow : Window
             }
             path = dialog.FileName;
         }
-        else if (File.Exists(ProjectTemplate.PathFor(templateName)) && IdDialog.Show(this, IdDialogKind.Question, $"Replace the template “{templateName}”?", "There's already a template with that name.", "Replace", secondary: "Cancel") != IdDialogResult.Primary)
+        else if (File.Exists(ProjectTemplate.PathFor(templateName)) && IdDialog.Show(this, IdDialogKind.Question, $"Replace the template “{templateName}”?", "There's already a template with that name.", "Replace", secondary: "Cancel") != IdDialogChoice.Primary)
         {
             return;
         }

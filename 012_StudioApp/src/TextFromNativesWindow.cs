@@ -1,3 +1,4 @@
+using System.IO;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
@@ -61,7 +62,7 @@ public partial class TextFromNativesWindow : Window
         script.Settings.OutputFolder = FolderBox.Text.Trim();
         script.Settings.Documents = AllRadio.IsChecked == true
             ? Studio.Natives.Scripts.TextFromNatives.Which.All
-            : Studio.Natives.Scripts.TextFromNatives.Which.Missing;
+            : Studio.Natives.Scripts.TextFromNatives.Which.MissingText;
         script.Settings.Passwords = PasswordsBox.Text;
         script.Settings.SheetNames = SheetNamesCheck.IsChecked == true;
         ScriptsWindow.ScopeChoice? scope = ScopeCombo.SelectedItem as ScriptsWindow.ScopeChoice;

@@ -23,12 +23,12 @@ internal static class ToolUi
         Margin = new Thickness(0, top, 0, 0),
     };
 
-    public static Button Button(string text, RoutedEventHandler click, bool primary = false, double left = 0)
+    public static Button Button(string text, RoutedEventHandler click, bool primary = false, double left = 0, double width = 90)
     {
         var b = new Button
         {
             Content = text,
-            MinWidth = 90,
+            MinWidth = width,
             Margin = new Thickness(left, 0, 8, 0),
             Padding = new Thickness(10, 3, 10, 3),
         };

@@ -95,9 +95,9 @@ internal static class TranscriptDialogs
         var deponent = form.Row("Deponent", TranscriptForm.Box(preview?.Details.Deponent ?? ""));
         var takenOn = form.Row("Date taken", TranscriptForm.Box(preview?.Details.TakenOn ?? ""));
         var volume = form.Row("Volume", TranscriptForm.Box(preview?.Details.Volume ?? ""));
-        // The video-times box is enabled only when at least one previewed line has a DotColumn;
+        // The video-times box is enabled only when at least one previewed line has a margin time (Clock);
         // with no preview it stays disabled and unticked.
-        bool hasSync = preview?.Lines.Any(l => l.DotColumn is not null) is true;
+        bool hasSync = preview?.Lines.Any(l => l.Clock is not null) is true;
         var videoTimes = form.Below(new CheckBox
         {
             Content = "The times in the left margin are video times (a synced export from the "
@@ -314,7 +314,7 @@ internal static class TranscriptDialogs
         {
             // The cast lets a missing pick, which reads back as the enum's default, still be
             // compared with InPart.
-            if ((RulingOutcome?)Picked<RulingOutcome>(outcome) != RulingOutcome.InPart)
+            if ((RulingOutcome?)Picked<RulingOutcome>(outcome) != RulingOutcome.SustainedInPart)
             {
                 excluded = null;   // changing the ruling away from part clears the lines too
                 return null;

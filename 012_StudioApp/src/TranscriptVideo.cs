@@ -1,3 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.IO;
 using Microsoft.Win32;
 
 using Studio.Core.Storage;

@@ -63,7 +63,7 @@ sealed class UpdatesPage : FilePage
             title.Text = "Updates are managed by your IT team";
             Add(Text($"You have {App.Name} {version}. Your IT team has turned off update checks on this computer and installs new versions for you."));
         }
-        else if (update is null || _updater.State == UpdateState.UpToDate)
+        else if (update is null || _updater.State == UpdateState.None)
         {
             title.Text = _updater.Checking ? "Checking for updates…" : $"{App.Name} is up to date";
             Add(Text($"You have version {version}."));

@@ -39,7 +39,7 @@ public partial class ViewerPanel
                 // list rather than an error.
                 if (name is null) return new List<Member>();
 
-                long[] ids = project.Grid.RowIds(GridSort.LoadOrder, new FilterCondition(GridColumn.Field(name), FilterOp.Is, value, null), false);
+                long[] ids = project.Grid.RowIds(GridSort.LoadOrder, new FilterCondition(GridColumn.Field(name), FilterOp.Equals, value, null), false);
                 var fields = project.Fields.All;
                 var members = new List<Member>();
                 // Row ids are fetched in chunks of 2000, so a very large group is read in several

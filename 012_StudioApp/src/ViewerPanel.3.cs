@@ -412,8 +412,8 @@ public partial class ViewerPanel : UserControl
                 // written file.
                 using (var renderer = new PageReader(200))
                 {
-                    if (pdf) ImageConverter.WritePdf(pages, path, PageColour.Auto, renderer);
-                    else ImageConverter.WriteTiff(pages, path, PageColour.Auto, renderer);
+                    if (pdf) ImageConverter.WritePdf(pages, path, PageColour.Keep, renderer);
+                    else ImageConverter.WriteTiff(pages, path, PageColour.Keep, renderer);
                 }
                 if (mark != null) ExhibitMarks.BurnInto(path, mark, doc, inFile);
             });

@@ -139,20 +139,20 @@ public partial class ViewerPanel : UserControl
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            rendering = new NativeRendering(NativeMode.Unavailable, null, ex.Message);
+            rendering = new NativeRendering(NativeMode.None, null, ex.Message);
         }
         if (version != _nativeVersion)
             return;
 
         // Web content (email, saved web page) goes to the browser control.
-        if (rendering.Mode != NativeMode.Unavailable)
+        if (rendering.Mode != NativeMode.None)
         {
             // Web mode sends the file itself, while any other mode other than Unavailable must
             // carry Html, which is dereferenced without a check.
             NativeWeb.Visibility = Visibility.Visible;
             // Send the file itself, or the rendered HTML, and fall through if
             // the browser control refuses.
-            bool sent = rendering.Mode == NativeMode.Web
+            bool sent = rendering.Mode == NativeMode.Html
                 ? await NativeWeb.ShowFile(path)
                 : await NativeWeb.ShowHtml(rendering.Html!);
             if (version != _nativeVersion)

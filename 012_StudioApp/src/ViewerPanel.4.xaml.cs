@@ -10,7 +10,7 @@ using Studio.Search;
 
 namespace Studio.App;
 
-public partial class ViewerPanel : UserControl, IComponentConnector
+public partial class ViewerPanel : UserControl
 {
     /// <summary>One message of a thread, as the thread list shows it.</summary>
     private sealed record Member(long RowId, string DocId, DateTime? Sent, string From, string Subject,
@@ -23,6 +23,8 @@ public partial class ViewerPanel : UserControl, IComponentConnector
     {
         // The text box the highlights are laid over.
         private TextBox _box;
+
+        public HitMarks(TextBox box) : base(box) => _box = box;
         // The found terms, in reading order — Show's argument.
         private IReadOnlyList<TextHit> _hits = [];
         // One highlighter — every wash is this exact brush.

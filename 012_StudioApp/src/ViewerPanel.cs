@@ -143,7 +143,7 @@ public partial class ViewerPanel : UserControl
         if (boxes.Count > 1 && IdDialog.Show(Window.GetWindow(this), IdDialogKind.Question,
             $"Remove the boxes on this page?",
             $"All {boxes.Count} boxes on page {_page + 1} are taken away.",
-            "Remove them", null, "Cancel") != IdDialogResult.Primary) return;
+            "Remove them", null, "Cancel") != IdDialogChoice.Primary) return;
 
         foreach (var r in boxes) Redactions.Remove(r.Id);
         AfterChange();

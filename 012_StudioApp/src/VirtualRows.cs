@@ -202,7 +202,7 @@ public sealed class VirtualRows : IList, INotifyCollectionChanged
 				? r
 				// The row disappeared since the view opened. One removed row must not take the
 				// whole grid down.
-				: new GridRow { RowId = wanted[i], DocId = "(removed)", Values = Array.Empty<object>() };
+				: new GridRow(wanted[i], "(removed)", null, null, null, Array.Empty<object>());
 			// The family strip compares against neighbours by position in the id array, so it is
 			// right even at a block edge.
 			views[i] = new RowView(this, from + i, row, _format(row), _icon(row), FamilyAt(from + i))

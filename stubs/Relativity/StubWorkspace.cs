@@ -151,7 +151,7 @@ public sealed class StubWorkspace
         switch (TypeOf(field))
         {
             case "Single Choice" or "Multiple Choice":
-                foreach (var item in value as JsonArray ?? [value])
+                foreach (var item in value is JsonArray items ? [.. items] : new List<JsonNode?> { value })
                     if (ChoiceOf(field, item) is null) return $"“{item?.ToJsonString()}” isn't a choice of “{name}”.";
                 if (TypeOf(field) == "Single Choice" && value is JsonArray) return $"“{name}” takes one choice.";
                 return null;
@@ -176,7 +176,7 @@ public sealed class StubWorkspace
         {
             case "Single Choice": return Ref(ChoiceOf(field, value)!);
             case "Multiple Choice":
-                var choices = (value as JsonArray ?? [value]).Select(i => ChoiceOf(field, i)!).ToList();
+                var choices = (value is JsonArray items ? [.. items] : new List<JsonNode?> { value }).Select(i => ChoiceOf(field, i)!).ToList();
                 if (mergeInto?[field["Name"]!.GetValue<string>()] is JsonArray held)
                     choices.InsertRange(0, held.Select(h => Get(h!["ArtifactID"]!.GetValue<int>())));
                 return new JsonArray([.. choices.DistinctBy(c => c.Id).Select(c => (JsonNode)Ref(c))]);

@@ -145,8 +145,8 @@ public sealed class CoreStorageTests : IDisposable
         using var project = Project.Create(File("grid.begwb"));
         using (var writer = project.Documents.BeginWrite("Loaded"))
         {
-            writer.Add(new Document("A") { ["Custodian"] = "Smith\\Mail", ["Note"] = "salt" });
-            writer.Add(new Document("B") { ["Custodian"] = "Jones", ["Note"] = "altered" });
+            writer.Add(new Document("A") { ["Custodian"] = "Smith\\Mail", ["Note"] = "salt", ["Sent"] = new DateOnly(2020, 1, 9) });
+            writer.Add(new Document("B") { ["Custodian"] = "Jones", ["Note"] = "altered", ["Sent"] = new DateOnly(2020, 1, 10) });
             writer.Add(new Document("C") { ["Custodian"] = "smith", ["Note"] = "ALT" });
             writer.Complete();
         }
@@ -160,10 +160,39 @@ public sealed class CoreStorageTests : IDisposable
         var alt = new FilterCondition(GridColumn.Field("Note"), FilterOp.Equals, "alt");
         Assert.Equal([rows[2]], project.Grid.RowIds(GridSort.LoadOrder, alt));
         Assert.Equal(rows, project.Grid.RowIds(GridSort.LoadOrder, alt with { Op = FilterOp.Contains }));
+        Assert.Equal([rows[0], rows[2]], project.Grid.RowIds(GridSort.LoadOrder, alt with { Op = FilterOp.NotContains, Value = "ter" }));
+        var sent = new FilterCondition(GridColumn.Field("Sent"), FilterOp.Between, "2020-01-02", "2020-01-09");
+        Assert.Equal([rows[0]], project.Grid.RowIds(GridSort.LoadOrder, sent));
+        Assert.Equal([rows[2]], project.Grid.RowIds(GridSort.LoadOrder, sent with { Op = FilterOp.IsBlank }));
 
         var conditions = FilterJson.Read(FilterJson.Write(new FilterGroup([project.Folders.Filter(smith.Id), alt with { Op = FilterOp.Contains }])));
         var id = project.SavedSearches.Save(new SavedSearch { Name = "Smith alt", Conditions = conditions });
         Assert.Equal([rows[0], rows[2]], project.Grid.RowIds(GridSort.LoadOrder, project.SavedSearches.Filter(id)));
         Assert.Equal(["A", "C"], project.Grid.Rows(project.SavedSearches.Run(project.SavedSearches.Find("smith ALT")!)).Select(r => r.DocId));
+    }
+
+    [Fact]
+    public void BatchUpdatesChangeOnlyWhatDiffersAndCountThoseDocuments()
+    {
+        using var project = Project.Create(File("edits.begwb"));
+        project.Fields.Add("Tags", FieldType.MultiChoice);
+        project.Fields.Add("Note", FieldType.Text);
+        using (var writer = project.Documents.BeginWrite("Loaded"))
+        {
+            writer.Add(new Document("A") { ["Tags"] = new[] { "Hot" }, ["Note"] = "seen" });
+            writer.Add(new Document("B"));
+            writer.Complete();
+        }
+        var rows = project.Grid.RowIds(GridSort.LoadOrder);
+        var add = new BatchUpdate { FieldName = "Tags", Action = BatchAction.AppendChoice, Value = "hot; Key" };
+        Assert.Equal(2, project.Edits.Apply(add, rows).Documents);
+        Assert.Equal(0, project.Edits.Apply(add, rows).Documents);
+        project.Edits.Apply(new BatchUpdate { FieldName = "Tags", Action = BatchAction.RenameChoice, Value = "key", RenameTo = "Kept" }, rows);
+        project.Edits.Apply(new BatchUpdate { FieldName = "Note", Action = BatchAction.Append, Value = "twice", Separator = "; " }, rows);
+
+        var a = project.Documents.Find("A")!;
+        Assert.Equal(["Hot", "Kept"], (string[])a["Tags"]!);
+        Assert.Equal("seen; twice", a["Note"]);
+        Assert.Equal("twice", project.Documents.Find("B")!["Note"]);
     }
 }

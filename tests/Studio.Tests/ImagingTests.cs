@@ -165,8 +165,6 @@ public sealed class ImagingTests : IDisposable
 
         ScriptRunner.Run(project, script, backup: false);
 
-        ScriptRunner.Run(project, script, backup: false);
-
         var pages = project.Documents.Find("DOC001")!.Pages;
         Assert.All(pages, p => Assert.StartsWith(Path_("branded"), p.ImagePath));
         Assert.InRange(Dark(pages[1].ImagePath!, 0, 6.5, 10.2, 2, 0.55), 0.01, 0.5);

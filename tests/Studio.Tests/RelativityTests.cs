@@ -46,7 +46,7 @@ public sealed class RelativityTests : IDisposable
             documents.Add(document);
         }
         _workspace.AddSavedSearch("Responsive", "'Responsive' == 'Yes'", "Control Number", "Custodian");
-        _workspace.AddProduction("Prod 1", (documents[0], "PROD0001", "PROD0001", false), (documents[1], "PROD0002", "PROD0003", false));
+        _workspace.AddProduction("Prod 1", (documents[0], "ABC001", "ABC001", false), (documents[1], "ABC002", "ABC002", false));
         var address = _server.Start();
         _store = new ConnectionStore(Path.Combine(_folder, "connections.json"));
         _store.Save(new ConnectionProfile { Name = "stand-in", Host = address.ToString(), ClientId = "studio", ClientSecret = "s3cret" });
@@ -106,10 +106,12 @@ public sealed class RelativityTests : IDisposable
     [Fact]
     public async Task GetBringsTheSearchsDocumentsFieldsTextAndFilesIntoAProject()
     {
+        // Long text past the server's limit comes as Relativity's placeholder and is streamed on the side.
+        _server.LongTextLimit = 10;
         using var client = Client();
         using var project = await GetAsync(client);
 
-        var documents = project.Documents.All(DocumentParts.FilesAndTags).ToDictionary(d => d.DocId);
+        var documents = project.Documents.All(DocumentParts.All).ToDictionary(d => d.DocId);
         Assert.Equal(["ABC001", "ABC002"], documents.Keys.Order());
         var first = documents["ABC001"];
         Assert.Equal("Kim", first["Custodian"]);
@@ -198,7 +200,7 @@ public sealed class RelativityTests : IDisposable
         var preview = await overlay.PreviewAsync(project, Options());
         Assert.Empty(preview.Problems);
         var result = await overlay.RunAsync(preview);
-        Assert.Equal(2, result.Updated);
+        Assert.True(result.Updated == 2, string.Join(" ", result.Warnings.Items));
         Assert.Equal("No", ValueIn("ABC001", "Responsive"));
         Assert.Equal("Yes", ValueIn("ABC002", "Responsive"));
 
@@ -235,6 +237,6 @@ public sealed class RelativityTests : IDisposable
         Assert.Equal(["ABC009"], findings.NotInProduction);
         var report = Path.Combine(_folder, "r.csv");
         ProductionCheckReport.Write(findings, report);
-        Assert.Contains("In the project, not produced,ABC009", File.ReadAllText(report));
+        Assert.Contains("\"In the project, not produced\",ABC009", File.ReadAllText(report));
     }
 }

@@ -14,7 +14,9 @@ public enum DocumentParts
     Images = Pages, PagesOnly = Pages,
     /// <summary>The linked files: native, text and source.</summary>
     Files = 2,
-    Native = Files, Text = Files, TextFiles = Files, FilesAndTags = Files,
+    Native = Files, Text = Files, TextFiles = Files,
+    /// <summary>The linked files and the pages (a load checks both).</summary>
+    FilesAndTags = Pages | Files,
     /// <summary>Everything a script's view of a document reads: its pages and files as they stand.</summary>
     Statuses = 4 | Pages | Files,
     /// <summary>The family links (the parent is always read).</summary>

@@ -14,7 +14,21 @@ public sealed record GridSort(GridColumn? Column = null, bool Descending = false
     public static GridSort LoadOrder { get; } = new();
 }
 
-public enum FilterOp { Equals, Contains }
+/// <summary>How a condition compares a column's value with its own (text compares ignore case).</summary>
+public enum FilterOp
+{
+    Equals, NotEquals, Contains, NotContains, StartsWith, NotStartsWith, EndsWith,
+    /// <summary>A pattern with % for any run of characters and _ for one.</summary>
+    Like,
+    Regex,
+    GreaterThan, GreaterOrEqual, LessThan, LessOrEqual,
+    /// <summary>From Value to Value2, both included.</summary>
+    Between,
+    Before, After,
+    IsBlank, IsNotBlank,
+    /// <summary>Equal to any of <see cref="FilterCondition.Values"/>.</summary>
+    OneOf,
+}
 
 /// <summary>A filter over the grid's rows.</summary>
 [System.Text.Json.Serialization.JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
@@ -28,8 +42,12 @@ public abstract record FilterNode;
 /// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item).</summary>
 public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false) : FilterNode;
 
-/// <summary>Rows whose value in the column equals or contains the text (case ignored; any of a multiple choice's values).</summary>
-public sealed record FilterCondition(GridColumn? Column, FilterOp Op, string? Value) : FilterNode;
+/// <summary>Rows whose value in the column passes the comparison (a multiple choice passes when any of its values does,
+/// and a "not" comparison when none does).</summary>
+public sealed record FilterCondition(GridColumn? Column, FilterOp Op, string? Value = null, string? Value2 = null) : FilterNode
+{
+    public IReadOnlyList<string>? Values { get; init; }
+}
 
 /// <summary>A fixed set of rows.</summary>
 public sealed record RowSetFilter(IReadOnlyCollection<long> Rows, string Description) : FilterNode;
@@ -159,17 +177,11 @@ public sealed class GridStore
                 }
                 return result ?? [.. RowIds(GridSort.LoadOrder)];
             case FilterCondition condition:
-                var wanted = condition.Value?.Trim() ?? "";
                 var passing = new HashSet<long>();
                 if (condition.Column is null) return passing;
+                var test = Test(condition);
                 foreach (var (row, value) in ColumnValues(condition.Column))
-                {
-                    var texts = value is string[] many ? many : [ValueCodec.Text(value)];
-                    if (texts.Any(t => condition.Op == FilterOp.Contains
-                            ? t.Contains(wanted, StringComparison.OrdinalIgnoreCase)
-                            : t.Trim().Equals(wanted, StringComparison.OrdinalIgnoreCase)))
-                        passing.Add(row);
-                }
+                    if (test(value)) passing.Add(row);
                 return passing;
             default:
                 throw new NotSupportedException($"A {filter.GetType().Name} can't be used here.");
@@ -195,6 +207,75 @@ public sealed class GridStore
             while (reader.Read())
                 values[reader.GetInt64(0)] = field is null ? (reader.IsDBNull(1) ? null : reader.GetString(1)) : ValueCodec.Decode(field.Type, reader.GetValue(1));
         return values;
+    }
+
+    /// <summary>The condition as a test of one value.</summary>
+    private static Func<object?, bool> Test(FilterCondition c)
+    {
+        var wanted = c.Value?.Trim() ?? "";
+        Func<string, bool> text = c.Op switch
+        {
+            FilterOp.Equals or FilterOp.NotEquals => t => t.Trim().Equals(wanted, StringComparison.OrdinalIgnoreCase),
+            FilterOp.Contains or FilterOp.NotContains => t => t.Contains(wanted, StringComparison.OrdinalIgnoreCase),
+            FilterOp.StartsWith or FilterOp.NotStartsWith => t => t.StartsWith(wanted, StringComparison.OrdinalIgnoreCase),
+            FilterOp.EndsWith => t => t.EndsWith(wanted, StringComparison.OrdinalIgnoreCase),
+            FilterOp.Like => Pattern("^" + System.Text.RegularExpressions.Regex.Escape(wanted).Replace("%", ".*").Replace("_", ".") + "$"),
+            FilterOp.Regex => Pattern(c.Value ?? ""),
+            FilterOp.OneOf => t => c.Values?.Any(v => t.Trim().Equals(v.Trim(), StringComparison.OrdinalIgnoreCase)) == true,
+            _ => _ => false,
+        };
+        return c.Op switch
+        {
+            FilterOp.IsBlank => v => Texts(v).All(t => t.Trim().Length == 0),
+            FilterOp.IsNotBlank => v => Texts(v).Any(t => t.Trim().Length > 0),
+            FilterOp.NotEquals or FilterOp.NotContains or FilterOp.NotStartsWith => v => !Texts(v).Any(text),
+            FilterOp.GreaterThan or FilterOp.After => v => Order(v, c.Value) is > 0,
+            FilterOp.GreaterOrEqual => v => Order(v, c.Value) is >= 0,
+            FilterOp.LessThan or FilterOp.Before => v => Order(v, c.Value) is < 0,
+            FilterOp.LessOrEqual => v => Order(v, c.Value) is <= 0,
+            FilterOp.Between => v => Order(v, c.Value) is >= 0 && Order(v, c.Value2) is <= 0,
+            _ => v => v is not null && Texts(v).Any(text),
+        };
+    }
+
+    private static Func<string, bool> Pattern(string pattern)
+    {
+        var regex = new System.Text.RegularExpressions.Regex(pattern,
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline, TimeSpan.FromSeconds(2));
+        return regex.IsMatch;
+    }
+
+    private static IEnumerable<string> Texts(object? value) => value switch
+    {
+        null => [""],
+        string[] many => many.Length == 0 ? [""] : many,
+        _ => [ValueCodec.Text(value)],
+    };
+
+    /// <summary>
+    /// How a value stands against the text of a bound: as numbers, dates or times when it is one and the text
+    /// reads as one, else as text in natural order; null when there's no value or no bound.
+    /// </summary>
+    private static int? Order(object? value, string? bound)
+    {
+        if (value is null || string.IsNullOrWhiteSpace(bound)) return null;
+        bound = bound.Trim();
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
+        switch (value)
+        {
+            case long or decimal or double when decimal.TryParse(bound, System.Globalization.NumberStyles.Number, invariant, out var number):
+                return Convert.ToDecimal(value, invariant).CompareTo(number);
+            case DateOnly date when DateTime.TryParse(bound, invariant, System.Globalization.DateTimeStyles.None, out var day):
+                return date.CompareTo(DateOnly.FromDateTime(day));
+            case DateTime moment when DateTime.TryParse(bound, invariant, System.Globalization.DateTimeStyles.None, out var other):
+                return moment.CompareTo(other);
+            case TimeOnly time when TimeOnly.TryParse(bound, invariant, out var clock):
+                return time.CompareTo(clock);
+            case string[] many:
+                return many.Select(m => NaturalOrder.Instance.Compare(m, bound)).DefaultIfEmpty().Max();
+            default:
+                return NaturalOrder.Instance.Compare(ValueCodec.Text(value), bound);
+        }
     }
 
     private static int CompareValues(object? a, object? b)

@@ -50,7 +50,6 @@ public sealed class Workspace : IWorkspaceBackend, IDisposable
     /// <summary>The project file of a workspace named <paramref name="name"/> in a location: in a folder of its own, inside its client's.</summary>
     public static string PathIn(string locationPath, string client, string name)
     {
-        static string Safe(string part) => string.Concat(part.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
         var folder = client.Trim().Length == 0 ? locationPath : Path.Combine(locationPath, Safe(client));
         return Path.Combine(folder, Safe(name), Safe(name) + Project.FileExtensions[0]);
     }
@@ -118,7 +117,7 @@ public sealed class Workspace : IWorkspaceBackend, IDisposable
     /// <summary>The folder a processing job keeps its own files in, inside the files folder.</summary>
     public string JobFolder(string jobName)
     {
-        var name = string.Concat(jobName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
+        var name = Safe(jobName);
         var folder = Path.Combine(Folder, "Jobs", name.Length == 0 ? "Job" : name);
         Directory.CreateDirectory(folder);
         return folder;
@@ -137,6 +136,9 @@ public sealed class Workspace : IWorkspaceBackend, IDisposable
         Database.Execute("UPDATE files SET path = $new || substr(path, $n + 1) WHERE substr(path, 1, $n) = $old", values);
         Database.Execute("UPDATE pages SET image_path = $new || substr(image_path, $n + 1) WHERE substr(image_path, 1, $n) = $old", values);
     }
+
+    /// <summary>The text as a file or folder name: characters a name can't hold become underscores.</summary>
+    private static string Safe(string part) => string.Concat(part.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
 
     public void Dispose() => Database.Dispose();
 }

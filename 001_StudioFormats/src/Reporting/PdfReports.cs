@@ -72,7 +72,7 @@ public sealed class PdfReportFrame
 
     /// <summary>Off Windows, PDFsharp finds no installed fonts. The faces the code names come from
     /// Debian's metric-compatible Liberation fonts (fonts-liberation); any other from DejaVu Sans
-    /// (fonts-dejavu).</summary>
+    /// (fonts-dejavu-core).</summary>
     sealed class LinuxFonts : IFontResolver
     {
         const string Liberation = "/usr/share/fonts/truetype/liberation/", DejaVu = "/usr/share/fonts/truetype/dejavu/";
@@ -86,9 +86,10 @@ public sealed class PdfReportFrame
                 "courier new" or "courier" => "LiberationMono",
                 _ => null,
             };
-            return new FontResolverInfo(family is null
-                ? DejaVu + "DejaVuSans" + (bold && italic ? "-BoldOblique" : bold ? "-Bold" : italic ? "-Oblique" : "") + ".ttf"
-                : Liberation + family + "-" + (bold && italic ? "BoldItalic" : bold ? "Bold" : italic ? "Italic" : "Regular") + ".ttf");
+            // fonts-dejavu-core has no oblique faces, so DejaVu's italic is slanted by PDFsharp.
+            return family is null
+                ? new FontResolverInfo(DejaVu + "DejaVuSans" + (bold ? "-Bold" : "") + ".ttf", false, italic)
+                : new FontResolverInfo(Liberation + family + "-" + (bold && italic ? "BoldItalic" : bold ? "Bold" : italic ? "Italic" : "Regular") + ".ttf");
         }
 
         public byte[]? GetFont(string faceName) => File.ReadAllBytes(faceName);

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Studio.Processing.Stores;
 using Studio.Processing.Unpack;
 
 namespace Studio.Processing.Helpers;

@@ -1,4 +1,4 @@
-using Studio.Formats.Chat.TeamsPstReader;
+using static Studio.Formats.Chat.TeamsPstReader;
 
 namespace Studio.Processing.Unpack;
 

@@ -5,6 +5,3 @@ public abstract record SearchablePage(OcrPage? Words);
 
 /// <summary>A page picture drawn at <paramref name="DpiX"/>/<paramref name="DpiY"/>.</summary>
 public sealed record ImagePage(PageImage Image, float DpiX, float DpiY, OcrPage? Words) : SearchablePage(Words);
-
-/// <summary>A page taken from another PDF.</summary>
-public sealed record PdfSourcePage(string Path, int Frame, OcrPage? Words) : SearchablePage(Words);

@@ -130,8 +130,8 @@ public static class SearchablePdfMaker
         // A kept page that OCR didn't read counts as guessed. This includes pages that kept their
         // own PDF text.
         return new SearchableResult(job, null, texts,
-            readPages: kept.Count(p => p.Read), guessedPages: kept.Count(p => !p.Read),
-            asIsPictures: kept.Count(p => p.Page is ImagePage { Image.AsIs: true }), blankPages: blank);
+            ReadPages: kept.Count(p => p.Read), KeptPages: kept.Count(p => !p.Read),
+            AsIsImages: kept.Count(p => p.Page is ImagePage { Image.AsIs: true }), NoPicture: blank);
     }
 
     /// <summary>The exception without the wrapper (and, for the common ones, a plain sentence instead of .NET's).</summary>

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using TesseractOCR;
 using TesseractOCR.Enums;
 using TesseractOCR.Pix;
+using Image = TesseractOCR.Pix.Image;
 
 namespace Studio.Imaging.Searchable;
 
@@ -40,7 +41,7 @@ public sealed class TesseractOcrEngine : IOcrEngine
 
         // Language codes are joined with "+", in preference order.
         _engine = new Engine(data, string.Join("+", languages.Select(l => l.TesseractCode)), EngineMode.LstmOnly);
-        _engine.SetVariable("debug_file", "NUL");
+        _engine.SetVariable("debug_file", OperatingSystem.IsWindows() ? "NUL" : "/dev/null");
         // Turning inversion off stops Tesseract from also trying to read each line as light text
         // on dark.
         _engine.SetVariable("tessedit_do_invert", false);

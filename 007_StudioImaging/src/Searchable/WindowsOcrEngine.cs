@@ -89,8 +89,8 @@ public sealed class WindowsOcrEngine : IOcrEngine
         var result = _engine.RecognizeAsync(bitmap).AsTask().GetAwaiter().GetResult();
         return result.Lines.Where(l => l.Words.Count > 0)
                      .Select(l => new OcrLine(l.Words.Select(w => new OcrWord(
-                         w.Text, new RectangleF(w.BoundingRect.X + offsetX, w.BoundingRect.Y + offsetY,
-                                                w.BoundingRect.Width, w.BoundingRect.Height))).ToList()))
+                         w.Text, new RectangleF((float)w.BoundingRect.X + offsetX, (float)w.BoundingRect.Y + offsetY,
+                                                (float)w.BoundingRect.Width, (float)w.BoundingRect.Height), null)).ToList()))
                      .ToList();
     }
 

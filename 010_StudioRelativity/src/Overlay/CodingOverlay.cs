@@ -251,6 +251,7 @@ public sealed class CodingOverlay
     static int? ArtifactIdOf(object? value) => value switch
     {
         long id when id is > 0 and <= int.MaxValue => (int)id,
+        decimal id when id is > 0 and <= int.MaxValue && id == decimal.Truncate(id) => (int)id,
         string text when int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) && id > 0 => id,
         _ => null,
     };
