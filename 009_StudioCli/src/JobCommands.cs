@@ -43,8 +43,8 @@ internal static class JobCommands
         long id = JobId(o);
         BackgroundJobs.ShareComputer();
 
-        // IDWB_TEST_NO_NOTIFY=1 turns Windows notifications off for this run.
-        var notifier = Environment.GetEnvironmentVariable("IDWB_TEST_NO_NOTIFY") == "1" ? null : new WindowsNotifier();
+        // IDWB_TEST_NO_NOTIFY=1 turns Windows notifications off for this run; off Windows there are none.
+        var notifier = Environment.GetEnvironmentVariable("IDWB_TEST_NO_NOTIFY") == "1" || !OperatingSystem.IsWindows() ? null : new WindowsNotifier();
         JobState state = ProcessingJob.RunWorker(path, id, notifier, ProcessCommands.ConsoleProgress());
         Console.WriteLine();
         Console.WriteLine($"  Job {id}: {state}");

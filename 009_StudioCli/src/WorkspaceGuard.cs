@@ -14,13 +14,14 @@ internal static class WorkspaceGuard
     public const int InUse = 3;
 
     /// <summary>
-    /// Commands that only read, and so may run while a workspace is open elsewhere.
+    /// Commands that only read, and so may run while a workspace is open elsewhere. The background
+    /// worker (job-run) is among them: a job runs on its own while the workspace stays open.
     /// </summary>
     private static readonly HashSet<string> ReadOnlyCommands = new(StringComparer.OrdinalIgnoreCase)
     {
         "info", "export", "search", "str", "search-benchmark", "jobs", "ws-info", "ws-verify",
         "ws-backup", "exhibit-styles", "models", "scripts", "rel-connections",
-        "rel-test", "process-report", "qc", "package"
+        "rel-test", "process-report", "qc", "package", "job-run"
     };
 
     /// <summary>Releases the locks in the order they were taken.</summary>

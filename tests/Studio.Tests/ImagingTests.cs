@@ -156,6 +156,39 @@ public sealed class ImagingTests : IDisposable
     }
 
     [Fact]
+    public void ConvertImagesToTiffKeepsAColourPageAsAJpegAndTheRestInOneGroup4File()
+    {
+        using var project = Project.Create(Path_("colour.begwb"));
+        var doc = new Document("DOC002");
+        foreach (var (name, ink) in new[] { ("a", Brushes.Black), ("b", Brushes.Red), ("c", Brushes.Black) })
+        {
+            using var page = new Bitmap(850, 1100, PixelFormat.Format24bppRgb);
+            page.SetResolution(100, 100);
+            using (var g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Page " + name, new Font("Arial", 24), ink, 100, 100);
+            }
+            page.Save(Path_(name + ".png"), ImageFormat.Png);
+            doc.Pages.Add(new Page { Identifier = "P-" + name, ImagePath = Path_(name + ".png") });
+        }
+        using (var writer = project.Documents.BeginWrite("test pages")) { writer.Add(doc); writer.Complete(); }
+        var script = new ConvertImages();
+        script.Settings.To = ConvertImages.Output.MultiTiff;
+        script.Settings.OutputFolder = Path_("converted");
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        var pages = project.Documents.Find("DOC002")!.Pages;
+        Assert.Equal(pages[0].ImagePath, pages[2].ImagePath);
+        Assert.EndsWith(".tif", pages[0].ImagePath);
+        Assert.EndsWith("P-b.jpg", pages[1].ImagePath);
+        using var tiff = Tiff.Open(pages[0].ImagePath!, "r");
+        Assert.Equal(2, tiff.NumberOfDirectories());
+        Assert.Equal(Compression.CCITTFAX4, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+    }
+
+    [Fact]
     public void BrandImagesScriptSavesStampedCopiesAndPointsThePagesAtThem()
     {
         using var project = Sample();

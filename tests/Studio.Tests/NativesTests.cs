@@ -38,7 +38,7 @@ public sealed class NativesTests : IDisposable
     }
 
     private static Document ByFile(Project project, string file) =>
-        project.Documents.All(DocumentParts.Files).Single(d => Path.GetFileName(d.Native!.Path) == file);
+        project.Documents.All(DocumentParts.Files | DocumentParts.Pages).Single(d => Path.GetFileName(d.Native!.Path) == file);
 
     private static void Zip(string path, params (string Name, string Text)[] parts)
     {
@@ -139,6 +139,21 @@ public sealed class NativesTests : IDisposable
 
         Assert.Equal(["123-45-6789", "4111 1111 1111 1111", "ann.lee@example.com", "(212) 555-0147"], hits.Select(h => h.Value));
         Assert.Equal("***-**-6789", hits[0].Masked);
+    }
+
+    [Fact]
+    public void PiiScanFillsItsFieldOnDocumentsWithPlantedDetailsOnly()
+    {
+        Docx(Native("planted.docx"), "Employee SSN 123-45-6789, card 4111 1111 1111 1111, write to ann.lee@example.com");
+        Docx(Native("near.docx"), "Invoice 123-45-67890, part 000-12-3456, ref 4111 1111 1111 1112");
+        using var project = Import();
+        var script = new PiiScan();
+        script.Settings.Emails = true;
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        Assert.Equal("SSN; Card number; Email", ScriptDocument.Format(ByFile(project, "planted.docx").Values["PII Found"]));
+        Assert.Null(ByFile(project, "near.docx").Values.GetValueOrDefault("PII Found"));
     }
 
     [Fact]

@@ -48,6 +48,22 @@ public enum FieldType
     FileSize = 12,
     /// <summary>A picture.</summary>
     Image = 13,
+
+    // Kinds of grid column that aren't fields of their own.
+    /// <summary>The words in the documents (the search column).</summary>
+    WholeDocument = 14,
+    /// <summary>A mark set on the row.</summary>
+    Flag = 15,
+    /// <summary>The members of a family or thread.</summary>
+    Members = 16,
+    /// <summary>The people a document names.</summary>
+    People = 17,
+    /// <summary>Whether the document answers the request.</summary>
+    Responsiveness = 18,
+    /// <summary>The folder path the document sits in.</summary>
+    FolderPath = 19,
+    /// <summary>A list of values.</summary>
+    List = 20,
 }
 
 public static class FieldTypeExtensions
@@ -76,6 +92,13 @@ public static class FieldTypeExtensions
         FieldType.Critical => "Text",
         FieldType.FileSize => "File size",
         FieldType.Image => "Image",
+        FieldType.WholeDocument => "Words in the documents",
+        FieldType.Flag => "Flag",
+        FieldType.Members => "Members",
+        FieldType.People => "People",
+        FieldType.Responsiveness => "Responsiveness",
+        FieldType.FolderPath => "Folder path",
+        FieldType.List => "List",
         _ => type.ToString()
     };
 }

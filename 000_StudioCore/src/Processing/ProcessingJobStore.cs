@@ -106,7 +106,7 @@ public sealed class ProcessingJobStore
         var job = Get(id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
         if (job.Started.Length > 0) job.Resumes.Add(Now());
         _project.Execute("""
-            UPDATE processing_jobs SET state = $state, request = '', worker = $worker, message = '',
+            UPDATE processing_jobs SET state = $state, worker = $worker, message = '',
                 started = CASE WHEN started = '' THEN $now ELSE started END, resumes = $resumes WHERE id = $id
             """, ("$state", JobState.Running.ToString()), ("$worker", worker), ("$now", Now()),
             ("$resumes", JsonSerializer.Serialize(job.Resumes)), ("$id", id));

@@ -43,6 +43,15 @@ public sealed class CodingLayoutRepository
         }
     }
 
+    /// <summary>The layout the review page codes with (null: none chosen).</summary>
+    public long? InUse
+    {
+        get => long.TryParse(_project.GetMeta(InUseKey), out var id) ? id : null;
+        set => _project.SetMeta(InUseKey, value?.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    private const string InUseKey = "coding_layout_in_use";
+
     public IReadOnlyList<CodingLayout> All()
     {
         using var command = P.Command("SELECT id, layout FROM coding_layouts ORDER BY name");

@@ -39,7 +39,7 @@ public sealed class FolderStore
     }
 
     /// <summary>The documents in the folder and the folders under it.</summary>
-    public FolderFilter Filter(long folderId) => new(folderId);
+    public FolderFilter Filter(long folderId) => new(folderId, PathOf(folderId));
 
     /// <summary>Puts the documents in a folder (null takes them out of every folder); returns how many moved.</summary>
     public long MoveDocuments(IReadOnlyCollection<long> rowIds, long? folderId)

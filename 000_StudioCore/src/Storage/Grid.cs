@@ -37,23 +37,66 @@ public enum FilterOp
 [System.Text.Json.Serialization.JsonDerivedType(typeof(RowSetFilter), "rows")]
 [System.Text.Json.Serialization.JsonDerivedType(typeof(FolderFilter), "folder")]
 [System.Text.Json.Serialization.JsonDerivedType(typeof(SavedSearchFilter), "search")]
-public abstract record FilterNode;
+public abstract record FilterNode
+{
+    /// <summary>The filter in words.</summary>
+    public abstract string Describe();
+}
 
 /// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item).</summary>
-public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false) : FilterNode;
+public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false) : FilterNode
+{
+    public override string Describe() => Items.Count == 0 ? "every document"
+        : string.Join(Any ? " or " : " and ", Items.Select(i => i is FilterGroup { Items.Count: > 1 } ? "(" + i.Describe() + ")" : i.Describe()));
+}
 
 /// <summary>Rows whose value in the column passes the comparison (a multiple choice passes when any of its values does,
 /// and a "not" comparison when none does).</summary>
 public sealed record FilterCondition(GridColumn? Column, FilterOp Op, string? Value = null, string? Value2 = null) : FilterNode
 {
     public IReadOnlyList<string>? Values { get; init; }
+
+    public override string Describe()
+    {
+        string Q(string? s) => "“" + s + "”";
+        var what = Op switch
+        {
+            FilterOp.Equals => "is " + Q(Value),
+            FilterOp.NotEquals => "isn't " + Q(Value),
+            FilterOp.Contains => "contains " + Q(Value),
+            FilterOp.NotContains => "doesn't contain " + Q(Value),
+            FilterOp.StartsWith => "starts with " + Q(Value),
+            FilterOp.NotStartsWith => "doesn't start with " + Q(Value),
+            FilterOp.EndsWith => "ends with " + Q(Value),
+            FilterOp.Like => "is like " + Q(Value),
+            FilterOp.Regex => "matches " + Q(Value),
+            FilterOp.GreaterThan => "is more than " + Q(Value),
+            FilterOp.GreaterOrEqual => "is at least " + Q(Value),
+            FilterOp.LessThan => "is less than " + Q(Value),
+            FilterOp.LessOrEqual => "is at most " + Q(Value),
+            FilterOp.Between => "is between " + Q(Value) + " and " + Q(Value2),
+            FilterOp.Before => "is before " + Q(Value),
+            FilterOp.After => "is after " + Q(Value),
+            FilterOp.IsBlank => "is blank",
+            FilterOp.IsNotBlank => "isn't blank",
+            FilterOp.OneOf => "is one of " + string.Join(", ", (Values ?? []).Select(Q)),
+            _ => Op.ToString(),
+        };
+        return (Column?.FieldName ?? "(no column)") + " " + what;
+    }
 }
 
 /// <summary>A fixed set of rows.</summary>
-public sealed record RowSetFilter(IReadOnlyCollection<long> Rows, string Description) : FilterNode;
+public sealed record RowSetFilter(IReadOnlyCollection<long> Rows, string Description) : FilterNode
+{
+    public override string Describe() => Description;
+}
 
 /// <summary>The rows in a folder and the folders under it.</summary>
-public sealed record FolderFilter(long FolderId) : FilterNode;
+public sealed record FolderFilter(long FolderId, string? Path = null) : FilterNode
+{
+    public override string Describe() => $"in the folder “{Path ?? FolderId.ToString(System.Globalization.CultureInfo.InvariantCulture)}”";
+}
 
 /// <summary>A grid row: the document's own columns and its values in the order of <see cref="FieldStore.All"/>.</summary>
 public sealed record GridRow(long RowId, string DocId, string? ParentDocId, string? BegBates, string? EndBates, object?[] Values);

@@ -49,6 +49,19 @@ public sealed class NativeRedactionStore
         return marks;
     }
 
+    /// <summary>Every mark with the id of its document, in document order.</summary>
+    public IReadOnlyList<(string DocId, NativeRedaction Mark)> AllWithDocIds()
+    {
+        using var command = P.Command("SELECT r.id, r.document_id, r.sheet, r.area, r.text, r.label, r.source, d.doc_id " +
+                                      "FROM native_redactions r JOIN documents d ON d.id = r.document_id ORDER BY d.load_order, r.id");
+        using var reader = command.ExecuteReader();
+        var marks = new List<(string, NativeRedaction)>();
+        while (reader.Read())
+            marks.Add((reader.GetString(7), new NativeRedaction(reader.GetInt64(0), reader.GetInt64(1), reader.GetString(2), reader.GetString(3),
+                reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetString(5), reader.GetString(6))));
+        return marks;
+    }
+
     /// <summary>The rows that have at least one mark.</summary>
     public IReadOnlySet<long> Documents()
     {

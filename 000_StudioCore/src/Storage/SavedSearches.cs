@@ -4,7 +4,10 @@ using System.Text.Json.Serialization;
 namespace Studio.Core.Storage;
 
 /// <summary>The rows a saved search finds.</summary>
-public sealed record SavedSearchFilter(long Id, string Name) : FilterNode;
+public sealed record SavedSearchFilter(long Id, string Name) : FilterNode
+{
+    public override string Describe() => $"the saved search “{Name}”";
+}
 
 /// <summary>A search kept with the project: its conditions, where it's filed and the columns it shows.</summary>
 public sealed class SavedSearch
@@ -103,12 +106,22 @@ public sealed class SavedSearchStore
     public SavedSearchFilter Filter(long id) =>
         new(id, Get(id)?.Name ?? throw new InvalidOperationException("That saved search isn't in this project any more."));
 
+    /// <summary>
+    /// Finds the rows whose words match a query; the search index lives above this library, so the program
+    /// that has it sets this at start.
+    /// </summary>
+    public static Func<Project, string, IReadOnlyCollection<long>>? WordSearch { get; set; }
+
     /// <summary>The rows the search finds, in load order.</summary>
     public long[] Run(SavedSearch search)
     {
-        if (!string.IsNullOrWhiteSpace(search.Words))
-            throw new InvalidOperationException($"“{search.Name}” searches the documents' words, which needs the search index.");
         var rows = _project.Grid.RowIds(GridSort.LoadOrder, search.Conditions);
+        if (!string.IsNullOrWhiteSpace(search.Words))
+        {
+            var found = (WordSearch ?? throw new InvalidOperationException($"“{search.Name}” searches the documents' words, which needs the search index."))
+                (_project, search.Words).ToHashSet();
+            rows = rows.Where(found.Contains).ToArray();
+        }
         if (!search.IncludeFamilies) return rows;
         var roots = _project.Grid.FamilyRoots();
         var wanted = rows.Select(r => roots.GetValueOrDefault(r, r)).ToHashSet();

@@ -390,7 +390,7 @@ footer{color:#6e7781;font-size:12px;padding:0 32px 30px}
             g = XGraphics.FromPdfPage(page);
             // The frame is told which page is the first, so it can give that page its own header.
             // The header returns the y where the content starts.
-            y = frame.DrawHeader(g, page, Margin, first: pages.Count == 1);
+            y = frame.DrawHeader(g, page, Margin, firstPage: pages.Count == 1);
             // The bottom limit keeps the margin plus 16 points free for the footer drawn later.
             bottom = page.Height.Point - Margin - 16;
             width = page.Width.Point - 2 * Margin;

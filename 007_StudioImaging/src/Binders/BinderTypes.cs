@@ -32,13 +32,13 @@ public sealed class BinderEntry
     public required string TabFolder { get; init; }
 
     /// <summary>The row's date, when it could be read as one.</summary>
-    public DateTime? DateValue { get; init; }
+    public DateTime? DateValue { get; internal set; }
 
     /// <summary>How many pages the document has.</summary>
     public int Pages { get; internal set; }
 
     /// <summary>Whether the row is a redacted version.</summary>
-    public bool Redacted { get; init; }
+    public bool Redacted { get; internal set; }
 
     /// <summary>
     /// Only the exact spellings "PDF" and "PDF and native" ask for a PDF; the match is
@@ -63,23 +63,23 @@ public sealed class BinderEntry
     /// <summary>
     /// Empty by default, so a row without a number shows a blank rather than null.
     /// </summary>
-    public string Bates { get; init; } = "";
+    public string Bates { get; internal set; } = "";
 
     /// <summary>
     /// The text as it appears in the index; DateValue holds the parsed date when the text could be
     /// read as one.
     /// </summary>
-    public string Date { get; init; } = "";
+    public string Date { get; internal set; } = "";
 
     /// <summary>
     /// Defaults to empty, like the other index columns, so none of them is ever null.
     /// </summary>
-    public string Description { get; init; } = "";
+    public string Description { get; internal set; } = "";
 
     /// <summary>
     /// Defaults to empty, like the other index columns.
     /// </summary>
-    public string From { get; init; } = "";
+    public string From { get; internal set; } = "";
 
     /// <summary>The exported form, per the design's spelling.</summary>
     public string Form { get; internal set; } = "PDF";
@@ -118,7 +118,7 @@ public sealed class BinderEntry
     /// Set only when the entry is built and never changed afterwards, unlike the file names above
     /// it.
     /// </summary>
-    internal string NativeSource { get; init; } = "";
+    internal string NativeSource { get; set; } = "";
 }
 
 /// <summary>

@@ -3,8 +3,6 @@ using System.Drawing.Imaging;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using Studio.Core.Clawbacks;
-using Studio.Core.Csv;
-using Studio.Core.Tools;
 
 namespace Studio.Imaging.Production;
 

@@ -646,7 +646,7 @@ public static class ProductionRun
         {
             lines_result.Add("");
             lines_result.Add("By data source:");
-            lines_result.AddRange(result.BySource.Select(b => $"  {b.Name}: {b.Count:N0} documents"));
+            lines_result.AddRange(result.BySource.Select(b => $"  {b.Source}: {b.Documents:N0} documents"));
         }
         File.WriteAllLines(result.SummaryFile, lines_result, TextEncodings.Utf8);
 

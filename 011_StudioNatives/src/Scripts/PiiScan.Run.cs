@@ -2,6 +2,7 @@ using Studio.Core.Model;
 using Studio.Core.Pii;
 using Studio.Formats.Natives.Sheets;
 using Studio.Imaging;
+using Studio.Imaging.Scripts;
 using Studio.Scripting;
 
 namespace Studio.Natives.Scripts;

@@ -245,8 +245,35 @@ internal static partial class SheetNumberFormat
             if (net.StartsWith("#,##") && !net[4..].StartsWith('0')) net = "#,##" + "#" + net[4..];
             number = value.ToString(net, CultureInfo.InvariantCulture);
             if (number.EndsWith('.')) number = number[..^1];
+            // Text between the whole number's digits (000-00-0000) takes the digits from the right.
+            if (whole.Any(c => c is not ('0' or '#' or '?' or ',')))
+            {
+                var dot = number.IndexOf('.');
+                number = Spread(whole, dot < 0 ? number : number[..dot]) + (dot < 0 ? "" : number[dot..]);
+            }
         }
         return prefix.Replace("\u0001", "") + number + suffix.Replace("\u0001", "");
+    }
+
+    /// <summary>The digits laid into a whole-number pattern from the right; digits left over go in front.</summary>
+    private static string Spread(string pattern, string digits)
+    {
+        var sign = digits.StartsWith('-') ? "-" : "";
+        var left = new string([.. digits.Where(char.IsDigit)]);
+        var text = new StringBuilder();
+        int next = left.Length - 1;
+        for (int i = pattern.Length - 1; i >= 0; i--)
+        {
+            char c = pattern[i];
+            if (c is '0' or '#' or '?')
+            {
+                if (next >= 0) text.Insert(0, left[next--]);
+                else if (c == '0') text.Insert(0, '0');
+                else if (c == '?') text.Insert(0, ' ');
+            }
+            else if (c != ',') text.Insert(0, c);
+        }
+        return sign + (next >= 0 ? left[..(next + 1)] : "") + text;
     }
 
     [GeneratedRegex(@"\[([^\]]*)\]")]
