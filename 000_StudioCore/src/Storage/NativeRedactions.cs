@@ -4,7 +4,11 @@ namespace Studio.Core.Storage;
 /// A redaction marked on a document's native spreadsheet: an area of a sheet ("B4", "B4:D9", "*"), or a text
 /// blacked out wherever it appears (<see cref="Text"/>; <see cref="Area"/> then says where it was found).
 /// </summary>
-public sealed record NativeRedaction(long Id, long RowId, string Sheet, string Area, string? Text, string Label, string Source);
+public sealed record NativeRedaction(long Id, long RowId, string Sheet, string Area, string? Text, string Label, string Source)
+{
+    /// <summary>The sheet and the area, e.g. "Pay B4:D9".</summary>
+    public string Where => Area.Length == 0 ? Sheet : $"{Sheet} {Area}";
+}
 
 /// <summary>The redactions marked on native files, by document row.</summary>
 public sealed class NativeRedactionStore
@@ -50,16 +54,24 @@ public sealed class NativeRedactionStore
     }
 
     /// <summary>Every mark with the id of its document, in document order.</summary>
-    public IReadOnlyList<(string DocId, NativeRedaction Mark)> AllWithDocIds()
+    public IReadOnlyList<(NativeRedaction Mark, string DocId)> AllWithDocIds()
     {
         using var command = P.Command("SELECT r.id, r.document_id, r.sheet, r.area, r.text, r.label, r.source, d.doc_id " +
                                       "FROM native_redactions r JOIN documents d ON d.id = r.document_id ORDER BY d.load_order, r.id");
         using var reader = command.ExecuteReader();
-        var marks = new List<(string, NativeRedaction)>();
+        var marks = new List<(NativeRedaction, string)>();
         while (reader.Read())
-            marks.Add((reader.GetString(7), new NativeRedaction(reader.GetInt64(0), reader.GetInt64(1), reader.GetString(2), reader.GetString(3),
-                reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetString(5), reader.GetString(6))));
+            marks.Add((new NativeRedaction(reader.GetInt64(0), reader.GetInt64(1), reader.GetString(2), reader.GetString(3),
+                reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetString(5), reader.GetString(6)), reader.GetString(7)));
         return marks;
+    }
+
+    /// <summary>Removes the marks with these ids.</summary>
+    public void RemoveMany(IReadOnlyCollection<long> ids)
+    {
+        using var transaction = P.Begin();
+        foreach (var id in ids) _project.Execute("DELETE FROM native_redactions WHERE id = $i", ("$i", id));
+        transaction.Commit();
     }
 
     /// <summary>The rows that have at least one mark.</summary>

@@ -7,7 +7,7 @@ public sealed record EmbeddedContents(IReadOnlyList<Unpacked> Files, IReadOnlyLi
 
 /// <summary>
 /// Files embedded in Office files (their embeddings folder) and, when asked, the pictures in them
-/// (their media folder). Each becomes a child document of the file it was in.
+/// (their media folder), and files attached to PDFs. Each becomes a child document of the file it was in.
 /// </summary>
 public static class EmbeddedFiles
 {
@@ -15,8 +15,18 @@ public static class EmbeddedFiles
     {
         var found = new List<Unpacked>();
         var notes = new List<string>();
-        if (type.Extension is "pdf" or "doc" or "xls")
+        if (type.Extension == "pdf")
+        {
+            // Files attached to a PDF are files; a PDF holds no pictures as files of their own.
+            if (!files) return new EmbeddedContents(found, notes);
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+            if (pdf.Advanced.TryGetEmbeddedFiles(out var attached))
+                foreach (var file in attached)
+                    found.Add(new Unpacked(file.FileSpecification is { Length: > 0 } named ? named : file.Name, file.Bytes.ToArray()));
             return new EmbeddedContents(found, notes);
+        }
+        // Office 97-2003 files keep their embedded objects in OLE storages this doesn't read.
+        if (type.Extension is "doc" or "xls") return new EmbeddedContents(found, notes);
 
         using var zip = ZipFile.OpenRead(path);
         foreach (var entry in zip.Entries.OrderBy(e => e.FullName, StringComparer.Ordinal))

@@ -781,6 +781,183 @@ public static class TrialBinder
         }
     }
 
+    /// <summary>
+    /// Builds the binder in <see cref="BinderPlan.Folder"/>: a folder per tab with each document's PDF or
+    /// native, the indexes, the manifest and checksums, and the zip. A folder built before is brought up to
+    /// date: documents whose fingerprint is the same keep their files, and files of documents taken out go.
+    /// </summary>
+    public static BinderResult Run(Project project, BinderPlan plan,
+        IProgress<(int Done, int Total, string Note)>? progress = null, CancellationToken cancel = default)
+    {
+        var check = Check(project, plan);
+        if (check.Findings.FirstOrDefault(f => f.Serious) is { } stop)
+        {
+            throw new InvalidOperationException(stop.Problem + " " + stop.Fix);
+        }
+
+        var root = plan.Folder;
+        var result = new BinderResult { Folder = root, Entries = check.Entries };
+        var work = Path.Combine(root, FilesFolder, WorkFolder);
+        Directory.CreateDirectory(work);
+        var saved = BinderManifest.Read(root);
+        var before = saved?.Entries.GroupBy(e => Key(e.RowId, e.TabFolder)).ToDictionary(g => g.Key, g => g.First())
+            ?? new Dictionary<string, BinderManifestEntry>();
+
+        // Labels Check gave documents with none are kept as exhibit stamps, so the next build finds them.
+        var stamps = project.ExhibitStamps.All();
+        var numbered = check.Entries.Where(e => e.Exhibit.Length > 0 && !stamps.ContainsKey(e.RowId))
+            .GroupBy(e => e.RowId).Select(g => (g.Key, g.First().Exhibit, "")).ToList();
+        if (numbered.Count > 0)
+        {
+            project.ExhibitStamps.SetMany(numbered, $"Numbered {numbered.Count:N0} documents for the trial binder {plan.Name}");
+            result.Numbered = numbered.Count;
+            stamps = project.ExhibitStamps.All();
+        }
+
+        var rows = check.Entries.Select(e => e.RowId).ToHashSet();
+        var docs = project.Documents.All(DocumentParts.Metadata | DocumentParts.Pages | DocumentParts.Native)
+            .Where(d => rows.Contains(d.RowId)).ToDictionary(d => d.RowId);
+        var boxes = project.Redactions.OnLayer(plan.RedactionLayer.Length == 0 ? RedactionStore.EveryLayer : plan.RedactionLayer)
+            .GroupBy(r => r.RowId).ToDictionary(g => g.Key, g => (IReadOnlyList<Redaction>)g.ToList());
+
+        var toRead = new List<(BinderEntry entry, string source, string target)>();
+        var firstOf = new Dictionary<long, BinderEntry>();
+        for (var i = 0; i < check.Entries.Count; i++)
+        {
+            cancel.ThrowIfCancellationRequested();
+            var e = check.Entries[i];
+            progress?.Report((i, check.Entries.Count, "Putting in " + e.DocId));
+            var folderRel = DocumentsFolder + "/" + e.TabFolder;
+            if (before.TryGetValue(Key(e.RowId, e.TabFolder), out var old) && old.Fingerprint == e.Fingerprint
+                && (old.Pdf.Length > 0 || old.Native.Length > 0)
+                && (old.Pdf.Length == 0 || File.Exists(Full(root, old.Pdf))) && (old.Native.Length == 0 || File.Exists(Full(root, old.Native))))
+            {
+                // The same document, made the same way: its files stay as they are.
+                e.PdfFile = old.Pdf;
+                e.NativeFile = old.Native;
+                e.Pages = old.Pages;
+                e.Problem = old.Problem;
+                result.Kept++;
+                firstOf.TryAdd(e.RowId, e);
+                continue;
+            }
+
+            if (firstOf.TryGetValue(e.RowId, out var first))
+            {
+                // A document in a second tab is a copy of the first one made.
+                CopyFrom(root, first, e, folderRel, toRead, result);
+                result.Made++;
+                continue;
+            }
+
+            firstOf[e.RowId] = e;
+            var doc = docs[e.RowId];
+            if (e.WantsPdf)
+            {
+                var staged = Path.Combine(work, e.RowId.ToString(CultureInfo.InvariantCulture) + ".pdf");
+                var problem = MakePdf(plan, doc, e, stamps, boxes, staged, work, cancel);
+                if (problem != null)
+                {
+                    e.Problem = problem;
+                    result.Errors.Add(e.DocId + ": " + problem);
+                }
+                else
+                {
+                    var relative = folderRel + "/" + e.BaseName + ".pdf";
+                    if (plan.Searchable)
+                    {
+                        toRead.Add((e, staged, Full(root, relative)));
+                    }
+                    else
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(Full(root, relative))!);
+                        CopyFile(staged, Full(root, relative));
+                    }
+
+                    e.PdfFile = relative;
+                }
+            }
+
+            if (e.WantsNative && e.NativeSource.Length > 0)
+            {
+                var relative = folderRel + "/" + e.BaseName + Path.GetExtension(e.NativeSource);
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Full(root, relative))!);
+                    CopyFile(e.NativeSource, Full(root, relative));
+                    e.NativeFile = relative;
+                }
+                catch (Exception f) when (f is IOException or UnauthorizedAccessException)
+                {
+                    result.Errors.Add(e.DocId + ": its native couldn't be copied (" + f.Message + ").");
+                }
+            }
+
+            result.Made++;
+        }
+
+        FinishPdfs(plan, toRead, result, progress, cancel);
+
+        // Files of the build before that no entry uses now are taken out.
+        var used = check.Entries.SelectMany(e => new[] { e.PdfFile, e.NativeFile }).Where(f => f.Length > 0)
+            .Select(f => Full(root, f)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (saved != null)
+        {
+            var now = check.Entries.Select(e => Key(e.RowId, e.TabFolder)).ToHashSet();
+            result.Removed = saved.Entries.Count(e => !now.Contains(Key(e.RowId, e.TabFolder)));
+            foreach (var file in saved.Entries.SelectMany(e => new[] { e.Pdf, e.Native }).Where(f => f.Length > 0).Select(f => Full(root, f)))
+            {
+                if (!used.Contains(file))
+                {
+                    Delete(file);
+                }
+            }
+        }
+
+        try
+        {
+            Directory.Delete(work, true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A working copy that can't be removed is left out of the checksums and the zip anyway.
+        }
+
+        RemoveEmptyFolders(root);
+        progress?.Report((check.Entries.Count, check.Entries.Count, "Writing the index"));
+        if (plan.HtmlIndex)
+        {
+            result.HtmlIndex = Path.Combine(root, HtmlIndexName);
+            File.WriteAllText(result.HtmlIndex, BinderIndex.Html(plan, check.Entries), new UTF8Encoding(false));
+        }
+
+        if (plan.PdfIndex)
+        {
+            result.PdfIndex = Path.Combine(root, PdfIndexName);
+            BinderIndex.WritePdf(plan, check.Entries, result.PdfIndex);
+        }
+
+        if (plan.CombinedPdf)
+        {
+            result.CombinedPdf = Path.Combine(root, CombinedName);
+            BinderIndex.WriteCombined(plan, check.Entries, result.CombinedPdf);
+        }
+
+        BinderManifest.Write(plan, check.Entries);
+        result.Bytes = BinderManifest.WriteChecksums(root).Sum(f => f.Size);
+        result.Documents = check.Entries.Count;
+        result.Pdfs = check.Entries.Count(e => e.PdfFile.Length > 0);
+        result.Natives = check.Entries.Count(e => e.NativeFile.Length > 0);
+        result.Redacted = check.Entries.Count(e => e.Redacted && e.PdfFile.Length > 0);
+        if (plan.Zip)
+        {
+            progress?.Report((check.Entries.Count, check.Entries.Count, "Making the zip"));
+            result.Zip = BinderManifest.Zip(root, plan.ZipPassword ?? "", cancel);
+        }
+
+        return result;
+    }
+
     /// <summary>How the workspace differs from the build it follows.</summary>
     public static BinderChanges Changes(Project project, BinderPlan plan)
     {
