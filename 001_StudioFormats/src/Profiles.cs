@@ -38,6 +38,7 @@ public sealed class ExportProfile
 
     public static ExportProfile From(string name, ExportSettings s, bool keepColumns = true) => new()
     {
+        Format = FormatName, Version = 1,
         Name = name, VolumeName = s.VolumeName, WriteData = s.WriteData, DataKind = s.DataKind,
         Chars = CharsProfile.From(s.DataFormat), DataExtension = s.DataExtension,
         Columns = keepColumns ? [.. s.Columns] : null,

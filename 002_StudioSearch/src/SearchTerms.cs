@@ -118,9 +118,9 @@ public static class TermReport
         var termCount = new Dictionary<long, int>();
         foreach (var r in runs)
             foreach (var row in r.Rows) termCount[row] = termCount.GetValueOrDefault(row) + 1;
-        // An empty map counts the same as none: family columns are left out rather than filled
-        // with zeros.
-        var families = familyRoots is { Count: > 0 };
+        // A map with no family in it (empty, or every row its own root) counts the same as none:
+        // family columns are left out rather than repeating the document counts.
+        var families = familyRoots is not null && familyRoots.Any(p => p.Key != p.Value);
         var members = families
             ? familyRoots.GroupBy(p => p.Value).ToDictionary(g => g.Key, g => g.Count())
             : null;

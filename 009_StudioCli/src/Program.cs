@@ -50,6 +50,7 @@ public static class Program
         ["ws-restore"] = WorkspaceCommands.Restore,
         ["exhibit-stamp"] = ExhibitCommands.Run,
         ["exhibit-styles"] = ExhibitCommands.Styles,
+        ["binder"] = BinderCommands.Run,
         ["transcript"] = TranscriptCommands.Run,
         ["chat-import"] = ChatCommands.Import,
         ["chat-export"] = ChatCommands.Export,
@@ -110,6 +111,7 @@ public static class Program
             // The scripts of the other parts, and the sample page renderer, join before any command runs.
             Studio.Imaging.Scripts.ImagingScripts.Register();
             Studio.Media.MediaRedactor.Register();
+            Studio.Natives.Scripts.NativeScripts.Register();
             string command = list[0];
             if (!Commands.TryGetValue(command, out var run)) return Usage($"There's no command '{command}'.");
             var rest = list.Skip(1).ToList();
@@ -731,7 +733,7 @@ public static class Program
                     var at = c.IndexOf('=');
                     // A column with no "=", or one that starts with "=", uses its own name as the
                     // header.
-                    return at > 0 ? new ExportColumn(c[..at].Trim(), c[(at + 1)..].Trim()) : new ExportColumn(c, c);
+                    return at > 0 ? new ExportColumn(Header: c[(at + 1)..].Trim(), Source: c[..at].Trim()) : new ExportColumn(c, c);
                 }).ToList();
 
         // Volume and image options are applied before the profile is saved, so the saved profile

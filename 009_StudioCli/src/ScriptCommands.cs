@@ -135,7 +135,7 @@ internal static partial class ScriptCommands
             : library.Scripts.Where(s => s.IsTool).OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase).ToList();
         if (tools.Count > 0)
         {
-            Console.WriteLine("Tools (on the app's ribbon; run them here with 'begdocs-cli script \"<name>\"')");
+            Console.WriteLine("Tools (on the app's ribbon; run them here with 'valvarex-cli script \"<name>\"')");
             foreach (var script in tools)
                 Console.WriteLine($"  {script.Name,-42} {script.Description}");
         }
@@ -172,7 +172,7 @@ internal static partial class ScriptCommands
         // --name, when given, takes precedence over the second positional argument.
         var name = o.Value("name") ?? o.Positional(1, "script name (--name)");
         var library = ScriptLibrary.Load(o.Value("folder"));
-        var entry = library.Find(name) ?? throw new UsageException("There's no script called '" + name + "'. Run 'begdocs-cli scripts' for the list.");
+        var entry = library.Find(name) ?? throw new UsageException("There's no script called '" + name + "'. Run 'valvarex-cli scripts' for the list.");
         var script = entry.Create();
 
         var options = script.GetOptions();

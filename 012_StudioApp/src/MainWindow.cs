@@ -247,6 +247,77 @@ public partial class MainWindow : Fluent.RibbonWindow
     private DateTime _scriptBackupAt;
     private double _panelWidth;
 
+    public MainWindow()
+    {
+        _browserTabs = new List<Button>();
+        _explorerKinds = new Dictionary<string, TreeViewItem>();
+        _paneMarks = new List<Border>();
+        _paneButtons = new List<Button>();
+        _explorerSwitch = new List<(ExplorerView, Border)>();
+        _filterHistory = new List<FilterState>();
+        _groupBy = new List<ColumnInfo>();
+        _headerFilters = new Dictionary<string, FilterNode>();
+        _homeItems = new Dictionary<string, Border>();
+        _reviewWindows = new List<Window>();
+        _liveRows = new HashSet<long>();
+        _jobStates = new Dictionary<long, JobState>();
+        _layerHooked = new HashSet<ViewerPanel>();
+        _railTabs = new Dictionary<RailObject, List<(TabItem, bool)>>();
+        _railSelected = new Dictionary<RailObject, TabItem>();
+        _railBack = new List<RailSpot>();
+        _railItems = new Dictionary<RailObject, RailItem>();
+        _switchedOff = new Dictionary<FrameworkElement, (bool, object)>();
+        _reviewHidden = new List<(UIElement, Visibility)>();
+        _barScope = new ComboBox { MinWidth = 140 };
+        _barTerms = new ComboBox { IsEditable = true, MinWidth = 240 };
+        _barProblem = new TextBlock { Foreground = Brushes.Firebrick, Visibility = Visibility.Collapsed };
+        _producedVolumes = new Dictionary<string, ProducedVolume>();
+        _producedReading = new HashSet<string>();
+        _quick = new Dictionary<string, FilterNode>();
+        _quickText = new Dictionary<string, string>();
+        _checked = new HashSet<long>();
+        _quickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _quickTimer.Tick += OnQuickTimerTick;
+        _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+
+        InitializeComponent();
+
+        foreach (var start in new[] { StartScreen, BackstageStart })
+        {
+            start.SampleRequested += OnCreateSample;
+            start.EmptyRequested += OnCreateEmpty;
+            start.OpenRequested += OnOpenRecent;
+            start.CloseProjectRequested += OnCloseProject;
+            start.ExitRequested += OnExit;
+            start.LicenseRequested += OnShowLicense;
+            start.ImportRequested += OnImport;
+            start.VolumeRequested += OnChooseVolume;
+            start.TextFolderRequested += OnCreateTextProject;
+            start.ChatRequested += OnCreateChatProject;
+            start.TranscriptionRequested += OnCreateSpeechLanguageProject;
+            start.TranslationRequested += OnCreateSpeechLocaleProject;
+        }
+        Viewer.CloseRequested += OnViewerClosed;
+        Viewer.DocumentStepRequested += OnViewerStep;
+        Viewer.TurnRequested += OnViewerTurn;
+        Viewer.ExhibitStampRequested += OnStampExhibit;
+        Viewer.ExhibitSettingsRequested += OnExhibitStamps;
+        Viewer.ExhibitRemoveRequested += OnRemoveExhibit;
+        RecordPanel.CloseRequested += OnRecordClosed;
+        RecordPanel.ValueChanged += OnRowChanged;
+        FieldsPanel.CloseRequested += OnFieldsPanelClosed;
+        FieldsPanel.VisibilityChanged += OnLayoutChanged;
+        FieldsPanel.FieldsChanged += OnFieldsChanged;
+        FamilyPanel.CloseRequested += OnFamilyPanelClosed;
+        FamilyPanel.MemberChosen += OnOpenRow;
+        FamilyPanel.CheckRequested += OnRowsChecked;
+        Backstage.IsOpenChanged += OnBackstageOpenChanged;
+        Loaded += OnTitleLoaded;
+        ContentRendered += OnFirstRendered;
+        ContentRendered += OnStarted;
+        PreviewKeyDown += OnKeyDown;
+    }
+
     /// <summary>
     /// Freezing makes a Freezable read-only, so it can be shared between elements and threads. A
     /// frozen object can no longer be animated, so animated brushes must not pass through here.

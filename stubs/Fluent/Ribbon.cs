@@ -128,6 +128,15 @@ public class Backstage : Popup
         };
     }
 
+    /// <summary>Raised when the page opens or closes.</summary>
+    public event DependencyPropertyChangedEventHandler? IsOpenChanged;
+
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.Property == IsOpenProperty) IsOpenChanged?.Invoke(this, e);
+    }
+
     public object? Content
     {
         get => Child;

@@ -40,6 +40,16 @@ public sealed class CliTests : FreshLicenceFolder
     }
 
     [Fact]
+    public void ScriptsListsTheScriptsOfEveryPart()
+    {
+        var scripts = Run("scripts");
+        Assert.Equal(0, scripts.Code);
+        Assert.Contains("Trim Field Values", scripts.Out);
+        Assert.Contains("Brand Images", scripts.Out);
+        Assert.Contains("PII Scan", scripts.Out);
+    }
+
+    [Fact]
     public void NewStartsTheTrialAndInfoShowsTheProject()
     {
         var made = Run("--workdir", Directory.CreateDirectory(Work).FullName, "new", "case", "--name", "Smith");

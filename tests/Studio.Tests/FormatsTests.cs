@@ -110,6 +110,18 @@ public sealed class FormatsTests : IDisposable
     }
 
     [Fact]
+    public void ASavedExportProfileLoadsBackWithItsRenamedColumns()
+    {
+        using var project = Project.Create(At("p.begwb"));
+        var settings = new ExportSettings { OutputFolder = At("out"), Columns = [new ExportColumn(Header: "Owner", Source: "Custodian")] };
+        var saved = LoadFileProfiles.Save(ExportProfile.From("mine", settings), At("mine.begexport"));
+
+        var loaded = new ExportSettings { OutputFolder = At("out") };
+        LoadFileProfiles.LoadExport(saved).ApplyTo(loaded, project);
+        Assert.Equal(settings.Columns, loaded.Columns);
+    }
+
+    [Fact]
     public void AnEdrmXmlVolumeCarriesItsPagesWithoutAnImageFile()
     {
         var (dat, opt) = Volume(("ABC000001", 2, "Smith"), ("ABC000003", 1, "Jones"));

@@ -203,4 +203,21 @@ public sealed class ImagingTests : IDisposable
         Assert.InRange(Dark(pages[1].ImagePath!, 0, 6.5, 10.2, 2, 0.55), 0.01, 0.5);
         Assert.Equal(0, Dark(Path_("p2.tif"), 0, 6.5, 10.2, 2, 0.55));
     }
+
+    [Fact]
+    public void ExportPdfToPdfARebuildsAPlainPdfAsPdfA()
+    {
+        using var project = Sample();
+        var convert = new ConvertImages();
+        convert.Settings.To = ConvertImages.Output.Pdf;
+        convert.Settings.OutputFolder = Path_("pdfs");
+        ScriptRunner.Run(project, convert, backup: false);
+        var script = new ExportPdfToPdfA();
+        script.Settings.ExportFolder = Path_("archive");
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Directory.GetFiles(Path_("archive"), "*.pdf").Single());
+        Assert.StartsWith("PDF/A-1", Studio.Scripting.Library.HelpersB.PdfALevel(pdf));
+    }
 }

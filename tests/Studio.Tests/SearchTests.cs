@@ -108,6 +108,7 @@ public sealed class SearchTests : IDisposable
             using var index = SearchIndex.Open(_path);
             var report = TermReport.Run(index, ["invoice", "contract", "signed"], roots);
             Assert.True(report.HasFamilies);
+            Assert.False(TermReport.Run(index, ["invoice"], roots.ToDictionary(p => p.Key, p => p.Key)).HasFamilies);
             Assert.Equal([2L, 2L, 1L], report.Lines.Select(l => l.Documents));
             Assert.Equal([2L, 1L, 0L], report.Lines.Select(l => l.Unique));
             Assert.Equal(4, report.AnyTerm);

@@ -43,6 +43,8 @@ public static class BinderTabs
 
     public static SetItem Write(SetItem item, List<BinderTab> tabs) => item.With(Key, JsonSerializer.Serialize(tabs));
 
+    public static string Describe(BinderTab tab) => tab.DescribeDocuments();
+
     /// <summary>Adds checked documents to the named tab (made when missing), keeping each document once.</summary>
     public static List<BinderTab> AddChecked(List<BinderTab> tabs, string tabName, IReadOnlyCollection<long> rowIds)
     {

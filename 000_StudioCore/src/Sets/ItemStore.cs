@@ -25,9 +25,9 @@ public sealed class ItemStore
     public IReadOnlyList<SetItem> All(string kind) =>
         Read("SELECT id, kind, name, modified, settings FROM sets WHERE kind = $kind ORDER BY name", ("$kind", kind));
 
-    public SetItem Get(long id) =>
-        Read("SELECT id, kind, name, modified, settings FROM sets WHERE id = $id", ("$id", id)).FirstOrDefault()
-        ?? throw new InvalidOperationException($"There's no set {id}.");
+    /// <summary>A set by id, or null when it has been deleted.</summary>
+    public SetItem? Get(long id) =>
+        Read("SELECT id, kind, name, modified, settings FROM sets WHERE id = $id", ("$id", id)).FirstOrDefault();
 
     public SetItem? Find(string kind, string name) =>
         Read("SELECT id, kind, name, modified, settings FROM sets WHERE kind = $kind AND name = $name COLLATE NOCASE", ("$kind", kind), ("$name", name)).FirstOrDefault();

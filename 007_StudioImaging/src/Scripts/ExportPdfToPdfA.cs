@@ -169,7 +169,7 @@ public sealed class ExportPdfToPdfA : Script<ExportPdfToPdfA.Options>
                         made.Add(doc.DocId, result.Job.Pages.Count.ToString("N0"), result.Job.Target);
                     }
                     else { failed++; context.Note(doc, "Not made: " + result.Problem); }
-                }, context.Cancel);
+                }, context.Cancel, archive: true);
             }
             catch (AggregateException e) when (e.Flatten().InnerExceptions.All(x => x is OperationCanceledException))
             {

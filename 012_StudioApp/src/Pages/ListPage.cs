@@ -228,12 +228,12 @@ public sealed class ListPage : DockPanel, IRibbonActions
         var actions = new List<RibbonAction>();
         string newLabel = _spec.NewLabel ?? "New";
         var newMenu = _spec.NewMenu.Select(m => new RibbonAction("New", m.Label, "\uE710", m.Tip, m.Run,
-            Split: false, Children: null)).ToList();
+            Large: false, Menu: null)).ToList();
         // With a direct New action the extra New entries sit beside it; without one they become
         // the children of a split button that does nothing itself.
         if (_spec.New != null)
         {
-            actions.Add(new RibbonAction("New", newLabel, "\uE710", "Make a new one.", _spec.New, Split: true, Children: null));
+            actions.Add(new RibbonAction("New", newLabel, "\uE710", "Make a new one.", _spec.New, Large: true, Menu: null));
             actions.AddRange(newMenu);
         }
         else if (newMenu.Count > 0)
@@ -248,7 +248,7 @@ public sealed class ListPage : DockPanel, IRibbonActions
             var main = _spec.DefaultAction;
             if (main != null)
                 actions.Add(new RibbonAction("Selected", main.Label, "\uE70F", main.Tip + " Works on the selected rows.",
-                    () => Run(main), Split: true, Children: null));
+                    () => Run(main), Large: true, Menu: null));
             foreach (var a in _spec.MoreActions)
                 actions.Add(new RibbonAction("Selected", a.Label, "", a.Tip, () => Run(a), false, null));
             actions.Add(new RibbonAction("List", "Filter row", "\uE71C", "Show or hide the filter row under the column headings.", () =>

@@ -459,12 +459,12 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
             if (_spec.IsJob)
             {
                 actions.Add(new RibbonAction("Save", "Run now", "\uE768", "Save it and run it straight away.",
-                    () => { _runAfterSave = true; Save(null); }, primary: true));
-                actions.Add(new RibbonAction("Save", "Save", "\uE74E", "Save it to run later.", () => Save(null), primary: true));
+                    () => { _runAfterSave = true; Save(null); }, Large: true));
+                actions.Add(new RibbonAction("Save", "Save", "\uE74E", "Save it to run later.", () => Save(null), Large: true));
             }
             else
             {
-                actions.Add(new RibbonAction("Save", "Save", "\uE74E", "Save and stay on this page.", () => Save(null), primary: true));
+                actions.Add(new RibbonAction("Save", "Save", "\uE74E", "Save and stay on this page.", () => Save(null), Large: true));
             }
             actions.Add(new RibbonAction("Save", "Save and new", "\uE710", "Save, then start another one.",
                 _spec.New == null ? null : () => Save(_spec.New)));
@@ -478,13 +478,13 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
 
         if (_spec.Job is { } job)
         {
-            actions.Add(new RibbonAction("Run", job.RunLabel, "\uE768", job.RunTip, job.Run, primary: true));
+            actions.Add(new RibbonAction("Run", job.RunLabel, "\uE768", job.RunTip, job.Run, Large: true));
             actions.Add(new RibbonAction("Run", "Stop", "\uE71A", "Stop it while it runs. What's done so far is kept.", job.Stop));
             actions.Add(new RibbonAction("Run", "Retry errors", "\uE72C", "Run again on just the documents that had problems.", job.RetryErrors));
             actions.Add(new RibbonAction("Run", "Check", "\uE73E", "Check the settings and the documents before running.", job.Check));
             actions.Add(new RibbonAction("Run", "Open output folder", "\uE838", "Open the folder the run wrote to.", job.OpenOutput));
             if (job.ViewOutputLabel is { } viewLabel)
-                actions.Add(new RibbonAction("Output", viewLabel, "\uE890", job.ViewOutputTip, job.ViewOutput, primary: true));
+                actions.Add(new RibbonAction("Output", viewLabel, "\uE890", job.ViewOutputTip, job.ViewOutput, Large: true));
             more.AddRange(job.More);
         }
         else
@@ -501,14 +501,14 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
             // explicit unlock, after which Save, Cancel and Run apply.
             if (SettingsLocked)
                 actions.Add(new RibbonAction("Settings", "Change and run again", "\uE70F", "Open the settings to change them. Run again when you're done.",
-                    () => { _unlocked = true; Render(); }, primary: true));
+                    () => { _unlocked = true; Render(); }, Large: true));
             else
             {
                 if (_unlocked)
                     actions.Add(new RibbonAction("Settings", "Save and run again", "\uE768", "Keep the changes and run it again.",
-                        () => { _runAfterSave = true; Save(null); }, primary: true));
+                        () => { _runAfterSave = true; Save(null); }, Large: true));
                 actions.Add(new RibbonAction("Settings", "Save", "\uE74E", _unlocked ? "Keep the changes without running." : "Keep the changes.",
-                    _dirty ? (() => Save(null)) : null, primary: !_unlocked));
+                    _dirty ? (() => Save(null)) : null, Large: !_unlocked));
                 actions.Add(new RibbonAction("Settings", "Cancel", "\uE711", "Put the settings back as they were.",
                     _dirty || _unlocked ? (() => { if (!ConfirmLeave()) return; _unlocked = false; Render(); }) : null));
             }
@@ -524,7 +524,7 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
         var moreActions = more.Select(m => new RibbonAction("More", m.Label, "", m.Tip ?? m.Label, m.Enabled ? m.Run : null)).ToList();
         if (_spec.Delete is { } delete)
             moreActions.Add(new RibbonAction("More", "Delete", "\uE74D", "Delete this " + _spec.Kind.ToLowerInvariant() + ".", delete));
-        actions.Add(new RibbonAction("More", "More", "\uE712", "More commands.", null, primary: true, submenu: moreActions));
+        actions.Add(new RibbonAction("More", "More", "\uE712", "More commands.", null, Large: true, Menu: moreActions));
         return actions;
     }
 
