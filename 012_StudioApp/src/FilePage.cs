@@ -179,7 +179,7 @@ internal sealed class InfoPage : FilePage
 
         Row("Name", project.Name);
         // The kind row is left out for the two ordinary kinds and shown only for the rest.
-        if (ProjectKinds.Of(project) is not (ProjectKind.Survey or ProjectKind.Workspace))
+        if (ProjectKinds.Of(project) is not (ProjectKind.LoadFile or ProjectKind.Workspace))
             Row("Kind", ProjectKinds.Label(ProjectKinds.Of(project)));
         Row("Saved in", project.IsUntitled ? "Not saved to a file yet" : project.FilePath);
         Row("Documents", project.Documents.Count.ToString("N0"));

@@ -33,7 +33,7 @@ public sealed class ProjectListItem
   /// General and workspace projects show no kind label; every other kind shows its label next to
   /// the name.
   /// </summary>
-  public string KindText   => ProjectKinds.Parse(Recent.Kind) is ProjectKind.General or ProjectKind.Workspace
+  public string KindText   => ProjectKinds.Parse(Recent.Kind) is ProjectKind.LoadFile or ProjectKind.Workspace
                             ? "" : ProjectKinds.Label(ProjectKinds.Parse(Recent.Kind));
   public bool   Pinned     => Recent.Pinned;
   public bool   Exists     => Recent.Exists;

@@ -1,7 +1,7 @@
 namespace Studio.Core.Storage;
 
 /// <summary>A folder of the project's folder tree; a document sits in one folder or none.</summary>
-public sealed record Folder(long Id, string Name, long? ParentId);
+public sealed record WorkspaceFolder(long Id, string Name, long? ParentId);
 
 /// <summary>The project's folder tree and which documents are in which folder.</summary>
 public sealed class FolderStore
@@ -11,21 +11,92 @@ public sealed class FolderStore
 
     private Project P => _project;
 
-    public IReadOnlyList<Folder> All()
+    public IReadOnlyList<WorkspaceFolder> All()
     {
         using var command = P.Command("SELECT id, name, parent_id FROM folders ORDER BY id");
         using var reader = command.ExecuteReader();
-        var folders = new List<Folder>();
-        while (reader.Read()) folders.Add(new Folder(reader.GetInt64(0), reader.GetString(1), reader.IsDBNull(2) ? null : reader.GetInt64(2)));
+        var folders = new List<WorkspaceFolder>();
+        while (reader.Read()) folders.Add(new WorkspaceFolder(reader.GetInt64(0), reader.GetString(1), reader.IsDBNull(2) ? null : reader.GetInt64(2)));
         return folders;
     }
 
-    public Folder Create(string name, long? parentId)
+    public WorkspaceFolder Create(string name, long? parentId)
     {
         name = name.Trim();
         if (name.Length == 0) throw new ArgumentException("A folder needs a name.");
         P.Execute("INSERT INTO folders (name, parent_id) VALUES ($n, $p)", ("$n", name), ("$p", parentId));
-        return new Folder(_project.Connection.LastInsertRowId(), name, parentId);
+        return new WorkspaceFolder(_project.Connection.LastInsertRowId(), name, parentId);
+    }
+
+    public WorkspaceFolder? Get(long id) => All().FirstOrDefault(f => f.Id == id);
+
+    public void Rename(long id, string name)
+    {
+        name = name.Trim();
+        if (name.Length == 0) throw new ArgumentException("A folder needs a name.");
+        if (P.Execute("UPDATE folders SET name = $n WHERE id = $i", ("$n", name), ("$i", id)) == 0)
+            throw new KeyNotFoundException("That folder is no longer in the workspace.");
+    }
+
+    /// <summary>Puts the folder inside another (null: at the top); never inside itself or a folder under it.</summary>
+    public void Move(long id, long? parentId)
+    {
+        var byId = All().ToDictionary(f => f.Id);
+        if (!byId.ContainsKey(id)) throw new KeyNotFoundException("That folder is no longer in the workspace.");
+        for (long? at = parentId; at is { } a && byId.TryGetValue(a, out var f); at = f.ParentId)
+            if (a == id) throw new InvalidOperationException("A folder can't go inside itself or a folder inside it.");
+        P.Execute("UPDATE folders SET parent_id = $p WHERE id = $i", ("$p", parentId), ("$i", id));
+    }
+
+    /// <summary>Deletes the folder and the folders under it; their documents move up to the folder's parent.</summary>
+    public void Delete(long id)
+    {
+        var folder = Get(id) ?? throw new KeyNotFoundException("That folder is no longer in the workspace.");
+        var all = All();
+        var gone = new HashSet<long> { id };
+        for (bool grew = true; grew;)
+        {
+            grew = false;
+            foreach (var f in all)
+                if (f.ParentId is { } p && gone.Contains(p) && gone.Add(f.Id)) grew = true;
+        }
+        using var transaction = P.Begin();
+        foreach (var f in gone)
+        {
+            if (folder.ParentId is { } up)
+                P.Execute("UPDATE document_folders SET folder_id = $u WHERE folder_id = $f", ("$u", up), ("$f", f));
+            else
+                P.Execute("DELETE FROM document_folders WHERE folder_id = $f", ("$f", f));
+            P.Execute("DELETE FROM folders WHERE id = $f", ("$f", f));
+        }
+        transaction.Commit();
+    }
+
+    /// <summary>How many documents sit directly in each folder that holds any.</summary>
+    public IReadOnlyDictionary<long, long> Counts()
+    {
+        using var command = P.Command("SELECT folder_id, COUNT(*) FROM document_folders GROUP BY folder_id");
+        using var reader = command.ExecuteReader();
+        var counts = new Dictionary<long, long>();
+        while (reader.Read()) counts[reader.GetInt64(0)] = reader.GetInt64(1);
+        return counts;
+    }
+
+    /// <summary>
+    /// Puts each document that is in no folder into folders made from where its file came from (below
+    /// the part the paths all share); returns how many were placed.
+    /// </summary>
+    public long MakeFromPaths()
+    {
+        var placed = new HashSet<long>();
+        using (var command = P.Command("SELECT document_id FROM document_folders"))
+        using (var reader = command.ExecuteReader())
+            while (reader.Read()) placed.Add(reader.GetInt64(0));
+        var all = DocumentFolders.Paths(_project);
+        var common = DocumentFolders.Common(all.Values);
+        var paths = all.Where(p => !placed.Contains(p.Key)).OrderBy(p => p.Key).ToList();
+        if (paths.Count == 0) return 0;
+        return Place([.. paths.Select(p => p.Key)], null, [.. paths.Select(p => string.Join('\\', p.Value.Skip(Math.Max(0, common - 1))))]);
     }
 
     /// <summary>The folder's path from the top, parts joined with '\'.</summary>
