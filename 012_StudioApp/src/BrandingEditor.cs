@@ -328,7 +328,7 @@ internal sealed class BrandingEditor : UserControl
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            IdDialog.Show(owner, IdDialogKind.Problem, "The logo couldn't be read", "Check the file isn't open somewhere else.", "OK", detail: ex.Message);
+            IdDialog.Show(owner, IdDialogKind.Problem, "The logo couldn't be read", "Check the file isn't open somewhere else.", "OK", details: ex.Message);
             return;
         }
 

@@ -444,7 +444,7 @@ internal sealed partial class ChangeHistoryWindow : Window
             if (version != _listVersion) return;
             _count.Text = "The change history couldn't be read.";
             IdDialog.Show(this, IdDialogKind.Problem, "The change history couldn't be read",
-                "Try closing this window and opening it again.", "OK", detail: ex.Message);
+                "Try closing this window and opening it again.", "OK", details: ex.Message);
         }
     }
 
@@ -688,7 +688,7 @@ internal sealed partial class ChangeHistoryWindow : Window
             // nothing was changed.
             SetWorking(false, "");
             IdDialog.Show(this, IdDialogKind.Problem, failed,
-                "Nothing was changed.", "OK", detail: ex.Message);
+                "Nothing was changed.", "OK", details: ex.Message);
             return;
         }
         // Changed is set as soon as the action succeeds, before reopening, so the caller knows
@@ -708,7 +708,7 @@ internal sealed partial class ChangeHistoryWindow : Window
             SetWorking(false, "");
             IdDialog.Show(this, IdDialogKind.Problem,
                 "The workspace couldn't be opened again",
-                "Close this window and open the workspace again.", "OK", detail: ex.Message);
+                "Close this window and open the workspace again.", "OK", details: ex.Message);
             return;
         }
         // The field list is rebuilt because the undo may have added or removed fields; the picked

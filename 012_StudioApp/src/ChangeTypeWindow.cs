@@ -181,7 +181,7 @@ internal sealed class ChangeTypeWindow : Window
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or Microsoft.Data.Sqlite.SqliteException)
         {
             IdDialog.Show(this, IdDialogKind.Problem, "The type wasn't changed",
-                "Nothing was changed.", detail: ex.Message);
+                "Nothing was changed.", details: ex.Message);
         }
     }
 }

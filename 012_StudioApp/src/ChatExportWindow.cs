@@ -90,7 +90,7 @@ internal sealed class ChatExportWindow : Window
 
         stack.Children.Add(Label("Write to"));
         var folderRow = new DockPanel();
-        var browse = ToolUi.Button("Browse…", (_, _) => Browse(), margin: 8);
+        var browse = ToolUi.Button("Browse…", (_, _) => Browse(), left: 8);
         DockPanel.SetDock(browse, Dock.Right);
         folderRow.Children.Add(browse);
         folderRow.Children.Add(_folder);
@@ -211,7 +211,7 @@ internal sealed class ChatExportWindow : Window
         {
             IdDialog.Show(this, IdDialogKind.Problem, "The chat couldn't be written",
                 "Check that the folder can be written to and isn't full.",
-                "OK", technical: ex.Message);
+                "OK", details: ex.Message);
             _status.Text = "";
         }
         finally

@@ -126,7 +126,7 @@ internal sealed class ChoicesWindow : Window
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or Microsoft.Data.Sqlite.SqliteException)
         {
             IdDialog.Show(this, IdDialogKind.Problem, "That change wasn't made",
-                "Nothing was changed.", detail: ex.Message);
+                "Nothing was changed.", details: ex.Message);
         }
     }
 

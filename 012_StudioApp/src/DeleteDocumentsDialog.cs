@@ -353,7 +353,7 @@ internal static class DeleteDocumentsDialog
             return null;
         }
 
-        if (!IdDialog.Form(owner, Title(count), "", panel, "Delete", Block, 580, tune: d =>
+        if (!IdDialog.Form(owner, Title(count), "", panel, "Delete", Block, 580, loaded: d =>
         {
             d.IconGlyph.Text = "\uE74D"; // Delete
             d.IconGlyph.Foreground = new SolidColorBrush(Color.FromRgb(0xB4, 0x23, 0x18));

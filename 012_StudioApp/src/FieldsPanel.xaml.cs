@@ -556,7 +556,7 @@ public partial class FieldsPanel : System.Windows.Controls.UserControl
         }
         catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
         {
-            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The template wasn't saved", "The file couldn't be written.", "OK", detail: ex.Message);
+            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The template wasn't saved", "The file couldn't be written.", "OK", details: ex.Message);
         }
     }
 
@@ -584,7 +584,7 @@ public partial class FieldsPanel : System.Windows.Controls.UserControl
         }
         catch (System.Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or System.UnauthorizedAccessException)
         {
-            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The template couldn't be used", "That file isn't a field template, or it couldn't be opened.", "OK", detail: ex.Message);
+            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The template couldn't be used", "That file isn't a field template, or it couldn't be opened.", "OK", details: ex.Message);
         }
     }
 
@@ -600,7 +600,7 @@ public partial class FieldsPanel : System.Windows.Controls.UserControl
         }
         catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
         {
-            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "That didn't work", "The default couldn't be saved.", "OK", detail: ex.Message);
+            IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "That didn't work", "The default couldn't be saved.", "OK", details: ex.Message);
         }
     }
 

@@ -283,7 +283,7 @@ public partial class ImportWindow : Window
         var answer = IdDialog.Ask(this, "Volume folder names",
             "The folder names that mark each part of a volume, one kind a line. Add your own names after the commas. " +
             "Clear everything to go back to the usual names.",
-            current, "Save", multiline: true);
+            current, "Save", multiLine: true);
         if (answer == null) return;
 
         if (answer.Trim().Length == 0) VolumeFolders.Reset();
@@ -415,13 +415,13 @@ public partial class ImportWindow : Window
             _loadingLayout = false;
             IdDialog.Show(this, IdDialogKind.Problem, "That file couldn't be read.",
                 ex is InvalidDataException ? "It doesn't look like a working Excel workbook. Open it in Excel and save it again as .xlsx."
-                    : "It may be open in another program, or you may not have permission to read it.", detail: ex.Message);
+                    : "It may be open in another program, or you may not have permission to read it.", details: ex.Message);
         }
         catch (XmlException ex)
         {
             _loadingLayout = false;
             IdDialog.Show(this, IdDialogKind.Problem, "That file couldn't be read.",
-                "Part of it isn't written correctly, so it can't be read as a load file.", detail: ex.Message);
+                "Part of it isn't written correctly, so it can't be read as a load file.", details: ex.Message);
         }
     }
 
@@ -1120,7 +1120,7 @@ public partial class ImportWindow : Window
             RunProgress.IsIndeterminate = false;
             RunProgress.Value = 0;
             RunStatus.Text = "Something went wrong part-way, so none of the documents were saved.";
-            IdDialog.Show(this, IdDialogKind.Problem, "The load file couldn't be brought in.", "None of its documents were saved. Check the file and the column settings, then try again.", detail: ex.Message);
+            IdDialog.Show(this, IdDialogKind.Problem, "The load file couldn't be brought in.", "None of its documents were saved. Check the file and the column settings, then try again.", details: ex.Message);
         }
         finally
         {

@@ -341,7 +341,7 @@ internal sealed class LicensePage : FilePage
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Warning, "Couldn't keep the key",
-                "The key is fine, but it couldn't be saved on this computer. Try again, or ask your IT team whether your settings folder can be written to.", "OK", detail: e.Message);
+                "The key is fine, but it couldn't be saved on this computer. Try again, or ask your IT team whether your settings folder can be written to.", "OK", details: e.Message);
             return;
         }
         // A key that parses but ended is still kept and shown; only a missing license or a key for

@@ -26,10 +26,10 @@ internal static class LogUi
 
     internal static string Picked(ComboBox box) => Picked<string>(box);
 
-    internal static TextBox Box(string text = "", double height = double.NaN) => new()
+    internal static TextBox Box(string text = "", bool multiline = false, double height = double.NaN) => new()
     {
         Text = text, Height = height, MinWidth = 240, Padding = new Thickness(4, 3, 4, 3),
-        AcceptsReturn = !double.IsNaN(height), TextWrapping = double.IsNaN(height) ? TextWrapping.NoWrap : TextWrapping.Wrap,
+        AcceptsReturn = multiline || !double.IsNaN(height), TextWrapping = multiline || !double.IsNaN(height) ? TextWrapping.Wrap : TextWrapping.NoWrap,
     };
 
     /// <summary>One row per control, its label on the left; a blank label lets the control start in the left column.</summary>

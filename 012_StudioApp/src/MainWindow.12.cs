@@ -436,7 +436,7 @@ public partial class MainWindow
         IdDialog.Show(this, IdDialogKind.Information,
             "This workspace is read-only right now.",
             who + " is editing it, so nothing was changed. Use Request Control on the yellow bar to ask for it.",
-            okText: "OK");
+            primary: "OK");
     }
 
     private void StopAccessWatch()
@@ -524,7 +524,7 @@ public partial class MainWindow
             .Concat(producing() ? ["a production"] : []));
         if (IdDialog.Show(this, IdDialogKind.Warning, "Something is still running.",
             (names.Length > 0 ? names : "A tool") + " is open. It has to stop before you hand over, and anything it hasn't finished will need to be run again.",
-            okText: "Stop it and hand over", cancelText: "Not now") is not IdDialogChoice.Primary)
+            primary: "Stop it and hand over", cancel: "Not now") is not IdDialogChoice.Primary)
         {
             return false;
         }
@@ -549,7 +549,7 @@ public partial class MainWindow
         {
             return true;
         }
-        IdDialog.Show(this, IdDialogKind.Information, "It couldn't be stopped yet.", "Something is still finishing, so editing wasn't handed over. Try again in a moment.", okText: "OK");
+        IdDialog.Show(this, IdDialogKind.Information, "It couldn't be stopped yet.", "Something is still finishing, so editing wasn't handed over. Try again in a moment.", primary: "OK");
         return false;
     }
 
@@ -574,7 +574,7 @@ public partial class MainWindow
             IdDialog.Show(this, IdDialogKind.Warning,
                 OwnerWords(taker) + " took over editing.",
                 "Your copy of Begdocs didn't answer for a while, so they took over. Everything you did before that is saved. You can keep looking, or use Request Control to ask for it back.",
-                okText: "OK");
+                primary: "OK");
         }));
     }
 
@@ -611,7 +611,7 @@ public partial class MainWindow
                 IdDialog.Show(this, IdDialogKind.Information,
                     OwnerWords(owner) + " isn't ready to hand over yet.",
                     "They're still working in it. You can keep looking, and ask again a little later.",
-                    okText: "OK");
+                    primary: "OK");
                 return;
             }
             // When no answer comes within AnswerWithin, the request is withdrawn before the
@@ -681,7 +681,7 @@ public partial class MainWindow
                 noAnswer ? who + " hasn't answered." : who + "'s copy of Begdocs has stopped answering.",
                 (noAnswer ? "They may be away from their desk. " : "It may have closed unexpectedly, or the computer may be asleep. ") +
                 "If you take over and " + who + " is still working in it, changes they make after this won't be saved. Only take over if you're sure they've stopped.",
-                okText: "Take over", cancelText: "Keep looking") == IdDialogChoice.Primary)
+                primary: "Take over", cancel: "Keep looking") == IdDialogChoice.Primary)
         {
             StartEditing(force: true);
         }
@@ -704,7 +704,7 @@ public partial class MainWindow
             IdDialog.Show(this, IdDialogKind.Information,
                 "Someone else got there first.",
                 OwnerWords(WorkspaceLock.ReadOwner(path)) + " is editing it now. You can keep looking, or ask for control.",
-                okText: "OK");
+                primary: "OK");
             return;
         }
         // The read-only mark is cleared before reopening, because Reopen opens whatever the file

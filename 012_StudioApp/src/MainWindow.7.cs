@@ -23,6 +23,24 @@ namespace Studio.App
     /// <summary>The app's window: the ribbon, the left rail, and the page host.</summary>
     public partial class MainWindow : RibbonWindow
     {
+        /// <summary>The contextual tab that carries the open page's own actions, rebuilt whenever a page says they changed.</summary>
+        private void SetUpObjectRibbon()
+        {
+            _objectTools = new RibbonContextualTabGroup { Visibility = Visibility.Collapsed };
+            _objectTab = new RibbonTabItem { Group = _objectTools };
+            Ribbon.ContextualGroups.Add(_objectTools);
+            Ribbon.Tabs.Add(_objectTab);
+            RibbonActionsHub.Refresh += QueueObjectRibbon;
+        }
+
+        /// <summary>Rebuilds the object tab once, after the changes queued in this pass have all been made.</summary>
+        private void QueueObjectRibbon()
+        {
+            if (_objectRibbonQueued) return;
+            _objectRibbonQueued = true;
+            Dispatcher.BeginInvoke(() => { _objectRibbonQueued = false; UpdateObjectRibbon(); }, System.Windows.Threading.DispatcherPriority.Background);
+        }
+
         private void UpdateObjectRibbon()
         {
             // Startup can reach here before the group is built.

@@ -524,7 +524,7 @@ public partial class MainWindow
             if (result.Skipped.Count > 0)
             {
                 IdDialog.Show(this, IdDialogKind.Information, "Some parts weren't added", "The rest of the template was used.", "OK",
-                    detail: string.Join(Environment.NewLine, result.Skipped));
+                    details: string.Join(Environment.NewLine, result.Skipped));
             }
         }
         catch (Exception ex) when (ex is ArgumentException or IOException or System.IO.InvalidDataException)

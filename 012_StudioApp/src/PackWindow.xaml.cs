@@ -95,7 +95,7 @@ public partial class PackWindow : Window
 
     private void Add_Click(object sender, RoutedEventArgs e)
     {
-        var picker = new ScriptsWindow(_project, _scopes, _library, pick: true) { Owner = this };
+        var picker = new ScriptsWindow(_project, _scopes, _library, pickOnly: true) { Owner = this };
         if (picker.ShowDialog() != true || picker.Picked is not { } pick)
             return;
         _steps.Add((pick.Entry, pick.Script, ""));
@@ -135,7 +135,7 @@ public partial class PackWindow : Window
         var (entry, script, note) = _steps[index];
         var text = IdDialog.Ask(this, "Note for this step",
             $"Say why “{entry.Name}” is in the pack. The note is saved with the pack.",
-            note, "Save", multiline: true);
+            note, "Save", multiLine: true);
         if (text is null)
             return;
         _steps[index] = (entry, script, text.Trim());

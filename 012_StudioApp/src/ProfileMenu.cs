@@ -70,7 +70,7 @@ public sealed class ProfileMenu
         // The duplicate check ignores case, matching Delete, so "Acme" and "acme" count as the
         // same profile and replacing one needs a confirmation.
         if (names.Contains(name, StringComparer.OrdinalIgnoreCase)
-            && IdDialog.Show(_owner, IdDialogKind.Question, $"Replace “{name}”?", $"There's already a {_source.What} called “{name}”. Saving replaces it.", "Replace", null, "Cancel") != ConfirmationResult.Primary) return;
+            && IdDialog.Show(_owner, IdDialogKind.Question, $"Replace “{name}”?", $"There's already a {_source.What} called “{name}”. Saving replaces it.", "Replace", null, "Cancel") != IdDialogChoice.Primary) return;
         // Current is set even when the save fails, because the result of Try is not checked here.
         Try(() => _source.Save(name, null), "saved");
         Current = name;
@@ -83,7 +83,7 @@ public sealed class ProfileMenu
 
     private void Delete(string name)
     {
-        if (IdDialog.Show(_owner, IdDialogKind.Warning, $"Delete “{name}”?", $"The saved {_source.What} is removed. Settings on screen stay as they are.", "Delete", null, "Cancel") != ConfirmationResult.Primary) return;
+        if (IdDialog.Show(_owner, IdDialogKind.Warning, $"Delete “{name}”?", $"The saved {_source.What} is removed. Settings on screen stay as they are.", "Delete", null, "Cancel") != IdDialogChoice.Primary) return;
         Try(() => _source.Delete(name), "deleted");
         // Current is cleared even when the delete fails, because the result of Try is not checked.
         if (string.Equals(Current, name, StringComparison.OrdinalIgnoreCase))

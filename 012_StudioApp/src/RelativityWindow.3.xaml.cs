@@ -243,7 +243,7 @@ public partial class RelativityWindow : Window
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             IdDialog.Show(this, IdDialogKind.Problem, "The folder didn't open", folder, "OK",
-                detail: ex.Message);
+                details: ex.Message);
         }
     }
 

@@ -193,7 +193,7 @@ public partial class RelativityWindow
     private void TestDetails_Click(object sender, RoutedEventArgs e)
 {
     if (_testDetail is null) return;
-    IdDialog.Show(this, IdDialogKind.Information, "What Relativity said", TestResultText.Text.Trim(), "OK", detail: _testDetail);
+    IdDialog.Show(this, IdDialogKind.Information, "What Relativity said", TestResultText.Text.Trim(), "OK", details: _testDetail);
 }
 
     private void DeleteConnection_Click(object sender, RoutedEventArgs e)
@@ -202,7 +202,7 @@ public partial class RelativityWindow
     var name = _editing.Name;
     if (IdDialog.Show(this, IdDialogKind.Warning, $"Delete “{name}”?",
                 "The connection and its saved secret are removed from this computer. Nothing changes in Relativity.",
-                "Delete", cancelText: "Keep it") != IdDialogChoice.Primary) return;
+                "Delete", cancel: "Keep it") != IdDialogChoice.Primary) return;
     try { _store.Delete(name); }
     catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
     {

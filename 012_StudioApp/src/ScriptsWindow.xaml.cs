@@ -294,7 +294,7 @@ public partial class ScriptsWindow : Window
 			: "";
 		if (IdDialog.Show(this, IdDialogKind.Warning, "Delete “" + _entry.Name + "”?",
 			    extra + sharedWarning + "The file goes to the Recycle Bin, so you can get it back from there.",
-			    "Delete", cancelLabel: "Cancel") != IdDialogChoice.Primary) return;
+			    "Delete", cancel: "Cancel") != IdDialogChoice.Primary) return;
 		try { FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin); }
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
 		{
@@ -453,6 +453,30 @@ public partial class ScriptsWindow : Window
 		UndoButton.Visibility = r.BackupPath != null ? Visibility.Visible : Visibility.Collapsed;
 		CancelButton.Content = "Done";
 		StatusText.Text = "";
+	}
+
+	/// <summary>Saves the run's report, with its notes folded in, as a web page or plain text (as the command line's --report does).</summary>
+	private void SaveReport_Click(object sender, RoutedEventArgs e)
+	{
+		if (_result is not { } r) return;
+		var save = new Microsoft.Win32.SaveFileDialog
+		{
+			Title = "Save the report",
+			Filter = "Web page (*.html)|*.html|Text file (*.txt)|*.txt",
+			FileName = string.Concat(r.ScriptName.Split(System.IO.Path.GetInvalidFileNameChars())) + " report.html",
+		};
+		if (save.ShowDialog(this) != true) return;
+		try
+		{
+			foreach (var m in r.Messages)
+				r.Report.Table("Notes", "Document", "Note").Add(m.DocId ?? "", m.Text);
+			if (save.FileName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) r.Report.SaveText(save.FileName);
+			else r.Report.SaveHtml(save.FileName);
+		}
+		catch (Exception x) when (x is System.IO.IOException or UnauthorizedAccessException)
+		{
+			IdDialog.Show(this, IdDialogKind.Problem, "The report wasn't saved", "Check the file isn't open in another program.", "OK", details: x.Message);
+		}
 	}
 
 	private void Back_Click(object sender, RoutedEventArgs e)

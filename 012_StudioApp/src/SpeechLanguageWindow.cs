@@ -129,7 +129,7 @@ internal sealed partial class SpeechLanguageWindow : Window
             ? "Listens to each document's audio or video native and writes what's said as text. Deepgram works online; the Whisper models run on " +
               "this computer and send nothing anywhere (use them for recordings that mustn't leave it)."
             : "Puts each document's text into another language with DeepL. The text is sent to DeepL over the internet; a short document takes a few seconds.",
-            append: 0));
+            top: 0));
         if (!transcribe) body.Children.Add(lineLeft);
 
         body.Children.Add(Label("Documents"));

@@ -148,7 +148,7 @@ internal sealed class SpreadsheetRedactionsWindow : Window
         if (selected.Count > 1 && IdDialog.Show(this, IdDialogKind.Question,
             $"Remove {selected.Count:N0} redactions?",
             "These places won't be blacked out in the exported spreadsheets any more. You can undo this from the Change History.",
-            "Remove", cancelText: "Cancel") != IdDialogChoice.Primary)
+            "Remove", cancel: "Cancel") != IdDialogChoice.Primary)
             return;
         // All selected marks are removed in one call, and the list is then reloaded from the store
         // so it shows what is actually left.

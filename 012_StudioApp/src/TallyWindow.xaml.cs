@@ -277,7 +277,7 @@ public partial class TallyWindow : Window
         }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException)
         {
-            IdDialog.Show(this, IdDialogKind.Problem, "The tally couldn't be saved.", "Check the file isn't open in another program.", "OK", detail: x.Message);
+            IdDialog.Show(this, IdDialogKind.Problem, "The tally couldn't be saved.", "Check the file isn't open in another program.", "OK", details: x.Message);
         }
     }
 

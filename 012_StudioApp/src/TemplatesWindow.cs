@@ -148,7 +148,7 @@ internal sealed class TemplatesWindow : Window
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            IdDialog.Show(this, IdDialogKind.Problem, "The template couldn't be opened", "That file isn't a workspace template, or it couldn't be read.", "OK", detail: ex.Message);
+            IdDialog.Show(this, IdDialogKind.Problem, "The template couldn't be opened", "That file isn't a workspace template, or it couldn't be read.", "OK", details: ex.Message);
         }
     }
 
@@ -230,7 +230,7 @@ internal sealed class TemplatesWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            IdDialog.Show(this, IdDialogKind.Problem, "The template wasn't saved", "The file couldn't be written. Check the folder and try again.", "OK", detail: ex.Message);
+            IdDialog.Show(this, IdDialogKind.Problem, "The template wasn't saved", "The file couldn't be written. Check the folder and try again.", "OK", details: ex.Message);
         }
     }
 

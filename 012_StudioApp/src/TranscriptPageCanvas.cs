@@ -276,7 +276,7 @@ internal sealed class TranscriptPageCanvas : FrameworkElement
             foreach (var t in types)
             {
                 if (t.Kind == DesignationKind.Objection) continue;
-                if (!played.Any(p => p.id == t.Id && p.range.Contains(at))) { slot++; continue; }
+                if (!played.Any(p => p.TypeId == t.Id && p.Range.Contains(at))) { slot++; continue; }
                 dc.DrawRectangle(BrushOf(t.Color), null, new(4 + slot * 6.0, top, 4, height + 0.5));
                 slot++;
             }

@@ -18,6 +18,9 @@ public sealed record BinderTab
     public string Form { get; init; } = "";
     /// <summary>Exhibit number (empty), "Bates number", "Date", "Load order" or "The order they were added".</summary>
     public string Sort { get; init; } = "";
+    /// <summary>Where the tab's page numbers start: <see cref="Independent"/> (its own page 1), or the tab whose pages it follows.</summary>
+    public int Start { get; init; } = Independent;
+    public const int Independent = -1, FirstTab = 0;
 
     public string? SavedSearch => After(SearchLead);
     public string? Folder => After(FolderLead);

@@ -56,6 +56,17 @@ public sealed class ItemStore
         return item with { Id = id, Modified = now };
     }
 
+    /// <summary>Puts the values into the set of this kind with this name, and records the edit.</summary>
+    public SetItem Update(string kind, string name, IReadOnlyDictionary<string, string> values)
+    {
+        var item = Find(kind, name) ?? throw new KeyNotFoundException($"There's no {kind} called “{name}”.");
+        var updated = item.With(values);
+        if (values.TryGetValue("name", out var renamed) && !string.IsNullOrWhiteSpace(renamed)) updated = updated with { Name = renamed.Trim() };
+        return Save(updated, "Edited");
+    }
+
+    public SetItem Update(string kind, string name, SetItem item) => Update(kind, name, item.Values);
+
     public void Delete(long id)
     {
         _project.Execute("DELETE FROM sets WHERE id = $id", ("$id", id));
@@ -92,7 +103,7 @@ public sealed class ItemStore
         while (reader.Read())
             items.Add(new SetItem
             {
-                Id = reader.GetInt64(0), Kind = reader.GetString(1), Name = reader.GetString(2), Modified = reader.GetString(3),
+                Project = _project, Id = reader.GetInt64(0), Kind = reader.GetString(1), Name = reader.GetString(2), Modified = reader.GetString(3),
                 Values = new Dictionary<string, string>(JsonSerializer.Deserialize<Dictionary<string, string>>(reader.GetString(4)) ?? [], StringComparer.OrdinalIgnoreCase),
             });
         return items;

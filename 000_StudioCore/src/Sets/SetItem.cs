@@ -7,10 +7,20 @@ public sealed record SetItem
     public string Kind { get; init; } = "";
     public string Name { get; init; } = "";
     public string Modified { get; init; } = "";
-    public IReadOnlyDictionary<string, string> Values { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    public IReadOnlyDictionary<string, string> Values { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>A value, or empty when the set has none.</summary>
-    public string this[string key] => Values.TryGetValue(key, out var value) ? value : "";
+    /// <summary>The project the set was read from, for its history.</summary>
+    internal Storage.Project? Project { get; init; }
+
+    /// <summary>A value, or empty when the set has none; setting one changes this copy only, until it is saved.</summary>
+    public string this[string key]
+    {
+        get => Values.TryGetValue(key, out var value) ? value : "";
+        set => Values = new Dictionary<string, string>(Values, StringComparer.OrdinalIgnoreCase) { [key] = value ?? "" };
+    }
+
+    /// <summary>The set's history, newest first (empty for a set not read from a project).</summary>
+    public IReadOnlyList<SetHistoryEntry> History() => Project is null ? [] : new ItemStore(Project).History(Id);
 
     public string Get(string key) => this[key];
 

@@ -2,8 +2,17 @@ using Studio.Core.Model;
 
 namespace Studio.Core.Storage;
 
-/// <summary>What an edit wrote: how many documents and how many values.</summary>
-public sealed record EditResult(long Documents, long Values);
+/// <summary>What an edit wrote (or, as a dry run, would write): how many documents and how many values.</summary>
+public sealed record EditResult(long Documents, long Values)
+{
+    /// <summary>A dry run's first changes.</summary>
+    public IReadOnlyList<EditPreview> Preview { get; init; } = [];
+
+    public string Describe() => $"{Values:N0} value{(Values == 1 ? "" : "s")} in {Documents:N0} document{(Documents == 1 ? "" : "s")}";
+}
+
+/// <summary>One value a dry run would change: in which document and field, from what to what.</summary>
+public sealed record EditPreview(string DocId, string FieldName, object? Before, object? After);
 
 /// <summary>What a batch update does to each document's value.</summary>
 public enum BatchAction
@@ -50,15 +59,17 @@ public sealed class EditStore
     internal EditStore(Project project) => _project = project;
 
     /// <summary>
-    /// Puts one value in a field of the given rows (or, without <paramref name="targetMatches"/>, of every
-    /// other row), <paramref name="chunkSize"/> rows a transaction, and records it in the history.
+    /// Puts one value in a field of the given rows, <paramref name="chunkSize"/> rows a transaction, and records
+    /// it in the history. Without <paramref name="targetMatches"/> it is a dry run: nothing is written, and the
+    /// result counts every change and shows the first <paramref name="chunkSize"/>.
     /// </summary>
     public EditResult Apply(BatchUpdate update, IReadOnlyCollection<long> rowIds, bool targetMatches = true, int chunkSize = 500, string? description = null)
     {
         var field = _project.Fields.Get(update.FieldName);
         var source = update.Action == BatchAction.CopyField ? _project.Fields.Get(update.SourceField ?? "") : null;
-        var rows = targetMatches ? rowIds.ToList() : _project.Grid.RowIds(GridSort.LoadOrder).Except(rowIds).ToList();
+        var rows = rowIds.ToList();
         long documents = 0;
+        var preview = new List<EditPreview>();
         foreach (var chunk in rows.Chunk(Math.Max(1, chunkSize)))
         {
             using var transaction = _project.Begin();
@@ -68,18 +79,29 @@ public sealed class EditStore
                 var held = Held(row, field);
                 var value = update.Action == BatchAction.CopyField ? Held(row, source!) : Changed(update, field, held);
                 if (Equals(ValueCodec.Encode(field.Type, held), ValueCodec.Encode(field.Type, value))) continue;
-                DocumentWriter.StoreValue(_project, row, field, value);
                 documents++;
+                if (!targetMatches)
+                {
+                    if (preview.Count < chunkSize) preview.Add(new EditPreview(DocIdOf(row), field.Name, held, value));
+                    continue;
+                }
+                DocumentWriter.StoreValue(_project, row, field, value);
             }
             transaction.Commit();
         }
+        if (!targetMatches) return new EditResult(documents, documents) { Preview = preview };
         _project.History.Add(description ?? $"Changed {field.Name}", $"{documents:N0} documents");
         return new EditResult(documents, documents);
     }
 
-    /// <summary>Writes single cells (row, field, value) in one transaction; a field the project lacks is added.</summary>
-    public EditResult SetCells(IReadOnlyList<(long Row, string Field, object? Value)> cells, string? action = null, bool derived = false)
+    /// <summary>
+    /// Writes single cells (row, field, value) in one transaction; a field the project lacks is added. With a
+    /// <paramref name="preview"/> count it is a dry run: nothing is written, and the result counts the values that
+    /// would change and shows the first ones.
+    /// </summary>
+    public EditResult SetCells(IReadOnlyList<(long Row, string Field, object? Value)> cells, string? action = null, bool derived = false, int preview = 0)
     {
+        if (preview > 0) return Preview(cells, preview);
         var rows = new HashSet<long>();
         long values = 0;
         using (var transaction = _project.Begin())
@@ -95,6 +117,27 @@ public sealed class EditStore
         }
         return new EditResult(rows.Count, values);
     }
+
+    private EditResult Preview(IReadOnlyList<(long Row, string Field, object? Value)> cells, int limit)
+    {
+        var rows = new HashSet<long>();
+        var shown = new List<EditPreview>();
+        long values = 0;
+        foreach (var (row, name, value) in cells)
+        {
+            if (_project.Scalar("SELECT 1 FROM documents WHERE id = $r", ("$r", row)) is null) continue;
+            var field = _project.Fields.Find(name);
+            var held = field is null ? null : Held(row, field);
+            var type = field?.Type ?? DocumentWriter.TypeOf(value);
+            if (Equals(ValueCodec.Encode(type, held), ValueCodec.Encode(type, value))) continue;
+            values++;
+            rows.Add(row);
+            if (shown.Count < limit) shown.Add(new EditPreview(DocIdOf(row), field?.Name ?? name, held, value));
+        }
+        return new EditResult(rows.Count, values) { Preview = shown };
+    }
+
+    private string DocIdOf(long row) => (string?)_project.Scalar("SELECT doc_id FROM documents WHERE id = $r", ("$r", row)) ?? "";
 
     /// <summary>Writes values that formulas worked out from other values.</summary>
     public EditResult SetDerivedCells(IReadOnlyList<(long Row, string Field, object? Value)> cells) => SetCells(cells, derived: true);

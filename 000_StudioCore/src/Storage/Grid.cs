@@ -105,7 +105,7 @@ public sealed record GridRow(long RowId, string DocId, string? ParentDocId, stri
 public sealed record TallyItem(object? Value, long Count);
 
 /// <summary>The documents as a grid of rows and columns: row ids in order, rows, and column tallies.</summary>
-public sealed class GridStore
+public sealed partial class GridStore
 {
     private readonly Project _project;
 
