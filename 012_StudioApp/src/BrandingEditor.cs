@@ -360,7 +360,7 @@ internal sealed class BrandingEditor : UserControl
             CornerRadius = new CornerRadius(3),
             Child = new Border
             {
-                Background = new SolidColorBrush(Color.FromRgb(r, g, bl)),
+                Background = new SolidColorBrush(Color.FromRgb((byte)r, (byte)g, (byte)bl)),
                 CornerRadius = new CornerRadius(2),
                 Margin = new Thickness(1),
             },

@@ -307,6 +307,10 @@ internal sealed partial class ChangeHistoryWindow : Window
 
     private string? PickedField => _field.SelectedItem is string name && name != AnyField ? name : null;
 
+    /// <summary>Whether words, a document, a field or dates narrow the list.</summary>
+    private bool Filtered => _words.Text.Trim().Length > 0 || _docId.Text.Trim().Length > 0 || PickedField is not null
+        || _from.SelectedDate is not null || _to.SelectedDate is not null;
+
     private void ClearFilters()
     {
         _words.Text = "";

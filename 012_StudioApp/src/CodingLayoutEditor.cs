@@ -293,7 +293,7 @@ internal sealed class CodingLayoutEditor : UserControl
         }
         try
         {
-            var saved = _project.CodingLayouts.Save(layout);
+            var saved = _project.CodingLayouts.Get(_project.CodingLayouts.Save(layout))!;
             _id = saved.Id;
             // Turning the switch off clears the review page's layout only when it is this one;
             // another layout in use is left alone.
@@ -963,7 +963,7 @@ internal sealed class CodingLayoutEditor : UserControl
     /// field on the Fields page.</summary>
     private void NewField()
     {
-        var dialog = new FieldDialog(_project) { Owner = Window.GetWindow(this) };
+        var dialog = new FieldDialog(_project, null) { Owner = Window.GetWindow(this) };
         if (dialog.ShowDialog() != true) return;
         try
         {

@@ -294,6 +294,62 @@ internal sealed partial class CodingPanel : UserControl
         return group;
     }
 
+    /// Builds the form: each category of the layout with its fields in the category's columns, filled in
+    /// from the document's values (a field the document has no value in starts as the layout says).
+    private void Fill()
+    {
+        _form.Children.Clear();
+        _readers.Clear();
+        _setters.Clear();
+        _dirty = false;
+        _doc.Text = _docId ?? "";
+        _save.IsEnabled = _saveNext.IsEnabled = _preview is null && _project is not null && _layout is not null && _rowId is not null;
+        if (_project is null || _layout is null)
+        {
+            SetStatus(_project is null ? "" : "No coding layout yet. Use Coding layouts… to make one.");
+            return;
+        }
+        var fields = _project.Fields.All;
+        var row = _rowId is { } id ? _project.Grid.Rows([id]).FirstOrDefault() : null;
+        object? ValueOf(Field field)
+        {
+            for (int i = 0; row is not null && i < fields.Count && i < row.Values.Length; i++)
+                if (fields[i].Id == field.Id) return row.Values[i];
+            return null;
+        }
+        _filling = true;
+        try
+        {
+            foreach (var (section, cells) in _layout.Categories())
+            {
+                var body = new System.Windows.Controls.Primitives.UniformGrid { Columns = Math.Max(1, section.Columns) };
+                foreach (var cf in cells)
+                    if (_project.Fields.Find(cf.FieldName) is { } field)
+                        body.Children.Add(FieldCell(cf, field, ValueOf(field) ?? StartAs(field, cf.Default)));
+                _form.Children.Add(section.Name.Length == 0 ? body : Category(section, body));
+            }
+        }
+        finally { _filling = false; }
+        SetStatus("");
+    }
+
+    /// The value a field starts as, from the layout's text for it (null when it doesn't read as one).
+    private static object? StartAs(Field field, string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        try
+        {
+            return field.Type switch
+            {
+                FieldType.YesNo => text.Trim().Equals("Yes", StringComparison.OrdinalIgnoreCase),
+                FieldType.MultiValue => text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                FieldType.Date => DateOnly.TryParse(text, out DateOnly day) ? day : null,
+                _ => Parse(field, text),
+            };
+        }
+        catch (ArgumentException) { return null; }
+    }
+
     /// Shows a layout as it will look, with saving turned off.
     public void ShowPreview(Project project, CodingLayout layout, long? rowId, string? docId)
     {

@@ -46,11 +46,11 @@ public sealed class ColumnRow : INotifyPropertyChanged
 
             // A new field needs a name, and naming it after its own column is the likely
             // intent - so say so. Leaving a field role clears the name it was given by default.
-            if ((value is ColumnRole.Field or ColumnRole.Duplicate) &&
+            if ((value is ColumnRole.Field) &&
                 Mapping.FieldName.Trim().Length == 0)
                 FieldName = DefaultName;
-            else if (value is not (ColumnRole.Field or ColumnRole.Duplicate) &&
-                     was is ColumnRole.Field or ColumnRole.Duplicate &&
+            else if (value is not (ColumnRole.Field) &&
+                     was is ColumnRole.Field &&
                      Mapping.FieldName.Trim() == DefaultName)
                 FieldName = "";
 
@@ -118,7 +118,7 @@ public sealed class ColumnRow : INotifyPropertyChanged
     /// the grid shows the file's own name for it.
     /// </summary>
     public bool UsesColumnName =>
-        Mapping.Role is not (ColumnRole.Field or ColumnRole.Duplicate or ColumnRole.Skip);
+        Mapping.Role is not (ColumnRole.Field or ColumnRole.Skip);
 
     /// <summary>The name the grid shows: the file's own for those columns, otherwise the field name.</summary>
     public string NameText

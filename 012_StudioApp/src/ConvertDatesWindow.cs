@@ -386,7 +386,7 @@ internal sealed class ConvertDatesWindow : Window
                     // A date-only value becomes midnight, so keeping the time has nothing to add
                     // for it.
                     after = DateConverter.Write(d.ToDateTime(TimeOnly.MinValue),
-                        s.Format, s.Time);
+                        s.Format, s.Time, false);
                 }
                 else if (value is DateTime t)
                 {

@@ -94,10 +94,10 @@ internal sealed class EventLogWindow : Window
 		var save = ToolUi.Button("Save…", (_, _) => Save());
 		// Clearing raises the log's change event, which refreshes this window through OnChanged.
 		var clear = ToolUi.Button("Clear the log", (_, _) => AppEventLog.Clear());
-		var goTo = ToolUi.Button("Go to document", (_, _) => GoTo(), primary: true);
+		var goToButton = ToolUi.Button("Go to document", (_, _) => GoTo(), primary: true);
 		// Docking each button to the right in turn puts the first added furthest right, so they
 		// read "Go to document, Clear, Save, Close" from left to right.
-		foreach (var button in new[] { close, save, clear, goTo })
+		foreach (var button in new[] { close, save, clear, goToButton })
 		{
 			DockPanel.SetDock(button, Dock.Right);
 			buttons.Children.Add(button);
@@ -241,7 +241,7 @@ internal sealed class EventLogWindow : Window
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
 		{
-			IdDialog.Show(this, IdDialogKind.Problem, "The log couldn't be saved.", "Check the file isn't open in another program.", "OK", message: e.Message);
+			IdDialog.Show(this, IdDialogKind.Problem, "The log couldn't be saved.", "Check the file isn't open in another program.", "OK", details: e.Message);
 		}
 	}
 }

@@ -87,7 +87,7 @@ internal sealed class ExhibitSettings
 
         // A table does not know its own value until it is read along: it is said in the
         // viewer rather than here.
-        return design.Numbering != ExhibitNumbering.Table
+        return design.Numbering != ExhibitNumbering.FromField
             ? ExhibitNumbers.Label(ExhibitNumbers.ParseStart(StartAt) ?? 1, design)
             : "";
     }

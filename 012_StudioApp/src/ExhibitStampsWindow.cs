@@ -142,7 +142,7 @@ public partial class ExhibitStampsWindow : Window
             {
                 "Page ID" => "The page's Bates number",
                 "DocID" => "The document's DocID",
-                _ => ImageScript.StampNames.FirstOrDefault(n => n.Name == name).Meaning is { } meaning ? char.ToUpperInvariant(meaning[0]) + meaning[1..] : null,
+                _ => ImageScript.StampNames.FirstOrDefault(n => n.Name == name).Means is { } meaning ? char.ToUpperInvariant(meaning[0]) + meaning[1..] : null,
             };
             chip.Click += (_, _) => this.Insert((string)chip.Tag);
             this.ChipPanel.Children.Insert(this.ChipPanel.Children.Count - 1, chip);

@@ -1,3 +1,4 @@
+using Studio.Core.Model;
 using Studio.Core.Storage;
 using Studio.Formats;
 
@@ -91,8 +92,7 @@ public static class FilterText
         { node = new FilterCondition(column.Column, FilterOp.IsBlank); return true; }
         if (s.Equals("not blank", StringComparison.OrdinalIgnoreCase) || s.Equals("!blank", StringComparison.OrdinalIgnoreCase))
         { node = new FilterCondition(column.Column, FilterOp.IsNotBlank); return true; }
-        var isText = column.Type is Studio.Core.Model.FieldType.Text or Studio.Core.Model.FieldType.LongText
-            or Studio.Core.Model.FieldType.Link;
+        var isText = column.Type.IsText();
         // Two-character signs are tried before their one-character prefixes, or ">=5" would read
         // as more than "=5".
         var (op, rest) = s switch
@@ -123,12 +123,12 @@ public static class FilterText
             // such as "5.." gives "Type a value." and no filter.
             if (!TryValue(column, FilterOp.Between, range[0], out var low, out problem)) return false;
             if (!TryValue(column, FilterOp.Between, range[1], out var high, out problem)) return false;
-            node = new FilterCondition(column.Column, FilterOp.Between, low, high);
+            node = new FilterCondition(column.Column, FilterOp.Between, ValueCodec.Text(low), ValueCodec.Text(high));
             return true;
         }
         // Here rest has had its sign removed, so ">=5" parses only "5".
         if (!TryValue(column, op, rest, out var v, out problem)) return false;
-        node = new FilterCondition(column.Column, op, v);
+        node = new FilterCondition(column.Column, op, ValueCodec.Text(v));
         return true;
     }
 

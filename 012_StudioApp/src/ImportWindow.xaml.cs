@@ -962,7 +962,7 @@ public partial class ImportWindow : Window
     {
         FamiliesCard.Visibility = s.DataFile == null || s.DataKind == DataFileKind.EdrmXml ? Visibility.Collapsed : Visibility.Visible;
         string? col(ColumnRole role) => s.Columns.FirstOrDefault(c => c.Role == role)?.SourceName;
-        var other = new[] { col(ColumnRole.SecondFamily), col(ColumnRole.ThirdFamily) }.Where(n => n != null).ToList();
+        var other = new[] { col(ColumnRole.BegAttach), col(ColumnRole.EndAttach) }.Where(n => n != null).ToList();
         string extra = other.Count > 0 ? " Families also come from " + string.Join(" and ", other) + ", which are used first." : "";
 
         var group = s.Columns.FirstOrDefault(c => c.Role == ColumnRole.GroupId);

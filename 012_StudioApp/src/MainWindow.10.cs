@@ -512,7 +512,7 @@ public partial class MainWindow
             // Yes/No fields compare against a boolean, so only "Yes" in any case matches true and
             // every other value matches false.
             object match = field.Type == FieldType.YesNo ? value.Equals("Yes", StringComparison.OrdinalIgnoreCase) : value;
-            filter = new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, match, null);
+            filter = new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, ValueCodec.Text(match), null);
             return true;
         }
 

@@ -174,7 +174,7 @@ public partial class MainWindow : RibbonWindow
     /// </summary>
     private async Task ShowRowsInList(IReadOnlyCollection<long> rows, string what)
     {
-        ShowPage(Docs, keepFilter: false);
+        ShowPage(Docs);
         if (_page != Docs) return;
         // The current filter is remembered before it is replaced, so clearing can return to it.
         RememberFilter();

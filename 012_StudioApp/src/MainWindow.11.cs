@@ -393,6 +393,31 @@ public partial class MainWindow
         if (spot.DocRow is { } row && _rail == RailObject.Documents && ReferenceEquals(ActiveTab, DocumentsTab)) GoToRow(row);
     }
 
+    /// <summary>The pages and items most recently shown, newest first (page key, item id, title).</summary>
+    private readonly List<(string Key, string? Id, string Title)> _recentPlaces = [];
+
+    /// <summary>Puts a page (or one item of it) at the top of the recent places, once, keeping the latest 20.</summary>
+    private void AddRecent(string key, string? id, string title)
+    {
+        _recentPlaces.RemoveAll(p => p.Key == key && p.Id == id);
+        _recentPlaces.Insert(0, (key, id, title));
+        if (_recentPlaces.Count > 20) _recentPlaces.RemoveAt(_recentPlaces.Count - 1);
+    }
+
+    /// <summary>A rail count, or none when it can't be had (a table this workspace hasn't made yet).</summary>
+    private static long? SafeCount(Func<long> count)
+    {
+        try { return count(); }
+        catch (Exception e) when (e is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException) { return null; }
+    }
+
+    /// <summary>One number from the open workspace.</summary>
+    private long Count(string sql, params (string, object?)[] parameters)
+    {
+        using var command = _project!.Command(sql, parameters);
+        return Convert.ToInt64(command.ExecuteScalar() ?? 0L, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
     // Coalesce bursts: one refresh once the application is idle.
     private void QueueRailCounts()
     {

@@ -40,11 +40,11 @@ public partial class MainWindow : Fluent.RibbonWindow
         _extensionIndex = fields.ToList().FindIndex(f => f.Name.Equals("FileExtension", StringComparison.OrdinalIgnoreCase));
         _columns =
         [
-            new ColumnDef("DocID", GridSort.By(BuiltInColumn.DocId), r => r.DocId, 110, new(GridColumn.BuiltIn(BuiltInColumn.DocId), FieldType.Text)),
-            new ColumnDef("BegBates", GridSort.By(BuiltInColumn.BegBates), r => r.BegBates, 110, new(GridColumn.BuiltIn(BuiltInColumn.BegBates), FieldType.Text)),
-            new ColumnDef("EndBates", GridSort.By(BuiltInColumn.EndBates), r => r.EndBates, 110, new(GridColumn.BuiltIn(BuiltInColumn.EndBates), FieldType.Text)),
-            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.BuiltIn(BuiltInColumn.PageCount), FieldType.Integer)),
-            new ColumnDef("ParentDocID", GridSort.By(BuiltInColumn.ParentDocId), r => r.ParentDocId, 110, new(GridColumn.BuiltIn(BuiltInColumn.ParentDocId), FieldType.Text)),
+            new ColumnDef("DocID", GridSort.By(BuiltInColumn.DocId), r => r.DocId, 110, new(GridColumn.Of(BuiltInColumn.DocId), FieldType.Text)),
+            new ColumnDef("BegBates", GridSort.By(BuiltInColumn.BegBates), r => r.BegBates, 110, new(GridColumn.Of(BuiltInColumn.BegBates), FieldType.Text)),
+            new ColumnDef("EndBates", GridSort.By(BuiltInColumn.EndBates), r => r.EndBates, 110, new(GridColumn.Of(BuiltInColumn.EndBates), FieldType.Text)),
+            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.Of(BuiltInColumn.PageCount), FieldType.Integer)),
+            new ColumnDef("ParentDocID", GridSort.By(BuiltInColumn.ParentDocId), r => r.ParentDocId, 110, new(GridColumn.Of(BuiltInColumn.ParentDocId), FieldType.Text)),
         ];
         for (int i = 0; i < fields.Count; i++)
         {
@@ -54,8 +54,8 @@ public partial class MainWindow : Fluent.RibbonWindow
             // fewer values than fields shows null rather than throwing.
             _columns.Add(new(field.Name, GridSort.ByField(field.Name), r => index < r.Values.Length ? CellFormat.Format(r.Values[index]) : null, WidthFor(field.Type), new(GridColumn.Field(field.Name), field.Type, field)));
         }
-        _columns.Add(new("Native", GridSort.By(BuiltInColumn.NativePath), r => r.NativePath, 200, new(GridColumn.BuiltIn(BuiltInColumn.NativePath), FieldType.Text)));
-        _columns.Add(new("Text", GridSort.By(BuiltInColumn.TextPath), r => r.TextPath, 200, new(GridColumn.BuiltIn(BuiltInColumn.TextPath), FieldType.Text)));
+        _columns.Add(new("Native", GridSort.By(BuiltInColumn.NativePath), r => r.NativePath, 200, new(GridColumn.Of(BuiltInColumn.NativePath), FieldType.Text)));
+        _columns.Add(new("Text", GridSort.By(BuiltInColumn.TextPath), r => r.TextPath, 200, new(GridColumn.Of(BuiltInColumn.TextPath), FieldType.Text)));
         for (int i = 0; i < SystemColumns.All.Count; i++)
         {
             var index = i; var definition = SystemColumns.All[i];
@@ -65,7 +65,7 @@ public partial class MainWindow : Fluent.RibbonWindow
                 continue;                        // the field itself is its own column
             _columns.Add(new(definition.Name, GridSort.By(definition.BuiltIn),
                 r => index < r.System.Length ? CellFormat.Format(r.System[index]) : null,
-                definition.Type == FieldType.Flag ? 70 : WidthFor(definition.Type), new(GridColumn.BuiltIn(definition.BuiltIn), definition.Type, null)));
+                definition.Type == FieldType.Flag ? 70 : WidthFor(definition.Type), new(GridColumn.Of(definition.BuiltIn), definition.Type, null)));
         }
         // Rows fetch system values only when at least one system column is visible, so hidden
         // system columns cost no database work per page.
@@ -96,6 +96,18 @@ public partial class MainWindow : Fluent.RibbonWindow
         }
         // Called after all columns exist, since it needs the DocID column already in the grid.
         KeepDocIdInFront();
+    }
+
+    // The DocID cells read as links: in the brand colour, underlined under the pointer
+    private Style DocIdLinkStyle(Style basedOn)
+    {
+        var style = new Style(typeof(TextBlock), basedOn);
+        style.Setters.Add(new Setter(TextBlock.ForegroundProperty, FindResource("Brand")));
+        style.Setters.Add(new Setter(CursorProperty, System.Windows.Input.Cursors.Hand));
+        var over = new Trigger { Property = IsMouseOverProperty, Value = true };
+        over.Setters.Add(new Setter(TextBlock.TextDecorationsProperty, TextDecorations.Underline));
+        style.Triggers.Add(over);
+        return style;
     }
 
     // The cell's style, plus the highlighting from the field's values
@@ -187,7 +199,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         template.SetValue(TextBlock.FontSizeProperty, 14.0);
         template.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         template.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        var header = new TextBlock { Text = Icons.Type, FontFamily = (System.Windows.Media.FontFamily)FindResource("IconFont"), Foreground = System.Windows.Media.Brushes.DimGray };
+        var header = new TextBlock { Text = "\uE7C3", /* Page */ FontFamily = (System.Windows.Media.FontFamily)FindResource("IconFont"), Foreground = System.Windows.Media.Brushes.DimGray };
         return new DataGridTemplateColumn
         {
             Header = header,
@@ -328,7 +340,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         var filter = _filterOff ? null : SetFilter();
         return filter == null ? _viewFilter
             : _viewFilter == null ? filter
-            : FilterGroup.All([_viewFilter, filter]);
+            : new FilterGroup([_viewFilter, filter]);
     }
 
     // What the header text asks for, as one filter, or null if nothing's typed

@@ -257,7 +257,7 @@ public partial class MainWindow
         List<RailLink> links = [];
         try
         {
-            links.AddRange(LinksFor(row, docId));
+            links.AddRange(RailLinks(row, docId));
         }
         catch (Exception e) when (e is IOException or Microsoft.Data.Sqlite.SqliteException or InvalidOperationException)
         {
@@ -499,6 +499,32 @@ public partial class MainWindow
     {
         // The request arrives off the UI thread; it's answered on it.
         Dispatcher.BeginInvoke(new Func<Task>(async () => await AnswerRequest(l, request)));
+    }
+
+    /// <summary>The holder's answer to a request: asks the person, and on yes stops what's still writing, hands
+    /// the lock over and reopens the workspace read-only; otherwise answers that they're still working in it.</summary>
+    private async Task AnswerRequest(WorkspaceLock l, ControlRequest request)
+    {
+        if (!ReferenceEquals(_lock, l) || _project is null)
+        {
+            return;
+        }
+        var who = OwnerWords(request.From);
+        if (IdDialog.Show(this, IdDialogKind.Question, who + " is asking to edit this workspace.",
+                "If you hand over, everything you've done is kept and this window stays open read-only.",
+                primary: "Hand over", cancel: "Keep editing") is not IdDialogChoice.Primary
+            || !await StopRunningWrites() || !ReferenceEquals(_lock, l))
+        {
+            l.Answer(request, false);
+            return;
+        }
+        CommitGridEdit();
+        string path = _project.FilePath;
+        UnhookLock(l);
+        _lock = null;
+        l.Answer(request, true);
+        Reopen(path, readOnly: true);
+        StatusText.Text = who + " is editing this workspace now.";
     }
 
     /// <summary>Before a hand-over, stops this workspace's running productions and closes the tool windows this

@@ -230,7 +230,8 @@ public partial class MainWindow
             // instead of being recreated.
             var now = _project.SavedSearches.Get(search.Id) ?? throw new KeyNotFoundException(
                 "That saved search isn't there any more.");
-            _project.SavedSearches.Save(now with { Name = name.Trim() });
+            now.Name = name.Trim();
+            _project.SavedSearches.Save(now);
         }, "Renamed it to " + name.Trim() + ".");
     }
 
@@ -243,10 +244,13 @@ public partial class MainWindow
             copy = $"{search.Name} (copy {n})";
         SearchFolderChange(() =>
         {
-            var now = _project.SavedSearches.Get(search.Id) ?? search;
-            // An id of 0 makes Save store the copy as a new search rather than overwrite the
-            // original.
-            _project.SavedSearches.Save(now with { Id = 0, Name = copy });
+            // A fresh read from the store, so the list's own row isn't changed. An id of 0 makes
+            // Save store the copy as a new search rather than overwrite the original.
+            var now = _project.SavedSearches.Get(search.Id) ?? throw new KeyNotFoundException(
+                "That saved search isn't there any more.");
+            now.Id = 0;
+            now.Name = copy;
+            _project.SavedSearches.Save(now);
         }, "Made “" + copy + "”.");
     }
 

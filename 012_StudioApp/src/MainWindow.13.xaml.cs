@@ -95,6 +95,8 @@ public partial class MainWindow : RibbonWindow
     internal WpfControls.TabControl DocTabs = null!;
     internal WpfControls.TabItem DocumentsTab = null!;
     internal WpfControls.DockPanel DocumentsArea = null!;
+    internal WpfControls.Grid DocumentsBody = null!;
+    internal WpfControls.DockPanel ListHost = null!;
     internal WpfControls.Border FilterStrip = null!;
     internal WpfControls.TextBlock HoldNote = null!;
     internal WpfControls.CheckBox HoldRowsCheck = null!;
@@ -503,7 +505,7 @@ public partial class MainWindow : RibbonWindow
         PanelSplitterColumn = new WpfControls.ColumnDefinition();
         SplitterColumn = new WpfControls.ColumnDefinition();
         ViewerColumn = new WpfControls.ColumnDefinition();
-        var panes = new WpfControls.Grid();
+        var panes = DocumentsBody = new WpfControls.Grid();
         panes.ColumnDefinitions.Add(PanelColumn);
         panes.ColumnDefinitions.Add(PanelSplitterColumn);
         panes.ColumnDefinitions.Add(new WpfControls.ColumnDefinition());
@@ -588,7 +590,7 @@ public partial class MainWindow : RibbonWindow
 
         // BusyOverlay is layered only over DocGrid, so while it is visible it covers the grid but
         // leaves GridBar and GroupBand uncovered.
-        var gridArea = TopDown(GridBar, GroupBand, Layered(DocGrid, BusyOverlay));
+        var gridArea = ListHost = TopDown(GridBar, GroupBand, Layered(DocGrid, BusyOverlay));
 
         // The indexes 0, 2 and 4 refer to the panes column order defined above.
         panes.Children.Add(At(SidePanels, 0));

@@ -25,7 +25,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             return;
         }
 
-        NewWorkspaceWindow form = new(NewWorkspaceWindow.Mode.Move, ws.Info, startAt: ws.ProjectPath) { Owner = this };
+        NewWorkspaceWindow form = new(NewWorkspaceWindow.Mode.Move, ws.Info, currentPath: ws.ProjectPath) { Owner = this };
         if (form.ShowDialog() != true || form.ProjectPath is not { } target || form.Location is not { } location)
         {
             return;
@@ -40,13 +40,13 @@ public partial class MainWindow : Fluent.RibbonWindow
         // size.
         if (free is { } room && room < size.Bytes)
         {
-            IdDialog.Show(this, IdDialogKind.Problem, "There isn't room there", $"Moving {name} needs {Size(size.Bytes)}, and {location.Name} has {Room(room)} free. Make room there or pick another location.", "OK");
+            IdDialog.Show(this, IdDialogKind.Problem, "There isn't room there", $"Moving {name} needs {StorageLocationsEditor.Size(size.Bytes)}, and {location.Name} has {StorageLocationsEditor.Size(room)} free. Make room there or pick another location.", "OK");
             return;
         }
 
         if (IdDialog.Show(this, IdDialogKind.Question, $"Move {name} to {location.Name}?",
-                          $"{size.Files:N0} files ({Size(size.Bytes)}) are copied to {Path.GetDirectoryName(target)}{(free is { } room2 ? $", where {Room(room2)} is free" : "")}. Every copy is checked before the old one is removed. The workspace closes while it moves and opens again afterward.",
-                          "Move", null, "Cancel") != IdResult.First)
+                          $"{size.Files:N0} files ({StorageLocationsEditor.Size(size.Bytes)}) are copied to {Path.GetDirectoryName(target)}{(free is { } room2 ? $", where {StorageLocationsEditor.Size(room2)} is free" : "")}. Every copy is checked before the old one is removed. The workspace closes while it moves and opens again afterward.",
+                          "Move", null, "Cancel") != IdDialogChoice.Primary)
         {
             return;
         }
@@ -408,7 +408,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             {
                 List<Transcript> chosen = rows.Cast<Transcript>().ToList();
                 if (IdDialog.Show(this, IdDialogKind.Warning, chosen.Count == 1 ? "Remove this transcript?" : $"Remove {chosen.Count} transcripts?",
-                                  "Their notes, designations and exhibit links come out too. Change history can put them back.", "Remove", null, "Cancel") != IdResult.First)
+                                  "Their notes, designations and exhibit links come out too. Change history can put them back.", "Remove", null, "Cancel") != IdDialogChoice.Primary)
                 {
                     return;
                 }
@@ -429,6 +429,52 @@ public partial class MainWindow : Fluent.RibbonWindow
             EmptyGlyph = "\uE8BD",
             EmptyText = "No transcripts yet. Load a deposition transcript (.txt, .ptf, .xmptf or a reporter's zipped bundle) to read, search, note and designate it."
         });
+    }
+
+    /// <summary>Loads deposition transcripts (.txt, .ptf, .xmptf or a reporter's zipped bundle), as
+    /// `transcript import` does; a file that can't be read is named and the rest still load.</summary>
+    private void LoadTranscripts()
+    {
+        if (_project is null) return;
+        if (ReadOnlyMode) { ShowReadOnlyNotice(); return; }
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Load deposition transcripts",
+            Multiselect = true,
+            Filter = "Transcripts (*.txt;*.ptf;*.xmptf;*.zip)|*.txt;*.ptf;*.xmptf;*.zip|All files (*.*)|*.*",
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        var loaded = new List<string>();
+        var problems = new List<string>();
+        foreach (var planned in Studio.Formats.Transcripts.TranscriptFiles.Plan(dialog.FileNames))
+        {
+            if (planned.Note is not null) problems.Add(planned.Note);
+            try
+            {
+                foreach (var (transcript, _) in Studio.Formats.Transcripts.TranscriptLoader.Load(_project, planned.Path, new Studio.Formats.Transcripts.TranscriptImportOptions()))
+                    loaded.Add(transcript.Title);
+            }
+            catch (Studio.Formats.Transcripts.TranscriptImportException ex)
+            {
+                problems.Add(Path.GetFileName(planned.Path) + ": " + ex.Message);
+            }
+        }
+        TranscriptsChanged();
+        StatusText.Text = loaded.Count == 1 ? $"Loaded {loaded[0]}." : $"Loaded {loaded.Count:N0} transcripts.";
+        if (problems.Count > 0)
+            IdDialog.Show(this, IdDialogKind.Warning, loaded.Count == 0 ? "No transcript was loaded" : "Some files weren't loaded",
+                "The rest were loaded.", "OK", details: string.Join(Environment.NewLine, problems));
+    }
+
+    /// <summary>The transcripts changed: the Transcripts page, the explorer and the rail's counts follow.</summary>
+    private void TranscriptsChanged()
+    {
+        if (_project is null) return;
+        _exhibitRows = null;
+        if (PageTabs.FirstOrDefault(t => t.Tag is TabInfo { IsItem: false, PageKey: TranscriptsKey }) is { } tab && PageByKey(TranscriptsKey) is { } page)
+            tab.Content = BuildPage(page);
+        BuildExplorer();
+        QueueRailCounts();
     }
 
     private TranscriptView TranscriptTab(long id)

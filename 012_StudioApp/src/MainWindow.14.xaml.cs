@@ -21,7 +21,7 @@ namespace Studio.App;
 public partial class MainWindow : RibbonWindow
 {
 	/// <summary>A production set item's value, else the set's default for it.</summary>
-	internal static string ProductionValue(SetItem i, string k) => i.Values.ContainsKey(k) ? i[k] : Default(k);
+	internal static string ProductionValue(SetItem i, string k) => i.Values.ContainsKey(k) ? i[k] : SetKinds.ProductionSet.Default(k);
 	/// <summary>
 	/// This uses the current culture, so 12345 shows as "12,345" in en-US.
 	/// </summary>
@@ -119,17 +119,17 @@ public partial class MainWindow : RibbonWindow
 	/// </summary>
 	private void OnOpenRecent(object? a, string? path) { if (path is null) Open_Click(this, new RoutedEventArgs()); else OpenProject(path); }
 	/// <summary>
-	/// This passes shutdown: true, unlike a plain close from inside a project.
+	/// This passes quitting: true, unlike a plain close from inside a project.
 	/// </summary>
-	private void OnCloseProject(object? a, EventArgs b) => CloseProject(shutdown: true);
+	private void OnCloseProject(object? a, EventArgs b) => CloseProject(quitting: true);
 	private void OnExit(object? a, EventArgs b) => Close();
 	private void OnShowLicense(object? a, EventArgs b) { BackstageTabs.SelectedItem = LicenseTab; Backstage.IsOpen = true; }
 	private void OnImport(object? a, EventArgs b) => StartImport(null, null);
 	private void OnChooseVolume(object? a, EventArgs b) { Backstage.IsOpen = false; ChooseVolume(); }
 	private void OnCreateTextProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateTextProject(); }
 	private void OnCreateChatProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateChatProject(); }
-	private void OnCreateSpeechLanguageProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateSpeechLanguageProject(ModelUse.SpeechLanguage); }
-	private void OnCreateSpeechLocaleProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateSpeechLanguageProject(ModelUse.SpeechLocale); }
+	private void OnCreateSpeechLanguageProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateSpeechLanguageProject(ModelUse.Transcription); }
+	private void OnCreateSpeechLocaleProject(object? a, EventArgs b) { Backstage.IsOpen = false; CreateSpeechLanguageProject(ModelUse.Translation); }
 	private void OnViewerClosed(object? a, EventArgs b) => SetViewer(false);
 	/// <summary>
 	/// Closing the record panel keeps the fields and family panels as their toggles stand.

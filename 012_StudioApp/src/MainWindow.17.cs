@@ -282,7 +282,7 @@ public partial class MainWindow : RibbonWindow
             }
             Details.Inlines.Add(new LineBreak());
             Details.Inlines.Add(new Run("History") { FontWeight = FontWeights.SemiBold });
-            foreach (SetHistoryEntry entry in Store.History(clawback.Id))
+            foreach (var entry in Store.History(clawback.Id))
             {
                 Details.Inlines.Add(new LineBreak());
                 // History times are stored as invariant-culture strings. If one fails to parse, it
@@ -450,6 +450,17 @@ public partial class MainWindow : RibbonWindow
             // no rows at all.
             CloseBatch(project, batches, ref current);
             return (batches, rows.Count, false);
+        }
+
+        bool IsUnitField(Field field) => field.Name.Equals(UnitField, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Adds the rows gathered so far as the next batch, named "Prefix 001", and starts an empty one.</summary>
+        void CloseBatch(Project project, List<BatchInfo> batches, ref List<long> current)
+        {
+            if (current.Count == 0) return;
+            string DocId(long row) => project.Grid.Rows([row]).FirstOrDefault()?.DocId ?? "";
+            batches.Add(new BatchInfo($"{Prefix} {batches.Count + 1:D3}", current.Count, DocId(current[0]), DocId(current[^1]), current));
+            current = [];
         }
     }
 }

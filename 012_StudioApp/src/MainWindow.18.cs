@@ -58,5 +58,10 @@ public partial class MainWindow : FluentWindowChrome {
             _askingSeat = false;
         }
     }
+
+    void AskForSeatOnRendered(object? sender, EventArgs e) {
+        ContentRendered -= AskForSeatOnRendered;
+        _ = AskForSeatAsync();
+    }
 }
 }

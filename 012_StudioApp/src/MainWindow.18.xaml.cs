@@ -81,18 +81,13 @@ public partial class MainWindow : Fluent.RibbonWindow
         var store = new ItemStore(_project!);
         var r = RunningFor(item);
         var running = r != null;
-        int over = MaxBeatenByOthers(item, "doc_max", "doc0");
-
         var pf = OutputFolderFor(item);
-        var folder = string.IsNullOrWhiteSpace(pf) ? "" : Path.Combine(ArtifactFolder(), pf);
+        var folder = string.IsNullOrWhiteSpace(pf) ? "" : pf;
 
-        // The first reason that applies wins: a running production, then a missing maximum, then
-        // no export, then data still opening. Null means Produce can be used.
+        // The first reason that applies wins: a running production, then the first thing to fix
+        // before producing. Null means Produce can be used.
         string? producible = running ? "A production is already running."
-            : over < 0 ? MaxIsNotGiven(item)
-            : ProduceWork(item) == null ? "Set at least one export in Sets."
-            : !DataOk() ? "The workspace's data is still opening."
-            : null;
+            : ProductionProblems(item).FirstOrDefault();
 
         var side = new StackPanel();
         void Part(string title) => side.Children.Add(new TextBlock { Text = title,
@@ -387,7 +382,7 @@ public partial class MainWindow : Fluent.RibbonWindow
                 // Writing back counts only for a run that was not stopped, had write_back set to
                 // anything but "No", and produced at least one document; only then is the
                 // workspace reloaded.
-                var writtenBack = !result.Cancelled && SettingOf(inner, "write_back") != "No" && result.Documents > 0;
+                var writtenBack = !result.Cancelled && ProdSetting(inner, "write_back") != "No" && result.Documents > 0;
                 var saved = inner
                     .With("status", result.Cancelled ? "Stopped" : errors > 0 ? "Produced with problems" : "Produced")
                     .With("produced", result.Cancelled ? "No" : "Yes")

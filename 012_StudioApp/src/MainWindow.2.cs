@@ -10,6 +10,7 @@ using Studio.App.Pages;
 using Studio.Core.Clawbacks;
 using Studio.Core.Sets;
 using Studio.Core.Storage;
+using Studio.Core.Workspaces;
 using Studio.Imaging;
 using Microsoft.Win32;
 using Microsoft.Data.Sqlite;
@@ -125,7 +126,7 @@ public partial class MainWindow
         var path = _project!.FilePath;
         _clawbackRunning = true;
         StatusText.Text = $"Clawing back {clawback.Documents.Count:N0} documents…";
-        ShowPage(ClawbacksKey, force: true);
+        ShowPage(ClawbacksKey, refresh: true);
         Mouse.OverrideCursor = Cursors.AppStarting;
 
         var progress = new Progress<(int Done, int Total, string Note)>(p =>
@@ -168,7 +169,7 @@ public partial class MainWindow
         if (failure is not null || result is null)
         {
             store.Save(clawback with { Status = "Didn't finish" }, "Stopped with a problem");
-            ShowPage(ClawbacksKey, force: true);
+            ShowPage(ClawbacksKey, refresh: true);
             ShowError("The clawback didn't finish.", failure ?? new InvalidOperationException("Unknown problem."));
             return;
         }
@@ -190,7 +191,7 @@ public partial class MainWindow
            $"{result.LogUpdated:N0} updated there");
 
         ReloadProject($"Clawed back {result.Documents.Count:N0} documents into {clawback.Volume}.");
-        ShowPage(ClawbacksKey, force: true);
+        ShowPage(ClawbacksKey, refresh: true);
 
         var details = new List<string>
         {
@@ -201,8 +202,8 @@ public partial class MainWindow
         };
         if (IdDialog.Show(this, result.Problems.Count > 0 ? IdDialogKind.Warning : IdDialogKind.Information,
             done.Name + " is done", string.Join(Environment.NewLine, details),
-            primaryText: "Write the letter", secondaryText: "Close",
-            body: result.Problems.Count > 0 ? string.Join(Environment.NewLine, result.Problems) : null)
+            primary: "Write the letter", secondary: "Close",
+            details: result.Problems.Count > 0 ? string.Join(Environment.NewLine, result.Problems) : null)
             == IdDialogChoice.Primary)
         {
             ClawbackLetter(done);
@@ -442,7 +443,7 @@ public partial class MainWindow
                 $"{result.Failed.Count:N0} file{(result.Failed.Count == 1 ? "" : "s")} couldn't be deleted",
                 summary + " The workspace no longer links to them, so they can be deleted by hand. A file open " +
                 "in another program can't be deleted until it's closed.",
-                body: string.Join(Environment.NewLine, result.Failed.Select(f => f.File + ": " + f.Problem)));
+                details: string.Join(Environment.NewLine, result.Failed.Select(f => f.File + ": " + f.Problem)));
         }
     }
 
@@ -527,5 +528,38 @@ public partial class MainWindow
     private void BuildMassBar()
     {
         BuildActionDock();
+    }
+
+    /// <summary>What the view picker shows while a saved search's own columns are on the grid.</summary>
+    private const string SearchViewLabel = "The search's columns";
+
+    /// <summary>The column view picker on the grid's bar: every column, then each saved view.</summary>
+    private void BuildViewPicker()
+    {
+        if (_viewPicker is null)
+        {
+            _viewPicker = new ComboBox { MinWidth = 150, Margin = new Thickness(8, 0, 0, 0), ToolTip = "Which columns the list shows: every column, or a saved column view." };
+            AutomationProperties.SetName(_viewPicker, "Column view");
+            _viewPicker.SelectionChanged += ViewPickerChanged;
+            (GridBar.Child as Panel)?.Children.Add(_viewPicker);
+        }
+        RefreshViewPicker();
+    }
+
+    /// <summary>Fills the picker with the workspace's views and shows the one in use, without applying it again.</summary>
+    private void RefreshViewPicker()
+    {
+        if (_viewPicker is null) return;
+        _viewPickerBusy = true;
+        try
+        {
+            var names = new List<string> { DefaultViewName };
+            if (_project is not null) names.AddRange(ColumnViews.All(_project).Select(v => v.Name));
+            if (_searchView is not null) names.Add(SearchViewLabel);
+            _viewPicker.ItemsSource = names;
+            _viewPicker.SelectedItem = _searchView is not null ? SearchViewLabel
+                : _viewName is not null && names.Contains(_viewName) ? _viewName : DefaultViewName;
+        }
+        finally { _viewPickerBusy = false; }
     }
 }

@@ -18,7 +18,7 @@ public partial class MainWindow : RibbonWindow
 {
     private Project? _project;
 
-    private static string ScratchFolder { get; } = AppEnvironment.UserDataPath();
+    private static string ScratchFolder => UntitledFolder;
     private void BuildSearchesBrowser()
     {
         var savedSearches = _project!.SavedSearches;
@@ -397,9 +397,9 @@ public partial class MainWindow : RibbonWindow
         // Scope names are reworded from documents to conversations; the All scope passes null rows
         // so the export takes every conversation.
         scopes ??= ScopeRows()
-            .Select(s => (s.Name.Replace("documents", "conversations")
+            .Select(s => (s.Label.Replace("documents", "conversations")
                 .Replace(Docs, "Conversations"),
-                s.Scope == DocScope.All ? null : (IReadOnlyCollection<long>)s.Rows)).ToList();
+                s.Kind == DocScope.All ? null : (IReadOnlyCollection<long>?)s.RowIds)).ToList();
         var project = _project;
         // The default export folder sits beside the workspace file as "<name> chat"; an untitled
         // workspace, kept in scratch storage, uses the Documents folder instead.

@@ -28,10 +28,10 @@ public partial class MainWindow
             // Outside a storage location the move is the primary action. Inside one it is an
             // ordinary action.
             var move = home is null
-                ? new ConsoleItem("Move into a storage location", () => MoveWorkspaceAsync(), primary: true,
+                ? new ConsoleItem("Move into a storage location", () => MoveWorkspaceAsync(), Primary: true,
                     "Move the workspace and every file it keeps into one of your storage locations.")
                 : new ConsoleItem("Move to another location", () => MoveWorkspaceAsync(),
-                    detail: "Move the workspace and every file it keeps to another storage location.");
+                    Tip: "Move the workspace and every file it keeps to another storage location.");
             return new SetPageSpec
             {
                 Kind = "Details",
@@ -91,18 +91,18 @@ public partial class MainWindow
                     [
                         .. (home is null ? new[] { move } : []),
                         new ConsoleItem("Back up now",
-                            () => BackUpWorkspace_Click(this, new RoutedEventArgs()), primary: home is not null,
+                            () => BackUpWorkspace_Click(this, new RoutedEventArgs()), Primary: home is not null,
                             "The whole workspace, every file included, in one file."),
                         new ConsoleItem("Copy files into the workspace",
                             outside > 0 ? () => CopyFilesIn_Click(this, new RoutedEventArgs()) : null,
-                            detail: outside > 0 ? "Copy the files the documents use into the workspace's folder. The originals are never changed."
+                            Tip: outside > 0 ? "Copy the files the documents use into the workspace's folder. The originals are never changed."
                                 : "Every file is already in the workspace."),
                         new ConsoleItem("Verify every copy", () => CheckStoredFiles_Click(this, new RoutedEventArgs()),
-                            detail: "Hash every file copied in again and compare."),
+                            Tip: "Hash every file copied in again and compare."),
                         .. (home is not null ? new[] { move } : []),
                         new ConsoleItem("Show the folder", () =>
                             Process.Start("explorer.exe", $"\"{Path.GetDirectoryName(ws.ProjectPath)}\""),
-                            detail: "Open it in File Explorer.", pageTab: true)
+                            Tip: "Open it in File Explorer.", Link: true)
                     ])
                 ],
                 // A rename re-saves the info, then refreshes the header and the breadcrumb.
@@ -150,7 +150,7 @@ public partial class MainWindow
                     ]
                 }
             ],
-            Console = [new ConsoleGroup("Workspace", [new ConsoleItem("Save", () => SaveAs(), primary: true, detail: "Save this workspace to a file.")])]
+            Console = [new ConsoleGroup("Workspace", [new ConsoleItem("Save", () => SaveAs(), Primary: true, Tip: "Save this workspace to a file.")])]
         };
     }
 
@@ -162,6 +162,7 @@ public partial class MainWindow
     private void MoveToAnotherLocation() { MoveWorkspaceAsync(); }
     private void BackUpNow() { BackUpWorkspace_Click(this, new RoutedEventArgs()); }
     private void CopyFilesIn() { CopyFilesIn_Click(this, new RoutedEventArgs()); }
+    private void CopyFilesIn_Click(object sender, RoutedEventArgs e) => OfferCopyInAsync("");
     private void VerifyCopies() { CheckStoredFiles_Click(this, new RoutedEventArgs()); }
     private void SaveWorkspace() { SaveAs(); }
 }

@@ -29,20 +29,19 @@ public partial class MainWindow : RibbonWindow
     {
         var m = new ContextMenu();
         int index = IndexOf(column);
-        m.Items.Add(Item("Sort A to Z", () => SortOn(index, false, natural: false), icon: "\uE74A", // Sort ascending
-            group: true));
-        m.Items.Add(Item("Sort Z to A", () => SortOn(index, true, natural: false), icon: "\uE74B")); // Sort descending
-        m.Items.Add(Item("Sort with numbers in order", () => SortOn(index, false, natural: true),
-            group: true, reason: "Numbers inside the text sort by value, so DOC2 comes before DOC10."));
+        m.Items.Add(Item("Sort A to Z", () => SortByColumn(index, false, false, natural: false), glyph: "\uE74A"));  // Sort ascending
+        m.Items.Add(Item("Sort Z to A", () => SortByColumn(index, false, true, natural: false), glyph: "\uE74B")); // Sort descending
+        m.Items.Add(Item("Sort with numbers in order", () => SortByColumn(index, false, false, natural: true),
+            tip: "Numbers inside the text sort by value, so DOC2 comes before DOC10."));
         // Adding a second key only makes sense once there is a sort other than load order to add
         // it to.
         bool extend = _sort.BuiltIn is not BuiltInColumn.LoadOrder || _sort.Then.Count > 0;
         m.Items.Add(Item("Then sort by this (A to Z)",
-            extend ? () => SortOn(index, false, then: true, natural: null) : null, group: true,
-            reason: extend ? "Adds this column to the sort, for rows whose earlier sort values are the same. " +
+            extend ? () => SortByColumn(index, true, false, natural: null) : null,
+            tip: extend ? "Adds this column to the sort, for rows whose earlier sort values are the same. " +
                              "Shift+click a heading does the same." : "Sort by another column first."));
         m.Items.Add(Item("Group by " + info.Name, info.Type == FieldType.LongText ? null : () => GroupBy(info),
-            group: true, reason: info.Type == FieldType.LongText
+            tip: info.Type == FieldType.LongText
                 ? "Long text can't be grouped."
                 : "Lists every value above the grid with how many documents have it; tick values to show only those."));
         // Offered only when there is already grouping and this column isn't one of its levels.
@@ -50,60 +49,59 @@ public partial class MainWindow : RibbonWindow
         {
             m.Items.Add(Item("Group inside that by " + info.Name,
                 info.Type == FieldType.LongText ? null : () => GroupBy(info, add: true),
-                reason: "Adds groups within each existing group."));
+                tip: "Adds groups within each existing group."));
         }
 
-        m.Items.Add(Item("Clear sort", () => LoadOrder_Click(this, new RoutedEventArgs()), icon: "\uE8CB", // Clear filter
-            group: true));
+        m.Items.Add(Item("Clear sort", () => LoadOrder_Click(this, new RoutedEventArgs()), glyph: "\uE8CB"));  // Clear filter
         m.Items.Add(new Separator());
 
         // FILTER. Long text is never one value, so it can't be filtered to one.
         if (info.Type != FieldType.LongText && info.Column.BuiltIn is not (BuiltInColumn.FileExists or BuiltInColumn.Selected))
         {
-            m.Items.Add(Item("Filter by values…", () => WithColumn(info, () => Tally_Click(this, new RoutedEventArgs())), icon: "\uE71C", // Filter
-                reason: "Lists every value in this column with how many documents have it. " +
+            m.Items.Add(Item("Filter by values…", () => WithColumn(info, () => Tally_Click(this, new RoutedEventArgs())), glyph: "\uE71C", // Filter
+                tip: "Lists every value in this column with how many documents have it. " +
                         "Pick values to show only those."));
         }
 
-        m.Items.Add(Item("Filter…", () => WithColumn(info, () => Filter_Click(this, new RoutedEventArgs())), icon: "\uE71C")); // Filter
-        m.Items.Add(Item("Show only blanks", () => FilterToValue(info, null, true), icon: "\uE7C3")); // No entry sign
-        m.Items.Add(Item("Show only filled", () => FilterToValue(info, null, false), icon: "\uE73E")); // Checkmark
+        m.Items.Add(Item("Filter…", () => WithColumn(info, () => Filter_Click(this, new RoutedEventArgs())), glyph: "\uE71C")); // Filter
+        m.Items.Add(Item("Show only blanks", () => FilterToValue(info, null, true), glyph: "\uE7C3")); // No entry sign
+        m.Items.Add(Item("Show only filled", () => FilterToValue(info, null, false), glyph: "\uE73E")); // Checkmark
         m.Items.Add(Item("Remove all filters",
             CurrentFilter() != null ? () => ClearFilter_Click(this, new RoutedEventArgs()) : null,
-            icon: "\uE894")); // Clear filter
+            glyph: "\uE894")); // Clear filter
         m.Items.Add(new Separator());
 
         if (info.Type != FieldType.LongText)
-            m.Items.Add(Item("Tally…", () => WithColumn(info, () => Tally_Click(this, new RoutedEventArgs())), icon: "\uE9D2")); // Bar chart
+            m.Items.Add(Item("Tally…", () => WithColumn(info, () => Tally_Click(this, new RoutedEventArgs())), glyph: "\uE9D2")); // Bar chart
 
-        m.Items.Add(Item("Batch update…", info.CanEdit ? () => WithColumn(info, () => BatchUpdate_Click(this, new RoutedEventArgs())) : null, icon: "\uE70F", // Edit
-            reason: info.CanEdit ? null
+        m.Items.Add(Item("Batch update…", info.CanEdit ? () => WithColumn(info, () => BatchUpdate_Click(this, new RoutedEventArgs())) : null, glyph: "\uE70F", // Edit
+            tip: info.CanEdit ? null
             : info.Field is { Locked: true } ? info.Name + " is locked." : "Built-in columns can't be changed here."));
-        m.Items.Add(Item("Find and replace…", info.CanEdit ? () => WithColumn(info, () => FindReplace_Click(this, new RoutedEventArgs())) : null, icon: "\uE8EE"));
+        m.Items.Add(Item("Find and replace…", info.CanEdit ? () => WithColumn(info, () => FindReplace_Click(this, new RoutedEventArgs())) : null, glyph: "\uE8EE"));
         m.Items.Add(new Separator());
 
         bool duplicates = _colorRules.Any(r => r.Kind == ColorRuleKind.Duplicates
                                                && r.Column.Equals(info.Name, StringComparison.OrdinalIgnoreCase));
         m.Items.Add(Item(duplicates ? "Stop coloring repeated values" : "Color repeated values",
             () => ToggleDuplicateColor(info),
-            reason: "Colors values that more than one document has, so duplicates stand out."));
+            tip: "Colors values that more than one document has, so duplicates stand out."));
         m.Items.Add(Item("Color rules…", () => EditColorRules(info)));
         m.Items.Add(new Separator());
 
-        m.Items.Add(Item("Fit the width to the values", () => BestFit(column), icon: "\uE9A6")); // Auto fit
+        m.Items.Add(Item("Fit the width to the values", () => BestFit(column), glyph: "\uE9A6")); // Auto fit
         // With no table column behind it there is no stored width to return to, so the item is
         // disabled.
         m.Items.Add(Item("Reset the width", index >= 0 ? () => column.Width = new DataGridLength(_columns[index].Width) : null));
         m.Items.Add(Item("Hide " + info.Name, info.Column.BuiltIn is BuiltInColumn.DocId ? null : () => HideColumn(info),
-            icon: "\uED1A", // Hide
-            reason: info.Column.BuiltIn is BuiltInColumn.DocId
+            glyph: "\uED1A", // Hide
+            tip: info.Column.BuiltIn is BuiltInColumn.DocId
                 ? "DocID always shows." : "The Fields panel brings it back."));
-        m.Items.Add(Item("Show every column", ShowEveryColumn, icon: "\uE890")); // Unhide
+        m.Items.Add(Item("Show every column", ShowEveryColumn, glyph: "\uE890")); // Unhide
 
         // LAYOUTS
         m.Items.Add(new Separator());
         m.Items.Add(Item("Save this column view…", () => SaveView_Click(this, new RoutedEventArgs()),
-            group: true, reason: "Saves which columns show, their order and widths as a file to share or use on other workspaces."));
+            tip: "Saves which columns show, their order and widths as a file to share or use on other workspaces."));
         m.Items.Add(Item("Use a saved column view…", () => UseView_Click(this, new RoutedEventArgs())));
         return m;
     }
@@ -395,7 +393,7 @@ public partial class MainWindow : RibbonWindow
     /// written first.</summary>
     private void RemoveChecked()
     {
-        if (_project is null || _checked.Count == 0 || BlockedWhileReadOnly()) return;
+        if (_project is null || _checked.Count == 0 || BlockedWhileReadOnly(nameof(RemoveChecked))) return;
         int count = _checked.Count;
         if (IdDialog.Show(this, IdDialogKind.Question,
                 "Remove " + FilterText.Count(count, "document") + " from the workspace?",
@@ -457,8 +455,73 @@ public partial class MainWindow : RibbonWindow
         keys.AddRange(extra.Where(b => !keys.Any(k => SameKey(k, b))));
         // The first grouping column is the main sort, and every other key follows it in order.
         var sort = keys[0] with { Then = [.. keys.Skip(1)] };
-        if (await Resort(sort, "Grouping by " + info.Name + "…", groupOnly: true))
+        if (await Resort(sort, "Grouping by " + info.Name + "…", keepSelection: true))
             ShowSort();
+    }
+
+    /// <summary>A click on a heading sorts the grid by that column on the database; Shift+click adds it to the sort.</summary>
+    private async void DocGrid_Sorting(object sender, DataGridSortingEventArgs e)
+    {
+        e.Handled = true;
+        await SortByColumn(IndexOf(e.Column), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
+    }
+
+    /// <summary>Marks the sorted columns' headings with their direction and says the order in the status bar.</summary>
+    private void ShowSort()
+    {
+        List<GridSort> keys = _sort.BuiltIn is BuiltInColumn.LoadOrder && _sort.Then.Count == 0 ? [] : _sort.Keys().ToList();
+        foreach (var column in DocGrid.Columns)
+        {
+            int index = IndexOf(column);
+            var key = index < 0 ? null : keys.FirstOrDefault(k => SameKey(_columns[index].Sort, k));
+            column.SortDirection = key is null ? null : key.Descending ? System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending;
+            var label = column.Header as StackPanel;
+            if (label?.Children.Count > 0 && label.Children[0] is StackPanel inner) label = inner;
+            if (label?.Children.Count > 1 && label.Children[1] is TextBlock arrow)
+                arrow.Text = key is null ? "" : key.Descending ? "\uE70D" : "\uE70E";   // Chevron down / up
+        }
+        StatusText.Text = keys.Count == 0 ? "Documents are in the order they were loaded"
+            : "Sorted by " + string.Join(", then ", keys.Select(k =>
+                (_columns.FirstOrDefault(c => SameKey(c.Sort, k))?.Header ?? k.Column?.FieldName) + (k.Descending ? " (Z to A)" : " (A to Z)")));
+    }
+
+    /// <summary>The grid's shown columns, in the order they stand, with their widths.</summary>
+    private List<ViewColumn> GridViewColumns() => DocGrid.Columns
+        .Where(c => c.Visibility == Visibility.Visible && IndexOf(c) >= 0)
+        .OrderBy(c => c.DisplayIndex)
+        .Select(c => new ViewColumn(_columns[IndexOf(c)].Header, c.ActualWidth))
+        .ToList();
+
+    /// <summary>Saves the grid's shown columns, their order and widths as a column set file.</summary>
+    private void SaveView_Click(object sender, RoutedEventArgs e)
+    {
+        if (_project is null) return;
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = "Save this column view", Filter = ViewFilter, FileName = "Columns.idview" };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(GridViewColumns()));
+            StatusText.Text = "Saved the column view as " + Path.GetFileName(dialog.FileName);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { ShowError("The column view couldn't be saved.", ex); }
+    }
+
+    /// <summary>Shows a column set file's columns, in its order and widths.</summary>
+    private void UseView_Click(object sender, RoutedEventArgs e)
+    {
+        if (_project is null) return;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Use a saved column view", Filter = ViewFilter };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var view = JsonSerializer.Deserialize<List<ViewColumn>>(File.ReadAllText(dialog.FileName))
+                ?? throw new InvalidDataException("That file holds no columns.");
+            ApplyView(view);
+            StatusText.Text = "Using the column view " + Path.GetFileNameWithoutExtension(dialog.FileName);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        { ShowError("The column view couldn't be used.", ex); }
     }
 
     private GridSort SortFor(ColumnInfo info) =>

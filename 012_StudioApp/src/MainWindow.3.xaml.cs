@@ -232,7 +232,7 @@ namespace Studio.App;
 				string choice = (string)picked.Content;
 				if (multi)
 				{
-					List<string> parts = ChoiceList.Split(box.Text);
+					List<string> parts = [.. box.Text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
 					bool on = picked.IsChecked != true;
 					picked.IsChecked = on;
 					if (on) { if (!parts.Any(p => string.Equals(p.Trim(), choice, StringComparison.OrdinalIgnoreCase))) parts.Add(choice); }
@@ -331,7 +331,7 @@ namespace Studio.App;
 				matching = part.Length == 0
 					? choices
 					: choices.Where(c => c.Contains(part, StringComparison.OrdinalIgnoreCase)).ToList();
-				ticked = (multi ? ChoiceList.Split(text) : [text]).Select(p => p.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+				ticked = (multi ? text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : [text]).Select(p => p.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
 				// Reuse the boxes already in the list: only their names and ticks change.
 				while (list.Items.Count < matching.Count) list.Items.Add(new CheckBox());
 				while (list.Items.Count > matching.Count) list.Items.RemoveAt(list.Items.Count - 1);
@@ -411,27 +411,27 @@ namespace Studio.App;
 				ClawbackRow? row = grid.SelectedItem as ClawbackRow;
 				var list = new List<RibbonAction>
 				{
-					new("Take back…", !store.IntegrityOk(), () =>
+					new(ClawbacksKey, "Take back…", "", "List a case, a matter, or documents back into the review, producing a replacement volume and a privilege log: the ones these documents left under, and one that counts them again.",
+						!store.IntegrityOk() || row is null ? null : () =>
 					{
 						IReadOnlyList<Clawback> current = store.All();
 						if (grid.SelectedIndex < 0 || grid.SelectedIndex >= current.Count) return;
-						ClawbackActions.TakeBack(this, _project!, current[grid.SelectedIndex]);
-					}) { ToolTip = "List a case, a matter, or documents back into the review, producing a replacement volume and a privilege log: the ones these documents left under, and one that counts them again.",
-						Required = RibbonRequires.Productions | RibbonRequires.SoleSelection },
-					new("Copy volume…", false, () =>
+						NewClawback(new ItemStore(_project!).Get(current[grid.SelectedIndex].ProductionId));
+					}),
+					new(ClawbacksKey, "Copy volume…", "", "Copy a volume that left this workspace by mistake, with the privilege log it shipped with next to it, and note the copy here so it can be taken back like any other.",
+						row is null ? null : () =>
 					{
 						IReadOnlyList<Clawback> current = store.All();
 						if (grid.SelectedIndex < 0 || grid.SelectedIndex >= current.Count) return;
 						ClawbackActions.CopyVolume(this, _project!, current[grid.SelectedIndex]);
-					}) { ToolTip = "Copy a volume that left this workspace by mistake, with the privilege log it shipped with next to it, and note the copy here so it can be taken back like any other.",
-						Required = RibbonRequires.SoleSelection },
+					}),
 				};
 				// With no row picked, offer to take back each produced volume still on disk.
 				if (row is null && _project is not null)
 					foreach ((long id, string name, string folder) in ProducedProductions())
 						if (new DirectoryInfo(folder).Exists)
-							list.Add(new RibbonAction($"Take back “{Ellipsize(name, 16)}”…",
-								() => RecordFromProduction(id)) { ToolTip = $"File the volume {name} wrote to {folder} as a clawback." });
+							list.Add(new RibbonAction(ClawbacksKey, $"Take back “{Shorten(name, 16)}”…", "", $"File the volume {name} wrote to {folder} as a clawback.",
+								() => NewClawback(new ItemStore(_project!).Get(id))));
 				return list;
 			}) { Background = Brushes.White };
 			DockPanel.SetDock(split, Dock.Bottom);
@@ -443,10 +443,10 @@ namespace Studio.App;
 			{
 				if (grid.SelectedItem is not ClawbackRow row) { details.Text = ""; return; }
 				var notes = new List<string>();
-				if (row.Clawback.PrivlogFingerprint is not null)
+				if (row.Clawback.PrivlogFingerprint.Length > 0)
 					notes.Add("The privilege log the volume shipped with is filed under " +
-						Hasher.Short(row.Clawback.PrivlogFingerprint) + ". It still leaves the tool as it was calculated, even after a fresh privilege pass.");
-				if (row.ProductionId is null)
+						row.Clawback.PrivlogFingerprint[..Math.Min(12, row.Clawback.PrivlogFingerprint.Length)] + ". It still leaves the tool as it was calculated, even after a fresh privilege pass.");
+				if (!ProducedProductions().Any(p => p.Id == row.Clawback.ProductionId))
 					notes.Add("The production those documents were taken from is no longer in the workspace. Its record of what was produced is unchanged.");
 				details.Text = notes.Count == 0 ? "" : string.Join("\n", notes);
 			}

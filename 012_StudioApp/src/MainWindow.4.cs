@@ -37,7 +37,7 @@ public partial class MainWindow
         {
             // The band is already hidden and the grouping cleared before this await, so the
             // grouping is gone even if the re-sort fails.
-            await Resort(_sort, "Showing every group…", preserve: true);
+            await Resort(_sort, "Showing every group…", keepSelection: true);
         }
 
         StatusText.Text = "Stopped grouping";
@@ -61,7 +61,7 @@ public partial class MainWindow
         }
 
         // The status changes only when the re-sort reports success.
-        if (await Resort(_sort, "Showing every group…", preserve: true))
+        if (await Resort(_sort, "Showing every group…", keepSelection: true))
         {
             StatusText.Text = "Showing every group";
         }
@@ -174,7 +174,7 @@ public partial class MainWindow
         {
             0 => null,
             1 => parts[0],
-            _ => new FilterGroup(parts, All: false),
+            _ => new FilterGroup(parts, Any: false),
         };
     }
 
@@ -338,10 +338,10 @@ public partial class MainWindow
             var conditions = paths.Select(path => Condition(_groupBy[path.Count - 1], path[^1]!)).ToList();
 
             // A single condition is stored bare, without a group wrapped around it.
-            _quick[GroupKey] = conditions.Count == 1 ? conditions[0] : new FilterGroup(conditions, All: true);
+            _quick[GroupKey] = conditions.Count == 1 ? conditions[0] : new FilterGroup(conditions, Any: true);
         }
 
-        if (await Resort(_sort, "Showing the ticked groups…", preserve: true))
+        if (await Resort(_sort, "Showing the ticked groups…", keepSelection: true))
         {
             StatusText.Text = paths.Count == 0
                 ? "Showing every group"
@@ -360,9 +360,9 @@ public partial class MainWindow
             null => new FilterCondition(info.Column, FilterOp.IsBlank, null),
             string[] values => new FilterGroup(
                 values.Select(v => (FilterNode)new FilterCondition(info.Column, FilterOp.Equals, v)).ToList(),
-                All: false),
+                Any: false),
             string text => new FilterCondition(info.Column, FilterOp.Equals, text),
-            _ => new FilterCondition(info.Column, FilterOp.Equals, value),
+            _ => new FilterCondition(info.Column, FilterOp.Equals, ValueCodec.Text(value)),
         };
     }
 
@@ -490,12 +490,12 @@ public partial class MainWindow
         {
             if (before.Value is not null)
             {
-                value.Text = ValueText(before.Value);
+                value.Text = ValueText((object?)before.Value);
             }
 
             if (before.Value2 is not null)
             {
-                value2.Text = ValueText(before.Value2);
+                value2.Text = ValueText((object?)before.Value2);
             }
         }
 
@@ -562,15 +562,15 @@ public partial class MainWindow
 
         stack.Children.Add(dockPanel);
 
-        // Closing the popup clears the menu's placement target.
-        var popup = NewHeaderPopup(column, anchor, stack, () => FilterMenu.PlacementTarget = null);
+        // Once the popup is open, typing goes to the value box.
+        var popup = NewHeaderPopup(column, anchor, stack, () => value.Focus());
 
         clearButton.Click += (_, _) =>
         {
             popup.IsOpen = false;
             // The popup closes first. The filter is then applied without waiting, so the click
             // returns at once.
-            _ = AddHeaderFilter(column.Header, null);
+            _ = SetHeaderFilter(column, null);
         };
 
         cancelButton.Click += (_, _) => popup.IsOpen = false;
@@ -588,11 +588,19 @@ public partial class MainWindow
             }
 
             popup.IsOpen = false;
-            _ = AddHeaderFilter(column.Header, node);
+            _ = SetHeaderFilter(column, node);
         };
 
         popup.IsOpen = true;
     }
+
+    /// <summary>One value box of a header's comparison popup.</summary>
+    private static TextBox FilterValueBox() => new()
+    {
+        Height = 28,
+        VerticalContentAlignment = VerticalAlignment.Center,
+        Margin = new Thickness(0, 6, 0, 0),
+    };
 
     /// <summary>Reads what has been typed into one comparison into a condition, or says why it can't be.</summary>
     internal static bool TryCondition(ColumnInfo info, FilterOp op, string text, string text2,
@@ -625,7 +633,7 @@ public partial class MainWindow
 
         if (op != FilterOp.Between)
         {
-            node = new FilterCondition(info.Column, op, value);
+            node = new FilterCondition(info.Column, op, ValueCodec.Text(value));
 
             return true;
         }
@@ -644,7 +652,7 @@ public partial class MainWindow
             return false;
         }
 
-        node = new FilterCondition(info.Column, op, value, value2);
+        node = new FilterCondition(info.Column, op, ValueCodec.Text(value), ValueCodec.Text(value2));
 
         return true;
     }

@@ -7,11 +7,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Fluent;
 using Studio.App.Pages;
 using Studio.Core.Storage;
-using GridSortKind = Studio.Core.Storage.GridSortKind;
 using Microsoft.Web.WebView2.Wpf;
 using Studio.Licensing;
 using Studio.Relativity;
@@ -58,6 +58,58 @@ public partial class MainWindow
         null,
         ("Delete", DeleteDocuments_Click, "\uE74D", "Delete these documents, or only their images or natives, from the workspace and from disk."),
     ];
+
+    /// <summary>Makes searchable PDFs of the documents, through the Make PDFs script.</summary>
+    private void SearchablePdfs_Click(object sender, RoutedEventArgs e) => OpenScript("Make PDFs");
+
+    /// <summary>Puts the documents in a workspace folder.</summary>
+    private void MoveToFolderMass_Click(object sender, RoutedEventArgs e) => MoveToFolder_Click();
+
+    /// <summary>Prints the page images of the documents the tool is run on (or the checked, else all shown), one
+    /// picture a sheet, as the viewer prints one document.</summary>
+    private async void PrintDocuments_Click(object sender, RoutedEventArgs e)
+    {
+        if (_project is null) return;
+        var rows = ScopeRows()[0].RowIds;
+        var dialog = new PrintDialog();
+        if (dialog.ShowDialog() != true) return;
+        var size = new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
+        var fixedDoc = new System.Windows.Documents.FixedDocument();
+        fixedDoc.DocumentPaginator.PageSize = size;
+        StatusText.Text = "Getting the pages ready to print…";
+        int printed = 0;
+        foreach (var row in _project.Grid.Rows(rows.ToList()))
+        {
+            if (_project.Documents.Find(row.DocId) is not { } doc) continue;
+            var frames = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (var page in doc.Pages)
+            {
+                if (string.IsNullOrWhiteSpace(page.ImagePath)) continue;
+                var frame = frames.GetValueOrDefault(page.ImagePath);
+                frames[page.ImagePath] = frame + 1;
+                BitmapSource bitmap;
+                // A page that can't be read is left out rather than stopping the printout.
+                try { bitmap = await Task.Run(() => ViewerPanel.Thumbnail(page.ImagePath, frame, (int)(size.Width * 2))); }
+                catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException or ArgumentException or InvalidOperationException) { continue; }
+                var image = new Image { Source = bitmap, Stretch = Stretch.Uniform, Width = size.Width - 48, Height = size.Height - 48 };
+                if (bitmap.PixelWidth > bitmap.PixelHeight && size.Height > size.Width)
+                    image.LayoutTransform = new RotateTransform(90);
+                var sheet = new System.Windows.Documents.FixedPage { Width = size.Width, Height = size.Height };
+                System.Windows.Documents.FixedPage.SetLeft(image, 24);
+                System.Windows.Documents.FixedPage.SetTop(image, 24);
+                sheet.Children.Add(image);
+                fixedDoc.Pages.Add(new System.Windows.Documents.PageContent { Child = sheet });
+                printed++;
+            }
+        }
+        if (printed == 0)
+        {
+            StatusText.Text = "Those documents have no page images to print.";
+            return;
+        }
+        dialog.PrintDocument(fixedDoc.DocumentPaginator, _project.Name);
+        StatusText.Text = $"Sent {printed:N0} pages to the printer.";
+    }
 
     List<RibbonAction> DocumentsRibbonActions()
     {
@@ -149,7 +201,7 @@ public partial class MainWindow
         string who = _checked.Count > 0
             ? $"the {_checked.Count:N0} checked documents"
             : $"all {_rows?.Count ?? 0:N0} documents shown";
-        var more = new MenuItem { Header = "Actions on " + who };
+        var more = new System.Windows.Controls.MenuItem { Header = "Actions on " + who };
         var source = MassMenu();
         // The items are listed first so they can be moved out of the source menu while looping; a
         // control can't sit in two menus at once.
@@ -297,7 +349,7 @@ public partial class MainWindow
 
     List<(string Text, Action Remove)> Conditions()
     {
-        var result = new List<(string, Action)>();
+        var result = new List<(string Text, Action Remove)>();
         if (_viewFilter is not null)
             result.Add(("View " + _viewName + ": " + _viewFilter.Describe(), () =>
             {

@@ -262,11 +262,11 @@ public partial class MainWindow
                     break;
                 // Only Equals, OneOf and Blank conditions are collected. Rows matched by any other
                 // kind of condition start unchecked.
-                case FilterCondition { Op: FilterOp.Equals, Value: var v }: picked.Add(ValueText(v)); break;
+                case FilterCondition { Op: FilterOp.Equals, Value: var v }: picked.Add(ValueText((object?)v)); break;
                 case FilterCondition { Op: FilterOp.OneOf, Values: { } many }:
-                    foreach (object? v in many) picked.Add(ValueText(v));
+                    foreach (object? v in many) picked.Add(ValueText((object?)v));
                     break;
-                case FilterCondition { Op: FilterOp.IsBlank }: picked.Add(ValueText(null)); break;
+                case FilterCondition { Op: FilterOp.IsBlank }: picked.Add(ValueText((object?)null)); break;
             }
         }
         Walk(node);
@@ -410,7 +410,7 @@ public partial class MainWindow
         actions.Children.Add(cancel);
         actions.Children.Add(apply);
         content.Children.Add(actions);
-        clear.Click += (_, _) => { ClearHeaderFilter(); if (popup is not null) popup.IsOpen = false; };
+        clear.Click += (_, _) => { _ = SetHeaderFilter(column, null); if (popup is not null) popup.IsOpen = false; };
         apply.Click += (_, _) =>
         {
             // Everything checked is no filter at all.
@@ -458,17 +458,17 @@ public partial class MainWindow
             // For a DateTime column each checked date becomes its own Equals condition instead of
             // one OneOf.
             if (info.Type == FieldType.DateTime)
-                parts.AddRange(values.Select(v => (FilterNode)new FilterCondition(info.Column, FilterOp.Equals, v)));
+                parts.AddRange(values.Select(v => (FilterNode)new FilterCondition(info.Column, FilterOp.Equals, ValueCodec.Text(v))));
             else if (values.Count == 1)
-                parts.Add(new FilterCondition(info.Column, FilterOp.Equals, values[0]));
+                parts.Add(new FilterCondition(info.Column, FilterOp.Equals, ValueCodec.Text(values[0])));
             else
-                parts.Add(new FilterCondition(info.Column, FilterOp.OneOf, null) { Values = values });
+                parts.Add(new FilterCondition(info.Column, FilterOp.OneOf, null) { Values = values.Select(ValueCodec.Text).ToList() });
         }
         if (chosen.Any(r => r.IsBlank)) parts.Add(new FilterCondition(info.Column, FilterOp.IsBlank));
         // Example: values "a" and "b" plus the blank row give two parts, OneOf(a, b) and Blank,
         // wrapped in one group with All set. A single part is returned bare. No chosen rows give
         // an empty group.
-        return parts.Count == 1 ? parts[0] : new FilterGroup(parts, All: true);
+        return parts.Count == 1 ? parts[0] : new FilterGroup(parts, Any: true);
     }
 
     /// <summary>Applies a column's filter, or clears it when <paramref name="node"/> is

@@ -357,7 +357,7 @@ public partial class MainWindow
                 GridColumn.Field(value.Field), FilterOp.IsBlank, null) as FilterNode,
                 value.Field + ": " + value.Label),
             FieldValueNode value => (new FilterCondition(
-                GridColumn.Field(value.Field), FilterOp.Equals, value.Value) as FilterNode,
+                GridColumn.Field(value.Field), FilterOp.Equals, ValueCodec.Text(value.Value)) as FilterNode,
                 value.Field + ": " + value.Label),
             _ => (null, "")
         };

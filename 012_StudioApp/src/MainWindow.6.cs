@@ -70,7 +70,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             dock.Children.Add(open);
             dock.Children.Add(Ui.Text(p.Title == "Settings" ? "How the app works for you: folders, the viewer, numbering, updates."
                 : p.Title == "Help" ? "How every page and tool works."
-                : p.Title == "About" ? "Version, license and contact details." : "", wrap: true, size: 13));
+                : p.Title == "About" ? "Version, license and contact details." : "", size: 13));
             var card = Ui.Card(p.Title, dock);
             card.Margin = new Thickness(0, 0, 0, 12);
             stack.Children.Add(card);
@@ -142,7 +142,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         // Starred workspaces sort first, then by last opened, and the combined list is cut to
         // RecentCount, so with many starred ones recent unstarred ones may not appear.
         var recent = StartView.LoadItems().Where(p => match($"{p.Name} {p.Path}")).OrderByDescending(p => p.Pinned).ThenByDescending(p => p.Recent.LastOpened).Take(RecentCount);
-        Section(q.Length == 0 ? "Starred workspaces" : "Workspaces", recent.Select(p => new HomeGoItem(p.Name, () => OpenFromHome(p), ToolTip: p.Path)));
+        Section(q.Length == 0 ? "Starred workspaces" : "Workspaces", recent.Select(p => new HomeGoItem(p.Name, () => OpenFromHome(p))));
         _homeGoList.ItemsSource = items;
         // Selects the first real row, skipping the leading section title; FindIndex gives -1 on an
         // empty list, which clears the selection.
@@ -201,5 +201,50 @@ public partial class MainWindow : Fluent.RibbonWindow
         menu.PlacementTarget = anchor;
         menu.Placement = PlacementMode.Bottom;
         menu.IsOpen = true;
+    }
+
+    /// <summary>The app's own pages, each with what opens it: home, then the backstage's settings, help, updates and about.</summary>
+    List<(string Title, Action Open)> AppPages() =>
+    [
+        ("Home", () => ShowHome("Recent")),
+        ("Settings", () => { BackstageTabs.SelectedItem = OptionsTab; Backstage.IsOpen = true; }),
+        ("Help", ShowHelpPage),
+        ("Updates", () => { BackstageTabs.SelectedItem = UpdatesTab; Backstage.IsOpen = true; }),
+        ("About", () => { BackstageTabs.SelectedItem = AboutTab; Backstage.IsOpen = true; }),
+    ];
+
+    /// <summary>The home page's update badge: there while a newer version is out, opening the updates page.</summary>
+    Button BuildHomeUpdateBadge()
+    {
+        _homeUpdateBadge = new Button { Height = 28, Padding = new Thickness(10, 0, 10, 0), ToolTip = "A newer version of the app is out. Click to see it." };
+        _homeUpdateBadge.Click += (_, _) => ShowUpdatesPage();
+        RefreshUpdateBadges();
+        return _homeUpdateBadge;
+    }
+
+    /// <summary>The home page's and the status bar's update badges follow the updater: shown while a newer
+    /// version is out, saying whether it is downloading or ready to install.</summary>
+    void RefreshUpdateBadges()
+    {
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(RefreshUpdateBadges);
+            return;
+        }
+        var updater = AppUpdater.Current;
+        string text = updater.State switch
+        {
+            UpdateState.Downloading => $"Downloading the update ({updater.Progress:P0})",
+            UpdateState.Ready => "Update ready: it installs when you close the app",
+            _ => updater.Available is { } update ? $"Version {update.Version} is out" : "",
+        };
+        var show = updater.ShowBadge ? Visibility.Visible : Visibility.Collapsed;
+        UpdateBadgeText.Text = text;
+        UpdateBadge.Visibility = show;
+        if (_homeUpdateBadge is not null)
+        {
+            _homeUpdateBadge.Content = text;
+            _homeUpdateBadge.Visibility = show;
+        }
     }
 }

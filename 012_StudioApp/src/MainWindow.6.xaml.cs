@@ -31,7 +31,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         // Families are switched off because a folder shows its own documents only.
         _includeFamilies = false;
         // The status is set only when Resort reports success.
-        if (await Resort(_sort)) StatusText.Text = FilterText.Count(_rows.Count, "document") + " in " + _project.Folders.PathOf(folder.Id);
+        if (await Resort(_sort, "Showing the folder…")) StatusText.Text = FilterText.Count(_rows.Count, "document") + " in " + _project.Folders.PathOf(folder.Id);
     }
 
     /// <summary>The folder picker changed something in the workspace; bring the other panels along.</summary>
@@ -84,7 +84,7 @@ public partial class MainWindow : Fluent.RibbonWindow
     {
         if (_project is null) return;
         var name = IdDialog.Ask(this, "New folder", (parentId is { } id ? "Inside “" + _project.Folders.PathOf(id) + "”." : "At the top of the workspace."),
-            "", "Make", n => FolderNameProblem(n, parentId), multiline: false);
+            "", "Make", n => FolderNameProblem(n, parentId), multiLine: false);
         if (name is null) return;
         RunFolderChange(() => _project.Folders.Create(name, parentId), "Made the folder " + name + ".");
     }
@@ -92,7 +92,7 @@ public partial class MainWindow : Fluent.RibbonWindow
     private void RenameFolder(WorkspaceFolder folder)
     {
         var name = IdDialog.Ask(this, "Rename folder", "New name for “" + folder.Name + "”.", folder.Name, "Rename",
-            n => FolderNameProblem(n, folder.ParentId, folder.Id), multiline: false);
+            n => FolderNameProblem(n, folder.ParentId, folder.Id), multiLine: false);
         if (name is null) return;
         RunFolderChange(() => _project!.Folders.Rename(folder.Id, name), "Renamed the folder.");
     }
@@ -178,7 +178,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         UpdateUndo();
         // The grid is refreshed only when the filter involves folders, because only then can
         // moving documents change which rows are shown.
-        if (refreshGrid && _filter is FolderFilter or FilterGroup) await Resort(_sort);
+        if (refreshGrid && _filter is FolderFilter or FilterGroup) await Resort(_sort, "Updating the list…");
         if (done is not null) StatusText.Text = done;
     }
 
@@ -234,15 +234,15 @@ public partial class MainWindow : Fluent.RibbonWindow
         _quickText.Clear();
         foreach (var kv in state.QuickText) _quickText[kv.Key] = kv.Value;
         if (FilterRowToggle.IsChecked == true) BuildColumns();        // the filter row follows the columns in view
-        if (await Resort(_sort)) StatusText.Text = CurrentFilter() is null ? "Showing every document" : $"Back to the earlier filter: {_rows.Count:N0} documents";
+        if (await Resort(_sort, "Going back to the earlier filter…")) StatusText.Text = CurrentFilter() is null ? "Showing every document" : $"Back to the earlier filter: {_rows.Count:N0} documents";
     }
 
     /// <summary>Narrow the table by one more filter.</summary>
     private async Task NarrowFilter(FilterNode node, string status)
     {
         RememberFilter();
-        _filter = _filter is null ? node : FilterGroup.All(_filter, node);
-        if (await Resort(_sort)) StatusText.Text = $"{status}: {_rows.Count:N0} documents";
+        _filter = _filter is null ? node : new FilterGroup([_filter, node]);
+        if (await Resort(_sort, status + "…")) StatusText.Text = $"{status}: {_rows.Count:N0} documents";
     }
 
     // ---- the grid's own right-click menu ------------------------------------

@@ -47,7 +47,7 @@ namespace Studio.App
             if (_objectTools is null || _objectTab is null) return;
             // An open drop-down belongs to the groups about to be cleared, so rebuilding now would
             // pull its menu out from under the user; the refresh waits until it closes.
-            if (_objectTab.Groups.SelectMany(g => g.Items.OfType<DropDownButton>()).Any(d => d.IsDropDownOpen)) return;
+            if (_objectTab.Groups.OfType<RibbonGroupBox>().SelectMany(g => g.Items.OfType<DropDownButton>()).Any(d => d.IsDropDownOpen)) return;
             // With no project or no active tab there is no page, and the tools tab is then hidden.
             DependencyObject page = _project is null || ActiveTab is null ? null : ActiveTab.Content as DependencyObject;
             // The documents page takes its actions from the workspace itself rather than from the
@@ -324,7 +324,7 @@ namespace Studio.App
                 {
                     Header = label,
                     Value = o => CellText(kind, (SetItem)o, key),
-                    PickFilter = key is "status" || field?.Kind is SetFieldKind.Choice or SetFieldKind.MultiChoice,
+                    PickFilter = key is "status" || field?.Kind is SetFieldKind.Choice,
                     Width = key == "status" ? 140 : 160,
                 });
             }
@@ -337,9 +337,9 @@ namespace Studio.App
             {
                 foreach (var item in rows.Cast<SetItem>()) store.Copy(item);
                 ShowPage(kind.Page, refresh: true);
-            }, needsSelection: true);
+            });
             var edit = new ListAction("Edit", $"Open the first selected {kind.One.ToLowerInvariant()} to change it.",
-                rows => OpenKindItem(kind, (SetItem)rows[0], edit: true), needsSelection: true);
+                rows => OpenKindItem(kind, (SetItem)rows[0], edit: true));
             var delete = new ListAction("Delete", $"Delete the selected {kind.Many}.", rows =>
             {
                 // Redaction sets have their own confirmation, which also handles their layers; a
@@ -351,8 +351,8 @@ namespace Studio.App
                 // reloaded after the delete.
                 if (kind == SetKinds.RedactionSet) RefreshViewerLayers();
                 ShowPage(kind.Page, refresh: true);
-            }, needsSelection: true);
-            var export = new ListAction("Export to a spreadsheet", "Save the list as a CSV file.", rows => ExportRows(kind, rows.Cast<SetItem>().ToList()), needsSelection: true);
+            });
+            var export = new ListAction("Export to a spreadsheet", "Save the list as a CSV file.", rows => ExportRows(kind, rows.Cast<SetItem>().ToList()));
 
             // The kind's default action leads the toolbar; the others follow in the menu.
             var more = new List<ListAction>();
@@ -392,6 +392,21 @@ namespace Studio.App
             // export uses.
             return item.Values.ContainsKey(key) ? item[key] : kind.Default(key);
         }
+
+        /// <summary>One CSV cell: quoted when it holds a comma, a quote or a line break.</summary>
+        private static string CsvCell(string value) =>
+            value.IndexOfAny([',', '"', '\n', '\r']) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
+
+        /// <summary>The processing profiles' entry among the pages; an item opens one profile by name.</summary>
+        private NavPage ProcessingProfilesNavPage() => new("ProcessingProfiles", "Processing profiles", Proc, true, ProcessingProfilesPage,
+            "How processing treats files: what to extract, skip and flag.")
+        {
+            OpenItem = name => ProcessingProfiles.Find(name) is { } profile ? ProcessingProfileEditor(profile, profile.Name) : null,
+        };
+
+        /// <summary>The privilege log page: the log's table, one entry's fields and the checks, over the open workspace.</summary>
+        private FrameworkElement PrivilegeLogPage() =>
+            _project is null ? new Grid() : new PrivilegeLogView(this, _project, OpenProject);
 
         /// <summary>Saves the given items, one row each, to a CSV file the user picks.</summary>
         private void ExportRows(SetKind kind, System.Collections.Generic.IReadOnlyList<SetItem> rows)

@@ -284,7 +284,7 @@ public partial class MainWindow
                 copyItem[key] = item[key];
             }
             copyItem["name"] = item.Name + " (copy)";
-            store.History(copyItem, PageText.CopiedFrom(item.Name));
+            store.AddHistory(copyItem.Id, PageText.CopiedFrom(item.Name));
             // The copy opens in edit mode so its name and fields can be changed before it is
             // saved.
             OpenKindItem(kind, copyItem, true);
@@ -317,10 +317,9 @@ public partial class MainWindow
                     {
                         // Populate stages the production's documents, and the page reopens on the
                         // returned item so the new staged state shows.
-                        OpenKindItem(SetKinds.ProductionSet, ProductionEditor.Populate(_workspace!, _project, item));
-                        OpenPane("2");
+                        StageProduction(item);
                     } : null, !staged, "Lock in which documents go out, before numbering.", false),
-                    new ConsoleItem("Produce", staged && !produced ? () => ProduceProduction(item) : null, staged && !produced, "Number, image, stamp and export the staged documents.", false),
+                    new ConsoleItem("Produce", staged && !produced ? () => StartProduction(item) : null, staged && !produced, "Number, image, stamp and export the staged documents.", false),
                     new ConsoleItem("Unstage", staged && !produced ? () =>
                     {
                         // Unstaging is only offered before produce, so the selection can change
@@ -332,8 +331,8 @@ public partial class MainWindow
                     new ConsoleItem("Write numbers back", produced && item["write_back"] != "No" && !item.Flag("written_back") ? () => { } : null, false, "Fill in the first and last number fields on each document.", false),
                 ]),
                 new ConsoleGroup(Docs, [
-                    new ConsoleItem("Show documents", () => ShowProductionDocuments(item.Name), false, "Show the documents in this production.", true),
-                    new ConsoleItem("Package", produced ? () => PackageProduction(item) : null, false, "Gather the produced files for delivery.", true),
+                    new ConsoleItem("Show documents", () => _ = ShowProductionDocuments(item), false, "Show the documents in this production.", true),
+                    new ConsoleItem("Package", produced ? () => FromPage(Package_Click) : null, false, "Gather the produced files for delivery.", true),
                 ]),
                 new ConsoleGroup("Set", [copy]),
             ];
@@ -358,12 +357,12 @@ public partial class MainWindow
         }
         else if (ReferenceEquals(kind, SetKinds.SearchTermReport))
         {
-            commands.Add(new("Run all terms", () => { OpenPane("2"); RunTermReport(item); }, true, "Count the documents each term hits.", false));
+            commands.Add(new("Run all terms", () => { OpenPane("2"); _ = RunTermReport(item, false); }, true, "Count the documents each term hits.", false));
             // Pending terms are offered only once the report has some term results.
             commands.Add(new("Run pending terms", TermResults(item).Count > 0 ? () =>
             {
                 OpenPane("2");
-                RunTermReport(item);
+                _ = RunTermReport(item, true);
             } : null, false, "Count only terms that haven't been counted yet.", false));
         }
         else if (ReferenceEquals(kind, SetKinds.BatchSet))
@@ -375,7 +374,7 @@ public partial class MainWindow
                 PurgeBatches(item);
             } : null, false, "Remove this set's batches.", false));
         }
-        commands.Add(new("Show documents", () => ShowProductionDocuments(item.Name), false, "Show this set's documents.", true));
+        commands.Add(new("Show documents", () => _ = ShowProductionDocuments(item), false, "Show this set's documents.", true));
         return
         [
             new ConsoleGroup(kind.One, commands),
@@ -455,11 +454,11 @@ public partial class MainWindow
         {
             Noun = "files",
             Views = ["All Files"],
-            InfoBar = $"{files.Count:N0} files, {Size(files.Sum(f => f.Size))}. Each file is kept once, by its hash, and never changed.",
+            InfoBar = $"{files.Count:N0} files, {Studio.Formats.Delivery.DeliveryPackager.Size(files.Sum(f => f.Size))}. Each file is kept once, by its hash, and never changed.",
             Columns =
             [
                 new() { Header = "Type", Value = o => ((StoredFile)o).Extension.TrimStart('.').ToUpperInvariant(), PickFilter = true, Width = 90 },
-                new() { Header = "Size", Value = o => Size(((StoredFile)o).Size), Width = 110 },
+                new() { Header = "Size", Value = o => Studio.Formats.Delivery.DeliveryPackager.Size(((StoredFile)o).Size), Width = 110 },
                 new() { Header = "SHA-1", Value = o => ((StoredFile)o).Sha1, Width = 330 },
                 new() { Header = "MD5", Value = o => ((StoredFile)o).Md5, Width = 270 },
             ],

@@ -332,7 +332,7 @@ public partial class MainWindow : RibbonWindow
         DocGrid.PreviewMouseLeftButtonUp += DocGrid_DocIdClick;
         DocumentsTab.Header = TabHeader("All documents", "\uE8A5", null);
         DocumentsTab.Tag = new TabInfo { PageKey = Docs };
-        HookTabHeader(DocumentsTab.Header, DocumentsTab);
+        HookTabHeader((FrameworkElement)DocumentsTab.Header, DocumentsTab);
         AutomationProperties.SetName(DocumentsTab, "All documents");
         // SelectionChanged bubbles up from lists inside the tab pages; only the tab control's own
         // change counts.

@@ -31,7 +31,7 @@ public partial class MainWindow
         IReadOnlyList<JobStatus> jobs = BackgroundJobs.InProject(path);
         // -1 when the job isn't in the project's list, for example after it was removed from
         // another place.
-        int jobOrder = jobs.ToList().FindIndex(b => string.Equals(b.Job.Id, job.Id, StringComparison.Ordinal));
+        int jobOrder = jobs.ToList().FindIndex(b => b.Job.Id == job.Id);
         bool done = job.State == JobState.Succeeded;
         // A failed job counts as over only when it can't be resumed; a resumable failure still
         // offers Carry on.
@@ -39,18 +39,18 @@ public partial class MainWindow
         Action? resume = !status.CanResume ? null : () => { BackgroundJobs.ResumeIn(path); refresh(); };
         Action? pause = !status.CanPause ? null : () => { BackgroundJobs.RequestIn(path, "pause"); refresh(); };
         Action? stop = !status.CanStop ? null : () => { BackgroundJobs.RequestIn(path, "stop"); refresh(); };
-        Action? showDocs = summary is { Documents: > 0 } ? ShowTheDocuments : null;
-        Action? openReport = run is null ? null : () => OpenJobReport(run.Id);
+        Action? showDocs = summary is { Documents: > 0 } ? () => ShowJobDocuments(job.Name, items) : null;
+        Action? openReport = run is null ? null : () => OpenRunReport(run);
         // Needs a workspace as well as a run with errors; without one the button stays off with
         // its reason.
-        Action? showErrors = run is not null && summary is { Errors: > 0 } && _workspace is not null ? () => TryErrors(_project, _workspace, run.Id, refresh) : null;
+        Action? showErrors = run is not null && summary is { Errors: > 0 } && _workspace is not null ? () => RetryRunErrors(run, job.Id, job.Name) : null;
         // Checked once when the page is built; a folder made or deleted later isn't seen until the
         // page is built again.
-        Action? output = run is not null && Directory.Exists(run.OutputFolder) ? () => _cases!.Open(CaseSection.Downloads, Path.GetFileName(run.OutputFolder)) : null;
-        Action process = ShowProcessingPage;
+        Action? output = run is not null && Directory.Exists(run.OutputFolder) ? () => OpenInShell(run.OutputFolder) : null;
+        Action process = () => FromPage(Process_Click);
         // Removing is offered only when the job can't be stopped, so a job that is still running
         // can't be taken off the list.
-        Action? remove = !status.CanStop ? () => { BackgroundJobs.RemoveFrom(path, job.Id); _onChanged?.Invoke(); CloseSecondary(); } : null;
+        Action? remove = !status.CanStop ? () => { BackgroundJobs.RemoveFrom(path, job.Id); RefreshJobs(); CloseTab(ActiveTab); } : null;
         List<string> times = JobTimes(job);
 
         // The body: the job's cards; the side panel: its actions.
@@ -103,7 +103,7 @@ public partial class MainWindow
             (!over || status.CanResume
                 ? Button("Process more files", process, "Start another processing job once this one is done.")
                 : null)!,
-            Button("History", JobHistory, "When it was made, started, carried on and finished."),
+            Button("History", () => IdDialog.Show(this, IdDialogKind.Information, "History of “" + job.Name + "”", $"{times.Count:N0} entries, oldest first.", "OK", null, null, string.Join(Environment.NewLine, times)), "When it was made, started, carried on and finished."),
             Button("Remove from the list", remove, "Take this job off the list. Its documents stay in the workspace.")));
         Border sidePanel = new()
         {
@@ -231,12 +231,12 @@ public partial class MainWindow
         ProcessingJobRecord job = status.Job;
         // -1 when the stage matches no step, so no step is current: every step is then "Not yet",
         // unless the job is done.
-        int current = Array.FindIndex(ProcessingSteps, s => string.Equals(s.Stage, job.Stage, StringComparison.OrdinalIgnoreCase));
+        int current = Array.FindIndex(ProcessingSteps, s => string.Equals(s.Title, job.Stage, StringComparison.OrdinalIgnoreCase));
         bool done = job.State == JobState.Succeeded;
         List<(string Label, Pages.StepState State, string Detail)> steps = [];
         for (int i = 0; i < ProcessingSteps.Length; i++)
         {
-            string label = ProcessingSteps[i].Label;
+            string label = ProcessingSteps[i].Title;
             // Once the job is done, every step counts as done, whatever stage it last recorded.
             if (done || i < current)
             {

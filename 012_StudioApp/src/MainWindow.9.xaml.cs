@@ -37,7 +37,7 @@ public partial class MainWindow : RibbonWindow
             // zero bytes.
             var files = _workspace.Store.All();
             queued.Add(Ui.Card("Files copied into the workspace", Lines(
-                $"{files.Count:N0} files, {Size(files.Sum(f => f.Size))}.",
+                $"{files.Count:N0} files, {Studio.Formats.Delivery.DeliveryPackager.Size(files.Sum(f => f.Size))}.",
                 "Verify every copy hashes each file again and compares it with the hash it was stored with."),
                 null, false));
             queued.Add(Ui.Card("Backup", Ui.Text(
@@ -70,20 +70,20 @@ public partial class MainWindow : RibbonWindow
         return new ListPage(new ListPageSpec
         {
             Noun = "saved searches", NewLabel = "New search", New = () => NewSavedSearch_Click(this, new RoutedEventArgs()),
-            Views = { "All saved searches" },
+            Views = [ "All saved searches" ],
             Columns =
-            {
+            [
                 new ListColumn { Header = "Name", Value = o => ((SavedSearch)o).Name, Link = true, Width = 240 },
-                new ListColumn { Header = "Folder", Value = o => SavedSearchFolder((SavedSearch)o), PickFilter = true, Width = 170 },
+                new ListColumn { Header = "Folder", Value = o => SearchFolderPath((SavedSearch)o), PickFilter = true, Width = 170 },
                 new ListColumn { Header = "Search", Value = o => ((SavedSearch)o).Describe(), Width = 380 },
                 new ListColumn { Header = "Families", Value = o => ((SavedSearch)o).IncludeFamilies ? "Yes" : "No", PickFilter = true, Width = 90 },
                 new ListColumn { Header = "Notes", Value = o => ((SavedSearch)o).Notes ?? "", Width = 200 }
-            },
+            ],
             Items = [.. searches.Cast<object>()], Open = o => OpenSavedSearch((SavedSearch)o),
             DefaultAction = new ListAction("Manage", "Edit, rename, move and delete saved searches.",
                 _ => SavedSearches_Click(this, new RoutedEventArgs()), false),
             MoreActions =
-            {
+            [
                 new ListAction("Delete", "Delete the selected saved searches.", rows =>
                 {
                     // Nothing is deleted unless the user confirms. The list is refreshed once
@@ -92,7 +92,7 @@ public partial class MainWindow : RibbonWindow
                     foreach (var r in rows.Cast<SavedSearch>()) _project.SavedSearches.Delete(r.Id);
                     SavedSearchesChanged();
                 })
-            },
+            ],
             EmptyGlyph = "\uE721", EmptyText = "No saved searches yet. A saved search keeps conditions, words, or both, to use again."
         });
     }
@@ -127,23 +127,23 @@ public partial class MainWindow : RibbonWindow
                 ShowPage(Docs, false);
                 SetPanels(true, FamilyToggle.IsChecked == true);
             },
-            Views = { "All Fields" },
+            Views = [ "All Fields" ],
             Columns =
-            {
+            [
                 new ListColumn { Header = "Name", Value = o => ((Field)o).Name, Link = true, Width = 240 },
                 new ListColumn { Header = "Type", Value = o => ((Field)o).Type.DisplayName(), PickFilter = true, Width = 150 },
                 new ListColumn { Header = "Choices", Value = o => ((Field)o).Type.IsChoice()
                     ? _project.Fields.Choices(((Field)o).Name).Count.ToString("N0", CultureInfo.CurrentCulture) : "", Width = 90 },
                 new ListColumn { Header = "Locked", Value = o => ((Field)o).Locked ? "Yes" : "No", PickFilter = true, Width = 90 },
                 new ListColumn { Header = "Order", Value = o => (((Field)o).Position + 1).ToString("N0", CultureInfo.CurrentCulture), Width = 80 }
-            },
+            ],
             Items = [.. fields.Cast<object>()],
             Open = o => ShowItem(((Field)o).Name, FieldPage(((Field)o).Name), ((Field)o).Name),
             Edit = o => ShowItem(((Field)o).Name, FieldPage(((Field)o).Name, true), ((Field)o).Name),
             DefaultAction = new ListAction("Edit", "Open the first selected field to change it.",
                 rows => ShowItem(((Field)rows[0]).Name, FieldPage(((Field)rows[0]).Name, true), ((Field)rows[0]).Name)),
             MoreActions =
-            {
+            [
                 new ListAction("Lock", "Stop the selected fields being changed by tagging or scripts.", rows =>
                 {
                     // All the selected fields are changed before the page is rebuilt, so the page
@@ -156,7 +156,7 @@ public partial class MainWindow : RibbonWindow
                     foreach (var f in rows.Cast<Field>()) _project.Fields.SetLocked(f.Name, false);
                     ShowPage("Fields", true);
                 })
-            },
+            ],
             EmptyGlyph = "\uE8EC"
         });
     }
@@ -187,7 +187,7 @@ public partial class MainWindow : RibbonWindow
                 {
                     Title = "Field information",
                     Fields =
-                    {
+                    [
                         new SetField { Key = "name", Label = "Name", Value = field.Name, Required = true },
                         new SetField { Key = "type", Label = "Type", Value = field.Type.DisplayName(),
                             Kind = SetFieldKind.ReadOnly, Help = "Change the type from the Fields panel beside the documents." },
@@ -195,7 +195,7 @@ public partial class MainWindow : RibbonWindow
                             Kind = SetFieldKind.YesNo, Help = "A locked field can't be changed by tagging or scripts." },
                         new SetField { Key = "order", Label = "Order", Value = (field.Position + 1).ToString(CultureInfo.InvariantCulture),
                             Kind = SetFieldKind.ReadOnly }
-                    }
+                    ]
                 }
             };
             var childTabs = new List<(string Label, Func<UIElement> Content)>();
@@ -279,7 +279,7 @@ public partial class MainWindow : RibbonWindow
         void Build()
         {
             panel.Children.Clear();
-            var choices = _project.Fields.Choices(fieldName).ToList();
+            var choices = _project.Fields.OrderedChoices(fieldName).ToList();
             panel.Children.Add(Ui.Card("Choices", Ui.Text(
                 choices.Count == 0 ? "This field has no choices yet." : choices.Count + " choices, in the order they're used.",
                 true, 13), null, false));
@@ -308,12 +308,12 @@ public partial class MainWindow : RibbonWindow
             add.Children.Add(newChoice);
             add.Children.Add(addButton);
             panel.Children.Add(add);
-            foreach (var choice in choices)
+            foreach (var (choice, at) in choices.Select((c, i) => (c, i)))
             {
                 var row = new SetRow
                 {
-                    Title = choice.Value, Kind = "Choice",
-                    Detail = $"Position {choice.Position + 1:N0}",
+                    Title = choice, Kind = "Choice",
+                    Detail = $"Position {at + 1:N0}",
                     Editable = true, Replace = null
                 };
                 row.Remove = () =>
@@ -321,10 +321,10 @@ public partial class MainWindow : RibbonWindow
                     // Each row's handler captures its own choice, because a foreach variable is
                     // fresh on every pass. Remove therefore always targets the row that was
                     // clicked.
-                    if (!ConfirmDelete($"the choice “{choice.Value}”", 1)) return;
+                    if (!ConfirmDelete($"the choice “{choice}”", 1)) return;
                     try
                     {
-                        _project.Fields.RemoveChoice(fieldName, choice.Id);
+                        ChoiceEdits.Replace(_project, fieldName, [choice], null, true);
                         ReloadProject();
                         Build();
                     }
@@ -350,9 +350,9 @@ public partial class MainWindow : RibbonWindow
         return new ListPage(new ListPageSpec
         {
             Noun = "coding layouts", NewLabel = "New coding layout", New = () => OpenLayoutBuilder(null),
-            Views = { "All coding layouts" },
+            Views = [ "All coding layouts" ],
             Columns =
-            {
+            [
                 new ListColumn { Header = "Name", Value = o => ((CodingLayout)o).Name, Link = true, Width = 240 },
                 new ListColumn { Header = "Review page", Value = o => ((CodingLayout)o).Id == inUse
                     ? "Opens with this one" : "", Width = 140 },
@@ -361,12 +361,12 @@ public partial class MainWindow : RibbonWindow
                     .Select(c => c.Item1.Name).Where(n => n.Length > 0)), Width = 260 },
                 new ListColumn { Header = "Required", Value = o => string.Join(", ", ((CodingLayout)o).Fields
                     .Where(f => f.Required).Select(f => f.Shown)), Width = 260 }
-            },
+            ],
             Items = [.. layouts.Cast<object>()], Open = o => OpenLayoutBuilder((CodingLayout)o),
             DefaultAction = new ListAction("Edit", "Open the first selected coding layout in the editor.",
                 rows => OpenLayoutBuilder((CodingLayout)rows[0])),
             MoreActions =
-            {
+            [
                 new ListAction("Duplicate", "Make a copy of the first selected coding layout and open it to change.",
                     rows => DuplicateLayout((CodingLayout)rows[0])),
                 new ListAction("Use on the review page", "The review page opens with the first selected coding layout. Each reviewer can still pick another there.", rows =>
@@ -384,7 +384,7 @@ public partial class MainWindow : RibbonWindow
                     foreach (var r in rows.Cast<CodingLayout>()) _project.CodingLayouts.Delete(r.Id);
                     ShowPage("Layouts", true);
                 })
-            },
+            ],
             EmptyGlyph = "\uE8A1", EmptyText = "No coding layouts yet. A coding layout picks the fields reviewers tag, in sections, and which are required."
         });
     }
@@ -396,18 +396,18 @@ public partial class MainWindow : RibbonWindow
         return new ListPage(new ListPageSpec
         {
             Noun = "views", NewLabel = "Save the grid's columns", New = SaveGridColumnsAsView,
-            Views = { "All Views" },
+            Views = [ "All Views" ],
             Columns =
-            {
-                new ListColumn { Header = "Name", Value = o => ((ColumnView)o).Name, Link = true, Width = 240 },
-                new ListColumn { Header = "Columns", Value = o => ((ColumnView)o).Columns.Count.ToString("N0", CultureInfo.CurrentCulture), Width = 90 },
+            [
+                new ListColumn { Header = "Name", Value = o => ((Studio.Core.Workspaces.ColumnView)o).Name, Link = true, Width = 240 },
+                new ListColumn { Header = "Columns", Value = o => ((Studio.Core.Workspaces.ColumnView)o).Columns.Count.ToString("N0", CultureInfo.CurrentCulture), Width = 90 },
                 new ListColumn { Header = "Fields", Value = o => string.Join(", ",
-                    ((ColumnView)o).Columns.Select(c => c.Name)), Width = 520 }
-            },
+                    ((Studio.Core.Workspaces.ColumnView)o).Columns.Select(c => c.Name)), Width = 520 }
+            ],
             Items = [.. views.Cast<object>()],
             Open = o =>
             {
-                var view = (ColumnView)o;
+                var view = (Studio.Core.Workspaces.ColumnView)o;
                 ShowPage(Docs, false);
                 // The stored columns are turned into the grid's own column type, keeping each
                 // column's name and width in the stored order.
@@ -415,19 +415,19 @@ public partial class MainWindow : RibbonWindow
             },
             DefaultAction = new ListAction("Use", "Show the first selected view's columns in the document list.", rows =>
             {
-                var view = (ColumnView)rows[0];
+                var view = (Studio.Core.Workspaces.ColumnView)rows[0];
                 ShowPage(Docs, false);
                 ApplyView(view.Columns.Select(c => new ViewColumn(c.Name, c.Width)).ToList());
             }),
             MoreActions =
-            {
+            [
                 new ListAction("Delete", "Delete the selected views.", rows =>
                 {
                     if (!ConfirmDelete("views", rows.Count)) return;
-                    foreach (var r in rows.Cast<ColumnView>()) ColumnViews.Delete(_project, r.Name);
+                    foreach (var r in rows.Cast<Studio.Core.Workspaces.ColumnView>()) ColumnViews.Delete(_project, r.Name);
                     ShowPage("Views", true);
                 })
-            },
+            ],
             EmptyGlyph = "\uE8FD", EmptyText = "No views yet. A view keeps the document list's columns, in order, to switch to later."
         });
     }
@@ -439,7 +439,7 @@ public partial class MainWindow : RibbonWindow
         // A cancelled dialog or a blank name saves nothing. Otherwise the name is trimmed before
         // the view is stored.
         if (string.IsNullOrWhiteSpace(name)) return;
-        ColumnViews.Save(_project, new ColumnView(name.Trim(),
+        ColumnViews.Save(_project, new Studio.Core.Workspaces.ColumnView(name.Trim(),
             GridViewColumns().Select(c => new ColumnViewColumn(c.Name, c.Width)).ToList()));
         ShowPage("Views", true);
     }

@@ -14,6 +14,22 @@ public partial class MainWindow
 {
     #region Search bar
 
+    /// <summary>The search bar's search, off the UI thread: brings the index up to date, runs the words and,
+    /// with a saved search chosen, keeps the hits inside it (as the command line's search does).</summary>
+    private static IReadOnlyCollection<long> RunSearch(string path, string terms, SavedSearch? search, IProgress<IndexProgress> progress)
+    {
+        SearchIndex.Update(path, progress);
+        IReadOnlyList<long> hits;
+        using (var index = SearchIndex.Open(path))
+        {
+            hits = index.Search(terms).RowIds;
+        }
+        if (search is null) return hits;
+        using var project = Project.Open(path);
+        var within = project.SavedSearches.Run(search).ToHashSet();
+        return hits.Where(within.Contains).ToList();
+    }
+
     /// <summary>Runs the search bar's query, optionally within the chosen saved search, and filters the grid to its hits.</summary>
     private async Task SearchFromBar()
     {
@@ -153,7 +169,7 @@ public partial class MainWindow
 
     /// <summary>Applies a column view — its columns, filter and sort — or, with none, shows every column.</summary>
     /// <param name="view">The view, or null for every column.</param>
-    private async Task UseView(ColumnView? view)
+    private async Task UseView(Studio.Core.Workspaces.ColumnView? view)
     {
         if (_project == null)
             return;

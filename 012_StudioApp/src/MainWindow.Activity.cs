@@ -295,48 +295,13 @@ public partial class MainWindow
         BusyOverlay.Visibility = Visibility.Visible;
         try
         {
-            var (batches, docCount, missingSource) = await Task.Run(() =>
+            // The plan reads the source's documents, keeps families and units together and names the
+            // batches with the prefix and a three-digit number; a saved search that's gone comes back flagged.
+            var (batches, docCount, missingSource) = await Task.Run(() => new BatchPlan
             {
-                using var project = Project.Open(path);
-
-                long[]? rows = null;
-                // An empty source means the whole collection of active documents; a named source
-                // that no longer exists stops the run.
-                if (source.Length > 0)
-                {
-                    rows = SourceRows(project, source);
-                    if (rows is null)
-                    {
-                        return (new List<BatchInfo>(), 0, true);
-                    }
-                }
-                else
-                {
-                    rows ??= project.Grid.EnumerateActive().ToArray();
-                }
-
-                var out2   = new List<BatchInfo>();
-                var plan   = new Studio.Core.Exports.BatchPlan(project, default);
-                // The callback returns true for every file, so every batch the plan makes is kept.
-                plan.Assemble(rows, size, keepFamilies, unitField, file =>
-                {
-                    out2.Add(new BatchInfo(file.Name, file.Units.Sum(u => u.DocumentCount),
-                        project.Documents.Find(file.FirstRowId)?.DocId ?? "",
-                        project.Documents.Find(file.LastRowId)?.DocId ?? ""));
-                    return true;
-                });
-
-                // Names given by the plan are replaced with the prefix and a three-digit sequence
-                // number in plan order, e.g. "Batch 001", "Batch 002"; past 999 the number simply
-                // grows to four digits.
-                for (var i = 0; i < out2.Count; i++)
-                {
-                    out2[i] = out2[i] with { Name = $"{prefix} {i + 1:D3}" };
-                }
-                // The document count is the number of source rows, not the sum of the batch
-                // counts.
-                return (out2, rows.Length, false);
-            });
+                ProjectPath = path, Source = source, KeepFamilies = keepFamilies,
+                UnitField = unitField, Prefix = prefix, Size = size,
+            }.Build());
 
             if (missingSource)
             {
@@ -489,14 +454,14 @@ public partial class MainWindow
                 // an empty path gives an empty name.
                 var original = doc.Values.TryGetValue(Variables.OriginalFileName, out var v)
                     ? System.Convert.ToString(v, CultureInfo.CurrentCulture) ?? ""
-                    : (doc.Path.Segments.Count == 0 ? "" : doc.Path.Segments[^1]);
+                    : System.IO.Path.GetFileName(doc.Native?.Path.Replace('\\', '/') ?? "");
                 return System.IO.Path.GetFileNameWithoutExtension(original);
             }
             case Variables.FileExtension:
             {
                 var source = doc.Values.TryGetValue(Variables.FileExtension, out var raw)
                     ? System.Convert.ToString(raw, CultureInfo.CurrentCulture) ?? ""
-                    : (doc.Path.Segments.Count == 0 ? "" : doc.Path.Segments[^1]);
+                    : System.IO.Path.GetFileName(doc.Native?.Path.Replace('\\', '/') ?? "");
                 var extension = System.IO.Path.GetExtension(source);
                 // The leading dot is dropped, so "report.pdf" gives "pdf"; a name without an
                 // extension gives an empty string.
@@ -628,4 +593,9 @@ public partial class MainWindow
         OpenDocumentRow(row.RowId);
         ShowConversationInViewer();
     }
+
+    /// <summary>Exports the given conversations through the chat export window.</summary>
+    private void ExportMessages(IReadOnlyList<MessageRow> rows) =>
+        ExportChat([(rows.Count == 1 ? "The conversation " + rows[0].Name : $"The {rows.Count:N0} conversations picked",
+            (IReadOnlyCollection<long>?)rows.Select(r => r.RowId).ToList())]);
 }

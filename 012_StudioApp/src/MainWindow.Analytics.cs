@@ -17,6 +17,7 @@ public partial class MainWindow : RibbonWindow
         IReadOnlyCollection<long> rows, double bar, string scopeText, string? scopeId)
     {
         var job = BeginJob(scopeText, scopeId);
+        job.Kind = kind;
         var progress = new Progress<AnalyticsProgress>(p =>
         {
             job.Last = p;
@@ -81,4 +82,8 @@ public partial class MainWindow : RibbonWindow
             }
         }
     }
+
+    /// <summary>The new current analytics job (one runs at a time).</summary>
+    private AnalyticsJob BeginJob(string scopeText, string? scopeId) =>
+        _analyticsJob = new AnalyticsJob { Scope = scopeText, ScopeId = scopeId };
 }

@@ -19,7 +19,7 @@ public partial class MainWindow {
                 () => OpenLogEntry(id));
         }
         // At most four exhibits, in the grid's own order.
-        foreach (var r in ExhibitRows().Where(r => r.RowId == row).Take(4)) {
+        foreach (var r in ExhibitRows().Where(r => r.Link?.DocumentId == row && r.MarkedIn is not null).Take(4)) {
             // A deponent, with the volume if there is one, is preferred over the transcript title.
             string marked = r.MarkedIn.Deponent.Length > 0
                 ? r.MarkedIn.Deponent + (r.MarkedIn.Volume.Length > 0 ? " (" + r.MarkedIn.Volume + ")" : "")
@@ -55,6 +55,23 @@ public partial class MainWindow {
             : string.Join(" and ", people);
         yield return new RailLink("\uE8F2", "In chat with " + with,
             chat.Platform + ": " + chat.Name + ". Click to read the conversation in the viewer.", ShowConversationInViewer);
+    }
+
+    /// <summary>Shows the privilege log with entry <paramref name="entryId"/> picked.</summary>
+    void OpenLogEntry(long entryId) {
+        ShowPage(PrivilegeLogKey, false);
+        (ActiveTab?.Content as PrivilegeLogView)?.Select(entryId);
+    }
+
+    /// <summary>Opens the transcript the exhibit was marked in, at the line it was marked.</summary>
+    void OpenTranscriptAt(ExhibitRow r) {
+        if (r.MarkedIn is { } t) OpenTranscript(t.Id, r.At);
+    }
+
+    /// <summary>Opens the production set <paramref name="id"/> on its own page.</summary>
+    void OpenSet(long id) {
+        if (_project is null || new Studio.Core.Sets.ItemStore(_project).Get(id) is not { } item) return;
+        OpenKindItem(Studio.App.Pages.SetKinds.ProductionSet, item);
     }
 }
 }

@@ -53,7 +53,7 @@ public partial class MainWindow
         foreach (var (value, label) in choices)
         {
             // One count query per value, so a field with many choices costs as many queries.
-            long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, value, null), false);
+            long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, ValueCodec.Text(value), null), false);
             values.Items.Add(Node("\uE73E", label, count, new FieldValueNode(field.Name, value, label), null));
         }
         // The not-set row is always added last, even when its count is zero.

@@ -24,9 +24,9 @@ namespace Studio.App
                 // Both arrows are always built, so each lambda indexes all[index - 1] or all[index
                 // + 1] only when clicked; IsEnabled keeps the first production from reaching index
                 // -1 and the last from running past the list.
-                var prev = Ui.Icon("\uE76B", "Previous production", () => OpenKindItem(SetKinds.ProductionSet, all[index - 1], editAfter: false));
+                var prev = Ui.Icon("\uE76B", "Previous production", () => OpenKindItem(SetKinds.ProductionSet, all[index - 1], edit: false));
                 prev.IsEnabled = index > 0;
-                var next = Ui.Icon("\uE76C", "Next production", () => OpenKindItem(SetKinds.ProductionSet, all[index + 1], editAfter: false));
+                var next = Ui.Icon("\uE76C", "Next production", () => OpenKindItem(SetKinds.ProductionSet, all[index + 1], edit: false));
                 next.IsEnabled = index < all.Count - 1;
                 nav.Children.Add(prev);
                 nav.Children.Add(new System.Windows.Controls.TextBlock { Text = $"{index + 1} of {all.Count}", Foreground = Ui.Muted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 6, 0) });

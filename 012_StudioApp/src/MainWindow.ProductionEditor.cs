@@ -59,12 +59,12 @@ public partial class MainWindow
         StackPanel suffixRow;
 
         // Basics.
-        nameBox = Input(p.Name, "Profile name", width: 320);
+        nameBox = LabeledBox(p.Name, "Profile name", width: 320);
         // The Standard profile's name cannot be edited. Copying it is the way to make a profile
         // with another name.
         nameBox.IsEnabled = !standard;
         if (standard) nameBox.ToolTip = "The Standard profile keeps its name. Copy it to make one with another name.";
-        descriptionBox = Input(p.Description, "Description");
+        descriptionBox = LabeledBox(p.Description, "Description");
         // NaN lets the box grow with wrapped or multi-line text, above the 48 minimum.
         descriptionBox.Height = double.NaN;
         descriptionBox.MinHeight = 48;
@@ -74,14 +74,14 @@ public partial class MainWindow
         var basics = Ui.Pairs(new[] { ("Name", (UIElement)nameBox), ("What it's for", descriptionBox) });
 
         // Numbering.
-        prefix = Input(p.DocIdPrefix, "DocID prefix", width: 140);
+        prefix = LabeledBox(p.DocIdPrefix, "DocID prefix", width: 140);
         digits = Numbers(1, 12, p.DocIdDigits, "DocID digits");
 
         // Both numbering choices share one group, so choosing one clears the other.
         var numberNext = Radio("The next number, straight after their parent", who + "Num", p.AttachmentNumbers == AttachmentNumbering.NextNumber);
         suffix = Radio("Their family's number with a suffix", who + "Num", p.AttachmentNumbers == AttachmentNumbering.ParentSuffix,
-            toolTip: "Only the top document of each family takes a number; its attachments add a suffix to it.");
-        separator = Input(p.SuffixSeparator, "Suffix separator", width: 60);
+            tip: "Only the top document of each family takes a number; its attachments add a suffix to it.");
+        separator = LabeledBox(p.SuffixSeparator, "Suffix separator", width: 60);
 
         suffixDigits = Numbers(1, 6, p.SuffixDigits, "Suffix digits");
 
@@ -104,14 +104,14 @@ public partial class MainWindow
 
         // What to leave out.
         deNist = Check("Leave out known system files (the NIST list)", p.DeNist,
-            toolTip: "Files whose hash is in the NIST list of known program and system files.");
+            tip: "Files whose hash is in the NIST list of known program and system files.");
         whole = Radio("Keep or leave out each family as a whole, by its top document", who + "Fam", p.KeepFamiliesWhole,
-            toolTip: "An email and its attachments always stay together.");
+            tip: "An email and its attachments always stay together.");
         var checkEach = Radio("Check every file on its own, attachments included", who + "Fam", !p.KeepFamiliesWhole,
-            toolTip: "An attachment can be left out while its email is kept.");
-        only = Input(Types(p.OnlyTypes), "Only these file types");
+            tip: "An attachment can be left out while its email is kept.");
+        only = LabeledBox(Types(p.OnlyTypes), "Only these file types");
         only.ToolTip = "File extensions, separated by commas. Leave it empty to keep every type.";
-        exclude = Input(Types(p.ExcludeTypes), "Leave out these file types");
+        exclude = LabeledBox(Types(p.ExcludeTypes), "Leave out these file types");
         exclude.ToolTip = "File extensions, separated by commas, such as exe, dll, tmp.";
 
         var filtering = Ui.Pairs(new[] {
@@ -127,8 +127,8 @@ public partial class MainWindow
             MaxWidth = 460, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         // An empty zone means this computer's own zone. If the saved id is not in the system list,
         // UTC is chosen instead. If UTC is missing too, nothing is selected.
-        zone.SelectedItem = zones.FirstOrDefault(z => z.Id == (p.Zone.Length == 0
-                ? System.TimeZoneInfo.Local.Id : p.Zone)) ?? zones.FirstOrDefault(z => z.Id == "UTC");
+        zone.SelectedItem = zones.FirstOrDefault(z => z.Id == (p.TimeZone.Length == 0
+                ? System.TimeZoneInfo.Local.Id : p.TimeZone)) ?? zones.FirstOrDefault(z => z.Id == "UTC");
         AutomationProperties.SetName(zone, "Time zone");
 
         ocr = Check("Read the words in pictures and in PDFs that have no text", p.Ocr);
@@ -138,7 +138,7 @@ public partial class MainWindow
         var languages = new List<(string, string)> { ("", "The Windows user's languages") };
         // Listing the OCR languages can fail on this machine. Those failures leave only the
         // default entry and the editor still opens.
-        try { languages.AddRange(Studio.Imaging.PageOcr.Languages); }
+        try { languages.AddRange(Studio.Imaging.Searchable.OcrLanguages.All.Select(l => (l.WindowsTag, l.Name))); }
         catch (Exception ex) when (ex is InvalidOperationException or TypeInitializationException
                                      or System.Runtime.InteropServices.COMException) { }
         // A saved language this computer lacks is still offered and marked as missing, so opening
@@ -157,14 +157,14 @@ public partial class MainWindow
         // The box is checked when images are not skipped, so its meaning is the inverse of
         // SkipInlineImages.
         inline = Check("Make pictures shown inside an email's body into attachments", !p.SkipInlineImages,
-            toolTip: "Off: logos and signature pictures stay part of the email. On: each one becomes its own document.");
+            tip: "Off: logos and signature pictures stay part of the email. On: each one becomes its own document.");
         depth = Numbers(1, 50, p.MaxDepth, "How many levels of children are taken out");
         archives = Check("Open zip, 7z, rar and other archives and take out what is inside", p.OpenArchives,
-            toolTip: "Off: each archive is kept whole as one document.");
+            tip: "Off: each archive is kept whole as one document.");
         pictures = Check("Take out the pictures in Word, Excel and PowerPoint files", p.ExtractEmbeddedPictures,
-            toolTip: "Logos and pasted screenshots become documents too, so this is off unless the matter needs it.");
+            tip: "Logos and pasted screenshots become documents too, so this is off unless the matter needs it.");
         embedded = Check("Take out files inserted in Word, Excel and PowerPoint files, and files attached to PDFs",
-            p.ExtractEmbeddedFiles, toolTip: "Each one becomes a child document of the file it was in.");
+            p.ExtractEmbeddedFiles, tip: "Each one becomes a child document of the file it was in.");
 
         var reading = Ui.Pairs(new[] {
             ("Time zone", (UIElement)zone),
@@ -177,11 +177,11 @@ public partial class MainWindow
         dCustodian = Radio("Keep one copy for each custodian", who + "Dup", p.Dedupe == DedupeScope.Custodian);
         dNone = Radio("Keep every copy", who + "Dup", p.Dedupe == DedupeScope.None);
         fill = Check("Fill in who else had each kept document, and where", p.FillDuplicateFields,
-            toolTip: "Fills All Custodians, Duplicate Custodians and Duplicate File Paths on the copy that is kept.");
+            tip: "Fills All Custodians, Duplicate Custodians and Duplicate File Paths on the copy that is kept.");
         bcc = Check("Count BCC recipients when comparing emails", p.DedupeIncludeBcc,
-            toolTip: "Off: a sender's copy (which shows the BCC list) and a recipient's copy (which does not) count as the same email.");
+            tip: "Off: a sender's copy (which shows the BCC list) and a recipient's copy (which does not) count as the same email.");
         earlier = Check("Also leave out copies of documents already in the workspace from earlier jobs", p.DedupeAgainstWorkspace,
-            toolTip: "Only documents compared the same way are matched, and only within the duplicates choice above.");
+            tip: "Only documents compared the same way are matched, and only within the duplicates choice above.");
 
         var duplicates = Ui.Pairs(new[] {
             ("Duplicates", (UIElement)Stack(dups, dCustodian, dNone)),
@@ -192,7 +192,7 @@ public partial class MainWindow
         // Output location.
         perCustodian = Check("A folder for each custodian", p.FolderPerCustodian);
         keepFolders = Check("The same folders the files were found in", p.KeepSourceFolders,
-            toolTip: "Each family goes in workspace folders that match the folders (and containers) it was found in.");
+            tip: "Each family goes in workspace folders that match the folders (and containers) it was found in.");
 
         var layout = Ui.Pairs(new (string, UIElement)[] {
             ("Put documents in", Stack(perCustodian, keepFolders)) });
@@ -225,13 +225,13 @@ public partial class MainWindow
 
         var buttons = ButtonRow(
             Ui.Primary("Save", editor.Save, "Keep these choices. Jobs that already ran aren't changed."),
-            Ui.Secondary("Back to profiles", () => { var r = shown; ShowGroup(ProcessingGroup); RestoreShown(r); },
+            Ui.Secondary("Back to profiles", editor.Close,
                 "Go back to the list of profiles."));
         buttons.Margin = new Thickness(0, 0, 0, 12);
 
         var actions = new RibbonAction[]
         {
-            new("Profile", "Save", "\uE74E", "Keep these choices.", editor.Save, ImageHint: true),
+            new("Profile", "Save", "\uE74E", "Keep these choices.", editor.Save, Large: true),
             new("Profile", "Copy", "\uE8C8", "Make a new profile with these choices.", editor.Duplicate),
             new("Profile", "Make default", "\uE734", "New jobs start from this profile.", editor.MakeDefault)
         };
@@ -255,40 +255,15 @@ public partial class MainWindow
 
     FrameworkElement ProductionItemPage(long id)
     {
-        // The panel reads this variable through its callback, so each refresh just replaces it and
-        // the panel sees the new list.
-        IReadOnlyList<RibbonAction> ribbon = [];
-        var panel = new RibbonActionsPanel(() => ribbon)
+        // The panel reads the actions through FillProductionPanel's callback, which always gives
+        // those of the page it built last, while it keeps the page current as the set runs.
+        Func<IReadOnlyList<RibbonAction>>? ribbon = null;
+        var panel = new RibbonActionsPanel(() => ribbon?.Invoke() ?? [])
         {
             Background = Ui.Brush("Canvas")
         };
         AutomationProperties.SetName(panel, "Production");
-        Action? live = null;
-
-        void Refresh()
-        {
-            var store = new Studio.Core.Sets.ItemStore(_project);
-            var item = store.Get(id);
-            // The page keeps its last content when the item is gone or is no longer a production.
-            if (item is null || item["set_kind"] != "production-set") return; // Deleted, or it is a set of data sources now
-            var current = RunningFor(item);
-            var (view, actions) = BuildProductionPage(item, current is not null);
-            ribbon = actions;
-            panel.Content = view;
-            panel.Refresh(ribbon);
-
-            // Nothing to watch while it is not running.
-            if (current is not null)
-            {
-                // The handler is made only once, so removing it before adding it keeps exactly one
-                // subscription however often the page refreshes. BeginInvoke runs the rebuild on
-                // the window's dispatcher.
-                live ??= () => Dispatcher.BeginInvoke(Refresh);
-                current.Export.Changed -= live;
-                current.Export.Changed += live;
-            }
-        }
-        Refresh();
+        ribbon = FillProductionPanel(id, panel);
         return panel;
     }
 
@@ -311,36 +286,37 @@ public partial class MainWindow
         var outputFolder = OutputFolderFor(item);
         var folder = OutputFolder(item);
 
-        void CheckOnly() => Run(staging: false);
-        void Unstage() => Setup(item.Id, "staged", "No");
-        void Stop() => RequestCancel();
+        void CheckOnly() => CheckProduction(item, false);
+        void Unstage() { store.Save(item.With("staged", "No").With("status", ""), "Unstaged"); ReopenKindItem(kind, item.Id); }
+        void Stop() { running!.Cancel.Cancel(); running.Step = "Stopping"; }
         void ReRun() => ReopenProduction(item);
-        void PreviewSelected() => PreviewOfSelected(item, store);
+        void PreviewSelected() => PreviewProductionPage(item);
         void AddSource() => AddProductionSource(item);
-        void Open() => OpenProductionDocuments(item);
+        void Open() => new ProductionViewerWindow(item.Name, outputFolder!) { Owner = this }.ShowDialog();
         // The log path is checked again when clicked, since the file can go away after the page
         // was built.
-        void Log() { var log = item["log_file"]; if (log != null && log.Length > 0 && File.Exists(log)) ShowProductionLog(log); }
-        void Package() => ProductionPackage.Build(item, _project, this);
+        void Log() { var log = item["log_file"]; if (log != null && log.Length > 0 && File.Exists(log)) OpenProductionLog(item); }
+        void Package() => FromPage(Package_Click);
         // The folder is quoted so a path with spaces reaches Explorer as one argument.
         void Folder() => Process.Start("explorer.exe", "\"" + folder + "\"");
-        void Settings()
-        {
-            // The current page is taken before ShowGroup changes it, so the editor can come back
-            // to it.
-            var returnToPager = shown;
-            ShowGroup(ProductionGroup);
-            HighlightWorkspaceItem(item.Id);
-            EditProduction(item, returnToPager);
-        }
+        void Settings() => OpenKindItem(kind, item, true);
         void Copy()
         {
-            ShowGroup(ProductionGroup);
-            HighlightWorkspaceItem(item.Id);
-            CopyProduction(item);
+            var copy = store.Copy(item);
+            // The list page is entered first so the copy opens within it.
+            ShowPage(kind.Page, true);
+            OpenKindItem(kind, copy, false);
         }
-        void Delete() => DeleteItemWithDialog(kind, item);
-        void History() => ShowHistory(kind, item);
+        void Delete()
+        {
+            if (!ConfirmDelete($"“{item.Name}”", 1)) return;
+            store.Delete(item.Id);
+            ShowPage(kind.Page, true);
+        }
+        void History() => ShowHistory(item.Name, store.History(item.Id));
+        void Stage() => StageProduction(item);
+        void Produce() => StartProduction(item);
+        void Preview() => ShowProductionDocuments(item);
 
         // Each step is there only while it can be taken.
         Action? stage = !staged && !produced && running is null ? Stage : null;
@@ -367,6 +343,34 @@ public partial class MainWindow
 
         // What can be done with it (right).
         var side = new StackPanel { Margin = new Thickness(16) };
+        void SideGroup(string title) => side.Children.Add(new TextBlock { Text = title,
+            FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextStrong"), FontSize = 13.5,
+            Margin = new Thickness(0, side.Children.Count == 0 ? 0 : 18, 0, 8) });
+        // A step that can't be taken now stays on the side, switched off, and says why.
+        void SideStep(string label, Action? run, string tip, bool primary, string? why)
+        {
+            var b = new System.Windows.Controls.Button
+            {
+                Content = label,
+                Style = (Style)FindResource(primary && run != null ? "PrimaryButton" : "SecondaryButton"),
+                Height = 32,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+                Margin = new Thickness(0, 0, 0, 6),
+                IsEnabled = run != null,
+                ToolTip = run == null && why != null ? why : tip,
+            };
+            ToolTipService.SetShowOnDisabled(b, true);
+            AutomationProperties.SetName(b, label);
+            if (run != null) b.Click += (_, _) => run();
+            side.Children.Add(b);
+        }
+        void SideLink(string label, Action? run, string tip)
+        {
+            if (run == null) return;
+            var b = Ui.Link(label, run, tip);
+            b.Margin = new Thickness(0, 2, 0, 6);
+            side.Children.Add(b);
+        }
         SideGroup("Get it ready");
         SideStep("Ready check", readyCheck, "Count what would go out and list anything to fix first, in plain words. Nothing is written.", false, "It's producing now.");
         SideStep("Preview a page", previewPage, "See a page as it will go out: its number, stamps and redactions. Uses the selected document when it's in this production.", false, "It's producing now.");
@@ -448,14 +452,14 @@ public partial class MainWindow
                 : "Change and run again", "",
                 running is not null ? "Stop producing." : "The next step for this production.",
                 running is null ? stage ?? produce ?? reRun : stop,
-                ImageHint: true),
+                Large: true),
             new("Run", "Ready check", "", "Count what would go out and list anything to fix first.", readyCheck),
             new("Run", "Preview a page", "", "See a page as it will go out.", previewPage),
-            new("Data sources", "Add a data source", "", locked ?? "Add another group of documents: a saved search, folder or tag, with its own settings.", addSource, ImageHint: true),
-            new("Output", "View production", "", "Look through what went out.", view, ImageHint: true),
+            new("Data sources", "Add a data source", "", locked ?? "Add another group of documents: a saved search, folder or tag, with its own settings.", addSource, Large: true),
+            new("Output", "View production", "", "Look through what went out.", view, Large: true),
             new("Output", "Production log", "", "The summary and the log of every document that went out.", openLog),
             new("Output", "Package", "", "Gather the produced files for delivery.", package),
-            new("Settings", "Change settings", "", "Name, folder, numbering, stamps and sorting.", edit, ImageHint: true)
+            new("Settings", "Change settings", "", "Name, folder, numbering, stamps and sorting.", edit, Large: true)
         ];
         return (layout, actions);
     }

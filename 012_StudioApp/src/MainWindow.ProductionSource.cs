@@ -139,7 +139,7 @@ public partial class MainWindow
         // "Add data source" and the sources, as one package.
         var pkg = new RibbonActionsPanel(() =>
         [
-            new("Add data source", true, true, _ => AddProductionSource(item), Tip: "Say which documents these get."),
+            new("Data sources", "Add data source", "", "Say which documents these get.", () => AddProductionSource(item), true),
         ])
         {
             Background = Brushes.White,
@@ -152,20 +152,8 @@ public partial class MainWindow
     private Border SettingsCard(SetItem item, IReadOnlyList<SetItem> all, Action? edit)
     {
         var kind = SetKinds.ProductionSet;
-        // One tab per distinct Tab value, in the order fields first name them. Fields with no tab
-        // are left out, and so are fields whose Build returns null.
-        var tabs = kind.Fields.Select(f => f.Tab).OfType<string>().Distinct().Select(t => (t,
-            (Func<UIElement>)(() => kind.Fields.Where(f => f.Tab == t).Select(f => f.Build(this, item, null))
-                .Where(e => e is not null)!.Aggregate((UIElement?)null, (acc, e) =>
-                {
-                    var p = new StackPanel();
-                    if (acc is not null) p.Children.Add(acc);
-                    p.Children.Add(e);
-                    return p;
-                }) ?? new TextBlock())))
-            .ToList();
-        // History always comes last, after the field tabs.
-        tabs.Add(("History", () => kind.HistoryCard(item, all)));
+        // One tab per group of fields, read-only, and the history last.
+        var tabs = ProductionSettingsTabs(item, all);
         var body = new StackPanel();
         // The title and the one-step edit sit above the tabs.
         var h = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -178,7 +166,7 @@ public partial class MainWindow
         }
         h.Children.Add(new TextBlock { Text = "Settings", FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextStrong"), VerticalAlignment = VerticalAlignment.Center });
         body.Children.Add(h);
-        body.Children.Add(Ui.Tabs(tabs, select: 0));
+        body.Children.Add(Ui.Tabs(tabs, selected: 0));
         return Ui.Card("", body);
     }
 
@@ -273,7 +261,7 @@ public partial class MainWindow
         if (index < 0 || index >= sources.Count) return;
         if (IdDialog.Show(this, IdDialogKind.Question, "Remove the data source " + sources[index].Name + "?",
             "Its documents won't go out with this production, unless another data source picks them.",
-            "Remove", null, "Cancel", null) != IdDialog.First) return;
+            "Remove", null, "Cancel", null) != IdDialogChoice.Primary) return;
         var list = sources.ToList();
         list.RemoveAt(index);
         // The name is read from sources, not list: after RemoveAt, list[index] is the next source
@@ -324,7 +312,7 @@ public partial class MainWindow
                 var search = _project.SavedSearches.Find(sid);
                 // A missing search or one with words has no fixed row set, so the total stays
                 // unknown rather than being undercounted.
-                if (search is null || search.UsesWords) return null;
+                if (search is null || search.HasWords) return null;
             }
             // The set makes a document picked by two sources count once; with sources over 10, 20
             // and 25 rows sharing 5, the total is 50.

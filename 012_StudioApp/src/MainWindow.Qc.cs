@@ -289,7 +289,7 @@ public partial class MainWindow
             Volume = record.VolumeGuess,
             Folder = folder.Length > 0 && Directory.Exists(folder) ? folder : "",
         };
-        var win = new ReceivedDetailsWindow(blank, store, stampOfficeLog: true,
+        var win = new ReceivedDetailsWindow(blank, store, startsNew: true,
             note: $"Say who sent {(record.FileName.Length > 0 ? record.FileName : "this load file")}. Its {record.Documents:N0} documents are marked with this production, and then it's checked.")
         { Owner = this };
         // Backing out logs nothing, but files kept elsewhere are still offered for copying in.
@@ -383,8 +383,84 @@ public partial class MainWindow
                     break;
                 }
                 SwitchRail(RailObject.Documents, false, true);
-                ShowRowsInList(rows, "documents in " + r.Tag + " under " + picked.Title);
+                ShowRowsInList(rows, "documents in " + r.Tag + " under " + picked.Issue);
                 break;
+        }
+    }
+
+    /// <summary>
+    /// Check a loaded received production off the UI thread, keep what was found with its record
+    /// and show the problems, if any.
+    /// </summary>
+    private async Task CheckReceived(long id)
+    {
+        if (_project is null || ReceivedStore is not { } store || store.Get(id) is not { } r) return;
+        if (r.Load is null)
+        {
+            IdDialog.Show(this, IdDialogKind.Information, "Not loaded yet", "Use Load to bring " + r.Tag + " in first, then check it.", "OK");
+            return;
+        }
+        var earlier = store.EarlierFromSameParty(r);
+        var progress = new Progress<string>(step => { if (step is not null) ShowCheckProgress(r, step); });
+        BusyText.Text = "Checking " + r.Tag + "…";
+        BusyOverlay.Visibility = Visibility.Visible;
+        ReceivedCheckResult result;
+        try
+        {
+            result = await Task.Run(() => CheckReceived(r, earlier, progress));
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            ShowError("The check of " + r.Tag + " didn't finish.", ex);
+            return;
+        }
+        finally
+        {
+            BusyOverlay.Visibility = Visibility.Collapsed;
+        }
+        if (result.Cancelled || store.Get(id) is not { } after) return;
+        after.Problems = result.Problems;
+        after.CheckedAt = DateTime.Now;
+        if (after.Status is ReceivedStatus.Received or ReceivedStatus.Loaded) after.Status = ReceivedStatus.Checked;
+        store.Save(after);
+        ReceivedChanged();
+        StatusText.Text = result.Problems.Count == 0 ? "Checked " + r.Tag + ": no problems found." : "Checked " + r.Tag + ": " + ReceivedProblemsText(after) + ".";
+        if (result.Problems.Count > 0) ShowReceivedProblems(id);
+    }
+
+    /// <summary>
+    /// When documents use files kept outside the workspace, offer to copy them in (the originals
+    /// stay as they are). <paramref name="lead"/> says why the offer comes up.
+    /// </summary>
+    private async void OfferCopyInAsync(string lead)
+    {
+        if (_project is null || _workspace is not { } ws) return;
+        var outside = Studio.Core.Workspaces.WorkspaceMaker.FilesOutside(ws);
+        if (outside == 0) return;
+        if (IdDialog.Show(this, IdDialogKind.Question, "Copy the files into the workspace?",
+                lead + $"Copying them in keeps {outside:N0} files with the workspace, so it still opens when the originals move. The originals are never changed.",
+                "Copy them in", null, "Not now") != IdDialogChoice.Primary)
+            return;
+        var path = _project.FilePath;
+        var info = ws.Info;
+        BusyText.Text = $"Copying {outside:N0} files into the workspace…";
+        BusyOverlay.Visibility = Visibility.Visible;
+        try
+        {
+            var made = await Task.Run(() =>
+            {
+                using var project = Project.Open(path);
+                return Studio.Core.Workspaces.WorkspaceMaker.Make(project, info).Result;
+            });
+            ReloadProject($"Copied {made.Stored:N0} files into the workspace" + (made.Missing.Count > 0 ? $"; {made.Missing.Count:N0} weren't found and still point where they were." : "."));
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            ShowError("The files couldn't all be copied in.", ex);
+        }
+        finally
+        {
+            BusyOverlay.Visibility = Visibility.Collapsed;
         }
     }
 

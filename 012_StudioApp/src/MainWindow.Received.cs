@@ -269,11 +269,11 @@ public partial class MainWindow
 
         string why = ReadOnlyTip;
         // The with-expression makes changed copies, so the caller's list and its actions keep
-        // their own Offered and OffWhy.
+        // their own Run and Tip.
         return actions.Select(a => a with
         {
-            Offered  = false,
-            OffWhy   = why,
+            Run  = null,
+            Tip  = why,
         }).ToList();
     }
 
@@ -374,6 +374,10 @@ public partial class MainWindow
     private Studio.Qc.Received.ReceivedProductionStore ReceivedStore
         => _project == null ? null : new Studio.Qc.Received.ReceivedProductionStore(_project);
 
+    private static Studio.Qc.Received.ReceivedProduction Rp(object o) => (Studio.Qc.Received.ReceivedProduction)o;
+
+    private static string I(long n) => n.ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
+
     private static string ReceivedProblemsText(Studio.Qc.Received.ReceivedProduction p)
     {
         if (!p.CheckedAt.HasValue)
@@ -382,7 +386,7 @@ public partial class MainWindow
             return "None found";
         // Unchecked shows blank, and checked with nothing shows "None found". One problem shows
         // its title, and three show as "3 kinds: A, B, C".
-        return p.Problems.Count == 1 ? p.Problems[0].Title : $"{p.Problems.Count} kinds: {string.Join(", ", p.Problems.Select(x => x.Title))}";
+        return p.Problems.Count == 1 ? p.Problems[0].Issue : $"{p.Problems.Count} kinds: {string.Join(", ", p.Problems.Select(x => x.Issue))}";
     }
 
     //  THE RECEIVED PRODUCTIONS PAGE. Every production the other side sent,

@@ -51,7 +51,7 @@ public partial class MainWindow
         // The scopes of the open workspace are offered as places to start;
         // the whole workspace carries no list of its own.
         var seeds = _project is null ? new List<RelativityWindow.Scope>()
-            : ScopeRows().Select(s => new RelativityWindow.Scope(s.Label, s.Kind == DocScope.All ? null : s.List)).ToList();
+            : ScopeRows().Select(s => new RelativityWindow.Scope(s.Label, s.Kind == DocScope.All ? null : s.RowIds)).ToList();
         // The window covers the native viewer, so it is marked covered while
         // the window is up.
         var win = new RelativityWindow(_project!, page, seeds, null, null) { Owner = this };
@@ -92,9 +92,9 @@ public partial class MainWindow
         var choice = WorkspaceBranding.Choice(project);
         var mine = FirmBranding.Load();
         var asMine = R(mine.IsEmpty ? "Your firm's branding (not set up yet: reports show no firm name or logo)"
-            : "Your firm's branding (" + (mine.HasFirm ? mine.FirmName : "logo only") + ")", BrandingChoice.UseFirm);
-        var custom = R("Different branding for this workspace (for example, a co-counsel's or client's name and logo)", BrandingChoice.UseCustom);
-        var none = R("No branding: just the report title and details", BrandingChoice.UseNone);
+            : "Your firm's branding (" + (mine.HasFirm ? mine.FirmName : "logo only") + ")", BrandingChoice.Default);
+        var custom = R("Different branding for this workspace (for example, a co-counsel's or client's name and logo)", BrandingChoice.Custom);
+        var none = R("No branding: just the report title and details", BrandingChoice.None);
         stack.Children.Add(asMine);
         stack.Children.Add(custom);
         stack.Children.Add(none);
@@ -117,7 +117,7 @@ public partial class MainWindow
         var pause = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
         foreach (var rb in new[] { asMine, custom, none }) rb.Checked += (_, _) => Update();
         // The flag is stored as "1" or "0" and written at once on each click.
-        show.Click += (_, _) => { project.Meta.Put(BrandingColumns.ShowClientMatter, show.IsChecked == true ? "1" : "0"); saveNote.Text = "Saved with the workspace."; };
+        show.Click += (_, _) => { WorkspaceBranding.Save(project, WorkspaceBranding.Choice(project), null, show.IsChecked == true); saveNote.Text = "Saved with the workspace."; };
         pause.Tick += (_, _) => { pause.Stop(); SaveCustom(); };
         // Each change restarts the 600 ms timer, so saving waits for a pause in typing.
         editor.Changed += (_, _) => { pause.Stop(); pause.Start(); };
@@ -135,16 +135,16 @@ public partial class MainWindow
         void Update()
         {
             // The choice falls to UseNone when neither of the other two is checked.
-            var pick = (asMine.IsChecked == true ? BrandingChoice.UseFirm
-                : custom.IsChecked == true ? BrandingChoice.UseCustom : BrandingChoice.UseNone);
-            WorkspaceBranding.SetChoice(project, pick);
-            editor.IsEnabled = pick == BrandingChoice.UseCustom;
-            saveNote.Text = pick == BrandingChoice.UseCustom
+            var pick = (asMine.IsChecked == true ? BrandingChoice.Default
+                : custom.IsChecked == true ? BrandingChoice.Custom : BrandingChoice.None);
+            WorkspaceBranding.Save(project, pick, null, show.IsChecked == true);
+            editor.IsEnabled = pick == BrandingChoice.Custom;
+            saveNote.Text = pick == BrandingChoice.Custom
                 ? "Fill in this workspace's own branding, and it is saved with it." : "Saved with the workspace.";
         }
         void SaveCustom()
         {
-            WorkspaceBranding.SaveCustom(project, editor.Value);
+            WorkspaceBranding.Save(project, BrandingChoice.Custom, editor.Value, show.IsChecked == true);
             saveNote.Text = "Saved with the workspace.";
         }
         var card = new Border { Style = (Style)FindResource("Card"), Child = stack };

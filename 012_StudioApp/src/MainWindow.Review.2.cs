@@ -245,7 +245,7 @@ public partial class MainWindow
             _includeFamilies = false;
             _quick.Clear();
             _quickText.Clear();
-            MarkWordHits(search.SearchWords);
+            MarkWordHits(search.Words ?? "");
             ShowSearchFields(search);
 
             if (await Resort(_sort, $"Running the saved search…", false))
@@ -309,6 +309,15 @@ public partial class MainWindow
         finally
         {
             _toolScope = null;
+        }
+    }
+
+    /// <summary>A saved search that keeps its own columns shows just those; one without leaves the grid's columns as they are.</summary>
+    private void ShowSearchFields(SavedSearch search)
+    {
+        if (search.Columns.Count > 0)
+        {
+            FieldsPanel.ShowOnly(search.Columns.ToList());
         }
     }
 
@@ -588,14 +597,11 @@ public partial class MainWindow
         List<(string Label, IReadOnlyCollection<long>? Rows)> scopes =
         [
             ($"All documents ({_total:N0})", null),
-            .. ScopeRows().Where(s => s.Scope != DocScope.All).Select(s => (s.Label, s.Rows)),
+            .. ScopeRows().Where(s => s.Kind != DocScope.All).Select(s => (s.Label, (IReadOnlyCollection<long>?)s.RowIds)),
         ];
 
         new SendCodingBackWindow(_project, scopes, _coding?.LayoutId) { Owner = this }.ShowDialog();
     }
-
-    /// <summary>The grid that holds the viewer, the list and the coding panel.</summary>
-    private Grid DocumentsBody => (Grid)ViewerHost.Parent;
 
     /// <summary>
     /// Assumes the list is the body grid's third column.
@@ -788,14 +794,14 @@ public partial class MainWindow
             search.Visibility = Visibility.Visible;
         }
 
-        PanelColumn.Width = _beforeReview.Panel;
-        PanelSplitterColumn.Width = _beforeReview.Splitter;
-        ListColumn.Width = _beforeReview.List;
-        ListColumn.MinWidth = _beforeReview.ListMin;
+        PanelColumn.Width = _beforeReview.Item1;
+        PanelSplitterColumn.Width = _beforeReview.Item2;
+        ListColumn.Width = _beforeReview.Item3;
+        ListColumn.MinWidth = _beforeReview.Item4;
         // The coding panel and viewer go back to how they were before review, not to a fixed
         // state; a reviewer who had the panel closed finds it closed again.
-        SetCoding(_beforeReview.CodingWasOpen);
-        SetViewer(_beforeReview.ViewerWasVisible);
+        SetCoding(_beforeReview.Item6);
+        SetViewer(_beforeReview.Item5);
         ExplorerLayout();
     }
 }

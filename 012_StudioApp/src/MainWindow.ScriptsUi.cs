@@ -93,7 +93,7 @@ namespace Studio.App
         return;
       }
 
-      AfterRun(result);
+      AfterRun(result, false);
       // Reselecting the row by id and then the saved page brings the viewer back to where the
       // stamp was asked for.
       GoToRow(rowId);
@@ -231,7 +231,7 @@ namespace Studio.App
         StatusText.Text = "The copy from before the script is no longer there, so it can't be undone.";
         return;
       }
-      if (ask && IdDialog.Show(this, IdDialogKind.Question, $"Undo {backup.Label}?",
+      if (ask && IdDialog.Show(this, IdDialogKind.Question, $"Undo {backup.Item2}?",
             "The workspace goes back to exactly how it was before that. Any changes made since then are undone too.",
             "Undo", null, "Cancel") != IdDialogChoice.Primary)
         return;
@@ -264,8 +264,8 @@ namespace Studio.App
       _scriptBackup = null;
       _historyUndo = null;
       Show(Project.Open(path));
-      QueueLiveFields();
-      StatusText.Text = $"Undone: {backup.Label}.";
+      QueueLiveFields(null);
+      StatusText.Text = $"Undone: {backup.Item2}.";
       UpdateUndo();
     }
 
@@ -307,7 +307,7 @@ namespace Studio.App
         var info = _project.Edits.Undo();
         if (info == null) { StatusText.Text = "Nothing to undo."; return; }
         RememberEditUndo(info);
-        QueueLiveFields();
+        QueueLiveFields(null);
         await AfterEdit($"Undone: {info.Description}.");
       }
       catch (Exception ex) when (ex is InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
@@ -320,7 +320,7 @@ namespace Studio.App
     /// </summary>
     private async Task AfterEdit(string status)
     {
-      if (HoldRows && _rows != null)
+      if (HoldRowsCheck.IsChecked == true && _rows != null)
       {
         // The index, not the row, is restored, so after a rebind the same screen position stays
         // selected; an out-of-range index leaves the selection as the rebind left it.
@@ -351,11 +351,11 @@ namespace Studio.App
       // The tooltip follows the same order as Undo_Click: a newer script copy, then the last edit,
       // then the script copy, then change history.
       UndoTip.Text = BackupIsNewest(info)
-        ? $"Undo {_scriptBackup!.Value.Label}: put the workspace back as it was before it."
+        ? $"Undo {_scriptBackup!.Value.Item2}: put the workspace back as it was before it."
         : info != null
         ? $"Undo “{info.Description}” ({FilterText.Count(info.Values, "value")})."
         : _scriptBackup is var backup and not null
-        ? $"Undo {backup.Value.Label}: put the workspace back as it was before it ran."
+        ? $"Undo {backup.Value.Item2}: put the workspace back as it was before it ran."
         : safe is { } earlier ? $"Undo: {earlier.Item1.Action}. Change History lists everything that can be undone."
         : "Nothing to undo.";
     }
@@ -404,7 +404,7 @@ namespace Studio.App
 
       // Parsing first means an unreadable value never reaches the database — the cell turns red
       // and says why, so what you see is what was saved.
-      if (!Studio.Formats.ValueParser.TryParse(col.Field.Type, text, Studio.Formats.DateOrder.Auto, ';', out var value, out var complaint))
+      if (!Studio.Formats.ValueParser.TryParse(col.Field.Type, text, Studio.Formats.DateOrder.MonthFirst, ';', out var value, out var complaint))
       {
         // Cancelling keeps the editor open with the typed text, so the value can be fixed or
         // dropped with Esc.

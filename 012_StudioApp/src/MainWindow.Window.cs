@@ -59,6 +59,39 @@ public partial class MainWindow
         RefreshDuplicates();
     }
 
+    /// <summary>What the filter in place asks for, in words.</summary>
+    private string DescribeFilter() => SetFilter()?.Describe() ?? "every document";
+
+    /// <summary>The status bar's footer: how many documents and pages the list shows. The pages are counted
+    /// in the background, on a connection of its own; a newer count cancels the one still running.</summary>
+    private async void UpdateFooter()
+    {
+        _footerCancel?.Cancel();
+        if (_project is null || _rows is null) { FooterText.Text = ""; return; }
+        var cancel = _footerCancel = new System.Threading.CancellationTokenSource();
+        var path = _project.FilePath;
+        var ids = _rows.Ids.ToList();
+        FooterText.Text = $"{ids.Count:N0} documents";
+        try
+        {
+            var pages = await Task.Run(() =>
+            {
+                using var project = Project.Open(path);
+                long total = 0;
+                foreach (var chunk in ids.Chunk(5000))
+                {
+                    cancel.Token.ThrowIfCancellationRequested();
+                    total += project.Grid.Rows(chunk).Sum(r => r.PageCount);
+                }
+                return total;
+            }, cancel.Token);
+            if (!cancel.IsCancellationRequested && _project?.FilePath == path)
+                FooterText.Text = $"{ids.Count:N0} documents · {pages:N0} pages";
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or Microsoft.Data.Sqlite.SqliteException) { }
+    }
+
     private async void Filter_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (_project == null) return;
@@ -242,7 +275,7 @@ public partial class MainWindow
             RememberFilter();
             // A chosen combination narrows the filter already in place rather than replacing it.
             // With no filter, it becomes the filter.
-            _filter = _filter == null ? filter : FilterGroup.All(_filter, filter);
+            _filter = _filter == null ? filter : new FilterGroup([_filter, filter]);
             if (await Resort(_sort, "Filtering…", true))
                 StatusText.Text = $"{_rows.Count:N0} documents match";
         }
@@ -270,7 +303,7 @@ public partial class MainWindow
         if (window.ShowDialog() != true || window.ChosenColumn == null) return;
 
         var picked = window.ChosenValues;
-        var values = picked.Where(v => v != null).ToList();
+        var values = picked.Where(v => v != null).Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!).ToList();
         FilterNode node = new FilterCondition(window.ChosenColumn.Column, FilterOp.OneOf, null, null) { Values = values };
         // A null among the picked values stands for blank cells. It is matched with IsEmpty,
         // because IsOneOf is only given the non-null values.
@@ -279,13 +312,13 @@ public partial class MainWindow
             FilterNode blank = new FilterCondition(window.ChosenColumn.Column, FilterOp.IsBlank, null, null);
             // If blank was the only pick, the empty IsOneOf is dropped and the blank test stands
             // alone.
-            node = values.Count > 0 ? FilterGroup.AnyOf(node, blank) : blank;
+            node = values.Count > 0 ? new FilterGroup([node, blank], Any: true) : blank;
         }
 
         if (window.Chosen == TallyWindow.Outcome.Filter)
         {
             RememberFilter();
-            _filter = _filter == null ? node : FilterGroup.All(_filter, node);
+            _filter = _filter == null ? node : new FilterGroup([_filter, node]);
             if (await Resort(_sort, "Filtering…", true))
                 StatusText.Text = $"{_rows.Count:N0} documents match";
         }
@@ -293,7 +326,7 @@ public partial class MainWindow
         {
             // Ticking ignores the grid's filter. It only limits the ticks to the scope chosen in
             // the window, when there is one.
-            var scoped = window.ScopeFilter == null ? node : FilterGroup.All(window.ScopeFilter, node);
+            var scoped = window.ScopeFilter == null ? node : new FilterGroup([window.ScopeFilter, node]);
             var ids = _project.Grid.RowIds(GridSort.LoadOrder, scoped);
             _checked.UnionWith(ids);
             RedrawChecks();
@@ -323,7 +356,7 @@ public partial class MainWindow
     private async void ConvertDates_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (_project == null) return;
-        var window = new ConvertDatesWindow(_project, ColumnInfos, CurrentColumn, ScopeRows())
+        var window = new ConvertDatesWindow(_project, ScopeRows(), ColumnInfos, CurrentColumn)
         {
             Owner = this,
         };
@@ -527,7 +560,7 @@ public partial class MainWindow
             ReloadProject(done.ScriptName + ": " + done.Report.Lines[0]);
         // The undo runs last, after the reload and after the run's copy is registered, so it works
         // against the state the run left behind.
-        if (undoRequested) UndoScript(announce: false);
+        if (undoRequested) UndoScript(ask: false);
     }
 
     // Turns one page image. The page is the one in the viewer while it's showing, else the

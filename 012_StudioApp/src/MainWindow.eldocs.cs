@@ -260,11 +260,7 @@ public partial class MainWindow
 	FrameworkElement BinderTabsTab(SetItem item)
 	{
 		var tabs = BinderTabs.Read(item);
-		var rows = tabs.Select((t, i) => new BinderTabRow
-		{
-			Order = i, Name = t.Name, Documents = BinderTabs.Describe(t), Count = BinderTabCount(t),
-			Sort = t.Start == BinderTab.Independent ? "Page 1" : "After tab " + (i == 0 ? BinderTab.FirstTab + 1 : BinderTab.FirstTab)
-		}).ToList();
+		var rows = tabs.Select((t, i) => new BinderTabRow(i, t, BinderTabCount(t))).ToList();
 		var grid = new DataGrid
 		{
 			AutoGenerateColumns = false, IsReadOnly = true, HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,

@@ -79,7 +79,7 @@ internal static class ReceivedProblemsWindow
             var box = new StackPanel();
             box.Children.Add(new TextBlock
             {
-                Text = pr.Title + " (" + ReceivedWording.Count(pr.Count) + ")",
+                Text = pr.Issue + " (" + ReceivedWording.Count(pr.Count) + ")",
                 Foreground = B("TextStrong"),
                 FontWeight = FontWeights.SemiBold,
                 TextWrapping = TextWrapping.Wrap

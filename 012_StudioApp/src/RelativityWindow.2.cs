@@ -46,7 +46,7 @@ public partial class RelativityWindow : Window
         /// Shows the type, adding " · identifier" for the workspace's identifier field, for example
         /// "Fixed-length text · identifier".
         /// </summary>
-        public string TypeText => Field.TypeDisplay + (Field.IsIdentifier ? " · identifier" : "");
+        public string TypeText => RelativityFieldTypes.DisplayName(Field.Type) + (Field.IsIdentifier ? " · identifier" : "");
 
         public bool IsChecked
         {

@@ -102,7 +102,7 @@ public partial class RelativityWindow : Window
             GetFieldList.ScrollIntoView(columns[0]);
             UpdateGetCount();
             GetFromSearchText.Text =
-                $"Ticked the {Plural(columns.Count, "column", null)} in “{choice.Text}”. Tick or untick any others below.";
+                $"Ticked the {Plural.Of(columns.Count, "column", null)} in “{choice.Text}”. Tick or untick any others below.";
         }
         catch (OperationCanceledException)
         {
@@ -361,8 +361,8 @@ public partial class RelativityWindow : Window
 
         // An empty path is the workspace's top folder and is stored as null, the same as the
         // default.
-        _loadDestination = picked.Path.Length == 0 ? null : picked;
-        LoadDestinationText.Text = picked.Path.Length == 0 ? "The workspace's top folder" : picked.Path;
+        _loadDestination = picked.PathBelowWorkspaceRoot.Length == 0 ? null : picked;
+        LoadDestinationText.Text = picked.PathBelowWorkspaceRoot.Length == 0 ? "The workspace's top folder" : picked.PathBelowWorkspaceRoot;
     }
 
     private static List<Choice<RelativityField?>> WritableOptions(WorkspaceData ws) =>

@@ -129,13 +129,13 @@ public partial class RelativityWindow : Window
         AddTile("natives", preview.Natives);
         AddTile("images", preview.Images);
         AddTile("text files", preview.TextFiles);
-        AddTile("files missing", preview.MissingFiles, problem: true);
+        AddTile("files missing", preview.MissingFiles, alarm: true);
         AddSection("Fix before loading", preview.Problems, problem: true);
         AddSection("Worth knowing", preview.Warnings.Items);
         // How the project's fields map onto the load file's columns, so nothing's a surprise by the
         // time the files are written.
         AddSection("Columns in the load file", preview.Columns.Select(c =>
-            c.Target is null ? $"{c.Column} (from {c.Source})" : $"{c.Source} → {c.Target}"));
+            c.Field is null ? $"{c.Column} (from {c.Source})" : $"{c.Source} → {c.Field}"));
         // The first few of the documents themselves, for a preview: the rest are counted above.
         if (preview.Rows.Count > 0)
         {
@@ -150,7 +150,7 @@ public partial class RelativityWindow : Window
                 b = r.DocId,
                 c = r.Folder,
                 d = string.Join(", ", new[] { r.Native ? "native" : null,
-                    r.Images > 0 ? Plural(r.Images, "image") : null, r.Text ? "text" : null }.OfType<string>()),
+                    r.Images > 0 ? Plural.Of(r.Images, "image") : null, r.Text ? "text" : null }.OfType<string>()),
                 e = r.Values
             }).ToList();
             FindingsGrid.Visibility = Visibility.Visible;
@@ -162,7 +162,7 @@ public partial class RelativityWindow : Window
             if (preview.Documents > preview.Rows.Count)
                 AddSection("The list below", new[]
                 {
-                    $"Shows the first {preview.Rows.Count:N0} of {Plural(preview.Documents, "document")}."
+                    $"Shows the first {preview.Rows.Count:N0} of {Plural.Of(preview.Documents, "document")}."
                 });
         }
     }
@@ -176,7 +176,7 @@ public partial class RelativityWindow : Window
         // workspace, so that goes ahead without a question.
         if (loader.LoadsDirectly && IdDialog.Show(this, IdDialogKind.Question,
             $"Load into “{workspace}”?",
-            $"{Plural(preview.Documents, "document")} go into Relativity now. A load can't be undone from here.",
+            $"{Plural.Of(preview.Documents, "document")} go into Relativity now. A load can't be undone from here.",
             "Load", null, "Not yet", null) != IdDialogChoice.Primary)
             return;
         await RunBusyAsync(loader.LoadsDirectly ? "Loading into Relativity" : "Writing the load files",
@@ -185,9 +185,18 @@ public partial class RelativityWindow : Window
                 LoadResult result = await Task.Run(async () =>
                 {
                     using Project project = Project.Open(path);
-                    return await loader.RunAsync(project, options, progress, token);
+                    return await loader.LoadAsync(project, options, progress, token);
                 });
-                RenderLoadResult(result);
+                StatusText.Text = "";
+                ResultMessage = result.Message;
+                // The result takes the preview's place, with the folder the files went to and the
+                // Desktop Client's steps to hand.
+                ShowResult(RelativityPage.Load, new PageResult(() => RenderLoadResult(result))
+                {
+                    BackText = "Load more",
+                    Extra1 = result.LoadFiles.Count > 0 ? ("Open the folder", () => OpenFolder(options.StagingFolder)) : null,
+                    Extra2 = result.DesktopClientSteps is { Length: > 0 } steps ? ("Copy the steps", () => CopyText(steps, "Copied the steps.")) : null,
+                });
             });
     }
 
@@ -213,7 +222,7 @@ public partial class RelativityWindow : Window
             // The parallel jobs count is shown only when more than one job ran.
             if (result.Jobs > 1)
                 AddTile("import jobs at once", result.Jobs);
-            AddTile("rows turned down", result.ItemErrors, problem: true);
+            AddTile("rows turned down", result.ItemErrors, alarm: true);
         }
         AddSection("What Relativity turned down", result.Errors.Items, problem: true);
         AddSection("Files written", result.LoadFiles);
@@ -389,8 +398,8 @@ public partial class RelativityWindow : Window
             : preview.CanRun ? "Ready to send" : "Nothing to send", preview.Summary);
         AddTile("documents checked", preview.Documents);
         AddTile("found in Relativity", preview.Matched);
-        AddTile("not found", preview.NotFound, problem: true);
-        AddTile("matched more than one", preview.Ambiguous, problem: true);
+        AddTile("not found", preview.NotFound, alarm: true);
+        AddTile("matched more than one", preview.Ambiguous, alarm: true);
         AddTile("nothing to send", preview.NothingToWrite);
         AddSection("Fix before sending", preview.Problems, problem: true);
         AddSection("Worth knowing", preview.Warnings.Items);

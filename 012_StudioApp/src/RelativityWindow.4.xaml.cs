@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using Studio.Core.Model;
 using Studio.Core.Storage;
 using Studio.Relativity;
@@ -110,7 +112,7 @@ public partial class RelativityWindow : Window
 
             var button = new Button { Content = row, Style = (Style)FindResource("RailButton"),
                 Background = current ? (Brush)FindResource("InkRaised") : Brushes.Transparent };
-            AutomationPropertiesHelper.SetName(button, title);
+            System.Windows.Automation.AutomationProperties.SetName(button, title);
             button.Click += (_, _) => ShowPage(page);
             PageRail.Children.Add(button);
         }

@@ -61,7 +61,7 @@ public partial class RelativityWindow : Window
     private readonly ConnectionStore _store;
     private readonly RelativityRecent _recent;
     private readonly string _recentPath;
-    private readonly Dictionary<RelativityPage, PageResult> _results;
+    private readonly Dictionary<RelativityPage, PageResult> _results = new();
     private RelativityPage _page;
     private ConnectionProfile? _profile;
     private RelativityClient? _client;
@@ -224,23 +224,19 @@ public partial class RelativityWindow
         var check = new ProductionCheck(_client);
         await RunBusyAsync("Reading the production", "The check didn't finish", async (token, progress) =>
         {
-            var result = await check.RunAsync(options, progress, token);
+            // The check sets the production against the project, so the project is open for it.
+            using var project = Project.Open(_projectPath);
+            var result = await check.RunAsync(project, options, progress, token);
+            var rows = ProductionCheckReport.Rows(result);
+            var toCheck = rows.Select(r => r.ProjectDocId).OfType<string>().Distinct().ToList();
 
-            // The findings list reads the project document by document, so it
-            // only happens when there are findings.
-            var rows = new List<ProductionFindingRow>();
-            // Describing findings opens the project and reads it, so a clean production skips that
-            // cost.
-            if (result.Findings.Count > 0)
+            // The result offers the report, and the project's documents it names to be checked in
+            // the main window.
+            Dispatcher.Invoke(() => ShowResult(RelativityPage.ProductionCheck, new PageResult(() => RenderCheck(result, rows))
             {
-                ((IProgress<ImportProgress>)progress).Report(new ImportProgress(ImportStage.Reading, 0, 0, "Reading the project to describe the findings"));
-                using var project = Project.Open(_projectPath);
-                rows = check.DescribeFindings(result, project, token, progress);
-            }
-
-            // The work runs off the UI thread; the grid and tiles must be filled on the
-            // dispatcher.
-            Dispatcher.Invoke(() => RenderCheck(result, rows));
+                Primary = ("Save the report…", () => SaveCheckReport(result), true),
+                Extra1 = toCheck.Count > 0 ? ("Check these documents", () => { DocumentsToCheck = toCheck; Close(); }) : null,
+            }));
         });
     }
 
@@ -269,7 +265,7 @@ public partial class RelativityWindow
         // keeps the whole area otherwise.
         if (rows.Count > 0)
         {
-            FindingsGrid.ItemsSource = rows;
+            FindingsGrid.ItemsSource = rows.Select(r => new { a = r.Finding, b = r.Document, c = r.BeginBates, d = r.EndBates, e = r.Detail }).ToList();
             FindingsGrid.Visibility = Visibility.Visible;
             ResultTextRow.Height = GridLength.Auto;
             ResultGridRow.Height = new GridLength(1, GridUnitType.Star);

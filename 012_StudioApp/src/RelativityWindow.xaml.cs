@@ -210,7 +210,7 @@ public partial class RelativityWindow
         return;
     }
     StatusText.Text = $"Deleted “{name}”.";
-    LoadConnectionList();
+    LoadConnectionList(null);
     var picked = (ConnectionCombo.SelectedItem as Choice<ConnectionProfile>)?.Value;
     // Keep the current pick unless it was the connection just deleted; null lets the combo choose
     // afresh.
@@ -397,7 +397,7 @@ private async void GetTypeCombo_SelectionChanged(object sender, SelectionChanged
         var ticked = _getItems.Count(i => i.IsChecked);
         GetFieldCount.Text = _getItems.Count == 0
             ? ""
-            : $"{ticked:N0} of {Plural(_getItems.Count, "field")} ticked.";
+            : $"{ticked:N0} of {Plural.Of(_getItems.Count, "field")} ticked.";
     }
 
     private static void ApplyFilter(ListBox list, string text, bool tickedOnly = false)

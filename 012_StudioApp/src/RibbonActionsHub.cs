@@ -11,7 +11,7 @@ internal static class RibbonActionsHub
 }
 
 /// <summary>A panel whose ribbon actions come from its owner's callback, read again on each rebuild.</summary>
-internal sealed class RibbonActionsPanel(Func<IReadOnlyList<RibbonAction>> actions) : DockPanel, IRibbonActions
+internal sealed partial class RibbonActionsPanel(Func<IReadOnlyList<RibbonAction>> actions) : DockPanel, IRibbonActions
 {
     public IReadOnlyList<RibbonAction> RibbonActions() => actions();
 }

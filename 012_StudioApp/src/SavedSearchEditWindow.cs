@@ -598,13 +598,15 @@ partial class SavedSearchEditWindow : System.Windows.Window
 		if (problem != null) { FooterNote.Text = problem; return; }
 		try
 		{
-			Result = _project.SavedSearches.Save(Current(filter));
+			var saved = Current(filter);
+			_project.SavedSearches.Save(saved);
+			Result = saved;
 			ShowAfter = show;
 			DialogResult = true;
 		}
-		catch (System.ArgumentException ex)
+		catch (System.Exception ex) when (ex is System.ArgumentException or System.InvalidOperationException)
 		{
-			// A save the store refuses with an ArgumentException leaves the window open, and
+			// A save the store refuses (no name, or a name already taken) leaves the window open, and
 			// Result and DialogResult are not set.
 			IdDialog.Show(this, IdDialogKind.Problem, "The search wasn't saved", ex.Message, "OK");
 		}

@@ -94,7 +94,7 @@ public sealed class SearchPicker : UserControl
             Height = 30, Padding = new Thickness(26, 0, 6, 0), VerticalContentAlignment = VerticalAlignment.Center,
             BorderBrush = Brush("Line")
         };
-        AutomationPropertiesHelper.SetName(_find, "Search");
+        System.Windows.Automation.AutomationProperties.SetName(_find, "Search");
         _findHint = new TextBlock { Text = "Type to search", Foreground = Brush("TextMuted"), IsHitTestVisible = false,
             Margin = new Thickness(27, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var glass = new TextBlock

@@ -344,7 +344,7 @@ internal sealed partial class SpeechLanguageWindow : Window
         if (IdDialog.Show(this, IdDialogKind.Question, "Download the model?",
             $"{model.Name} needs a one-time download of about {model.SizeText} from Hugging Face (huggingface.co). " +
             $"It's kept on this computer and everything runs offline after that. Its license is {model.License}.",
-            "Download", secondary: "Not now") != IdResult.Primary)
+            "Download", secondary: "Not now") != IdDialogChoice.Primary)
             return false;
 
         _status.Text = "Downloading " + model.Name + "…";
@@ -389,7 +389,7 @@ internal sealed partial class SpeechLanguageWindow : Window
             $"{model.Name} needs about {Gb(needed)} of free memory, and this computer has {Gb(freeBefore)} free right now. It will still work, " +
             $"but very slowly (minutes for a short document). Close other programs first (web browsers and Teams use a lot), or pick a smaller model.",
             "Run anyway", secondary: "Go back");
-        if (pick == IdResult.Primary) return true;
+        if (pick == IdDialogChoice.Primary) return true;
 
         _status.Text = "Close some programs or pick a smaller model, then run again.";
         return false;
@@ -409,7 +409,7 @@ internal sealed partial class SpeechLanguageWindow : Window
         if (IdDialog.Show(this, IdDialogKind.Question, "Download the video tool?",
             "Making videos with subtitles uses FFmpeg, a free video tool. It needs a one-time download of about 80 MB from github.com " +
             "(the FFmpeg builds linked from ffmpeg.org). It's kept on this computer and runs offline after that. Its license is LGPL 2.1 or later.",
-            "Download", secondary: "Not now") != IdResult.Primary)
+            "Download", secondary: "Not now") != IdDialogChoice.Primary)
             return false;
 
         _status.Text = "Downloading FFmpeg…";

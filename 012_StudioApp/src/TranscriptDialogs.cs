@@ -496,7 +496,7 @@ internal static class TranscriptDialogs
                     list.Items.Add(Row(new Candidate(hit.RowId, hit.DocId, "", $"has Bates {term}")));
                 var rowIds = project.Grid.RowIds(GridSort.LoadOrder,
                     new FilterCondition(GridColumn.Of(BuiltInColumn.DocId), FilterOp.Contains, term),
-                    includeSubRecords: false);
+                    families: false);
                 // Only the first 50 document ids containing the term, in load order, are shown, to
                 // keep the list short on broad searches.
                 foreach (var row in project.Grid.Rows([.. rowIds.Take(50)]))

@@ -535,7 +535,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 			_totals.Children.Add(Chip(t.Type.Color, label));
 		}
 		var summary = new TextBlock { Foreground = Ui.Muted, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
-		summary.Text = $"All designated: {designated:N0} lines" + (designatedMs is { } d ? ", " + LineTiming.Format(d) : "") +
+		summary.Text = $"All designated: {designated:N0} lines" + (designatedMs is { } dm ? ", " + LineTiming.Format(dm) : "") +
 			$".  After rulings: {afterRulings:N0}" + (keptMs is { } k ? ", " + LineTiming.Format(k) : "") + ".";
 		_totals.Children.Add(summary);
 
@@ -723,7 +723,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		text = text.Trim();
 		var at = default(PageLine);
 		// A full page:line is tried first, and a bare number is read as a page only if that fails.
-		if (PageLine.TryParse(text, ref at))
+		if (PageLine.TryParse(text, out at))
 		{
 			Jump(new LineRange(at, at));
 			return;
@@ -808,7 +808,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 			}
 			if (canvas.HitTest(p) is { } hit)
 			{
-				return (canvas, hit.At, hit.Column);
+				return (canvas, hit.at, hit.column);
 			}
 		}
 		return null;
@@ -1149,7 +1149,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		{
 			return;
 		}
-		if (TranscriptDialogs.Note(Owner!, _project, sel) is not (var text, var color, var issues))
+		if (TranscriptDialogs.Note(Owner!, _project, sel, null) is not (var text, var color, var issues))
 		{
 			return;
 		}
@@ -1181,7 +1181,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		}
 		else
 		{
-			if (TranscriptDialogs.Designation(Owner!, _project, sel, null) is not (var type, var range, var note))
+			if (TranscriptDialogs.Designation(Owner!, _project, sel, null, "", false) is not (var type, var range, var note))
 			{
 				return;
 			}
@@ -1194,7 +1194,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 
 	private void AddResponse(Designation d, DesignationKind kind, LineRange? range)
 	{
-		if (TranscriptDialogs.Response(Owner!, _project, d, kind, range) is not (var type, var itsRange, var basis, var text))
+		if (TranscriptDialogs.Response(Owner!, _project, d, kind, range, null) is not (var type, var itsRange, var basis, var text))
 		{
 			return;
 		}
@@ -1943,6 +1943,52 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		}
 	}
 
+	/// <summary>The transcript's commands on the ribbon; rebuilt when NotifyRibbon says what they rest on changed.</summary>
+	public IReadOnlyList<RibbonAction> RibbonActions()
+	{
+		bool lines = _state?.Selection is not null;
+		bool open = _state is not null;
+		Action? When(bool ok, Action run) => ok ? run : null;
+		return
+		[
+			new RibbonAction(Find, "Go to", "\uE8AD", "Go to a page, or page:line (Ctrl+G)", When(open, () => { _goto.Focus(); _goto.SelectAll(); })),
+			new RibbonAction(Find, "Find", "\uE721", "Find words in this transcript or every one (Ctrl+F)", When(open, () => { _search.Focus(); _search.SelectAll(); })),
+			new RibbonAction(Find, "Next mention", "\uE72A", "The next place the exhibit is mentioned (F3)", When(open, () => StepMention(1))),
+			new RibbonAction(Find, "Previous mention", "\uE72B", "The place before (Shift+F3)", When(open, () => StepMention(-1))),
+			new RibbonAction(View, _condensed ? "One page" : "4 up", "\uE8A9", _condensed ? "One page to a sheet" : "Four pages to a sheet, like a condensed transcript",
+				When(open, () => _condensedToggle.IsChecked = !_condensed), true),
+			new RibbonAction(Mark, "Highlight", "\uE7E6", "Highlight the selected lines", null, true,
+				[.. TranscriptDialogs.HighlightColors.Select(c => new RibbonAction(Mark, c.Name, "\uE7E6", "Highlight the selected lines " + c.Name, When(lines, () => Highlight(c.Color))))]),
+			new RibbonAction(Mark, "Note", "\uE70B", "A note on the selected lines, with issue tags", When(lines, AddNote), true),
+			new RibbonAction(Mark, "Designate", "\uE8EC", "Designate the selected lines", null, true, DesignateItems(lines)),
+			new RibbonAction(Mark, "Designation types", "\uE713", "The sides and colours designations are made in",
+				When(open, () => { TranscriptDialogs.Types(Owner!, _project); Reload(); })),
+			new RibbonAction(Mark, "Copy with cite", "\uE8C8", "Copies the selected words with the page:line cite after them", When(lines, CopyWithCite)),
+			new RibbonAction(Exhibit, "Link exhibit", "\uE71B", "Link the exhibit named on the selected lines to what it opens", When(lines, LinkSelectedExhibit), true),
+			new RibbonAction(Exhibit, "Link all", "\uE71B", "Link every exhibit of this transcript at once", null, false, open ? BulkLinkItems() : []),
+			new RibbonAction(Reports, "Designation report", "\uE9F9", "The designations, counters, objections and rulings", When(open, () => SaveReport("designations")), true),
+			new RibbonAction(Reports, "Annotated transcript", "\uE8A5", "The transcript with its highlights, notes and designations", When(open, () => SaveReport("annotated"))),
+			new RibbonAction(Reports, "Exhibit index", "\uE8FD", "Every exhibit and where it is mentioned", When(open, () => SaveReport("exhibits"))),
+			new RibbonAction(Reports, "Export designations", "\uE898", "Save the designations as Excel or CSV", When(open, ExportDesignations)),
+			new RibbonAction(Reports, "Import designations", "\uE896", "Bring in designations from Excel, CSV or text", When(open, ImportDesignations)),
+			new RibbonAction(Transcript, "Load corrected", "\uE8E5", "Load a newer version of this transcript and move the marks onto it", When(open, LoadCorrected)),
+			new RibbonAction(Transcript, "Load sync", "\uE714", "Load the video times of the lines", When(open, LoadSync)),
+			new RibbonAction(Transcript, "Remove", "\uE74D", "Take this transcript out of the workspace", When(open, RemoveTranscript)),
+		];
+	}
+
+	/// <summary>Asks the ribbon to rebuild, only when something its commands rest on has changed.</summary>
+	private void NotifyRibbon()
+	{
+		var now = (_state?.Selection is not null, _state?.Transcript.Title ?? "", _condensed, _state?.Transcript.HasSync ?? false, _catalog.Count > 0);
+		if (_ribbonState == now)
+		{
+			return;
+		}
+		_ribbonState = now;
+		RibbonActionsHub.Changed();
+	}
+
 	private IReadOnlyList<RibbonAction> DesignateItems(bool lines)
 	{
 		var items = new List<RibbonAction>();
@@ -2003,7 +2049,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 			// Only the shown mention is marked as a hit, so earlier search hits are dropped from
 			// the page.
 			_state!.Hits = [mention.At];
-			_state.HitText = mention.Text;
+			_state.HitText = mention.Label;
 			Jump(new LineRange(mention.At, mention.At), select: false);
 		}
 		if (SelectedExhibit?.Key != e.Key)
@@ -2157,7 +2203,9 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		}
 	}
 
-	private void OpenDocument(ExhibitLink link) => OpenLink(link, ExhibitFinder.Name(link.Label));
+	// A link is resolved from the mention at its place, which holds the exhibit's label.
+	private void OpenDocument(ExhibitLink link)
+		=> OpenLink(link, ExhibitFinder.Name(_state!.Mentions.FirstOrDefault(m => m.At == link.At && m.Column == link.Column)?.Label ?? ""));
 
 	private void OpenLink(ExhibitLink link, string name)
 	{

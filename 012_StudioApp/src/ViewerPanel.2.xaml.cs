@@ -109,6 +109,104 @@ partial class ViewerPanel
 		NativeRedactionsChanged?.Invoke(this, EventArgs.Empty);
 	}
 
+	/// <summary>Shows a workbook on the native tab as the sheet page, with this document's marks, or (preview) the redacted
+	/// copy the export would write. False when it can't be shown here, so the other routes are tried.</summary>
+	async Task<bool> ShowSpreadsheet(string path, int version, bool preview)
+	{
+		var doc = _doc;
+		var store = NativeRedactions;
+		IReadOnlyList<NativeRedaction> marks = doc is not null && store is not null ? store.For(doc.RowId) : [];
+		if (!_sheetHooked)
+		{
+			NativeWeb.Message += SheetMessage;
+			_sheetHooked = true;
+		}
+		string page;
+		try
+		{
+			page = await Task.Run(() =>
+			{
+				var content = SheetPage.Build(SpreadsheetReader.Read(preview ? RedactedCopy(path, marks) : path), new SheetPageOptions
+				{
+					Title = Path.GetFileName(path),
+					Banner = preview ? "The redacted copy, as the export writes it." : null,
+					CanRedact = store is not null && doc is not null,
+					Preview = preview,
+					Marks = marks,
+				});
+				// The page fetches big sheets beside it, so each page gets a folder of its own.
+				var folder = Path.Combine(PreviewFolder, Guid.NewGuid().ToString("N"));
+				Directory.CreateDirectory(folder);
+				foreach (var (name, json) in content.Files)
+					File.WriteAllText(Path.Combine(folder, name), json);
+				var file = Path.Combine(folder, "sheet.html");
+				File.WriteAllText(file, content.Html);
+				return file;
+			});
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
+		{
+			return false;
+		}
+		if (version != _nativeVersion) return false;
+		NativeWeb.Visibility = Visibility.Visible;
+		if (!await NativeWeb.ShowFile(page)) return false;
+		_sheetPath = path;
+		return true;
+	}
+
+	/// <summary>What the sheet page asks: mark an area, take marks back, find and mark, or show the redacted copy or the
+	/// original again (on the sheet it was on).</summary>
+	async void SheetMessage(string json)
+	{
+		var doc = _doc;
+		var store = NativeRedactions;
+		var path = _sheetPath;
+		if (doc is null || store is null || path is null) return;
+		using var message = System.Text.Json.JsonDocument.Parse(json);
+		var m = message.RootElement;
+		string Text(string name) => m.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString()! : "";
+		switch (Text("type"))
+		{
+			case "redact":
+				store.AddArea(doc.RowId, Text("sheet"), Text("area"), Text("label"), "drawn");
+				SendMarks(store, doc.RowId);
+				break;
+			case "unredact":
+				store.RemoveMany([.. m.GetProperty("ids").EnumerateArray().Select(i => i.GetInt64())]);
+				SendMarks(store, doc.RowId);
+				break;
+			case "findRedact":
+				int found;
+				string? problem;
+				try
+				{
+					var book = SpreadsheetReader.Read(path);
+					found = Studio.Natives.Scripts.FindAndRedactSpreadsheets.MarkMatches(store, doc.RowId, book, Text("kind"), Text("text"),
+						m.TryGetProperty("whole", out var whole) && whole.ValueKind == System.Text.Json.JsonValueKind.True, Text("label"), out problem);
+				}
+				catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+				{
+					(found, problem) = (0, e.Message);
+				}
+				SendMarks(store, doc.RowId);
+				NativeWeb.Post(System.Text.Json.JsonSerializer.Serialize(new
+				{
+					type = "found",
+					message = problem ?? (found == 0 ? "Nothing new found." : found == 1 ? "1 place marked." : $"{found:N0} places marked."),
+				}));
+				break;
+			case "preview":
+			case "original":
+				int sheet = m.TryGetProperty("sheet", out var s) && s.ValueKind == System.Text.Json.JsonValueKind.Number ? s.GetInt32() : 0;
+				int version = ++_nativeVersion;
+				if (await ShowSpreadsheet(path, version, Text("type") == "preview") && version == _nativeVersion)
+					// The new page opens on its own first sheet; it is sent back to the one the reader was on once loaded.
+					await Dispatcher.InvokeAsync(() => NativeWeb.Post($"{{\"type\":\"sheet\",\"index\":{sheet}}}"), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+				break;
+		}
+	}
+
 	/// <summary>Put the Native tab front and centre.</summary>
 	public void ShowNativeTab() => NativeTab.IsChecked = true;
 
@@ -144,7 +242,7 @@ partial class ViewerPanel
 			ToolTip = "The pages as they went out in a production: numbers, stamps and redactions burned in" };
 		_producedTab.Checked += Tab_Checked;
 		bar.Children.Insert(bar.Children.IndexOf(ImagesTab) + 1, _producedTab);
-		_producedHost = new Border { Background = Brushes.White, Visibility = Visibility.Collapsed };
+		_producedHost = new System.Windows.Controls.Border { Background = Brushes.White, Visibility = Visibility.Collapsed };
 		body.Children.Add(_producedHost);
 	}
 

@@ -373,7 +373,7 @@ public partial class ViewerPanel : UserControl
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The page wasn't saved",
-                "The file couldn't be written.", "OK", message: ex.Message);
+                "The file couldn't be written.", "OK", details: ex.Message);
         }
     }
 
@@ -422,7 +422,7 @@ public partial class ViewerPanel : UserControl
             or InvalidDataException or ArgumentException or System.Runtime.InteropServices.ExternalException)
         {
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "The document wasn't saved",
-                "Its pages couldn't be written to that file.", "OK", message: ex.Message);
+                "Its pages couldn't be written to that file.", "OK", details: ex.Message);
         }
     }
 

@@ -585,6 +585,9 @@ public partial class ViewerPanel
         }
     }
 
+    /// <summary>A whole text file, read in the encoding it is found to be in.</summary>
+    private static string ReadTextFile(string path) => File.ReadAllText(path, Studio.Formats.TextEncodings.Detect(path));
+
     private void ShowTranslationMessage(string message)
     {
         TranslationInfo.Text = "";

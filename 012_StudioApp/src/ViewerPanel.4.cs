@@ -220,7 +220,7 @@ public partial class ViewerPanel : UserControl
                 $"{Path.GetFileName(path)} will open in whatever program Windows uses for "
                 + $"{Path.GetExtension(path)} files. Only open files you trust; emails and "
                 + "documents from a production can contain links or macros.",
-                "Open", null, "Cancel", null) != IdResult.ButtonOne)
+                "Open", null, "Cancel", null) != IdDialogChoice.Primary)
             return;
 
         try

@@ -243,8 +243,8 @@ public partial class ViewerPanel : UserControl
             // The stamp is fractions of the page; the page must be on screen whole,
             // so the box and the stamp are made for what is shown.
             Dispatcher.BeginInvoke(FitPage, System.Windows.Threading.DispatcherPriority.Loaded);
-            // The cover has no page to put a stamp on; show the first page then.
-            if (_exhibitDesign!.Pages == ExhibitPages.Cover && _page != 0 &&
+            // A stamp on the first page only is placed there; show the first page then.
+            if (_exhibitDesign!.Pages == ExhibitPages.FirstPage && _page != 0 &&
                 _doc is { Pages: { Count: > 0 } })
             {
                 // Going to the page refreshes the stamp itself, so returning here skips a second
@@ -594,18 +594,23 @@ public partial class ViewerPanel : UserControl
             return;
         }
         var path = page.ImagePath;
-        // The image file holds cover pages as frames too, so the frame to open is this page's
-        // index counted only over the cover pages before it.
-        var frame = _doc.Pages.Take(_page).Count(p => p.IsCoverPage);
+        // Pages that share a multi-page image file are told apart by their frame in it: the
+        // earlier pages of the document in the same file.
+        var frame = _doc.Pages.Take(_page).Count(p => string.Equals(p.ImagePath, path, StringComparison.OrdinalIgnoreCase));
         var edit = new PageEdit { Stickers = new[] { sticker } };
+        // The preview is made as big as the page shown, since it lies over it.
+        var pixels = Math.Max(_bitmap.PixelWidth, _bitmap.PixelHeight);
         try
         {
-            // The preview comes from the image in memory; all the processing is off the UI thread.
+            // The preview comes from the image file; all the processing is off the UI thread.
             var (img, box) = await Task.Run(() =>
             {
-                using var origin = ImageFormats.Open(path, ImageFormats.PageFrame(frame));
-                return (ImageEditor.PreviewPng(origin, edit, 0, 220),
-                    ImageEditor.StickerBounds(origin, edit, 0));
+                var preview = ImageEditor.PreviewPage(path, frame, edit, pixels);
+                // The stamp's box comes in inches and is turned into fractions of the page.
+                (double, double, double, double)? box = Studio.Imaging.Scripts.ExhibitStamps.Box(sticker, preview.WidthInches, preview.HeightInches) is var (l, t, r, b)
+                    ? (l / preview.WidthInches, t / preview.HeightInches, (r - l) / preview.WidthInches, (b - t) / preview.HeightInches)
+                    : null;
+                return (preview.Png, box);
             });
             // The await may have let another refresh start; only the newest one may touch the
             // preview, the box and the handles.

@@ -199,7 +199,7 @@ public sealed class NativesTests : IDisposable
     }
 
     [Fact]
-    public void TheViewerRendersSpreadsheetsArchivesAndEmail()
+    public void TheViewerRendersSpreadsheetsArchivesEmailAndWordDocuments()
     {
         Xlsx(Native("pay.xlsx"), "Ann Lee", 123456789, "bonus");
         Zip(Native("bundle.zip"), ("inside/readme.txt", "hello"));
@@ -208,5 +208,6 @@ public sealed class NativesTests : IDisposable
         Assert.Contains("Ann Lee", NativeRenderer.Render(Native("pay.xlsx")).Html);
         Assert.Contains("readme.txt", NativeRenderer.Render(Native("bundle.zip")).Html);
         Assert.Contains("Lunch plans", NativeRenderer.Render(Native("note.eml")).Html);
+        Assert.Contains("contract was signed", NativeRenderer.Render(Path.Combine(AppContext.BaseDirectory, "Data", "Natives", "memo.doc")).Html);
     }
 }

@@ -2,7 +2,9 @@ using Studio.Core.Model;
 using Studio.Core.Reporting;
 using Studio.Core.Samples;
 using Studio.Core.Storage;
+using Studio.Formats;
 using Studio.Qc;
+using Studio.Qc.Received;
 
 namespace Studio.Tests;
 
@@ -91,5 +93,31 @@ public sealed class QcTests : IDisposable
         var report = QcRunner.Run(project, checks);
         Assert.True(report.Passed, string.Join(Environment.NewLine,
             report.Results.SelectMany(r => r.Findings.Select(f => $"{r.CheckName}: {f.Severity} {f.Message} {f.DocId} {f.Page} {f.Detail}")).Take(10)));
+    }
+    [Fact]
+    public void ReceivedCheckFindsPlantedGapMissingAgreedFieldAndOverlapWithEarlierVolume()
+    {
+        var (project, _, volume) = Sample(defects: true);
+        var settings = new ImportSettings { DataFile = volume.DataFile, ImageFile = volume.ImageFile,
+            DataKind = DataFiles.KindFromExtension(volume.DataFile), DataFormat = DelimitedFormat.Detect(volume.DataFile),
+            ImageKind = ImageLoadFile.KindFromExtension(volume.ImageFile)!.Value };
+        using (project)
+        using (var probe = DataFiles.Open(volume.DataFile, settings.DataKind, settings.DataFormat, null))
+        {
+            var header = probe.ReadHeader()!;
+            var sample = new List<string[]>();
+            while (probe.Read() is { } record) sample.Add(record.Values);
+            settings.Columns = ImportSettings.SuggestColumns(header, sample, DateOrder.MonthFirst, project);
+        }
+        var earlier = new ReceivedProduction { Id = 1, Volume = "VOL001", ProducedBy = "Plaintiff", Ranges = [new BatesRange("SAMPLE", "", 7, 15, 40)] };
+        var received = new ReceivedProduction { Id = 2, Volume = "VOL002", ProducedBy = "Plaintiff", Load = ReceivedLoad.From(settings),
+            AgreedFields = ["Custodian", "Privilege Basis"], Ranges = [new BatesRange("SAMPLE", "", 7, 1, 20)] };
+
+        var result = ReceivedCheck.Run(received, [earlier], null, default, null);
+
+        Assert.Equal(20, result.Documents);
+        Assert.Contains(result.Problems, p => p.Category == "Fields" && p.Items.SequenceEqual(["Privilege Basis"]));
+        Assert.Contains(result.Problems, p => p.Category == "Bates numbers" && p.Items.Single().Contains("VOL001 from Plaintiff"));
+        Assert.Contains(result.Problems, p => p.Category == "Bates gaps" && p.DocIds.Count > 0);
     }
 }

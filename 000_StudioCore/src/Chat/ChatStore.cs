@@ -8,7 +8,7 @@ namespace Studio.Core.Storage;
 /// A project's chat: its people, conversations (each with the document it became), their events,
 /// and the pieces cut from conversation documents. Each row keeps its item as JSON.
 /// </summary>
-public sealed class ChatStore
+public sealed partial class ChatStore
 {
     private readonly Project _project;
     private bool _ready;

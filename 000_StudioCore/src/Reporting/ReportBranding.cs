@@ -26,6 +26,9 @@ public sealed class ReportBranding
     public bool HasFirm => !string.IsNullOrWhiteSpace(FirmName);
     public bool HasLogo => Logo is { Length: > 0 };
 
+    /// <summary>No firm, logo, contact lines or footer.</summary>
+    public bool IsEmpty => !HasFirm && !HasLogo && ContactLines.Count == 0 && string.IsNullOrWhiteSpace(Footer);
+
     /// <summary>Address, phone and website, those that are filled in.</summary>
     public IReadOnlyList<string> ContactLines =>
         new[] { Address, Phone, Website }.Select(s => s?.Trim() ?? "").Where(s => s.Length > 0).ToList();
@@ -84,10 +87,21 @@ public static class FirmBranding
     public static ReportBranding Cached() => _cached ??= Load();
 }
 
+/// <summary>Which branding a workspace's reports carry.</summary>
+public enum BrandingChoice { Default, Custom, None }
+
 /// <summary>The branding a workspace's reports carry: the firm's, its own, or none.</summary>
-public static class WorkspaceBranding
+public static partial class WorkspaceBranding
 {
-    private const string ChoiceKey = "branding", CustomKey = "branding.custom";
+    private const string ChoiceKey = "branding", CustomKey = "branding.custom", ClientMatterKey = "branding.client-matter";
+
+    /// <summary>Keeps the workspace's choice, its own branding (when given) and whether reports show the client and matter.</summary>
+    public static void Save(Project project, BrandingChoice choice, ReportBranding? custom, bool showClientMatter)
+    {
+        project.SetMeta(ChoiceKey, choice switch { BrandingChoice.Custom => "custom", BrandingChoice.None => "none", _ => "firm" });
+        if (custom != null) project.SetMeta(CustomKey, JsonSerializer.Serialize(custom));
+        project.SetMeta(ClientMatterKey, showClientMatter ? "1" : "0");
+    }
 
     public static ReportBranding Resolve(Project project)
     {
@@ -111,8 +125,15 @@ public sealed record ReportContext
     public string Workspace { get; init; } = "";
     public DateTime RunOn { get; init; } = DateTime.Now;
     public string RunBy { get; init; } = Environment.UserName;
+    public string Client { get; init; } = "";
+    public string Matter { get; init; } = "";
 
-    public static ReportContext For(string title, Project project) => new() { Title = title, Workspace = project.Name };
+    /// <summary>The context of a report on the project; the workspace's client and matter go with it when the workspace asks for them.</summary>
+    public static ReportContext For(string title, Project project)
+    {
+        var info = project.GetMeta("branding.client-matter") == "1" && Workspaces.Workspace.IsWorkspace(project) ? Workspaces.Workspace.ReadInfo(project) : null;
+        return new() { Title = title, Workspace = project.Name, Client = info?.Client ?? "", Matter = info?.Matter ?? "" };
+    }
 
     /// <summary>"Workspace: name", or empty when there's no workspace.</summary>
     public string WorkspaceLine => string.IsNullOrWhiteSpace(Workspace) ? "" : "Workspace: " + Workspace;
@@ -124,6 +145,8 @@ public sealed record ReportContext
         {
             var lines = new List<string>();
             if (WorkspaceLine.Length > 0) lines.Add(WorkspaceLine);
+            var clientMatter = string.Join("  ·  ", new[] { Client, Matter }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            if (clientMatter.Length > 0) lines.Add(clientMatter);
             var run = "Run " + RunOn.ToString("MMMM d, yyyy h:mm tt", CultureInfo.InvariantCulture);
             lines.Add(string.IsNullOrWhiteSpace(RunBy) ? run : run + " by " + RunBy);
             return lines;

@@ -14,12 +14,20 @@ public sealed record CodingField(string FieldName, string? Label = null, bool Re
 public sealed record CodingSection(string Name, int Columns, bool Collapsed);
 
 /// <summary>A coding layout: the fields a reviewer codes, in sections.</summary>
-public sealed class CodingLayout
+public sealed record CodingLayout
 {
     public long Id { get; set; }
     public string Name { get; set; } = "";
     public List<CodingField> Fields { get; set; } = [];
     public IReadOnlyList<CodingSection> Sections { get; set; } = [];
+
+    /// <summary>Each section with its fields; a field naming no section sits in the first (an unnamed one when there are none).</summary>
+    public IReadOnlyList<(CodingSection Section, List<CodingField> Fields)> Categories()
+    {
+        var sections = Sections.Count > 0 ? Sections : Fields.Count > 0 ? [new CodingSection("", 1, false)] : [];
+        CodingSection Of(CodingField f) => sections.FirstOrDefault(s => s.Name.Equals(f.Section ?? "", StringComparison.OrdinalIgnoreCase)) ?? sections[0];
+        return [.. sections.Select(s => (s, Fields.Where(f => Of(f) == s).ToList()))];
+    }
 }
 
 /// <summary>The project's coding layouts.</summary>
@@ -81,6 +89,19 @@ public sealed class CodingLayoutRepository
         else
             P.Execute("UPDATE coding_layouts SET name = $n, layout = $l WHERE id = $i", ("$n", layout.Name.Trim()), ("$l", json), ("$i", layout.Id));
         return layout.Id;
+    }
+
+    /// <summary>The layout's required fields that have no value among these.</summary>
+    public IReadOnlyList<CodingField> Missing(CodingLayout layout, IReadOnlyDictionary<string, object?> values) =>
+        [.. layout.Fields.Where(f => f.Required && CodingLayoutStore.IsBlank(values.GetValueOrDefault(f.FieldName)))];
+
+    /// <summary>Writes one document's coded values (the ones that changed), noting the layout; returns how many changed.</summary>
+    public long SaveCoding(long rowId, IReadOnlyDictionary<string, object?> values, string layoutName)
+    {
+        var cells = values.Select(v => (rowId, v.Key, v.Value)).ToList();
+        var changed = _project.Edits.SetCells(cells, preview: Math.Max(1, cells.Count)).Preview;
+        if (changed.Count == 0) return 0;
+        return _project.Edits.SetCells([.. changed.Select(c => (rowId, c.FieldName, c.After))], "Coded with " + layoutName).Values;
     }
 
     private static CodingLayout Read(long id, string json)

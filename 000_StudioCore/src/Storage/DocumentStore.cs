@@ -4,7 +4,7 @@ using Studio.Core.Model;
 namespace Studio.Core.Storage;
 
 /// <summary>The project's documents: read them, count them, and change them through a <see cref="DocumentWriter"/>.</summary>
-public sealed class DocumentStore
+public sealed partial class DocumentStore
 {
     private readonly Project _project;
 
@@ -147,6 +147,7 @@ public sealed class DocumentWriter : IDisposable
         _project.Execute("UPDATE documents SET load_order = id WHERE id = $r", ("$r", row));
         document.RowId = row;
         document.LoadOrder = row;
+        _project.Journal.Record(row, document.DocId, null, Journal.Added, null, null);
         WriteValues(row, document.Values);
         WritePages(row, document.Pages);
         WriteFiles(row, document.Files);
@@ -166,8 +167,7 @@ public sealed class DocumentWriter : IDisposable
     public void SetParent(string docId, string? parentDocId)
     {
         var row = Need(docId);
-        _project.Execute("UPDATE documents SET parent_doc_id = $p WHERE id = $r",
-            ("$p", string.IsNullOrEmpty(parentDocId) ? null : parentDocId), ("$r", row));
+        _project.Journal.SetParent(row, string.IsNullOrEmpty(parentDocId) ? null : parentDocId);
         Touch(row);
     }
 
@@ -194,9 +194,7 @@ public sealed class DocumentWriter : IDisposable
     public void Remove(string docId)
     {
         if (RowOf(docId) is not { } row) return;
-        foreach (var table in new[] { "document_values", "pages", "files", "document_folders" })
-            _project.Execute($"DELETE FROM {table} WHERE document_id = $r", ("$r", row));
-        _project.Execute("DELETE FROM documents WHERE id = $r", ("$r", row));
+        _project.Journal.Remove(row);
         _touched.Remove(row);
         _removed++;
     }
@@ -208,8 +206,7 @@ public sealed class DocumentWriter : IDisposable
         if (string.IsNullOrWhiteSpace(newDocId)) throw new ArgumentException("A document needs an id.");
         if (RowOf(newDocId) is { } other && other != row)
             throw new InvalidOperationException($"There's already a document “{newDocId}”.");
-        _project.Execute("UPDATE documents SET doc_id = $n WHERE id = $r", ("$n", newDocId), ("$r", row));
-        _project.Execute("UPDATE documents SET parent_doc_id = $n WHERE parent_doc_id = $o", ("$n", newDocId), ("$o", docId));
+        _project.Journal.Rename(row, docId, newDocId);
         Touch(row);
     }
 
@@ -227,7 +224,7 @@ public sealed class DocumentWriter : IDisposable
                 continue;
             if (_project.Scalar("SELECT 1 FROM documents WHERE doc_id = $p", ("$p", parent)) is not null) continue;
             if (_project.Scalar("SELECT doc_id FROM documents WHERE beg_bates = $p ORDER BY id LIMIT 1", ("$p", parent)) is string owner)
-                _project.Execute("UPDATE documents SET parent_doc_id = $o WHERE id = $r", ("$o", owner), ("$r", row));
+                _project.Journal.SetParent(row, owner);
             else
                 unresolved++;
         }
@@ -273,16 +270,12 @@ public sealed class DocumentWriter : IDisposable
         }
     }
 
-    /// <summary>Keeps one value of one document in its field's form; an empty value clears it.</summary>
-    internal static void StoreValue(Project project, long row, Field field, object? value)
-    {
-        if (ValueCodec.Encode(field.Type, value) is { } stored)
-            project.Execute("INSERT INTO document_values (document_id, field_id, value) VALUES ($r, $f, $v) " +
-                            "ON CONFLICT(document_id, field_id) DO UPDATE SET value = excluded.value",
-                ("$r", row), ("$f", field.Id), ("$v", stored));
-        else
-            project.Execute("DELETE FROM document_values WHERE document_id = $r AND field_id = $f", ("$r", row), ("$f", field.Id));
-    }
+    /// <summary>
+    /// Keeps one value of one document in its field's form; an empty value clears it. The change goes in the
+    /// journal; false when the document already held that value.
+    /// </summary>
+    internal static bool StoreValue(Project project, long row, Field field, object? value) =>
+        project.Journal.Store(row, field.Id, ValueCodec.Encode(field.Type, value));
 
     /// <summary>The type a field gets when a value arrives for a field the project doesn't have yet.</summary>
     internal static FieldType TypeOf(object? value) => value switch

@@ -52,7 +52,7 @@ public sealed class BatchUpdate
 }
 
 /// <summary>Edits to field values across many documents.</summary>
-public sealed class EditStore
+public sealed partial class EditStore
 {
     private readonly Project _project;
 
@@ -77,7 +77,7 @@ public sealed class EditStore
             {
                 if (_project.Scalar("SELECT 1 FROM documents WHERE id = $r", ("$r", row)) is null) continue;
                 var held = Held(row, field);
-                var value = update.Action == BatchAction.CopyField ? Held(row, source!) : Changed(update, field, held);
+                var value = update.Action == BatchAction.CopyField ? Held(row, source!) : NewValue(update, field, held);
                 if (Equals(ValueCodec.Encode(field.Type, held), ValueCodec.Encode(field.Type, value))) continue;
                 documents++;
                 if (!targetMatches)
@@ -90,7 +90,7 @@ public sealed class EditStore
             transaction.Commit();
         }
         if (!targetMatches) return new EditResult(documents, documents) { Preview = preview };
-        _project.History.Add(description ?? $"Changed {field.Name}", $"{documents:N0} documents");
+        Done(_project.History.Add(description ?? $"Changed {field.Name}", $"{documents:N0} documents"), rows, [field.Name]);
         return new EditResult(documents, documents);
     }
 
@@ -103,7 +103,7 @@ public sealed class EditStore
     {
         if (preview > 0) return Preview(cells, preview);
         var rows = new HashSet<long>();
-        long values = 0;
+        long values = 0, step = 0;
         using (var transaction = _project.Begin())
         {
             foreach (var (row, name, value) in cells)
@@ -113,8 +113,11 @@ public sealed class EditStore
                 rows.Add(row);
                 values++;
             }
+            if (values > 0) step = _project.History.Add(action ?? "Changed values", new EditResult(rows.Count, values).Describe());
             transaction.Commit();
         }
+        // Values a formula worked out are a change of their own, but not the review's edit to undo.
+        if (step > 0 && !derived) Done(step, rows, cells.Select(c => c.Field).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
         return new EditResult(rows.Count, values);
     }
 
@@ -146,7 +149,7 @@ public sealed class EditStore
         _project.Scalar("SELECT value FROM document_values WHERE document_id = $d AND field_id = $f", ("$d", row), ("$f", field.Id)));
 
     /// <summary>The value a batch update leaves in place of <paramref name="held"/>.</summary>
-    private static object? Changed(BatchUpdate update, Field field, object? held)
+    private static object? NewValue(BatchUpdate update, Field field, object? held)
     {
         var text = ValueCodec.Text(update.Value);
         var listed = text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -171,19 +174,24 @@ public sealed class EditStore
         };
     }
 
-    /// <summary>Sets one value of one row; false when the row isn't in the project.</summary>
+    /// <summary>Sets one value of one row; false when the row isn't in the project or already held it.</summary>
     private bool Store(long row, Field field, object? value)
     {
         if (_project.Scalar("SELECT 1 FROM documents WHERE id = $r", ("$r", row)) is null) return false;
-        DocumentWriter.StoreValue(_project, row, field, value);
-        return true;
+        return DocumentWriter.StoreValue(_project, row, field, value);
     }
 }
 
-/// <summary>Groups the changes that belong to one action, such as a script run.</summary>
-public sealed class Journal
+/// <summary>
+/// Groups the changes that belong to one action, such as a script run: the changes made while a group is
+/// open become one step of the change history, under the group's label, when the outermost group closes.
+/// </summary>
+public sealed partial class Journal
 {
+    private readonly Project _project;
     private readonly Stack<string> _open = new();
+
+    internal Journal(Project project) => _project = project;
 
     /// <summary>The action the changes now being made belong to, if one is open.</summary>
     public string? Current => _open.Count > 0 ? _open.Peek() : null;
@@ -191,10 +199,10 @@ public sealed class Journal
     public IDisposable Group(string label)
     {
         _open.Push(label);
-        return new Closer(_open);
+        return new Closer(this);
     }
 
-    private sealed class Closer(Stack<string> open) : IDisposable
+    private sealed class Closer(Journal journal) : IDisposable
     {
         private bool _closed;
 
@@ -202,7 +210,9 @@ public sealed class Journal
         {
             if (_closed) return;
             _closed = true;
-            if (open.Count > 0) open.Pop();
+            if (journal._open.Count == 0) return;
+            var label = journal._open.Pop();
+            if (journal._open.Count == 0) journal.CloseGroup(label);
         }
     }
 }

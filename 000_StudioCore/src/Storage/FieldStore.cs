@@ -118,6 +118,46 @@ public sealed class FieldStore
         return field with { Type = to };
     }
 
+    /// <summary>Gives a field another name; its values and export mask stay with it.</summary>
+    public void Rename(string name, string newName)
+    {
+        var field = Get(name);
+        newName = newName.Trim();
+        if (newName.Length == 0) throw new ArgumentException("A field needs a name.");
+        if (ReservedNames.Contains(newName)) throw new ArgumentException($"“{newName}” is a built-in column name. Pick another name.");
+        if (Find(newName) is { } other && other.Id != field.Id) throw new InvalidOperationException($"There's already a field “{newName}”.");
+        _project.Execute("UPDATE fields SET name = $name WHERE id = $id", ("$name", newName), ("$id", field.Id));
+        if (FieldMasks.Load(_project).TryGetValue(field.Name, out var mask)) FieldMasks.Set(_project, newName, mask);
+        Forget();
+    }
+
+    private const string OrderKey = "field_order";
+
+    /// <summary>Moves a field to another place in the order (clamped to the ends), which the grid and exports follow.</summary>
+    public void Move(string name, int index)
+    {
+        var field = Get(name);
+        var order = All.Select(f => f.Id).Where(id => id != field.Id).ToList();
+        order.Insert(Math.Clamp(index, 0, order.Count), field.Id);
+        _project.SetMeta(OrderKey, System.Text.Json.JsonSerializer.Serialize(order));
+        Forget();
+    }
+
+    /// <summary>The field's choices in the order set for them; choices with no place yet follow, sorted.</summary>
+    public IReadOnlyList<string> OrderedChoices(string field)
+    {
+        var choices = Choices(field);
+        var set = _project.GetMeta("choice_order." + Get(field).Id) is { } json
+            ? System.Text.Json.JsonSerializer.Deserialize<List<string>>(json) ?? [] : [];
+        var ordered = set.Where(c => choices.Contains(c, StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        ordered.AddRange(choices.Where(c => !ordered.Contains(c, StringComparer.OrdinalIgnoreCase)));
+        return ordered;
+    }
+
+    /// <summary>Keeps the order the field's choices are listed in.</summary>
+    public void SetChoiceOrder(string field, IEnumerable<string> order) =>
+        _project.SetMeta("choice_order." + Get(field).Id, System.Text.Json.JsonSerializer.Serialize(order.Select(c => c.Trim()).ToList()));
+
     /// <summary>Forgets what was read, after another store changed the fields table.</summary>
     internal void Reload() => Forget();
 
@@ -128,6 +168,7 @@ public sealed class FieldStore
         var fields = new List<Field>();
         while (reader.Read())
             fields.Add(new Field(reader.GetInt64(0), reader.GetString(1), (FieldType)reader.GetInt32(2), reader.GetInt64(3) != 0));
-        return fields;
+        var order = _project.GetMeta(OrderKey) is { } json ? System.Text.Json.JsonSerializer.Deserialize<List<long>>(json) ?? [] : [];
+        return [.. fields.OrderBy(f => order.IndexOf(f.Id) is var at and >= 0 ? at : int.MaxValue)];
     }
 }

@@ -3,13 +3,13 @@ using Studio.Core.Model;
 namespace Studio.Core.Storage;
 
 /// <summary>A column of the document grid: a field, or one of the document's own columns (DocId, BegBates ...).</summary>
-public sealed record GridColumn(string FieldName)
+public sealed partial record GridColumn(string FieldName)
 {
     public static GridColumn Field(string name) => new(name);
 }
 
 /// <summary>The order grid rows come in: load order, or by a column.</summary>
-public sealed record GridSort(GridColumn? Column = null, bool Descending = false)
+public sealed partial record GridSort(GridColumn? Column = null, bool Descending = false)
 {
     public static GridSort LoadOrder { get; } = new();
 }
@@ -37,17 +37,18 @@ public enum FilterOp
 [System.Text.Json.Serialization.JsonDerivedType(typeof(RowSetFilter), "rows")]
 [System.Text.Json.Serialization.JsonDerivedType(typeof(FolderFilter), "folder")]
 [System.Text.Json.Serialization.JsonDerivedType(typeof(SavedSearchFilter), "search")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(TextSearchFilter), "text")]
 public abstract record FilterNode
 {
     /// <summary>The filter in words.</summary>
     public abstract string Describe();
 }
 
-/// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item).</summary>
-public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false) : FilterNode
+/// <summary>Rows that pass every item (or, with <see cref="Any"/>, any item); with <see cref="Not"/>, the rows that don't.</summary>
+public sealed record FilterGroup(IReadOnlyList<FilterNode> Items, bool Any = false, bool Not = false) : FilterNode
 {
-    public override string Describe() => Items.Count == 0 ? "every document"
-        : string.Join(Any ? " or " : " and ", Items.Select(i => i is FilterGroup { Items.Count: > 1 } ? "(" + i.Describe() + ")" : i.Describe()));
+    public override string Describe() => (Not ? "not " : "") + (Items.Count == 0 ? "every document"
+        : string.Join(Any ? " or " : " and ", Items.Select(i => i is FilterGroup { Items.Count: > 1 } ? "(" + i.Describe() + ")" : i.Describe())));
 }
 
 /// <summary>Rows whose value in the column passes the comparison (a multiple choice passes when any of its values does,
@@ -99,7 +100,7 @@ public sealed record FolderFilter(long FolderId, string? Path = null) : FilterNo
 }
 
 /// <summary>A grid row: the document's own columns and its values in the order of <see cref="FieldStore.All"/>.</summary>
-public sealed record GridRow(long RowId, string DocId, string? ParentDocId, string? BegBates, string? EndBates, object?[] Values);
+public sealed partial record GridRow(long RowId, string DocId, string? ParentDocId, string? BegBates, string? EndBates, object?[] Values);
 
 /// <summary>One value of a column and how many documents hold it (null: how many hold none).</summary>
 public sealed record TallyItem(object? Value, long Count);
@@ -123,13 +124,7 @@ public sealed partial class GridStore
             var passing = Match(filter);
             rows = rows.Where(passing.Contains).ToList();
         }
-        if (sort.Column is { } column)
-        {
-            var values = ColumnValues(column);
-            var ordered = rows.OrderBy(r => values.GetValueOrDefault(r), Comparer<object?>.Create(CompareValues));
-            rows = (sort.Descending ? ordered.Reverse() : ordered).ToList();
-        }
-        return rows.ToArray();
+        return Order(rows, sort).ToArray();
     }
 
     /// <summary>The rows for these ids, in the order given (ids not in the project are left out).</summary>
@@ -218,7 +213,12 @@ public sealed partial class GridStore
                     else if (group.Any) result.UnionWith(rows);
                     else result.IntersectWith(rows);
                 }
-                return result ?? [.. RowIds(GridSort.LoadOrder)];
+                result ??= [.. RowIds(GridSort.LoadOrder)];
+                return group.Not ? RowIds(GridSort.LoadOrder).Where(r => !result.Contains(r)).ToHashSet() : result;
+            case TextSearchFilter text:
+                return [.. (SavedSearchStore.WordSearch ?? throw new InvalidOperationException("A text search needs the search index."))(_project, text.Words)];
+            case InlineSearch inline:
+                return [.. _project.SavedSearches.Run(inline.Search)];
             case FilterCondition condition:
                 var passing = new HashSet<long>();
                 if (condition.Column is null) return passing;
@@ -234,6 +234,7 @@ public sealed partial class GridStore
     /// <summary>Every row's value in the column (null where it has none).</summary>
     private Dictionary<long, object?> ColumnValues(GridColumn column)
     {
+        if (BuiltInValues(column) is { } builtIn) return builtIn;
         var values = new Dictionary<long, object?>();
         string? own = column.FieldName.ToLowerInvariant() switch
         {

@@ -17,7 +17,10 @@ public sealed class HistoryStore
     {
         _project.Execute("INSERT INTO history (at, action, detail) VALUES ($at, $action, $detail)",
             ("$at", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)), ("$action", action), ("$detail", detail));
-        return _project.Connection.LastInsertRowId();
+        var id = _project.Connection.LastInsertRowId();
+        // The changes made since the last entry are what this one did; an open journal group keeps them for itself.
+        if (_project.Journal.Current is null) _project.Journal.Claim(id);
+        return id;
     }
 
     /// <summary>The latest <paramref name="count"/> entries, newest first.</summary>

@@ -201,7 +201,11 @@ public sealed class TextRedactionStore
 }
 
 /// <summary>A document's exhibit stamp: its label (the number as written) and its style, as JSON.</summary>
-public sealed record ExhibitMark(string Label, string Style);
+public sealed record ExhibitMark(string Label, string Style)
+{
+    /// <summary>The row of the stamped document.</summary>
+    public long RowId { get; init; }
+}
 
 /// <summary>The exhibit stamps of a project, one a document.</summary>
 public sealed class ExhibitStampStore
@@ -231,8 +235,24 @@ public sealed class ExhibitStampStore
         using var command = _project.Command("SELECT row_id, label, style FROM exhibit_stamps");
         using var reader = command.ExecuteReader();
         var stamps = new Dictionary<long, ExhibitMark>();
-        while (reader.Read()) stamps[reader.GetInt64(0)] = new ExhibitMark(reader.GetString(1), reader.GetString(2));
+        while (reader.Read()) stamps[reader.GetInt64(0)] = new ExhibitMark(reader.GetString(1), reader.GetString(2)) { RowId = reader.GetInt64(0) };
         return stamps;
+    }
+
+    /// <summary>One document's stamp, or null when it has none.</summary>
+    public ExhibitMark? For(long rowId)
+    {
+        Ready();
+        using var command = _project.Command("SELECT label, style FROM exhibit_stamps WHERE row_id = $row", ("$row", rowId));
+        using var reader = command.ExecuteReader();
+        return reader.Read() ? new ExhibitMark(reader.GetString(0), reader.GetString(1)) { RowId = rowId } : null;
+    }
+
+    /// <summary>Puts a stamp on one document, replacing any it had, and gives it back.</summary>
+    public ExhibitMark Set(long rowId, string label, string style)
+    {
+        SetMany([(rowId, label, style)], label);
+        return new ExhibitMark(label, style) { RowId = rowId };
     }
 
     /// <summary>Keeps these documents' stamps, replacing any they had; <paramref name="note"/> says which run put them on.</summary>

@@ -100,6 +100,9 @@ public sealed class MediaRedactionStore
             ("$l", mark.BoxLeft), ("$t", mark.BoxTop), ("$w", mark.BoxWidth), ("$h", mark.BoxHeight));
         return Convert.ToInt64(_project.Scalar("SELECT last_insert_rowid()"), CultureInfo.InvariantCulture);
     }
+
+    /// <summary>Takes a mark back.</summary>
+    public void Remove(long id) => P.Execute("DELETE FROM media_redactions WHERE id = $i", ("$i", id));
 }
 
 /// <summary>

@@ -27,6 +27,7 @@ public sealed partial class Project : IDisposable
         Folders = new FolderStore(this);
         Grid = new GridStore(this);
         Edits = new EditStore(this);
+        Journal = new Journal(this);
         NativeRedactions = new NativeRedactionStore(this);
         CodingLayouts = new CodingLayoutRepository(this);
         SavedSearches = new SavedSearchStore(this);
@@ -38,7 +39,7 @@ public sealed partial class Project : IDisposable
     public FolderStore Folders { get; }
     public GridStore Grid { get; }
     public EditStore Edits { get; }
-    public Journal Journal { get; } = new();
+    public Journal Journal { get; }
     public NativeRedactionStore NativeRedactions { get; }
     public CodingLayoutRepository CodingLayouts { get; }
     public SavedSearchStore SavedSearches { get; }
@@ -88,6 +89,7 @@ public sealed partial class Project : IDisposable
             using var check = project.Command("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'meta'");
             if ((long)check.ExecuteScalar()! == 0) throw new InvalidDataException($"“{path}” isn't a project file.");
             project.CreateSchema();
+            project.ApplyReadOnlyMark();
             return project;
         }
         catch (SqliteException ex)
@@ -216,7 +218,14 @@ public sealed partial class Project : IDisposable
             CREATE TABLE IF NOT EXISTS folders (id INTEGER PRIMARY KEY, name TEXT NOT NULL, parent_id INTEGER);
             CREATE TABLE IF NOT EXISTS document_folders (document_id INTEGER PRIMARY KEY, folder_id INTEGER NOT NULL);
             CREATE INDEX IF NOT EXISTS document_folders_folder ON document_folders(folder_id);
+            CREATE TABLE IF NOT EXISTS change_lines (id INTEGER PRIMARY KEY, step INTEGER, document_id INTEGER NOT NULL,
+                doc_id TEXT NOT NULL, field_id INTEGER, what TEXT NOT NULL, before, after);
+            CREATE INDEX IF NOT EXISTS change_lines_step ON change_lines(step);
+            CREATE INDEX IF NOT EXISTS change_lines_document ON change_lines(document_id, step);
+            CREATE TABLE IF NOT EXISTS change_steps (id INTEGER PRIMARY KEY, kind TEXT NOT NULL, undone_by INTEGER);
             """);
+        // The change journal keeps what each change did from here on.
+        if (GetMeta("journal_from") is null) SetMeta("journal_from", Convert.ToString(Scalar("SELECT COALESCE(MAX(id), 0) + 1 FROM history"), System.Globalization.CultureInfo.InvariantCulture));
     }
 
     // ----- helpers every store uses -----

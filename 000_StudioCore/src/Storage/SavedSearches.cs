@@ -22,6 +22,13 @@ public sealed class SavedSearch
     public string? Notes { get; set; }
     public long? FolderId { get; set; }
     public IReadOnlyList<string> Columns { get; set; } = [];
+
+    public bool HasWords => !string.IsNullOrWhiteSpace(Words);
+
+    /// <summary>The search in words: its conditions, its words and whether it takes families.</summary>
+    public string Describe() =>
+        string.Join(" and ", new[] { Conditions?.Describe(), HasWords ? "text has “" + Words!.Trim() + "”" : null }.Where(p => p is not null))
+            is { Length: > 0 } what ? what + (IncludeFamilies ? ", with families" : "") : "every document";
 }
 
 /// <summary>A folder saved searches are filed in.</summary>
@@ -47,7 +54,7 @@ public static class FilterJson
 }
 
 /// <summary>The project's saved searches and their folders.</summary>
-public sealed class SavedSearchStore
+public sealed partial class SavedSearchStore
 {
     private readonly Project _project;
     private bool _ready;
@@ -82,7 +89,7 @@ public sealed class SavedSearchStore
     public SavedSearch? Find(string name) =>
         P.Scalar("SELECT id FROM saved_searches WHERE name = $n", ("$n", name.Trim())) is long id ? Get(id) : null;
 
-    private SavedSearch? Get(long id) =>
+    public SavedSearch? Get(long id) =>
         P.Scalar("SELECT search FROM saved_searches WHERE id = $i", ("$i", id)) is string json ? Read(id, json) : null;
 
     /// <summary>Saves a new search (Id 0) or the changes to one; returns its id.</summary>
@@ -127,6 +134,11 @@ public sealed class SavedSearchStore
         var wanted = rows.Select(r => roots.GetValueOrDefault(r, r)).ToHashSet();
         return _project.Grid.RowIds(GridSort.LoadOrder).Where(r => wanted.Contains(roots.GetValueOrDefault(r, r))).ToArray();
     }
+
+    /// <summary>The rows the saved search with this id finds, in load order.</summary>
+    public long[] Run(long id) => Run(Get(id) ?? throw new InvalidOperationException("That saved search isn't in this project any more."));
+
+    public void Delete(long id) => P.Execute("DELETE FROM saved_searches WHERE id = $i", ("$i", id));
 
     private int _depth;
 

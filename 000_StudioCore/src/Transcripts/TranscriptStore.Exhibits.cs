@@ -107,18 +107,18 @@ public sealed partial class TranscriptStore
     private string DocIdOf(long? rowId) => rowId is null ? ""
         : Query("SELECT doc_id FROM documents WHERE id = $0", r => r.GetString(0), rowId).FirstOrDefault() ?? "";
 
-    /// <summary>The document holding a Bates number: the one with that page, else the one named for it or whose range takes it in.</summary>
-    public Document? FindBates(string bates)
-    {
-        var docId = Query("SELECT d.doc_id FROM pages p JOIN documents d ON d.id = p.document_id WHERE p.identifier = $0 COLLATE NOCASE",
-                r => r.GetString(0), bates.Trim()).FirstOrDefault()
+    /// <summary>The document holding a Bates number, with the page that carries it: the one with that page, else the one
+    /// named for it or whose range takes it in (page 0).</summary>
+    public BatesTarget? FindBates(string bates)
+        => Query("""
+                SELECT d.id, d.doc_id, p.seq FROM pages p JOIN documents d ON d.id = p.document_id
+                WHERE p.identifier = $0 COLLATE NOCASE ORDER BY d.load_order, p.seq
+                """, r => new BatesTarget(r.GetInt64(0), r.GetString(1), r.GetInt32(2)), bates.Trim()).FirstOrDefault()
             ?? Query("""
-                SELECT doc_id FROM documents WHERE doc_id = $0
+                SELECT id, doc_id FROM documents WHERE doc_id = $0
                     OR (length(beg_bates) = length($0) AND upper(beg_bates) <= upper($0) AND upper(end_bates) >= upper($0))
                 ORDER BY doc_id <> $0, beg_bates
-                """, r => r.GetString(0), bates.Trim()).FirstOrDefault();
-        return docId is null ? null : _project.Documents.Find(docId);
-    }
+                """, r => new BatesTarget(r.GetInt64(0), r.GetString(1), 0), bates.Trim()).FirstOrDefault();
 
     /// <summary>Documents whose field holds an exhibit's number ("12", "PX-12", "Exhibit 12"; several split by ; or ,).</summary>
     public IReadOnlyList<ExhibitMatch> MatchByField(string field, IReadOnlyList<(string Key, string Label)> wanted)

@@ -33,4 +33,10 @@ public sealed class ReceivedProblem
     /// is sent is the record's <see cref="ReceivedProduction.Status"/>, which a problem list
     /// is one input to rather than a substitute for.</summary>
     public bool Resolved { get; set; }
+
+    /// <summary>Examples of where it was seen, a line each.</summary>
+    public List<string> Items { get; set; } = new();
+
+    /// <summary>The received documents it was seen on, by DocID.</summary>
+    public List<string> DocIds { get; set; } = new();
 }

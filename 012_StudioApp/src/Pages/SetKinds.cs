@@ -36,14 +36,14 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("source", "Documents", "Image run information", SetFieldKind.Choice, "All documents",
-                required: true, choiceFrom: ChoiceSource.Sources,
-                help: "Which documents get images: every document, or a saved search."),
+                Required: true, From: ChoiceSource.Sources,
+                Help: "Which documents get images: every document, or a saved search."),
             new SetFieldDef("profile", "Imaging profile", "Image run information", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.ImagingProfiles,
-                help: "How the images are made. Blank: the standard settings."),
+                From: ChoiceSource.ImagingProfiles,
+                Help: "How the images are made. Blank: the standard settings."),
             new SetFieldDef("skip_imaged", "Skip documents that already have images", "Image run information", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("notify", "Email when done", "Image run information", SetFieldKind.Text, "",
-                help: "Addresses separated by semicolons."),
+                Help: "Addresses separated by semicolons."),
             new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, ""),
         ],
         Columns = [("profile", "Imaging profile"), ("source", "Documents"), ("status", "Status")],
@@ -62,13 +62,13 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("source", "Documents", "OCR run information", SetFieldKind.Choice, "All documents",
-                required: true, choiceFrom: ChoiceSource.Sources),
+                Required: true, From: ChoiceSource.Sources),
             new SetFieldDef("profile", "OCR profile", "OCR settings", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.OcrProfiles),
+                From: ChoiceSource.OcrProfiles),
             new SetFieldDef("destination", "Put the text in", "OCR settings", SetFieldKind.Choice, "Text file",
-                choices: new[] { "Text file", "Replace the text file", "A field" }),
+                Choices: new[] { "Text file", "Replace the text file", "A field" }),
             new SetFieldDef("only_redacted", "Only documents with redactions", "OCR settings", SetFieldKind.YesNo, "No",
-                help: "Read again only the pages that were redacted, so their text matches what's shown."),
+                Help: "Read again only the pages that were redacted, so their text matches what's shown."),
             new SetFieldDef("notify", "Email when done", "OCR run information", SetFieldKind.Text, "", "Other"),
             new SetFieldDef("notes", "Notes", "OCR run information", SetFieldKind.LongText, "", "Other"),
         ],
@@ -79,7 +79,7 @@ public static class SetKinds
     /// <summary>
     /// The production. DefaultAction is "Copy", as on the other kinds that declare it. Fields are
     /// split across the Basic, Numbering, Stamps, Sorting, After production and Other groups by
-    /// their sixth argument or the group: name. The "digits" default "7" and the "font" default
+    /// their sixth argument or the Tab: name. The "digits" default "7" and the "font" default
     /// "Arial" are members of their own choice lists, so a new production starts on a valid pick.
     /// The sort labels after the first pair differ only in trailing spaces. Each pair reads the
     /// same on screen, yet no two labels in the list are equal. The four write-back field names are
@@ -93,59 +93,59 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("output_folder", "Save to folder", "Settings", SetFieldKind.Text, "", "Basic",
-                help: "Where the produced files and load files go. Blank: a Productions folder beside the workspace."),
+                Help: "Where the produced files and load files go. Blank: a Productions folder beside the workspace."),
             new SetFieldDef("volume", "Volume name", "Settings", SetFieldKind.Text, "VOL001", "Basic",
-                help: "The folder and load file names inside the save-to folder."),
-            new SetFieldDef("date", "Date produced", "Settings", group: "Basic"),
-            new SetFieldDef("notify", "Email when done", "Settings", group: "Basic"),
+                Help: "The folder and load file names inside the save-to folder."),
+            new SetFieldDef("date", "Date produced", "Settings", Tab: "Basic"),
+            new SetFieldDef("notify", "Email when done", "Settings", Tab: "Basic"),
             new SetFieldDef("font", "Stamp font", "Settings", SetFieldKind.Choice, "Arial", "Basic",
-                choices: new[] { "Arial", "Times New Roman", "Courier New", "Calibri" }),
+                Choices: new[] { "Arial", "Times New Roman", "Courier New", "Calibri" }),
             new SetFieldDef("font_size", "Stamp font size", "Settings", SetFieldKind.Number, "10", "Basic"),
             new SetFieldDef("wrap", "Wrap stamp text", "Settings", SetFieldKind.YesNo, "No", "Basic"),
 
             new SetFieldDef("numbering", "Numbering", "Settings", SetFieldKind.Choice, "Page level", "Numbering",
-                choices: new[] { "Page level", "Document level", "Original page numbers",
+                Choices: new[] { "Page level", "Document level", "Original page numbers",
                     "Existing production numbers", "From a field" }),
-            new SetFieldDef("prefix", "Prefix", "Settings", SetFieldKind.Text, "PROD", "Numbering", required: true),
-            new SetFieldDef("suffix", "Suffix", "Settings", group: "Numbering"),
+            new SetFieldDef("prefix", "Prefix", "Settings", SetFieldKind.Text, "PROD", "Numbering", Required: true),
+            new SetFieldDef("suffix", "Suffix", "Settings", Tab: "Numbering"),
             new SetFieldDef("continue", "Continue numbering", "Settings", SetFieldKind.YesNo, "Yes", "Numbering",
-                help: "Start right after the highest number already produced with this prefix, so numbers never overlap. With no earlier production, the start number below is used."),
-            new SetFieldDef("start", "Start number", "Settings", SetFieldKind.Number, "1", "Numbering", required: true),
+                Help: "Start right after the highest number already produced with this prefix, so numbers never overlap. With no earlier production, the start number below is used."),
+            new SetFieldDef("start", "Start number", "Settings", SetFieldKind.Number, "1", "Numbering", Required: true),
             new SetFieldDef("digits", "Digits", "Settings", SetFieldKind.Choice, "7", "Numbering",
-                choices: new[] { "4", "5", "6", "7", "8", "9", "10" }),
+                Choices: new[] { "4", "5", "6", "7", "8", "9", "10" }),
             new SetFieldDef("page_numbers", "Add page numbers to document numbers", "Settings", SetFieldKind.YesNo, "No", "Numbering",
-                help: "Document level numbering only: each page gets the document number plus its page number."),
+                Help: "Document level numbering only: each page gets the document number plus its page number."),
             new SetFieldDef("separator", "Page number separator", "Settings", SetFieldKind.Text, ".", "Numbering"),
             new SetFieldDef("number_field", "Number from field", "Settings", SetFieldKind.Choice, "", "Numbering",
-                choiceFrom: ChoiceSource.TextFields),
+                From: ChoiceSource.TextFields),
             new SetFieldDef("family_field", "Family field", "Settings", SetFieldKind.Choice, "", "Numbering",
-                help: "Keeps families together and in order.", choiceFrom: ChoiceSource.Fields),
+                Help: "Keeps families together and in order.", From: ChoiceSource.Fields),
 
-            new SetFieldDef("brand_left_header", "Left header", "Settings", group: "Stamps"),
-            new SetFieldDef("brand_center_header", "Center header", "Settings", group: "Stamps"),
-            new SetFieldDef("brand_right_header", "Right header", "Settings", group: "Stamps"),
-            new SetFieldDef("brand_left_footer", "Left footer", "Settings", group: "Stamps"),
-            new SetFieldDef("brand_center_footer", "Center footer", "Settings", defaultValue: "{Confidentiality}", group: "Stamps"),
-            new SetFieldDef("brand_right_footer", "Right footer", "Settings", defaultValue: "{Production number}", group: "Stamps"),
+            new SetFieldDef("brand_left_header", "Left header", "Settings", Tab: "Stamps"),
+            new SetFieldDef("brand_center_header", "Center header", "Settings", Tab: "Stamps"),
+            new SetFieldDef("brand_right_header", "Right header", "Settings", Tab: "Stamps"),
+            new SetFieldDef("brand_left_footer", "Left footer", "Settings", Tab: "Stamps"),
+            new SetFieldDef("brand_center_footer", "Center footer", "Settings", Default: "{Confidentiality}", Tab: "Stamps"),
+            new SetFieldDef("brand_right_footer", "Right footer", "Settings", Default: "{Production number}", Tab: "Stamps"),
 
-            new SetFieldDef("sort1", "Sort by", "Settings", SetFieldKind.Choice, "", "Sorting", choiceFrom: ChoiceSource.Fields),
-            new SetFieldDef("sort1_dir", "Order", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", choices: new[] { "Ascending", "Descending" }),
-            new SetFieldDef("sort2", "Then by", "Settings", SetFieldKind.Choice, "", "Sorting", choiceFrom: ChoiceSource.Fields),
-            new SetFieldDef("sort2_dir", "Order ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", choices: new[] { "Ascending", "Descending" }),
-            new SetFieldDef("sort3", "Then by ", "Settings", SetFieldKind.Choice, "", "Sorting", choiceFrom: ChoiceSource.Fields),
-            new SetFieldDef("sort3_dir", "Order  ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", choices: new[] { "Ascending", "Descending" }),
-            new SetFieldDef("sort4", "Then by  ", "Settings", SetFieldKind.Choice, "", "Sorting", choiceFrom: ChoiceSource.Fields),
-            new SetFieldDef("sort4_dir", "Order   ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", choices: new[] { "Ascending", "Descending" }),
-            new SetFieldDef("sort5", "Then by   ", "Settings", SetFieldKind.Choice, "", "Sorting", choiceFrom: ChoiceSource.Fields,
-                help: "Families always stay together, in the order of their first document. With no sort, documents go in load order."),
-            new SetFieldDef("sort5_dir", "Order    ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", choices: new[] { "Ascending", "Descending" }),
+            new SetFieldDef("sort1", "Sort by", "Settings", SetFieldKind.Choice, "", "Sorting", From: ChoiceSource.Fields),
+            new SetFieldDef("sort1_dir", "Order", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", Choices: new[] { "Ascending", "Descending" }),
+            new SetFieldDef("sort2", "Then by", "Settings", SetFieldKind.Choice, "", "Sorting", From: ChoiceSource.Fields),
+            new SetFieldDef("sort2_dir", "Order ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", Choices: new[] { "Ascending", "Descending" }),
+            new SetFieldDef("sort3", "Then by ", "Settings", SetFieldKind.Choice, "", "Sorting", From: ChoiceSource.Fields),
+            new SetFieldDef("sort3_dir", "Order  ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", Choices: new[] { "Ascending", "Descending" }),
+            new SetFieldDef("sort4", "Then by  ", "Settings", SetFieldKind.Choice, "", "Sorting", From: ChoiceSource.Fields),
+            new SetFieldDef("sort4_dir", "Order   ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", Choices: new[] { "Ascending", "Descending" }),
+            new SetFieldDef("sort5", "Then by   ", "Settings", SetFieldKind.Choice, "", "Sorting", From: ChoiceSource.Fields,
+                Help: "Families always stay together, in the order of their first document. With no sort, documents go in load order."),
+            new SetFieldDef("sort5_dir", "Order    ", "Settings", SetFieldKind.Choice, "Ascending", "Sorting", Choices: new[] { "Ascending", "Descending" }),
 
             new SetFieldDef("write_back", "Write numbers back to fields", "Settings", SetFieldKind.YesNo, "Yes", "After production",
-                help: "Each document gets its first and last production numbers, and its family's, in the fields below."),
-            new SetFieldDef("beg_field", "First number field", "Settings", defaultValue: "Production BegBates", group: "After production"),
-            new SetFieldDef("end_field", "Last number field", "Settings", defaultValue: "Production EndBates", group: "After production"),
-            new SetFieldDef("begattach_field", "First family number field", "Settings", defaultValue: "Production BegAttach", group: "After production"),
-            new SetFieldDef("endattach_field", "Last family number field", "Settings", defaultValue: "Production EndAttach", group: "After production"),
+                Help: "Each document gets its first and last production numbers, and its family's, in the fields below."),
+            new SetFieldDef("beg_field", "First number field", "Settings", Default: "Production BegBates", Tab: "After production"),
+            new SetFieldDef("end_field", "Last number field", "Settings", Default: "Production EndBates", Tab: "After production"),
+            new SetFieldDef("begattach_field", "First family number field", "Settings", Default: "Production BegAttach", Tab: "After production"),
+            new SetFieldDef("endattach_field", "Last family number field", "Settings", Default: "Production EndAttach", Tab: "After production"),
 
             new SetFieldDef("notes", "Notes", "Settings", SetFieldKind.LongText, "", "Other"),
         ],
@@ -166,9 +166,9 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("source", "Search in", "Report settings", SetFieldKind.Choice, "All documents",
-                required: true, choiceFrom: ChoiceSource.Sources),
-            new SetFieldDef("terms", "Terms", "Report settings", SetFieldKind.LongText, "", required: true,
-                help: "One term or search per line. Each one is counted on its own."),
+                Required: true, From: ChoiceSource.Sources),
+            new SetFieldDef("terms", "Terms", "Report settings", SetFieldKind.LongText, "", Required: true,
+                Help: "One term or search per line. Each one is counted on its own."),
             new SetFieldDef("families", "Count families too", "Report settings", SetFieldKind.YesNo, "No"),
             new SetFieldDef("notes", "Notes", "Report settings", SetFieldKind.LongText, ""),
         ],
@@ -183,10 +183,10 @@ public static class SetKinds
         Page = "HighlightSets", Glyph = "\uE7E6",
         Fields =
         [
-            new SetFieldDef("terms", "Terms", "Highlight set information", SetFieldKind.LongText, "", required: true,
-                help: "One term per line; each is highlighted in the viewer."),
+            new SetFieldDef("terms", "Terms", "Highlight set information", SetFieldKind.LongText, "", Required: true,
+                Help: "One term per line; each is highlighted in the viewer."),
             new SetFieldDef("color", "Color", "Highlight set information", SetFieldKind.Choice, "Yellow",
-                choices: new[] { "Yellow", "Green", "Blue", "Pink", "Orange" }),
+                Choices: new[] { "Yellow", "Green", "Blue", "Pink", "Orange" }),
             new SetFieldDef("from_report", "Or use a term report", "Highlight set information"),
             new SetFieldDef("notes", "Notes", "Highlight set information", SetFieldKind.LongText, ""),
         ],
@@ -206,12 +206,12 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("source", "Documents", "Review batch information", SetFieldKind.Choice, "All documents",
-                required: true, choiceFrom: ChoiceSource.Sources),
-            new SetFieldDef("size", "Most documents in a batch", "Review batch information", SetFieldKind.Number, "500", required: true),
-            new SetFieldDef("prefix", "Batch name prefix", "Review batch information", SetFieldKind.Text, "Batch", required: true),
+                Required: true, From: ChoiceSource.Sources),
+            new SetFieldDef("size", "Most documents in a batch", "Review batch information", SetFieldKind.Number, "500", Required: true),
+            new SetFieldDef("prefix", "Batch name prefix", "Review batch information", SetFieldKind.Text, "Batch", Required: true),
             new SetFieldDef("families", "Keep families together", "Review batch information", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("unit_field", "Keep together by field", "Review batch information", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.Fields),
+                From: ChoiceSource.Fields),
             new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, ""),
         ],
         Columns = [("prefix", "Prefix"), ("size", "Batch size"), ("source", "Documents"), ("batch_count", "Batches")],
@@ -230,9 +230,9 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("order", "Order", "Redaction layer information", SetFieldKind.Number, "10",
-                help: "Where it sits in the viewer's layer list: lowest first."),
+                Help: "Where it sits in the viewer's layer list: lowest first."),
             new SetFieldDef("text", "Redaction text", "Redaction layer information", SetFieldKind.Text, "Redacted",
-                help: "The word printed in each box drawn on this layer, such as Privileged or PII."),
+                Help: "The word printed in each box drawn on this layer, such as Privileged or PII."),
             new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, ""),
         ],
         Columns = [("order", "Order"), ("text", "Redaction text"), ("box_count", "Boxes")],
@@ -251,22 +251,22 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("method", "Kind", "Imaging profile", SetFieldKind.Choice, "From natives",
-                choices: new[] { "From natives", "Basic" }),
-            new SetFieldDef("dpi", "Dots per inch", "Image options", SetFieldKind.Choice, "300", choices: new[] { "150", "200", "300", "400", "600" }),
+                Choices: new[] { "From natives", "Basic" }),
+            new SetFieldDef("dpi", "Dots per inch", "Image options", SetFieldKind.Choice, "300", Choices: new[] { "150", "200", "300", "400", "600" }),
             new SetFieldDef("format", "Format", "Image options", SetFieldKind.Choice, "Black and white TIFF",
-                choices: new[] { "Black and white TIFF", "Color JPEG", "Color PDF" }),
+                Choices: new[] { "Black and white TIFF", "Color JPEG", "Color PDF" }),
             new SetFieldDef("auto_color", "Color pages as JPEG", "Image options", SetFieldKind.YesNo, "Yes",
-                help: "Pages with color are kept in color as JPEG; the rest are black and white TIFF."),
+                Help: "Pages with color are kept in color as JPEG; the rest are black and white TIFF."),
             new SetFieldDef("max_pages", "Most pages for one file", "Image options", SetFieldKind.Number, "500"),
             new SetFieldDef("time_zone", "Time zone for dates", "Image options", SetFieldKind.Choice, "UTC",
-                choices: new[] { "UTC", "Eastern", "Central", "Mountain", "Pacific" }),
+                Choices: new[] { "UTC", "Eastern", "Central", "Mountain", "Pacific" }),
 
             new SetFieldDef("sheet_gridlines", "Gridlines", "Spreadsheets", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("sheet_hidden", "Show hidden sheets, rows and columns", "Spreadsheets", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("sheet_comments", "Comments", "Spreadsheets", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("sheet_pages", "Most pages for one spreadsheet", "Spreadsheets", SetFieldKind.Number, "100"),
             new SetFieldDef("sheet_orientation", "Orientation", "Spreadsheets", SetFieldKind.Choice, "Landscape",
-                choices: new[] { "Portrait", "Landscape" }),
+                Choices: new[] { "Portrait", "Landscape" }),
 
             new SetFieldDef("email_addresses", "Show full email addresses", "Email", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("email_images", "Download pictures from the internet", "Email", SetFieldKind.YesNo, "No"),
@@ -280,7 +280,7 @@ public static class SetKinds
             new SetFieldDef("pdf_comments", "Comments", "PDF", SetFieldKind.YesNo, "Yes"),
 
             new SetFieldDef("skip_types", "Skip these file types", "File types", SetFieldKind.LongText, ".exe\n.dll\n.zip",
-                help: "One extension per line. These get a placeholder instead of images."),
+                Help: "One extension per line. These get a placeholder instead of images."),
             new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, ""),
         ],
         Columns = [("method", "Kind"), ("dpi", "Dots per inch"), ("format", "Format")],
@@ -299,10 +299,10 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("language", "Language", "OCR profile", SetFieldKind.Choice, "English",
-                choices: new[] { "English", "Spanish", "French", "German", "Portuguese", "Italian",
+                Choices: new[] { "English", "Spanish", "French", "German", "Portuguese", "Italian",
                                    "Chinese", "Japanese" }),
             new SetFieldDef("accuracy", "Accuracy", "OCR profile", SetFieldKind.Choice, "Medium",
-                choices: new[] { "Low (fastest)", "Medium", "High (slowest)" }),
+                Choices: new[] { "Low (fastest)", "Medium", "High (slowest)" }),
             new SetFieldDef("separator", "Mark where each page starts", "OCR profile", SetFieldKind.YesNo, "No"),
             new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, ""),
         ],
@@ -324,19 +324,19 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("kind", "Kind", "Placeholder", SetFieldKind.Choice, "Native produced",
-                choices: new[] { "Native produced", "Withheld", "Could not be imaged", "Custom" }),
+                Choices: new[] { "Native produced", "Withheld", "Could not be imaged", "Custom" }),
             new SetFieldDef("text", "Words on the page", "Placeholder", SetFieldKind.LongText,
                 "Document produced in native form\n\n[Production number]",
-                help: "Put [Production number], [DocID], [File type] or any field in brackets, such as " +
+                Help: "Put [Production number], [DocID], [File type] or any field in brackets, such as " +
                       "[Custodian]. A designed page (Design the page) is used instead, when there is one."),
-            new SetFieldDef("header", "Header", "Placeholder", help: "A line across the top. Can be empty."),
+            new SetFieldDef("header", "Header", "Placeholder", Help: "A line across the top. Can be empty."),
             new SetFieldDef("footer", "Footer", "Placeholder",
-                help: "A line at the bottom right. Usually empty: the production's own stamps, like the " +
+                Help: "A line at the bottom right. Usually empty: the production's own stamps, like the " +
                       "production number, go on placeholders too."),
             new SetFieldDef("page_size", "Page size", "Page", SetFieldKind.Choice, "Letter",
-                choices: new[] { "Letter", "A4", "Legal" }),
+                Choices: new[] { "Letter", "A4", "Legal" }),
             new SetFieldDef("font_size", "Text size", "Page", SetFieldKind.Number, "24",
-                help: "Points, from 6 to 96."),
+                Help: "Points, from 6 to 96."),
         ],
         Columns = [("kind", "Kind"), ("designed", "Designed page")],
     };
@@ -353,9 +353,9 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("type", "Kind", "Password entry", SetFieldKind.Choice, "Passwords",
-                choices: new[] { "Passwords", "Email certificate" }),
+                Choices: new[] { "Passwords", "Email certificate" }),
             new SetFieldDef("passwords", "Passwords", "Password entry", SetFieldKind.LongText, "",
-                help: "One per line. Tried on protected files during processing."),
+                Help: "One per line. Tried on protected files during processing."),
         ],
         Columns = [("type", "Kind")],
     };
@@ -371,12 +371,12 @@ public static class SetKinds
         Page = "DataSources", Glyph = "\uE8B7",
         Fields =
         [
-            new SetFieldDef("path", "Source folder", "Data", required: true),
+            new SetFieldDef("path", "Source folder", "Data", Required: true),
             new SetFieldDef("custodian", "Custodian", "Data"),
             new SetFieldDef("time_zone", "Time zone", "Custodian options", SetFieldKind.Choice, "UTC",
-                choices: new[] { "UTC", "Eastern", "Central", "Mountain", "Pacific" }),
+                Choices: new[] { "UTC", "Eastern", "Central", "Mountain", "Pacific" }),
             new SetFieldDef("ocr_language", "OCR language", "Custodian options", SetFieldKind.Choice, "English",
-                choices: new[] { "English", "Spanish", "French", "German" }),
+                Choices: new[] { "English", "Spanish", "French", "German" }),
             new SetFieldDef("prefix", "Document number prefix", "Custodian options"),
             new SetFieldDef("order", "Order", "More", SetFieldKind.Number, "0"),
         ],
@@ -394,7 +394,7 @@ public static class SetKinds
         Fields =
         [
             new SetFieldDef("fields", "Fields in the group", "Field group", SetFieldKind.LongText, "",
-                help: "One field name per line, in order."),
+                Help: "One field name per line, in order."),
             new SetFieldDef("notes", "Notes", "Field group", SetFieldKind.LongText, ""),
         ],
     };
@@ -411,9 +411,9 @@ public static class SetKinds
         Columns = [("when", "When"), ("script", "Script"), ("on", "Turned on")],
         Fields =
         [
-            new SetFieldDef("when", "When", "Automation", SetFieldKind.Choice, "After processing", choices:
+            new SetFieldDef("when", "When", "Automation", SetFieldKind.Choice, "After processing", Choices:
                 new[] { "After processing", "After a load file comes in", "After a production", "Every night" }),
-            new SetFieldDef("script", "Run this script", "Automation", required: true),
+            new SetFieldDef("script", "Run this script", "Automation", Required: true),
             new SetFieldDef("on", "Turned on", "Automation", SetFieldKind.YesNo, "Yes"),
             new SetFieldDef("notes", "Notes", "Automation", SetFieldKind.LongText, ""),
         ],
@@ -436,56 +436,56 @@ public static class SetKinds
             ("tab_count", "Tabs"), ("form", "Documents go in as"), ("last_folder", "Folder")],
         Fields =
         [
-            new SetFieldDef("output_folder", "Save to folder", "Binder settings", group: "Basic", help:
+            new SetFieldDef("output_folder", "Save to folder", "Binder settings", Tab: "Basic", Help:
                 "Where the binder folder goes. Blank: a Trial binders folder beside the workspace."),
             new SetFieldDef("form", "Documents go in as", "Binder settings", SetFieldKind.Choice, "PDF",
-                choices: new[] { "PDF", "Native", "PDF and native" }, group: "Basic",
-                help: "A tab, or one document on the Documents tab, can change this. Redacted " +
+                Choices: new[] { "PDF", "Native", "PDF and native" }, Tab: "Basic",
+                Help: "A tab, or one document on the Documents tab, can change this. Redacted " +
                     "documents always go in as PDFs only."),
             new SetFieldDef("natives_for_media", "Spreadsheets, audio and video as natives", "Binder settings",
-                SetFieldKind.YesNo, "Yes", group: "Basic",
-                help: "They don't read well as pages, so they go in as their own files unless a tab or " +
+                SetFieldKind.YesNo, "Yes", Tab: "Basic",
+                Help: "They don't read well as pages, so they go in as their own files unless a tab or " +
                     "the document says otherwise."),
             new SetFieldDef("redaction_layer", "Redactions burned in", "Binder settings", SetFieldKind.Choice, "Every layer",
-                choiceFrom: ChoiceSource.BinderLayers, group: "Basic",
-                help: "Documents with boxes on this layer go in as PDFs with the boxes burned in, never " +
+                From: ChoiceSource.BinderLayers, Tab: "Basic",
+                Help: "Documents with boxes on this layer go in as PDFs with the boxes burned in, never " +
                     "as natives. Boxes on any other layer stop the export."),
-            new SetFieldDef("exhibits", "Burn in exhibit stamps", "Binder settings", SetFieldKind.YesNo, "Yes", group: "Basic"),
+            new SetFieldDef("exhibits", "Burn in exhibit stamps", "Binder settings", SetFieldKind.YesNo, "Yes", Tab: "Basic"),
             new SetFieldDef("number_exhibits", "Number documents with no exhibit stamp", "Binder settings", SetFieldKind.YesNo, "No",
-                group: "Basic",
-                help: "They get the next number in binder order, kept as a normal exhibit stamp."),
-            new SetFieldDef("exhibit_prefix", "Exhibit number prefix", "Binder settings", defaultValue: "PX-", group: "Basic"),
+                Tab: "Basic",
+                Help: "They get the next number in binder order, kept as a normal exhibit stamp."),
+            new SetFieldDef("exhibit_prefix", "Exhibit number prefix", "Binder settings", Default: "PX-", Tab: "Basic"),
             new SetFieldDef("columns", "Index columns", "Index", SetFieldKind.LongText,
-                "Exhibit\nBates\nDate\nDescription\nFrom\nPages\nForm", group: "Index",
-                help: "One per line: Exhibit, Bates, Date, Description, From, Pages, Form, DocID, " +
+                "Exhibit\nBates\nDate\nDescription\nFrom\nPages\nForm", Tab: "Index",
+                Help: "One per line: Exhibit, Bates, Date, Description, From, Pages, Form, DocID, " +
                     "Tab, or any field. Heading = Field shows a field under another heading."),
             new SetFieldDef("description_field", "Description comes from", "Index", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.Fields, group: "Index",
-                help: "Blank: Description, then Subject, then the file name."),
+                From: ChoiceSource.Fields, Tab: "Index",
+                Help: "Blank: Description, then Subject, then the file name."),
             new SetFieldDef("date_field", "Date comes from", "Index", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.Fields, group: "Index",
-                help: "Blank: Date, then Date Sent, then Date Created."),
+                From: ChoiceSource.Fields, Tab: "Index",
+                Help: "Blank: Date, then Date Sent, then Date Created."),
             new SetFieldDef("from_field", "From comes from", "Index", SetFieldKind.Choice, "",
-                choiceFrom: ChoiceSource.Fields, group: "Index",
-                help: "Blank: From, then Author, then Custodian."),
-            new SetFieldDef("file_name", "File names", "Index", defaultValue: "[Exhibit] - [Date] - [Description]", group: "Index",
-                help: "[Exhibit], [Date], [Description], [Bates], [DocID] or any [Field]. Empty parts drop out."),
+                From: ChoiceSource.Fields, Tab: "Index",
+                Help: "Blank: From, then Author, then Custodian."),
+            new SetFieldDef("file_name", "File names", "Index", Default: "[Exhibit] - [Date] - [Description]", Tab: "Index",
+                Help: "[Exhibit], [Date], [Description], [Bates], [DocID] or any [Field]. Empty parts drop out."),
             new SetFieldDef("html_index", "Index page (opens in any web browser)", "What to make",
-                SetFieldKind.YesNo, "Yes", group: "Files"),
+                SetFieldKind.YesNo, "Yes", Tab: "Files"),
             new SetFieldDef("pdf_index", "Index PDF (for printing)", "What to make", SetFieldKind.YesNo, "Yes",
-                group: "Files"),
+                Tab: "Files"),
             new SetFieldDef("combined_pdf", "Whole binder in one PDF, with bookmarks", "What to make",
-                SetFieldKind.YesNo, "No", group: "Files"),
+                SetFieldKind.YesNo, "No", Tab: "Files"),
             new SetFieldDef("searchable", "Make PDFs searchable (OCR)", "What to make", SetFieldKind.YesNo, "Yes",
-                group: "Files"),
+                Tab: "Files"),
             new SetFieldDef("image_natives", "Image documents that have no pages", "What to make", SetFieldKind.YesNo, "Yes",
-                group: "Files",
-                help: "So they can go in as PDFs. When a document can't be imaged, its native goes in instead."),
-            new SetFieldDef("zip", "Also make a zip", "What to make", SetFieldKind.YesNo, "No", group: "Files"),
+                Tab: "Files",
+                Help: "So they can go in as PDFs. When a document can't be imaged, its native goes in instead."),
+            new SetFieldDef("zip", "Also make a zip", "What to make", SetFieldKind.YesNo, "No", Tab: "Files"),
             new SetFieldDef("zip_password", "Password-protect the zip", "What to make", SetFieldKind.YesNo, "No",
-                group: "Files", help:
+                Tab: "Files", Help:
                 "A strong password is made for you at export, to copy and send separately."),
-            new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, "", group: "Basic"),
+            new SetFieldDef("notes", "Notes", "Other", SetFieldKind.LongText, "", Tab: "Basic"),
         ],
     };
 
