@@ -9,6 +9,9 @@ public sealed record LocalModel(string Id, string Name, string Description, Mode
     public string SizeText => Size >= 1_000_000_000 ? $"{Size / 1e9:0.#} GB" : $"{Size / 1_000_000:N0} MB";
 
     internal string FileName => $"ggml-{Id["whisper-".Length..]}.bin";
+
+    /// <summary>The licence the model's weights are published under (the Whisper models: MIT).</summary>
+    public string License { get; init; } = "MIT";
 }
 
 /// <summary>The speech models on offer, and the folder the downloaded ones are kept in.</summary>

@@ -22,6 +22,7 @@ public partial class App : Application
         Studio.Natives.Scripts.NativeScripts.Register();
         Studio.Media.MediaRedactor.Register();
         FileAssociation.Register();
+        ClickFeedback.Register();
 
         Seats.Start();
         var window = new MainWindow();

@@ -45,6 +45,15 @@ internal sealed class ChatDocumentView : DockPanel
                     if (picks.Count > 0)
                         hooks.Make(picks, false);
                 }));
+            bar.Children.Add(Button("Keep selection…", "Save the ticked messages by name, to make documents of later", () =>
+                {
+                    var picks = _boxes.Where(b => b.Box.IsChecked == true).Select(b => b.Index).ToList();
+                    if (picks.Count == 0)
+                        return;
+                    var name = IdDialog.Ask(Window.GetWindow(this), "Keep the selection", $"A name for the {picks.Count:N0} ticked messages.", "", "Keep")?.Trim();
+                    if (!string.IsNullOrEmpty(name))
+                        chat.KeepSelection(conversationId, name, picks);
+                }));
             bar.Children.Add(Button("From saved selections…", "Make a document of each saved selection", () => hooks.Make([], true)));
             if (chat.OriginalOf(hooks.DocId) is { } original)
                 bar.Children.Add(Button("Made from " + original, "Open the document this one was made from", () => hooks.Open(original)));

@@ -136,7 +136,7 @@ internal sealed class ChoicesWindow : Window
         if (sel.Count != 1) { _status.Text = "Select one value to rename."; return; }
 
         var name = IdDialog.Ask(this, "Rename the value",
-            "New name for “" + sel[0] + "”:", initial: sel[0], ok: "Rename");
+            "New name for “" + sel[0] + "”:", initial: sel[0], primary: "Rename");
         // A blank answer or the unchanged name does nothing; the comparison is case sensitive, so
         // a case-only rename still runs.
         if (string.IsNullOrWhiteSpace(name) || name.Trim() == sel[0]) return;
@@ -156,7 +156,7 @@ internal sealed class ChoicesWindow : Window
 
         var name = IdDialog.Ask(this, "Merge the values",
             $"Turn the {sel.Count} selected values into this one:", initial: most ?? sel[0],
-            ok: "Merge");
+            primary: "Merge");
         if (string.IsNullOrWhiteSpace(name)) return;
         Run(sel, name, "Merged");
     }
@@ -179,7 +179,7 @@ internal sealed class ChoicesWindow : Window
 
     private void Add()
     {
-        var name = IdDialog.Ask(this, "Add a value", "The new value:", initial: "", ok: "Add");
+        var name = IdDialog.Ask(this, "Add a value", "The new value:", initial: "", primary: "Add");
         if (string.IsNullOrWhiteSpace(name)) return;
 
         // Adds to the list only; no document gets the value, so it shows with a count of 0.

@@ -110,36 +110,46 @@ internal sealed class ExportWindow : Window
         if (dialog.ShowDialog(this) == true) _folder.Text = dialog.FolderName;
     }
 
+    /// <summary>What was picked in the window, read on its own thread before the export starts.</summary>
+    private sealed record Picked(string Folder, ExportProfile? Profile, (DelimitedFormat Format, string Extension, DataFileKind Kind) Layout,
+        HashSet<ImageFileKind> Lists, bool Copy, bool Marks, string Volume);
+
+    private Picked Pick()
+    {
+        var lists = new HashSet<ImageFileKind>();
+        if (_opticon.IsChecked == true) lists.Add(ImageFileKind.Opticon);
+        if (_ipro.IsChecked == true) lists.Add(ImageFileKind.Ipro);
+        if (_summation.IsChecked == true) lists.Add(ImageFileKind.Summation);
+        if (_trial.IsChecked == true) lists.Add(ImageFileKind.TrialDirector);
+        return new Picked(_folder.Text.Trim(), (_profile.SelectedItem as Choice<ExportProfile?>)?.Value,
+            ((Choice<(DelimitedFormat, string, DataFileKind)>)_layout.SelectedItem).Value, lists,
+            _copy.IsChecked == true, _marks.IsChecked == true, _volume.Text.Trim());
+    }
+
     /// <summary>The settings as the command line builds them: defaults, then the profile, then what's ticked here.</summary>
-    private ExportSettings Settings()
+    private ExportSettings Settings(Project project, Picked picked)
     {
         var settings = new ExportSettings
         {
-            OutputFolder = _folder.Text.Trim(),
-            Columns = ExportSettings.DefaultColumns(_project),
+            OutputFolder = picked.Folder,
+            Columns = ExportSettings.DefaultColumns(project),
             OnlyDocIds = _docIds,
         };
-        if ((_profile.SelectedItem as Choice<ExportProfile?>)?.Value is { } profile)
+        if (picked.Profile is { } profile)
         {
-            profile.ApplyTo(settings, _project);
+            profile.ApplyTo(settings, project);
         }
         else
         {
-            var (format, extension, kind) = ((Choice<(DelimitedFormat, string, DataFileKind)>)_layout.SelectedItem).Value;
-            settings.DataFormat = format;
-            settings.DataExtension = extension;
-            settings.DataKind = kind;
-            var lists = new HashSet<ImageFileKind>();
-            if (_opticon.IsChecked == true) lists.Add(ImageFileKind.Opticon);
-            if (_ipro.IsChecked == true) lists.Add(ImageFileKind.Ipro);
-            if (_summation.IsChecked == true) lists.Add(ImageFileKind.Summation);
-            if (_trial.IsChecked == true) lists.Add(ImageFileKind.TrialDirector);
-            settings.ImageFiles = lists;
-            settings.CopyFiles = _copy.IsChecked == true;
+            settings.DataFormat = picked.Layout.Format;
+            settings.DataExtension = picked.Layout.Extension;
+            settings.DataKind = picked.Layout.Kind;
+            settings.ImageFiles = picked.Lists;
+            settings.CopyFiles = picked.Copy;
         }
-        if (_volume.Text.Trim().Length > 0) settings.VolumeName = _volume.Text.Trim();
-        if (settings.CopyFiles && settings.CopyImages && _marks.IsChecked == true)
-            settings.ImageProcessor = ExportImages.WithMarks(settings.ImageProcessor as ExportImages, _project, true, true, true);
+        if (picked.Volume.Length > 0) settings.VolumeName = picked.Volume;
+        if (settings.CopyFiles && settings.CopyImages && picked.Marks)
+            settings.ImageProcessor = ExportImages.WithMarks(settings.ImageProcessor as ExportImages, project, true, true, true);
         return settings;
     }
 
@@ -150,20 +160,23 @@ internal sealed class ExportWindow : Window
             _status.Text = "Choose a folder to export to.";
             return;
         }
-        ExportSettings settings;
-        try { settings = Settings(); }
-        catch (Exception ex) when (ex is InvalidDataException or ArgumentException or InvalidOperationException)
-        {
-            _status.Text = ex.Message;
-            return;
-        }
+        // What's picked is read here, on the window's thread; the export itself runs over its own
+        // connection to the workspace, as the command line's does.
+        var picked = Pick();
+        ExportSettings? settings = null;
+        var path = _project.FilePath;
         _cancel = new CancellationTokenSource();
         _go.IsEnabled = false;
         var progress = new Progress<ImportProgress>(p => _status.Text = p.Stage + (p.Records > 0 ? $" ({p.Records:N0})" : "") + "…");
         var cancel = _cancel.Token;
         try
         {
-            Result = await Task.Run(() => Exporter.Run(_project, settings, progress, cancel));
+            Result = await Task.Run(() =>
+            {
+                using var project = Project.Open(path);
+                settings = Settings(project, picked);
+                return Exporter.Run(project, settings, progress, cancel);
+            });
             var r = Result;
             _status.Text = r.Cancelled ? "The export was stopped."
                 : $"{r.Documents:N0} documents, {r.Pages:N0} pages written" + (r.FilesCopied > 0 ? $", {r.FilesCopied:N0} files copied" : "")
@@ -173,7 +186,7 @@ internal sealed class ExportWindow : Window
                 .Append((EventSeverity.Note, (string?)null, _status.Text)));
             if (!r.Cancelled && IdDialog.Show(this, IdDialogKind.Information, "Export finished", _status.Text, "Open the folder", null, "Close") == IdDialogChoice.Primary)
             {
-                try { Process.Start(new ProcessStartInfo(settings.LoadFileFolder) { UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo(settings!.LoadFileFolder) { UseShellExecute = true }); }
                 catch (System.ComponentModel.Win32Exception) { }
             }
         }
@@ -181,7 +194,7 @@ internal sealed class ExportWindow : Window
         {
             _status.Text = "The export was stopped.";
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException or ArgumentException or Microsoft.Data.Sqlite.SqliteException)
         {
             _status.Text = "";
             IdDialog.Show(this, IdDialogKind.Problem, "The export didn't finish.", ex.Message);

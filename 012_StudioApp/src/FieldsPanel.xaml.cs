@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Studio.Core.Model;
 using Studio.Core.Storage;
+using FieldTemplate = Studio.Core.Workspaces.FieldTemplate;
 
 
 namespace Studio.App;

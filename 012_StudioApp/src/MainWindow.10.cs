@@ -39,6 +39,9 @@ namespace Studio.App;
 
 public partial class MainWindow
 {
+    /// <summary>A running production moved on: its page redraws its progress.</summary>
+    private event Action? Progressed;
+
     private void StartProduction(SetItem item)
     {
         // A set already running isn't started a second time; the key from ProducingKey guards
@@ -90,7 +93,7 @@ public partial class MainWindow
         {
             if (Producing.TryGetValue(key, out RunningProduction? at))
             {
-                at.Done = p.done; at.Total = p.total; at.Item = p.label;
+                at.Done = p.done; at.Total = p.total; at.Step = p.label;
             }
             Progressed?.Invoke();
         });
@@ -102,7 +105,7 @@ public partial class MainWindow
             try
             {
                 using Project project = Project.Open(path);
-                result = await new ProductionRun(project).RunAsync(PlanFor(project, item, output, volume), progress, running.Cancel.Token);
+                result = ProductionRun.Run(project, PlanFor(project, item, output, volume), progress, running.Cancel.Token);
             }
             catch (OperationCanceledException)
             {
@@ -131,10 +134,10 @@ public partial class MainWindow
                 {
                     // The latest saved copy is preferred so edits made while the run went on
                     // aren't overwritten with the copy taken at the start.
-                    items.Save((latest ?? item).With("status", "Produced").With("output_folder", result!.Folder)
-                        .With("documents_produced", result.Documents.ToString()).With("pages_produced", result.Pages.ToString())
-                        .With("first_number", result.FirstNumber.Number).With("last_number", result.LastNumber.Number)
-                        .With("produced_on", result.Completed), "Produced " + NumberText(result.Documents));
+                    items.Save((latest ?? item).With("status", "Produced").With("output_folder", Path.Combine(output, result!.VolumeFolder))
+                        .With("documents_produced", result.Documents.ToString()).With("pages_produced", result.Images.ToString())
+                        .With("first_number", result.FirstNumber).With("last_number", result.LastNumber)
+                        .With("produced_on", DateTime.Now.ToString("O", CultureInfo.InvariantCulture)), "Produced " + FilterText.Count(result.Documents, "document"));
                 }
                 else if (error == "cancelled")
                 {
@@ -143,7 +146,7 @@ public partial class MainWindow
                 else
                 {
                     items.Save((latest ?? item).With("status", "Failed").With("produce_error", error!), "Failed to produce");
-                    Report("Production failed", error!);
+                    AppEventLog.Report("Production failed", [(EventSeverity.Problem, item.Name, error!)]);
                 }
 
                 Progressed?.Invoke();
@@ -174,7 +177,7 @@ public partial class MainWindow
         // and ascending is what the panel offered all along.
         List<GridSort> sort = Enumerable.Range(1, 5)
             .Where(n => !string.IsNullOrEmpty(item[n == 1 ? "sort_by" : $"sort_by_{n}"]))
-            .Select(n => n == 1 ? new GridSort(item["sort_by"]) : new GridSort(item[$"sort_by_{n}"]) { Descending = item[$"sort_order_{n}"] == "Desc" })
+            .Select(n => n == 1 ? new GridSort(GridColumn.Field(item["sort_by"])) : new GridSort(GridColumn.Field(item[$"sort_by_{n}"])) { Descending = item[$"sort_order_{n}"] == "Desc" })
             .ToList();
 
         // The first level carries the rest as its Then list, so a single GridSort describes the

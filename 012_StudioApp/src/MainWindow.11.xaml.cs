@@ -40,11 +40,11 @@ public partial class MainWindow : Fluent.RibbonWindow
         _extensionIndex = fields.ToList().FindIndex(f => f.Name.Equals("FileExtension", StringComparison.OrdinalIgnoreCase));
         _columns =
         [
-            new ColumnDef("DocID", GridSort.By(BuiltInColumn.DocId), r => r.DocId, 110, new(GridColumn.Of(BuiltInColumn.DocId), FieldType.Text)),
-            new ColumnDef("BegBates", GridSort.By(BuiltInColumn.BegBates), r => r.BegBates, 110, new(GridColumn.Of(BuiltInColumn.BegBates), FieldType.Text)),
-            new ColumnDef("EndBates", GridSort.By(BuiltInColumn.EndBates), r => r.EndBates, 110, new(GridColumn.Of(BuiltInColumn.EndBates), FieldType.Text)),
-            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.Of(BuiltInColumn.PageCount), FieldType.Integer)),
-            new ColumnDef("ParentDocID", GridSort.By(BuiltInColumn.ParentDocId), r => r.ParentDocId, 110, new(GridColumn.Of(BuiltInColumn.ParentDocId), FieldType.Text)),
+            new ColumnDef("DocID", GridSort.By(BuiltInColumn.DocId), r => r.DocId, 110, new(GridColumn.Of(BuiltInColumn.DocId), FieldType.Text, null)),
+            new ColumnDef("BegBates", GridSort.By(BuiltInColumn.BegBates), r => r.BegBates, 110, new(GridColumn.Of(BuiltInColumn.BegBates), FieldType.Text, null)),
+            new ColumnDef("EndBates", GridSort.By(BuiltInColumn.EndBates), r => r.EndBates, 110, new(GridColumn.Of(BuiltInColumn.EndBates), FieldType.Text, null)),
+            new ColumnDef("Pages", GridSort.By(BuiltInColumn.PageCount), r => r.PageCount.ToString("N0"), 56, new(GridColumn.Of(BuiltInColumn.PageCount), FieldType.Integer, null)),
+            new ColumnDef("ParentDocID", GridSort.By(BuiltInColumn.ParentDocId), r => r.ParentDocId, 110, new(GridColumn.Of(BuiltInColumn.ParentDocId), FieldType.Text, null)),
         ];
         for (int i = 0; i < fields.Count; i++)
         {
@@ -54,8 +54,8 @@ public partial class MainWindow : Fluent.RibbonWindow
             // fewer values than fields shows null rather than throwing.
             _columns.Add(new(field.Name, GridSort.ByField(field.Name), r => index < r.Values.Length ? CellFormat.Format(r.Values[index]) : null, WidthFor(field.Type), new(GridColumn.Field(field.Name), field.Type, field)));
         }
-        _columns.Add(new("Native", GridSort.By(BuiltInColumn.NativePath), r => r.NativePath, 200, new(GridColumn.Of(BuiltInColumn.NativePath), FieldType.Text)));
-        _columns.Add(new("Text", GridSort.By(BuiltInColumn.TextPath), r => r.TextPath, 200, new(GridColumn.Of(BuiltInColumn.TextPath), FieldType.Text)));
+        _columns.Add(new("Native", GridSort.By(BuiltInColumn.NativePath), r => r.NativePath, 200, new(GridColumn.Of(BuiltInColumn.NativePath), FieldType.Text, null)));
+        _columns.Add(new("Text", GridSort.By(BuiltInColumn.TextPath), r => r.TextPath, 200, new(GridColumn.Of(BuiltInColumn.TextPath), FieldType.Text, null)));
         for (int i = 0; i < SystemColumns.All.Count; i++)
         {
             var index = i; var definition = SystemColumns.All[i];

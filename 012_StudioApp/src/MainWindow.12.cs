@@ -522,7 +522,12 @@ public partial class MainWindow
         string path = _project.FilePath;
         UnhookLock(l);
         _lock = null;
-        l.Answer(request, true);
+        if (!l.Answer(request, true))
+        {
+            HookLock(l);
+            StatusText.Text = who + " stopped asking, so you're still editing.";
+            return;
+        }
         Reopen(path, readOnly: true);
         StatusText.Text = who + " is editing this workspace now.";
     }

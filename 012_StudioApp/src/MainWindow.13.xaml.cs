@@ -202,16 +202,16 @@ public partial class MainWindow : RibbonWindow
         BackstageStart = new StartView();
         InfoPage = new InfoPage();
         HelpPage = new HelpPage();
-        InfoTab = new BackstageTabItem { Content = InfoPage };
-        UpdatesTab = new BackstageTabItem();
-        LicenseTab = new BackstageTabItem();
-        OptionsTab = new BackstageTabItem();
-        HelpTab = new BackstageTabItem { Content = HelpPage };
-        AboutTab = new BackstageTabItem();
+        InfoTab = new BackstageTabItem { Header = "Info", Content = InfoPage };
+        UpdatesTab = new BackstageTabItem { Header = "Updates", Content = new UpdatesPage() };
+        LicenseTab = new BackstageTabItem { Header = "License", Content = new LicensePage() };
+        OptionsTab = new BackstageTabItem { Header = "Options", Content = new OptionsPage() };
+        HelpTab = new BackstageTabItem { Header = "Help", Content = HelpPage };
+        AboutTab = new BackstageTabItem { Header = "About", Content = new AboutPage() };
         BackstageTabs = new BackstageTabControl();
         // The start page tab is not kept in a field. It is reached through BackstageStart, its
         // content, or through its position as the first item.
-        BackstageTabs.Items.Add(new BackstageTabItem { Content = BackstageStart });
+        BackstageTabs.Items.Add(new BackstageTabItem { Header = "Start", Content = BackstageStart });
         BackstageTabs.Items.Add(InfoTab);
         BackstageTabs.Items.Add(UpdatesTab);
         BackstageTabs.Items.Add(LicenseTab);
@@ -270,6 +270,7 @@ public partial class MainWindow : RibbonWindow
         // means setting IsChecked in code does not raise its handler; only a user click does.
         FloatViewerToggle = new Fluent.ToggleButton();
         FloatViewerToggle.Click += FloatViewer_Click;
+        Face(FloatViewerToggle, FloatViewer_Click);
         HomeLayoutGroup = Group(
             HomeViewerToggle,
             RibbonButton(LoadOrder_Click),
@@ -343,6 +344,17 @@ public partial class MainWindow : RibbonWindow
         ColumnTools = new RibbonContextualTabGroup();
         ColumnTab.Group = ColumnTools;
         Ribbon.ContextualGroups.Add(ColumnTools);
+
+        // The tabs' and groups' names.
+        (homeTab.Header, ImagesTab.Header, ProduceTab.Header, ProcessTab.Header, ToolsTab.Header, ColumnTab.Header)
+            = ("Home", "Images", "Produce", Proc, "Tools", "Column");
+        (HomeWorkspaceGroup.Header, HomeEditGroup.Header, HomePanelsGroup.Header, HomeLayoutGroup.Header, ColumnGroup.Header)
+            = ("Workspace", "Edit", "Panels", "Layout", "Column");
+        foreach (var (tab, name) in new[] { (ImagesTab, "Images"), (ProduceTab, "Check and deliver"), (ToolsTab, "Tools") })
+            if (tab.Groups.Count > 0 && tab.Groups[0] is RibbonGroupBox first) first.Header = name;
+        ColumnTools.Header = "Column tools";
+        FavoritesButton.Header = "Favourites";
+        FavoritesButton.ToolTip = "Your starred scripts.";
 
         // Tabs appear in the order they are added, and the contextual ColumnTab is added last.
         Ribbon.Tabs.Add(homeTab);
@@ -609,6 +621,7 @@ public partial class MainWindow : RibbonWindow
     {
         var button = new Fluent.Button();
         button.Click += click;
+        Face(button, click);
         return button;
     }
 
@@ -622,6 +635,7 @@ public partial class MainWindow : RibbonWindow
         var toggle = new Fluent.ToggleButton();
         toggle.Checked += changed;
         toggle.Unchecked += changed;
+        Face(toggle, changed);
         return toggle;
     }
 
@@ -629,6 +643,7 @@ public partial class MainWindow : RibbonWindow
     {
         var button = new WpfControls.Button();
         button.Click += click;
+        Face(button, click);
         return button;
     }
 

@@ -49,6 +49,8 @@ public partial class MainWindow
         /// </summary>
         public CancellationTokenSource Cancel { get; } = new();
         public string Step { get; set; } = "Starting";
+        /// <summary>The run's output folder is being deleted in the background.</summary>
+        public bool Deleting { get; set; }
         public long Done { get; set; }
         public long Total { get; set; }
     }

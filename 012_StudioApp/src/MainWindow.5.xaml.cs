@@ -55,16 +55,16 @@ public partial class MainWindow
                     tags.Items.Add(Lazy("\uE8EC", f.Name, "The values of " + f.Name + ".",
                         node =>
                         {
-                            foreach (var o in project.Fields.Options(f.Name))
+                            foreach (var o in project.Fields.OrderedChoices(f.Name))
                             {
                                 var count = project.Grid.Count(new FilterCondition(
-                                    GridColumn.Field(f.Name), FilterOp.Equals, o.Value)).ToString("N0")
+                                    GridColumn.Field(f.Name), FilterOp.Equals, o)).ToString("N0")
                                     + (f.Type == FieldType.MultiChoice
                                         ? " — tagged with it" : "");
-                                node.Items.Add(Node(FieldTypes.Glyph(f.Type),
-                                    o.Label + "  ·  " + count, null,
+                                node.Items.Add(Node(CodingLayoutEditor.TypeGlyph(f.Type),
+                                    o + "  ·  " + count, null,
                                     tip: "Show the documents with this value.",
-                                    tag: new FieldValueNode(f.Name, o.Value, o.Label)));
+                                    tag: new FieldValueNode(f.Name, o, o)));
                             }
                         }));
                 }
@@ -80,19 +80,8 @@ public partial class MainWindow
                     savedSearchesNode.Items.Clear();
                     var all = project.SavedSearches.All;
                     var folders = project.SavedSearches.Folders;
-                    void Recount(long? folderId)
-                    {
-                        var node = ExplorerTree.Items
-                            .OfType<TreeViewItem>()
-                            .FirstOrDefault(n => n.Tag is SavedSearchFolderNode f && f.Id == folderId);
-                        if (node is null)
-                            return;
-                        node.IsExpanded = true;
-                        FillSavedSearches(node, all, folders, folderId);
-                    }
-                    FillSavedSearches(savedSearchesNode, all, folders, null);
-                    foreach (var f in folders.OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase))
-                        Recount(f.Id);
+                    // Folders first, each holding its own folders and searches.
+                    FillSavedSearches(savedSearchesNode, project);
                 };
                 var root = Node("\uE721", "Saved searches", null, tag: new SavedSearchFolderNode(null),
                     tip: "Searches kept in the workspace. Click one to show its documents. " +
@@ -121,6 +110,79 @@ public partial class MainWindow
         }
         NameTreeItems(ExplorerTree);
         _explorerChanging = false;
+    }
+
+    /// <summary>Off the documents rail, the explorer lists the rail object's own kinds, each a branch of its
+    /// items; on the documents rail (or a rail with no kinds) it keeps its folder, tag and search views.</summary>
+    private bool BuildRailExplorer()
+    {
+        if (_rail == RailObject.Documents) return false;
+        var kinds = ExplorerKinds.Where(k => RailFor(k.Page) == _rail).ToList();
+        if (kinds.Count == 0) return false;
+        foreach (var kind in kinds)
+        {
+            var branch = Lazy(PageGlyph(kind.Page), TitleCase(kind.Many), "Each of the " + kind.Many + ". Click one to open it.",
+                node => FillKind(node, kind), new ExplorerPage(kind.Page));
+            _explorerKinds[kind.Page] = branch;
+            ExplorerTree.Items.Add(branch);
+        }
+        return true;
+    }
+
+    /// <summary>A rail kind's branch opens its page and shows its items; anything else is left to the explorer.</summary>
+    private bool RailExplorerOpen(TreeViewItem item)
+    {
+        if (item.Tag is not ExplorerPage page || !_explorerKinds.TryGetValue(page.Key, out var branch) || !ReferenceEquals(branch, item))
+            return false;
+        ShowPage(page.Key);
+        item.IsExpanded = true;
+        return true;
+    }
+
+    /// <summary>The workspace's folders under the All documents node, each with its own folders and how many documents it holds.</summary>
+    private void FillFolders(TreeViewItem root)
+    {
+        var folders = _project!.Folders.All();
+        var counts = _project.Folders.Counts();
+        void Add(ItemsControl parent, long? parentId)
+        {
+            foreach (var folder in folders.Where(f => f.ParentId == parentId).OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase))
+            {
+                var node = Node("\uE8B7", folder.Name, counts.GetValueOrDefault(folder.Id), folder,
+                    "Click to show the documents in this folder; right-click for more.");
+                Add(node, folder.Id);
+                parent.Items.Add(node);
+            }
+        }
+        Add(root, null);
+    }
+
+    /// <summary>A transcript's own lines on its explorer menu.</summary>
+    private void TranscriptMenu(ContextMenu menu, TreeViewItem item)
+    {
+        if (item.Tag is not TranscriptNode transcript) return;
+        menu.Items.Add(Pages.Ui.MenuItem("Show all transcripts", () => ShowPage(TranscriptsKey), "The list of transcripts."));
+        menu.Items.Add(Pages.Ui.MenuItem("Open at the start", () => OpenTranscript(transcript.Id), "Read it from the first page."));
+    }
+
+    /// <summary>The find box's text as a filter: every word (or "quoted phrase") must appear in one of the
+    /// list's columns. No words is no filter.</summary>
+    private static FilterNode? ParseFind(string text, IReadOnlyList<ColumnInfo> columns, out IReadOnlyList<string> terms, out string? error)
+    {
+        error = null;
+        terms = [];
+        if (text.Count(c => c == '"') % 2 == 1)
+        {
+            error = "A quote is left open. Close it with another \".";
+            return null;
+        }
+        terms = System.Text.RegularExpressions.Regex.Matches(text, "\"([^\"]*)\"|(\\S+)")
+            .Select(m => (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Trim())
+            .Where(t => t.Length > 0).ToList();
+        if (terms.Count == 0) return null;
+        var each = terms.Select(t => (FilterNode)new FilterGroup(
+            columns.Select(c => (FilterNode)new FilterCondition(c.Column, FilterOp.Contains, t)).ToList(), Any: true)).ToList();
+        return each.Count == 1 ? each[0] : new FilterGroup(each);
     }
 
     private TreeViewItem Node(string glyph, string text, long? count, object? tag, string? tip) =>
@@ -299,8 +361,8 @@ public partial class MainWindow
                 if (kind is not null)
                 {
                     menu.Items.Add(Pages.Ui.MenuItem("New " + kind.One.ToLower(),
-                        () => NewKind(kind), "Make a new " + kind.One.ToLower() + "."));
-                    menu.Items.Add(Pages.Ui.MenuItem("Refresh", () => RefreshKind(kind),
+                        () => NewKindItem(kind), "Make a new " + kind.One.ToLower() + "."));
+                    menu.Items.Add(Pages.Ui.MenuItem("Refresh", () => RefreshKindNode(item, kind),
                         "Read the list again."));
                 }
                 break;
@@ -311,24 +373,24 @@ public partial class MainWindow
                 break;
             case SavedSearch search:
                 menu.Items.Add(Pages.Ui.MenuItem("Export these documents",
-                    () => SavedSearchesPage.Export(this, search),
+                    () => _ = UseSavedSearch(search, SavedSearchAction.Export),
                     "Export the documents the filter finds."));
                 menu.Items.Add(Pages.Ui.MenuItem("Change a field on them",
-                    () => SavedSearchesPage.BulkTagExecute(this, search),
+                    () => _ = UseSavedSearch(search, SavedSearchAction.BatchUpdate),
                     "Change a field on the documents the filter finds."));
                 menu.Items.Add(new Separator());
                 AddSavedSearchMenu(menu, search);
                 menu.Items.Add(new Separator());
-                menu.Items.Add(Pages.Ui.MenuItem("New saved search…", () => NewSearch(), "Make a new saved search in the same folder as this one."));
+                menu.Items.Add(Pages.Ui.MenuItem("New saved search…", () => _ = NewSavedSearchIn(search.FolderId), "Make a new saved search in the same folder as this one."));
                 break;
             case SavedSearchFolderNode folder:
                 menu.Items.Clear();
-                menu.Items.Add(Pages.Ui.MenuItem("New saved search…", () => NewSearch(folder.Id),
+                menu.Items.Add(Pages.Ui.MenuItem("New saved search…", () => _ = NewSavedSearchIn(folder.Id),
                     folder.Id is null ? "Make a new saved search." : "Make a new saved search in this folder."));
                 AddSearchFolderMenu(menu, folder.Id);
                 if (folder.Id is { } moveFolderId && _project?.SavedSearches.GetFolder(moveFolderId) is { } moveFolder)
                     menu.Items.Insert(menu.Items.Count - 1,
-                        SearchMoveMenu(moveFolder.ParentId, moveFolder.Id, parent => { _project.SavedSearches.MoveFolder(moveFolderId, parent); Audit("search.folder.move", "folder", moveFolderId, moveFolder.Name, "Moved folder."); SavedSearchesChanged(); }, "Put the folder, and everything in it, somewhere else."));
+                        SearchMoveMenu(moveFolder.ParentId, moveFolder.Id, parent => { _project.SavedSearches.MoveFolder(moveFolderId, parent); _project.History.Add("Moved the saved search folder", moveFolder.Name); SavedSearchesChanged(); }, "Put the folder, and everything in it, somewhere else."));
                 break;
             case FoldersRoot or WorkspaceFolder:
                 menu.Items.Clear();
@@ -427,7 +489,7 @@ public partial class MainWindow
             PropertiesHost.Content = host;
         var doc = (DocGrid.SelectedItem as RowView)?.Row;
         _propsSummary.Show(doc is null ? null : new DocumentSummary.Facts(
-            doc.DocId, doc.BegBates, doc.EndBates, doc.PageCount), DocGrid.SelectedIndex, _rows?.Count ?? 0);
+            doc.DocId, doc.BegBates, doc.EndBates, (int)doc.PageCount), DocGrid.SelectedIndex, _rows?.Count ?? 0);
 
         ShowDocumentLinks(doc?.RowId, doc?.DocId);
     }

@@ -224,7 +224,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 
     /// <summary>The home page's and the status bar's update badges follow the updater: shown while a newer
     /// version is out, saying whether it is downloading or ready to install.</summary>
-    void RefreshUpdateBadges()
+    internal void RefreshUpdateBadges()
     {
         if (!Dispatcher.CheckAccess())
         {

@@ -401,7 +401,7 @@ namespace Studio.App
         private NavPage ProcessingProfilesNavPage() => new("ProcessingProfiles", "Processing profiles", Proc, true, ProcessingProfilesPage,
             "How processing treats files: what to extract, skip and flag.")
         {
-            OpenItem = name => ProcessingProfiles.Find(name) is { } profile ? ProcessingProfileEditor(profile, profile.Name) : null,
+            OpenItem = name => Studio.Processing.ProcessingProfiles.Find(name) is { } profile ? ProcessingProfileEditor(profile, profile.Name) : null,
         };
 
         /// <summary>The privilege log page: the log's table, one entry's fields and the checks, over the open workspace.</summary>

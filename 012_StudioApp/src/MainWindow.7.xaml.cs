@@ -60,17 +60,16 @@ public partial class MainWindow
                     : !produced ? () => ProduceClick(item) : null,
                 Stop = live is { } r ? () => StopProduction(r) : null,
                 Check = () => CheckJob(kind, item),
-            };
-            job.OpenOutput = OutputFolder(item) is { } folder ? () => OpenFolder(folder) : null;
+                OpenOutput = OutputFolder(item) is { } folder ? () => OpenFolder(folder) : null,
 
-            job.ViewOutputLabel = "View production";
-            job.ViewOutputTip = "Look through what was produced: the produced images (with redactions and stamps burned in), natives and text, by production number.";
-            // Viewing needs a finished production with no run going on and an output folder to
-            // read from.
-            job.ViewOutput = produced && live == null && OutputFolderFor(item) is { } produceFolder
-                ? () => ViewProductionClick(produceFolder) : null;
+                ViewOutputLabel = "View production",
+                ViewOutputTip = "Look through what was produced: the produced images (with redactions and stamps burned in), natives and text, by production number.",
+                // Viewing needs a finished production with no run going on and an output folder to
+                // read from.
+                ViewOutput = produced && live == null && OutputFolderFor(item) is { } produceFolder
+                    ? () => ViewProductionClick(produceFolder) : null,
 
-            job.More =
+                More =
             [
                 new ConsoleItem("Unstage", staged && !produced && live == null ? () => StageClick(item) : null, false,
                     "Change the data sources and which documents go out."),
@@ -86,23 +85,24 @@ public partial class MainWindow
                 new ConsoleItem("Claw back documents", produced && live == null ? () => ClawBackClick(item) : null, false,
                     "Take back documents in this production that went out by mistake: a replacement volume with the same numbers, the privilege log, and the letter."),
                 copy,
-            ];
+            ],
 
             // A production is locked from staging on, and while it runs, so its data sources can't
             // change under it.
-            job.Locked = staged || produced || live != null;
+            Locked = staged || produced || live != null,
             // State and StateKind must agree: a staged but unproduced production shows "Staged" in
             // words but StepState.Running as its kind, and "Produced with problems" or "Didn't
             // finish" turn a produced one into "Needs attention" and Problem.
-            job.State = live != null ? "Producing" : produced ? needs ? "Needs attention" : "Produced" : staged ? "Staged" : item["status"] == "Stopped" ? "Stopped" : "Not run yet";
-            job.StateKind = live != null ? StepState.Running : produced ? needs ? StepState.Failed : StepState.Done : staged ? StepState.Running : StepState.NotStarted;
+            State = live != null ? "Producing" : produced ? needs ? "Needs attention" : "Produced" : staged ? "Staged" : item["status"] == "Stopped" ? "Stopped" : "Not run yet",
+            StateKind = live != null ? StepState.Running : produced ? needs ? StepState.Failed : StepState.Done : staged ? StepState.Running : StepState.NotStarted,
 
             // While a run is live, its current step is added as the last log line, with "12,345 of
             // 40,000" style progress only when the total is known (above zero).
-            job.Log = live is { } l ? [.. log, l.Step + (l.Total > 0 ? $"  ·  {l.Done:N0} of {l.Total:N0}" : "")] : log;
-            job.Errors = () => JobErrorsTab(item);
-            job.History = () => JobHistoryTab(history);
-            job.Live = live != null;
+            Log = live is { } l ? [.. log, l.Step + (l.Total > 0 ? $"  ·  {l.Done:N0} of {l.Total:N0}" : "")] : log,
+            Errors = () => JobErrorsTab(item),
+            History = () => JobHistoryTab(history),
+            Live = live != null,
+            };
             return job;
         }
 
@@ -220,6 +220,90 @@ public partial class MainWindow
         }
 
         return [];
+    }
+
+    // ---- what a job's console buttons do ----------------------------------------------------
+
+    /// <summary>A copy of the item, opened to change.</summary>
+    private void MakeCopyClick(SetKind kind, SetItem item)
+    {
+        var copy = new ItemStore(_project).Copy(item);
+        ShowPage(kind.Page, true);
+        OpenKindItem(kind, copy);
+    }
+
+    /// <summary>A production's Run: staging locks in its documents first, and a staged one is produced.</summary>
+    private void ProduceClick(SetItem item)
+    {
+        var latest = new ItemStore(_project).Get(item.Id) ?? item;
+        if (latest.Flag("staged")) StartProduction(latest);
+        else StageProduction(latest);
+    }
+
+    private static void StopProduction(RunningProduction run) => run.Cancel.Cancel();
+
+    /// <summary>Unstage: the data sources can be changed again.</summary>
+    private void StageClick(SetItem item)
+    {
+        new ItemStore(_project).Save(item.With("staged", "No").With("status", ""), "Unstaged");
+        ReopenKindItem(SetKinds.ProductionSet, item.Id);
+    }
+
+    private void PreviewClick(SetItem item) => _ = PreviewProductionPage(item);
+
+    private void ProductionDocumentsClick(SetItem item) => _ = ShowProductionDocuments(item);
+
+    private void PackageClick(SetItem item)
+    {
+        new ItemStore(_project).AddHistory(item.Id, "Opened the package window");
+        Package_Click(this, new RoutedEventArgs());
+    }
+
+    private void ClawBackClick(SetItem item) => NewClawback(item);
+
+    /// <summary>Looks through a finished production's output.</summary>
+    private void ViewProductionClick(string folder) =>
+        new ProductionViewerWindow(Path.GetFileName(folder.TrimEnd('\\', '/')), folder) { Owner = this }.Show();
+
+    /// <summary>A job's Run: an imaging or OCR job opens its tool on the job's documents, a search term report
+    /// counts every term, a review batch makes its batches.</summary>
+    private void CreateClick(SetKind kind, SetItem item, RoutedEventHandler tool, IReadOnlyCollection<object>? terms = null)
+    {
+        if (_project is null) return;
+        var store = new ItemStore(_project);
+        if (kind == SetKinds.SearchTermReport)
+        {
+            _ = RunTermReport(item, pendingOnly: false);
+            return;
+        }
+        if (kind == SetKinds.BatchSet)
+        {
+            _ = MakeBatches(item);
+            return;
+        }
+        store.AddHistory(item.Id, "Opened the run window");
+        var rows = SourceRows(_project, item["source"]);
+        _toolScope = rows is null ? null : ($"{item.Name} ({rows.Length:N0})", rows);
+        try { tool(this, new RoutedEventArgs()); }
+        finally { _toolScope = null; }
+    }
+
+    /// <summary>Counts only the terms not counted yet.</summary>
+    private void RunTermsClick(SetItem item) => _ = RunTermReport(item, pendingOnly: true);
+
+    private void PurgeBatchesClick(SetItem item) => PurgeBatches(item);
+
+    /// <summary>Shows a job's documents in the document list.</summary>
+    private void ShowJobDocuments(SetKind kind, SetItem item)
+    {
+        if (_project is null) return;
+        if (kind == SetKinds.ProductionSet)
+        {
+            _ = ShowProductionDocuments(item);
+            return;
+        }
+        var rows = SourceRows(_project, item["source"]);
+        _ = ShowRowsInList(rows ?? [], "documents of " + item.Name);
     }
 
     private static string OutputFolder(SetItem item)

@@ -165,7 +165,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         var info = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
         info.Children.Add(new TextBlock
         {
-            Text = facts.Kind(), Foreground = Ui.Brush("TextStrong"), TextTrimming = TextTrimming.CharacterEllipsis,
+            Text = p.KindText, Foreground = Ui.Brush("TextStrong"), TextTrimming = TextTrimming.CharacterEllipsis,
         });
         info.Children.Add(new TextBlock
         {
@@ -434,5 +434,40 @@ public partial class MainWindow : Fluent.RibbonWindow
             return;
         }
         OpenProject(item.Path);
+    }
+
+    /// <summary>Edit on a card: the details dialog, where the name, client and matter are changed.</summary>
+    private void EditFromHome(ProjectListItem item) => ShowProjectDetails(item);
+
+    /// <summary>A new workspace with this one's setup (fields, layouts, searches, views); no documents or sets.</summary>
+    private void NewLike(ProjectListItem item) => NewWorkspace(false, item.Path, true);
+
+    /// <summary>Opens the folder holding the file, with the file picked.</summary>
+    private static void Reveal(string path)
+    {
+        if (!File.Exists(path)) return;
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }); }
+        catch (System.ComponentModel.Win32Exception) { }
+    }
+
+    /// <summary>Whether the element is, or sits inside, a <typeparamref name="T"/>.</summary>
+    private static bool IsOver<T>(DependencyObject element) where T : DependencyObject
+    {
+        for (var at = element; at is not null; at = at is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(at) : LogicalTreeHelper.GetParent(at))
+            if (at is T) return true;
+        return false;
+    }
+
+    /// <summary>The details pane's rows: a muted label over its value.</summary>
+    private static class FManager
+    {
+        public static FrameworkElement Prop(string label, string value)
+        {
+            var row = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+            row.Children.Add(new TextBlock { Text = label, Foreground = Ui.Muted, FontSize = 11.5 });
+            row.Children.Add(new TextBlock { Text = value.Length > 0 ? value : "—", Foreground = Ui.Brush("TextStrong"), TextWrapping = TextWrapping.Wrap });
+            AutomationProperties.SetName(row, label + ": " + value);
+            return row;
+        }
     }
 }

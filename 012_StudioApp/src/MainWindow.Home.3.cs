@@ -60,22 +60,22 @@ public partial class MainWindow
             Open = o => OpenFromHome((ProjectListItem)o),
             Edit = o => ShowProjectDetails((ProjectListItem)o),
             DefaultAction = new($"Export to file", "Save the list (the selected rows, or all of them) as a CSV file.",
-                rows => ExportProjectList(rows.Cast<ProjectListItem>().ToList(), columns!), arrow: false),
+                rows => ExportProjectList(rows.Cast<ProjectListItem>().ToList(), columns!), AlwaysOn: true),
             MoreActions =
             [
-                new("Open", "Open the first selected workspace.", rows => OpenFromHome((ProjectListItem)rows[0]), arrow: true),
+                new("Open", "Open the first selected workspace.", rows => OpenFromHome((ProjectListItem)rows[0])),
                 new("Star", "Keep the selected workspaces in Starred and at the top.", rows =>
                 {
                     // Starring a row that is already starred sets the same value again, so mixed
                     // selections are fine.
                     foreach (var row in rows) RecentProjects.SetPinned(((ProjectListItem)row).Path, true);
                     ShowHome("Projects");
-                }, arrow: true),
+                }),
                 new("Unstar", "Take the selected workspaces out of Starred.", rows =>
                 {
                     foreach (var row in rows) RecentProjects.SetPinned(((ProjectListItem)row).Path, false);
                     ShowHome("Projects");
-                }, arrow: true),
+                }),
                 new("Show in folder", "Open the folder that holds the first selected workspace.", rows =>
                 {
                     // Only the first selected row is used. Explorer is started only if the file
@@ -83,9 +83,9 @@ public partial class MainWindow
                     var path = ((ProjectListItem)rows[0]).Path;
                     if (File.Exists(path))
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
-                }, arrow: true),
+                }),
                 new("Remove from list", "Take the selected workspaces off this list. Their files stay where they are.",
-                    rows => { foreach (var row in rows) RecentProjects.Remove(((ProjectListItem)row).Path); ShowHome("Projects"); }, arrow: true)
+                    rows => { foreach (var row in rows) RecentProjects.Remove(((ProjectListItem)row).Path); ShowHome("Projects"); })
             ],
             EmptyGlyph = "\uE8B7",
             EmptyText = "No workspaces here yet. Use New workspace to start one, or open a load file."
@@ -137,7 +137,7 @@ public partial class MainWindow
         // checked again next time.
         if (!File.Exists(path)) return new ProjectFacts(null, 0, "", null);
         var file = new FileInfo(path);
-        if (_projectFacts.TryGetValue(path, out var remembered) && remembered.Written == file.LastWriteTimeUtc)
+        if (_projectFacts.TryGetValue(path, out var remembered) && remembered.Stamp == file.LastWriteTimeUtc)
             return remembered.Facts;
         int? documents = null;
         try
@@ -165,6 +165,14 @@ public partial class MainWindow
         // The last-write time is read again here, not at the start.
         _projectFacts[path] = (file.LastWriteTimeUtc, facts);
         return facts;
+    }
+
+    /// <summary>One of the details dialog's edited values: a plain box, named for screen readers.</summary>
+    private static TextBox WorkspaceBox(string text, string name)
+    {
+        var box = new TextBox { Text = text, Height = 26, MinWidth = 280, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(box, name);
+        return box;
     }
 
     /// <summary>The details dialog raised over the home page: the workspace's name, client, and matter, editable while

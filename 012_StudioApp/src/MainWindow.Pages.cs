@@ -215,7 +215,7 @@ public partial class MainWindow
             ("TermReports", "\uE9D9"),
             ("HighlightSets", "\uE7E6"));
         AddPageGroup(ProduceTab, "Binders",
-            (TrialBinder.Page, TrialBinder.Glyph));
+            (SetKinds.TrialBinder.Page, SetKinds.TrialBinder.Glyph));
 
         AddPageGroup(ProcessTab, Proc,
             ("ProcessingSets", "\uE9F5"),
@@ -228,12 +228,12 @@ public partial class MainWindow
 
         // Both lookups match the header "Review", so the depositions group goes on that same tab,
         // to the left of the review group.
-        if (Ribbon.Tabs.FirstOrDefault(t => Equals(t.Header, "Review")) is { } reviewTab)
+        if (Ribbon.Tabs.OfType<RibbonTabItem>().FirstOrDefault(t => Equals(t.Header, "Review")) is { } reviewTab)
             AddPageGroup(reviewTab, "Review",
                 ("BatchSets", "\uE8FD"),
                 ("ReviewerStats", "\uE9D9"),
                 ("ChangeHistory", "\uE81C"));
-        if (Ribbon.Tabs.FirstOrDefault(t => Equals(t.Header, "Review")) is { } answersTab)
+        if (Ribbon.Tabs.OfType<RibbonTabItem>().FirstOrDefault(t => Equals(t.Header, "Review")) is { } answersTab)
             AddPageGroup(answersTab, "Depositions",
                 (TranscriptsKey, "\uE8BD"));
 
@@ -267,7 +267,7 @@ public partial class MainWindow
             // here either.
             if (!string.IsNullOrEmpty(tab.ReduceOrder))
                 continue;
-            var groups = tab.Groups.ToList();
+            var groups = tab.Groups.OfType<RibbonGroupBox>().ToList();
             for (var i = 0; i < groups.Count; i++)
             {
                 var group = groups[i];
@@ -384,7 +384,7 @@ public partial class MainWindow
         // The left pane stays hidden while review is attached, or on rails that have no use for
         // it, even when the setting says show.
         bool show = AppSettings.Current.ShowExplorer && !_reviewAttached
-            && (ActiveTab is null || !(_rail == RailObject.Productions || _rail == RailObject.Saved || _rail == RailObject.Reports));
+            && (ActiveTab is null || !(_rail == RailObject.Productions || _rail == RailObject.Reports));
         ExplorerPane.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         // Collapsing the pane alone would leave its column and splitter taking room, so their
         // widths go to zero as well.

@@ -41,7 +41,7 @@ public partial class MainWindow
         var tab = PageTabs.FirstOrDefault(t => t.Tag is TabInfo { IsItem: false } info && info.PageKey == key);
         if (tab is null)
             tab = NewTab(new TabInfo { PageKey = key, Title = page.Title }, page.Title, BuildPage(page));
-        else if (refresh || _page != key)
+        else if (refresh)
             tab.Content = BuildPage(page);
         _page = key;
         _itemTitle = null;
@@ -89,7 +89,9 @@ public partial class MainWindow
     /// page (the rail, the ribbon, the properties pane, the breadcrumb, the viewer) follows it.</summary>
     private void OnTabChanged()
     {
-        if (ActiveTab?.Tag is TabInfo info)
+        // While a tab is being taken away the control can have nothing selected for a moment.
+        if (ActiveTab is null) return;
+        if (ActiveTab.Tag is TabInfo info)
         {
             _page = info.PageKey;
             _itemTitle = info.IsItem ? info.Title : null;

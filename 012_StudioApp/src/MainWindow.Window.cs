@@ -303,7 +303,7 @@ public partial class MainWindow
         if (window.ShowDialog() != true || window.ChosenColumn == null) return;
 
         var picked = window.ChosenValues;
-        var values = picked.Where(v => v != null).Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!).ToList();
+        var values = picked.Where(v => v != null).Select(ValueCodec.Text).ToList();
         FilterNode node = new FilterCondition(window.ChosenColumn.Column, FilterOp.OneOf, null, null) { Values = values };
         // A null among the picked values stands for blank cells. It is matched with IsEmpty,
         // because IsOneOf is only given the non-null values.

@@ -70,7 +70,7 @@ public partial class MainWindow : Fluent.RibbonWindow
     private string _headerFilterColumn;
     private bool _headerFilterHooked;
     private (long, long)? _historyUndo;
-    private string _homeTab;
+    private string _homeTab = "All";
     private string _homeView;
     private readonly Dictionary<string, Border> _homeItems;
     private ContentControl _homeBody;
@@ -279,6 +279,8 @@ public partial class MainWindow : Fluent.RibbonWindow
         _quickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         _quickTimer.Tick += OnQuickTimerTick;
         _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+        // The side panels' width until the person drags it (ResetLayout's width too).
+        _panelWidth = 270d;
 
         InitializeComponent();
 
@@ -296,7 +298,10 @@ public partial class MainWindow : Fluent.RibbonWindow
             start.ChatRequested += OnCreateChatProject;
             start.TranscriptionRequested += OnCreateSpeechLanguageProject;
             start.TranslationRequested += OnCreateSpeechLocaleProject;
+            start.NewWorkspaceRequested += (_, fromTemplate) => { Backstage.IsOpen = false; NewWorkspace(fromTemplate); };
+            start.RestoreWorkspaceRequested += (_, _) => { Backstage.IsOpen = false; RestoreWorkspace(); };
         }
+        HelpPage.EventLogRequested += OnShowEventLog;
         Viewer.CloseRequested += OnViewerClosed;
         Viewer.DocumentStepRequested += OnViewerStep;
         Viewer.TurnRequested += OnViewerTurn;
@@ -315,7 +320,17 @@ public partial class MainWindow : Fluent.RibbonWindow
         Loaded += OnTitleLoaded;
         ContentRendered += OnFirstRendered;
         ContentRendered += OnStarted;
+        // Problems logged while another window had the focus open the event log once this one is back.
+        Activated += OnOpenLog;
         PreviewKeyDown += OnKeyDown;
+        HookHome();
+        // The review tab and the search bar join the ribbon that InitializeComponent built; files can be
+        // dropped on the window; a list page's count shows in the status bar.
+        SetUpReview();
+        SetUpFileDrop();
+        Pages.ListPage.CountChanged += ShowListCount;
+        Closed += (_, _) => Pages.ListPage.CountChanged -= ShowListCount;
+        ShowHomeScreen();
     }
 
     /// <summary>

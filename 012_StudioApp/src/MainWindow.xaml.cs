@@ -19,6 +19,9 @@ namespace Studio.App;
 
 public partial class MainWindow : RibbonWindow
 {
+    // The tiles' lift and outline ease out, shared by every tile (frozen, so it can be).
+    private static readonly IEasingFunction Ease = Frozen(new CubicEase { EasingMode = EasingMode.EaseOut });
+
     // One of the panel's tiles. The icon sits on the window's own wash (226,239,239) rather than
     // on pure white. The keycap is pinned to the corner and only shown on hover or focus, so it
     // takes no room from the words on a narrow window.
@@ -154,7 +157,7 @@ public partial class MainWindow : RibbonWindow
         if (_project is null) { return; }
         // Scope as row ids; the whole workspace is passed as null.
         var scopes = ScopeRows()
-            .Select(s => (s.Label, Rows: s.Scope == DocScope.All ? null : s.Rows))
+            .Select(s => (s.Label, Rows: s.Kind == DocScope.All ? null : s.RowIds))
             .ToList();
         // A stored bar that is missing or won't parse falls back to 0.90. Invariant culture keeps
         // "0.9" readable on systems that use a comma decimal separator.
@@ -205,23 +208,10 @@ public partial class MainWindow : RibbonWindow
             IdDialog.Show(this, IdDialogKind.Problem, "Couldn't add the fields", "The fields for this couldn't be added to the workspace. " + e.Message, "OK");
             return null;
         }
-        var job = new AnalyticsJob { Kind = kind };
-        _analyticsJob = job;
-        // Progress<T> raises its callback on the thread that created it, which is the UI thread
-        // here, so StatusText can be set inside it. Once the job reports finished, the
-        // near-duplicate view is refreshed as well.
-        var progress = new Progress<AnalyticsProgress>(p => { job.Report(p); StatusText.Text = job.Status; if (job.Finished) { _ = RefreshNearDupe(); } });
-        StatusText.Text = job.Status;
-        // The background run opens its own Project from the file path and never touches _project,
-        // so the UI connection is not shared across threads. Nothing awaits this task; the job
-        // object is the only link back.
-        _ = Task.Run(() =>
-        {
-            using Project p = Project.Open(path);
-            if (kind == AnalyticsKind.Threads) { p.Analytics.ProcessThreads(progress); }
-            else { p.Analytics.ProcessNearDupes(bar, progress); }
-        });
-        return job;
+        // The job is made (and kept as _analyticsJob) by BeginJob inside the run; the run opens its
+        // own connection to the file, so the UI's project is never shared across threads.
+        _ = RunAnalyticsJobAsync(kind, path, rows, bar, scopeText, null);
+        return _analyticsJob;
     }
 
     private async Task ShowOnly(string field, object value, bool families)
@@ -230,7 +220,7 @@ public partial class MainWindow : RibbonWindow
         RememberFilter();
         _filter = value is null
             ? new FilterCondition(GridColumn.Field(field), FilterOp.IsNotBlank, null)
-            : new FilterCondition(GridColumn.Field(field), FilterOp.Equals, value);
+            : new FilterCondition(GridColumn.Field(field), FilterOp.Equals, ValueCodec.Text(value));
         _includeFamilies = families;
         if (await Resort(_sort, "Filtering…", true)) { StatusText.Text = $"{_rows.Count:N0} documents shown"; }
     }
@@ -251,8 +241,8 @@ public partial class MainWindow : RibbonWindow
         {
             // The rows are copied into a local before the lambda, so each scope's callback holds
             // its own row set. For the whole workspace it returns null, which means no narrowing.
-            IReadOnlyCollection<long> rows = s.Rows;
-            scopes.Add(new(s.Label, () => s.Scope == DocScope.All ? null : rows));   // null everywhere is no narrowing
+            IReadOnlyCollection<long> rows = s.RowIds;
+            scopes.Add(new(s.Label, () => s.Kind == DocScope.All ? null : rows));   // null everywhere is no narrowing
         }
         foreach (SavedSearch search in project.SavedSearches.All())
         {
@@ -423,7 +413,7 @@ public partial class MainWindow : RibbonWindow
                 {
                     // There is one count query per choice, plus one for "(Not set)". A field with
                     // many choices makes this expand slower.
-                    long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, value));
+                    long count = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.Equals, ValueCodec.Text(value)));
                     node.Items.Add(new TreeViewItem { Header = TreeHeader("", label, count), Tag = new FieldValueNode(field.Name, value, label) });
                 }
                 long unset = project.Grid.Count(new FilterCondition(GridColumn.Field(field.Name), FilterOp.IsBlank, null));

@@ -175,7 +175,7 @@ internal sealed class OptionsPage : FilePage
                 // has not lost focus yet. When the feed is locked, the box holds the policy text
                 // and must not be saved.
                 if (!policy.FeedLocked) { s.UpdateFeed = feed.Text.Trim(); Save(); }
-                if (Application.Current.MainWindow is MainWindow main) await main.CheckForUpdateAsync();
+                if (Application.Current.MainWindow is MainWindow main) await main.CheckForUpdateAsync(quiet: true);
             };
             row.Children.Add(check);
             row.Children.Add(browse);

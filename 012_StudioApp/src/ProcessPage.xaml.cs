@@ -165,6 +165,30 @@ namespace Studio.App
             LastRunText.Visibility = Visibility.Collapsed;
         }
 
+        // The page's choices from the last job run in this workspace, so the next job carries on
+        // from it: its numbering (at the next free number), time zone, dedupe, NIST, types, OCR and
+        // folders, and the settings the page has no box for.
+        private void StartFrom(ProcessingRunRecord last)
+        {
+            var s = ProcessingSettings.FromJson(last.Settings);
+            _base = s;
+            PrefixBox.Text = s.DocIdPrefix;
+            StartBox.Text = NextNumberFor(s.DocIdPrefix)
+                .ToString(new string('0', Math.Clamp(s.DocIdDigits, 1, 12)), CultureInfo.InvariantCulture);
+            var zone = ((IEnumerable<TimeZoneInfo>?)ZoneCombo.ItemsSource ?? [])
+                .FirstOrDefault(z => z.Id == s.TimeZone);
+            if (zone is not null) ZoneCombo.SelectedItem = zone;
+            DedupeGlobal.IsChecked = s.Dedupe == DedupeScope.Global;
+            DedupeCustodian.IsChecked = s.Dedupe == DedupeScope.Custodian;
+            DedupeNone.IsChecked = s.Dedupe == DedupeScope.None;
+            NistCheck.IsChecked = s.DeNist;
+            TypesBox.Text = string.Join(", ", s.ExcludeTypes);
+            OcrCheck.IsChecked = s.Ocr;
+            CustodianFoldersCheck.IsChecked = s.FolderPerCustodian;
+            LastRunText.Text = $"Set up like the last job here, “{last.Name}”.";
+            LastRunText.Visibility = Visibility.Visible;
+        }
+
         // The DocID after the last job run here with this prefix - or that run's
         // start when it recorded no next number - else 1.
         private long NextNumberFor(string prefix)
@@ -434,7 +458,7 @@ namespace Studio.App
             }
             catch (OperationCanceledException) { SummaryText.Text = "Stopped. The NIST list wasn't changed."; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
-                                       or InvalidOperationException or HttpRequestException or JsonException)
+                                       or InvalidOperationException or System.Net.Http.HttpRequestException or JsonException)
             {
                 SummaryText.Text = "";
                 IdDialog.Show(Owner, IdDialogKind.Problem, "The NIST list couldn't be downloaded",

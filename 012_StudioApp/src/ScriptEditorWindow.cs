@@ -29,6 +29,7 @@ internal sealed class ScriptEditorWindow : Window
         Height = 440,
     };
     private readonly ListBox _problems = new() { Height = 90, Margin = new Thickness(0, 8, 0, 0) };
+    private readonly ListBox _members = new() { Height = 110, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed, DisplayMemberPath = nameof(ScriptApiReference.Member.Signature) };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
     private string? _path;
 
@@ -51,10 +52,14 @@ internal sealed class ScriptEditorWindow : Window
         }
         ShowTitle();
         _problems.MouseDoubleClick += (_, _) => GoToProblem();
+        _source.TextChanged += (_, _) => OfferMembers();
+        _members.MouseDoubleClick += (_, _) => InsertMember();
+        _members.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) { InsertMember(); e.Handled = true; } };
 
         var stack = new StackPanel { Margin = new Thickness(18) };
         stack.Children.Add(ToolUi.Note("A script is a public class with a [Script(\"Name\")] attribute. Check finds mistakes; Run adds the script to your library and opens it to run on the documents."));
         stack.Children.Add(_source);
+        stack.Children.Add(_members);
         stack.Children.Add(_problems);
         var row = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var close = ToolUi.Button("Close", (_, _) => Close());
@@ -62,7 +67,8 @@ internal sealed class ScriptEditorWindow : Window
         var save = ToolUi.Button("Save", (_, _) => Save(false));
         var saveAs = ToolUi.Button("Save as…", (_, _) => Save(true));
         var check = ToolUi.Button("Check", (_, _) => Check());
-        foreach (var b in new[] { close, run, saveAs, save, check })
+        var reference = ToolUi.Button("Reference", (_, _) => ShowReference());
+        foreach (var b in new[] { close, run, saveAs, save, check, reference })
         {
             DockPanel.SetDock(b, Dock.Right);
             row.Children.Add(b);
@@ -70,6 +76,46 @@ internal sealed class ScriptEditorWindow : Window
         row.Children.Add(_status);
         stack.Children.Add(row);
         Content = stack;
+    }
+
+    /// <summary>The object model a script works with, its members and what each does, beside the editor.</summary>
+    private void ShowReference() => new Window
+    {
+        Title = "Script reference",
+        Owner = this,
+        Width = 720,
+        Height = 640,
+        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        ShowInTaskbar = false,
+        Content = new TextBox
+        {
+            Text = ScriptApiReference.Text(),
+            IsReadOnly = true,
+            FontFamily = new FontFamily("Consolas"),
+            TextWrapping = TextWrapping.Wrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Margin = new Thickness(12),
+        },
+    }.Show();
+
+    /// <summary>After a dot on an object the script model knows (doc., context., report. …), lists its members.</summary>
+    private void OfferMembers()
+    {
+        var at = _source.CaretIndex;
+        var type = at > 0 && _source.Text[at - 1] == '.' ? ScriptApiReference.TypeFor(_source.Text[..(at - 1)]) : null;
+        _members.ItemsSource = type is null ? null : ScriptApiReference.Members(type);
+        _members.Visibility = type is null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>Puts the picked member's name in at the caret.</summary>
+    private void InsertMember()
+    {
+        if (_members.SelectedItem is not ScriptApiReference.Member member) return;
+        var at = _source.CaretIndex;
+        _source.Text = _source.Text.Insert(at, member.Name);
+        _source.CaretIndex = at + member.Name.Length;
+        _members.Visibility = Visibility.Collapsed;
+        _source.Focus();
     }
 
     private void ShowTitle() => Title = "Script editor" + (_path is null ? "" : " — " + Path.GetFileName(_path));

@@ -426,4 +426,97 @@ internal sealed partial class SpeechLanguageWindow : Window
             return false;
         }
     }
+
+    /// <summary>Runs the transcription or translation the window is set up for, the way `transcribe` and
+    /// `translate` run it, on a connection of its own; Close stops it. The result stays in <see cref="Result"/>.</summary>
+    private async Task RunAsync()
+    {
+        if (_cancel is not null) return;
+        bool transcribe = _use == ModelUse.Transcription;
+        string folder = _folder.Text.Trim();
+        if (folder.Length == 0) { _status.Text = "Pick where to write the text files."; return; }
+        var ids = (_scope.SelectedItem as Choice<IReadOnlyCollection<long>>)?.Value;
+        IReadOnlyCollection<string>? docIds = ids is null ? null : _docIds(ids);
+        var cancel = _cancel = new CancellationTokenSource();
+        _go.IsEnabled = false;
+        _close.Content = "Stop";
+        var progress = new Progress<RunProgress>(p =>
+        {
+            _bar.Visibility = Visibility.Visible;
+            _bar.Value = p.Total == 0 ? 0 : Math.Min(1, (p.Done + p.Within) / p.Total);
+            _status.Text = $"{p.Status} ({Math.Min(p.Done + 1, p.Total):N0} of {p.Total:N0})";
+        });
+        try
+        {
+            MediaRunResult result;
+            if (transcribe)
+            {
+                var model = Model;
+                AppSettings.Current.SpeechChoice = model?.Id ?? DeepgramChoice;
+                AppSettings.Current.Save();
+                if (model is not null && (!await EnsureModelAsync(model, cancel.Token) || !EnoughMemory(model))) return;
+                bool video = _video.IsChecked == true;
+                if (video && !await EnsureFfmpegAsync(cancel.Token)) return;
+                var settings = new TranscribeRunSettings
+                {
+                    UseDeepgram = model is null,
+                    ModelPath = model is null ? "" : ModelStore.PathOf(model),
+                    OutputFolder = folder,
+                    Options = new TranscribeOptions { Language = (_language.SelectedItem as Choice<string>)?.Value ?? "auto", IntoEnglish = _intoEnglish.IsChecked == true },
+                    WriteSubtitles = _subtitles.IsChecked == true,
+                    MakeVideo = video,
+                    BurnIn = video && _burn.IsChecked == true,
+                    Times = _times.IsChecked == true,
+                    MakeText = _makeText.IsChecked == true,
+                    Redo = _redo.IsChecked == true,
+                };
+                result = await Task.Run(async () =>
+                {
+                    using var project = Project.Open(_projectPath);
+                    return await TranscribeRun.RunAsync(project, docIds!, settings, progress, cancel.Token);
+                });
+            }
+            else
+            {
+                var settings = new TranslateRunSettings
+                {
+                    OutputFolder = folder,
+                    Into = (_language.SelectedItem as Choice<string>)?.Value ?? "English",
+                    From = (_from.SelectedItem as Choice<string?>)?.Value,
+                    SourceField = (_source.SelectedItem as Choice<string?>)?.Value,
+                    MakeText = _makeText.IsChecked == true,
+                    SkipSameLanguage = _skipSame.IsChecked == true && _from.SelectedIndex == 0,
+                    Redo = _redo.IsChecked == true,
+                };
+                result = await Task.Run(async () =>
+                {
+                    using var project = Project.Open(_projectPath);
+                    return await TranslateRun.RunAsync(project, docIds!, settings, progress, cancel.Token);
+                });
+            }
+            Result = result;
+            var verb = transcribe ? "Transcribed" : "Translated";
+            _status.Text = $"{verb} {result.Done:N0}, {result.Skipped:N0} done before, {result.Failed:N0} failed"
+                + (transcribe && result.NotMedia > 0 ? $", {result.NotMedia:N0} without audio or video" : "")
+                + (result.Cancelled ? ". Stopped." : ".");
+            if (result.Notes.Count > 0)
+                IdDialog.Show(this, IdDialogKind.Information, result.Failed > 0 ? "Some documents weren't done" : "Notes from the run",
+                    _status.Text, "OK", details: string.Join(Environment.NewLine, result.Notes));
+        }
+        catch (OperationCanceledException) { _status.Text = "Stopped. What was finished is kept."; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or HttpRequestException or InvalidOperationException
+            or InvalidDataException or TranslationStoppedException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            _status.Text = "";
+            IdDialog.Show(this, IdDialogKind.Problem, transcribe ? "The transcription stopped" : "The translation stopped", e.Message, "OK");
+        }
+        finally
+        {
+            _cancel = null;
+            cancel.Dispose();
+            _go.IsEnabled = true;
+            _close.Content = "Close";
+            _bar.Visibility = Visibility.Collapsed;
+        }
+    }
 }

@@ -1977,11 +1977,12 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		];
 	}
 
-	/// <summary>Asks the ribbon to rebuild, only when something its commands rest on has changed.</summary>
-	private void NotifyRibbon()
+	/// <summary>Asks the ribbon to rebuild when something its commands rest on has changed, and always after the exhibit
+	/// list is filled again (forList), since its menus are made from it.</summary>
+	private void NotifyRibbon(bool forList = false)
 	{
 		var now = (_state?.Selection is not null, _state?.Transcript.Title ?? "", _condensed, _state?.Transcript.HasSync ?? false, _catalog.Count > 0);
-		if (_ribbonState == now)
+		if (!forList && _ribbonState == now)
 		{
 			return;
 		}

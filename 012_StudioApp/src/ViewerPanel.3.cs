@@ -341,6 +341,14 @@ public partial class ViewerPanel : UserControl
         }
     }
 
+    /// <summary>A menu item that runs its action when clicked.</summary>
+    private static MenuItem Command(string text, Action action, bool enabled)
+    {
+        var item = new MenuItem { Header = text, IsEnabled = enabled };
+        item.Click += (_, _) => action();
+        return item;
+    }
+
     private string? Ask(string title, string filter, string fileName)
     {
         var dialog = new Microsoft.Win32.SaveFileDialog

@@ -147,12 +147,12 @@ public partial class ViewerPanel : UserControl
         // Web content (email, saved web page) goes to the browser control.
         if (rendering.Mode != NativeMode.None)
         {
-            // Web mode sends the file itself, while any other mode other than Unavailable must
+            // File mode sends the file itself, while any other mode other than None must
             // carry Html, which is dereferenced without a check.
             NativeWeb.Visibility = Visibility.Visible;
             // Send the file itself, or the rendered HTML, and fall through if
             // the browser control refuses.
-            bool sent = rendering.Mode == NativeMode.Html
+            bool sent = rendering.Mode == NativeMode.File
                 ? await NativeWeb.ShowFile(path)
                 : await NativeWeb.ShowHtml(rendering.Html!);
             if (version != _nativeVersion)
@@ -299,6 +299,7 @@ public partial class ViewerPanel : UserControl
     private TextBlock ExhibitSizeText;
     private ColourPicker ExhibitColourPick;
     private ColourPicker ExhibitFillPick;
+    private SpotPicker ExhibitSpotPick;
     private ColourPicker ExhibitOutlinePick;
     private Button ExhibitStampButton;
     private TextBlock ExhibitHint;
@@ -409,6 +410,7 @@ public partial class ViewerPanel : UserControl
         ExhibitSizeText = MakeLabel();
         ExhibitColourPick = new ColourPicker();
         ExhibitFillPick = new ColourPicker();
+        ExhibitSpotPick = new SpotPicker { Width = 48, Height = 60, ToolTip = "Where the stamp goes on the page" };
         ExhibitOutlinePick = new ColourPicker();
         ExhibitStampButton = MakeButton("Stamp", ExhibitStamp_Click);
         ExhibitHint = MakeLabel();
@@ -417,7 +419,7 @@ public partial class ViewerPanel : UserControl
             Child = MakeRow(
                 ExhibitStyleCombo, ExhibitLabelBox,
                 MakeButton("−", ExhibitSmaller_Click), ExhibitSizeText, MakeButton("+", ExhibitBigger_Click),
-                ExhibitColourPick, ExhibitFillPick, ExhibitOutlinePick,
+                ExhibitColourPick, ExhibitFillPick, ExhibitOutlinePick, ExhibitSpotPick,
                 ExhibitStampButton, MakeButton("More", ExhibitMore_Click), ExhibitHint),
         }, Dock.Top);
 

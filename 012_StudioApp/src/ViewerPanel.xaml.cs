@@ -291,6 +291,12 @@ public partial class ViewerPanel : UserControl
             if (!_exhibitShowing)
                 ChangeLook(d => d.OutlineColour = ExhibitOutlinePick.Value);
         };
+        // A spot picked puts the stamp there, in place of a place it was dragged to.
+        ExhibitSpotPick.SpotChanged += (_, _) => ChangeLook(d =>
+        {
+            d.Place = ExhibitSpotPick.Spot;
+            d.AtLeft = d.AtTop = null;
+        });
         return handles;
     }
 
@@ -333,6 +339,7 @@ public partial class ViewerPanel : UserControl
         ExhibitColourPick.Value = look.Colour;
         ExhibitFillPick.Value = look.Fill;
         ExhibitOutlinePick.Value = look.OutlineColour;
+        ExhibitSpotPick.Spot = look.Place;
         ExhibitSizeText.Text = $"{look.Size:0}%";
         _exhibitShowing = was;
     }

@@ -85,6 +85,9 @@ public class DropDownButton : Button
 
     public ItemCollection Items => _menu.Items;
     public event EventHandler? DropDownOpened;
+
+    /// <summary>Whether the drop-down's menu is showing.</summary>
+    public bool IsDropDownOpen => _menu.IsOpen;
 }
 
 public class MenuItem : System.Windows.Controls.MenuItem

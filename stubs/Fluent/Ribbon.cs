@@ -80,6 +80,9 @@ public class RibbonTabItem : TabItem
 
     public ItemCollection Groups => _groups.Items;
 
+    /// <summary>Which groups shrink first as the window narrows (the real ribbon's setting; kept, not acted on).</summary>
+    public string? ReduceOrder { get; set; }
+
     public RibbonContextualTabGroup? Group
     {
         get => _group;
@@ -103,6 +106,9 @@ public class RibbonTabItem : TabItem
 public class RibbonGroupBox : HeaderedItemsControl
 {
     public RibbonGroupBox() => ItemsPanel = RibbonTabItem.Horizontal();
+
+    /// <summary>What the group shows when it is shrunk to one button.</summary>
+    public object? Icon { get; set; }
 }
 
 /// <summary>The header group of contextual tabs; its Visibility shows or hides them.</summary>

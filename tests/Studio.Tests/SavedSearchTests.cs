@@ -15,7 +15,7 @@ public sealed class SavedSearchTests : IDisposable
     }
 
     [Fact]
-    public void ANotGroupSavedWithTheSearchFindsTheOtherDocumentsWhenRunById()
+    public void NotGroupsAndStarPatternsFindTheRightDocumentsAndASavedSearchRunsById()
     {
         using var project = Project.Create(Path.Combine(_folder, "saved.begwb"));
         project.Fields.Add("Custodian", FieldType.Text);
@@ -30,6 +30,8 @@ public sealed class SavedSearchTests : IDisposable
         var id = project.SavedSearches.Save(new SavedSearch { Name = "Not Smith", Conditions = new FilterGroup([smith], Not: true) });
 
         Assert.Equal(["B", "C"], project.Grid.Rows(project.SavedSearches.Run(id)).Select(r => r.DocId));
+        var like = new FilterCondition(GridColumn.Field("Custodian"), FilterOp.Like, "j?n*");
+        Assert.Equal(["B"], project.Grid.Rows(project.Grid.RowIds(GridSort.LoadOrder, like)).Select(r => r.DocId));
         project.SavedSearches.Delete(id);
         Assert.Throws<InvalidOperationException>(() => project.SavedSearches.Run(id));
     }

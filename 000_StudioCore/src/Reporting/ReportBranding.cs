@@ -40,6 +40,23 @@ public sealed class ReportBranding
     /// <summary>The logo as a data: URI for web pages, or null.</summary>
     public string? LogoDataUri => HasLogo ? $"data:image/{FormatOf(Logo!) ?? "png"};base64,{Convert.ToBase64String(Logo!)}" : null;
 
+    /// <summary>Writes the branding to a file (JSON), to carry to another computer or share.</summary>
+    public void Export(string path) => File.WriteAllText(path, JsonSerializer.Serialize(this));
+
+    /// <summary>The branding in an exported file. Throws InvalidDataException when the file holds none.</summary>
+    public static ReportBranding Import(string path)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<ReportBranding>(File.ReadAllText(path))
+                ?? throw new InvalidDataException(Path.GetFileName(path) + " holds no branding.");
+        }
+        catch (JsonException)
+        {
+            throw new InvalidDataException(Path.GetFileName(path) + " isn't a branding file.");
+        }
+    }
+
     /// <summary>"#RGB" or "#RRGGBB" (the # may be left off) as its colour, or null.</summary>
     public static (int R, int G, int B)? ParseColor(string? text)
     {
@@ -70,17 +87,31 @@ public static class FirmBranding
 
     public static string FilePath => Path.Combine(AppFolders.Roaming, "Begdocs", "branding.json");
 
-    /// <summary>The firm branding as saved (none when nothing is).</summary>
+    /// <summary>Where a branding file put for everyone on this computer is found.</summary>
+    public static string SharedFolder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Begdocs", "Branding");
+
+    /// <summary>The firm branding as saved; with none saved, the first shared one (*.begbrand); else none.</summary>
     public static ReportBranding Load()
     {
         try
         {
-            return File.Exists(FilePath) ? JsonSerializer.Deserialize<ReportBranding>(File.ReadAllText(FilePath)) ?? ReportBranding.None : ReportBranding.None;
+            if (File.Exists(FilePath)) return JsonSerializer.Deserialize<ReportBranding>(File.ReadAllText(FilePath)) ?? ReportBranding.None;
+            var shared = Directory.Exists(SharedFolder) ? Directory.EnumerateFiles(SharedFolder, "*.begbrand").Order(StringComparer.OrdinalIgnoreCase).FirstOrDefault() : null;
+            return shared is null ? ReportBranding.None : ReportBranding.Import(shared);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             return ReportBranding.None;
         }
+    }
+
+    /// <summary>Keeps the firm branding for every workspace on this computer.</summary>
+    public static void Save(ReportBranding branding)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(branding));
+        _cached = branding;
     }
 
     /// <summary>The firm branding, read once a run.</summary>
@@ -131,7 +162,7 @@ public sealed record ReportContext
     /// <summary>The context of a report on the project; the workspace's client and matter go with it when the workspace asks for them.</summary>
     public static ReportContext For(string title, Project project)
     {
-        var info = project.GetMeta("branding.client-matter") == "1" && Workspaces.Workspace.IsWorkspace(project) ? Workspaces.Workspace.ReadInfo(project) : null;
+        var info = WorkspaceBranding.ShowClientMatter(project) && Workspaces.Workspace.IsWorkspace(project) ? Workspaces.Workspace.ReadInfo(project) : null;
         return new() { Title = title, Workspace = project.Name, Client = info?.Client ?? "", Matter = info?.Matter ?? "" };
     }
 

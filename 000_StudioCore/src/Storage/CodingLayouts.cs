@@ -91,6 +91,22 @@ public sealed class CodingLayoutRepository
         return layout.Id;
     }
 
+    public void Delete(long id)
+    {
+        P.Execute("DELETE FROM coding_layouts WHERE id = $i", ("$i", id));
+        if (InUse == id) InUse = null;
+    }
+
+    /// <summary>Saves a copy of the layout under a free name ("X (copy)", "X (copy 2)", ...) and returns it.</summary>
+    public CodingLayout Duplicate(long id)
+    {
+        var layout = Get(id) ?? throw new InvalidOperationException($"There's no coding layout {id}.");
+        var name = layout.Name + " (copy)";
+        for (int n = 2; Find(name) is not null; n++) name = $"{layout.Name} (copy {n})";
+        var copy = layout with { Id = 0, Name = name, Fields = [.. layout.Fields], Sections = [.. layout.Sections] };
+        return Get(Save(copy))!;
+    }
+
     /// <summary>The layout's required fields that have no value among these.</summary>
     public IReadOnlyList<CodingField> Missing(CodingLayout layout, IReadOnlyDictionary<string, object?> values) =>
         [.. layout.Fields.Where(f => f.Required && CodingLayoutStore.IsBlank(values.GetValueOrDefault(f.FieldName)))];

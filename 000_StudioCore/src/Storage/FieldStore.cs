@@ -46,7 +46,7 @@ public sealed class FieldStore
         if (Contains(name)) throw new InvalidOperationException($"There's already a field “{name}”.");
         _project.Execute("INSERT INTO fields (name, type, locked) VALUES ($name, $type, $locked)",
             ("$name", name), ("$type", (int)type), ("$locked", locked ? 1 : 0));
-        var field = new Field(_project.Connection.LastInsertRowId(), name, type, locked);
+        var field = new Field(_project.Connection.LastInsertRowId(), name, type, locked) { Position = All.Count };
         Forget();
         return field;
     }
@@ -169,6 +169,6 @@ public sealed class FieldStore
         while (reader.Read())
             fields.Add(new Field(reader.GetInt64(0), reader.GetString(1), (FieldType)reader.GetInt32(2), reader.GetInt64(3) != 0));
         var order = _project.GetMeta(OrderKey) is { } json ? System.Text.Json.JsonSerializer.Deserialize<List<long>>(json) ?? [] : [];
-        return [.. fields.OrderBy(f => order.IndexOf(f.Id) is var at and >= 0 ? at : int.MaxValue)];
+        return [.. fields.OrderBy(f => order.IndexOf(f.Id) is var at and >= 0 ? at : int.MaxValue).Select((f, i) => f with { Position = i })];
     }
 }

@@ -18,7 +18,7 @@ public sealed partial record GridSort(GridColumn? Column = null, bool Descending
 public enum FilterOp
 {
     Equals, NotEquals, Contains, NotContains, StartsWith, NotStartsWith, EndsWith,
-    /// <summary>A pattern with % for any run of characters and _ for one.</summary>
+    /// <summary>A pattern with * (or %) for any run of characters and ? (or _) for one.</summary>
     Like,
     Regex,
     GreaterThan, GreaterOrEqual, LessThan, LessOrEqual,
@@ -263,7 +263,7 @@ public sealed partial class GridStore
             FilterOp.Contains or FilterOp.NotContains => t => t.Contains(wanted, StringComparison.OrdinalIgnoreCase),
             FilterOp.StartsWith or FilterOp.NotStartsWith => t => t.StartsWith(wanted, StringComparison.OrdinalIgnoreCase),
             FilterOp.EndsWith => t => t.EndsWith(wanted, StringComparison.OrdinalIgnoreCase),
-            FilterOp.Like => Pattern("^" + System.Text.RegularExpressions.Regex.Escape(wanted).Replace("%", ".*").Replace("_", ".") + "$"),
+            FilterOp.Like => Pattern("^" + System.Text.RegularExpressions.Regex.Escape(wanted).Replace("%", ".*").Replace("_", ".").Replace(@"\*", ".*").Replace(@"\?", ".") + "$"),
             FilterOp.Regex => Pattern(c.Value ?? ""),
             FilterOp.OneOf => t => c.Values?.Any(v => t.Trim().Equals(v.Trim(), StringComparison.OrdinalIgnoreCase)) == true,
             _ => _ => false,

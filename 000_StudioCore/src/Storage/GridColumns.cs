@@ -43,7 +43,7 @@ public sealed partial record GridSort
     public string? FieldName
     {
         get => Column is { BuiltIn: null } c ? c.FieldName : null;
-        init => Column = value is null ? null : GridColumn.Field(value);
+        init { if (value is not null) Column = GridColumn.Field(value); }
     }
 
     /// <summary>The built-in column sorted on: <see cref="BuiltInColumn.LoadOrder"/> without a column, null for a field.</summary>

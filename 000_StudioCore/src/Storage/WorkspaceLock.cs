@@ -140,11 +140,14 @@ public sealed class WorkspaceLock
         }
     }
 
-    /// <summary>The holder's answer: writes the reply, and on a hand-over lets go of the workspace first.</summary>
-    public void Answer(ControlRequest request, bool handOver)
+    /// <summary>The holder's answer: writes the reply, and on a hand-over lets go of the workspace first.
+    /// A request taken back meanwhile gets no reply and no hand-over: false.</summary>
+    public bool Answer(ControlRequest request, bool handOver)
     {
+        if (!File.Exists(AskFile(Path, request.Id))) return false;
         if (handOver) Release();
         Write(ReplyFile(Path, request.Id), new ControlReply(request.Id, handOver, DateTime.UtcNow));
+        return true;
     }
 
     /// <summary>One poll of the holder: refresh the heartbeat, notice a takeover, raise new requests.</summary>

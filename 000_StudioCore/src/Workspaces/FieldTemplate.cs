@@ -16,11 +16,13 @@ public sealed class FieldTemplate
             f.Type.IsChoice() ? project.Fields.Choices(f.Name) : null)).ToList(),
     };
 
-    /// <summary>Adds the fields the project doesn't have yet; the choices are the caller's to add.</summary>
-    public void ApplyTo(Project project)
+    /// <summary>Adds the fields the project doesn't have yet (the choices are the caller's to add); returns how many.</summary>
+    public int ApplyTo(Project project)
     {
-        foreach (var field in Fields.Where(f => !project.Fields.Contains(f.Name)))
+        var added = Fields.Where(f => !project.Fields.Contains(f.Name)).ToList();
+        foreach (var field in added)
             project.Fields.Add(field.Name, field.Type, field.Locked);
+        return added.Count;
     }
 
     /// <summary>The template new workspaces get their fields from, when one is saved.</summary>
