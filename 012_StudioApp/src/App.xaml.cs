@@ -17,12 +17,25 @@ public partial class App : Application
         base.OnStartup(e);
         DispatcherUnhandledException += (_, args) => ErrorLog.Write(args.Exception, true);
         ErrorReporting.Start();
+        // The saved settings take effect (shared scripts, threads, the log, the working folder, ...).
+        AppSettings.Current.Apply();
 
         Studio.Imaging.Scripts.ImagingScripts.Register();
         Studio.Natives.Scripts.NativeScripts.Register();
         Studio.Media.MediaRedactor.Register();
         FileAssociation.Register();
+        // The folder names a volume's load files, images, natives and text are looked for under, as the
+        // person last set them (Load file › Folder names), kept beside the settings.
+        Studio.Formats.VolumeFolders.SettingsFile = Path.Combine(Path.GetDirectoryName(AppSettings.FilePath)!, "volume-folders.json");
+        Studio.Formats.VolumeFolders.Load();
         ClickFeedback.Register();
+        // The Relativity window's two browser sign-ins (its login page, and OAuth2 in a browser page).
+        WebLoginWindow.Register(this);
+        BrowserSignInWindow.Register(this);
+
+        // Processing jobs run on their own in the command line's worker ("valvarex-cli job-run"), which is
+        // installed beside the app; this program has no job-run of its own.
+        Studio.Processing.BackgroundJobs.WorkerPath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "valvarex-cli.exe" : "valvarex-cli");
 
         Seats.Start();
         var window = new MainWindow();

@@ -96,6 +96,9 @@ public partial class MainWindow : Fluent.RibbonWindow
         }
         // Called after all columns exist, since it needs the DocID column already in the grid.
         KeepDocIdInFront();
+        // The views menu goes on the grid's bar beside the view picker, once.
+        if (GridBar.Child is Panel bar && !bar.Children.OfType<Button>().Any(b => Equals(b.Tag, nameof(ViewMenuButton))))
+            bar.Children.Add(ViewMenuButton());
     }
 
     // The DocID cells read as links: in the brand colour, underlined under the pointer

@@ -552,7 +552,13 @@ public partial class MainWindow : RibbonWindow
         Viewer = new ViewerPanel();
         ViewerHost = new WpfControls.Border { Child = Viewer };
 
-        BrowsePaneMark = new WpfControls.Border();
+        // The mark holds the pane's icon; SetExplorerPane fills it while the pane is open.
+        BrowsePaneMark = new WpfControls.Border
+        {
+            CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(3, 2, 3, 2),
+            Child = new WpfControls.TextBlock { Text = "\uE8A0", FontFamily = (System.Windows.Media.FontFamily)Application.Current.FindResource("IconFont"), FontSize = 14 },
+        };
         // The button's content is the BrowsePaneMark border, held in a field so it can be changed
         // separately from the button.
         BrowsePaneButton = LinkButton(BrowsePane_Click);

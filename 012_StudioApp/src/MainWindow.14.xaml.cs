@@ -121,7 +121,7 @@ public partial class MainWindow : RibbonWindow
 	/// <summary>
 	/// This passes quitting: true, unlike a plain close from inside a project.
 	/// </summary>
-	private void OnCloseProject(object? a, EventArgs b) => CloseProject(quitting: true);
+	private void OnCloseProject(object? a, EventArgs b) { Backstage.IsOpen = false; if (ConfirmStartNew()) CloseProject(quitting: true); }
 	private void OnExit(object? a, EventArgs b) => Close();
 	private void OnShowLicense(object? a, EventArgs b) { BackstageTabs.SelectedItem = LicenseTab; Backstage.IsOpen = true; }
 	private void OnImport(object? a, EventArgs b) => StartImport(null, null);

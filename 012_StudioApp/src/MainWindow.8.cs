@@ -61,10 +61,10 @@ public partial class MainWindow
                 // The name belongs on the first card, among its top fields.
                 fields.Add(fName);
             }
-            fields.AddRange(defs.Where(f => f.Tab == null).Select(f => kind.Field(f, item)));
+            fields.AddRange(defs.Where(f => f.Tab == null).Select(f => kind.Field(f, item, OpenFor)));
             List<(string Name, IReadOnlyList<SetField> Fields)> tabs = [.. defs.Where(f => f.Tab != null)
                 .GroupBy(f => f.Tab!)
-                .Select(g => (g.Key, (IReadOnlyList<SetField>)g.Select(f => kind.Field(f, item)).ToList()))];
+                .Select(g => (g.Key, (IReadOnlyList<SetField>)g.Select(f => kind.Field(f, item, OpenFor)).ToList()))];
             // A first card with nothing but its tabs and the name has no top fields to stack — the name moves
             // onto its first tab.
             if (cards.Count == 0 && fields.Count == 1 && tabs.Count > 0)
@@ -157,10 +157,14 @@ public partial class MainWindow
                 // A fresh item is created only once validation has passed, and the callback
                 // records its id so the next render of the page views that item instead of a blank
                 // form.
-                saved((item ?? store.Create(kind.Key)).Id);
-                // The update goes by name, so it relies on the name clash check above having run
-                // first.
-                store.Update(kind.Key, fName.Value, values);
+                SetItem before = item ?? store.Create(kind.Key);
+                saved(before.Id);
+                // The update finds the item by the name it has now and takes the new name from the
+                // values, so it relies on the name clash check above having run first.
+                store.Update(kind.Key, before.Name, values);
+                // Boxes are kept by their layer's name, so a renamed redaction layer takes its boxes along.
+                if (ReferenceEquals(kind, SetKinds.RedactionSet) && before.Name != fName.Value.Trim())
+                    RedactionLayerRenamed(before.Name, fName.Value.Trim());
                 return null;
             },
         };

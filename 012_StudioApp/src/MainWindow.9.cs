@@ -36,9 +36,9 @@ public partial class MainWindow
         // A failed job counts as over only when it can't be resumed; a resumable failure still
         // offers Carry on.
         bool over = done || job.State == JobState.Canceled || job.State is JobState.Failed && !status.CanResume;
-        Action? resume = !status.CanResume ? null : () => { BackgroundJobs.ResumeIn(path); refresh(); };
-        Action? pause = !status.CanPause ? null : () => { BackgroundJobs.RequestIn(path, "pause"); refresh(); };
-        Action? stop = !status.CanStop ? null : () => { BackgroundJobs.RequestIn(path, "stop"); refresh(); };
+        Action? resume = !status.CanResume ? null : () => { BackgroundJobs.Resume(path, job.Id); refresh(); };
+        Action? pause = !status.CanPause ? null : () => { BackgroundJobs.Pause(path, job.Id); refresh(); };
+        Action? stop = !status.CanStop ? null : () => { BackgroundJobs.Stop(path, job.Id); refresh(); };
         Action? showDocs = summary is { Documents: > 0 } ? () => ShowJobDocuments(job.Name, items) : null;
         Action? openReport = run is null ? null : () => OpenRunReport(run);
         // Needs a workspace as well as a run with errors; without one the button stays off with

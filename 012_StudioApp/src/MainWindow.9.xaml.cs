@@ -445,7 +445,7 @@ public partial class MainWindow : RibbonWindow
     }
 
     /// <summary>The project's settings.</summary>
-    private FrameworkElement ProjectDetailsPage() => new SetPage(ProjectDetailsSpec, false);
+    private FrameworkElement ProjectDetailsPage() => new SetPage(WorkspacePageSpec, false);
 
     private FrameworkElement ScriptsPage() => CardsPageWithActions(new[]
     {

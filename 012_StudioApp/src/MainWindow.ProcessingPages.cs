@@ -143,7 +143,7 @@ public partial class MainWindow
     /// <summary>Tries the files a run couldn't open again, with a list of passwords, as process-retry does.</summary>
     private async void RetryRunErrors(ProcessingRunRecord? run, long jobId, string name)
     {
-        if (_project is null || run is null) return;
+        if (_project is null || run is null || BlockedWhileReadOnly(null)) return;
         var pick = new OpenFileDialog { Title = "Passwords to try on " + name, Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*" };
         if (pick.ShowDialog(this) != true) return;
         var passwords = File.ReadAllLines(pick.FileName).Where(l => l.Length > 0).ToList();

@@ -394,7 +394,7 @@ public partial class MainWindow
     /// </summary>
     private async Task CheckReceived(long id)
     {
-        if (_project is null || ReceivedStore is not { } store || store.Get(id) is not { } r) return;
+        if (_project is null || ReceivedStore is not { } store || store.Get(id) is not { } r || BlockedWhileReadOnly(null)) return;
         if (r.Load is null)
         {
             IdDialog.Show(this, IdDialogKind.Information, "Not loaded yet", "Use Load to bring " + r.Tag + " in first, then check it.", "OK");
@@ -434,7 +434,8 @@ public partial class MainWindow
     /// </summary>
     private async void OfferCopyInAsync(string lead)
     {
-        if (_project is null || _workspace is not { } ws) return;
+        // Only offered where this copy may change the workspace.
+        if (_project is null || _workspace is not { } ws || ReadOnlyMode) return;
         var outside = Studio.Core.Workspaces.WorkspaceMaker.FilesOutside(ws);
         if (outside == 0) return;
         if (IdDialog.Show(this, IdDialogKind.Question, "Copy the files into the workspace?",

@@ -267,14 +267,9 @@ public partial class MainWindow
         if (!ReadOnlyMode)
             return actions;
 
-        string why = ReadOnlyTip;
-        // The with-expression makes changed copies, so the caller's list and its actions keep
-        // their own Run and Tip.
-        return actions.Select(a => a with
-        {
-            Run  = null,
-            Tip  = why,
-        }).ToList();
+        // Inert makes changed copies (menus included, actions that only look kept), so the
+        // caller's list and its actions keep their own Run and Tip.
+        return actions.Select(a => Inert(a, ReadOnlyTip)).ToList();
     }
 
     private bool BlockedWhileReadOnly(string handler)

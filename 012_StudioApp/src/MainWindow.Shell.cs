@@ -210,6 +210,9 @@ public partial class MainWindow
         var showList = _viewerWindow is not null;
         if (ListHost is { } list) list.Visibility = showList ? Visibility.Visible : Visibility.Collapsed;
         ListColumn.Width = showList ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+        // With the list away, the docked viewer takes its room beside the coding panel.
+        if (!showList && _viewerWindow is null && ViewerToggle.IsChecked == true)
+            ViewerColumn.Width = new GridLength(1, GridUnitType.Star);
     }
 
     // ---- The grid's columns ----------------------------------------------------
@@ -303,5 +306,32 @@ public partial class MainWindow
             IsEnabled = was;
             BusyOverlay.Visibility = Visibility.Collapsed;
         }
+    }
+
+    // ---- The window's place ---------------------------------------------------------
+
+    /// <summary>The window opens where it was last closed (AppSettings.WindowBounds, "x,y,width,height", and
+    /// WindowMaximized; the start card reads the same bounds) and says where it is when it closes.</summary>
+    private void TrackPlacement()
+    {
+        if (_placementTracked) return;
+        _placementTracked = true;
+        var settings = AppSettings.Current;
+        if (settings.WindowBounds?.Split(',') is { Length: 4 } parts
+            && parts.Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : double.NaN).ToArray() is var b
+            && !b.Any(double.IsNaN) && b[2] > 0 && b[3] > 0)
+        {
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            (Left, Top, Width, Height) = (b[0], b[1], b[2], b[3]);
+        }
+        if (settings.WindowMaximized) WindowState = WindowState.Maximized;
+        Closing += (_, _) =>
+        {
+            var r = RestoreBounds;
+            if (!r.IsEmpty)
+                settings.WindowBounds = string.Join(",", new[] { r.Left, r.Top, r.Width, r.Height }.Select(v => v.ToString("0", CultureInfo.InvariantCulture)));
+            settings.WindowMaximized = WindowState == WindowState.Maximized;
+            settings.Save();
+        };
     }
 }

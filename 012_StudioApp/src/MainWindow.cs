@@ -324,12 +324,16 @@ public partial class MainWindow : Fluent.RibbonWindow
         Activated += OnOpenLog;
         PreviewKeyDown += OnKeyDown;
         HookHome();
+        TrackPlacement();
         // The review tab and the search bar join the ribbon that InitializeComponent built; files can be
         // dropped on the window; a list page's count shows in the status bar.
         SetUpReview();
         SetUpFileDrop();
         Pages.ListPage.CountChanged += ShowListCount;
         Closed += (_, _) => Pages.ListPage.CountChanged -= ShowListCount;
+        // Leaving asks about an unsaved project first, and lets go of the workspace (its lock) on the way out.
+        Closing += (_, e) => e.Cancel = !ConfirmStartNew();
+        Closed += (_, _) => CloseProject(quitting: false);
         ShowHomeScreen();
     }
 

@@ -957,6 +957,8 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		}
 		menu.Items.Add(highlight);
 		menu.Items.Add(Ui.MenuItem("Add a note…", AddNote, "A note on these lines, with issue tags"));
+		if (_player is not null && selection is { } from)
+			menu.Items.Add(Ui.MenuItem("Play from here", () => PlayFrom(from.From), "The video from the first of these lines"));
 		menu.Items.Add(new Separator());
 
 		var designate = new MenuItem { Header = "Designate as" };
@@ -1332,6 +1334,14 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		{
 			IdDialog.Show(Owner!, IdDialogKind.Problem, "The sync file couldn't be loaded", ex.Message);
 		}
+	}
+
+	/// <summary>The transcript's details (deponent, date, volume, case), kept when changed.</summary>
+	private void EditDetails()
+	{
+		if (_state is null || !TranscriptDialogs.Details(Owner!, _project, _state.Transcript)) return;
+		Reload();
+		TranscriptChanged?.Invoke();
 	}
 
 	/// <summary>Take this transcript out of the workspace.</summary>
@@ -1972,6 +1982,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 			new RibbonAction(Reports, "Export designations", "\uE898", "Save the designations as Excel or CSV", When(open, ExportDesignations)),
 			new RibbonAction(Reports, "Import designations", "\uE896", "Bring in designations from Excel, CSV or text", When(open, ImportDesignations)),
 			new RibbonAction(Transcript, "Load corrected", "\uE8E5", "Load a newer version of this transcript and move the marks onto it", When(open, LoadCorrected)),
+			new RibbonAction(Transcript, "Details", "\uE70F", "Who it's of, when it was taken, the volume and the case", When(open, EditDetails)),
 			new RibbonAction(Transcript, "Load sync", "\uE714", "Load the video times of the lines", When(open, LoadSync)),
 			new RibbonAction(Transcript, "Remove", "\uE74D", "Take this transcript out of the workspace", When(open, RemoveTranscript)),
 		];

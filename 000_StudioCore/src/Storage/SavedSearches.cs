@@ -79,18 +79,22 @@ public sealed partial class SavedSearchStore
 
     public IReadOnlyList<SavedSearch> All()
     {
-        using var command = P.Command("SELECT id, search FROM saved_searches ORDER BY name");
+        using var command = P.Command("SELECT id, name, search FROM saved_searches ORDER BY name");
         using var reader = command.ExecuteReader();
         var searches = new List<SavedSearch>();
-        while (reader.Read()) searches.Add(Read(reader.GetInt64(0), reader.GetString(1)));
+        while (reader.Read()) searches.Add(Read(reader.GetInt64(0), reader.GetString(1), reader.GetString(2)));
         return searches;
     }
 
     public SavedSearch? Find(string name) =>
         P.Scalar("SELECT id FROM saved_searches WHERE name = $n", ("$n", name.Trim())) is long id ? Get(id) : null;
 
-    public SavedSearch? Get(long id) =>
-        P.Scalar("SELECT search FROM saved_searches WHERE id = $i", ("$i", id)) is string json ? Read(id, json) : null;
+    public SavedSearch? Get(long id)
+    {
+        using var command = P.Command("SELECT name, search FROM saved_searches WHERE id = $i", ("$i", id));
+        using var reader = command.ExecuteReader();
+        return reader.Read() ? Read(id, reader.GetString(0), reader.GetString(1)) : null;
+    }
 
     /// <summary>Saves a new search (Id 0) or the changes to one; returns its id.</summary>
     public long Save(SavedSearch search)
@@ -192,12 +196,13 @@ public sealed partial class SavedSearchStore
 
     private sealed record Stored(string? Conditions, string? Words, bool IncludeFamilies, string? Notes, long? FolderId, IReadOnlyList<string>? Columns);
 
-    private static SavedSearch Read(long id, string json)
+    private static SavedSearch Read(long id, string name, string json)
     {
         var stored = JsonSerializer.Deserialize<Stored>(json)!;
         return new SavedSearch
         {
             Id = id,
+            Name = name,
             Conditions = FilterJson.Read(stored.Conditions),
             Words = stored.Words,
             IncludeFamilies = stored.IncludeFamilies,

@@ -11,9 +11,9 @@ public static class SetKindFields
         public IEnumerable<(string Key, string Label, string Default)> Editable =>
             kind.Fields.Where(f => f.Kind != SetFieldKind.ReadOnly).Select(f => (f.Key, f.Label, f.Default));
 
-        /// <summary>One field of the item's form: its stored value (the default where it has none), and for a
-        /// choice its list, read from the item's project.</summary>
-        public SetField Field(SetFieldDef f, SetItem? item) => new()
+        /// <summary>One field of the item's form: its stored value (the default where it has none), for a
+        /// choice its list, read from the item's project, and what opens the set its value names.</summary>
+        public SetField Field(SetFieldDef f, SetItem? item, Func<SetFieldDef, string, Action?>? open = null) => new()
         {
             Key = f.Key,
             Label = f.Label,
@@ -24,6 +24,7 @@ public static class SetKindFields
                 : item?.Project is { } project ? SetKinds.ChoicesFor(f, project)
                 : f.Choices ?? [],
             Value = item?[f.Key] is { Length: > 0 } value ? value : f.Default,
+            Open = open?.Invoke(f, item?[f.Key] is { Length: > 0 } named ? named : f.Default)!,
         };
     }
 }
