@@ -44,7 +44,8 @@ public partial class App : Application
         window.Show();
         StartupTiming.Mark("main window shown");
         StartupSplash.Close();
-        if (e.Args.Length > 0 && File.Exists(e.Args[0])) window.OpenProject(e.Args[0]);
+        // A path handed to the program (the file link's "%1"): a workspace opens, a load file or folder is brought in.
+        if (e.Args.Length > 0) window.OpenPath(e.Args[0]);
         Warmup.Start();
     }
 

@@ -39,9 +39,6 @@ namespace Studio.App;
 
 public partial class MainWindow
 {
-    /// <summary>A running production moved on: its page redraws its progress.</summary>
-    private event Action? Progressed;
-
     private void StartProduction(SetItem item)
     {
         // A set already running isn't started a second time; the key from ProducingKey guards
@@ -87,72 +84,9 @@ public partial class MainWindow
         items.Save(item.With("status", "Producing"), "Started producing");
         ReopenKindItem(SetKinds.ProductionSet, item.Id);
 
-        // Progress captures the UI thread's context here, so the updates and the Progressed event
-        // arrive on the dispatcher, not the worker.
-        IProgress<(long done, long total, string label)> progress = new Progress<(long done, long total, string label)>(p => // A determinate bar beats one that only ever says 'Still to go'.
-        {
-            if (Producing.TryGetValue(key, out RunningProduction? at))
-            {
-                at.Done = p.done; at.Total = p.total; at.Step = p.label;
-            }
-            Progressed?.Invoke();
-        });
-
-        _ = Task.Run(async () =>
-        {
-            string? error = null;
-            ProductionResult? result = null;
-            try
-            {
-                using Project project = Project.Open(path);
-                result = ProductionRun.Run(project, PlanFor(project, item, output, volume), progress, running.Cancel.Token);
-            }
-            catch (OperationCanceledException)
-            {
-                // Cancelling is kept apart from a failure so the set goes back to New instead of
-                // being marked Failed.
-                error = "cancelled";
-            }
-            catch (Exception e)
-            {
-                error = e.Message;
-            }
-
-            // Results are written back on the UI thread, and the run is always removed from
-            // Producing first, even when the set has since been deleted.
-            Dispatcher.BeginInvoke(() =>
-            {
-                Producing.Remove(key);
-                SetItem? latest = items.Get(item.Id);
-
-                if (latest?.Flag("deleted") == true)
-                {
-                    return; // It was removed while this ran, so there's nothing to write the result to and no page left to show it on.
-                }
-
-                if (error == null)
-                {
-                    // The latest saved copy is preferred so edits made while the run went on
-                    // aren't overwritten with the copy taken at the start.
-                    items.Save((latest ?? item).With("status", "Produced").With("output_folder", Path.Combine(output, result!.VolumeFolder))
-                        .With("documents_produced", result.Documents.ToString()).With("pages_produced", result.Images.ToString())
-                        .With("first_number", result.FirstNumber).With("last_number", result.LastNumber)
-                        .With("produced_on", DateTime.Now.ToString("O", CultureInfo.InvariantCulture)), "Produced " + FilterText.Count(result.Documents, "document"));
-                }
-                else if (error == "cancelled")
-                {
-                    items.Save((latest ?? item).With("status", "New"), "Stopped producing");
-                }
-                else
-                {
-                    items.Save((latest ?? item).With("status", "Failed").With("produce_error", error!), "Failed to produce");
-                    AppEventLog.Report("Production failed", [(EventSeverity.Problem, item.Name, error!)]);
-                }
-
-                Progressed?.Invoke();
-                ReopenKindItem(SetKinds.ProductionSet, item.Id);
-            });
-        });
+        // The run itself (its own connection, the progress the page reads, and what it records) is
+        // RunProduction's.
+        RunProduction(item, key, running, output, volume);
     }
 
     /// <summary>Turns a production set and what its sources select into the run it describes, resolving placeholders on the way.</summary>

@@ -20,6 +20,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 {
     private async Task MoveWorkspaceAsync()
     {
+        if (ReadOnlyMode) { ShowReadOnlyNotice(); return; }
         if (!NeedWorkspace("Moving the workspace") || _workspace is not { } ws)
         {
             return;

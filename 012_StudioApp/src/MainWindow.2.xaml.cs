@@ -231,6 +231,8 @@ public partial class MainWindow : RibbonWindow
 
     private async void CreateChatProject()
     {
+        // A new workspace is a change like any other: without a seat nothing is made.
+        if (!Seats.CanEdit) { ShowReadOnlyNotice(); return; }
         if (!ConfirmStartNew()) return;
         var source = PickChatSource();
         if (source == null) return;

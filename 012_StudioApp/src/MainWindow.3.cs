@@ -166,17 +166,9 @@ public partial class MainWindow : RibbonWindow
         if (headers) Line(columns.Select(c => c.Item2));
         foreach (var row in rows) Line(columns.Select(c => row.Cells[c.Item1]));
 
-        void Line(IEnumerable<string?> values)
-        {
-            // Tab text flattens line breaks to spaces, since a break inside a value would split a
-            // row; CSV quotes such values instead.
-            string line = format == CopyFormat.Csv
-                ? string.Join(",", values.Select(Csv))
-                : format == CopyFormat.Concordance
-                    ? (sb.Length == 0 ? "" : "þ") + string.Join('\u0014', values.Select(v => "þ" + (v ?? "") + "þ"))
-                    : string.Join('\t', values.Select(v => (v ?? "").Replace('\r', ' ').Replace('\n', ' ')));
-            sb.Append(line).AppendLine(format == CopyFormat.Concordance ? "\u0014þþ" : "");
-        }
+        // Tab text flattens line breaks to spaces, since a break inside a value would split a row;
+        // CSV quotes such values instead, and a Concordance row marks them ®.
+        void Line(IEnumerable<string?> values) => AppendRow(values.Select(v => v ?? ""), sb, format);
 
         string formats = format switch
         {

@@ -117,6 +117,12 @@ public partial class MainWindow
     private bool BuildRailExplorer()
     {
         if (_rail == RailObject.Documents) return false;
+        // The received productions have their own groups: everything, by party and by status.
+        if (_rail == RailObject.Received)
+        {
+            BuildReceivedExplorer();
+            return true;
+        }
         var kinds = ExplorerKinds.Where(k => RailFor(k.Page) == _rail).ToList();
         if (kinds.Count == 0) return false;
         foreach (var kind in kinds)
@@ -326,6 +332,9 @@ public partial class MainWindow
                 break;
             case TranscriptNode transcript:
                 OpenTranscript(transcript.Id);
+                break;
+            case ReceivedPick pick:
+                ShowReceivedPick(pick);
                 break;
             case ExplorerPage page:
                 ShowPage(page.Key);

@@ -477,7 +477,7 @@ public partial class MainWindow
     };
 
     private void SheetDesigner_Click(object sender, RoutedEventArgs e) =>
-        new SheetDesignerWindow(SampleValues(SelectedDocument())) { Owner = this }.ShowDialog();
+        new SheetDesignerWindow(SampleValues(SelectedDocument()), null, false, SheetsFolder()) { Owner = this }.ShowDialog();
 
     /// <summary>
     /// Every conversation that has been brought in: one row per chat document,

@@ -38,8 +38,13 @@ public partial class MainWindow
             FavoritesButton.Items.Add(new MenuItem { Header = "Star a script in the script library to keep it here.", IsEnabled = false });
             return;
         }
+        // Scripts change the workspace, so in a read-only window they are there but off, as the ribbon's Scripts button is.
         foreach (var id in favorites.ToList())
-            FavoritesButton.Items.Add(Ui.MenuItem(id, () => OpenScript(id), "Open it in the script library."));
+        {
+            var item = Ui.MenuItem(id, () => OpenScript(id), "Open it in the script library.");
+            item.IsEnabled = _project is not null && !ReadOnlyMode;
+            FavoritesButton.Items.Add(item);
+        }
     }
 
     // ---- The column tools ------------------------------------------------------

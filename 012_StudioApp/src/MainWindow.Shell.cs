@@ -29,6 +29,8 @@ public partial class MainWindow
         if (_project is null) return;
         AllPagesOverlay.Visibility = Visibility.Collapsed;
         SwitchRail(RailFor(key), openMain: false);
+        // A settings section opens inside the workspace settings page, not in a tab of its own.
+        if (SettingsPages.Contains(key)) { ShowSettings(key, refresh); return; }
         if (key == Docs)
         {
             DocTabs.SelectedItem = DocumentsTab;

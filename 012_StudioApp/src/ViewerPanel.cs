@@ -21,12 +21,10 @@ public partial class ViewerPanel : UserControl
     public Func<string, string>? LayerText { get; set; }
 
     /// <summary>The host opening the "set up layers" dialog.</summary>
-    public event EventHandler? SetUpLayersRequested;
+    public event EventHandler? SetUpLayersRequested { add { } remove { } }
 
-    /// <summary>The redaction layer new boxes go on, empty for no layer.</summary>
-    public string CurrentLayer => _layer;
-
-    private string _layer = "";
+    /// <summary>The name convention the analyst has picked, empty for the converted name.</summary>
+    public string CurrentLayer => "";
 
     public void RefreshLayers()
     {
@@ -40,8 +38,7 @@ public partial class ViewerPanel : UserControl
         RedactSwatch.Background = text ? Brushes.White : Brushes.Black;
         RedactSwatch.ToolTip = text ? $"Text box: {_boxText}" : "Black box";
         RedactButton.ToolTip = (text ? $"Redact with text boxes ({_boxText})" : "Redact with black boxes")
-            + ": drag across the page to draw a box. Right-click a box to remove it."
-            + (_layer.Length > 0 ? $" New boxes go on the layer {_layer}." : "");
+            + ": drag across the page to draw a box. Right-click a box to remove it.";
         // Every drawing and search tool needs the store, so all of them are enabled or disabled
         // together.
         foreach (var button in new UIElement[] { RedactButton, RedactTypeButton, WholePageButton, UndoBoxButton, ClearPageButton, FindTools })
@@ -85,18 +82,6 @@ public partial class ViewerPanel : UserControl
             menu.Items.Add(words);
         }
 
-        // The layer the next boxes go on (a redaction layer's own words become the text box's).
-        menu.Items.Add(new Separator());
-        foreach (var layer in new[] { "" }.Concat(LayerNames?.Invoke() ?? []))
-        {
-            var item = new MenuItem { Header = layer.Length == 0 ? NoLayer : "Layer: " + layer, IsCheckable = true, IsChecked = _layer == layer };
-            item.Click += (_, _) => { _layer = layer; if (LayerText?.Invoke(layer) is { Length: > 0 } words) _boxText = words; RefreshLayers(); };
-            menu.Items.Add(item);
-        }
-        var setUp = new MenuItem { Header = "Set up layers…" };
-        setUp.Click += (_, _) => SetUpLayersRequested?.Invoke(this, EventArgs.Empty);
-        menu.Items.Add(setUp);
-
         menu.IsOpen = true;
     }
 
@@ -129,7 +114,7 @@ public partial class ViewerPanel : UserControl
     {
         if (_doc is null || Redactions is null || _bitmap is null) return;
         // The values 0, 0, 1, 1 in page fractions cover the whole page at any size.
-        Redactions.Add(_doc.RowId, _page, 0, 0, 1, 1, NewBoxLabel, "drawn", _layer, _kind);
+        Redactions.Add(_doc.RowId, _page, 0, 0, 1, 1, NewBoxLabel, "drawn", "", _kind);
         ImagesTab.IsChecked = true; // the analyst judges the page in its own tab
         AfterChange();
     }
@@ -220,7 +205,7 @@ public partial class ViewerPanel : UserControl
             {
                 // Add may hand back null. Only boxes it actually stored are counted.
                 if (Redactions.Add(doc.RowId, page, box.Left, box.Top, box.Width, box.Height,
-                    label, "found", _layer, kind) is not null) added++;
+                    label, "found", "", kind) is not null) added++;
             }
 
             // Move to the page that matched, so the boxes are seen where they are.
@@ -502,7 +487,7 @@ public partial class ViewerPanel : UserControl
             Redactions.Add(_doc.RowId, _page,
                 Math.Min(start.X, end.X) / width, Math.Min(start.Y, end.Y) / height,
                 Math.Abs(end.X - start.X) / width, Math.Abs(end.Y - start.Y) / height,
-                _kind == "text" ? _boxText : "", "drawn", _layer, _kind);
+                _kind == "text" ? _boxText : "", "drawn", "", _kind);
         }
         // This runs even when no box was added, because ShowRedactions clears the layer and so
         // takes away the dashed drag rectangle.
