@@ -73,6 +73,30 @@ public partial class MainWindow : Fluent.RibbonWindow
 
     #region Production from a page — stage, run, reopen, check
 
+    /// <summary>A step button on a side panel; one that can't be taken now stays, switched off, and says why.</summary>
+    private Button SideButton(string label, Action? run, string tip, bool primary, string? why)
+    {
+        // A disabled button says why, not least because "disabled" on its own
+        // is indistinguishable from "broken".
+        var b = new Button
+        {
+            Content = label,
+            Style = (Style)FindResource(primary && run != null ? "PrimaryButton" : "SecondaryButton"),
+            Height = 32,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            Margin = new Thickness(0, 0, 0, 6),
+            IsEnabled = run != null,
+            ToolTip = run == null && why != null ? why : tip,
+        };
+        // Without this, a disabled button shows no tooltip, and its reason would never be
+        // seen.
+        ToolTipService.SetShowOnDisabled(b, true);
+        AutomationProperties.SetName(b, label);
+        if (run != null) b.Click += (_, _) => run();
+        return b;
+    }
+
     /// <summary>The page's side: what can be done with the set now, with a disabled button saying
     /// why it is off.</summary>
     private StackPanel ProductionSidePanel(SetItem item)
@@ -93,28 +117,8 @@ public partial class MainWindow : Fluent.RibbonWindow
         void Part(string title) => side.Children.Add(new TextBlock { Text = title,
             FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextStrong"), FontSize = 13.5,
             Margin = new Thickness(0, side.Children.Count == 0 ? 0 : 18, 0, 8) });
-        void Do(string label, Action? run, string tip, bool primary = false, string? why = null)
-        {
-            // A disabled button says why, not least because "disabled" on its own
-            // is indistinguishable from "broken".
-            var b = new Button
-            {
-                Content = label,
-                Style = (Style)FindResource(primary && run != null ? "PrimaryButton" : "SecondaryButton"),
-                Height = 32,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                HorizontalContentAlignment = HorizontalAlignment.Center,
-                Margin = new Thickness(0, 0, 0, 6),
-                IsEnabled = run != null,
-                ToolTip = run == null && why != null ? why : tip,
-            };
-            // Without this, a disabled button shows no tooltip, and its reason would never be
-            // seen.
-            ToolTipService.SetShowOnDisabled(b, true);
-            AutomationProperties.SetName(b, label);
-            if (run != null) b.Click += (_, _) => run();
-            side.Children.Add(b);
-        }
+        void Do(string label, Action? run, string tip, bool primary = false, string? why = null) =>
+            side.Children.Add(SideButton(label, run, tip, primary, why));
         void Link(string label, Action? run, string tip)
         {
             if (run == null) return;

@@ -347,23 +347,8 @@ public partial class MainWindow
             FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextStrong"), FontSize = 13.5,
             Margin = new Thickness(0, side.Children.Count == 0 ? 0 : 18, 0, 8) });
         // A step that can't be taken now stays on the side, switched off, and says why.
-        void SideStep(string label, Action? run, string tip, bool primary, string? why)
-        {
-            var b = new System.Windows.Controls.Button
-            {
-                Content = label,
-                Style = (Style)FindResource(primary && run != null ? "PrimaryButton" : "SecondaryButton"),
-                Height = 32,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-                Margin = new Thickness(0, 0, 0, 6),
-                IsEnabled = run != null,
-                ToolTip = run == null && why != null ? why : tip,
-            };
-            ToolTipService.SetShowOnDisabled(b, true);
-            AutomationProperties.SetName(b, label);
-            if (run != null) b.Click += (_, _) => run();
-            side.Children.Add(b);
-        }
+        void SideStep(string label, Action? run, string tip, bool primary, string? why) =>
+            side.Children.Add(SideButton(label, run, tip, primary, why));
         void SideLink(string label, Action? run, string tip)
         {
             if (run == null) return;
