@@ -385,7 +385,7 @@ public partial class MainWindow : RibbonWindow
     /// written first.</summary>
     private void RemoveChecked()
     {
-        if (_project is null || _checked.Count == 0 || BlockedWhileReadOnly(nameof(RemoveChecked))) return;
+        if (_project is null || _checked.Count == 0 || BlockedWhileReadOnly(null)) return;
         int count = _checked.Count;
         if (IdDialog.Show(this, IdDialogKind.Question,
                 "Remove " + FilterText.Count(count, "document") + " from the workspace?",

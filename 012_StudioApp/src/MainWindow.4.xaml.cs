@@ -63,7 +63,7 @@ public partial class MainWindow
     private void SearchablePdfs_Click(object sender, RoutedEventArgs e) => OpenScript("Make PDFs");
 
     /// <summary>Puts the documents in a workspace folder.</summary>
-    private void MoveToFolderMass_Click(object sender, RoutedEventArgs e) => MoveToFolder_Click();
+    private void MoveToFolderMass_Click(object sender, RoutedEventArgs e) => MoveToFolder(ScopeRows()[0].RowIds);
 
     /// <summary>Prints the page images of the documents the tool is run on (or the checked, else all shown), one
     /// picture a sheet, as the viewer prints one document.</summary>

@@ -129,11 +129,11 @@ public partial class MainWindow : Fluent.RibbonWindow
         RunFolderChange(() => _project.Folders.MoveDocuments(rows, folderId), $"Moved {FilterText.Count(rows.Count, "document")} to {where}.", refreshGrid: true);
     }
 
-    private void MoveToFolder_Click()
+    private void MoveToFolder_Click() => MoveToFolder(DocumentsToMove());
+
+    private void MoveToFolder(IReadOnlyCollection<long> rows)
     {
-        if (_project is null) return;
-        var rows = DocumentsToMove();
-        if (rows.Count == 0) return;
+        if (_project is null || rows.Count == 0) return;
         var to = FolderPicker.Pick(this, _project, "Move to folder", "Where should the " + FilterText.Count(rows.Count, "document") + " go?", _currentFolderId);
         if (to is not null) MoveDocumentsTo(rows, to.Id);
     }

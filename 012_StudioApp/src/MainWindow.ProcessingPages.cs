@@ -192,10 +192,10 @@ public partial class MainWindow
         return null;
     }
 
-    /// <summary>Export the documents the list shows, with a load file.</summary>
+    /// <summary>Export the documents a tool is run on, else those the list shows, with a load file.</summary>
     private void Export_Click(object sender, RoutedEventArgs e)
     {
         if (_project is null) return;
-        ExportRows(_rows?.Ids ?? _project.Grid.RowIds(GridSort.LoadOrder));
+        ExportRows(_toolScope is var (_, ids) ? [.. ids] : _rows?.Ids ?? _project.Grid.RowIds(GridSort.LoadOrder));
     }
 }
