@@ -432,7 +432,7 @@ public sealed class ScriptDocument
             FieldType.Date => value switch
             {
                 DateOnly d => d,
-                DateTime d => DateOnly.FromDateTime(d),
+                DateTime d => d.TimeOfDay == TimeSpan.Zero ? DateOnly.FromDateTime(d) : d,
                 _ => throw Refuse(value, type, field),
             },
             FieldType.DateTime => value switch

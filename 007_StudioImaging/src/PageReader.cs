@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices.WindowsRuntime;
+using BitMiracle.LibTiff.Classic;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Data.Pdf;
@@ -187,8 +188,16 @@ public sealed class PageReader : IDisposable
             Width: image.Width,
             Height: image.Height,
             Dpi: (int)Math.Round(image.HorizontalResolution),
-            Bits: Image.GetPixelFormatSize(image.PixelFormat),
+            Bits: image.RawFormat.Equals(ImageFormat.Tiff) ? TiffBits(page) : Image.GetPixelFormatSize(image.PixelFormat),
             Compression: compression);
+    }
+
+    // The bits a pixel the TIFF page holds, read by LibTiff: libgdiplus widens one-bit pages to 24 or 32.
+    private static int TiffBits(PageSource page)
+    {
+        using var tiff = Tiff.Open(page.Path, "r") ?? throw new IOException($"{Path.GetFileName(page.Path)} can't be read as a TIFF.");
+        tiff.SetDirectory((short)page.Frame);
+        return tiff.GetFieldDefaulted(TiffTag.BITSPERSAMPLE)[0].ToInt() * tiff.GetFieldDefaulted(TiffTag.SAMPLESPERPIXEL)[0].ToInt();
     }
 
     private PagePicture ReadPdf(PageSource source)

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -290,14 +291,25 @@ internal static class RasterEditor
     /// <summary>One page as a one-page TIFF into a stream.</summary>
     public static void SaveTiff(Bitmap page, Stream target) => SaveTiff([page], target);
 
-    /// <summary>A page as a JPEG of good quality.</summary>
+    /// <summary>A page as a JPEG of good quality, keeping the page's resolution.</summary>
     public static void SaveJpeg(Bitmap page, string path)
     {
         using var rgb = page.PixelFormat == PixelFormat.Format24bppRgb ? null : ToRgb(page);
         var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var quality = new EncoderParameters(1);
         quality.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
-        (rgb ?? page).Save(path, jpeg, quality);
+        using var encoded = new MemoryStream();
+        (rgb ?? page).Save(encoded, jpeg, quality);
+        var bytes = encoded.ToArray();
+        // libgdiplus writes no density into the JFIF header: its units (byte 13, 1 = dots per inch) and
+        // the X and Y density after it are set from the page.
+        if (bytes.AsSpan(6, 5).SequenceEqual("JFIF\0"u8))
+        {
+            bytes[13] = 1;
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(14), (ushort)Math.Round(DpiX(page)));
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(16), (ushort)Math.Round(DpiY(page)));
+        }
+        File.WriteAllBytes(path, bytes);
     }
 
     /// <summary>Draws one sticker on a page <paramref name="width"/> by <paramref name="height"/> pixels.</summary>

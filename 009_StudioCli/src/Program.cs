@@ -381,7 +381,7 @@ public static class Program
         var project = WithExtension(o.Positional(0, "project file"));
         var settings = new FolderImportSettings
         {
-            Folder = o.Positional(1, "folder"),
+            Folder = Path.GetFullPath(o.Positional(1, "folder")),
             Kind = (o.Value("kind") ?? "images").ToLowerInvariant() switch
             {
                 "images" => FolderKind.Images,
@@ -644,7 +644,7 @@ public static class Program
     private static int Export(Options o)
     {
         using var workspace = Project.Open(WithExtension(o.Positional(0, "project file")));
-        var folder = o.Value("out") ?? throw new UsageException("Give --out <folder>.");
+        var folder = Path.GetFullPath(o.Value("out") ?? throw new UsageException("Give --out <folder>."));
 
         // The default columns come from the workspace, and a profile or --columns may replace them
         // later.
@@ -946,7 +946,7 @@ public static class Program
 
     // ----- helpers -----
 
-    private static string WithExtension(string path) =>
+    internal static string WithExtension(string path) =>
         Path.HasExtension(path) ? path : path + ".begwb";
 
     private static int Usage(string message)

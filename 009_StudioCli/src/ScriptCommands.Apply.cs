@@ -7,13 +7,14 @@ internal static partial class ScriptCommands
 {
     /// <summary>
     /// Sets one option from a <c>--set "Setting=value"</c>. The setting is named by its property
-    /// or its label; a list takes its items separated with ';', a number map "key=1;other=2".
+    /// or its label; a list (or a text kept as one item a line) takes its items separated with ';',
+    /// a number map "key=1;other=2". Only the name is trimmed: a value may be or hold spaces.
     /// </summary>
     public static void Apply(ScriptOptions options, string assignment)
     {
         int equals = assignment.IndexOf('=');
         if (equals <= 0) throw new UsageException($"--set needs Setting=value, not '{assignment}'.");
-        string name = assignment[..equals].Trim(), text = assignment[(equals + 1)..].Trim();
+        string name = assignment[..equals].Trim(), text = assignment[(equals + 1)..];
 
         var all = OptionInfo.For(options.GetType());
         var option = all.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase))
@@ -25,7 +26,7 @@ internal static partial class ScriptCommands
         try
         {
             object? value = text.Length == 0 && type != typeof(string) ? null
-                : type == typeof(string) ? text
+                : type == typeof(string) ? (option.Kind == OptionKind.LongText && option.Help.StartsWith("One ", StringComparison.Ordinal) ? string.Join('\n', items) : text)
                 : option.Kind == OptionKind.NumberMap ? NumberMap(type, items)
                 : OptionInfo.IsList(type) ? ToList(type, items)
                 : type == typeof(bool) ? text.ToLowerInvariant() switch

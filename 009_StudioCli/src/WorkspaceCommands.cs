@@ -56,7 +56,7 @@ internal static class WorkspaceCommands
     /// </summary>
     public static int Make(Options o)
     {
-        using var project = Project.Open(o.Positional(0, "project file"));
+        using var project = Project.Open(Program.WithExtension(o.Positional(0, "project file")));
         var info = InfoFrom(o, project.Name);
 
         // Starting at -1 puts the first report in a different tens bucket (0 / 10 is 0, -1 / 10 is
@@ -154,7 +154,7 @@ internal static class WorkspaceCommands
 
     private static Workspace Open(Options o)
     {
-        var path = o.Positional(0, "workspace project file");
+        var path = Program.WithExtension(o.Positional(0, "workspace project file"));
         // Peek returning null means the file isn't a workspace, so the user is told how to make
         // one instead of getting an open failure.
         if (Workspace.Peek(path) is null)

@@ -83,6 +83,39 @@ public sealed class CliTests : FreshLicenceFolder
     }
 
     [Fact]
+    public void RelativeFoldersOfImportFolderAndExportAreReadFromWhereTheCommandRan()
+    {
+        var (work, other) = (Directory.CreateDirectory(Work).FullName, Directory.CreateDirectory(Path.Combine(Root, "other")).FullName);
+        Assert.Equal(0, Run("--workdir", work, "sample", "--out", "s", "--files", "--docs", "2").Code);
+        Assert.Equal(0, Run("--workdir", work, "import-folder", "p", "s/VOL001/IMAGES").Code);
+
+        Assert.Equal(0, Run("--workdir", other, "export", Path.Combine(work, "p"), "--out", "ex", "--copy").Code);
+        var opt = File.ReadAllLines(Path.Combine(other, "ex", "VOL001", "VOL001.opt"));
+        Assert.All(opt, line => Assert.Contains(@",.\IMAGES\0001\SAMPLE", line));
+        Assert.Equal(opt.Length, Directory.GetFiles(Path.Combine(other, "ex", "VOL001", "IMAGES", "0001")).Length);
+    }
+
+    [Fact]
+    public void WorkspaceCommandsTakeABareName()
+    {
+        Directory.CreateDirectory(Work);
+        Assert.Equal(0, Run("--workdir", Work, "ws-create", "w/case").Code);
+        Assert.Contains("Workspace:   case", Run("--workdir", Work, "ws-info", "w/case").Out);
+        Assert.Equal(0, Run("--workdir", Work, "new", "w2/p").Code);
+        Assert.Contains("p is now a workspace", Run("--workdir", Work, "ws-make", "w2/p").Out);
+    }
+
+    [Fact]
+    public void SampleFilesHaveNativesThatImportBringsIn()
+    {
+        Directory.CreateDirectory(Work);
+        Assert.Equal(0, Run("--workdir", Work, "sample", "--out", "s", "--files", "--docs", "5").Code);
+        Assert.Equal(5, Directory.GetFiles(Path.Combine(Work, "s", "VOL001", "NATIVES", "0001")).Length);
+        var import = Run("--workdir", Work, "import", "p", "--data", "s/VOL001.dat", "--images", "s/VOL001.opt");
+        Assert.Contains("Natives: 5 in the load file, 5 found, 0 not found", import.Out);
+    }
+
+    [Fact]
     public void AWorkspaceHeldElsewhereIsNotChanged()
     {
         var path = Path.Combine(Work, "case.begwb");

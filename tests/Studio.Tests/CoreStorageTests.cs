@@ -126,7 +126,7 @@ public sealed class CoreStorageTests : IDisposable
         Assert.Equal(pageIds.Count - 1, pageIds.Distinct().Count());
 
         var volume = SampleWriter.WriteVolume(set, File("out"), files: true);
-        Assert.Equal(pageIds.Count - 1 + 20, volume.FilesWritten);
+        Assert.Equal(pageIds.Count - 1 + 40, volume.FilesWritten);
         Assert.Equal(pageIds.Count, System.IO.File.ReadAllLines(volume.ImageFile).Length);
         Assert.Equal(21, System.IO.File.ReadAllLines(volume.DataFile).Length);
 

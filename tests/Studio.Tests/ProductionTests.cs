@@ -159,5 +159,22 @@ public sealed class ProductionTests : FreshLicenceFolder
         Assert.Equal(3, unknown.Code);
         Assert.Contains("uses the saved search Nothing here, which isn't there any more", unknown.Out);
     }
+
+    [Fact]
+    public void JpegAndTiffExportsCarryStampsOfTheSameSize()
+    {
+        using (Sample()) { }
+        int StampRows(string format)
+        {
+            var output = Path_(format);
+            Assert.Equal(0, Cli("export", Path_("case.begwb"), "--out", output, "--copy", "--image-format", format, "--stamp", "br=CONFIDENTIAL").Code);
+            using var page = new Bitmap(Directory.GetFiles(output, "DOC002-1.*", SearchOption.AllDirectories).Single());
+            // The rows of the bottom fifth of the page that have ink in their right half: the stamp's height.
+            return Enumerable.Range(page.Height * 4 / 5, page.Height / 5)
+                .Count(y => Enumerable.Range(page.Width / 2, page.Width / 2).Any(x => page.GetPixel(x, y).GetBrightness() < 0.5f));
+        }
+        var tiff = StampRows("tiff");
+        Assert.InRange(StampRows("jpeg"), tiff - 2, tiff + 2);
+    }
 #endif
 }

@@ -1,10 +1,15 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using Studio.Core.Model;
 using Studio.Core.Reporting;
 using Studio.Core.Samples;
 using Studio.Core.Storage;
 using Studio.Formats;
+using Studio.Imaging;
+using Studio.Imaging.Scripts;
 using Studio.Qc;
 using Studio.Qc.Received;
+using Studio.Scripting;
 
 namespace Studio.Tests;
 
@@ -119,5 +124,25 @@ public sealed class QcTests : IDisposable
         Assert.Contains(result.Problems, p => p.Category == "Fields" && p.Items.SequenceEqual(["Privilege Basis"]));
         Assert.Contains(result.Problems, p => p.Category == "Bates numbers" && p.Items.Single().Contains("VOL001 from Plaintiff"));
         Assert.Contains(result.Problems, p => p.Category == "Bates gaps" && p.DocIds.Count > 0);
+    }
+
+    [Fact]
+    public void CheckFilesAndPagesReportsTheBitsTheFileHolds()
+    {
+        using var project = Project.Create(Path.Combine(_folder, "bits.begwb"));
+        using (var page = new Bitmap(200, 100, PixelFormat.Format24bppRgb))
+        {
+            using (var g = Graphics.FromImage(page)) g.Clear(Color.Red);
+            using (var bits = RasterEditor.ToBilevel(page)) RasterEditor.SaveTiff(bits, Path.Combine(_folder, "g4.tif"));
+            page.Save(Path.Combine(_folder, "colour.jpg"), ImageFormat.Jpeg);
+        }
+        var doc = new Document("DOC001");
+        foreach (var name in new[] { "g4.tif", "colour.jpg" }) doc.Pages.Add(new Page { Identifier = name, ImagePath = Path.Combine(_folder, name) });
+        using (var writer = project.Documents.BeginWrite("test pages")) { writer.Add(doc); writer.Complete(); }
+
+        var report = ScriptRunner.Run(project, new CheckFilesAndPages(), backup: false).Report!;
+
+        // The Group 4 page is one bit, however wide the decoder makes it.
+        Assert.Equal(["1", "24"], report.Tables.Single(t => t.Title == "Every page").Rows.Select(r => r[9]));
     }
 }

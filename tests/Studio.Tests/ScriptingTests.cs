@@ -1,6 +1,9 @@
+using System.Drawing;
 using PdfSharp.Pdf;
+using Studio.Cli;
 using Studio.Core.Model;
 using Studio.Core.Storage;
+using Studio.Imaging.Scripts;
 using Studio.Scripting;
 
 namespace Studio.Tests;
@@ -198,5 +201,62 @@ public sealed class ScriptingTests : IDisposable
         Assert.Equal(results[0].BackupPath, results[1].BackupPath);
         Assert.Single(Directory.GetFiles(ScriptRunner.BackupFolder, "*.begwb"));
         Assert.Equal("Alice Moreno", Value(project, "ABC0003", "Custodian"));
+    }
+
+    [Fact]
+    public void SetKeepsTheSpacesOfAValue()
+    {
+        using var project = MadeUp();
+        var script = _library.Find("Split Field")!.Create();
+        foreach (var set in new[] { "SourceField=To", "Separator= ", "Prefix = Name " })
+            ScriptCommands.Apply(script.GetOptions()!, set);
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        Assert.Equal("Ben", Value(project, "ABC0001", "Name 1"));
+    }
+
+    [Fact]
+    public void SetSplitsATextKeptAsLinesOnSemicolons()
+    {
+        using var project = Project.Create(PathOf("redact.begwb"));
+        using (var page = new Bitmap(1275, 1650))
+        {
+            page.SetResolution(150, 150);
+            using (var g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                g.DrawString("Pay for Bob Quint was 85000.", new Font("Arial", 20), Brushes.Black, 100, 100);
+            }
+            page.Save(PathOf("p1.png"), System.Drawing.Imaging.ImageFormat.Png);
+        }
+        using (var write = project.Documents.BeginWrite("Page"))
+        {
+            write.Add(new Document("D1") { Pages = { new Page { Identifier = "D1", ImagePath = PathOf("p1.png") } } });
+            write.Complete();
+        }
+        var script = new FindAndRedact();
+        ScriptCommands.Apply(script.Settings, "Terms=Bob Quint;85000");
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        Assert.Equal(2, project.Redactions.For(project.Documents.Find("D1")!.RowId).Count);
+    }
+
+    [Fact]
+    public void DateFieldKeepsTheTimeOfADateTimeAndADateAloneStaysADate()
+    {
+        using var project = Project.Create(PathOf("dates.begwb"));
+        using (var write = project.Documents.BeginWrite("Dates"))
+        {
+            write.Add(new Document("D1") { ["Day"] = "2021-05-04", ["Clock"] = "13:45" });
+            write.Complete();
+        }
+
+        Run(project, "Merge Date Fields", """{ "Date1": "Day", "Time1": "Clock", "Output1": "Sent", "Date2": "Day", "Output2": "Sent Day" }""");
+
+        var values = project.Documents.Find("D1")!.Values;
+        Assert.Equal(new DateTime(2021, 5, 4, 13, 45, 0), values["Sent"]);
+        Assert.Equal(new DateOnly(2021, 5, 4), values["Sent Day"]);
     }
 }

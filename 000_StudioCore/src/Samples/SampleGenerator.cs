@@ -137,6 +137,7 @@ public static class SampleGenerator
                 });
                 set.Content[pageId] = new SamplePageContent(pageId, p + 1, pages, subject, body[p]);
             }
+            document.Files.Add(new LinkedFile(FileKind.Native, Path.Combine(options.Volume, "NATIVES", batch, docId + ".txt")));
             document.Files.Add(new LinkedFile(FileKind.Text, Path.Combine(options.Volume, "TEXT", batch, docId + ".txt")));
             if (defect == "Duplicate page")
             {

@@ -16,7 +16,7 @@ public static class SampleWriter
     /// <summary>
     /// Writes a Concordance DAT and an Opticon OPT into <paramref name="folder"/>, beside the volume folder they
     /// point into; with <paramref name="files"/> the volume gets the page images (drawn by the registered
-    /// <see cref="SamplePage.Renderer"/>, else left blank) and each document's text.
+    /// <see cref="SamplePage.Renderer"/>, else left blank), each document's text and a placeholder native holding it.
     /// </summary>
     public static SampleVolume WriteVolume(SampleSet set, string folder, bool files, IProgress<long>? progress = null)
     {
@@ -29,11 +29,11 @@ public static class SampleWriter
         using (var dat = new StreamWriter(dataFile, false, new UTF8Encoding(true)))
         {
             string Row(IEnumerable<string> values) => string.Join(Delimiter, values.Select(v => Quote + v.Replace(Quote.ToString(), "") + Quote));
-            dat.Write(Row(new[] { "BegBates", "EndBates", "ParentDocID" }.Concat(SampleGenerator.Fields.Select(f => f.Name)).Append("TextPath")) + "\r\n");
+            dat.Write(Row(new[] { "BegBates", "EndBates", "ParentDocID" }.Concat(SampleGenerator.Fields.Select(f => f.Name)).Append("NativePath").Append("TextPath")) + "\r\n");
             foreach (var d in set.Documents)
                 dat.Write(Row(new[] { d.Pages[0].Identifier, d.Pages[^1].Identifier, d.ParentDocId ?? "" }
                     .Concat(SampleGenerator.Fields.Select(f => d.Values.GetValueOrDefault(f.Name) as string ?? ""))
-                    .Append(d.TextFiles[0].Path.Replace('/', '\\'))) + "\r\n");
+                    .Append(d.Native!.Path.Replace('/', '\\')).Append(d.TextFiles[0].Path.Replace('/', '\\'))) + "\r\n");
         }
 
         int written = 0;
@@ -54,8 +54,9 @@ public static class SampleWriter
                 }
         if (files)
             foreach (var d in set.Documents)
+            foreach (var file in d.Files)
             {
-                var target = Path.Combine(root, d.TextFiles[0].Path);
+                var target = Path.Combine(root, file.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.WriteAllLines(target, d.Pages.SelectMany(p => set.Content[p.Identifier].Lines), new UTF8Encoding(false));
                 written++;
@@ -80,9 +81,9 @@ public static class SampleWriter
             foreach (var (k, v) in source.Values) document.Values[k] = v;
             document.Pages.AddRange(source.Pages.Select(p => set.Root is null ? p
                 : p with { ImagePath = Path.Combine(set.Root, p.ImagePath!) }));
-            // Text is linked once the volume holds it.
+            // Text and natives are linked once the volume holds them.
             if (set.Root is not null && set.FilesWritten)
-                document.Files.AddRange(source.TextFiles.Select(f => f with { Path = Path.Combine(set.Root, f.Path) }));
+                document.Files.AddRange(source.Files.Select(f => f with { Path = Path.Combine(set.Root, f.Path) }));
             writer.Add(document);
             if (++done % 100 == 0) progress?.Report(done);
         }

@@ -29,7 +29,7 @@ internal static class ValueCodec
             case decimal m: return m.ToString(I);
             case DateOnly d: return d.ToString("yyyy-MM-dd", I);
             case TimeOnly t: return t.ToString("HH:mm:ss.FFFFFFF", I);
-            case DateTime t: return t.ToString(type == FieldType.Date ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", I);
+            case DateTime t: return t.ToString(type == FieldType.Date && t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss.FFFFFFF", I);
             case DateTimeOffset t: return t.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.FFFFFFF", I);
             case TimeSpan t: return t.ToString("c", I);
             case IEnumerable list:
@@ -68,7 +68,7 @@ internal static class ValueCodec
                 break;
             case FieldType.Date:
                 if (DateOnly.TryParseExact(text, "yyyy-MM-dd", I, DateTimeStyles.None, out var date)) return date;
-                if (DateTime.TryParse(text, I, DateTimeStyles.None, out var dateTime)) return DateOnly.FromDateTime(dateTime);
+                if (DateTime.TryParse(text, I, DateTimeStyles.None, out var dateTime)) return dateTime.TimeOfDay == TimeSpan.Zero ? DateOnly.FromDateTime(dateTime) : dateTime;
                 break;
             case FieldType.DateTime:
                 if (DateTime.TryParse(text, I, DateTimeStyles.None, out var moment)) return moment;
