@@ -1,14 +1,19 @@
+using System.Drawing;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using Studio.Formats.Reporting;
+using Studio.Imaging.AutoRedact;
+using Studio.Imaging.Searchable;
 
 namespace Studio.Imaging;
 
 /// <summary>
-/// Edits the pages of a PDF where they are, without turning them into pictures: turns set on the page,
-/// trims and margins by its boxes (a whitened trim is covered, not removed), and redaction boxes,
-/// stamps and stickers drawn over the page. Clean-up needs pixels and isn't done to PDF pages.
+/// Edits the pages of a PDF where they are: turns set on the page, trims and margins by its boxes (a
+/// whitened trim is covered, not removed), stamps and stickers drawn over the page. A page with redaction
+/// boxes is made a picture with the boxes burned in, under its own words outside them. Clean-up needs
+/// pixels and isn't done to PDF pages.
 /// </summary>
 internal static class PdfEditor
 {
@@ -19,11 +24,17 @@ internal static class PdfEditor
         PdfReportFrame.UseWindowsFonts();
         using var stream = new MemoryStream(File.ReadAllBytes(source));
         using var pdf = PdfReader.Open(stream, PdfDocumentOpenMode.Modify);
+        using var pictures = new PageReader();
+        using var words = new PageWordReader();
+        PdfReference? font = null;
         var changed = 0;
         for (var i = 0; i < pdf.PageCount; i++)
         {
             var edit = editFor(i);
             if (edit is null || edit.IsEmpty) continue;
+            var wide = pdf.Pages[i].MediaBox.Width > pdf.Pages[i].MediaBox.Height;
+            var redact = edit.RedactOnly switch { RotateWhich.Landscape => wide, RotateWhich.Portrait => !wide, _ => true };
+            if (redact && edit.Redactions.Count > 0) Burn(pdf, pdf.Pages[i], new PageSource(source, i), edit.Redactions, pictures, words, ref font);
             Edit(pdf.Pages[i], edit);
             changed++;
         }
@@ -33,34 +44,42 @@ internal static class PdfEditor
         return changed;
     }
 
+    /// <summary>Burns the boxes into the page: the page is drawn as a picture with the boxes filled in, as an
+    /// image page is, and made over as that picture under an invisible layer of its own words (PdfPig's) that
+    /// lie outside every box, so nothing under a box stays in the picture or the text.</summary>
+    private static void Burn(PdfDocument pdf, PdfPage page, PageSource source, IReadOnlyList<RedactBox> boxes,
+        PageReader pictures, PageWordReader words, ref PdfReference? font)
+    {
+        using var picture = pictures.Read(source);
+        using var burned = RasterEditor.Apply(picture.Bitmap, new PageEdit { Redactions = boxes });
+        float dpiX = RasterEditor.DpiX(burned), dpiY = RasterEditor.DpiY(burned);
+        // Boxes and words alike as shares of the page, from its top left.
+        var covered = boxes.Select(r => r.OfPage ? new RectangleF((float)r.Left, (float)r.Top, (float)r.Width, (float)r.Height)
+            : new RectangleF((float)(r.Left * dpiX / burned.Width), (float)(r.Top * dpiY / burned.Height),
+                (float)(r.Width * dpiX / burned.Width), (float)(r.Height * dpiY / burned.Height))).ToList();
+        RectangleF Share(OcrWordBox w) => new((float)w.Left, (float)w.Top, (float)w.Width, (float)w.Height);
+        var lines = (words.TextLayer(source, 1) ?? [])
+            .Select(l => new OcrLine(l.Where(w => !covered.Any(c => c.IntersectsWith(Share(w))))
+                .Select(w => new OcrWord(w.Text, new RectangleF((float)(w.Left * burned.Width), (float)(w.Top * burned.Height),
+                    (float)(w.Width * burned.Width), (float)(w.Height * burned.Height)), null)).ToList()))
+            .Where(l => l.Words.Count > 0).ToList();
+        SearchablePdfWriter.Repaint(pdf, page, new ImagePage(PageImage.Drawn(burned), dpiX, dpiY,
+            new OcrPage(lines, burned.Width, burned.Height, 0, "PDF")), ref font);
+    }
+
     private static void Edit(PdfPage page, PageEdit edit)
     {
         var box = page.MediaBox;
         double width = box.Width, height = box.Height;
-        var wide = width > height;
 
-        using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
+        if (!edit.Trim.IsZero && !edit.CutTrim)
         {
-            var redact = edit.RedactOnly switch { RotateWhich.Landscape => wide, RotateWhich.Portrait => !wide, _ => true };
-            if (redact)
-                foreach (var r in edit.Redactions)
-                {
-                    var rect = r.OfPage ? new XRect(r.Left * width, r.Top * height, r.Width * width, r.Height * height)
-                        : new XRect(r.Left * 72, r.Top * 72, r.Width * 72, r.Height * 72);
-                    gfx.DrawRectangle(new XSolidBrush(XColor.FromArgb(r.Fill.R, r.Fill.G, r.Fill.B)), rect);
-                    if (!string.IsNullOrWhiteSpace(r.Label) && rect.Height >= 4)
-                        gfx.DrawString(r.Label, new XFont("Arial", Math.Min(rect.Height * 0.6, 12), XFontStyleEx.Bold),
-                            r.Fill.IsDark ? XBrushes.White : XBrushes.Black, rect, XStringFormats.Center);
-                }
-
-            if (!edit.Trim.IsZero && !edit.CutTrim)
-            {
-                var t = edit.Trim;
-                gfx.DrawRectangle(XBrushes.White, 0, 0, width, t.Top * 72);
-                gfx.DrawRectangle(XBrushes.White, 0, height - t.Bottom * 72, width, t.Bottom * 72);
-                gfx.DrawRectangle(XBrushes.White, 0, 0, t.Left * 72, height);
-                gfx.DrawRectangle(XBrushes.White, width - t.Right * 72, 0, t.Right * 72, height);
-            }
+            using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
+            var t = edit.Trim;
+            gfx.DrawRectangle(XBrushes.White, 0, 0, width, t.Top * 72);
+            gfx.DrawRectangle(XBrushes.White, 0, height - t.Bottom * 72, width, t.Bottom * 72);
+            gfx.DrawRectangle(XBrushes.White, 0, 0, t.Left * 72, height);
+            gfx.DrawRectangle(XBrushes.White, width - t.Right * 72, 0, t.Right * 72, height);
         }
 
         // Cutting and adding space move the page's edges; the content stays where it is.
@@ -71,7 +90,20 @@ internal static class PdfEditor
             x1 += Math.Max(0, t.Left) * 72; x2 -= Math.Max(0, t.Right) * 72;
             y1 += Math.Max(0, t.Bottom) * 72; y2 -= Math.Max(0, t.Top) * 72;
         }
-        if (!edit.AddSpace.IsZero)
+        if (!edit.AddSpace.IsZero && edit.KeepSize)
+        {
+            // Keeping the size shrinks the content into the page less the bands, keeping its shape, as on a picture.
+            var s = edit.AddSpace;
+            double w = x2 - x1, h = y2 - y1;
+            double roomX = Math.Max(1, w - (Math.Max(0, s.Left) + Math.Max(0, s.Right)) * 72), roomY = Math.Max(1, h - (Math.Max(0, s.Top) + Math.Max(0, s.Bottom)) * 72);
+            var scale = Math.Min(roomX / w, roomY / h);
+            var left = x1 + Math.Max(0, s.Left) * 72 + (roomX - w * scale) / 2 - x1 * scale;
+            var bottom = y1 + Math.Max(0, s.Bottom) * 72 + (roomY - h * scale) / 2 - y1 * scale;
+            page.Contents.PrependContent().CreateStream(System.Text.Encoding.ASCII.GetBytes(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture, $"q {scale:0.#####} 0 0 {scale:0.#####} {left:0.###} {bottom:0.###} cm\n")));
+            page.Contents.AppendContent().CreateStream("Q\n"u8.ToArray());
+        }
+        else if (!edit.AddSpace.IsZero)
         {
             var s = edit.AddSpace;
             x1 -= Math.Max(0, s.Left) * 72; x2 += Math.Max(0, s.Right) * 72;
@@ -87,6 +119,8 @@ internal static class PdfEditor
         if (edit.Stamps.Any(s => s.Lines.Count > 0) || edit.Stickers.Any(s => !s.IsEmpty))
         {
             using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
+            // The drawing starts at 0, 0, wherever the page's box now starts.
+            gfx.TranslateTransform(page.MediaBox.X1, -page.MediaBox.Y1);
             double pageWidth = page.MediaBox.Width, pageHeight = page.MediaBox.Height;
             var gaps = edit.Gaps;
             foreach (var stamp in edit.Stamps)

@@ -220,4 +220,78 @@ public sealed class ImagingTests : IDisposable
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(Directory.GetFiles(Path_("archive"), "*.pdf").Single());
         Assert.StartsWith("PDF/A-1", Studio.Scripting.Library.HelpersB.PdfALevel(pdf));
     }
+
+    /// <summary>A project with one document whose page is a letter PDF page with the words KEEP near the top
+    /// and SECRET halfway down.</summary>
+    private Project PdfSample()
+    {
+        Studio.Formats.Reporting.PdfReportFrame.UseWindowsFonts();
+        using (var made = new PdfSharp.Pdf.PdfDocument())
+        {
+            var page = made.AddPage();
+            page.Size = PdfSharp.PageSize.Letter;
+            using var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
+            var font = new PdfSharp.Drawing.XFont("Arial", 24);
+            gfx.DrawString("KEEP", font, PdfSharp.Drawing.XBrushes.Black, 72, 100);
+            gfx.DrawString("SECRET", font, PdfSharp.Drawing.XBrushes.Black, 72, 420);
+            made.Save(Path_("page.pdf"));
+        }
+        var project = Project.Create(Path_("pdf.begwb"));
+        var doc = new Document("PDF001");
+        doc.Pages.Add(new Page { Identifier = "PDF0000001", ImagePath = Path_("page.pdf") });
+        using (var writer = project.Documents.BeginWrite("test pages")) { writer.Add(doc); writer.Complete(); }
+        return project;
+    }
+
+    [Fact]
+    public void BurnRedactionsTakesTheCoveredWordOutOfAPdfPageAndKeepsTheOthers()
+    {
+        static List<UglyToad.PdfPig.Content.Word> Words(string file)
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(file);
+            return [.. pdf.GetPage(1).GetWords()];
+        }
+        using var project = PdfSample();
+        project.Redactions.Add(project.Documents.Find("PDF001")!.RowId, 0, 0.05, 0.48, 0.6, 0.1, "", "drawn", "", "");
+        var script = new BurnRedactions();
+        script.Settings.OutputFolder = Path_("burned");
+        script.Settings.Text = BurnRedactions.TextChoice.Empty;
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        var burned = project.Documents.Find("PDF001")!.Pages[0].ImagePath!;
+        var words = Words(burned);
+        Assert.DoesNotContain(words, w => w.Text.Contains("SECRET"));
+        // KEEP stays searchable where the page had it.
+        var (was, now) = (Words(Path_("page.pdf")).Single(w => w.Text == "KEEP").BoundingBox, Assert.Single(words, w => w.Text == "KEEP").BoundingBox);
+        Assert.InRange(now.Left - was.Left, -2, 2);
+        Assert.InRange(now.Bottom - was.Bottom, -6, 2);
+        Assert.True(Dark(burned, 0, 0.05 * 8.5, 0.48 * 11, 0.6 * 8.5, 0.1 * 11) > 0.99);
+    }
+
+    [Theory]
+    [InlineData(BrandImages.Room.Shrink, 792)]
+    [InlineData(BrandImages.Room.AddSpace, 840)]
+    public void BrandImagesOnAPdfPageKeepsItsSizeOrGrowsAndPutsTheStampsOnIt(BrandImages.Room room, double top)
+    {
+        using var project = PdfSample();
+        var script = new BrandImages();
+        script.Settings.TopLeft = "CONFIDENTIAL";
+        script.Settings.MakeRoom = room;
+        script.Settings.OutputFolder = Path_("branded");
+
+        ScriptRunner.Run(project, script, backup: false);
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(project.Documents.Find("PDF001")!.Pages[0].ImagePath!);
+        var page = pdf.GetPage(1);
+        // Shrinking keeps the letter page; adding space grows it by the stamps' bands, 48 points top and bottom.
+        Assert.Equal((0, top), (page.MediaBox.Bounds.Left, page.MediaBox.Bounds.Top));
+        Assert.Equal((612, 2 * top - 792), (page.Width, page.Height));
+        var words = page.GetWords().ToList();
+        // The stamp sits in the top left corner of the page, a quarter inch in.
+        var stamp = Assert.Single(words, w => w.Text == "CONFIDENTIAL").BoundingBox;
+        Assert.InRange(stamp.Left, 17, 25);
+        Assert.InRange(page.Height - stamp.Top, 17, 30);
+        Assert.Contains(words, w => w.Text == "PDF0000001");
+    }
 }

@@ -2,6 +2,7 @@ using System.Drawing;
 using Studio.Imaging.Searchable;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Util;
 
 namespace Studio.Imaging.AutoRedact;
 
@@ -77,9 +78,9 @@ public sealed class PageWordReader : IDisposable
     // The text layer ------------------------------------------------------------------------------
 
     /// <summary>The words the producer stored for the page, in page coordinates, or null when the page
-    /// isn't there, is rotated, or holds too little text to be the page's words. One PDF is opened and
-    /// kept while its pages are read.</summary>
-    internal IReadOnlyList<IReadOnlyList<OcrWordBox>> TextLayer(PageSource source)
+    /// isn't there, is rotated, or holds fewer than <paramref name="letters"/> letters and digits. One PDF is
+    /// opened and kept while its pages are read.</summary>
+    internal IReadOnlyList<IReadOnlyList<OcrWordBox>> TextLayer(PageSource source, int letters = TextLetters)
     {
         // Only a change of file reopens the PDF, so reading many pages of one file opens it once;
         // paths differing only in case count as the same file.
@@ -95,10 +96,13 @@ public sealed class PageWordReader : IDisposable
         var page = _pdf.GetPage(source.Frame + 1);              // PdfDocument is 1-based
         if (page.Rotation.Value % 360 != 0) return null;        // a sideways page: let OCR read what's shown
 
-        var words = page.GetWords().Where(w => w.Text.Any(c => !char.IsWhiteSpace(c))).ToList();
+        // A page read twice by OCR holds its words twice, one over the other: each letter is taken once,
+        // or every letter of those words would come out doubled.
+        var once = page.Letters.DistinctBy(l => (l.Value, Math.Round(l.StartBaseLine.X, 1), Math.Round(l.StartBaseLine.Y, 1))).ToList();
+        var words = DefaultWordExtractor.Instance.GetWords(once).Where(w => w.Text.Any(c => !char.IsWhiteSpace(c))).ToList();
         // Whitespace-only words were dropped first, and only letters and digits count, so
         // punctuation alone can't pass the threshold.
-        if (words.Sum(w => w.Text.Count(char.IsLetterOrDigit)) < TextLetters) return null;
+        if (words.Sum(w => w.Text.Count(char.IsLetterOrDigit)) < letters) return null;
 
         var crop   = page.CropBox.Bounds;
         // A zero-sized crop box falls back to the full page size, which also keeps the divisions
@@ -106,7 +110,9 @@ public sealed class PageWordReader : IDisposable
         var width  = crop.Width  > 0 ? crop.Width  : page.Width;
         var height = crop.Height > 0 ? crop.Height : page.Height;
 
-        return Lines(words.Select(w => ToBox(w, crop.Left, crop.Bottom, width, height)));
+        // PdfPig gives the letters from the media box's corner, and the boxes where the page puts them.
+        var media  = page.MediaBox.Bounds;
+        return Lines(words.Select(w => ToBox(w, crop.Left - media.Left, crop.Bottom - media.Bottom, width, height)));
     }
 
     private static OcrWordBox ToBox(Word w, double left, double bottom, double width, double height)

@@ -110,8 +110,19 @@ public static class SearchablePdfWriter
         doc.Options.CompressContentStreams = true;
     }
 
+    /// <summary>Makes <paramref name="page"/> over as <paramref name="picture"/> alone, with its words as invisible
+    /// text: nothing the page drew before stays in it. The page takes the picture's size, unturned.</summary>
+    internal static void Repaint(PdfDocument doc, PdfPage page, ImagePage picture, ref PdfReference? font)
+    {
+        page.Contents.Elements.Clear();
+        page.Elements["/Resources"] = new PdfDictionary(doc);
+        foreach (var key in new[] { "/CropBox", "/TrimBox", "/BleedBox", "/ArtBox", "/Thumb" }) page.Elements.Remove(key);
+        page.Rotate = 0;
+        AddImagePage(doc, picture, ref font, page);
+    }
+
     // The scan becomes a page of its own, with the words as invisible text over it. An inverted image gets a reversed decode.
-    private static void AddImagePage(PdfDocument doc, ImagePage page, ref PdfReference? font)
+    private static void AddImagePage(PdfDocument doc, ImagePage page, ref PdfReference? font, PdfPage? onto = null)
     {
         var image = page.Image;
         // A missing or zero resolution is taken as 300 dpi; 2480 pixels at 300 dpi give 595.2
@@ -121,7 +132,7 @@ public static class SearchablePdfWriter
         var width = image.Width * 72.0 / dpiX;
         var height = image.Height * 72.0 / dpiY;
 
-        var pdf = doc.AddPage();
+        var pdf = onto ?? doc.AddPage();
         pdf.Width = XUnit.FromPoint(width);
         pdf.Height = XUnit.FromPoint(height);
 
