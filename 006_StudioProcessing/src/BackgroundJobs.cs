@@ -90,7 +90,11 @@ public static class BackgroundJobs
     public static IReadOnlyList<JobStatus> All() =>
         Projects().Where(File.Exists).SelectMany(InProject).ToList();
 
-    public static void Pause(string projectPath, long id) => Ask(projectPath, id, "pause");
+    public static void Pause(string projectPath, long id)
+    {
+        _ = Get(projectPath, id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
+        Ask(projectPath, id, "pause");
+    }
 
     /// <summary>Carries on a paused, failed or interrupted job in a new worker.</summary>
     public static void Resume(string projectPath, long id)
@@ -146,9 +150,14 @@ public static class BackgroundJobs
             Resume(projectPath, job.Job.Id);
     }
 
-    /// <summary>Lets the rest of the computer come first: job work runs below normal priority.</summary>
+    /// <summary>
+    /// Lets the rest of the computer come first: job work runs below normal priority, on the threads
+    /// VALVAREX_MAX_THREADS allows, else on three quarters of the processors (at least one).
+    /// </summary>
     public static void ShareComputer()
     {
+        Studio.Core.Performance.MaxThreads = int.TryParse(Environment.GetEnvironmentVariable("VALVAREX_MAX_THREADS"), out var cap) && cap > 0
+            ? cap : Math.Max(1, Environment.ProcessorCount * 3 / 4);
         try { Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal; }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or PlatformNotSupportedException or InvalidOperationException) { }
     }

@@ -186,6 +186,35 @@ public sealed class ChatTests : IDisposable
     }
 
     [Fact]
+    public void SlackChannel_StaysAChannelInTheFieldAndTheRsmf_AndADirectMessageDirect()
+    {
+        Write("slack/users.json", """[{"id":"U1","name":"ann"},{"id":"U2","name":"bob"}]""");
+        Write("slack/channels.json", """[{"id":"C1","name":"general","members":["U1","U2"]}]""");
+        Write("slack/dms.json", """[{"id":"D1","members":["U1","U2"]}]""");
+        Write("slack/general/2024-01-02.json", """[{"type":"message","user":"U1","text":"All","ts":"1704186000.000100"}]""");
+        Write("slack/D1/2024-01-02.json", """[{"type":"message","user":"U2","text":"You","ts":"1704186060.000100"}]""");
+        using var project = Project.Create(Path.Combine(_dir, "slack.begwb"));
+        var ids = ChatProject.Import(project, new ChatImportSettings { Source = Path.Combine(_dir, "slack") }).DocIds;
+        ChatExport.Export(project, new ChatExportSettings { Folder = Path.Combine(_dir, "out"), Outputs = ChatOutput.Rsmf });
+
+        Assert.Equal(["Channel", "Direct"], ids.Select(d => project.Documents.Find(d)!.Values[ChatProject.TypeField]));
+        Assert.Equal([ChatConversationType.Channel, ChatConversationType.Direct],
+            ids.Select(d => ChatReaders.Read(Path.Combine(_dir, "out", d + ".rsmf"), null, ChatSourceKind.Rsmf).Conversations.Single().Type));
+    }
+
+    [Fact]
+    public void GoogleTakeout_KeepsTimesWithAShortMonthName()
+    {
+        Write("takeout/Google Chat/Groups/Space A/group_info.json", """{"name":"Launch","members":[{"name":"Ann","email":"ann@example.com"}]}""");
+        Write("takeout/Google Chat/Groups/Space A/messages.json",
+            """{"messages":[{"creator":{"email":"ann@example.com"},"created_date":"Nov 14, 2024 at 5:10:09 PM UTC","text":"Hi"}]}""");
+
+        var set = ChatReaders.Read(Path.Combine(_dir, "takeout"), null);
+
+        Assert.Equal(new DateTimeOffset(2024, 11, 14, 17, 10, 9, TimeSpan.Zero), set.Events.Single().Timestamp);
+    }
+
+    [Fact]
     public void TeamsJson_ReadsOneConversationPerChat()
     {
         Write("teams/chat.json", """

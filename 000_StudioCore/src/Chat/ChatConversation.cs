@@ -16,4 +16,4 @@ public sealed class ChatConversation
     public string? SourceFile { get; set; }
 }
 
-public enum ChatConversationType { Direct, Group, Channel, Room }
+public enum ChatConversationType { Direct, Channel, Group = Channel, Room = Channel }

@@ -122,7 +122,7 @@ internal static partial class GoogleChatReader
         if (!m.Success) return ChatText.Time(t);
         if (!DateTime.TryParseExact(
                 m.Groups[1].Value + " " + m.Groups[2].Value,
-                ["MMMM d, yyyy h:mm:ss tt", "MMMM d, yyyy H:mm:ss"],
+                ["MMMM d, yyyy h:mm:ss tt", "MMMM d, yyyy H:mm:ss", "MMM d, yyyy h:mm:ss tt", "MMM d, yyyy H:mm:ss"],
                 CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var local))
             return null;
         string zone = m.Groups[3].Value.Trim().ToUpperInvariant();
