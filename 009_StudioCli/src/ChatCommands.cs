@@ -18,7 +18,7 @@ internal static class ChatCommands
     /// </summary>
     public static int Import(Options o)
     {
-        string path = o.Positional(0, "project"), sourceArg = o.Positional(1, "chat file or folder");
+        string path = Program.WithExtension(o.Positional(0, "project")), sourceArg = o.Positional(1, "chat file or folder");
         // An empty or missing --kind leaves the choice to detection, and a source that can't be
         // detected is refused before the project is opened or created.
         var kind = ((o.Value("kind") ?? "").ToLowerInvariant()) switch
@@ -77,7 +77,7 @@ internal static class ChatCommands
     /// </summary>
     public static int Export(Options o)
     {
-        string path = o.Positional(0, "project");
+        string path = Program.WithExtension(o.Positional(0, "project"));
         // Outputs start empty and each --as name adds its flag, so "rsmf,html" writes both and a
         // repeated name changes nothing.
         ChatOutput outputs = 0;

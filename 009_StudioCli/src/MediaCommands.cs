@@ -130,7 +130,7 @@ internal static class MediaCommands
 
     public static int Transcribe(Options o)
     {
-        string path = o.Positional(0, "project");
+        string path = Program.WithExtension(o.Positional(0, "project"));
         // An explicit --model wins: "deepgram" in any letter case picks Deepgram and any other
         // value picks a local model. Without --model, Deepgram is used whenever a key is present.
         bool deepgram = o.Value("model") is { } m ? m.Equals("deepgram", StringComparison.OrdinalIgnoreCase) : DeepgramTranscriber.Available;
@@ -189,7 +189,7 @@ internal static class MediaCommands
 
     public static int Translate(Options o)
     {
-        string path = o.Positional(0, "project");
+        string path = Program.WithExtension(o.Positional(0, "project"));
 
         if (!DeepLTranslator.Available)
         {

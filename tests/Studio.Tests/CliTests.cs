@@ -106,6 +106,16 @@ public sealed class CliTests : FreshLicenceFolder
     }
 
     [Fact]
+    public void ChatCommandsTakeABareName()
+    {
+        Directory.CreateDirectory(Work);
+        File.WriteAllText(Path.Combine(Work, "msgs.csv"), "Conversation,Sender,Time,Message\nLunch,Ann,2024-03-01T10:00:00Z,Noon?\n");
+        Assert.Equal(0, Run("--workdir", Work, "chat-import", "c", "msgs.csv").Code);
+        Assert.True(File.Exists(Path.Combine(Work, "c.begwb")));
+        Assert.Equal(0, Run("--workdir", Work, "chat-export", "c", "--out", "o").Code);
+    }
+
+    [Fact]
     public void SampleFilesHaveNativesThatImportBringsIn()
     {
         Directory.CreateDirectory(Work);
