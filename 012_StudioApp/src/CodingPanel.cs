@@ -494,14 +494,15 @@ internal sealed partial class CodingPanel : UserControl
             {
                 DatePicker picker = new()
                 {
-                    SelectedDate = value is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : null,
+                    SelectedDate = value is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : (value as DateTime?)?.Date,
                     Width = 160,
                     HorizontalAlignment = HorizontalAlignment.Left,
                 };
                 picker.SelectedDateChanged += (_, _) => Changed();
-                // The time part of the picked date is dropped; dates travel as DateOnly.
-                read = () => picker.SelectedDate is { } v ? DateOnly.FromDateTime(v) : (object?)null;
-                _setters[field.Name] = v => picker.SelectedDate = v is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : null;
+                // The time part of a picked date is dropped and dates travel as DateOnly; a date-time
+                // whose day is kept keeps its time.
+                read = () => picker.SelectedDate is { } v ? value is DateTime t && t.Date == v.Date ? t : DateOnly.FromDateTime(v) : (object?)null;
+                _setters[field.Name] = v => picker.SelectedDate = (value = v) is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : (v as DateTime?)?.Date;
                 return picker;
             }
             default:
