@@ -92,14 +92,18 @@ public static class BackgroundJobs
 
     public static void Pause(string projectPath, long id)
     {
-        _ = Get(projectPath, id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
+        Found(projectPath, id);
         Ask(projectPath, id, "pause");
     }
+
+    /// <summary>The job, or a refusal naming it when the project has none by that number.</summary>
+    private static JobStatus Found(string projectPath, long id) =>
+        Get(projectPath, id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
 
     /// <summary>Carries on a paused, failed or interrupted job in a new worker.</summary>
     public static void Resume(string projectPath, long id)
     {
-        var status = Get(projectPath, id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
+        var status = Found(projectPath, id);
         if (!status.CanResume) return;
         using (var project = Project.Open(projectPath))
             new ProcessingJobStore(project).SetState(id, JobState.Queued);
@@ -112,7 +116,7 @@ public static class BackgroundJobs
     /// </summary>
     public static void Stop(string projectPath, long id)
     {
-        var status = Get(projectPath, id) ?? throw new InvalidOperationException($"There's no job {id} in this project.");
+        var status = Found(projectPath, id);
         if (!status.CanStop) return;
         using var project = Project.Open(projectPath);
         var store = new ProcessingJobStore(project);
