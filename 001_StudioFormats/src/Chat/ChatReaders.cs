@@ -109,17 +109,21 @@ public static class ChatReaders
                 return Sourced(RsmfReader.Read(path, attachmentFolder).Chat, path);
 
             var set = new ChatSet();
+            int found = 0;
             // The files are sorted ignoring case so the merged set, and the renamed ids given to
             // clashes, come out the same on every run.
             foreach (string f in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
                                           .Where(IsRsmfFile).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList())
             {
                 cancel.ThrowIfCancellationRequested();
+                found++;
                 // An unreadable file is recorded in Notes and the rest of the folder is still
                 // read.
                 try { Merge(set, Sourced(RsmfReader.Read(f, attachmentFolder).Chat, f)); }
                 catch (System.IO.InvalidDataException ex) { set.Notes.Add(ex.Message); }
             }
+            if (found == 0)
+                set.Notes.Add("No .rsmf or .eml file was found in this folder, so no conversations were read.");
             return set;
         }
         // Only Slack, Teams and Google Chat are left to read through ChatSource, so anything else
