@@ -294,10 +294,9 @@ public static class PhoneReportReader
     /// </summary>
     private static TimeSpan Span(string? text)
     {
-      if (!TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan value))
-        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double sec)
-          ? TimeSpan.FromSeconds(sec) : TimeSpan.Zero;
-      return value;
+      if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double sec))
+        return TimeSpan.FromSeconds(sec);
+      return TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan value) ? value : TimeSpan.Zero;
     }
 
     /// <summary>The file's path inside the extraction, as the report names it.</summary>
@@ -627,6 +626,7 @@ public static class PhoneReportReader
       if (IsEmptyRecord(m)) { EmptyRecordRow(m); return; }
       // The message is first written down with an empty conversation, and the right conversation
       // is set further down once the people are known.
+      int missingFrom = _x.Missing.Count;
       ChatEvent e = Message(m, "", F(m, "Source") ?? "");
       SortedSet<string> people = new(StringComparer.Ordinal);
       if (e.Participant is { } from && from != OwnerId) people.Add(from);
@@ -650,6 +650,8 @@ public static class PhoneReportReader
         _x.Chat.Conversations.Add(convo);
       }
       e.Conversation = convo.Id;
+      for (int i = missingFrom; i < _x.Missing.Count; i++)
+        if (_x.Missing[i].Conversation == "") _x.Missing[i] = _x.Missing[i] with { Conversation = convo.Id };
     }
 
     /// <summary>
@@ -860,7 +862,7 @@ public static class PhoneReportReader
           host.Attachments.Add(file);
           continue;
         }
-        _x.Missing.Add(new PhoneMissing(kind, attachment.Display, conversation));
+        _x.Missing.Add(new PhoneMissing(kind, attachment.Display, host.Conversation));
       }
 
       // A reply points at the message it answers by whichever of its ids the source uses, which
