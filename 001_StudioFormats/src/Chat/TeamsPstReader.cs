@@ -171,6 +171,7 @@ public static class TeamsPstReader
         string text = body?.Format == XstMessageBodyFormat.Rtf ? "" : body?.Text ?? "";
 
         var files = new List<(string Name, long Size, string? SavedPath)>();
+        var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var atts = m.Attachments.VisibleFiles().ToList();
         if (atts.Count > 0)
         {
@@ -186,8 +187,13 @@ public static class TeamsPstReader
                     Directory.CreateDirectory(dir);
                     // Characters not allowed in file names become underscores, so "a:b.txt" is
                     // saved as "a_b.txt".
-                    saved = Path.Combine(dir, string.Concat(name.Select(c =>
-                        System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
+                    string safe = string.Concat(name.Select(c =>
+                        System.IO.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+                    // A repeated name within one message gets a numbered suffix, such as "a (2).txt".
+                    string unique = safe;
+                    for (int n = 2; !usedNames.Add(unique); n++)
+                        unique = $"{Path.GetFileNameWithoutExtension(safe)} ({n}){Path.GetExtension(safe)}";
+                    saved = Path.Combine(dir, unique);
                     // If saving fails, the attachment is still listed with its name and size, but
                     // without a path.
                     try { a.SaveToFile(saved); }
