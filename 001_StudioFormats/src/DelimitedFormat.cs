@@ -203,7 +203,11 @@ public sealed record DelimitedFormat
         // A file already carrying ⟨®⟩ keeps it as the newline marker.
         if (newline == null && start.Contains(ConcordanceNewline)) newline = ConcordanceNewline;
 
-        return new DelimitedFormat { Delimiter = best, Quote = quote, NewlineInValue = newline };
+        return new DelimitedFormat
+        {
+            Delimiter = best, Quote = quote, NewlineInValue = newline,
+            MultiValueSeparator = best == ';' ? ',' : ';',
+        };
     }
 
     /// <summary>
