@@ -215,6 +215,7 @@ namespace Studio.Formats
                         {
                             CellKind.Date when date.TimeOfDay == TimeSpan.Zero => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                             CellKind.Time => date.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
+                            CellKind.Elapsed => $"{(long)(date - _epoch).TotalHours}:{date - _epoch:mm\\:ss}",
                             _ => date.ToString(date.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss",
                                 CultureInfo.InvariantCulture),
                         };
@@ -387,7 +388,8 @@ namespace Studio.Formats
                 14 or 15 or 16 or 17 or 27 or 28 or 29 or 30 or 31 or 34 or 35 or 36
                     or 50 or 51 or 52 or 53 or 54 or 57 or 58 => CellKind.Date,
                 22 => CellKind.DateTime,
-                18 or 19 or 20 or 21 or 32 or 33 or 45 or 46 or 47 or 55 or 56 => CellKind.Time,
+                46 => CellKind.Elapsed,
+                18 or 19 or 20 or 21 or 32 or 33 or 45 or 47 or 55 or 56 => CellKind.Time,
                 _ => Classify(custom.TryGetValue(id, out var code) ? code : null),
             };
         }
@@ -403,6 +405,7 @@ namespace Studio.Formats
             var trimmed = new StringBuilder();
             var quoted = false;
             var bracketed = false;
+            var elapsed = false;
             for (var i = 0; i < code.Length; i++)
             {
                 var ch = code[i];
@@ -413,7 +416,13 @@ namespace Studio.Formats
                 else if (ch == '\\')
                     i++; // the escaped character is literal text
                 else if (ch == '[')
+                {
                     bracketed = true;
+                    var end = code.IndexOf(']', i);
+                    var inner = end > i + 1 ? code.Substring(i + 1, end - i - 1).ToLowerInvariant() : "";
+                    if (inner.Length > 0 && "hms".Contains(inner[0]) && inner.All(c => c == inner[0]))
+                        elapsed = true;
+                }
                 else if (ch == ']')
                     bracketed = false;
                 else if (!bracketed)
@@ -428,10 +437,10 @@ namespace Studio.Formats
             // "mm:ss" is a time only.
             var hasDate = f.IndexOfAny(['d', 'y']) >= 0 || (f.Contains('m') && !f.Contains('h') && !f.Contains('s'));
             var hasTime = f.IndexOfAny(['h', 's']) >= 0;
-            return hasDate && hasTime ? CellKind.DateTime : hasDate ? CellKind.Date : hasTime ? CellKind.Time : CellKind.Plain;
+            return elapsed ? CellKind.Elapsed : hasDate && hasTime ? CellKind.DateTime : hasDate ? CellKind.Date : hasTime ? CellKind.Time : CellKind.Plain;
         }
 
-        private enum CellKind { Plain, Date, DateTime, Time }
+        private enum CellKind { Plain, Date, DateTime, Time, Elapsed }
 
         public void Dispose()
         {
