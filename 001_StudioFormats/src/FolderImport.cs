@@ -366,6 +366,11 @@ public static class FolderImport
                     if (text is not null) { write.ReplaceFiles(d.DocId, FileKind.Text, [text]); result.TextLinked++; }
                     result.Linked++;
                 }
+                else if (!s.CreateDocuments)
+                {
+                    result.Skipped.Add((d.DocId, "no document has this DocID"));
+                    continue;
+                }
                 else
                 {
                     Document doc = new(d.DocId);
