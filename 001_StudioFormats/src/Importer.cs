@@ -432,6 +432,7 @@ public static class Importer
     private static void ImportImagesOnly(DocumentWriter writer, ImportSettings settings, List<ImageDocument> imageDocs, LinkedFiles files, ImportResult result, IProgress<ImportProgress>? progress, CancellationToken cancel)
     {
         long rows = 0;
+        var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var imageDoc in imageDocs)
         {
             if (cancel.IsCancellationRequested) { result.Cancelled = true; return; }
@@ -439,6 +440,8 @@ public static class Importer
                 progress.Report(new ImportProgress(rows, (double)rows / imageDocs.Count, "Bringing in documents"));
 
             var key = imageDoc.Key;
+            // A key listed twice was already warned about in Run; only its first entry is used.
+            if (!seenKeys.Add(key)) continue;
             var exists = writer.Contains(key);
             // The key is the only value an image row has to show in a rejection.
             var values = new[] { key };
