@@ -193,12 +193,13 @@ public static class MetadataFields
     public static object? ValueFor(FieldType type, object? value)
     {
         // Every value is reduced to invariant-culture text first, so a long 1234 becomes "1234"
-        // and a DateTime becomes its invariant form rather than DateFormat. A null value becomes
+        // and a DateTime becomes its text in DateFormat. A null value becomes
         // "", which a String column keeps as an empty string and every parsed type turns to null.
         string text = value switch
         {
             string s => s,
             long n => n.ToString(CultureInfo.InvariantCulture),
+            DateTime dt => FormatDate(dt),
             _ => Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""
         };
 
