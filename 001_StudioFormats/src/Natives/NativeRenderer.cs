@@ -404,10 +404,23 @@ public static class NativeRenderer
         var j = i + 1;
         while (j < rtf.Length && char.IsLetter(rtf[j])) j++;
         var word = rtf[(i + 1)..j];
+        var paramStart = j;
         while (j < rtf.Length && (char.IsDigit(rtf[j]) || rtf[j] == '-')) j++;                // the numeric parameter
+        var param = rtf[paramStart..j];
         // The space ends the command and is not part of the text, so "\par Hello" gives a newline
         // followed by "Hello".
         if (j < rtf.Length && rtf[j] == ' ') j++;                                             // one space follows a command
+
+        // \uN gives the character itself (negative N counts from 65536), and the fallback
+        // character that follows it is passed over.
+        if (word == "u" && int.TryParse(param, out var code))
+        {
+          if (skip == 0) sb.Append((char)(code < 0 ? code + 65536 : code));
+          if (j + 1 < rtf.Length && rtf[j] == '\\' && rtf[j + 1] == '\'') j = Math.Min(rtf.Length, j + 4);
+          else if (j < rtf.Length && rtf[j] is not ('{' or '}' or '\\')) j++;
+          i = j - 1;
+          continue;
+        }
 
         // The pattern groups as (skip == 0 && word is "fonttbl") or "colortbl" or the others, so
         // only fonttbl depends on skip.
