@@ -127,8 +127,9 @@ public static partial class SheetPage {
 				// it is. A string holding "</script>" would therefore end the script element
 				// early. Turning "</" into "<\/" prevents that, and JSON.parse reads "\/" back as
 				// "/". For example, a cell "</b>" is written as "<\/b>" and comes back as "</b>".
-				// In JSON only strings can hold "<", so this never touches the structure.
-				sb.Append(sheets[i].Replace("</", "<\\/", StringComparison.Ordinal));
+				// In JSON only strings can hold "<", so this never touches the structure. "<!--" is
+				// written as "<\u0021--" so a comment opener can't change how the script element ends.
+				sb.Append(sheets[i].Replace("</", "<\\/", StringComparison.Ordinal).Replace("<!--", "<\\u0021--", StringComparison.Ordinal));
 			}
 			sb.Append(']');
 		} else {
@@ -1286,9 +1287,13 @@ function showNote(){
   if(S&&D.sheets[si].vis) notes.push('This sheet is hidden in Excel; it\u2019s shown here so nothing is missed.');
   n.textContent=notes.join('  '); n.style.display=notes.length?'block':'none';
 }
+let showSeq=0;
 async function show(i){
   if(i===si&&S) return;
-  si=i; S=await loadSheet(i);
+  const want=++showSeq; let s;
+  try{ s=await loadSheet(i); }catch(_){ return; }
+  if(want!==showSeq) return;
+  si=i; S=s;
   const msg=$('msg');
   if(S.problem){ msg.textContent=S.problem; msg.style.display='flex'; G=null; sel=null; }
   else {
