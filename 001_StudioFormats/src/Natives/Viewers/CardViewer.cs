@@ -98,15 +98,18 @@ internal static partial class CardViewer
                 continue;
             }
 
-            // A repeated parameter name keeps its last value. Quotes are trimmed only from the
-            // ends of the value.
+            // A repeated parameter name keeps its last value, except TYPE, whose values are joined.
+            // Quotes are trimmed only from the ends of the value.
             var parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var parameter in pieces.Skip(1))
             {
                 var at = parameter.IndexOf('=');
                 if (at > 0)
                 {
-                    parameters[parameter[..at].Trim()] = parameter[(at + 1)..].Trim('"');
+                    var key = parameter[..at].Trim();
+                    var given = parameter[(at + 1)..].Trim('"');
+                    parameters[key] = key.Equals("TYPE", StringComparison.OrdinalIgnoreCase)
+                                      && parameters.TryGetValue(key, out var prior) ? prior + "," + given : given;
                     continue;
                 }
 
