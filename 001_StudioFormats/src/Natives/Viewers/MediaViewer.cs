@@ -136,7 +136,7 @@ internal static partial class MediaViewer
                 return Seconds(Math.Min(size, fileLength - at - 8) / (double)rate);   // the sound may be cut off without the header having been corrected
             }
             // Adding 8 plus size can pass head.Length, which ends the loop.
-            at += 8 + (int)size + (int)(size & 1);     // Chunks pad to an even number of bytes.
+            at = (int)Math.Min(head.Length, at + 8L + size + (size & 1));     // Chunks pad to an even number of bytes.
         }
 
         return null;
