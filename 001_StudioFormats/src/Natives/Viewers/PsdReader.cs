@@ -25,8 +25,9 @@ internal static class PsdReader
         long at = 26;
         for (var i = 0; i < 3; i++)    // colour mode data, resources, layers
         {
-            if (at + 4 > data.Length) return null;
-            at += 4 + (long)BE32(data, (int)at);
+            var size = version == 2 && i == 2 ? 8 : 4;    // large documents give the layers an 8-byte length
+            if (at + size > data.Length || (size == 8 && BE32(data, (int)at) != 0)) return null;
+            at += size + (long)BE32(data, (int)at + size - 4);
         }
         if (at + 2 > data.Length) return null;
         return Composite(data, (int)at, width, height, channels, mode, version, maxSide);
