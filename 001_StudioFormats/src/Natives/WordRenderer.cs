@@ -211,7 +211,7 @@ public static class WordRenderer
             && color is not "000000")
             css.Add("color:#" + color);
         if (rPr?.Element(W + "highlight")?.Attribute(W + "val")?.Value is { } hl and not "none")
-            css.Add("background:" + hl);
+            css.Add("background:" + E(hl));
         // Size is in half-points: 23 gives 11.5pt; zero and 400 or more are ignored.
         if (int.TryParse(rPr?.Element(W + "sz")?.Attribute(W + "val")?.Value, out var half) && half is > 0 and < 400)
             css.Add($"font-size:{half / 2.0:0.#}pt");
