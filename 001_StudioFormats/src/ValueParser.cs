@@ -22,6 +22,8 @@ public static class ValueParser
     private static readonly string[] MonthFirstDates = ["MM/dd/yyyy", "M/d/yyyy", "MM-dd-yyyy", "M-d-yyyy", "MM/dd/yy", "M/d/yy", "MM.dd.yyyy"];
     private static readonly string[] DayFirstDates = ["dd/MM/yyyy", "d/M/yyyy", "dd-MM-yyyy", "d-M-yyyy", "dd/MM/yy", "d/M/yy", "dd.MM.yyyy"];
 
+    private static readonly NumberFormatInfo DollarFormat = new() { CurrencySymbol = "$" };
+
     private static readonly string[] Times =
         ["HH:mm:ss", "H:mm:ss", "HH:mm", "H:mm", "h:mm:ss tt", "h:mm tt", "hh:mm:ss tt", "hh:mm tt", "HH:mm:ss.fff", "HH:mm:ss.FFFFFFF"];
 
@@ -66,8 +68,8 @@ public static class ValueParser
                 problem = $"“{Short(s)}” isn't a whole number.";
                 return false;
             case FieldType.Decimal:
-                // Invariant culture only: "$1,234.50" parses, "1.234,50" does not.
-                if (decimal.TryParse(s, NumberStyles.Number | NumberStyles.AllowCurrencySymbol, CultureInfo.InvariantCulture, out decimal d))
+                // Invariant separators with a dollar sign: "$1,234.50" parses, "1.234,50" does not.
+                if (decimal.TryParse(s, NumberStyles.Number | NumberStyles.AllowCurrencySymbol, DollarFormat, out decimal d))
                 {
                     value = d;
                     return true;
