@@ -365,10 +365,10 @@ public static class EmailThreader
             }
         }
 
-        // This is the reverse test. It is false only when sup is no more than 10% longer than sub,
-        // contains sub and is sent later, which means sub is the copy that sub should keep.
+        // This is the reverse test. It is false only when sub is at least 90% of sup's length,
+        // contains sup and sup is sent later, which means sub is the copy that sub should keep.
         bool BodyBound(int sup, int sub)
-            => !(sizes[sup] <= sizes[sub] * 1.10 && Contained(sets[sup], sets[sub]) >= threshold
+            => !(sizes[sub] >= sizes[sup] * 0.90 && Contained(sets[sup], sets[sub]) >= threshold
                  && Covers(emails[members[sub]].Attachments, emails[members[sup]].Attachments)
                  && Earlier(emails[members[sub]], emails[members[sup]]));
 
