@@ -592,10 +592,16 @@ public static partial class QueryParser
                         words.Add(Next());
                     }
 
+                    if (words.Count == 0)
+                    {
+                        throw new SearchSyntaxException(
+                            $"“{t.Text}” at character {t.Position + 1} doesn't fit here.",
+                            t.Position,
+                            t.Length);
+                    }
+
                     // The words before "contains" become the field name, joined with single
-                    // spaces, so "date filed contains (x)" searches the field "date filed". words
-                    // always has at least one entry here, because t is a word that is not a
-                    // connector.
+                    // spaces, so "date filed contains (x)" searches the field "date filed".
                     if (Peek().Is("contains"))
                     {
                         var containsSpell = string.Join(' ', words.Select(w => w.Text));
