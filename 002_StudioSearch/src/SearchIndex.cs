@@ -546,6 +546,9 @@ public sealed class SearchIndex : IDisposable
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
+                // An empty fingerprint never matches, so the next update reads the text again.
+                lucene.RemoveField(Signature);
+                lucene.Add(new BinaryDocValuesField(Signature, new BytesRef(string.Empty)));
             }
         }
 
