@@ -75,6 +75,7 @@ public static class BuiltInSource
                     // A helper's own identifiers widen the set, so types it uses in turn are
                     // picked up on the next pass.
                     used.UnionWith(Identifiers(candidate.Type));
+                    used.UnionWith(candidate.Root.Usings.Where(u => u.StaticKeyword != default && u.Name != null).Select(u => LastName(u.Name)));
                     grew = true;
                 }
             }
