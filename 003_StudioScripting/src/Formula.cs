@@ -406,9 +406,9 @@ public sealed class Formula
                 return d.Native;
             case "FILENAME":  // the name part of a path or of a Windows-style \ path
                 Args(1, 1);
-                // Forward slashes become backslashes first, so both path styles are split the same
+                // Backslashes become forward slashes first, so both path styles are split the same
                 // way.
-                return Path.GetFileName(S(0).Replace('/', '\\'));
+                return Path.GetFileName(S(0).Replace('\\', '/'));
             case "EXTENSION":  // the file type, such as pdf
                 Args(1, 1);
                 return Path.GetExtension(S(0)).TrimStart('.').ToLowerInvariant();
