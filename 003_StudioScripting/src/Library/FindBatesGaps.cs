@@ -37,6 +37,7 @@ public sealed class FindBatesGaps : Script<FindBatesGaps.Options>
             if (string.IsNullOrEmpty(beg)) { unnumbered++; continue; }
             // A document with only a begin number is treated as a single page, so its end equals
             // its begin.
+            var endGiven = !string.IsNullOrEmpty(end);
             if (string.IsNullOrEmpty(end)) end = beg;
 
             var start = PageNumber.Parse(beg);
@@ -46,7 +47,7 @@ public sealed class FindBatesGaps : Script<FindBatesGaps.Options>
             if (!start.HasNumber || !last.HasNumber) { context.Note(d, $"“{beg}” / “{end}” has no number to check."); continue; }
 
             // An end number one past the last page is brought back to the last page.
-            if (!Settings.EndIsInclusive && Settings.Source == RangeSource.Fields)
+            if (!Settings.EndIsInclusive && Settings.Source == RangeSource.Fields && endGiven)
                 last = last.Next(-1);
             ranges.Add((d, start, last));
 
