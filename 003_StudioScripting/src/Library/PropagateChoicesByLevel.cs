@@ -220,19 +220,25 @@ public sealed class PropagateChoicesByLevel : Script<PropagateChoicesByLevel.Opt
             // one level up from it: keep that level stacked and stop adding to it when
             // the IDs go back up (the next family) or stay level (a sibling).
             var stack = new List<ScriptDocument>();
+            var levels = new List<int>();
             foreach (ScriptDocument d in ids)
             {
                 int level = Depth(d) - baseDepth;
+                // Cuts the stack back to the current level, so a sibling or the start of the next
+                // branch drops the deeper documents from the previous branch.
+                while (levels.Count > 0 && levels[^1] >= level)
+                {
+                    stack.RemoveAt(stack.Count - 1);
+                    levels.RemoveAt(levels.Count - 1);
+                }
                 // A gap, such as a jump from level 0 to level 2, is only noted. The document still
                 // takes the whole stack, which is shorter than its level.
                 if (level > stack.Count)
                     context.Note(d, "There's a gap in the levels above " + d.DocId + "; it takes the choices of the nearest document above it.");
-                // Cuts the stack back to the current level, so a sibling or the start of the next
-                // branch drops the deeper documents from the previous branch.
-                if (stack.Count > level) stack.RemoveRange(level, stack.Count - level);
 
                 parents[d] = stack.ToList();
                 stack.Add(d);
+                levels.Add(level);
             }
         }
         return parents;
