@@ -87,7 +87,7 @@ public sealed class VolumeCheck : Script<VolumeCheck.Options>
         // folder names are tried in that order, and the first one found above that file wins.
         string? volumeFolder = sample is null ? null
             : new[] { Settings.ImageFolder, Settings.NativeFolder, Settings.TextFolder }
-                .Select(f => RootFrom(sample, f)).FirstOrDefault(r => r is not null);
+                .Select(f => RootFrom(FullPath(context, sample), f)).FirstOrDefault(r => r is not null);
 
         var diskTable = context.Report.Table("Files on disk", "Item", "Value");
         var checks = context.Report.Table("Checks", "Check", "Result");
