@@ -95,7 +95,7 @@ public static class ScriptCompiler
         }
 
         // The same script with the same references is the same compiled file, whatever its Name is.
-        var hash = Hash(source + "\0" + string.Join("|", references.OfType<PortableExecutableReference>().Select(r => r.FilePath)));
+        var hash = Hash(source + "\0" + string.Join("|", references.OfType<PortableExecutableReference>().Select(r => r.FilePath + "@" + File.GetLastWriteTimeUtc(r.FilePath!).Ticks)));
         // The loaded table is shared between threads, so every read and write takes the same lock.
         lock (Loaded)
         {
@@ -103,14 +103,18 @@ public static class ScriptCompiler
             // the disk or loading its types a second time.
             if (Loaded.TryGetValue(hash, out var done))
             {
-                return new ScriptCompileResult(true, ScriptTypes(done), []);
+                var types = ScriptTypes(done);
+                return types.Count > 0
+                    ? new ScriptCompileResult(true, types, [])
+                    : new ScriptCompileResult(false, Array.Empty<Type>(),
+                        [new(1, 1, "The file compiled, but it has no script in it. A script is a public class with a [Script(\"Name\")] attribute that inherits Script or Script<Settings>.")]);
             }
         }
 
         var path = Path.Combine(CacheFolder, hash + ".dll");
         byte[]? assembly = null;
         // A file cached by an earlier run is loaded as it is. The hash covers the source and the
-        // reference paths, so any edit misses the cache.
+        // reference paths and their write times, so any edit misses the cache.
         if (File.Exists(path))
         {
             try
@@ -180,6 +184,11 @@ public static class ScriptCompiler
         // A script that shares a name with an earlier version of itself would clash with the copy of
         // that version the program still had loaded, so each one gets its own loader.
         var context = new AssemblyLoadContext("Script " + Path.GetFileName(name), isCollectible: false);
+        context.Resolving += (ctx, an) => references.OfType<PortableExecutableReference>()
+            .Select(r => r.FilePath)
+            .FirstOrDefault(f => f is not null && string.Equals(Path.GetFileNameWithoutExtension(f), an.Name, StringComparison.OrdinalIgnoreCase)) is string f
+            ? ctx.LoadFromAssemblyPath(Path.GetFullPath(f))
+            : null;
         var loaded = context.LoadFromStream(new MemoryStream(assembly));
         lock (Loaded)
         {
