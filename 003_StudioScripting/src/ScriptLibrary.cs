@@ -105,9 +105,9 @@ public sealed class ScriptLibrary
         // a script is listed once, not once per copy.
         if (!SameFolder(ComputerFolder, folder))
             LoadFolder(ComputerFolder, ScriptSource.Computer);
-        // The same comparison as SameFolder, written out: a shared folder that is the user's
+        // The same comparison as for the computer's folder: a shared folder that is the user's
         // folder is skipped, so its scripts come in once as the user's.
-        if (SharedFolder is { } shared && !string.Equals(Path.GetFullPath(shared).TrimEnd('\\'), Path.GetFullPath(folder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        if (SharedFolder is { } shared && !SameFolder(shared, folder))
             LoadFolder(shared, ScriptSource.Shared);
         LoadFolder(folder, ScriptSource.User);
 
