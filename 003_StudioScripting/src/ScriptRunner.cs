@@ -129,7 +129,7 @@ public static class ScriptRunner
         {
             // Asking it to stop is not something that went wrong - it gets its
             // own answer about that, which is not this one.
-            throw;
+            if (!context.FilesChanged) throw;
         }
         catch (ScriptFailedException)
         {
@@ -247,8 +247,8 @@ public static class ScriptRunner
             // 2 goes 1 to P1, 2 to P2, P1 to 2, P2 to 1.
             foreach (ScriptDocument doc in renames) write.Rename(parkedAt[doc], doc.DocId);
 
-            // A parent is set last, after the renames, so the id it refers to
-            // already exists under its new name.
+            // Values and files are set after the renames, so each document is
+            // found under its new name.
             foreach (ScriptDocument doc in changed)
             {
                 // Field names are matched case-insensitively. Values for fields the project lacks
@@ -265,8 +265,6 @@ public static class ScriptRunner
                 if (doc.NativeChanged) write.ReplaceFiles(doc.DocId, FileKind.Native,
                     doc.Native is null ? [] : [doc.Native]);
                 if (doc.TextChanged) write.ReplaceFiles(doc.DocId, FileKind.Text, doc.TextFiles);
-                // Parent is set after the values and files of the same document.
-                if (doc.ParentChanged) write.SetParent(doc.DocId, doc.ParentDocId);
             }
 
             // And the documents that are new - with their values, their pages and
@@ -289,6 +287,11 @@ public static class ScriptRunner
                 // Each new document goes in as one whole model.
                 write.Add(model);
             }
+
+            // A parent is set last, after the renames and the additions, so the id it
+            // refers to already exists. Parent is set after the values and files of the same document.
+            foreach (ScriptDocument doc in changed)
+                if (doc.ParentChanged) write.SetParent(doc.DocId, doc.ParentDocId);
 
             // Everything is committed here at once: removals, renames, changes and additions.
             write.Complete();
