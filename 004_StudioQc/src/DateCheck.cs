@@ -75,7 +75,7 @@ public sealed partial class DateCheck : QcCheck<DateCheckOptions>
         }
 
         var dateFields = project.Fields.All
-                                .Where(f => f.Type is FieldType.Date or FieldType.DateTime)
+                                .Where(f => o.CheckDateFields && f.Type is FieldType.Date or FieldType.DateTime)
                                 .ToList();
 
         var textFields = new List<Field>();
