@@ -95,6 +95,7 @@ public static class QcReportWriter
             if (rows >= 1_048_575)
             {
                 excel.Write("", "", "", "", "More findings were left out: an Excel sheet can't hold them all. Save the report as CSV to get every finding.");
+                rows++;
                 break;
             }
             excel.Write(Row(finding, names));
