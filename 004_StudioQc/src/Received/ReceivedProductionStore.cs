@@ -43,10 +43,19 @@ public sealed class ReceivedProductionStore
         }
         catch (JsonException)
         {
-            // Unreadable metadata also reads as empty, so the next Save overwrites what was there
-            // with only the record being saved.
+            // Unreadable metadata also reads as empty here; Save and Delete read it strictly and
+            // throw rather than write over what was there.
             return Array.Empty<ReceivedProduction>();
         }
+    }
+
+    /// <summary>The stored list for rewriting; unreadable metadata throws instead of reading as empty.</summary>
+    private List<ReceivedProduction> LoadForWrite()
+    {
+        var json = _project.GetMeta(MetaKey);
+        if (string.IsNullOrWhiteSpace(json)) return new List<ReceivedProduction>();
+        return JsonSerializer.Deserialize<List<ReceivedProduction>>(json, Json)
+               ?? new List<ReceivedProduction>();
     }
 
     /// <summary>
@@ -66,7 +75,7 @@ public sealed class ReceivedProductionStore
     {
         // Working from a fresh read, two stores open on one project still overwrite each other's
         // saves: the later Save writes the list it read.
-        var all = All().ToList();
+        var all = LoadForWrite();
         // Ids follow the highest in use rather than the count: with records 1, 2 and 5 the next is
         // 6, so an id freed by a delete is never handed out again while a higher one exists.
         if (production.Id == 0)
@@ -86,7 +95,7 @@ public sealed class ReceivedProductionStore
     public void Delete(long id)
     {
         // Deleting an id that is not present still rewrites the list unchanged.
-        var all = All().Where(p => p.Id != id).ToList();
+        var all = LoadForWrite().Where(p => p.Id != id).ToList();
         _project.SetMeta(MetaKey, JsonSerializer.Serialize(all, Json));
     }
 
