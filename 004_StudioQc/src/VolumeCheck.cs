@@ -249,7 +249,9 @@ public sealed class VolumeCheck : QcCheck<VolumeCheckOptions>
         {
             if (!Directory.Exists(folder)) { if (o.VolumeFolders.Count > 0) findings.Warning("This volume folder doesn't exist, so it wasn't searched.", detail: folder); continue; }
             IEnumerable<string> files;
-            try { files = Directory.EnumerateFiles(folder, "*", depth); }
+            // Unreadable folders below are passed over; the volume folder itself is read first, so
+            // one that can't be read is still reported.
+            try { Directory.EnumerateFileSystemEntries(folder).Any(); files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = depth == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             { findings.Warning("This folder couldn't be searched for extra files.", detail: folder + ": " + e.Message); continue; }
             foreach (var file in files)
