@@ -145,7 +145,7 @@ public sealed class NistList : IDisposable
             return Keep(target, new(sourceName, version, DateTime.UtcNow, n));
         }
 
-        var collector = new Collector();
+        using var collector = new Collector();
         long entries;
         var extracted = new List<string>();  // unpacked from zips, removed after
         try
@@ -478,12 +478,13 @@ public sealed class NistList : IDisposable
     }
 
     /// <summary>
-    /// 1.58 billion 40-character strings do not fit in a Dictionary's slots or any sane RAM. So: read hashes in runs of eight million, sort a run, fold its duplicates, keep it; then k-way merge the runs into the file. One run's duplicates are folded when it's sealed, and the merge folds what the runs couldn't see.
+    /// 1.58 billion 40-character strings do not fit in a Dictionary's slots or any sane RAM. So: read hashes in runs of eight million, sort a run, fold its duplicates, write it to a temporary file; then k-way merge the runs into the file. One run's duplicates are folded when it's sealed, and the merge folds what the runs couldn't see.
     /// </summary>
-    private sealed class Collector
+    private sealed class Collector : IDisposable
     {
         private const int RunSize = 8_000_000;
         private readonly List<Key[]> _runs = [];
+        private readonly List<FileStream> _files = [];
         private Key[] _current = new Key[1024];
         private int _n;
 
@@ -506,7 +507,7 @@ public sealed class NistList : IDisposable
             Total++;
         }
 
-        // Sorts the current run, folds its duplicates and keeps only what's left, then starts a new small buffer.
+        // Sorts the current run, folds its duplicates and writes only what's left to a temporary file, then starts a new small buffer.
         private void Seal()
         {
             // An empty buffer adds no run, so an import with no hashes writes only a header with a
@@ -517,11 +518,29 @@ public sealed class NistList : IDisposable
             int w = 0;
             for (int i = 0; i < span.Length; i++)
                 if (w == 0 || span[i] != span[w - 1]) span[w++] = span[i];
-            // Copying out only the folded part means a run with many repeats keeps less memory
+            // Writing out only the folded part means a run with many repeats takes less disk
             // than the full buffer.
-            _runs.Add(span[..w].ToArray());
+            var file = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1 << 16, FileOptions.DeleteOnClose);
+            _files.Add(file);
+            Span<byte> b = stackalloc byte[HashSize];
+            foreach (var k in span[..w]) { k.Write(b); file.Write(b); }
             _current = new Key[1024];
             _n = 0;
+        }
+
+        // Reads the next keys of run i from its file into its buffer; returns how many, none once the run is used up.
+        private int Fill(int i)
+        {
+            Span<byte> b = stackalloc byte[HashSize];
+            int k = 0;
+            while (k < _runs[i].Length && _files[i].ReadAtLeast(b, HashSize, false) == HashSize)
+                _runs[i][k++] = new(BinaryPrimitives.ReadUInt64BigEndian(b), BinaryPrimitives.ReadUInt64BigEndian(b[8..]), BinaryPrimitives.ReadUInt32BigEndian(b[HeaderSize..]));
+            return k;
+        }
+
+        public void Dispose()
+        {
+            foreach (var f in _files) f.Dispose();
         }
 
         public long WriteSorted(string path, CancellationToken cancel)
@@ -532,7 +551,10 @@ public sealed class NistList : IDisposable
             // A file cut off before the header is filled has no magic and is refused on open.
             output.Write(new byte[HeaderSize]);  // the header, once the count's known: the rest is streamed
 
+            foreach (var f in _files) { f.Position = 0; _runs.Add(new Key[4096]); }
             var cursor = new int[_runs.Count];
+            var count = new int[_runs.Count];
+            for (int i = 0; i < _runs.Count; i++) count[i] = Fill(i);
             var hash = new byte[HashSize];
             Key? prev = null;
             long written = 0;
@@ -544,11 +566,11 @@ public sealed class NistList : IDisposable
                 // billion hashes make about two hundred runs to scan for each one written.
                 for (int i = 0; i < _runs.Count; i++)
                 {
-                    if (cursor[i] >= _runs[i].Length) continue;
+                    if (cursor[i] >= count[i]) continue;
                     if (pick < 0 || _runs[i][cursor[i]].CompareTo(best) < 0) { pick = i; best = _runs[i][cursor[i]]; }
                 }
                 if (pick < 0) break;
-                cursor[pick]++;
+                if (++cursor[pick] == count[pick]) { count[pick] = Fill(pick); cursor[pick] = 0; }
                 // Runs are each free of duplicates, but two runs can hold the same hash; since the
                 // merge emits in order, equal keys arrive next to each other and comparing with
                 // the previous one drops them.
