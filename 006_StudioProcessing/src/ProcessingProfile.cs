@@ -223,7 +223,7 @@ public static class ProcessingProfiles
         // process writing in between.
         lock (Gate)
         {
-            var saved = Load();
+            var saved = Load(forChange: true);
             // Renaming Standard away is refused, but saving it under its own name, in any letter
             // case, is allowed.
             if (oldName is not null && IsStandard(oldName) && !IsStandard(profile.Name))
@@ -254,7 +254,7 @@ public static class ProcessingProfiles
         if (IsStandard(name)) throw new InvalidOperationException("The Standard profile can't be deleted.");
         lock (Gate)
         {
-            var saved = Load();
+            var saved = Load(forChange: true);
             saved.Profiles.RemoveAll(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             // Deleting the default hands the default back to Standard; deleting a name that isn't
             // there still rewrites the file unchanged.
@@ -268,7 +268,7 @@ public static class ProcessingProfiles
     {
         lock (Gate)
         {
-            var saved = Load();
+            var saved = Load(forChange: true);
             var found = saved.Profiles.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException($"There's no profile called {name}.");
             // The stored name takes the profile's own casing, not the caller's.
@@ -290,13 +290,17 @@ public static class ProcessingProfiles
             if (!taken.Contains($"{start} {n}")) return $"{start} {n}";
     }
 
-    static Saved Load()
+    static Saved Load() => Load(forChange: false);
+
+    // When loading for a change, a locked or unreadable file throws instead of reading as empty,
+    // so the change doesn't write an empty list over the saved profiles.
+    static Saved Load(bool forChange)
     {
         Saved saved;
         try { saved = File.Exists(FilePath) ? JsonSerializer.Deserialize<Saved>(File.ReadAllText(FilePath), Json) ?? new Saved() : new Saved(); }
         catch (System.Text.Json.JsonException) { saved = new Saved(); }      // a bad file reads as no file, not as an endless crash
-        catch (IOException) { saved = new Saved(); }
-        catch (UnauthorizedAccessException) { saved = new Saved(); }
+        catch (IOException) when (!forChange) { saved = new Saved(); }
+        catch (UnauthorizedAccessException) when (!forChange) { saved = new Saved(); }
         // A profile with a blank name could never be found, saved over or deleted by name, so it
         // is dropped on every read rather than carried back into the file.
         saved.Profiles.RemoveAll(p => string.IsNullOrWhiteSpace(p.Name));
