@@ -248,6 +248,21 @@ public static class MimeMail
             if (head.Length > 0) text = head + "\r\n" + text;
             message.Headers.Add("X-Item-Type", mail.Kind);
         }
+        else
+        {
+            foreach (var (field, value) in mail.Extra)
+            {
+                if (field == OutlookItem.Importance)
+                {
+                    if (value == "Low") message.Importance = MessageImportance.Low;
+                    else if (value == "High") message.Importance = MessageImportance.High;
+                }
+                else if (field == OutlookItem.Sensitivity) message.Headers.Add("Sensitivity", value);
+                else if (field == OutlookItem.Categories) message.Headers.Add("Keywords", value);
+                else if (field == OutlookItem.InReplyTo) message.Headers.Add(HeaderId.InReplyTo, value);
+                else if (field == OutlookItem.References) message.Headers.Add(HeaderId.References, value);
+            }
+        }
 
         MimeEntity body = new TextPart("plain") { Text = text };
         if (mail.Html is { Length: > 0 } html)
