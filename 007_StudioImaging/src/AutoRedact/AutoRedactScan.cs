@@ -74,6 +74,7 @@ public static class AutoRedactScan
 			// Reports the count done before this document, so the first report is 0.
 			progress?.Report((done, doc.DocId));
 			ScanDocument(doc, finder, options, reader, result, cancel);
+			if (cancel.IsCancellationRequested) { result.Cancelled = true; break; }
 			result.Documents++;
 			done++;
 		}
