@@ -66,8 +66,8 @@ public sealed class ExportImages : Formats.IExportImageProcessor
         }
 
         // A fresh object is built because the properties are init-only; every other setting is
-        // carried over, while exhibits and redactions are replaced, not merged, and an empty set
-        // clears what the changes had.
+        // carried over, while exhibits, and redactions when asked for, are replaced, not merged,
+        // and an empty set clears what the changes had.
         changes ??= new ExportImages();
         return new ExportImages
         {
@@ -80,7 +80,7 @@ public sealed class ExportImages : Formats.IExportImageProcessor
             BlackAndWhite = changes.BlackAndWhite,
             Exhibits = stamps,
             ExhibitsInColour = exhibitsInColour,
-            Redactions = boxes,
+            Redactions = redactions ? boxes : changes.Redactions,
         };
     }
 
