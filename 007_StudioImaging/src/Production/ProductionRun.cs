@@ -386,14 +386,15 @@ public static class ProductionRun
 
                 // ---------- the load file, and the tally ----------
                 int pages = imagePaths.Count(x => x.Length > 0);
+                int firstImage = imagePaths.FindIndex(x => x.Length > 0);
                 for (int page = 0; page < imagePaths.Count; page++)
                 {
                     if (imagePaths[page].Length == 0)
                         continue;
-                    // Opticon lines: page number, volume, path, "Y" on a document's first page,
-                    // two blanks, and on the first page the document's page count.
+                    // Opticon lines: page number, volume, path, "Y" on a document's first written page,
+                    // two blanks, and on that page the number of images written for the document.
                     images.WriteLine(string.Join(",", number.PageNumbers[page], plan.VolumeName, Relative(volumeFolder, imagePaths[page]),
-                        page == 0 ? "Y" : "", "", "", page == 0 ? imagePaths.Count.ToString(CultureInfo.InvariantCulture) : ""));
+                        page == firstImage ? "Y" : "", "", "", page == firstImage ? pages.ToString(CultureInfo.InvariantCulture) : ""));
                 }
 
                 string family = familyOf[rowId];
