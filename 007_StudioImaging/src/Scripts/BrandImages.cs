@@ -34,7 +34,9 @@ public sealed class BrandImages : ImageScript<BrandImages.Options>
     /// JPEG copies carrying black text, which is no use as a record of the page.
     /// </summary>
     private bool AnyColour => Settings.Places().Any(p =>
-        !string.IsNullOrWhiteSpace(p.Text) && Settings.StyleFor(p.Spot).Colour != Rgb.Black);
+        !string.IsNullOrWhiteSpace(p.Text) && Settings.StyleFor(p.Spot).Colour != Rgb.Black)
+        || (Settings.HasLegends && Settings.LegendMap(out _).Count > 0
+            && Settings.StyleFor(Settings.LegendStampSpot).Colour != Rgb.Black);
 
     /// <summary>Only when a colour stamp is being made; black-and-white text stays in bilevel pages.</summary>
     protected override bool BilevelAsJpeg => Settings.ColourAsJpeg && AnyColour;
