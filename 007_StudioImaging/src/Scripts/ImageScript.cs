@@ -227,7 +227,7 @@ public abstract class ImageScript<TOptions> : Script<TOptions>, IImagePreview
             // path. With originals replaced they now show the edits; otherwise they still show the
             // originals.
             var also = context.AllDocuments.Count(d => !d.IsRemoved && !choseAll.Contains(d)
-                && d.Pages.Any(p => p.ImagePath is { } path && written.ContainsKey(Path.GetFullPath(path))));
+                && d.Pages.Any(p => p.ImagePath is { } path && !string.IsNullOrWhiteSpace(path) && written.ContainsKey(Path.GetFullPath(path))));
             // An originals run deletes the old TIFFs that no document uses any more.
             var deleted = 0L;
             // This runs after repointing, so a TIFF still named by any document that isn't removed
@@ -236,7 +236,7 @@ public abstract class ImageScript<TOptions> : Script<TOptions>, IImagePreview
             {
                 foreach (var source in multi.Keys)
                 {
-                    if (context.AllDocuments.Any(d => !d.IsRemoved && d.Pages.Any(p => p.ImagePath is { } path
+                    if (context.AllDocuments.Any(d => !d.IsRemoved && d.Pages.Any(p => p.ImagePath is { } path && !string.IsNullOrWhiteSpace(path)
                         && string.Equals(Path.GetFullPath(path), source, StringComparison.OrdinalIgnoreCase))))
                     { continue; }
                     try { File.Delete(source); deleted++; }
