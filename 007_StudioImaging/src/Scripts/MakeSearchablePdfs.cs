@@ -265,8 +265,11 @@ public sealed class MakeSearchablePdfs : Script<MakeSearchablePdfs.Options>
 				// counted as remade and falls through to be made again with the blacking out.
 				if (boxes.ContainsKey(doc.RowId))
 				{
-					// The old PDF lacks the blacking out.
-					remade++;
+					// The old PDF lacks the blacking out. It isn't counted when its pages are that PDF, as it's skipped below.
+					if (!pages.OfType<PageSource>().Any(s => string.Equals(s.Path, target, StringComparison.OrdinalIgnoreCase)))
+					{
+						remade++;
+					}
 				}
 				else
 				{
