@@ -240,8 +240,11 @@ public sealed class OcrImages : Script<OcrImages.Options>
                     var page = tidy.IsEmpty ? (System.Drawing.Bitmap)bare.Bitmap.Clone()
                                             : ImageCleanUp.Apply(bare.Bitmap, tidy);
                     // OCR runs on its own task so the wait can end after the time limit; a task
-                    // that times out is not stopped and keeps running in the background.
-                    var reading = Task.Run(() => ocr.ReadWords(page));
+                    // that times out is not stopped and keeps running in the background. The task
+                    // reads its own copy of the page and frees it when done, so the page itself
+                    // can be kept or freed here at any time.
+                    var forOcr = (System.Drawing.Bitmap)page.Clone();
+                    var reading = Task.Run(() => { try { return ocr.ReadWords(forOcr); } finally { forOcr.Dispose(); } });
                     if (!reading.Wait(gaveUpAfter))
                     {
                         gaveUp++;
