@@ -277,7 +277,7 @@ public sealed class MakePlaceholders : Script<MakePlaceholders.Options>
             // the DocID plus "_PH" instead. When replacing, the placeholder takes BegBates, or the
             // DocID when there is none.
             var id = o.Place == Placement.First
-                ? (doc.Pages.Any(p => p.Identifier.Equals(doc.DocId, StringComparison.OrdinalIgnoreCase)) ? doc.DocId + "_PH" : doc.DocId)
+                ? (doc.Pages.Any(p => string.Equals(p.Identifier, doc.DocId, StringComparison.OrdinalIgnoreCase)) ? doc.DocId + "_PH" : doc.DocId)
                 : doc.BegBates ?? doc.DocId;
             var path = Path.Combine(o.OutputFolder, Safe(id) + ".tif");
             // A clash with either a file on disk or a name given earlier in this run starts the
