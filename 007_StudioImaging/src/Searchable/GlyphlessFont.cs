@@ -146,7 +146,7 @@ public static class GlyphlessFont
     // OS/2 version 4: average width 500, weight 400, width class 5, vendor NONE, fsSelection REGULAR,
     // typographic lines 800 over -200.
     private static byte[] Os2() => new Writer()
-        .U16(4).U16(500).U16(400).U16(5).U16(0).Zeros(20).U16(0).U16(0).U16(0)
+        .U16(4).U16(500).U16(400).U16(5).U16(0).Zeros(16).U16(0).U16(0).U16(0)
         .Zeros(10).Zeros(16).Bytes(Encoding.ASCII.GetBytes("NONE")).U16(0x40).U16(0)
         .U16(0xFFFF).U16(800).U16(unchecked((ushort)-200)).U16(0).U16(800).U16(200).Zeros(8)
         .U16(0).U16(0).U16(0).U16(0).U16(0).ToArray();
