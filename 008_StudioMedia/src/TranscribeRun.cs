@@ -328,7 +328,14 @@ public static class TranslateRun
                 // The first text file that exists on disk is used. None at all gives "", which is
                 // skipped below.
                 textPath = d.TextFiles.Select(file => file.Path).FirstOrDefault(File.Exists);
-                text = textPath is null ? "" : await File.ReadAllTextAsync(textPath, cancel);
+                try { text = textPath is null ? "" : await File.ReadAllTextAsync(textPath, cancel); }
+                catch (OperationCanceledException) { result.Cancelled = true; break; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+                {
+                    result.Failed++;
+                    result.Notes.Add($"{d.DocId}: couldn't be translated. {ex.Message}");
+                    continue;
+                }
             }
             // Text that is empty or only whitespace is skipped without calling DeepL.
             if (text.Trim().Length == 0) { result.Skipped++; continue; }
