@@ -116,9 +116,9 @@ public static class FieldMatcher
                 // The pool is rebuilt for each source so targets claimed earlier in this pass are
                 // out of reach.
                 var pool = writable.Where(t => !used.Contains(t.ArtifactId)).ToList();
-                var target = exactOnly ? pool.FirstOrDefault(t => SameName(t.Name, name)) : Match(name, pool);
+                var target = exactOnly ? pool.FirstOrDefault(t => SameName(t.Name, name)) : Match(name, pool.Where(t => RelativityFieldTypes.Incompatibility(name, type, t) is null));
                 // A type mismatch leaves the source unmatched rather than falling back to another
-                // target in this pass; the synonym pass may still find one.
+                // target in the exact pass; the synonym pass only looks at compatible targets.
                 if (target is null || RelativityFieldTypes.Incompatibility(name, type, target) is not null) continue;
                 result[name] = target;
                 used.Add(target.ArtifactId);
