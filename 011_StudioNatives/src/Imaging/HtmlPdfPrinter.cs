@@ -133,6 +133,8 @@ public sealed class HtmlPdfPrinter : IDisposable
             // not leave this print running forever.
             if (await Task.WhenAny(loaded.Task, Task.Delay(TimeSpan.FromMinutes(1))) != loaded.Task)
                 throw new TimeoutException("The page took too long to lay out.");
+            if (!loaded.Task.Result)
+                throw new IOException("The page couldn't be loaded.");
         }
         finally
         {
@@ -148,8 +150,15 @@ public sealed class HtmlPdfPrinter : IDisposable
         double scale = 1d;
         try
         {
+            // The root is narrowed to the printable width while measuring, so the fixed viewport
+            // does not count as content; the root's own inline width is put back afterwards.
+            string width = ((paperW - 2 * setup.MarginInches) * 96d).ToString("0.##", CultureInfo.InvariantCulture);
             string extentScript =
-                "Math.max(document.documentElement.scrollWidth, document.body ? document.body.scrollWidth : 0)";
+                "(() => { const d = document.documentElement, b = document.body, old = d.style.width; " +
+                $"d.style.width = '{width}px'; " +
+                "let w = b ? b.getBoundingClientRect().left + b.scrollWidth : 0; " +
+                "for (const el of document.querySelectorAll('body *')) w = Math.max(w, el.getBoundingClientRect().right); " +
+                "d.style.width = old; return w; })()";
             // ExecuteScriptAsync returns the value as JSON text. A number parses directly, and
             // anything else leaves the scale at 1.
             string raw = await core.ExecuteScriptAsync(extentScript);
