@@ -120,6 +120,7 @@ internal static partial class OpenXmlText
                     case "tab": sb.Append('\t'); break;
                     case "br": case "cr": sb.Append('\n'); break;
                     case "noBreakHyphen": sb.Append('-'); break;
+                    case "p": if (r.IsEmptyElement) sb.Append('\n'); break; // a self-closing paragraph has no end element
                 }
             }
             // Table cells read across left to right, rows down: a table flows as tab-then-newline.
