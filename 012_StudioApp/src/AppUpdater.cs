@@ -2,6 +2,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using Studio.Core;
 
@@ -143,11 +145,29 @@ internal sealed class AppUpdater {
                 return "The installer isn't signed with a valid code signing certificate.";
             if (expected.Length > 0) {
                 var signer = CodeSignature.Signer(file) ?? "";
-                // Substring match against the certificate subject, ignoring case.
-                if (!signer.Contains(expected, StringComparison.OrdinalIgnoreCase))
+                // Exact match against the whole subject or its CN or O value, ignoring case.
+                if (!SignerMatches(signer, expected))
                     return $"The installer is signed by \"{signer}\", not by {expected}.";
             }
             return null;
+        }
+
+        static bool SignerMatches(string signer, string expected) {
+            if (string.Equals(signer.Trim(), expected, StringComparison.OrdinalIgnoreCase)) return true;
+            try {
+                var parts = new X500DistinguishedName(signer).Format(true)
+                    .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                foreach (var part in parts) {
+                    var eq = part.IndexOf('=');
+                    if (eq <= 0) continue;
+                    var name = part[..eq].Trim();
+                    if (!name.Equals("CN", StringComparison.OrdinalIgnoreCase)
+                        && !name.Equals("O", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (string.Equals(part[(eq + 1)..].Trim().Trim('"'), expected, StringComparison.OrdinalIgnoreCase))
+                        return true;
+                }
+            } catch (CryptographicException) { }
+            return false;
         }
 
     /// <summary>
