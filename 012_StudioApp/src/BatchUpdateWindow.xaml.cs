@@ -272,7 +272,7 @@ public partial class BatchUpdateWindow : Window
                   + (unchanged > 0 ? $"; {unchanged:N0} already match." : "."));
 
             // The apply button says what it does, now that it's known how many documents that is.
-            ApplyButton.IsEnabled = result.Values > 0;
+            ApplyButton.IsEnabled = result.Values > 0 && !_running;
             ApplyButton.Content = result.Values > 0 ? "Update " + FilterText.Count(result.Documents, "document") : "Update";
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or SqliteException)
