@@ -475,9 +475,9 @@ internal sealed partial class ChangeHistoryWindow : Window
         // Unspecified the same as Utc.
         var local = at.Kind == DateTimeKind.Local ? at : at.ToLocalTime();
         var culture = System.Globalization.CultureInfo.CurrentCulture;
-        // "h:mm tt" gives a 12-hour clock such as "3:07 PM"; the AM/PM designator comes from the
-        // current culture.
-        var time = local.ToString("h:mm tt", culture);
+        // "t" is the current culture's short time pattern, so the clock is 12- or 24-hour as that
+        // culture writes it.
+        var time = local.ToString("t", culture);
         var today = DateTime.Today;
         if (local.Date == today) return "Today " + time;
         if (local.Date == today.AddDays(-1)) return "Yesterday " + time;
