@@ -137,6 +137,18 @@ internal sealed class ChatExportWindow : Window
         Content = stack;
     }
 
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        // Closing the window during an export cancels the run and keeps the window open, as the
+        // Close button does. A close started by setting DialogResult goes ahead.
+        if (_cancel is not null && DialogResult != true)
+        {
+            _cancel.Cancel();
+            e.Cancel = true;
+        }
+        base.OnClosing(e);
+    }
+
     private static TextBlock Label(string text) => new()
     {
         Text = text,
