@@ -152,7 +152,7 @@ internal sealed partial class CodingPanel : UserControl
         _project = project;
         _rowId = rowId;
         _docId = docId;
-        if (changedProject) Reload();
+        if (changedProject) { _layout = null; Reload(); }
 
         // Index is zero-based, so index 3 of count 10 shows "4 of 10"; no row or an empty list
         // shows nothing.
@@ -618,6 +618,7 @@ internal sealed partial class CodingPanel : UserControl
         DateTime d => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "MM/dd/yyyy" : "MM/dd/yyyy HH:mm:ss",
             System.Globalization.CultureInfo.InvariantCulture),
         TimeOnly t => t.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
+        decimal m => m.ToString(System.Globalization.CultureInfo.CurrentCulture),
         IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
         _ => value.ToString() ?? "",
     };
