@@ -135,7 +135,7 @@ public sealed class ColourPicker : Button
             _name.Text = _value;
         }
         // Screen readers and the tooltip get the same text as the visible label.
-        System.Windows.Automation.AutomationProperties.SetItemStatus(this, _name.Text);
+        System.Windows.Automation.AutomationProperties.SetName(this, _name.Text);
         ToolTip = _name.Text;
     }
 
