@@ -134,6 +134,7 @@ internal sealed class ConvertDatesWindow : Window
             IsCancel = true, Style = (Style)FindResource("Action"),
             Margin = new Thickness(10, 0, 0, 0) };
         cancel.Click += (_, _) => { if (!_running) Close(); };
+        Closing += (_, e) => { if (_running) e.Cancel = true; };
         KeyDown += (_, e) =>
         {
             if (e.Key == Key.F1)
@@ -536,6 +537,7 @@ internal sealed class ConvertDatesWindow : Window
                         + "them?",
                     "Check them", cancel: "Not now") == IdDialogChoice.Primary;
             }
+            _running = false;
             DialogResult = true;
         }
         catch (Exception x) when (x is ArgumentException
