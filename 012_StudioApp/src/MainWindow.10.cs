@@ -101,10 +101,9 @@ public partial class MainWindow
 
             SetItem? ph = s.Placeholder.Length > 0 ? items.Find(SetKinds.Placeholder.Key, s.Placeholder) : null;
 
-            // Any named redaction layer turns into "Every layer" and an empty name into "", so
-            // which layer is named doesn't narrow what is drawn here, only whether redactions
-            // apply.
-            sources.Add(new(s, artifacts, ph == null ? null : PlaceholderFrom(ph, s.PlaceholderWhen), p.Redactions.OnLayer(s.RedactionLayer.Length == 0 ? "" : "Every layer"), p.Redactions.Text.OnLayer(s.RedactionLayer.Length == 0 ? "" : "Every layer")));
+            // The source's redaction layer is passed as it is: "Every layer" draws every box, a
+            // named layer only its own boxes, and an empty name none.
+            sources.Add(new(s, artifacts, ph == null ? null : PlaceholderFrom(ph, s.PlaceholderWhen), p.Redactions.OnLayer(s.RedactionLayer), p.Redactions.Text.OnLayer(s.RedactionLayer)));
         }
 
         // Only the levels themselves sort a slice; the flags on the ribbon (Reversed) aren't something a set stores,
