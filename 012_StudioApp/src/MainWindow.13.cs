@@ -291,10 +291,8 @@ public partial class MainWindow
             var item = Ui.MenuItem((depth == 0 ? "" : new string('\u2003', depth)) + label, () =>
             {
                 // Choosing the current location does nothing. That item is disabled anyway.
-                if (inFolder == now) return;
-                move(inFolder);
-                SavedSearchesChanged();
-                StatusText.Text = "Moved it to " + label + ".";
+                if (inFolder == now || BlockedWhileReadOnly(null)) return;
+                SearchFolderChange(() => move(inFolder), "Moved it to " + label + ".");
             });
             if (inFolder == now) item.IsEnabled = false;
             return item;
