@@ -295,7 +295,7 @@ public partial class MainWindow : RibbonWindow
             Refresh(false);
         }
         internal void OnLoaded(object sender, System.Windows.RoutedEventArgs e) {
-            Refresh(false);
+            Refresh(true);
         }
     }
     /// <summary>Lets the layout run before restoring the scroll, or the list isn't tall enough to go back.</summary>
