@@ -128,7 +128,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         }
 
         Part("Assemble");
-        Do("Produce", () => StageProduction(item),
+        Do("Produce", producible == null ? () => StageProduction(item) : (Action?)null,
             "Make what this set describes: the images, the files, the load files.",
             primary: true, why: producible);
         if (item.Get("staged") != "Yes")
