@@ -198,7 +198,7 @@ public partial class MainWindow
     /// a submenu of tools on the checked or shown documents, and a field change.</summary>
     void AddMassItems(ContextMenu menu)
     {
-        string who = _checked.Count > 0
+        string who = _massScope == 0 && _checked.Count > 0
             ? $"the {_checked.Count:N0} checked documents"
             : $"all {_rows?.Count ?? 0:N0} documents shown";
         var more = new System.Windows.Controls.MenuItem { Header = "Actions on " + who };
