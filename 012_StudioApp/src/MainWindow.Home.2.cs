@@ -325,7 +325,12 @@ public partial class MainWindow : Fluent.RibbonWindow
             like.Margin = new Thickness(0, 6, 0, 0);
             footer.Children.Add(like);
         }
-        var remove = Ui.Link("Remove from this list", () => RecentProjects.Remove(p.Path),
+        var remove = Ui.Link("Remove from this list", () =>
+            {
+                RecentProjects.Remove(p.Path);
+                _homePicked = null;
+                ShowHome(_homeTab);
+            },
             "Take it off the list. Its files stay where they are.");
         remove.HorizontalAlignment = HorizontalAlignment.Left;
         remove.Margin = new Thickness(0, 6, 0, 0);
