@@ -121,9 +121,9 @@ public partial class MainWindow
         pause.Tick += (_, _) => { pause.Stop(); SaveCustom(); };
         // Each change restarts the 600 ms timer, so saving waits for a pause in typing.
         editor.Changed += (_, _) => { pause.Stop(); pause.Start(); };
-        // Stops the timer once the page goes, so a pending save doesn't fire after the editor is
-        // gone.
-        editor.Unloaded += (_, _) => pause.IsEnabled = false;
+        // Once the page goes, a pending save is written at once rather than left to fire after the
+        // editor is gone; not when the page goes because the workspace was closed.
+        editor.Unloaded += (_, _) => { if (pause.IsEnabled && _project == project) SaveCustom(); pause.Stop(); };
         // Runs once at build time, which writes the current choice back and sets whether the
         // editor is enabled.
         Update();
