@@ -209,8 +209,15 @@ public sealed class OptionsForm : StackPanel
                             continue;
                         }
                         // A count that fits in a long but not in the declared number type makes
-                        // ChangeType throw here, and nothing in this handler catches it.
-                        dict[t[..eq].Trim()] = Convert.ChangeType(n, numberType, System.Globalization.CultureInfo.InvariantCulture);
+                        // ChangeType throw here; that line is then treated as unreadable.
+                        try
+                        {
+                            dict[t[..eq].Trim()] = Convert.ChangeType(n, numberType, System.Globalization.CultureInfo.InvariantCulture);
+                        }
+                        catch (OverflowException)
+                        {
+                            bad = t;
+                        }
                     }
                     Set(o, dict);
                     Error(o, bad == null ? null : $"Write each line as Name = number (couldn't read “{bad}”).");
