@@ -291,6 +291,7 @@ public partial class PackWindow : Window
                       + "Undo on the Home tab puts the whole pack back."
                     : ""));
             // Setting DialogResult closes the window once the summary dialog is dismissed.
+            _cancel = null;
             DialogResult = true;
         }
         catch (OperationCanceledException)
