@@ -44,9 +44,9 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
     // goes and nothing is written until Save.
     public bool ConfirmLeave()
     {
-        // Only an edit form with changes asks. The read view, or a form nothing was typed into,
-        // leaves without a dialog.
-        if (!_editing || !_dirty) return true;
+        // Only editors with changes ask, whether on the edit form or in the settings column. A
+        // page nothing was typed into leaves without a dialog.
+        if (!_dirty) return true;
         return IdDialog.Show(Window.GetWindow(this), IdDialogKind.Question, "Close without saving?",
             "Your changes on this page haven't been saved.",
             "Close without saving", null, "Keep editing", null) == IdDialogChoice.Primary;
@@ -146,6 +146,7 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
             {
                 IdDialog.Show(Window.GetWindow(this), IdDialogKind.Information, f.Label + " is needed",
                     "Fill in " + f.Label + ", then save.", "OK");
+                _runAfterSave = false;
                 return;
             }
         // Save returns null on success, or a message the user is shown word for word, with the
@@ -154,6 +155,7 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
         if (problem != null)
         {
             IdDialog.Show(Window.GetWindow(this), IdDialogKind.Problem, "It couldn't be saved", problem, "OK");
+            _runAfterSave = false;
             return;
         }
         _dirty = false;
