@@ -451,8 +451,10 @@ internal sealed class PhoneImportWindow : Window
         buttons.Children.Add(ToolUi.Button("Undo merge", (_, _) => Unmerge()));
         buttons.Children.Add(ToolUi.Button("Keep everyone", (_, _) =>
         {
+            SaveKeep();
             foreach (var row in Rows())
             {
+                row.Keep = true;
                 _keep[row.Id] = true;
             }
             RefreshPeople();
