@@ -284,8 +284,9 @@ namespace Studio.App
         {
             // Quotes and a trailing backslash are removed so the same folder pasted or picked two
             // ways is found as a duplicate by the case-insensitive check. A drive root such as
-            // "C:\" becomes "C:".
+            // "C:\" keeps its backslash, since "C:" alone means the drive's current folder.
             path = path.Trim().Trim('"').TrimEnd('\\');
+            if (path.Length == 2 && path[1] == ':') path += "\\";
             if (path.Length == 0 || _sources.Any(s => string.Equals(s.Path, path, StringComparison.OrdinalIgnoreCase))) return;
             // The custodian starts as the folder's name, or the file's without its extension.
             var name = Directory.Exists(path) ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
