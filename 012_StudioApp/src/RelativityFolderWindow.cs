@@ -52,7 +52,7 @@ internal sealed class RelativityFolderWindow : Window
         Content = panel;
         // The OK button is enabled only while a folder is selected. It stays off until the root
         // has loaded.
-        _tree.SelectedItemChanged += (_, _) => _ok.IsEnabled = _tree.SelectedItem is TreeViewItem;
+        _tree.SelectedItemChanged += (_, _) => _ok.IsEnabled = _tree.SelectedItem is TreeViewItem { Tag: RelativityFolder };
         _ok.IsEnabled = false;
         Loaded += async (_, _) => await LoadRootAsync();
     }
@@ -119,7 +119,7 @@ internal sealed class RelativityFolderWindow : Window
 
     private async Task NewFolderAsync()
     {
-        if (_tree.SelectedItem is not TreeViewItem parent) return;
+        if (_tree.SelectedItem is not TreeViewItem parent || parent.Tag is null) return;
         var folder = (RelativityFolder)parent.Tag;
 
         // Backslash and slash are refused because the returned path joins folder names with a
@@ -152,7 +152,7 @@ internal sealed class RelativityFolderWindow : Window
 
     private void Use()
     {
-        if (_tree.SelectedItem is not TreeViewItem item) return;
+        if (_tree.SelectedItem is not TreeViewItem item || item.Tag is null) return;
         var names = new List<string>();
         // Walks up the parent containers to the root, inserting at the front so the names run root
         // first.
