@@ -161,6 +161,7 @@ public partial class ScriptsWindow : Window
 		try { _script = _entry.Create(); }
 		catch (Exception ex) when (ex is MissingMethodException or System.Reflection.TargetInvocationException)
 		{
+			_script = null;
 			ProblemText.Text = $"{_entry.Name} couldn't be started: {ex.InnerException?.Message ?? ex.Message}";
 			return;
 		}
