@@ -103,11 +103,16 @@ public partial class StartView : UserControl
     var recents = RecentProjects.Load();
     var list    = new List<ProjectListItem>();
     var shown   = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    var lingering = new Dictionary<string, RecentProject>(StringComparer.OrdinalIgnoreCase);
 
     foreach (var recent in recents)
     {
       // A workspace that lingers as a recent as well becomes its entry below.
-      if (recent.Path.EndsWith(".idws", StringComparison.OrdinalIgnoreCase)) continue;
+      if (recent.Path.EndsWith(".idws", StringComparison.OrdinalIgnoreCase))
+      {
+        lingering[recent.Path] = recent;
+        continue;
+      }
       // Paths are compared ignoring case, so a registry entry that differs from a recent only in
       // letter case is not listed a second time.
       shown.Add(recent.Path);
@@ -129,7 +134,8 @@ public partial class StartView : UserControl
       if (!shown.Add(found.ProjectPath)) continue;
       list.Add(new ProjectListItem
       {
-        Recent = new RecentProject { Path     = found.ProjectPath,
+        Recent = lingering.TryGetValue(found.ProjectPath, out var lingered) ? lingered
+               : new RecentProject { Path     = found.ProjectPath,
                                      Kind     = nameof(ProjectKind.Workspace) },
         Workspace = found.Info,
         Location  = LocationOf(found.ProjectPath)
