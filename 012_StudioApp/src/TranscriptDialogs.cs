@@ -345,6 +345,7 @@ internal static class TranscriptDialogs
             foreach (var type in project.Transcripts.Types())
             {
                 var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+                var current = type.Color;
                 var swatch = new ColourPicker { Value = type.Color, Width = 130,
                     Margin = new Thickness(0, 0, 8, 0), ToolTip = "Pick the color" };
                 swatch.ValueChanged += (_, _) =>
@@ -356,8 +357,8 @@ internal static class TranscriptDialogs
                     catch (FormatException) { return; }
                     // The color is saved as #RRGGBB, dropping alpha: for example #80FF0000 is
                     // stored as #FF0000.
-                    project.Transcripts.UpdateType(type.Id, type.Name,
-                        $"#{c.R:X2}{c.G:X2}{c.B:X2}", type.Party);
+                    current = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
+                    project.Transcripts.UpdateType(type.Id, type.Name, current, type.Party);
                 };
                 DockPanel.SetDock(swatch, Dock.Left);
                 row.Children.Add(swatch);
@@ -377,7 +378,7 @@ internal static class TranscriptDialogs
                     var name = IdDialog.Ask(form, "Rename", "The type's new name.", type.Name, "Save");
                     if (name is not null)
                     {
-                        project.Transcripts.UpdateType(type.Id, name, type.Color, type.Party);
+                        project.Transcripts.UpdateType(type.Id, name, current, type.Party);
                         Reload();
                     }
                 }, "Rename this type.");
