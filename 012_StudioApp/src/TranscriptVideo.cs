@@ -130,6 +130,9 @@ internal sealed class TranscriptVideo : UserControl
             ShowMissing(media is null || string.IsNullOrWhiteSpace(media.Path)
                 ? "The lines have video times, but no video file is set. Use Find the video to pick it."
                 : "The video " + Path.GetFileName(media.Path) + " isn't where it was. Use Find the video to pick it.");
+            _timer.Stop();
+            _playing = false;
+            _media.Source = null;
             return;
         }
 
@@ -205,8 +208,8 @@ internal sealed class TranscriptVideo : UserControl
             Open(line.Stream.GetValueOrDefault(1));
         }
 
-        // The recording may have no file or a missing one, in which case Open only shows the
-        // notice.
+        // The recording may have no file or a missing one, in which case Open clears the source and
+        // shows the notice.
         if (_media.Source is null)
         {
             return;
