@@ -224,7 +224,7 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		wordsBottom.Children.Add(_wordPlaces);
 		_side.Items.Add(Tab("Word index", Chrome(_wordFilter, _words, wordsBottom)));
 
-		// Exhibits goes in as the second tab, which puts Search at index 2 and Designations at 0.
+		// Exhibits goes in as the second tab, which puts Search at index 3 and Designations at 0.
 		// Other code selects tabs by those numbers.
 		_side.Items.Insert(1, ExhibitsTab());
 
@@ -776,8 +776,8 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		}
 		if (!keepTab)
 		{
-			// Index 2 is the Search tab, once Exhibits is inserted at 1.
-			_side.SelectedIndex = 2;
+			// Index 3 is the Search tab, once Exhibits is inserted at 1.
+			_side.SelectedIndex = 3;
 		}
 		Redraw();
 		// Jump to the first hit in this transcript.
@@ -1449,6 +1449,10 @@ internal sealed partial class TranscriptView : UserControl, IRibbonActions
 		{
 			Mouse.OverrideCursor = null;
 			IdDialog.Show(Owner!, IdDialogKind.Problem, "The report couldn't be saved", ex.Message + " Close it if it's open in another program, then try again.");
+		}
+		finally
+		{
+			Mouse.OverrideCursor = null;
 		}
 	}
 
