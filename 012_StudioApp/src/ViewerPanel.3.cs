@@ -450,7 +450,9 @@ public partial class ViewerPanel : UserControl
         var (from, to) = dialog.PageRangeSelection switch
         {
             System.Windows.Controls.PageRangeSelection.UserPages => (dialog.PageRange.PageFrom - 1, dialog.PageRange.PageTo - 1),
-            System.Windows.Controls.PageRangeSelection.CurrentPage => (_page, _page),
+            System.Windows.Controls.PageRangeSelection.CurrentPage => (
+                doc.Pages.Take(_page).Count(p => !string.IsNullOrWhiteSpace(p.ImagePath)),
+                doc.Pages.Take(_page).Count(p => !string.IsNullOrWhiteSpace(p.ImagePath))),
             _ => (0, sources.Count - 1),
         };
         // Out-of-range input is clamped, and "to" never falls below "from".
@@ -472,9 +474,10 @@ public partial class ViewerPanel : UserControl
             // A landscape picture is turned a quarter turn onto portrait paper so it fills more of
             // the sheet.
             var landscape = bitmap.PixelWidth > bitmap.PixelHeight;
+            var rotate = landscape && size.Height > size.Width;
             var image = new Image { Source = bitmap, Stretch = Stretch.Uniform,
-                Width = size.Width - 48, Height = size.Height - 48 };
-            if (landscape && size.Height > size.Width)
+                Width = (rotate ? size.Height : size.Width) - 48, Height = (rotate ? size.Width : size.Height) - 48 };
+            if (rotate)
                 image.LayoutTransform = new RotateTransform(90);
             var pageOut = new System.Windows.Documents.FixedPage { Width = size.Width, Height = size.Height };
             System.Windows.Documents.FixedPage.SetLeft(image, 24);
