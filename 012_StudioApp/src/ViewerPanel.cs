@@ -529,7 +529,7 @@ public partial class ViewerPanel : UserControl
         }
         _threadId = thread;
         _groupId = group;
-        _threadTab.Visibility = Visibility.Collapsed;
+        _threadTab.Visibility = thread is null ? Visibility.Collapsed : Visibility.Visible;
         _dupesTab.Visibility = group is null ? Visibility.Collapsed : Visibility.Visible;
         // && binds tighter than ||, so this asks whether either checked tab has lost its value.
         if (_threadTab.IsChecked == true && thread is null || _dupesTab.IsChecked == true && group is null) PickTab();
