@@ -29,7 +29,7 @@ public static class EmailThreading
         long of = scope?.Count ?? project.Documents.Count;
 
         List<Document> docs = [];
-        foreach (Document document in project.Documents.All(DocumentParts.Fields))
+        foreach (Document document in project.Documents.All(DocumentParts.Fields | DocumentParts.TextFiles))
         {
             cancel.ThrowIfCancellationRequested();
             if (scope is null || scope.Contains(document.RowId)) docs.Add(document);
