@@ -72,7 +72,7 @@ public sealed class FormatDates : Script<FormatDates.Options>
     {
         // Same choice as Options.Target; a new field is only created when the target differs from
         // the source.
-        var targets = Settings.Fields.ToDictionary(f => f, f =>
+        var targets = Settings.Fields.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(f => f, f =>
             Settings.InPlace && context.FieldType(f).IsText() ? f
                 : HelpersB.OutputField(context, Settings.Target(context, f), FieldType.Text),
             StringComparer.OrdinalIgnoreCase);

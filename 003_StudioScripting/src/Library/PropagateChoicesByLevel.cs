@@ -96,7 +96,7 @@ public sealed class PropagateChoicesByLevel : Script<PropagateChoicesByLevel.Opt
     public override void Run(ScriptContext context)
     {
         StringComparer comparer = Settings.MatchCase ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
-        Dictionary<string, string> output = Settings.Fields.ToDictionary(
+        Dictionary<string, string> output = Settings.Fields.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(
             f => f,
             f => Settings.Overwrite ? f : HelpersB.OutputField(context, Settings.Prefix + f,
                 context.FieldType(f) == FieldType.MultiChoice ? FieldType.MultiChoice : FieldType.Text),
@@ -253,7 +253,7 @@ public sealed class PropagateChoicesByLevel : Script<PropagateChoicesByLevel.Opt
         {
             // All the chosen fields are read together on first use, so any field asked for later
             // is already in the dictionary.
-            own[d] = forDocument = Settings.Fields.ToDictionary(f => f,
+            own[d] = forDocument = Settings.Fields.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(f => f,
                 f => Marked(d.Values(f, Settings.Separator)), StringComparer.OrdinalIgnoreCase);
         }
         return forDocument[field];
