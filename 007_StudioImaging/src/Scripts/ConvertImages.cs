@@ -182,7 +182,7 @@ public sealed class ConvertImages : Script<ConvertImages.Options>
         {
             context.MarkFilesChanged();
             var inUse = new HashSet<string>(context.AllDocuments.Where(d => !d.IsRemoved).SelectMany(d => d.Pages)
-                .Select(p => p.ImagePath).OfType<string>().Select(Path.GetFullPath), StringComparer.OrdinalIgnoreCase);
+                .Select(p => p.ImagePath).Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => Path.GetFullPath(p!)), StringComparer.OrdinalIgnoreCase);
             foreach (var file in old.Where(f => !inUse.Contains(f)))
             {
                 try { File.Delete(file); deleted++; }
