@@ -62,6 +62,7 @@ public partial class BatchUpdateWindow : Window
             if (e.Key == Key.F1) { Help_Click(this, e); e.Handled = true; }
         };
         Loaded += (_, _) => ValueBox.Focus();
+        Closing += (_, e) => { if (_running) e.Cancel = true; };
     }
 
     public EditResult? Result { get; private set; }
@@ -304,6 +305,7 @@ public partial class BatchUpdateWindow : Window
                 using var copy = Project.Open(path);
                 return copy.Edits.Apply(update, Expand(copy, rows, families), true, 200, null);
             });
+            _running = false;
             DialogResult = true;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or SqliteException)

@@ -466,7 +466,7 @@ internal sealed class ConvertDatesWindow : Window
                     + "they are.");
             }
             Show(string.Join(" ", said));
-            _ok.IsEnabled = plan.Changes.Count > 0;
+            _ok.IsEnabled = plan.Changes.Count > 0 && !_running;
             _ok.Content = plan.Changes.Count > 0
                 ? "Convert " + FilterText.Count(plan.Changes.Count, "date")
                 : "Convert";
