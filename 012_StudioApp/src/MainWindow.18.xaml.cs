@@ -66,6 +66,9 @@ public partial class MainWindow : Fluent.RibbonWindow
             }
         }
         Build();
+        // A timer stopped when the panel left the screen is started again, by a rebuild, when it
+        // comes back.
+        panel.Loaded += (_, _) => { if (live == null) Build(); };
         // The closure returns whichever actions the latest rebuild made, including ones made by
         // the timer.
         return () => ribbon;
