@@ -91,8 +91,10 @@ public partial class MainWindow
                 // A page that can't be read is left out rather than stopping the printout.
                 try { bitmap = await Task.Run(() => ViewerPanel.Thumbnail(page.ImagePath, frame, (int)(size.Width * 2))); }
                 catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException or ArgumentException or InvalidOperationException) { continue; }
-                var image = new Image { Source = bitmap, Stretch = Stretch.Uniform, Width = size.Width - 48, Height = size.Height - 48 };
-                if (bitmap.PixelWidth > bitmap.PixelHeight && size.Height > size.Width)
+                var rotate = bitmap.PixelWidth > bitmap.PixelHeight && size.Height > size.Width;
+                var image = new Image { Source = bitmap, Stretch = Stretch.Uniform,
+                    Width = (rotate ? size.Height : size.Width) - 48, Height = (rotate ? size.Width : size.Height) - 48 };
+                if (rotate)
                     image.LayoutTransform = new RotateTransform(90);
                 var sheet = new System.Windows.Documents.FixedPage { Width = size.Width, Height = size.Height };
                 System.Windows.Documents.FixedPage.SetLeft(image, 24);
