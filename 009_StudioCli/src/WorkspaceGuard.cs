@@ -120,8 +120,8 @@ internal static class WorkspaceGuard
         var since = owner.OpenedUtc.ToLocalTime();
         // Today's opens show only the time; earlier ones add month and day.
         var when = since.Date == DateTime.Today
-            ? since.ToString("h:mm tt")
-            : since.ToString("MMM d, h:mm tt");
+            ? since.ToString("t")
+            : $"{since:MMM d}, {since:t}";
         return $"“{name}” is open by {who} on {owner.Machine} since {when}, so nothing was changed. " +
                "Try again once they close it.";
     }

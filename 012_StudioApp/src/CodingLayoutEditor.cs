@@ -302,7 +302,7 @@ internal sealed class CodingLayoutEditor : UserControl
             _dirty = false;
             // The id is taken from what was stored, so a new layout's next Save updates it rather
             // than adding a second one.
-            SetStatus($"Saved at {DateTime.Now:h:mm tt}");
+            SetStatus($"Saved at {DateTime.Now:t}");
             Saved?.Invoke(this, saved);
             return true;
         }

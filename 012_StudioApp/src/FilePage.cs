@@ -198,7 +198,7 @@ internal sealed class InfoPage : FilePage
             Row("Created",
                 (DateTime.TryParse(project.GetMeta("created"), null, System.Globalization.DateTimeStyles.RoundtripKind, out var created)
                     ? created.ToLocalTime() : file.CreationTime).ToString("MMMM d, yyyy"));
-            Row("Last changed", file.LastWriteTime.ToString("MMMM d, yyyy h:mm tt"));
+            Row("Last changed", $"{file.LastWriteTime:MMMM d, yyyy} {file.LastWriteTime:t}");
         }
 
         _details.Children.Add(grid);

@@ -288,7 +288,7 @@ public partial class MainWindow : RibbonWindow
                 // History times are stored as invariant-culture strings. If one fails to parse, it
                 // is shown exactly as stored.
                 string when = DateTimeOffset.TryParse(entry.When, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
-                    ? at.LocalDateTime.ToString("MMM d, yyyy h:mm tt", CultureInfo.CurrentCulture)
+                    ? $"{at.LocalDateTime:MMM d, yyyy} {at.LocalDateTime:t}"
                     : entry.When;
                 Details.Inlines.Add(new Run(when + "   " + entry.What) { Foreground = Ui.Muted });
             }

@@ -301,7 +301,7 @@ namespace Studio.App
         /// <summary>A saved stamp as the date and time this computer shows everywhere else.</summary>
         private static string When(string stamp) =>
             DateTimeOffset.TryParse(stamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out var when)
-                ? when.LocalDateTime.ToString("MMM d, yyyy h:mm tt", CultureInfo.CurrentCulture)
+                ? $"{when.LocalDateTime:MMM d, yyyy} {when.LocalDateTime:t}"
                 : stamp;
 
         // ------------------------------------------------------------------

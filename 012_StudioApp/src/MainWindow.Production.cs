@@ -141,7 +141,7 @@ namespace Studio.App
             // empty or unparsable value drops the row rather than showing raw text.
             if (produced && item["produced_on"] is { Length: > 0 } stamp
                 && DateTime.TryParse(stamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out var producedAt))
-                rows.Add(("Produced on", producedAt.ToString("MMM d, yyyy h:mm tt", CultureInfo.CurrentCulture)));
+                rows.Add(("Produced on", $"{producedAt:MMM d, yyyy} {producedAt:t}"));
             foreach (var (Label, Value) in rows)
             {
                 var line = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, 3, 0, 3) };

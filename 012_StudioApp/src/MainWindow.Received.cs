@@ -190,7 +190,7 @@ public partial class MainWindow
         DateTime local = utc.ToLocalTime();
         // A time from today shows only the clock, as "3:05 PM". An earlier day also shows the
         // date, as "Mar 4, 3:05 PM".
-        return local.Date == DateTime.Today ? local.ToString("h:mm tt") : local.ToString("MMM d, h:mm tt");
+        return local.Date == DateTime.Today ? local.ToString("t") : $"{local:MMM d}, {local:t}";
     }
 
     #endregion

@@ -26,7 +26,7 @@ public sealed class RecentProject
     public bool Exists => File.Exists(Path);
     /// <summary>Earlier today shows the time; anything older shows the date.</summary>
     public string LastOpenedText => LastOpened.Date == DateTime.Today
-        ? $"Today, {LastOpened:h:mm tt}"
+        ? $"Today, {LastOpened:t}"
         : LastOpened.ToString("MMMM d");
 }
 

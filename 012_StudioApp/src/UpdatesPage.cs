@@ -164,7 +164,7 @@ sealed class UpdatesPage : FilePage
         {
             // Dates older than yesterday show month and day only, with no year.
             var when = last.Date == DateTime.Today ? "today" : last.Date == DateTime.Today.AddDays(-1) ? "yesterday" : last.ToString("MMMM d");
-            Add(Text($"Last checked {when} at {last:h:mm tt}."));
+            Add(Text($"Last checked {when} at {last:t}."));
         }
 
         _options.Children.RemoveRange(1, _options.Children.Count - 1);

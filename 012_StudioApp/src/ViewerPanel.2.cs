@@ -149,7 +149,7 @@ public partial class ViewerPanel
             var header = new DockPanel();
             var sent = new TextBlock
             {
-                Text = m.Sent is { } when ? when.ToString("MMM d, yyyy h:mm tt") : "",
+                Text = m.Sent is { } when ? $"{when:MMM d, yyyy} {when:t}" : "",
                 Foreground = ToolUi.Muted, Margin = new Thickness(8, 0, 0, 0),
             };
             DockPanel.SetDock(sent, Dock.Right);

@@ -177,7 +177,7 @@ public static class NativeRenderer
     // page.
     sb.Append("<div class='mail'><h1>").Append(E(m.Subject ?? "(no subject)")).Append("</h1><table class='head'>");
     Row("From", m.From);
-    Row("Sent", m.Sent?.ToString("dddd d MMMM yyyy, h:mm tt"));
+    Row("Sent", m.Sent is { } sent ? $"{sent:dddd d MMMM yyyy}, {sent:t}" : null);
     Row("To", m.To);
     Row("Cc", m.Cc);
     Row("Bcc", m.Bcc);
