@@ -51,6 +51,22 @@ public sealed class AnalyticsTests : IDisposable
         Assert.False(string.IsNullOrEmpty(thread["M1"]));
         Assert.Equal(thread["M1"], thread["M2"]);
         Assert.NotEqual(thread["M1"], thread["M3"]);
+        // The reply quotes the whole first e-mail, so only the reply is inclusive.
+        var inclusive = Field(path, "Inclusive Email");
+        Assert.Equal(("False", "True"), (inclusive["M1"], inclusive["M2"]));
+    }
+
+    [Fact]
+    public void Of_two_copies_whose_lengths_differ_by_a_tenth_the_earlier_stays_inclusive()
+    {
+        var first = EmailThreader.Words(string.Join(' ', Enumerable.Range(0, 100).Select(i => "word" + i)));
+        var later = first.Concat(first.Take(11)).ToArray();
+        EmailHeader[] emails =
+        [
+            new() { RowId = 1, DocId = "M1", Sent = new DateTime(2024, 1, 2) },
+            new() { RowId = 2, DocId = "M2", Sent = new DateTime(2024, 1, 3) },
+        ];
+        Assert.Equal([true, false], EmailThreader.Inclusive(emails, [0, 1], [-1, 0], e => e == 0 ? first : later));
     }
 
     [Fact]

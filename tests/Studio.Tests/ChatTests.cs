@@ -270,6 +270,26 @@ public sealed class ChatTests : IDisposable
     }
 
     [Fact]
+    public void PhoneReport_ReadsDurationsInSecondsAndFilesAMissingAttachmentUnderItsChat()
+    {
+        Write("report/report.xml", """
+            <project xmlns="http://pa.cellebrite.com/report/2.0" id="t" name="t"><decodedData>
+            <modelType type="Call"><model type="Call" id="c1"><field name="Duration"><value>88</value></field></model></modelType>
+            <modelType type="InstantMessage"><model type="InstantMessage" id="m1">
+            <field name="Source"><value>WhatsApp</value></field><field name="Body"><value>See this</value></field>
+            <modelField name="From"><model type="Party" id="p1"><field name="Identifier"><value>+12025550111</value></field></model></modelField>
+            <multiModelField name="Attachments"><model type="Attachment" id="a1"><field name="Filename"><value>gone.jpg</value></field>
+            <field name="attachment_extracted_path"><value>files/gone.jpg</value></field></model></multiModelField>
+            </model></modelType></decodedData></project>
+            """);
+
+        var x = PhoneReaders.Read(Path.Combine(_dir, "report"), Path.Combine(_dir, "files"));
+
+        Assert.Equal(TimeSpan.FromSeconds(88), x.Calls.Single().Duration);
+        Assert.Equal(x.Chat.Events.Single().Conversation, x.Missing.Single().Conversation);
+    }
+
+    [Fact]
     public void PhoneReportAndDatabases_ImportIntoAProject()
     {
         var phones = new[] { PhoneSample.Report(Path.Combine(_dir, "report")), PhoneSample.Databases(Path.Combine(_dir, "dbs")) }

@@ -240,6 +240,51 @@ public sealed class FormatsTests : IDisposable
     }
 
     [Fact]
+    public void AnImageFileListingADocumentTwiceBringsItInOnce()
+    {
+        var (_, opt) = Volume(("ABC000001", 1, "Smith"), ("ABC000002", 1, "Jones"));
+        File.AppendAllLines(opt, [File.ReadLines(opt).First()]);
+        using var project = Project.Create(At("p.begwb"));
+
+        var result = Import(project, null, opt);
+
+        Assert.Equal(2, result.Added);
+        Assert.Empty(result.BadRecords);
+        Assert.Equal(["ABC000001", "ABC000002"], project.Documents.All(DocumentParts.Pages).Select(d => d.DocId));
+    }
+
+    [Fact]
+    public void ASemicolonFileIsTakenAsTheSemicolonLayoutAndItsDollarAmountsAsNumbers()
+    {
+        File.WriteAllLines(At("fees.csv"), ["Id;Fee;Tags", "1;\"$1,234.50\";\"a,b\"", "2;$7;c"]);
+
+        var format = DelimitedFormat.Detect(At("fees.csv"));
+
+        Assert.Equal("Semicolon", format.MatchingPreset()?.Name);
+        Assert.Empty(DelimiterChars.Check(format));
+        Assert.True(ValueParser.TryParse(FieldType.Decimal, "$1,234.50", DateOrder.MonthFirst, format.MultiValueSeparator, out var fee, out _));
+        Assert.Equal(1234.50m, fee);
+    }
+
+    [Fact]
+    public void ElapsedHoursInAWorkbookKeepTheirWholeDays()
+    {
+        const string Ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
+        using (var zip = System.IO.Compression.ZipFile.Open(At("hours.xlsx"), System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var (name, xml) in new[]
+            {
+                ("xl/workbook.xml", $"<workbook {Ns}><sheets><sheet name=\"Hours\"/></sheets></workbook>"),
+                ("xl/styles.xml", $"<styleSheet {Ns}><numFmts><numFmt numFmtId=\"164\" formatCode=\"[h]:mm\"/></numFmts><cellXfs><xf numFmtId=\"46\"/><xf numFmtId=\"164\"/></cellXfs></styleSheet>"),
+                ("xl/worksheets/sheet1.xml", $"<worksheet {Ns}><sheetData><row r=\"1\"><c r=\"A1\" s=\"0\"><v>1.5</v></c><c r=\"B1\" s=\"1\"><v>2.25</v></c></row></sheetData></worksheet>"),
+            })
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(xml);
+
+        using var reader = ExcelReader.Open(At("hours.xlsx"));
+
+        Assert.Equal(["36:00:00", "54:00:00"], reader.Read()!.Values);
+    }
+
+    [Fact]
     public void ABrokenRowIsReportedWithItsLineAndTheOthersComeIn()
     {
         var dat = At("broken.dat");

@@ -205,6 +205,34 @@ public sealed class ImagingTests : IDisposable
     }
 
     [Fact]
+    public void ImageScriptsFinishWhenADocumentLeftOutHasAPageWithNoImage()
+    {
+        using var project = Sample();
+        using (var writer = project.Documents.BeginWrite("no image"))
+        {
+            var blank = new Document("DOC002");
+            blank.Pages.Add(new Page { Identifier = "DOC002", ImagePath = "" });
+            writer.Add(blank);
+            writer.Complete();
+        }
+        long[] chosen = [project.Documents.Find("DOC001")!.RowId];
+        var brand = new BrandImages();
+        brand.Settings.BottomRight = "[Page ID]";
+        brand.Settings.OutputFolder = Path_("branded");
+        ScriptRunner.Run(project, brand, chosen, backup: false);
+        var branded = project.Documents.Find("DOC001")!.Pages.Select(p => p.ImagePath!).ToList();
+        Assert.All(branded, p => Assert.StartsWith(Path_("branded"), p));
+
+        var convert = new ConvertImages();
+        convert.Settings.To = ConvertImages.Output.MultiTiff;
+        convert.Settings.ReplaceOriginals = true;
+        ScriptRunner.Run(project, convert, chosen, backup: false);
+        var pages = project.Documents.Find("DOC001")!.Pages;
+        Assert.Equal(pages[0].ImagePath, pages[1].ImagePath);
+        Assert.All(branded, p => Assert.False(File.Exists(p)));
+    }
+
+    [Fact]
     public void ExportPdfToPdfARebuildsAPlainPdfAsPdfA()
     {
         using var project = Sample();

@@ -199,6 +199,14 @@ public sealed class NativesTests : IDisposable
     }
 
     [Fact]
+    public void TheViewerShowsTheUnicodeTextOfAnRtfFile()
+    {
+        File.WriteAllText(Native("note.rtf"), @"{\rtf1\ansi\uc1 \u1055?\u1088?\u1080?\u1074\'3f\u1077?\u1090? there\par}", Encoding.ASCII);
+
+        Assert.Contains("Привет there", NativeRenderer.Render(Native("note.rtf")).Html);
+    }
+
+    [Fact]
     public void TheViewerRendersSpreadsheetsArchivesEmailAndWordDocuments()
     {
         Xlsx(Native("pay.xlsx"), "Ann Lee", 123456789, "bonus");

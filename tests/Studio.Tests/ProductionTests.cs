@@ -75,6 +75,18 @@ public sealed class ProductionTests : FreshLicenceFolder
     }
 
     [Fact]
+    public void ADocumentWhoseFirstImageIsMissingStillStartsItsOwnOpticonRun()
+    {
+        using var project = Sample();
+        File.Delete(Path_("DOC001-1.tif"));
+        var result = ProductionRun.Run(project, Plan(project, Path_("out")));
+
+        Assert.Contains(result.Errors, e => e.StartsWith("DOC001"));
+        var rows = File.ReadAllLines(result.ImageFile).Select(l => l.Split(',')).ToList();
+        Assert.Equal([("PROD0002", "Y", "1"), ("PROD0003", "Y", "1")], rows.Select(r => (r[0], r[3], r[6])));
+    }
+
+    [Fact]
     public void AClawbackWithholdsADocumentInTheNextVolume()
     {
         using var project = Sample();

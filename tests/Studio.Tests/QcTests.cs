@@ -127,6 +127,20 @@ public sealed class QcTests : IDisposable
     }
 
     [Fact]
+    public void ReceivedStoreWritesNothingOverRecordsItCannotRead()
+    {
+        using var project = Project.Create(Path.Combine(_folder, "received.begwb"));
+        var store = new ReceivedProductionStore(project);
+        store.Save(new ReceivedProduction { Volume = "VOL001", ProducedBy = "Plaintiff" });
+        var stored = project.GetMeta("received_productions")!;
+        project.SetMeta("received_productions", stored[..^1]);   // cut short
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => store.Save(new ReceivedProduction { Volume = "VOL002", ProducedBy = "Plaintiff" }));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => store.Delete(1));
+        Assert.Equal(stored[..^1], project.GetMeta("received_productions"));
+    }
+
+    [Fact]
     public void CheckFilesAndPagesReportsTheBitsTheFileHolds()
     {
         using var project = Project.Create(Path.Combine(_folder, "bits.begwb"));

@@ -138,6 +138,49 @@ public sealed class ScriptingTests : IDisposable
     }
 
     [Fact]
+    public void ChoicesPassDownDocIdLevelsButNotFromASiblingAcrossAGap()
+    {
+        using var project = Project.Create(PathOf("levels.begwb"));
+        foreach (var name in new[] { "Group", "Tags" }) project.Fields.GetOrAdd(name, FieldType.Text);
+        using (var write = project.Documents.BeginWrite("Levels"))
+        {
+            write.Add(new Document("A") { ["Group"] = "G", ["Tags"] = "Top" });
+            write.Add(new Document("A-1-1") { ["Group"] = "G", ["Tags"] = "Hot" });
+            write.Add(new Document("A-1-2") { ["Group"] = "G" });
+            write.Complete();
+        }
+
+        Run(project, "Propagate Choices by Family Level", """{ "Fields": ["Tags"], "Levels": "DocIdLevels", "GroupField": "Group" }""");
+
+        Assert.Equal("Top; Hot", Value(project, "A-1-1", "Propagated - Tags"));
+        Assert.Equal("Top", Value(project, "A-1-2", "Propagated - Tags"));
+    }
+
+    /// <summary>Stands for a script that moves a file, then is stopped through the run's token.</summary>
+    private sealed class MoveThenStop(CancellationTokenSource stop) : Script
+    {
+        public override void Run(ScriptContext context)
+        {
+            context.Documents[0].Set("Custodian", "moved");
+            context.MarkFilesChanged();
+            stop.Cancel();
+            context.Cancel.ThrowIfCancellationRequested();
+        }
+    }
+
+    [Fact]
+    public void AStopAfterFilesChangedStillSavesWhatMatchesThem()
+    {
+        using var project = MadeUp();
+        using var stop = new CancellationTokenSource();
+
+        var result = ScriptRunner.Run(project, new MoveThenStop(stop), cancel: stop.Token, name: "Move then stop", backup: false);
+
+        Assert.Equal(1, result.DocumentsChanged);
+        Assert.Equal("moved", Value(project, "ABC0001", "Custodian"));
+    }
+
+    [Fact]
     public void MissingRequiredSettingStopsTheRunBeforeAnythingChanges()
     {
         using var project = MadeUp();

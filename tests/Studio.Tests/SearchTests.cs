@@ -68,6 +68,13 @@ public sealed class SearchTests : IDisposable
     }
 
     [Fact]
+    public void A_field_before_a_minus_sign_is_a_syntax_error()
+    {
+        var e = Assert.Throws<SearchSyntaxException>(() => QueryParser.Parse("author: -smith"));
+        Assert.Equal(8, e.Position);
+    }
+
+    [Fact]
     public void The_index_is_brought_up_to_date_and_dropped()
     {
         SearchIndex.Update(_path);
