@@ -9,7 +9,7 @@ using Studio.Imaging.Production;
 
 namespace Studio.Tests;
 
-/// <summary>Productions and clawbacks the way the app runs them (MainWindow.10/18 and MainWindow.2),
+/// <summary>Productions and clawbacks the way the app runs them (MainWindow.ProductionRun, MainWindow.ProductionPage and MainWindow.Clawbacks),
 /// and trial binders through the command line.</summary>
 [Collection("Licence folder")]
 public sealed class ProductionTests : FreshLicenceFolder
