@@ -1,5 +1,5 @@
 // Stand-in for Lucene.Net.Analysis.Phonetic's DoubleMetaphone (the package is not served here). It is a small
-// sound-alike encoder written from what 002's PhonicQuery needs: a primary and an alternate code of at most four
+// sound-alike encoder written from what Studio.Search's PhonicQuery needs: a primary and an alternate code of at most four
 // letters, equal for words that sound the same ("Smith", "Smyth", "Schmidt"), or null for a word with no letters.
 using System.Text;
 
