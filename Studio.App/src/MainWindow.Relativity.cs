@@ -129,8 +129,7 @@ public partial class MainWindow
         Update();
         RadioButton R(string label, BrandingChoice which)
         {
-            var b = new RadioButton { GroupName = "Branding", Content = label, Tag = which, IsChecked = choice == which };
-            return b;
+            return new RadioButton { GroupName = "Branding", Content = label, Tag = which, IsChecked = choice == which };
         }
         void Update()
         {

@@ -49,8 +49,7 @@ public static partial class Exporter
         // The column names a field exactly ("First Name", say).
         if (fields.TryGetValue(source, out var field))
         {
-            var value = Format(doc[field.Name], s, s.FieldMasks.GetValueOrDefault(field.Name));
-            return value;
+            return Format(doc[field.Name], s, s.FieldMasks.GetValueOrDefault(field.Name));
         }
 
         switch (source.ToUpperInvariant())

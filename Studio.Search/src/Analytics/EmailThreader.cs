@@ -295,8 +295,7 @@ public static class EmailThreader
     public static uint[] Words(string text)
     {
         if (text.Length == 0) return [];
-        var hashed = AnalyticsText.WordHashes(Separator.Replace(HeaderLine.Replace(text, " "), " "), 200_000);
-        return hashed;
+        return AnalyticsText.WordHashes(Separator.Replace(HeaderLine.Replace(text, " "), " "), 200_000);
     }
 
     public static HashSet<ulong> Shingles(uint[] words)
