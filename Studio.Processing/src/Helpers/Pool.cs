@@ -164,7 +164,7 @@ internal sealed class HelperPool
         if (attempted > 0 && !IsAbandoned(ClaimFile(i, attempted))) return null;
         // The next attempt's file is created with CreateNew, so when two machines race for the
         // same attempt number only one wins and the other gets null.
-        return attempted >= 3 ? null : Claim.TryCreate(this, i, attempted + 1, ClaimFile(i, attempted + 1), who);
+        return attempted >= MaxAttempts ? null : Claim.TryCreate(this, i, attempted + 1, ClaimFile(i, attempted + 1), who);
     }
 
     /// <summary>True once every attempt has been tried and abandoned and no done mark has come back - there is no fourth attempt.</summary>
@@ -173,7 +173,7 @@ internal sealed class HelperPool
         var attempted = Attempts(i);
         // Stays false while the third attempt is still beating, and becomes true only after this
         // instance has watched that beat stand still for StaleAfter, or seen it marked x or gone.
-        return attempted >= 3 && !File.Exists(DoneFile(i)) && IsAbandoned(ClaimFile(i, attempted));
+        return attempted >= MaxAttempts && !File.Exists(DoneFile(i)) && IsAbandoned(ClaimFile(i, attempted));
     }
 
     /// <summary>A helper rewrites its claim every HeartbeatEvery; a claim whose beat has not moved for StaleAfter is abandoned.</summary>
