@@ -47,7 +47,7 @@ public sealed class BrowserSignInWindow : Window
         var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w is not BrowserSignInWindow) ?? Application.Current.MainWindow;
         // An owner must be visible and can't be the window itself, otherwise setting Owner throws.
         // Without an owner, CenterOwner has nothing to centre on.
-        if (owner is not null && owner.IsVisible && owner != (Window)window) window.Owner = owner;
+        if (owner is not null && owner.IsVisible && owner != window) window.Owner = owner;
 
         // The cancellation callback can run on any thread, so Close is marshalled to the window's
         // dispatcher.

@@ -183,7 +183,7 @@ internal sealed class ExportWindow : Window
                   + (r.MissingFiles.Count > 0 ? $"; {r.MissingFiles.Count:N0} files weren't found" : "") + ".";
             AppEventLog.Report("Export", r.Warnings.Select(w => (EventSeverity.Warning, (string?)null, w))
                 .Concat(r.MissingFiles.Select(f => (EventSeverity.Warning, (string?)f, "Not found, not copied.")))
-                .Append((EventSeverity.Note, (string?)null, _status.Text)));
+                .Append((EventSeverity.Note, null, _status.Text)));
             if (!r.Cancelled && IdDialog.Show(this, IdDialogKind.Information, "Export finished", _status.Text, "Open the folder", null, "Close") == IdDialogChoice.Primary)
             {
                 try { Process.Start(new ProcessStartInfo(settings!.LoadFileFolder) { UseShellExecute = true }); }

@@ -24,7 +24,7 @@ public partial class MainWindow
         {
             "Linked to a document" => all.Where(r => r.Link is not null),
             "Not linked yet" => all.Where(r => r.Link is null),
-            _ => (IEnumerable<ExhibitRow>)all,
+            _ => all,
         };
         return new ListPage(
             new ListPageSpec
@@ -364,7 +364,7 @@ public partial class MainWindow
         if (!project.IsReadOnly && !Seats.CanEdit)
         {
             // Without a seat a saved workspace opens again, read-only.
-            Dispatcher.BeginInvoke((Action)(() => Reopen(path, readOnly: true)));
+            Dispatcher.BeginInvoke(() => Reopen(path, readOnly: true));
             return;
         }
         if (!project.IsReadOnly)
@@ -373,7 +373,7 @@ public partial class MainWindow
             // here takes it now.
             if ((WorkspaceLock.HeldFor(path) ?? WorkspaceLock.TryAcquire(path, out _, false)) is not { } lock0)
             {
-                Dispatcher.BeginInvoke((Action)(() => Reopen(path, readOnly: true)));
+                Dispatcher.BeginInvoke(() => Reopen(path, readOnly: true));
                 return;
             }
             HookLock(lock0);

@@ -215,7 +215,7 @@ public partial class MainWindow
         menu.Items.Add(new Separator());
         // Selected rows are read when the menu opens, so the imaging entry keeps that selection
         // even if it changes before the click.
-        List<long> selected = [.. ((DataGrid)DocGrid).SelectedItems.OfType<RowView>().Select(r => r.Row.RowId)];
+        List<long> selected = [.. DocGrid.SelectedItems.OfType<RowView>().Select(r => r.Row.RowId)];
         if (selected.Count > 0)
         {
             string label = selected.Count == 1 ? "Image this document…" : $"Image the {selected.Count:N0} selected documents…";

@@ -155,7 +155,7 @@ public partial class MainWindow
         };
 
         // Double-click an item to open it, but only one that is already selected.
-        ((Control)ExplorerTree).MouseDoubleClick += (_, e) =>
+        ExplorerTree.MouseDoubleClick += (_, e) =>
         {
             // The click may land on a child of the item, so the tree is walked up to the item; an
             // item the double-click did not already select is left alone.
@@ -168,7 +168,7 @@ public partial class MainWindow
 
         // Right-click focuses the item under the cursor and gives it its menu,
         // even while something else is selected.
-        ((UIElement)ExplorerTree).PreviewMouseRightButtonDown += (_, e) =>
+        ExplorerTree.PreviewMouseRightButtonDown += (_, e) =>
         {
             // Focusing the item makes it the one the menu acts on, and the menu is built fresh
             // each time so it fits that item.

@@ -449,7 +449,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         // Each count is a function, so nothing is counted until it is asked for.
         return new List<(string, Func<long>)>
         {
-            ("Documents", () => p.Grid.Count((FilterNode?)null, false)),
+            ("Documents", () => p.Grid.Count(null, false)),
             ("Conversations", () => p.Chat.Any ? p.Chat.Conversations().Count : 0),
             ("Received productions", () => new ReceivedProductionStore(p).Count),
             ("Transcripts", () => p.Transcripts.All().Count),

@@ -154,7 +154,7 @@ public partial class MainWindow : Fluent.RibbonWindow
         {
             // Only selection changes raised by the side strip itself count; SelectionChanged
             // bubbles up from controls inside a tab's content.
-            if (e.OriginalSource == (object)_sideTabs && _sideTabs.SelectedItem is TabItem t && t.Tag is TabInfo { } info)
+            if (e.OriginalSource == _sideTabs && _sideTabs.SelectedItem is TabItem t && t.Tag is TabInfo { } info)
             {
                 _page = info.PageKey;
             }

@@ -540,7 +540,7 @@ public partial class MainWindow
             return;
         }
         if (library.PackRequested is { Count: > 0 } pack)
-            OpenPackWindow(null, (IReadOnlyList<Studio.Scripting.ScriptEntry>)pack);
+            OpenPackWindow(null, pack);
     }
 
     // What a run or undo asks of the grid: reloads what the run may have changed, remembers

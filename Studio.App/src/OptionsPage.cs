@@ -198,7 +198,7 @@ internal sealed class OptionsPage : FilePage
             // card.Children[^1] is the checkbox just added above. Moving this line away from the
             // Add call would disable the wrong control.
             if (policy.AllowEarlyVersions == false || policy.CheckForUpdates == false)
-                ((UIElement)card.Children[^1]).IsEnabled = false;
+                card.Children[^1].IsEnabled = false;
         }
 
         // Performance
@@ -322,7 +322,7 @@ internal sealed class OptionsPage : FilePage
             card.Children.Add(Check("Send error reports to Valvarex",
                 ErrorReporting.Automatic, v => s.SendErrorReports = v));
             if (ErrorReporting.BlockedByPolicy)
-                ((UIElement)card.Children[^1]).IsEnabled = false;
+                card.Children[^1].IsEnabled = false;
             else
                 ((CheckBox)card.Children[^1]).Click += (_, _) => ErrorReporting.SettingChanged();
             card.Children.Add(Link(

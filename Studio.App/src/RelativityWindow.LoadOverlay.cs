@@ -427,7 +427,7 @@ public partial class RelativityWindow : Window
             // kept after the window moves on.
             AppEventLog.Report("Relativity: Send coding back",
                 result.Warnings.Items.Select(w => (EventSeverity.Warning, (string)null, w))
-                    .Append((EventSeverity.Note, (string)null, result.Summary)));
+                    .Append((EventSeverity.Note, null, result.Summary)));
             ShowResult(RelativityPage.Overlay, new PageResult(() =>
             {
                 ResetResult(result.Cancelled ? "Stopped before it finished" : "Relativity is updated",

@@ -177,7 +177,7 @@ internal static class StartupSplash
 
                 // Background priority lets the card finish painting before the picture under it
                 // goes, so the screen isn't left empty for a frame.
-                window.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)ClosePicture);
+                window.Dispatcher.BeginInvoke(DispatcherPriority.Background, ClosePicture);
             };
 
             window.Show();
@@ -431,7 +431,7 @@ internal static class StartupSplash
             SourceInitialized += (_, _) => Place();
             // Deferred because a DPI change resizes the window after this handler; centring has to
             // use the new size.
-            DpiChanged += (_, _) => Dispatcher.BeginInvoke(DispatcherPriority.Send, (Action)Place);
+            DpiChanged += (_, _) => Dispatcher.BeginInvoke(DispatcherPriority.Send, Place);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ partial class ViewerPanel
 		{
 			// The search can fail on bad syntax or bad arguments. That counts as no hits, so the
 			// continuation still runs and t.Result never throws for those cases.
-			try { return (IReadOnlyList<TextHit>)HitFinder.Find(search, text); }
+			try { return HitFinder.Find(search, text); }
 			catch (Exception e) when (e is SearchSyntaxException or InvalidOperationException or ArgumentException) { return Array.Empty<TextHit>(); }
 		}).ContinueWith(t =>
 		{

@@ -376,7 +376,7 @@ public static class Importer
                 // A new document's parent is only known when the parent row came earlier; later
                 // ones are set after the loop.
                 var label = new Document(key) { ParentDocId = parent };
-                foreach (var (name, value) in metadata) ((Dictionary<string, object?>)label.Values)[name] = value;
+                foreach (var (name, value) in metadata) label.Values[name] = value;
                 if (pages is not null) label.Pages.AddRange(pages);
                 if (native is not null) label.Files.Add(new LinkedFile(FileKind.Native, native));
                 if (text is not null) label.Files.Add(new LinkedFile(FileKind.Text, text));
@@ -474,7 +474,7 @@ public static class Importer
             {
                 var label = new Document(key);
                 label.Pages.AddRange(pages);
-                foreach (var (name, value) in metadata) ((Dictionary<string, object?>)label.Values)[name] = value;
+                foreach (var (name, value) in metadata) label.Values[name] = value;
                 if (native is not null) label.Files.Add(new LinkedFile(FileKind.Native, native));
 
                 writer.Add(label);

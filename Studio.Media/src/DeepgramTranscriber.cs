@@ -174,12 +174,12 @@ public sealed class DeepgramTranscriber : ISpeechEngine
         writer.Write(36 + dataLength);
         writer.Write("WAVE"u8);
         writer.Write("fmt "u8);
-        writer.Write((int)16);          // format chunk size
+        writer.Write(16);               // format chunk size
         writer.Write((short)1);         // PCM tag
         writer.Write((short)1);         // mono
-        writer.Write((int)16000);       // rate
+        writer.Write(16000);            // rate
         // 16000 samples a second times 2 bytes each.
-        writer.Write((int)32000);       // bytes/second
+        writer.Write(32000);            // bytes/second
         writer.Write((short)2);         // block align
         writer.Write((short)16);        // bits
         writer.Write("data"u8);

@@ -208,7 +208,7 @@ internal static class OfficeCrypto
 		var body = package.AsSpan(8);
 		// ECB decrypts only whole blocks, so a trailing partial block is dropped before
 		// decrypting.
-		body = body[..(int)(body.Length - body.Length % 16)];
+		body = body[..(body.Length - body.Length % 16)];
 		var plain = aes.DecryptEcb(body, PaddingMode.None);
 		if (total < 0 || total > plain.Length) throw new InvalidDataException("The encrypted contents are damaged.");
 		return plain[..(int)total];

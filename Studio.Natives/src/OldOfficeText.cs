@@ -128,7 +128,7 @@ internal static class OldOfficeText
             if (compressed)
             {
                 at /= 2;
-                int read = (int)Math.Min((long)characters, doc.Length - at);
+                int read = (int)Math.Min(characters, doc.Length - at);
                 if (read > 0)
                     text.Append(latin.GetString(doc, (int)at, read));
             }

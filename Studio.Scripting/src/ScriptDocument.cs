@@ -416,7 +416,7 @@ public sealed class ScriptDocument
             FieldType.Integer => value switch
             {
                 long n => n,
-                int n => (long)n,
+                int n => n,
                 decimal n when n == decimal.Truncate(n) => (long)n,
                 double n when n == Math.Truncate(n) => (long)n,
                 _ => throw Refuse(value, type, field),
@@ -425,8 +425,8 @@ public sealed class ScriptDocument
             {
                 decimal n => n,
                 double n => (decimal)n,
-                long n => (decimal)n,
-                int n => (decimal)n,
+                long n => n,
+                int n => n,
                 _ => throw Refuse(value, type, field),
             },
             FieldType.Date => value switch

@@ -98,7 +98,7 @@ public sealed class SetPage : DockPanel, ILeavePage, IRibbonActions
                 // (9 fields give 2, 8 give 1). Untabbed cards use the card's setting.
                 int columns = card.Tabs.Count > 0 ? (fields.Count > 8 ? 2 : 1) : card.Columns;
                 stack.Children.Add(Ui.Card(title,
-                    Ui.Pairs(fields.Select(f => ((string)(f.Label.Trim() + (f.Required ? " *" : "")), (UIElement)Editor(f))), columns, 170),
+                    Ui.Pairs(fields.Select(f => (f.Label.Trim() + (f.Required ? " *" : ""), Editor(f))), columns, 170),
                     card.Help, true, collapsed));
             }
         }

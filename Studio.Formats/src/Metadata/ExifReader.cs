@@ -162,7 +162,7 @@ public static class ExifReader
 
     /// <summary>Where the value lives: the inline four bytes when it fits, else the "offset" field of the entry.</summary>
     static int ValueOffset(byte[] t, Tag tag, bool little)
-        => Size(tag.Type) * (long)tag.Count > 4 ? (int)Read32(t, tag.EntryOffset + 8, little) : tag.EntryOffset + 8;
+        => Size(tag.Type) * tag.Count > 4 ? (int)Read32(t, tag.EntryOffset + 8, little) : tag.EntryOffset + 8;
 
     /// <summary>
     /// SHORT values sit in the first two bytes of the field; anything else is read as a full 32

@@ -216,7 +216,7 @@ public sealed class CompoundFile
         while (sector < 0xFFFFFFFB && written < size)
         {
             if (sector >= _miniFat.Length || guard++ > _miniFat.Length) throw new InvalidDataException("The file is damaged (a broken sector chain).");
-            long at = (long)sector * _miniSectorSize;
+            long at = sector * _miniSectorSize;
             // The last mini-sector may be partly used; only the bytes the size still needs are
             // copied.
             int take = (int)Math.Min(_miniSectorSize, size - written);

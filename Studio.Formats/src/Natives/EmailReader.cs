@@ -340,7 +340,7 @@ public static partial class EmailReader
         // newest hop; its date follows the header's last ';'.
         string? received = Header(headers, "Received");
         int lastHop = received == null ? -1 : received.LastIndexOf(';');
-        DateTime? transported = lastHop < 0 ? (DateTime?)null : MailDate(received![(lastHop + 1)..]);
+        DateTime? transported = lastHop < 0 ? null : MailDate(received![(lastHop + 1)..]);
         return new(c.From, c.To, c.Cc, c.Bcc, c.Subject,
             MailDate(Header(headers, "Date")), transported,
             Header(headers, "Message-ID")?.Trim(), Header(headers, "Thread-Index")?.Trim(),

@@ -61,7 +61,7 @@ public static partial class BinderManifest
         }
         File.WriteAllText(target, text.ToString(), new UTF8Encoding(false));
         return files.Select(f => (f.Rel, (long)new FileInfo(f.Full).Length))
-            .Append(("Binder files/checksums.txt", (long)new FileInfo(target).Length)).ToList();
+            .Append(("Binder files/checksums.txt", new FileInfo(target).Length)).ToList();
     }
 
     /// <summary>Every file under the binder folder, working copies left out.</summary>

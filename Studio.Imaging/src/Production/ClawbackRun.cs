@@ -90,7 +90,7 @@ public static class ClawbackRun
                         : !redactions.ContainsKey(doc.RowId) ? "it has no redactions" + (string.IsNullOrEmpty(clawback.RedactionLayer) || clawback.RedactionLayer == "Every layer" ? "" : $" on the {clawback.RedactionLayer} layer")
                         : doc.Pages.Count == 0 || doc.Pages.Any(p => string.IsNullOrEmpty(p.ImagePath) || !File.Exists(p.ImagePath)) ? "its page images aren't all there"
                         : doc.Pages.Count != cd.PageNumbers.Count ? $"it has {doc.Pages.Count:N0} pages now but went out with {cd.PageNumbers.Count:N0}"
-                        : null as string;
+                        : null;
                     if (bad == null)
                     {
                         try

@@ -613,7 +613,7 @@ public sealed class FilterPagesByRanges : Script<FilterPagesByRanges.Options>
                     // Either end may be the high one: use whichever is actually the lower.
                     (from, to) = from.Number <= to.Number ? (from, to) : (to, from);
                     // The nullable difference falls back to 0 when a number is missing.
-                    long span = (long?)to.Number - (long?)from.Number ?? 0;
+                    long span = to.Number - from.Number ?? 0;
                     // Ranges over a million numbers are turned down before they are spelled out
                     // one by one.
                     if (span > 1_000_000) throw new FormatException("“" + part + "” is too big a range.");

@@ -57,7 +57,7 @@ public sealed class PdfTextSizeCount : FieldScript<PdfTextSizeCount.Options>
         {
             Units.Kilobytes => Math.Round(bytes / 1024m, 2),
             Units.Megabytes => Math.Round(bytes / 1048576m, 4),
-            _ => (decimal)bytes,
+            _ => bytes,
         };
     }
 }

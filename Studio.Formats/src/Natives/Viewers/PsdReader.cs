@@ -17,17 +17,17 @@ internal static class PsdReader
         var data = File.ReadAllBytes(path);
         note = null;
         if (data.Length < 26 || data[0] != '8' || data[1] != 'B' || data[2] != 'P' || data[3] != 'S') return null;
-        var version = (int)BE16(data, 4);
+        var version = BE16(data, 4);
         if (version is not (1 or 2)) return null;
-        var channels = (int)BE16(data, 12); var height = (int)BE32(data, 14); var width = (int)BE32(data, 18);
-        var depth = (int)BE16(data, 22); var mode = (int)BE16(data, 24);
+        var channels = BE16(data, 12); var height = (int)BE32(data, 14); var width = (int)BE32(data, 18);
+        var depth = BE16(data, 22); var mode = BE16(data, 24);
         if (width is < 1 or > 60000 || height is < 1 or > 60000 || channels is < 1 or > 64 || depth is not (1 or 8)) return null;
         long at = 26;
         for (var i = 0; i < 3; i++)    // colour mode data, resources, layers
         {
             var size = version == 2 && i == 2 ? 8 : 4;    // large documents give the layers an 8-byte length
             if (at + size > data.Length || (size == 8 && BE32(data, (int)at) != 0)) return null;
-            at += size + (long)BE32(data, (int)at + size - 4);
+            at += size + BE32(data, (int)at + size - 4);
         }
         if (at + 2 > data.Length) return null;
         return Composite(data, (int)at, width, height, channels, mode, version, maxSide);
@@ -36,7 +36,7 @@ internal static class PsdReader
     /// <summary>Reads the finished picture saved after the layered data, stored raw or run-length packed, and scales it to fit <paramref name="maxSide"/>.</summary>
     private static PicturePage? Composite(byte[] data, int at, int width, int height, int channels, int mode, int version, int maxSide)
     {
-        var compression = (int)BE16(data, at);
+        var compression = BE16(data, at);
         at += 2;
         var needed = mode == 3 ? 3 : mode == 1 ? 1 : 4;
         if (channels < needed) return null;
@@ -54,7 +54,7 @@ internal static class PsdReader
             if (at + (long)channels * height * size > data.Length) return null;
             var lengths = new int[channels * height];
             for (var i = 0; i < lengths.Length; i++)
-                lengths[i] = (int)(size == 2 ? BE16(data, at + i * 2) : (int)BE32(data, at + i * 4));
+                lengths[i] = size == 2 ? BE16(data, at + i * 2) : (int)BE32(data, at + i * 4);
             var p = at + lengths.Length * size;
             for (var c = 0; c < channels; c++)
             {
@@ -134,7 +134,7 @@ internal static class PsdReader
         var end = Math.Min(data.Length, at + length);
         while (at + 12 <= end && data[at] == '8' && data[at + 1] == 'B' && data[at + 2] == 'I' && data[at + 3] == 'M')
         {
-            var id = (int)BE16(data, at + 4);
+            var id = BE16(data, at + 4);
             var nameLength = data[at + 6];
             var p = at + 6 + 1 + nameLength;
             if ((p - at) % 2 == 1) p++; // the name pads to an even length, counted from the start of the block.
@@ -156,8 +156,8 @@ internal static class PsdReader
     }
 
     /// <summary>Reads a big-endian 16-bit number out of a byte array.</summary>
-    private static int BE16(byte[] d, int at) => (int)BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(at));
+    private static int BE16(byte[] d, int at) => BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(at));
 
     /// <summary>Reads a big-endian 32-bit number out of a byte array.</summary>
-    private static uint BE32(byte[] d, int at) => (uint)BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(at));
+    private static uint BE32(byte[] d, int at) => BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(at));
 }

@@ -147,7 +147,7 @@ internal static class WicPictures
             // CopyPixels and the PNG writer. For example, a 10-pixel-wide gray row is 10 bytes and
             // is stored as 12; a 10-pixel black-and-white row is 2 bytes and is stored as 4.
             int stride = (bytesPerPixel + 3) & ~3;
-            long size = (long)stride * height;
+            long size = stride * height;
             // The cap is checked before allocating, so a huge declared size fails as
             // OutOfMemoryException. The caller's filter catches that and shows the "damaged"
             // message instead of crashing.
@@ -177,7 +177,7 @@ internal static class WicPictures
                     // Same pixels, no alpha channel: half the bytes, and every viewer
                     // understands flat colour; nobody drew with transparency.
                     int flatStride = (int)width * 3;
-                    var flat = new byte[(long)flatStride * height];
+                    var flat = new byte[flatStride * height];
                     for (int y = 0; y < (int)height; y++)
                         for (int x = 0; x < (int)width; x++)
                         {
