@@ -15,9 +15,6 @@ using Studio.Core.Sets;
 using Studio.Core.Storage;
 using Studio.Imaging.Production;
 using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace Studio.App;
 

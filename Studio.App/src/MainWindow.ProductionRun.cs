@@ -22,7 +22,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml.XPath;
-using FluentAPI = Fluent;
 using Microsoft.Win32;
 using Studio.Core;
 using Studio.App.Pages;

@@ -2,9 +2,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Studio.Licensing;
-using FluentWindowChrome = Fluent.RibbonWindow;
 namespace Studio.App {
-public partial class MainWindow : FluentWindowChrome {
+public partial class MainWindow : Fluent.RibbonWindow {
     // Asks for a seat until this copy can edit, the user stops looking,
     // or the window goes away. Only one ask is up at a time; a window
     // that isn't loaded yet asks once it has rendered.

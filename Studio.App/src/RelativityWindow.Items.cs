@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Studio.Core.Model;
 using Studio.Relativity;
-using SD = System.Drawing;
 
 namespace Studio.App;
 

@@ -7,7 +7,6 @@ using System.Windows.Data;
 using Microsoft.VisualBasic.FileIO;
 using Studio.Core.Storage;
 using Studio.Scripting;
-using FileDialogs = Microsoft.Win32;
 
 namespace Studio.App;
 
@@ -514,7 +513,7 @@ public partial class ScriptsWindow : Window
 
 	private async void AddScript_Click(object sender, RoutedEventArgs e)
 	{
-		var dialog = new FileDialogs.OpenFileDialog { Title = "Add a script", Filter = "C# script (*.cs)|*.cs" };
+		var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Add a script", Filter = "C# script (*.cs)|*.cs" };
 		if (dialog.ShowDialog(this) != true) return;
 		var who = IdDialog.Show(this, IdDialogKind.Question, "Who should have this script?",
 			"Just you: it goes in your own scripts folder. Everyone on this computer: anyone who signs in to this computer sees it too (this may need IT's help).",

@@ -1,7 +1,6 @@
 using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
-using WinBitmap = Windows.Graphics.Imaging.SoftwareBitmap;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices.WindowsRuntime;
