@@ -253,8 +253,8 @@ public partial class QcWindow : Window
             ? Visibility.Visible
             : Visibility.Collapsed;
 
-        // Passed is tested first, so a run that was stopped but found nothing still reads as all
-        // clear.
+        // Passed is false for a run that was stopped, so such a run reads as stopped even when it
+        // found nothing; only a finished run with every check passed reads as all clear.
         ResultTitle.Text = report.Passed ? "Everything checked out" : report.Cancelled ? "QC stopped before it finished" : "QC found things to look at";
         ResultSummary.Text = report.Describe() + " Click a check to see only its findings; double-click a finding to go to the document.";
 
