@@ -138,11 +138,11 @@ public static class PhoneReportReader
   {
     private const string OwnerId = "phone-owner";
 
-    private readonly PhoneExtraction _x;
+    private readonly PhoneExtraction _extraction;
 
     /// <summary>The containing folder of the report's own file, with its slash ("" when it is at the root).</summary>
     private readonly string _base;
-    private readonly ChatSource _s;
+    private readonly ChatSource _source;
 
     private readonly string _reportName;
 
@@ -186,8 +186,8 @@ public static class PhoneReportReader
 
     public Reading(PhoneExtraction x, ChatSource s, string report, string? attachmentFolder, CancellationToken cancel)
     {
-      _x = x;
-      _s = s;
+      _extraction = x;
+      _source = s;
       _reportPath = report;
       _attachments = attachmentFolder;
       _cancel = cancel;
@@ -210,7 +210,7 @@ public static class PhoneReportReader
 
     public void Run()
     {
-      using Stream stream = _s.OpenRead(_reportPath);
+      using Stream stream = _source.OpenRead(_reportPath);
       using XmlReader reader = XmlReader.Create(stream,
         new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, IgnoreWhitespace = true });
       reader.MoveToContent();
@@ -314,12 +314,12 @@ public static class PhoneReportReader
         string value = item.Value.Trim();
         switch (Attr(item, "name"))
         {
-          case "DeviceInfoSelectedDeviceName" when value.Length > 0 && _x.Device.Length == 0:
-            _x.Device = value; break;
-          case "DeviceInfoSelectedManufacturer" when value.Length > 0 && !_x.Device.StartsWith(value, StringComparison.OrdinalIgnoreCase):
-            _x.Device = (value + " " + _x.Device).Trim(); break;
+          case "DeviceInfoSelectedDeviceName" when value.Length > 0 && _extraction.Device.Length == 0:
+            _extraction.Device = value; break;
+          case "DeviceInfoSelectedManufacturer" when value.Length > 0 && !_extraction.Device.StartsWith(value, StringComparison.OrdinalIgnoreCase):
+            _extraction.Device = (value + " " + _extraction.Device).Trim(); break;
           case "Time zone settings (ID)" when value.Length > 0:
-            _x.ReportTimeZone = value; break;
+            _extraction.ReportTimeZone = value; break;
         }
       }
     }
@@ -339,7 +339,7 @@ public static class PhoneReportReader
         case "Contact": ContactNames(m); TableRow(type, m); break;
         default:
           if (TableKinds.Contains(type)) { TableRow(type, m); break; }
-          _x.NotUsed[type] = _x.NotUsed.GetValueOrDefault(type) + 1;
+          _extraction.NotUsed[type] = _extraction.NotUsed.GetValueOrDefault(type) + 1;
           break;
       }
     }
@@ -353,9 +353,9 @@ public static class PhoneReportReader
       {
         case "Detected Phone Model":
         case "Detected model":
-          if (_x.Device.Length == 0) _x.Device = value;
+          if (_extraction.Device.Length == 0) _extraction.Device = value;
           break;
-        case "Owner Name": _x.OwnerName = value; break;
+        case "Owner Name": _extraction.OwnerName = value; break;
         case "MSISDN":
         case "Last used MSISDN":
         case "Apple ID":
@@ -380,7 +380,7 @@ public static class PhoneReportReader
 
     private void AddOwner(string id)
     {
-      if (!_x.OwnerIds.Contains(id)) _x.OwnerIds.Add(id);  // bounded: field values identifying the phone holder — a handful
+      if (!_extraction.OwnerIds.Contains(id)) _extraction.OwnerIds.Add(id);  // bounded: field values identifying the phone holder — a handful
       string key = PhoneText.Key(id);
       if (key.Length > 0) _ownerKeys.Add(key);
     }
@@ -407,7 +407,7 @@ public static class PhoneReportReader
       if (string.Equals(F(party, "IsPhoneOwner"), "True", StringComparison.OrdinalIgnoreCase))
       {
         if (key.Length > 0 && identifier != null) AddOwner(identifier);
-        _x.Chat.AddPerson(OwnerId);
+        _extraction.Chat.AddPerson(OwnerId);
         return OwnerId;
       }
 
@@ -415,7 +415,7 @@ public static class PhoneReportReader
       // holder, whatever the record itself says.
       if (key.Length > 0 && _ownerKeys.Contains(key))
       {
-        _x.Chat.AddPerson(OwnerId);
+        _extraction.Chat.AddPerson(OwnerId);
         return OwnerId;
       }
 
@@ -427,7 +427,7 @@ public static class PhoneReportReader
         if (string.IsNullOrEmpty(name)) return null;
         key = "name:" + name!.ToLowerInvariant();
       }
-      ChatParticipant p = _x.Chat.AddPerson(key);
+      ChatParticipant p = _extraction.Chat.AddPerson(key);
       p.AccountId ??= identifier;
       if (!string.IsNullOrEmpty(name)) _partyNames.TryAdd(key, name);
       // An identifier containing "@" is taken as an email address, except WhatsApp-style
@@ -454,7 +454,7 @@ public static class PhoneReportReader
       string? folder = F(m, "Folder") ?? "", status = F(m, "Status") ?? "";
       // A sent or unsent message that names no sender can only have been sent by the phone holder,
       // so it is credited to the owner and counts as outgoing.
-      if (from is null && (folder == "Sent" || status is "Sent" or "Unsent")) { _x.Chat.AddPerson(OwnerId); from = OwnerId; }
+      if (from is null && (folder == "Sent" || status is "Sent" or "Unsent")) { _extraction.Chat.AddPerson(OwnerId); from = OwnerId; }
 
       // The identifier a reply points at (`TarId`) is built from THIS one, so it has to be
       // made unique before the events are written down.
@@ -510,10 +510,10 @@ public static class PhoneReportReader
       {
         string? fn = Attr(f, "name");
         if (fn is null || MessageFields.Contains(fn)) continue;
-        _x.UnknownFields["Message: " + fn] = _x.UnknownFields.GetValueOrDefault("Message: " + fn) + 1;
+        _extraction.UnknownFields["Message: " + fn] = _extraction.UnknownFields.GetValueOrDefault("Message: " + fn) + 1;
       }
 
-      _x.Chat.Events.Add(e);
+      _extraction.Chat.Events.Add(e);
       return e;
     }
 
@@ -550,11 +550,11 @@ public static class PhoneReportReader
       }
 
       // A web link has no file behind it and is not something to go looking for.
-      if (F(a, "URL") is { Length: > 0 } && F(a, "attachment_extracted_path") is null) { _x.Links++; return; }
+      if (F(a, "URL") is { Length: > 0 } && F(a, "attachment_extracted_path") is null) { _extraction.Links++; return; }
 
       // What went to the cloud, was deleted, or was not pulled — named here and listed in
       // the report and the coverage, rather than left to be guessed at from what is missing.
-      _x.Missing.Add(new PhoneMissing(kind, PhoneText.FileName(name), conversation));
+      _extraction.Missing.Add(new PhoneMissing(kind, PhoneText.FileName(name), conversation));
     }
 
     private ChatAttachment? Resolve(string? relative, string display, string id)
@@ -564,11 +564,11 @@ public static class PhoneReportReader
       // The path relative to the report's folder is tried first and then the path from the root of
       // the source; backslashes are turned into slashes and leading slashes are removed so both
       // spellings match.
-      string? entry = _s.Find(_base + clean) ?? _s.Find(clean);
+      string? entry = _source.Find(_base + clean) ?? _source.Find(clean);
       if (entry is null) return null;
-      string? saved = _s.Extract(entry, _attachments);
+      string? saved = _source.Extract(entry, _attachments);
       if (saved is null) return null;
-      return new ChatAttachment(id, PhoneText.FileName(display), _s.Size(entry)) { Path = saved };
+      return new ChatAttachment(id, PhoneText.FileName(display), _source.Size(entry)) { Path = saved };
     }
 
     /// <summary>The kind a file is, by its own type first and its name after.</summary>
@@ -610,7 +610,7 @@ public static class PhoneReportReader
       string? type = F(m, "ChatType");
       if (!string.IsNullOrEmpty(type) && type != "Unknown") convo.Custom.Add(new ChatCustom("Chat type", type!));
       convo.Custom.Add(new ChatCustom("Source location", Trace(m)));
-      _x.Chat.Conversations.Add(convo);
+      _extraction.Chat.Conversations.Add(convo);
       foreach (XElement message in MMF(m, "Messages")) Message(message, "chat-" + id, source);
     }
 
@@ -626,7 +626,7 @@ public static class PhoneReportReader
       if (IsEmptyRecord(m)) { EmptyRecordRow(m); return; }
       // The message is first written down with an empty conversation, and the right conversation
       // is set further down once the people are known.
-      int missingFrom = _x.Missing.Count;
+      int missingFrom = _extraction.Missing.Count;
       ChatEvent e = Message(m, "", F(m, "Source") ?? "");
       SortedSet<string> people = new(StringComparer.Ordinal);
       if (e.Participant is { } from && from != OwnerId) people.Add(from);
@@ -647,11 +647,11 @@ public static class PhoneReportReader
         convo.Participants.AddRange(people);
         convo.Participants.Add(OwnerId);
         _loose[key] = convo;
-        _x.Chat.Conversations.Add(convo);
+        _extraction.Chat.Conversations.Add(convo);
       }
       e.Conversation = convo.Id;
-      for (int i = missingFrom; i < _x.Missing.Count; i++)
-        if (_x.Missing[i].Conversation == "") _x.Missing[i] = _x.Missing[i] with { Conversation = convo.Id };
+      for (int i = missingFrom; i < _extraction.Missing.Count; i++)
+        if (_extraction.Missing[i].Conversation == "") _extraction.Missing[i] = _extraction.Missing[i] with { Conversation = convo.Id };
     }
 
     /// <summary>
@@ -697,7 +697,7 @@ public static class PhoneReportReader
         { Length: > 0 } id => id,
         _ => "Phone"
       };
-      _x.Calls.Add(new PhoneCall("call-" + Attr(m, "id"), Time(m, "TimeStamp"), F(m, "Direction") ?? "",
+      _extraction.Calls.Add(new PhoneCall("call-" + Attr(m, "id"), Time(m, "TimeStamp"), F(m, "Direction") ?? "",
         Span(F(m, "Duration")), F(m, "Status") ?? "",
         string.Equals(F(m, "VideoCall"), "True", StringComparison.OrdinalIgnoreCase),
         F(m, "Source") is { Length: > 0 } s && s != "Unspecified App Call" ? s : service,
@@ -714,8 +714,8 @@ public static class PhoneReportReader
       if (audio is null && m.Element(_ns + "nodeField")?.Element(_ns + "file") is { } f)
         audio = Resolve(LocalPath(f), name, "vm-" + Attr(m, "id"));
       if (audio is null && path != null)
-        _x.Missing.Add(new PhoneMissing("Audio", name, "Voicemail"));
-      _x.Voicemails.Add(new PhoneVoicemail("vm-" + Attr(m, "id"),
+        _extraction.Missing.Add(new PhoneMissing("Audio", name, "Voicemail"));
+      _extraction.Voicemails.Add(new PhoneVoicemail("vm-" + Attr(m, "id"),
         Time(m, "Timestamp") ?? Time(m, "TimeStamp"),
         Span(F(m, "Duration")), who, audio, Deleted(m), Trace(m)));
     }
@@ -730,9 +730,9 @@ public static class PhoneReportReader
         string name = F(a, "Filename") ?? F(a, "Title") ?? "attachment";
         ChatAttachment? file = Resolve(F(a, "attachment_extracted_path"), name, Attr(a, "id") ?? name);
         if (file != null) files.Add(file);
-        else _x.Missing.Add(new PhoneMissing(KindOf(F(a, "ContentType"), name), name, "Email"));
+        else _extraction.Missing.Add(new PhoneMissing(KindOf(F(a, "ContentType"), name), name, "Email"));
       }
-      _x.Emails.Add(new PhoneEmail("email-" + Attr(m, "id"), Time(m, "TimeStamp"),
+      _extraction.Emails.Add(new PhoneEmail("email-" + Attr(m, "id"), Time(m, "TimeStamp"),
         PartyText(MF(m, "From")),
         [.. MMF(m, "To").Select(PartyText).Where(a => a.Length > 0)],
         F(m, "Subject") ?? "", F(m, "Body") ?? "", F(m, "Folder") ?? "",
@@ -801,7 +801,7 @@ public static class PhoneReportReader
     private void Finish()
     {
       // Anyone whose id turns out to be one of the phone holder's own is the phone holder.
-      HashSet<string> owner = new(_x.Chat.Participants
+      HashSet<string> owner = new(_extraction.Chat.Participants
         .Where(p => p.Id != OwnerId && _ownerKeys.Contains(p.Id))
         .Select(p => p.Id), StringComparer.Ordinal);
       string Who(string id) => owner.Contains(id) ? OwnerId : id;
@@ -809,8 +809,8 @@ public static class PhoneReportReader
         string.Join(",", c.Participants.Where(p => p != OwnerId).Order(StringComparer.Ordinal));
       if (owner.Count > 0)
       {
-        _x.Chat.AddPerson(OwnerId);
-        foreach (ChatEvent e in _x.Chat.Events)
+        _extraction.Chat.AddPerson(OwnerId);
+        foreach (ChatEvent e in _extraction.Chat.Events)
         {
           // An event sent by an id that turns out to be the owner's becomes outgoing; other
           // events' direction is left as it is.
@@ -818,7 +818,7 @@ public static class PhoneReportReader
           for (int i = 0; i < e.ReadReceipts.Count; i++)
             e.ReadReceipts[i] = e.ReadReceipts[i] with { Participant = Who(e.ReadReceipts[i].Participant)! };
         }
-        foreach (ChatConversation c in _x.Chat.Conversations)
+        foreach (ChatConversation c in _extraction.Chat.Conversations)
         {
           // Distinct is needed because the owner may now be listed twice: once as the owner and
           // once under the id that has been mapped to the owner.
@@ -826,16 +826,16 @@ public static class PhoneReportReader
           c.Participants.Clear();
           c.Participants.AddRange(parts);
         }
-        for (int i = 0; i < _x.Calls.Count; i++)
-          if (_x.Calls[i].Person is { } who && owner.Contains(who)) _x.Calls[i] = _x.Calls[i] with { Person = null };
-        _x.Chat.Participants.RemoveAll(p => owner.Contains(p.Id));
+        for (int i = 0; i < _extraction.Calls.Count; i++)
+          if (_extraction.Calls[i].Person is { } who && owner.Contains(who)) _extraction.Calls[i] = _extraction.Calls[i] with { Person = null };
+        _extraction.Chat.Participants.RemoveAll(p => owner.Contains(p.Id));
       }
 
       // Loose messages carry no chat in their record, so they are filed here by their people
       // alone: when a chat with the same people exists, the messages belong in IT — the same
       // app's chat first, then Messages — where they read as one conversation instead of a
       // chat beside them.
-      ILookup<string, ChatConversation> folderByPeople = _x.Chat.Conversations.Where(c => !_loose.ContainsValue(c))
+      ILookup<string, ChatConversation> folderByPeople = _extraction.Chat.Conversations.Where(c => !_loose.ContainsValue(c))
         .ToLookup(PeopleKey);
       foreach (ChatConversation loose in _loose.Values.ToList())
       {
@@ -846,10 +846,10 @@ public static class PhoneReportReader
         ChatConversation? folder = folderByPeople[key]
           .OrderBy(c => c.Platform == loose.Platform ? 0 : c.Platform == "Messages" ? 1 : 2).FirstOrDefault();
         if (folder is null) continue;
-        foreach (ChatEvent e in _x.Chat.Events.Where(e => e.Conversation == loose.Id)) e.Conversation = folder.Id;
-        for (int i = 0; i < _x.Missing.Count; i++)
-          if (_x.Missing[i].Conversation == loose.Id) _x.Missing[i] = _x.Missing[i] with { Conversation = folder.Id };
-        _x.Chat.Conversations.Remove(loose);
+        foreach (ChatEvent e in _extraction.Chat.Events.Where(e => e.Conversation == loose.Id)) e.Conversation = folder.Id;
+        for (int i = 0; i < _extraction.Missing.Count; i++)
+          if (_extraction.Missing[i].Conversation == loose.Id) _extraction.Missing[i] = _extraction.Missing[i] with { Conversation = folder.Id };
+        _extraction.Chat.Conversations.Remove(loose);
       }
 
       // An attachment named only by its `file_id` points at a file in the report's own Files
@@ -862,56 +862,56 @@ public static class PhoneReportReader
           host.Attachments.Add(file);
           continue;
         }
-        _x.Missing.Add(new PhoneMissing(kind, attachment.Display, host.Conversation));
+        _extraction.Missing.Add(new PhoneMissing(kind, attachment.Display, host.Conversation));
       }
 
       // A reply points at the message it answers by whichever of its ids the source uses, which
       // is not always its `Identifier` — added once every message, including one that arrived
       // later in the file than the reply itself, has been read.
-      Dictionary<string, ChatEvent> byTarId = _x.Chat.Events.Where(e => e.Id is not null)
+      Dictionary<string, ChatEvent> byTarId = _extraction.Chat.Events.Where(e => e.Id is not null)
         .GroupBy(e => e.Id!).ToDictionary(g => g.Key, g => g.First());
       foreach (var (reply, tar) in _replies)
         if (byTarId.TryGetValue(tar, out ChatEvent? parent) && !ReferenceEquals(parent, reply) && parent.Conversation == reply.Conversation)
           reply.Parent = parent.Id;
 
       // Participants: their names from the report, the owner from its account.
-      foreach (ChatParticipant p in _x.Chat.Participants)
+      foreach (ChatParticipant p in _extraction.Chat.Participants)
       {
         if (p.Id == OwnerId)
         {
-          p.Name = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner";
-          p.AccountId = _x.OwnerIds.FirstOrDefault();
+          p.Name = _extraction.OwnerName.Length > 0 ? _extraction.OwnerName : _extraction.SuggestedCustodian.Length > 0 ? _extraction.SuggestedCustodian : "Phone owner";
+          p.AccountId = _extraction.OwnerIds.FirstOrDefault();
         }
         else
           p.Name = _contactNames.GetValueOrDefault(p.Id) ?? _partyNames.GetValueOrDefault(p.Id) ?? p.AccountId ?? p.Id;
       }
       // The owner is always listed as a person, even in a report where no message comes from the
       // phone holder.
-      if (_x.Chat.Person(OwnerId) is null)
-        _x.Chat.Participants.Add(new ChatParticipant { Id = OwnerId, Name = _x.OwnerName.Length > 0 ? _x.OwnerName : _x.SuggestedCustodian.Length > 0 ? _x.SuggestedCustodian : "Phone owner", AccountId = _x.OwnerIds.FirstOrDefault() });
+      if (_extraction.Chat.Person(OwnerId) is null)
+        _extraction.Chat.Participants.Add(new ChatParticipant { Id = OwnerId, Name = _extraction.OwnerName.Length > 0 ? _extraction.OwnerName : _extraction.SuggestedCustodian.Length > 0 ? _extraction.SuggestedCustodian : "Phone owner", AccountId = _extraction.OwnerIds.FirstOrDefault() });
 
       // People in the conversations — a handful of apps do not say who the others in a chat
       // are, and the conversation column reads "1:1" forever without this.
-      foreach (ChatConversation c in _x.Chat.Conversations)
+      foreach (ChatConversation c in _extraction.Chat.Conversations)
       {
-        foreach (string p in _x.Chat.Events.Where(e => e.Conversation == c.Id && e.Participant is not null).Select(e => e.Participant!).Distinct())
+        foreach (string p in _extraction.Chat.Events.Where(e => e.Conversation == c.Id && e.Participant is not null).Select(e => e.Participant!).Distinct())
           if (!c.Participants.Contains(p)) c.Participants.Add(p);
         if (!c.Participants.Contains(OwnerId)) c.Participants.Add(OwnerId);
         // AutoNamed.Add is false for an id that has already been named, so a conversation is never
         // named twice.
-        if (c.Name.Length == 0 && _x.AutoNamed.Add(c.Id))
+        if (c.Name.Length == 0 && _extraction.AutoNamed.Add(c.Id))
           // A conversation the extraction could not name is named after who was in it, and the
           // count of people is said so the list says what it is.
           {
             var ids = c.Participants.Where(p => p != OwnerId).Select(p =>
-              _x.Chat.Person(p)?.Name ?? p).ToList();
+              _extraction.Chat.Person(p)?.Name ?? p).ToList();
             // The app is left out when there are people to name: it already shows in its own column.
             c.Name = ids.Count == 0
               ? c.Platform + " (no one else named)"
               : string.Join(", ", ids.Take(4)) + (ids.Count > 4 ? $" and {ids.Count - 4} more" : "");
           }
-        c.Custom.Add(new ChatCustom("Source SHA-256", _x.Sha256));
-        c.Custom.Add(new ChatCustom("Source file", Path.GetFileName(_x.Source)));
+        c.Custom.Add(new ChatCustom("Source SHA-256", _extraction.Sha256));
+        c.Custom.Add(new ChatCustom("Source file", Path.GetFileName(_extraction.Source)));
         if (c.Participants.Count > 2) c.Custom.Add(new ChatCustom("Group chat", "Yes"));  // the phone holder is in every chat, so more than two people is a group
       }
 
@@ -921,11 +921,11 @@ public static class PhoneReportReader
         string label = type switch { "Contact" => "Contacts", "CalendarEntry" => "Calendar", "Location" => "Locations", _ => type };
         // Each row padded out to the table's final column set — a column can be found partway through
         // the records, and the header is written from the list afterwards.
-        _x.Tables.Add(new PhoneTable(label, _tableColumns[type],
+        _extraction.Tables.Add(new PhoneTable(label, _tableColumns[type],
           [.. rows.Select(r => (IReadOnlyList<string>)[.. r, .. Enumerable.Repeat("", _tableColumns[type].Count - r.Count)])]));
       }
 
-      if (_x.Device.Length == 0) _x.Device = "Phone";
+      if (_extraction.Device.Length == 0) _extraction.Device = "Phone";
     }
   }
 }
