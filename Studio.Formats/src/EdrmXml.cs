@@ -282,14 +282,14 @@ public static class EdrmXml
     public sealed class Writer : IDisposable
     {
         private readonly XmlWriter _xml;
-        private readonly EdrmOptions _o;
+        private readonly EdrmOptions _options;
         private readonly List<(string Parent, string Child)> _links = [];
 
         public Writer(string path, string batchName, EdrmOptions? options = null)
         {
-            _o = options ?? new EdrmOptions();
-            if (_o.BatchName.Length > 0)
-                batchName = _o.BatchName;
+            _options = options ?? new EdrmOptions();
+            if (_options.BatchName.Length > 0)
+                batchName = _options.BatchName;
             _xml = XmlWriter.Create(path, new XmlWriterSettings
             {
                 Indent = true,
@@ -307,15 +307,15 @@ public static class EdrmXml
 
         public void Write(Document doc, IEnumerable<(string Tag, FieldType? Type, string Value)> tags, string? native, string? text, IReadOnlyList<Page> pages)
         {
-            if (!_o.IncludeNatives) native = null;
-            if (!_o.IncludeText) text = null;
-            if (!_o.IncludeImages) pages = [];
+            if (!_options.IncludeNatives) native = null;
+            if (!_options.IncludeText) text = null;
+            if (!_options.IncludeImages) pages = [];
             _xml.WriteStartElement("Document");
             _xml.WriteAttributeString(DocIdColumn, Clean(doc.DocId));
-            var docType = Field(_o.DocTypeField);
+            var docType = Field(_options.DocTypeField);
             if (docType is { Length: > 0 })
                 _xml.WriteAttributeString("DocType", docType);
-            var mime = Field(_o.MimeTypeField);
+            var mime = Field(_options.MimeTypeField);
             if (mime is { Length: > 0 })
                 _xml.WriteAttributeString("MimeType", mime);
 
@@ -342,10 +342,10 @@ public static class EdrmXml
                 WriteFile("Image", images);
             _xml.WriteEndElement();
 
-            if (_o.HasLocation)
+            if (_options.HasLocation)
             {
-                var custodian = Field(_o.CustodianField);
-                var location = Field(_o.LocationField);
+                var custodian = Field(_options.CustodianField);
+                var location = Field(_options.LocationField);
                 if (custodian.Length > 0 || location.Length > 0)
                 {
                     _xml.WriteStartElement("Locations");
@@ -360,7 +360,7 @@ public static class EdrmXml
             }
             _xml.WriteEndElement();                                         // Document
 
-            if (_o.IncludeFamilies && doc.ParentDocId is { } parent)
+            if (_options.IncludeFamilies && doc.ParentDocId is { } parent)
                 _links.Add((parent, doc.DocId));                            // written as Relationships when the batch closes
 
             string Field(string name)
