@@ -244,13 +244,13 @@ internal sealed partial class ChangeHistoryWindow : Window
         left.Children.Add(_status);
         doc.Children.Add(left);
 
-        var root2 = new DockPanel();
+        var outer = new DockPanel();
         DockPanel.SetDock(root, Dock.Top);
         DockPanel.SetDock(doc, Dock.Bottom);
-        root2.Children.Add(root);
-        root2.Children.Add(doc);
-        root2.Children.Add(middle);
-        Content = root2;
+        outer.Children.Add(root);
+        outer.Children.Add(doc);
+        outer.Children.Add(middle);
+        Content = outer;
         ShowStep(null);
 
         PreviewKeyDown += (_, e) =>

@@ -481,10 +481,10 @@ public partial class MainWindow
         var panel = new StackPanel { Margin = new Thickness(14, 10, 14, 10) };
         panel.Children.Add(Ui.Text(count is { } n ? $"{n:N0} documents in {SourceName(source)}." : "The documents in " + SourceName(source) + ".", size: 13));
 
-        var show2 = Ui.Link("Show them in All documents", show, "Open them in the document list.");
-        show2.HorizontalAlignment = HorizontalAlignment.Left;
-        show2.Margin = new Thickness(0, 6, 0, 0);
-        panel.Children.Add(show2);
+        var showLink = Ui.Link("Show them in All documents", show, "Open them in the document list.");
+        showLink.HorizontalAlignment = HorizontalAlignment.Left;
+        showLink.Margin = new Thickness(0, 6, 0, 0);
+        panel.Children.Add(showLink);
 
         return panel;
     }

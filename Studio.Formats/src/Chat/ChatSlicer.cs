@@ -28,7 +28,7 @@ public static class ChatSlicer
     public static IReadOnlyList<ChatSlice> Slice(
         ChatSet set, ChatSplit split, int maxEvents, TimeZoneInfo zone)
     {
-        var out2 = new List<ChatSlice>();
+        var slices = new List<ChatSlice>();
         foreach (var conv in set.Conversations)
         {
             var stream = set.EventsOf(conv.Id).ToList();
@@ -47,10 +47,10 @@ public static class ChatSlicer
 
             // Part numbers count across all slices of a conversation, not within a block.
             for (int i = 0; i < pieces.Count; i++)
-                out2.Add(new ChatSlice(conv, pieces[i], i + 1, pieces.Count));
+                slices.Add(new ChatSlice(conv, pieces[i], i + 1, pieces.Count));
         }
 
-        return out2;
+        return slices;
     }
 
     private static string Key(DateTimeOffset? t, ChatSplit split, TimeZoneInfo zone)
