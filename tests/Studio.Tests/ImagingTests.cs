@@ -246,7 +246,7 @@ public sealed class ImagingTests : IDisposable
         ScriptRunner.Run(project, script, backup: false);
 
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(Directory.GetFiles(Path_("archive"), "*.pdf").Single());
-        Assert.StartsWith("PDF/A-1", Studio.Scripting.Library.HelpersB.PdfALevel(pdf));
+        Assert.StartsWith("PDF/A-1", Studio.Scripting.Library.ScriptHelpers.PdfALevel(pdf));
     }
 
     /// <summary>A project with one document whose page is a letter PDF page with the words KEEP near the top

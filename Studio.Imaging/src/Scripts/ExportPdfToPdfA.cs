@@ -67,12 +67,12 @@ public sealed class ExportPdfToPdfA : Script<ExportPdfToPdfA.Options>
         foreach (var doc in context.Documents)
         {
             context.ThrowIfCancelled();
-            var pdf = HelpersB.PdfFor(context, doc);
+            var pdf = ScriptHelpers.PdfFor(context, doc);
             if (pdf == null) continue;
 
             // The key is the full path, so the clash check runs after SafeFileName, where two
             // different DocIDs can turn into the same name.
-            string target = Path.Combine(folder, HelpersB.SafeFileName(doc.DocId) + ".pdf");
+            string target = Path.Combine(folder, ScriptHelpers.SafeFileName(doc.DocId) + ".pdf");
             if (taken.TryGetValue(target, out var rival))
                 throw new ScriptFailedException(
                     $"{doc.DocId} and {rival.DocId} would be saved as the same file, {Path.GetFileName(target)}. Make their DocIDs different first.");
@@ -97,10 +97,10 @@ public sealed class ExportPdfToPdfA : Script<ExportPdfToPdfA.Options>
             int pageTotal;
             // The document is opened only to read its PDF/A level and is closed before the copy,
             // so the file isn't held open while it is copied.
-            using (var buried = HelpersB.OpenPdf(context, doc, pdf))
+            using (var buried = ScriptHelpers.OpenPdf(context, doc, pdf))
             {
                 if (buried == null) continue;   // the reason is on the document already
-                level = HelpersB.PdfALevel(buried);
+                level = ScriptHelpers.PdfALevel(buried);
             }
             if (level != null)
             {
@@ -181,10 +181,10 @@ public sealed class ExportPdfToPdfA : Script<ExportPdfToPdfA.Options>
         var report = context.Report;
         // The total counts only files written in this run; skipped documents are reported on their
         // own line.
-        report.Line(HelpersB.Count(copied.Rows.Count + made.Rows.Count, "PDF/A file") + " saved in " + folder + ".");
-        if (copied.Rows.Count > 0) report.Line(HelpersB.Count(copied.Rows.Count, "PDF") + " already PDF/A and copied as " + (copied.Rows.Count == 1 ? "it was" : "they were") + ".");
-        if (made.Rows.Count > 0) report.Line(HelpersB.Count(made.Rows.Count, "PDF") + " rebuilt as PDF/A-1b: each page as a picture with its words hidden behind, so it can still be searched.");
-        if (skipped > 0) report.Line(HelpersB.Count(skipped, "document") + " already had a PDF/A copy in the folder and " + (skipped == 1 ? "was" : "were") + " left alone.");
-        if (failed > 0) report.Line(HelpersB.Count(failed, "document") + " couldn't be made; see the notes.");
+        report.Line(ScriptHelpers.Count(copied.Rows.Count + made.Rows.Count, "PDF/A file") + " saved in " + folder + ".");
+        if (copied.Rows.Count > 0) report.Line(ScriptHelpers.Count(copied.Rows.Count, "PDF") + " already PDF/A and copied as " + (copied.Rows.Count == 1 ? "it was" : "they were") + ".");
+        if (made.Rows.Count > 0) report.Line(ScriptHelpers.Count(made.Rows.Count, "PDF") + " rebuilt as PDF/A-1b: each page as a picture with its words hidden behind, so it can still be searched.");
+        if (skipped > 0) report.Line(ScriptHelpers.Count(skipped, "document") + " already had a PDF/A copy in the folder and " + (skipped == 1 ? "was" : "were") + " left alone.");
+        if (failed > 0) report.Line(ScriptHelpers.Count(failed, "document") + " couldn't be made; see the notes.");
     }
 }

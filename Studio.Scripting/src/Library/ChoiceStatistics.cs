@@ -67,7 +67,7 @@ public sealed class ChoiceStatistics : Script<ChoiceStatistics.Options>
             return;
         }
 
-        context.Report.Line(HelpersB.Count(distinctChoices, "different choice") + " across " + HelpersB.Count(documents, "document") + ".");
+        context.Report.Line(ScriptHelpers.Count(distinctChoices, "different choice") + " across " + ScriptHelpers.Count(documents, "document") + ".");
 
         // One table: for each field, the most used choice first.
         ReportTable table = context.Report.Table(Settings.Top > 0 ? $"Top {Settings.Top:N0} choices" : "Choices",

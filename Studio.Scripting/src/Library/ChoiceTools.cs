@@ -24,7 +24,7 @@ public sealed class KeepOnlyListedChoices : Script<KeepOnlyListedChoices.Options
         public string Separator { get; set; } = ";";
 
         public override IEnumerable<string> Check(ScriptContext context)
-            => base.Check(context).Concat(HelpersA.CheckSeparator(Separator, "Choices in text fields are separated by"));
+            => base.Check(context).Concat(MetadataScriptHelpers.CheckSeparator(Separator, "Choices in text fields are separated by"));
     }
 
     public override void Run(ScriptContext context)
@@ -41,7 +41,7 @@ public sealed class KeepOnlyListedChoices : Script<KeepOnlyListedChoices.Options
             context.Step();
             foreach (var field in Settings.Fields)
             {
-                var items = HelpersA.Items(doc, field, Settings.Separator);
+                var items = MetadataScriptHelpers.Items(doc, field, Settings.Separator);
                 // Items are compared as returned; one with spaces round it will not match a
                 // trimmed keep entry.
                 var keptItems = items.Where(keep.Contains).ToList();
@@ -50,11 +50,11 @@ public sealed class KeepOnlyListedChoices : Script<KeepOnlyListedChoices.Options
                 if (keptItems.Count == items.Count)
                     continue;
                 removed += items.Count - keptItems.Count;
-                HelpersA.SetItems(context, doc, field, keptItems, Settings.Separator);
+                MetadataScriptHelpers.SetItems(context, doc, field, keptItems, Settings.Separator);
                 changed++;
             }
         }
-        context.Report.Line($"{HelpersA.Count(removed, "choice")} removed from {HelpersA.Count(changed, "value")}.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(removed, "choice")} removed from {MetadataScriptHelpers.Count(changed, "value")}.");
     }
 }
 
@@ -84,7 +84,7 @@ public sealed class RemoveListedChoices : Script<RemoveListedChoices.Options>
         public string Separator { get; set; } = ";";
 
         public override IEnumerable<string> Check(ScriptContext context)
-            => base.Check(context).Concat(HelpersA.CheckSeparator(Separator, "Choices in text fields are separated by"));
+            => base.Check(context).Concat(MetadataScriptHelpers.CheckSeparator(Separator, "Choices in text fields are separated by"));
     }
 
     public override void Run(ScriptContext context)
@@ -92,7 +92,7 @@ public sealed class RemoveListedChoices : Script<RemoveListedChoices.Options>
         var sourceType = context.FieldType(Settings.SourceField);
         // A choice field's result keeps its type; any other source type gives a multi-line text
         // output.
-        string output = HelpersA.Output(context, Settings.OutputField,
+        string output = MetadataScriptHelpers.Output(context, Settings.OutputField,
             sourceType.IsChoice() ? sourceType : FieldType.TextMultiLine);
 
         long changed = 0;
@@ -100,9 +100,9 @@ public sealed class RemoveListedChoices : Script<RemoveListedChoices.Options>
         {
             context.Step();
             // Each document supplies its own list to remove, matched without regard to case.
-            var remove = new HashSet<string>(HelpersA.Items(doc, Settings.RemoveField, Settings.Separator),
+            var remove = new HashSet<string>(MetadataScriptHelpers.Items(doc, Settings.RemoveField, Settings.Separator),
                                              StringComparer.OrdinalIgnoreCase);
-            var items = HelpersA.Items(doc, Settings.SourceField, Settings.Separator);
+            var items = MetadataScriptHelpers.Items(doc, Settings.SourceField, Settings.Separator);
             // Repeats are also dropped, ignoring case, so the output can change even when nothing
             // was removed.
             var keptItems = items.Where(i => !remove.Contains(i)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -112,8 +112,8 @@ public sealed class RemoveListedChoices : Script<RemoveListedChoices.Options>
                 changed++;
             // The output is written for every document, so a separate output field always receives
             // a full copy of the kept choices.
-            HelpersA.SetItems(context, doc, output, keptItems, Settings.Separator);
+            MetadataScriptHelpers.SetItems(context, doc, output, keptItems, Settings.Separator);
         }
-        context.Report.Line($"Choices removed from {HelpersA.Count(changed, "document")}; results in {output}.");
+        context.Report.Line($"Choices removed from {MetadataScriptHelpers.Count(changed, "document")}; results in {output}.");
     }
 }

@@ -40,7 +40,7 @@ public sealed class CompressPdfFiles : Script<CompressPdfFiles.Options>
         foreach (ScriptDocument document in context.Documents)
         {
             context.Step();
-            string? path = HelpersB.PdfFor(context, document);
+            string? path = ScriptHelpers.PdfFor(context, document);
             // Several documents can share one PDF; each file is compressed only once per run.
             if (path == null || !reserved.Add(path)) continue;
 
@@ -48,7 +48,7 @@ public sealed class CompressPdfFiles : Script<CompressPdfFiles.Options>
             // otherwise it is treated as the native.
             bool isImage = System.Linq.Enumerable.Any(document.Pages, p => string.Equals(p.ImagePath, path, StringComparison.OrdinalIgnoreCase));
             if (!isImage && !options.IncludeNatives) { context.Report.Count("Documents", "Native PDF left as it is"); continue; }
-            if (HelpersB.IsProtected(context, document, path)) continue;
+            if (ScriptHelpers.IsProtected(context, document, path)) continue;
 
             // Saved to a temporary file next to the original so the final move stays in the same
             // folder, and a failure leaves the original untouched. The random suffix keeps runs
@@ -103,7 +103,7 @@ public sealed class CompressPdfFiles : Script<CompressPdfFiles.Options>
             }
         }
         // Bytes are shown in MB: 1,572,864 bytes saved shows as 1.5 MB.
-        context.Report.Line($"{HelpersB.Count(count, "PDF")} compressed, saving {saved / 1024.0 / 1024:N1} MB.");
+        context.Report.Line($"{ScriptHelpers.Count(count, "PDF")} compressed, saving {saved / 1024.0 / 1024:N1} MB.");
         context.Report.Line("The PDFs were changed on disk; Undo doesn't put them back.");
     }
 }

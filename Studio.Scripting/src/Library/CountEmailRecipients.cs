@@ -40,7 +40,7 @@ public sealed class CountEmailRecipients : FieldScript<CountEmailRecipients.Opti
     {
         // Fields left blank are skipped; Check makes sure at least one field is set.
         var fields = new[] { Settings.ToField, Settings.CcField, Settings.BccField }.Where(f => !string.IsNullOrWhiteSpace(f));
-        var recipients = fields.SelectMany(f => HelpersB.Recipients(document.Text(f))).ToList();
+        var recipients = fields.SelectMany(f => ScriptHelpers.Recipients(document.Text(f))).ToList();
         // No recipients gives null, not 0, so e-mails with empty address fields stay blank.
         if (recipients.Count == 0) return null;
         // Duplicates are found by case-insensitive text match, so the same person written in two

@@ -37,7 +37,7 @@ public sealed class CountTopEmailDomains : Script<CountTopEmailDomains.Options>
             context.Step();
             foreach (var field in Settings.Fields)
             {
-                foreach (var address in HelpersA.ParseEmails(doc.Text(field)))
+                foreach (var address in MetadataScriptHelpers.ParseEmails(doc.Text(field)))
                 {
                     // Addresses with no domain part are skipped and left out of the address total
                     // too.
@@ -63,7 +63,7 @@ public sealed class CountTopEmailDomains : Script<CountTopEmailDomains.Options>
             table.Add(domain, times);
         // The totals cover every address and domain found, not only the ones listed; 25 addresses
         // from 7 domains with Top 3 still reads "25 addresses found, from 7 domains".
-        context.Report.Line($"{HelpersA.Count(addresses, "address", "addresses")} found, " +
-                           $"from {HelpersA.Count(domains.Count, "domain")}.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(addresses, "address", "addresses")} found, " +
+                           $"from {MetadataScriptHelpers.Count(domains.Count, "domain")}.");
     }
 }

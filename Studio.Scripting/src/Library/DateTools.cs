@@ -62,7 +62,7 @@ internal static class DateHelpers
         object store = context.FieldType(field).IsText() || context.FieldType(field).IsChoice()
             ? value.Value.ToString(format, CultureInfo.InvariantCulture)
             : value.Value;
-        return HelpersA.TrySet(context, doc, field, store);
+        return MetadataScriptHelpers.TrySet(context, doc, field, store);
     }
 
     /// <summary>A problem with a date format string, for a <c>Check</c>.</summary>
@@ -177,7 +177,7 @@ public sealed class MergeDateAndTimeFields : Script<MergeDateAndTimeFields.Optio
         // Output fields are resolved or created once before the loop, as date fields, so new
         // fields get one type for every document.
         var pairs = Settings.Pairs()
-                            .Select(p => (p.Date, p.Time, Output: HelpersA.Output(context, p.Output, FieldType.Date)))
+                            .Select(p => (p.Date, p.Time, Output: MetadataScriptHelpers.Output(context, p.Output, FieldType.Date)))
                             .ToList();
         long merged = 0;
         foreach (var doc in context.Documents)
@@ -212,7 +212,7 @@ public sealed class MergeDateAndTimeFields : Script<MergeDateAndTimeFields.Optio
                     merged++;
             }
         }
-        context.Report.Line($"{HelpersA.Count(merged, "date")} merged.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(merged, "date")} merged.");
     }
 }
 
@@ -355,7 +355,7 @@ public sealed class ConvertTimeZone : Script<ConvertTimeZone.Options>
         var from = Zone(Settings.From, Settings.OtherFrom, out var _)!;
         var to = Zone(Settings.To, Settings.OtherTo, out var _)!;
         var targets = Settings.Fields
-                              .Select(f => (Field: f, Output: Settings.Overwrite ? f : HelpersA.Output(context, f + Settings.NewFieldEnding.Trim(), FieldType.Date)))
+                              .Select(f => (Field: f, Output: Settings.Overwrite ? f : MetadataScriptHelpers.Output(context, f + Settings.NewFieldEnding.Trim(), FieldType.Date)))
                               .ToList();
 
         long converted = 0, midnight = 0;
@@ -396,9 +396,9 @@ public sealed class ConvertTimeZone : Script<ConvertTimeZone.Options>
                     converted++;
             }
         }
-        context.Report.Line($"{HelpersA.Count(converted, "value")} converted from {from.DisplayName} to {to.DisplayName}.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(converted, "value")} converted from {from.DisplayName} to {to.DisplayName}.");
         if (midnight > 0)
-            context.Report.Line($"{HelpersA.Count(midnight, "value")} had a date but no time and {(midnight == 1 ? "was" : "were")} left as {(midnight == 1 ? "it was" : "they were")} (see the notes).");
+            context.Report.Line($"{MetadataScriptHelpers.Count(midnight, "value")} had a date but no time and {(midnight == 1 ? "was" : "were")} left as {(midnight == 1 ? "it was" : "they were")} (see the notes).");
     }
 }
 
@@ -441,7 +441,7 @@ public sealed class SortDateCreator : Script<SortDateCreator.Options>
 
     public override void Run(ScriptContext context)
     {
-        string output = HelpersA.Output(context, Settings.OutputField, FieldType.Date);
+        string output = MetadataScriptHelpers.Output(context, Settings.OutputField, FieldType.Date);
         var fields = Settings.DateFields().ToList();
 
         // Fields are tried in the chosen order, and the first one that parses wins; unreadable
@@ -470,8 +470,8 @@ public sealed class SortDateCreator : Script<SortDateCreator.Options>
             // from a past run does not remain.
             DateHelpers.Write(context, doc, output, chosen, Settings.TextFormat);
         }
-        context.Report.Line($"Sort date set for {HelpersA.Count(filled, "document")}.");
+        context.Report.Line($"Sort date set for {MetadataScriptHelpers.Count(filled, "document")}.");
         if (emptyCount > 0)
-            context.Report.Line($"{HelpersA.Count(emptyCount, "document")} had no usable date{(Settings.UseParentDate ? " (on the document or its parent)" : "")} and {(emptyCount == 1 ? "was" : "were")} left empty.");
+            context.Report.Line($"{MetadataScriptHelpers.Count(emptyCount, "document")} had no usable date{(Settings.UseParentDate ? " (on the document or its parent)" : "")} and {(emptyCount == 1 ? "was" : "were")} left empty.");
     }
 }

@@ -21,7 +21,7 @@ public sealed class DetectPasswordProtectedPdfs : FieldScript<DetectPasswordProt
 
     protected override object? Calculate(ScriptDocument document, ScriptContext context)
     {
-        string? path = HelpersB.PdfFor(context, document);
+        string? path = ScriptHelpers.PdfFor(context, document);
         if (path == null) return null;
 
         try

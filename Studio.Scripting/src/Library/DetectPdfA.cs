@@ -17,14 +17,14 @@ public sealed class DetectPdfA : FieldScript<DetectPdfA.Options>
 
     protected override object? Calculate(ScriptDocument document, ScriptContext context)
     {
-        string? path = HelpersB.PdfFor(context, document);
+        string? path = ScriptHelpers.PdfFor(context, document);
         if (path == null) return null;
 
-        using PdfDocument? pdf = HelpersB.OpenPdf(context, document, path);
+        using PdfDocument? pdf = ScriptHelpers.OpenPdf(context, document, path);
         if (pdf == null) return null;
 
         // Any PDF that doesn't declare a level is recorded as "Not PDF/A" rather than left empty.
-        string level = HelpersB.PdfALevel(pdf) ?? "Not PDF/A";
+        string level = ScriptHelpers.PdfALevel(pdf) ?? "Not PDF/A";
         // The report counts documents per level, using the same text that goes in the field.
         context.Report.Count("PDF/A levels", level);
         return level;

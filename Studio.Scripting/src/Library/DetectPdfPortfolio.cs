@@ -25,17 +25,17 @@ public sealed class DetectPdfPortfolio : Script<DetectPdfPortfolio.Options>
     public override void Run(ScriptContext context)
     {
         Options options = Settings;
-        string flagField = HelpersB.OutputField(context, options.PortfolioField, FieldType.YesNo);
-        string? countField = string.IsNullOrWhiteSpace(options.AttachmentsField) ? null : HelpersB.OutputField(context, options.AttachmentsField, FieldType.Number);
+        string flagField = ScriptHelpers.OutputField(context, options.PortfolioField, FieldType.YesNo);
+        string? countField = string.IsNullOrWhiteSpace(options.AttachmentsField) ? null : ScriptHelpers.OutputField(context, options.AttachmentsField, FieldType.Number);
         long portfolios = 0, withAttachments = 0;
 
         foreach (ScriptDocument document in context.Documents)
         {
             context.Step();
-            string? path = HelpersB.PdfFor(context, document);
+            string? path = ScriptHelpers.PdfFor(context, document);
             if (path == null) continue;
 
-            using PdfDocument? pdf = HelpersB.OpenPdf(context, document, path);
+            using PdfDocument? pdf = ScriptHelpers.OpenPdf(context, document, path);
             if (pdf == null) continue;
             try
             {
@@ -55,6 +55,6 @@ public sealed class DetectPdfPortfolio : Script<DetectPdfPortfolio.Options>
                 continue;
             }
         }
-        context.Report.Line(HelpersB.Count(portfolios, "PDF portfolio") + " found; " + HelpersB.Count(withAttachments, "PDF") + " have files attached inside.");
+        context.Report.Line(ScriptHelpers.Count(portfolios, "PDF portfolio") + " found; " + ScriptHelpers.Count(withAttachments, "PDF") + " have files attached inside.");
     }
 }

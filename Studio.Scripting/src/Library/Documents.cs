@@ -82,7 +82,7 @@ public sealed class TagDocuments : Script<TagDocuments.Options>
         // is matched as `ABC 1`. Duplicates and blanks drop out here, and the set's comparer
         // decides what counts as a duplicate.
         var wanted = given.Select(v => v.Trim().Trim('"').Trim()).Where(v => v.Length > 0).ToHashSet(comparer);
-        string field = HelpersB.OutputField(context, Settings.TagField, FieldType.Text);
+        string field = ScriptHelpers.OutputField(context, Settings.TagField, FieldType.Text);
 
         // A document can be chosen on either the whole value of a field or, with a
         // separator, one of several values in it, so both have to be tried.
@@ -100,7 +100,7 @@ public sealed class TagDocuments : Script<TagDocuments.Options>
             doc.Set(field, Settings.TagValue);
             taggedDocuments++;
         }
-        context.Report.Line(HelpersB.Count(taggedDocuments, "document") + " tagged in " + field + ".");
+        context.Report.Line(ScriptHelpers.Count(taggedDocuments, "document") + " tagged in " + field + ".");
 
         // Values that didn't match anything — whether they fell outside this run
         // (a partial run) or matched no document at all.
@@ -122,13 +122,13 @@ public sealed class TagDocuments : Script<TagDocuments.Options>
         List<string> noMatch = unmatched.Where(v => !outside.Contains(v)).Order(StringComparer.OrdinalIgnoreCase).ToList();
         if (outside.Count > 0)
         {
-            context.Report.Line($"{HelpersB.Count(outside.Count, "value")} in the list belong{(outside.Count == 1 ? "s" : "")} to documents outside the chosen documents, so {(outside.Count == 1 ? "it was" : "they were")} not tagged.");
+            context.Report.Line($"{ScriptHelpers.Count(outside.Count, "value")} in the list belong{(outside.Count == 1 ? "s" : "")} to documents outside the chosen documents, so {(outside.Count == 1 ? "it was" : "they were")} not tagged.");
             ReportTable table = context.Report.Table("Values outside the chosen documents", "Value");
             foreach (string value in outside.Order(StringComparer.OrdinalIgnoreCase)) table.Add(value);
         }
         if (noMatch.Count > 0)
         {
-            context.Report.Line(HelpersB.Count(noMatch.Count, "value") + " in the list matched no document.");
+            context.Report.Line(ScriptHelpers.Count(noMatch.Count, "value") + " in the list matched no document.");
             ReportTable table = context.Report.Table("Values with no match", "Value");
             foreach (string value in noMatch) table.Add(value);
         }
@@ -229,7 +229,7 @@ public sealed class SampleDocuments : Script<SampleDocuments.Options>
     /// <inheritdoc/>
     public override void Run(ScriptContext context)
     {
-        string field = HelpersB.OutputField(context, Settings.FlagField, FieldType.Check);
+        string field = ScriptHelpers.OutputField(context, Settings.FlagField, FieldType.Check);
         IReadOnlyList<ScriptDocument> docs = context.Documents;
         // The percentage is rounded up, so any non-empty set gives at least one document. For
         // example, 10% of 95 gives 9.5, rounded up to 10, and 1% of 5 gives 1. A number larger
@@ -257,7 +257,7 @@ public sealed class SampleDocuments : Script<SampleDocuments.Options>
             if (picked.Contains(i)) docs[i].Set(field, true);
             else if (Settings.ClearOthers) docs[i].Clear(field);
         }
-        context.Report.Line($"{HelpersB.Count(sampleSize, "document")} of {docs.Count:N0} picked and flagged in {field}.");
+        context.Report.Line($"{ScriptHelpers.Count(sampleSize, "document")} of {docs.Count:N0} picked and flagged in {field}.");
         // The seed is written with invariant culture so it carries no group separators and can be
         // pasted straight back in.
         context.Report.Line("To draw the same sample again from the same documents, use " + seed.ToString(CultureInfo.InvariantCulture) + " as the repeatable sample number.");
@@ -305,7 +305,7 @@ public sealed class MergeAttachmentPagesToParent : Script<MergeAttachmentPagesTo
     {
         // The flag is only wanted when the attachments are kept.
         string? flag = Settings.Afterwards == AfterMerge.FlagAttachments
-            ? HelpersB.OutputField(context, Settings.FlagField, FieldType.Check) : null;
+            ? ScriptHelpers.OutputField(context, Settings.FlagField, FieldType.Check) : null;
         long mergedInto = 0, attachmentsMerged = 0, left = 0, skippedNoParent = 0;
         // A set of the chosen documents, so checking whether a parent is in this run is quick.
         var chosen = context.Documents.ToHashSet();
@@ -337,7 +337,7 @@ public sealed class MergeAttachmentPagesToParent : Script<MergeAttachmentPagesTo
             var children = doc.Descendants.Where(d => !d.IsRemoved).ToList();
             // The whole family is skipped if any member shares one file, so the family is never
             // left half-merged.
-            if (HelpersB.PagesShareOneFile(doc) || children.Any(HelpersB.PagesShareOneFile))
+            if (ScriptHelpers.PagesShareOneFile(doc) || children.Any(ScriptHelpers.PagesShareOneFile))
             {
                 // Moving a page isn't possible while it shares its file with others.
                 context.Note(doc, "Skipped: this family has pages in one multi-page file, so pages can't be moved one by one.");
@@ -372,9 +372,9 @@ public sealed class MergeAttachmentPagesToParent : Script<MergeAttachmentPagesTo
             // all had no pages does not count.
             if (movedHere > 0) mergedInto++;
         }
-        context.Report.Line(HelpersB.Count(attachmentsMerged, "attachment") + " merged into " + HelpersB.Count(mergedInto, "parent document") + ".");
-        if (left > 0) context.Report.Line(HelpersB.Count(left, "attachment") + " with no pages " + (left == 1 ? "was" : "were") + " left alone (see the notes).");
-        if (skippedNoParent > 0) context.Report.Line(HelpersB.Count(skippedNoParent, "attachment") + " skipped because the parent document wasn't chosen.");
+        context.Report.Line(ScriptHelpers.Count(attachmentsMerged, "attachment") + " merged into " + ScriptHelpers.Count(mergedInto, "parent document") + ".");
+        if (left > 0) context.Report.Line(ScriptHelpers.Count(left, "attachment") + " with no pages " + (left == 1 ? "was" : "were") + " left alone (see the notes).");
+        if (skippedNoParent > 0) context.Report.Line(ScriptHelpers.Count(skippedNoParent, "attachment") + " skipped because the parent document wasn't chosen.");
         context.Report.Line(flag is null ? "Merged attachments were removed." : "Merged attachments were kept without their pages and flagged in " + flag + ".");
     }
 }
@@ -405,9 +405,9 @@ public sealed class UnitizeSinglePageDocuments : Script<UnitizeSinglePageDocumen
         {
             context.Step();
             if (doc.IsRemoved) continue;
-            // The break test uses HelpersB.IsSet, which the help text says treats No / N / 0 as
+            // The break test uses ScriptHelpers.IsSet, which the help text says treats No / N / 0 as
             // empty. A break record itself is never joined into an earlier document.
-            if (HelpersB.IsSet(doc.Text(Settings.BreakField)))
+            if (ScriptHelpers.IsSet(doc.Text(Settings.BreakField)))
             {
                 current = doc; sawRecord = true; documents++;
             }
@@ -436,7 +436,7 @@ public sealed class UnitizeSinglePageDocuments : Script<UnitizeSinglePageDocumen
                 joined++;
             }
         }
-        context.Report.Line(HelpersB.Count(joined, "page record") + " joined into " + HelpersB.Count(documents, "document") + ".");
+        context.Report.Line(ScriptHelpers.Count(joined, "page record") + " joined into " + ScriptHelpers.Count(documents, "document") + ".");
     }
 }
 
@@ -491,7 +491,7 @@ public sealed class FilterPagesByRanges : Script<FilterPagesByRanges.Options>
     /// <inheritdoc/>
     public override void Run(ScriptContext context)
     {
-        string? log = string.IsNullOrWhiteSpace(Settings.LogField) ? null : HelpersB.OutputField(context, Settings.LogField, FieldType.Text);
+        string? log = string.IsNullOrWhiteSpace(Settings.LogField) ? null : ScriptHelpers.OutputField(context, Settings.LogField, FieldType.Text);
         long documents = 0, removed = 0;
         foreach (ScriptDocument doc in context.Documents)
         {
@@ -501,7 +501,7 @@ public sealed class FilterPagesByRanges : Script<FilterPagesByRanges.Options>
             // pages is skipped too, which also keeps `Pages[0]` below from being reached with
             // none.
             if (range.Length == 0 || doc.PageCount == 0) continue;
-            if (HelpersB.PagesShareOneFile(doc))
+            if (ScriptHelpers.PagesShareOneFile(doc))
             {
                 context.Note(doc, "Skipped: its pages are all in one multi-page file, so pages can't be kept or removed one by one.");
                 continue;
@@ -526,12 +526,12 @@ public sealed class FilterPagesByRanges : Script<FilterPagesByRanges.Options>
             doc.Pages.Clear();
             doc.Pages.AddRange(keep);
             // Renumbering is skipped when every page was removed or the first page had no number.
-            if (Settings.Renumber && keep.Count > 0 && first.HasNumber) HelpersB.Renumber(doc.Pages, first);
-            if (log is not null) doc.Set(log, "Removed " + HelpersB.Count(gone, "page") + ".");
+            if (Settings.Renumber && keep.Count > 0 && first.HasNumber) ScriptHelpers.Renumber(doc.Pages, first);
+            if (log is not null) doc.Set(log, "Removed " + ScriptHelpers.Count(gone, "page") + ".");
             documents++;
             removed += gone;
         }
-        context.Report.Line(HelpersB.Count(removed, "page") + " removed from " + HelpersB.Count(documents, "document") + ".");
+        context.Report.Line(ScriptHelpers.Count(removed, "page") + " removed from " + ScriptHelpers.Count(documents, "document") + ".");
     }
 
     // Page numbers in document order, e.g. "1, 3-5, 7".

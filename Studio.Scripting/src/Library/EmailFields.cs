@@ -57,7 +57,7 @@ internal static class EmailExtract
         // Each destination is set up on its own: the From one as a single-line field, the others
         // as multi-line fields.
         List<(string Field, string Output)> pairs = settings.Pairs()
-            .Select(p => (p.Field, HelpersA.Output(context, p.Output,
+            .Select(p => (p.Field, MetadataScriptHelpers.Output(context, p.Output,
                           string.Equals(p.Field, settings.FromField.Trim(), StringComparison.OrdinalIgnoreCase)
                               ? FieldType.Text : FieldType.Multiline))).ToList();
 
@@ -69,16 +69,16 @@ internal static class EmailExtract
             {
                 // Values that come out empty are dropped, and duplicates are removed ignoring
                 // case, keeping the first one as it was spelled.
-                List<string> values = pick(HelpersA.ParseEmails(d.Text(field)))
+                List<string> values = pick(MetadataScriptHelpers.ParseEmails(d.Text(field)))
                     .Where(s => s.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 object? before = d.Get(output);
                 // Always written, even with no values, so an output left over from an earlier run
                 // is cleared.
-                HelpersA.SetItems(context, d, output, values, ";");
+                MetadataScriptHelpers.SetItems(context, d, output, values, ";");
                 // Counts only the documents whose output actually changed and now holds something.
                 if (values.Count > 0 && !Equals(before, d.Get(output))) written++;
             }
         }
-        context.Report.Line($"{HelpersA.Count(written, "value", null)} of {what} written.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(written, "value", null)} of {what} written.");
     }
 }

@@ -70,9 +70,9 @@ public sealed class ExpandBatesRanges : Script<ExpandBatesRanges.Options>
                 numbers++;
             }
         }
-        context.Report.Line(HelpersB.Count(numbers, "Bates number") + " listed.");
+        context.Report.Line(ScriptHelpers.Count(numbers, "Bates number") + " listed.");
         if (numbers > MaxRows)
-            context.Report.Line($"The table shows the first {MaxRows:N0}; {HelpersB.Count(numbers - MaxRows, "Bates number")} " +
+            context.Report.Line($"The table shows the first {MaxRows:N0}; {ScriptHelpers.Count(numbers - MaxRows, "Bates number")} " +
                 $"{(numbers - MaxRows == 1 ? "was" : "were")} left out to keep the report a workable size.");
     }
 

@@ -236,13 +236,13 @@ public sealed class RenameFileResources : Script<RenameFileResources.Options>
         var copy = Settings.Mode == RenameMode.CopyToNewFolder;
         // The result maps each original path to its new one, and holds only the files actually
         // transferred. Files that weren't transferred are counted as left as they were.
-        var done = HelpersB.Transfer(context, plan, copy);
+        var done = ScriptHelpers.Transfer(context, plan, copy);
 
         if (!copy)
         {
             // Every document pointing at a moved or renamed file is relinked:
             // the natives, the images and the text.
-            HelpersB.Relink(context, done);
+            ScriptHelpers.Relink(context, done);
         }
         else
         {
@@ -262,9 +262,9 @@ public sealed class RenameFileResources : Script<RenameFileResources.Options>
         var verb = Settings.Mode == RenameMode.CopyToNewFolder ? "copied"
                  : Settings.Mode == RenameMode.MoveToNewFolder ? "moved"
                  : "renamed";
-        context.Report.Line($"{HelpersB.Count(done.Count, "file")} {verb}; {HelpersB.Count(plan.Count - done.Count, "file")} left as they were.");
+        context.Report.Line($"{ScriptHelpers.Count(done.Count, "file")} {verb}; {ScriptHelpers.Count(plan.Count - done.Count, "file")} left as they were.");
         if (skipped > 0)
-            context.Report.Line(HelpersB.Count(skipped, "file") + " skipped (see the notes).");
+            context.Report.Line(ScriptHelpers.Count(skipped, "file") + " skipped (see the notes).");
     }
 
     static void FileToRename(ScriptContext context, ScriptDocument doc, string path, string newName, bool inPlace,
@@ -274,7 +274,7 @@ public sealed class RenameFileResources : Script<RenameFileResources.Options>
         if (inPlace)
         {
             // Only the file name changes: the folder path stays as it is.
-            plan.Add((doc, path, HelpersB.NewPath(path, newName)));
+            plan.Add((doc, path, ScriptHelpers.NewPath(path, newName)));
             return;
         }
         var folder = ChangeFolder(Path.GetDirectoryName(path) ?? "", find, replace);
@@ -286,7 +286,7 @@ public sealed class RenameFileResources : Script<RenameFileResources.Options>
         }
         // The DocID or page number is made safe for a file name, and the original extension is
         // kept.
-        plan.Add((doc, path, Path.Combine(folder, HelpersB.SafeFileName(newName) + Path.GetExtension(path))));
+        plan.Add((doc, path, Path.Combine(folder, ScriptHelpers.SafeFileName(newName) + Path.GetExtension(path))));
     }
 
     // Changes one part of a folder path, with the same level marks (\ and /)
@@ -343,8 +343,8 @@ public sealed class PopulateNativeFileDates : Script<PopulateNativeFileDates.Opt
 
     public override void Run(ScriptContext context)
     {
-        var created = HelpersB.OutputField(context, Settings.CreatedField, FieldType.DateTime);
-        var modified = HelpersB.OutputField(context, Settings.ModifiedField, FieldType.DateTime);
+        var created = ScriptHelpers.OutputField(context, Settings.CreatedField, FieldType.DateTime);
+        var modified = ScriptHelpers.OutputField(context, Settings.ModifiedField, FieldType.DateTime);
         long done = 0;
         foreach (var doc in context.Documents)
         {
@@ -357,7 +357,7 @@ public sealed class PopulateNativeFileDates : Script<PopulateNativeFileDates.Opt
             doc.Set(modified, info.LastWriteTime);
             done++;
         }
-        context.Report.Line("Dates filled in for " + HelpersB.Count(done, "document") + ".");
+        context.Report.Line("Dates filled in for " + ScriptHelpers.Count(done, "document") + ".");
     }
 }
 
@@ -396,7 +396,7 @@ public sealed class TextFilesToField : Script<TextFilesToField.Options>
 
     public override void Run(ScriptContext context)
     {
-        var target = HelpersB.OutputField(context, Settings.TargetField, FieldType.Text);
+        var target = ScriptHelpers.OutputField(context, Settings.TargetField, FieldType.Text);
         var encoding = Settings.Encoding switch
         {
             TextEncoding.Utf8 => TextEncodings.Utf8,
@@ -416,7 +416,7 @@ public sealed class TextFilesToField : Script<TextFilesToField.Options>
             foreach (var path in doc.TextFiles.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 if (!File.Exists(path)) { context.Note(doc, "The text file isn't there: " + path); continue; }
-                try { parts.Add(HelpersB.ReadText(path, encoding, out _)); }
+                try { parts.Add(ScriptHelpers.ReadText(path, encoding, out _)); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     // An unreadable file leaves the field as it was, rather
@@ -435,7 +435,7 @@ public sealed class TextFilesToField : Script<TextFilesToField.Options>
             doc.Set(target, text);
             done++;
         }
-        context.Report.Line($"Text copied into {target} for {HelpersB.Count(done, "document")}.");
+        context.Report.Line($"Text copied into {target} for {ScriptHelpers.Count(done, "document")}.");
     }
 }
 
@@ -461,7 +461,7 @@ public sealed class RenameConfidentialNatives : Script<RenameConfidentialNatives
     public override void Run(ScriptContext context)
     {
         var pathField = string.IsNullOrWhiteSpace(Settings.PathField) ? null
-            : HelpersB.OutputField(context, Settings.PathField, FieldType.String);
+            : ScriptHelpers.OutputField(context, Settings.PathField, FieldType.String);
 
         // All designations in use are collected first, so that one added by
         // an earlier run is taken off before the new one goes on.
@@ -511,19 +511,19 @@ public sealed class RenameConfidentialNatives : Script<RenameConfidentialNatives
                 plan.Add((doc, path, Path.Combine(folder, renamed + Path.GetExtension(path))));
         }
 
-        var done = HelpersB.Transfer(context, plan, copy: false);
+        var done = ScriptHelpers.Transfer(context, plan, copy: false);
         // Every document linking to a renamed native is relinked before the optional path field is
         // written.
-        HelpersB.Relink(context, done);
+        ScriptHelpers.Relink(context, done);
         foreach (var (doc, from, _) in plan)
             if (done.TryGetValue(from, out var now) && pathField is not null)
                 doc.Set(pathField, now);
 
-        context.Report.Line(HelpersB.Count(done.Count, "native") + " renamed.");
+        context.Report.Line(ScriptHelpers.Count(done.Count, "native") + " renamed.");
     }
 
     static string Suffix(string value) =>
-        HelpersB.SafeFileName(value.Trim().Replace(' ', '_')).Trim('_');
+        ScriptHelpers.SafeFileName(value.Trim().Replace(' ', '_')).Trim('_');
 
     string Designation(ScriptDocument doc) =>
         string.Join("_", doc.Values(Settings.DesignationField, ";").Select(Suffix).Where(s => s.Length > 0));
@@ -608,7 +608,7 @@ public sealed class CheckLoadFileHeaders : Script<CheckLoadFileHeaders.Options>
         foreach (var name in names)
             context.Report.Count("Headings", name,
                 all.Count(h => h.headers.Contains(name, StringComparer.OrdinalIgnoreCase)));
-        context.Report.Line(HelpersB.Count(names.Count, "different heading") + " found in " + HelpersB.Count(all.Count, "file") + ".");
+        context.Report.Line(ScriptHelpers.Count(names.Count, "different heading") + " found in " + ScriptHelpers.Count(all.Count, "file") + ".");
 
         // No grid is written when no file could be read.
         if (!string.IsNullOrWhiteSpace(Settings.GridFile) && all.Count > 0)

@@ -43,10 +43,10 @@ public sealed class ExtractPdfText : Script<ExtractPdfText.Options>
         foreach (ScriptDocument document in context.Documents)
         {
             context.Step();
-            string? pdf = HelpersB.PdfFor(context, document);
+            string? pdf = ScriptHelpers.PdfFor(context, document);
             if (pdf == null) continue;
 
-            using PdfDocument? source = HelpersB.OpenPdf(context, document, pdf);
+            using PdfDocument? source = ScriptHelpers.OpenPdf(context, document, pdf);
             if (source == null) continue;
             var text = new StringBuilder();
             try
@@ -78,7 +78,7 @@ public sealed class ExtractPdfText : Script<ExtractPdfText.Options>
                 continue;
             }
 
-            string path = HelpersA.FreePath(folder, HelpersA.SafeFileName(document.DocId) + ".txt", reserved);
+            string path = MetadataScriptHelpers.FreePath(folder, MetadataScriptHelpers.SafeFileName(document.DocId) + ".txt", reserved);
             File.WriteAllText(path, result, TextEncodings.Utf8WithBom);
             written++;
             context.Report.Count("Documents", "Text extracted");
@@ -91,7 +91,7 @@ public sealed class ExtractPdfText : Script<ExtractPdfText.Options>
             }
         }
 
-        context.Report.Line(HelpersB.Count(written, "text file") + " saved in " + folder + ".");
-        if (empty > 0) context.Report.Line(HelpersB.Count(empty, "PDF") + " had no text to extract (probably scans).");
+        context.Report.Line(ScriptHelpers.Count(written, "text file") + " saved in " + folder + ".");
+        if (empty > 0) context.Report.Line(ScriptHelpers.Count(empty, "PDF") + " had no text to extract (probably scans).");
     }
 }

@@ -93,6 +93,6 @@ public sealed class FieldProfile : Script<FieldProfile.Options>
         }
 
         var empty = fields.Count(f => stats[f].Filled == 0);
-        context.Report.Line($"{HelpersA.Count(fields.Count, "field")} profiled across {HelpersA.Count(total, "document")}" + (empty > 0 ? $"; {HelpersA.Count(empty, "field")} empty in every document." : "."));
+        context.Report.Line($"{MetadataScriptHelpers.Count(fields.Count, "field")} profiled across {MetadataScriptHelpers.Count(total, "document")}" + (empty > 0 ? $"; {MetadataScriptHelpers.Count(empty, "field")} empty in every document." : "."));
     }
 }

@@ -114,10 +114,10 @@ public sealed class FindBatesGaps : Script<FindBatesGaps.Options>
         }
 
         context.Report.Line(gaps == 0 && overlaps == 0
-            ? "No gaps or overlaps in " + HelpersA.Count(ranges.Count, "document") + "."
-            : $"{HelpersA.Count(gaps, "gap")} and {HelpersA.Count(overlaps, "overlap")} found in {HelpersA.Count(ranges.Count, "document")}.");
-        if (renumbered > 0) context.Report.Line("The Bates prefix or padding changes " + HelpersA.Count(renumbered, "time") + "; those points aren't counted as gaps.");
-        if (unnumbered > 0) context.Report.Line(HelpersA.Count(unnumbered, "document") + " had no Bates number and " + (unnumbered == 1 ? "was" : "were") + " skipped.");
+            ? "No gaps or overlaps in " + MetadataScriptHelpers.Count(ranges.Count, "document") + "."
+            : $"{MetadataScriptHelpers.Count(gaps, "gap")} and {MetadataScriptHelpers.Count(overlaps, "overlap")} found in {MetadataScriptHelpers.Count(ranges.Count, "document")}.");
+        if (renumbered > 0) context.Report.Line("The Bates prefix or padding changes " + MetadataScriptHelpers.Count(renumbered, "time") + "; those points aren't counted as gaps.");
+        if (unnumbered > 0) context.Report.Line(MetadataScriptHelpers.Count(unnumbered, "document") + " had no Bates number and " + (unnumbered == 1 ? "was" : "were") + " skipped.");
         // Empty tables are dropped so the report shows only tables that have rows.
         if (gaps == 0) context.Report.Tables.Remove(table);
         if (overlaps == 0) context.Report.Tables.Remove(loose);

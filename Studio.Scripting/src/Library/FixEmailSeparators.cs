@@ -42,7 +42,7 @@ public sealed class FixEmailSeparators : Script<FixEmailSeparators.Options>
     /// "Separator now" can be " , " while the rule stays about the comma itself.</summary>
     internal static string Sep(string? typed)
     {
-        string unescaped = HelpersA.Unescape(typed ?? "");
+        string unescaped = MetadataScriptHelpers.Unescape(typed ?? "");
         // A separator made only of blanks, such as " " or "\t", is kept as it is, since trimming
         // it would leave nothing.
         return unescaped.Trim().Length != 0 ? unescaped.Trim() : unescaped;
@@ -61,7 +61,7 @@ public sealed class FixEmailSeparators : Script<FixEmailSeparators.Options>
                  ? Regex.Escape(old) + @"\s*(?=[^\s(])"
                  : @"\s*" + Regex.Escape(old) + @"\s*"));
         // A blank new separator is used as it is; any other goes through JoinWith.
-        string replacement = @new.Trim().Length == 0 ? @new : HelpersA.JoinWith(@new);
+        string replacement = @new.Trim().Length == 0 ? @new : MetadataScriptHelpers.JoinWith(@new);
 
         long fixedCount = 0;
         foreach (ScriptDocument d in context.Documents)
@@ -86,6 +86,6 @@ public sealed class FixEmailSeparators : Script<FixEmailSeparators.Options>
                 }
             }
         }
-        context.Report.Line($"{HelpersA.Count(fixedCount, "value", null)} fixed.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(fixedCount, "value", null)} fixed.");
     }
 }

@@ -94,7 +94,7 @@ public sealed class FlagInconsistentGroups : Script<FlagInconsistentGroups.Optio
                 // SortedText is compared rather than raw text, presumably so choice order doesn't
                 // matter. Empty values count as a value of their own unless Count empty values is
                 // off.
-                var values = members.Select(d => HelpersB.SortedText(d, field).Trim()).Where(v => Settings.CountEmpty || v.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var values = members.Select(d => ScriptHelpers.SortedText(d, field).Trim()).Where(v => Settings.CountEmpty || v.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 if (values.Count <= 1) continue;
                 mismatch = true;
                 pairsShown++;
@@ -118,7 +118,7 @@ public sealed class FlagInconsistentGroups : Script<FlagInconsistentGroups.Optio
             }
         }
 
-        context.Report.Line($"{HelpersA.Count(mismatchedGroups, "group")} don't match; {HelpersA.Count(flagged, "document")} flagged in {flag}.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(mismatchedGroups, "group")} don't match; {MetadataScriptHelpers.Count(flagged, "document")} flagged in {flag}.");
         if (pairsShown > 500) context.Report.Line($"{pairsShown:N0} mismatches found (first {500:N0} shown in the table). The documents in the rest are flagged too.");
     }
 

@@ -37,9 +37,9 @@ public sealed class FormatDates : Script<FormatDates.Options>
         {
             foreach (var problem in base.Check(context)) yield return problem;
 
-            var result = HelpersB.DateFormatProblem(OutputFormat);
+            var result = ScriptHelpers.DateFormatProblem(OutputFormat);
             if (result is not null) yield return result;
-            var source = HelpersB.DateFormatProblem(SourceFormat);
+            var source = ScriptHelpers.DateFormatProblem(SourceFormat);
             if (source is not null) yield return source;
 
             // An ending is needed whenever any result goes to a new field: when not working in
@@ -74,7 +74,7 @@ public sealed class FormatDates : Script<FormatDates.Options>
         // the source.
         var targets = Settings.Fields.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(f => f, f =>
             Settings.InPlace && context.FieldType(f).IsText() ? f
-                : HelpersB.OutputField(context, Settings.Target(context, f), FieldType.Text),
+                : ScriptHelpers.OutputField(context, Settings.Target(context, f), FieldType.Text),
             StringComparer.OrdinalIgnoreCase);
         long written = 0, unreadable = 0, ambiguous = 0;
         var order = Settings.DayFirst ? DateOrder.DayFirst : DateOrder.MonthFirst;
@@ -90,9 +90,9 @@ public sealed class FormatDates : Script<FormatDates.Options>
                 var value = document.Get(source);
                 // Typed date values are passed with no format, so SourceFormat applies only to
                 // text.
-                if (!HelpersB.TryDate(value, value is DateOnly or DateTime ? null : Settings.SourceFormat, order, out var date, out _))
+                if (!ScriptHelpers.TryDate(value, value is DateOnly or DateTime ? null : Settings.SourceFormat, order, out var date, out _))
                 { context.Note(document, $"{source}: “{document.Text(source)}” couldn't be read as a date."); unreadable++; continue; }
-                if (assumed && HelpersB.IsAmbiguousDayMonth(value))
+                if (assumed && ScriptHelpers.IsAmbiguousDayMonth(value))
                 {
                     context.Note(document, $"{source}: “{document.Text(source)}” could be day first or month first; it was read {(Settings.DayFirst ? "day first" : "month first")}.");
                     ambiguous++;
@@ -108,10 +108,10 @@ public sealed class FormatDates : Script<FormatDates.Options>
                 written++;
             }
         }
-        context.Report.Line(HelpersB.Count(written, "date") + $" written as {Settings.OutputFormat}.");
-        if (unreadable > 0) context.Report.Line(HelpersB.Count(unreadable, "value") + " couldn't be read as dates (see the notes).");
+        context.Report.Line(ScriptHelpers.Count(written, "date") + $" written as {Settings.OutputFormat}.");
+        if (unreadable > 0) context.Report.Line(ScriptHelpers.Count(unreadable, "value") + " couldn't be read as dates (see the notes).");
         if (ambiguous > 0)
-            context.Report.Line($"{HelpersB.Count(ambiguous, "date")} could be read either day first or month first (like 03/04/2021) and {(ambiguous == 1 ? "was" : "were")} read {(Settings.DayFirst ? "day first" : "month first")}. " +
+            context.Report.Line($"{ScriptHelpers.Count(ambiguous, "date")} could be read either day first or month first (like 03/04/2021) and {(ambiguous == 1 ? "was" : "were")} read {(Settings.DayFirst ? "day first" : "month first")}. " +
                                 "Check them (see the notes); change “Dates are written day first” if that's wrong.");
     }
 }

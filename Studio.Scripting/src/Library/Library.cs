@@ -56,7 +56,7 @@ public sealed class RemovePageSuffix : Script<RemovePageSuffix.Options>
                         // Checked before the sharing test, so a document whose pages all use one
                         // file is reported for that reason even if other documents use the file
                         // too.
-                        if (HelpersB.PagesShareOneFile(doc))
+                        if (ScriptHelpers.PagesShareOneFile(doc))
                         {
                             // A whole document in one file: renaming it would separate the document's own
                             // pages from each other.
@@ -102,12 +102,12 @@ public sealed class RemovePageSuffix : Script<RemovePageSuffix.Options>
         // Files are moved only after every document has been looked at, and the pages are relinked
         // from what actually moved, so the renamed count is moves that took place, not moves
         // planned.
-        Dictionary<string, string> moved = HelpersB.Transfer(context, moves);
-        HelpersB.Relink(context, moved);
+        Dictionary<string, string> moved = ScriptHelpers.Transfer(context, moves);
+        ScriptHelpers.Relink(context, moved);
 
-        context.Report.Line($"Ending removed from {HelpersB.Count(pages, "page number")} and {HelpersB.Count(docs, "DocID")}.");
-        if (Settings.RenameImage) context.Report.Line(HelpersB.Count(moved.Count, "image file") + " renamed.");
-        if (images > 0) context.Report.Line(HelpersB.Count(images, "image file") + " not renamed (see the notes).");
+        context.Report.Line($"Ending removed from {ScriptHelpers.Count(pages, "page number")} and {ScriptHelpers.Count(docs, "DocID")}.");
+        if (Settings.RenameImage) context.Report.Line(ScriptHelpers.Count(moved.Count, "image file") + " renamed.");
+        if (images > 0) context.Report.Line(ScriptHelpers.Count(images, "image file") + " not renamed (see the notes).");
     }
 
     /// <summary>The value without its ending, when it ends with it and something is left.</summary>

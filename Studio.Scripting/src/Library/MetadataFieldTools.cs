@@ -46,12 +46,12 @@ public sealed class SplitField : Script<SplitField.Options>
     public override void Run(ScriptContext context)
     {
         // Turns the typed \t into a real tab before splitting.
-        string separator = HelpersB.Unescape(Settings.Separator);
+        string separator = ScriptHelpers.Unescape(Settings.Separator);
         var fields = new List<string>();
         // Picks up any numbered fields from earlier runs so values left in them can be cleared
         // below.
         for (int n = 1; context.HasField(Settings.Prefix + n); n++)
-            fields.Add(HelpersB.OutputField(context, Settings.Prefix + n, FieldType.Text));
+            fields.Add(ScriptHelpers.OutputField(context, Settings.Prefix + n, FieldType.Text));
 
         long values = 0;
         int parts = 0;
@@ -67,7 +67,7 @@ public sealed class SplitField : Script<SplitField.Options>
                 // Output fields are made only as needed, so the count matches the most pieces any
                 // document has.
                 if (i >= fields.Count)
-                    fields.Add(HelpersB.OutputField(context, Settings.Prefix + (i + 1), FieldType.Text));
+                    fields.Add(ScriptHelpers.OutputField(context, Settings.Prefix + (i + 1), FieldType.Text));
                 document.Set(fields[i], pieces[i]);
             }
             // Clears the higher-numbered fields so a shorter value leaves nothing from a longer
@@ -76,7 +76,7 @@ public sealed class SplitField : Script<SplitField.Options>
             parts = Math.Max(parts, pieces.Length);
             if (pieces.Length > 0) values++;
         }
-        context.Report.Line(HelpersB.Count(values, "value") + " split into up to " + HelpersB.Count(parts, "field") + ".");
+        context.Report.Line(ScriptHelpers.Count(values, "value") + " split into up to " + ScriptHelpers.Count(parts, "field") + ".");
     }
 }
 
@@ -102,7 +102,7 @@ public sealed class FileNameToMimeType : FieldScript<FileNameToMimeType.Options>
         string name = string.IsNullOrWhiteSpace(Settings.SourceField)
             ? Path.GetFileName(document.Native ?? "")
             : document.Text(Settings.SourceField);
-        return HelpersB.MimeType(name);
+        return ScriptHelpers.MimeType(name);
     }
 }
 
@@ -165,7 +165,7 @@ public sealed class FlagOrDeleteEmptyFields : Script<FlagOrDeleteEmptyFields.Opt
             }
             table.Add(field, fate);
         }
-        context.Report.Line(HelpersB.Count(empty.Count, "field") + " with no data" +
+        context.Report.Line(ScriptHelpers.Count(empty.Count, "field") + " with no data" +
                             (Settings.Delete ? $"; {deleted:N0} deleted." : "."));
     }
 }
@@ -208,7 +208,7 @@ public sealed class TruncateFieldValues : Script<TruncateFieldValues.Options>
                 context.Report.Count("Values cut by field", field);
             }
         }
-        context.Report.Line($"{HelpersB.Count(changed, "value")} cut to {Settings.MaxLength:N0} characters.");
+        context.Report.Line($"{ScriptHelpers.Count(changed, "value")} cut to {Settings.MaxLength:N0} characters.");
     }
 }
 
@@ -275,8 +275,8 @@ public sealed class AssignFamilyFromField : Script<AssignFamilyFromField.Options
             }
         }
 
-        context.Report.Line(HelpersB.Count(linked, "document") + " linked to a parent.");
-        if (missing > 0) context.Report.Line(HelpersB.Count(missing, "document") + " named a parent that isn't in the project.");
+        context.Report.Line(ScriptHelpers.Count(linked, "document") + " linked to a parent.");
+        if (missing > 0) context.Report.Line(ScriptHelpers.Count(missing, "document") + " named a parent that isn't in the project.");
     }
 
     /// <summary>Is <paramref name="doc"/> already somewhere below <paramref name="ancestor"/>
@@ -400,6 +400,6 @@ public sealed class RedactFieldValues : Script<RedactFieldValues.Options>
                 context.Report.Count("Values redacted by field", field);
             }
         }
-        context.Report.Line(HelpersB.Count(redacted, "value") + " redacted.");
+        context.Report.Line(ScriptHelpers.Count(redacted, "value") + " redacted.");
     }
 }

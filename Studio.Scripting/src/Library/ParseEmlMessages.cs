@@ -253,7 +253,7 @@ public sealed class ParseEmlMessages : Script<ParseEmlMessages.Options>
                     string fieldName;
                     // A header name that can't become a field is noted on the document and
                     // skipped, so the rest of the message's headers still go in.
-                    try { fieldName = HelpersA.Output(context,
+                    try { fieldName = MetadataScriptHelpers.Output(context,
                         settings.HeaderFieldStart + group.Key + settings.HeaderFieldEnd, FieldType.Multiline); }
                     catch (ArgumentException ex) { context.Note(doc, ex.Message); continue; }
 
@@ -299,12 +299,12 @@ public sealed class ParseEmlMessages : Script<ParseEmlMessages.Options>
                 if (n != i + 1)
                     context.Note(doc, $"Attachment {i + 1} was given the DocID {docId}, because the usual one was already taken.");
 
-                string stored = HelpersA.SafeFileName(docId + "_" + name);
+                string stored = MetadataScriptHelpers.SafeFileName(docId + "_" + name);
                 // The start of the name is cut back while the extension is kept, so a
                 // 200-character name ending in ".pdf" keeps its first 146 characters plus ".pdf".
                 if (stored.Length > 150)  // most file systems stop at 255, shorter is kinder
                     stored = stored[..(150 - Path.GetExtension(stored).Length)] + Path.GetExtension(stored);
-                string destination = HelpersA.FreePath(folder, stored, usedNames);
+                string destination = MetadataScriptHelpers.FreePath(folder, stored, usedNames);
 
                 // A file that can't be written is not added as a document, but its DocID number is
                 // already spent, so the next attachment won't reuse it.
@@ -331,14 +331,14 @@ public sealed class ParseEmlMessages : Script<ParseEmlMessages.Options>
             }
         }
 
-        context.Report.Line($"{HelpersA.Count(messages, "message", null)} read.");
+        context.Report.Line($"{MetadataScriptHelpers.Count(messages, "message", null)} read.");
         if (settings.ExtractAttachments)
-            context.Report.Line($"{HelpersA.Count(attachments, "attachment", null)} added as new documents" +
+            context.Report.Line($"{MetadataScriptHelpers.Count(attachments, "attachment", null)} added as new documents" +
                                 (attachments > 0 ? $" (files saved in {folder})" : "") + ".");
         if (unreadable > 0)
-            context.Report.Line($"{HelpersA.Count(unreadable, "message", null)} couldn't be read (see the notes).");
+            context.Report.Line($"{MetadataScriptHelpers.Count(unreadable, "message", null)} couldn't be read (see the notes).");
         if (unsaved > 0)
-            context.Report.Line($"{HelpersA.Count(unsaved, "attachment", null)} couldn't be saved (see the notes).");
+            context.Report.Line($"{MetadataScriptHelpers.Count(unsaved, "attachment", null)} couldn't be saved (see the notes).");
     }
 
     /// <summary>Attachments are the message's DocID, a separator, and a number - ABC0001-001.</summary>
@@ -346,13 +346,13 @@ public sealed class ParseEmlMessages : Script<ParseEmlMessages.Options>
         doc.DocId + Settings.AttachmentSeparator + n.ToString(new('0', Settings.AttachmentDigits), CultureInfo.InvariantCulture);
 
     static string? Dest(string? name, FieldType type, ref ScriptContext c) =>
-        string.IsNullOrWhiteSpace(name) ? null : HelpersA.Output(c, name, type);
+        string.IsNullOrWhiteSpace(name) ? null : MetadataScriptHelpers.Output(c, name, type);
 
     static void Assign(ScriptDocument d, string? field, object? value, ref ScriptContext c)
     {
         // Nothing happens when the field wasn't chosen; an empty string is stored as null so the
         // field is cleared rather than set to "".
         if (field is not null)
-            HelpersA.TrySet(c, d, field, value is string s && s.Length == 0 ? null : value);
+            MetadataScriptHelpers.TrySet(c, d, field, value is string s && s.Length == 0 ? null : value);
     }
 }

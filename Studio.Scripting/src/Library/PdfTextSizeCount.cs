@@ -32,9 +32,9 @@ public sealed class PdfTextSizeCount : FieldScript<PdfTextSizeCount.Options>
     protected override object? Calculate(ScriptDocument document, ScriptContext context)
     {
         // No PDF for the document leaves the field empty; no note is added here.
-        var path = HelpersB.PdfFor(context, document);
+        var path = ScriptHelpers.PdfFor(context, document);
         if (path == null) return null;
-        using var pdf = HelpersB.OpenPdf(context, document, path);
+        using var pdf = ScriptHelpers.OpenPdf(context, document, path);
         if (pdf == null) return null;
         // A long total, so a large many-page PDF can't overflow the running count.
         long bytes = 0;

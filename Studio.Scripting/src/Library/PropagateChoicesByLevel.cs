@@ -98,7 +98,7 @@ public sealed class PropagateChoicesByLevel : Script<PropagateChoicesByLevel.Opt
         StringComparer comparer = Settings.MatchCase ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
         Dictionary<string, string> output = Settings.Fields.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(
             f => f,
-            f => Settings.Overwrite ? f : HelpersB.OutputField(context, Settings.Prefix + f,
+            f => Settings.Overwrite ? f : ScriptHelpers.OutputField(context, Settings.Prefix + f,
                 context.FieldType(f) == FieldType.MultiChoice ? FieldType.MultiChoice : FieldType.Text),
             StringComparer.OrdinalIgnoreCase);
 
@@ -156,9 +156,9 @@ public sealed class PropagateChoicesByLevel : Script<PropagateChoicesByLevel.Opt
             }
         }
 
-        context.Report.Line(HelpersB.Count(updated, "value") + " updated.");
+        context.Report.Line(ScriptHelpers.Count(updated, "value") + " updated.");
         if (collapsed > 0)
-            context.Report.Line("In " + HelpersB.Count(collapsed, "value") + ", choices that differ only in upper and lower case were kept once, because a multiple-choice field can't hold both. Use a text field to keep them apart.");
+            context.Report.Line("In " + ScriptHelpers.Count(collapsed, "value") + ", choices that differ only in upper and lower case were kept once, because a multiple-choice field can't hold both. Use a text field to keep them apart.");
     }
 
     // ------------------------------------------------------------------ levels

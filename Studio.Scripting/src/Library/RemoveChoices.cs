@@ -51,6 +51,6 @@ public sealed class RemoveChoices : Script<RemoveChoices.Options>
                 context.Report.Count("Values changed by field", field);
             }
         }
-        context.Report.Line("Choices removed from " + HelpersB.Count(updated, "value") + ".");
+        context.Report.Line("Choices removed from " + ScriptHelpers.Count(updated, "value") + ".");
     }
 }

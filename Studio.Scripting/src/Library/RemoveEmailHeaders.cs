@@ -81,7 +81,7 @@ public sealed class RemoveEmailHeaders : Script<RemoveEmailHeaders.Options>
         // Resolved once before the loop; it stays null unless the result goes to a field, and the
         // text-file branch relies on that null to skip setting a field.
         var destination = Settings.Destination == TextDestination.Field
-            ? HelpersA.Output(context, Settings.OutputField!, FieldType.MultiLineText)
+            ? MetadataScriptHelpers.Output(context, Settings.OutputField!, FieldType.MultiLineText)
             : null;
         var marker = Settings.LineBreakMarker;
         _written.Clear();
@@ -130,7 +130,7 @@ public sealed class RemoveEmailHeaders : Script<RemoveEmailHeaders.Options>
                 System.Text.Encoding? lastEncoding = null;
                 foreach (var file in files)
                 {
-                    var text = HelpersA.ReadText(file, out var encoding);
+                    var text = MetadataScriptHelpers.ReadText(file, out var encoding);
                     // The encoding of the first file is reused when all parts are combined into
                     // one new text file.
                     lastEncoding ??= encoding;
@@ -148,9 +148,9 @@ public sealed class RemoveEmailHeaders : Script<RemoveEmailHeaders.Options>
                     // The cleaned copy goes into a "Headers removed" folder beside the original,
                     // and the document is relinked to it, so the original stays untouched for
                     // Undo.
-                    var path = HelpersA.FreePath(Path.Combine(
+                    var path = MetadataScriptHelpers.FreePath(Path.Combine(
                         Path.GetDirectoryName(file)!, "Headers removed"), Path.GetFileName(file), _written);
-                    HelpersA.WriteText(path, stripped, encoding);
+                    MetadataScriptHelpers.WriteText(path, stripped, encoding);
                     var index = doc.TextFiles.FindIndex(
                         f => string.Equals(f, file, StringComparison.OrdinalIgnoreCase));
                     if (index >= 0) doc.TextFiles[index] = path;
@@ -166,11 +166,11 @@ public sealed class RemoveEmailHeaders : Script<RemoveEmailHeaders.Options>
             }
         }
 
-        context.Report.Line($"Headers removed from {HelpersA.Count(changed, "document")}.");
+        context.Report.Line($"Headers removed from {MetadataScriptHelpers.Count(changed, "document")}.");
         if (unchanged > 0)
-            context.Report.Line($"{HelpersA.Count(unchanged, "document")} had no matching header lines.");
+            context.Report.Line($"{MetadataScriptHelpers.Count(unchanged, "document")} had no matching header lines.");
         if (skipped > 0)
-            context.Report.Line($"{HelpersA.Count(skipped, "document")} had no text to read and " +
+            context.Report.Line($"{MetadataScriptHelpers.Count(skipped, "document")} had no text to read and " +
                                $"{(skipped == 1 ? "was" : "were")} left alone.");
         if (Settings.Source == TextSource.TextFile && Settings.Destination == TextDestination.SameAsSource && changed > 0)
             context.Report.Line("The cleaned text is in a “Headers removed” folder beside each original text " +
@@ -181,9 +181,9 @@ public sealed class RemoveEmailHeaders : Script<RemoveEmailHeaders.Options>
     {
         // Any earlier text file links are dropped, so the document ends up linked to just this one
         // new file.
-        var folder = HelpersA.FullPath(context, Settings.OutputFolder!);
-        var path = HelpersA.FreePath(folder, HelpersA.SafeFileName(doc.DocId) + ".txt", _written);
-        HelpersA.WriteText(path, text, encoding);
+        var folder = MetadataScriptHelpers.FullPath(context, Settings.OutputFolder!);
+        var path = MetadataScriptHelpers.FreePath(folder, MetadataScriptHelpers.SafeFileName(doc.DocId) + ".txt", _written);
+        MetadataScriptHelpers.WriteText(path, text, encoding);
         doc.TextFiles.Clear();
         doc.TextFiles.Add(path);
     }

@@ -90,7 +90,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
                 }
             }
             if (clashes == 0) return null;
-            return $"The new page numbers {first} to {last} would repeat {HelpersB.Count(clashes, "page number")} " +
+            return $"The new page numbers {first} to {last} would repeat {ScriptHelpers.Count(clashes, "page number")} " +
                    $"already used by documents that weren't chosen (for example {example}). Pick another starting number, " +
                    "or choose those documents too.";
         }
@@ -147,7 +147,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
                     {
                         string folder = System.IO.Path.GetDirectoryName(page.ImagePath) ?? "";
                         imageMoves.Add((document, page.ImagePath,
-                                        System.IO.Path.Combine(folder, HelpersB.SafeFileName(identifier) + System.IO.Path.GetExtension(page.ImagePath))));
+                                        System.IO.Path.Combine(folder, ScriptHelpers.SafeFileName(identifier) + System.IO.Path.GetExtension(page.ImagePath))));
                     }
                 }
 
@@ -170,17 +170,17 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
 
         if (imageMoves.Count > 0)
         {
-            Dictionary<string, string> moved = HelpersB.Transfer(context, imageMoves);
-            HelpersB.Relink(context, moved);
-            context.Report.Line(HelpersB.Count(moved.Count, "image file") + " renamed.");
+            Dictionary<string, string> moved = ScriptHelpers.Transfer(context, imageMoves);
+            ScriptHelpers.Relink(context, moved);
+            context.Report.Line(ScriptHelpers.Count(moved.Count, "image file") + " renamed.");
         }
         if (reported.Count > 0)
-            context.Report.Line(HelpersB.Count(reported.Count, "image file")
+            context.Report.Line(ScriptHelpers.Count(reported.Count, "image file")
                                 + " not renamed because more than one document uses " + (reported.Count == 1 ? "it" : "them") + " (see the notes).");
 
         context.Report.Line(renumbered == 0
             ? "No pages to renumber."
-            : $"{HelpersB.Count(renumbered, "page")} in {HelpersB.Count(renamed, "document")} renumbered; " +
+            : $"{ScriptHelpers.Count(renumbered, "page")} in {ScriptHelpers.Count(renamed, "document")} renumbered; " +
               $"the last number used was {next.Next(-1)}.");
     }
 
@@ -235,7 +235,7 @@ public sealed class RenumberPages : Script<RenumberPages.Options>
         foreach (var (document, docId) in changing) document.DocId = docId;
 
         if (keep.Count > 0)
-            context.Report.Line(HelpersB.Count(keep.Count, "document") + " kept " + (keep.Count == 1 ? "its" : "their") + " DocID because the new one was taken (see the notes).");
+            context.Report.Line(ScriptHelpers.Count(keep.Count, "document") + " kept " + (keep.Count == 1 ? "its" : "their") + " DocID because the new one was taken (see the notes).");
 
         void Keep(ScriptDocument doc, string why)
         {

@@ -35,7 +35,7 @@ public sealed class SplitLargePdfFiles : Script<SplitLargePdfFiles.Options>
     public override void Run(ScriptContext context)
     {
         Options options = Settings;
-        string? parts = string.IsNullOrWhiteSpace(options.PartsField) ? null : HelpersB.OutputField(context, options.PartsField, FieldType.Paragraph);
+        string? parts = string.IsNullOrWhiteSpace(options.PartsField) ? null : ScriptHelpers.OutputField(context, options.PartsField, FieldType.Paragraph);
 
         ReportTable table = context.Report.Table("Split PDFs", "DocID", "Pages", "Parts");
         var reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -44,9 +44,9 @@ public sealed class SplitLargePdfFiles : Script<SplitLargePdfFiles.Options>
         foreach (ScriptDocument document in context.Documents)
         {
             context.Step();
-            string? path = HelpersB.PdfFor(context, document);
+            string? path = ScriptHelpers.PdfFor(context, document);
             // Protected PDFs are skipped before opening, since they can't be opened for import.
-            if (path == null || HelpersB.IsProtected(context, document, path)) continue;
+            if (path == null || ScriptHelpers.IsProtected(context, document, path)) continue;
 
             try
             {
@@ -57,7 +57,7 @@ public sealed class SplitLargePdfFiles : Script<SplitLargePdfFiles.Options>
                 string folder = string.IsNullOrWhiteSpace(options.OutputFolder) ? Path.GetDirectoryName(path) ?? "" : options.OutputFolder.Trim();
                 Directory.CreateDirectory(folder);
                 string name = Path.GetFileNameWithoutExtension(path);
-                string prefix = HelpersB.SafeFileName(document.DocId);
+                string prefix = ScriptHelpers.SafeFileName(document.DocId);
                 // The DocID goes in front only if the file name doesn't already start with it, so
                 // names aren't doubled.
                 if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) name = prefix + "_" + name;
@@ -72,7 +72,7 @@ public sealed class SplitLargePdfFiles : Script<SplitLargePdfFiles.Options>
                     for (int p = taken; p < Math.Min(taken + options.MaxPages, source.PageCount); p++) piece.AddPage(source.Pages[p]);
                     // Part names are reserved across the run, so two documents that share a folder
                     // and a name can't write over each other's parts.
-                    string output = HelpersA.FreePath(folder, $"{name}_{part:0000}.pdf", reserved);
+                    string output = MetadataScriptHelpers.FreePath(folder, $"{name}_{part:0000}.pdf", reserved);
                     piece.Save(output);
                     paths.Add(output);
                 }
@@ -89,6 +89,6 @@ public sealed class SplitLargePdfFiles : Script<SplitLargePdfFiles.Options>
                 context.Note(document, "Not split (" + e.Message + "): " + path);
             }
         }
-        context.Report.Line(HelpersB.Count(split, "PDF") + " split into " + HelpersB.Count(written, "part") + ".");
+        context.Report.Line(ScriptHelpers.Count(split, "PDF") + " split into " + ScriptHelpers.Count(written, "part") + ".");
     }
 }

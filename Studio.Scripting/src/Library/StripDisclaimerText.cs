@@ -73,7 +73,7 @@ public sealed class StripDisclaimerText : Script<StripDisclaimerText.Options>
                     continue;
                 }
 
-                string text = HelpersB.ReadText(path, null, out var encoding);
+                string text = ScriptHelpers.ReadText(path, null, out var encoding);
                 // Counting before replacing lets unmatched files stay untouched on disk and keeps
                 // their timestamps.
                 int count = regex.Matches(text).Count;
@@ -89,7 +89,7 @@ public sealed class StripDisclaimerText : Script<StripDisclaimerText.Options>
             }
         }
 
-        context.Report.Line($"The text was removed {totalRemoved:N0} time{HelpersB.S(totalRemoved)} from {HelpersB.Count(textFilesChanged, "text file")}.");
+        context.Report.Line($"The text was removed {totalRemoved:N0} time{ScriptHelpers.S(totalRemoved)} from {ScriptHelpers.Count(textFilesChanged, "text file")}.");
         context.Report.Line("The text files were changed on disk; Undo doesn't put them back.");
     }
 }

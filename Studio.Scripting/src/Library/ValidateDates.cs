@@ -43,15 +43,15 @@ public sealed class ValidateDates : Script<ValidateDates.Options>
             foreach (var problem in base.Check(context)) yield return problem;
             // An empty Format is taken as meaning any common format, so it goes to the same check
             // as a filled one.
-            var formatProblem = HelpersB.DateFormatProblem(Format);
+            var formatProblem = ScriptHelpers.DateFormatProblem(Format);
             if (formatProblem is not null) yield return formatProblem;
         }
     }
 
     public override void Run(ScriptContext context)
     {
-        var flag = HelpersB.OutputField(context, Settings.FlagField, FieldType.Boolean);
-        var details = HelpersB.OutputField(context, Settings.DetailsField, FieldType.LongText);
+        var flag = ScriptHelpers.OutputField(context, Settings.FlagField, FieldType.Boolean);
+        var details = ScriptHelpers.OutputField(context, Settings.DetailsField, FieldType.LongText);
         var today = DateTime.Today;
         var order = Settings.DayFirst ? DateOrder.DayFirst : DateOrder.MonthFirst;
         long flagged = 0, ambiguous = 0;
@@ -69,7 +69,7 @@ public sealed class ValidateDates : Script<ValidateDates.Options>
                 string? expected = value is DateOnly or DateTime ? null : Settings.Format;
                 // When TryDate fails, no range checks follow, because a value that can't be read
                 // has no year to compare.
-                if (!HelpersB.TryDate(value, expected, order, out var date, out _))
+                if (!ScriptHelpers.TryDate(value, expected, order, out var date, out _))
                 {
                     problems.Add($"{field}: “{document.Text(field)}” isn't a date" + (string.IsNullOrWhiteSpace(expected) ? "" : $" in the format {expected}"));
                     context.Report.Count("Problems by field", field);
@@ -77,7 +77,7 @@ public sealed class ValidateDates : Script<ValidateDates.Options>
                 }
                 // The ambiguity note applies only when no fixed format was used; a fixed format
                 // settles which part is the day.
-                if (string.IsNullOrWhiteSpace(expected) && HelpersB.IsAmbiguousDayMonth(value))
+                if (string.IsNullOrWhiteSpace(expected) && ScriptHelpers.IsAmbiguousDayMonth(value))
                 {
                     context.Note(document, $"{field}: “{document.Text(field)}” could be day first or month first; it was read {(Settings.DayFirst ? "day first" : "month first")}.");
                     ambiguous++;
@@ -100,9 +100,9 @@ public sealed class ValidateDates : Script<ValidateDates.Options>
             if (problems.Count > 0) { document.Set(flag, true); document.Set(details, string.Join("; ", problems)); flagged++; }
             else { document.Clear(flag); document.Clear(details); }
         }
-        context.Report.Line(flagged == 0 ? "All the dates look right." : HelpersB.Count(flagged, "document") + $" with a date problem, flagged in {flag}.");
+        context.Report.Line(flagged == 0 ? "All the dates look right." : ScriptHelpers.Count(flagged, "document") + $" with a date problem, flagged in {flag}.");
         if (ambiguous > 0)
-            context.Report.Line($"{HelpersB.Count(ambiguous, "date")} could be read either day first or month first (like 03/04/2021) and {(ambiguous == 1 ? "was" : "were")} read {(Settings.DayFirst ? "day first" : "month first")}. " +
+            context.Report.Line($"{ScriptHelpers.Count(ambiguous, "date")} could be read either day first or month first (like 03/04/2021) and {(ambiguous == 1 ? "was" : "were")} read {(Settings.DayFirst ? "day first" : "month first")}. " +
                                 "Check them (see the notes); change “Dates are written day first” if that's wrong.");
     }
 }

@@ -50,9 +50,9 @@ public sealed class VolumeCheck : Script<VolumeCheck.Options>
             // multi-page image file can hold several pages.
             pageCount += document.PageCount;
 
-            var imageFiles = HelpersA.ImageFiles(document);
+            var imageFiles = MetadataScriptHelpers.ImageFiles(document);
             images.UnionWith(imageFiles);
-            if (HelpersA.IsMultiPageImage(document)) multiPageImages++;
+            if (MetadataScriptHelpers.IsMultiPageImage(document)) multiPageImages++;
 
             if (document.Native is { } native)
             {
@@ -303,5 +303,5 @@ public sealed class VolumeCheck : Script<VolumeCheck.Options>
         return "Failed (" + string.Join(", ", problems) + ")";
     }
 
-    private static string FullPath(ScriptContext context, string path) => HelpersA.FullPath(context, path);
+    private static string FullPath(ScriptContext context, string path) => MetadataScriptHelpers.FullPath(context, path);
 }
