@@ -32,14 +32,9 @@ public sealed class ReceivedProductionStore
     /// <summary>Every production received, in the order it arrived.</summary>
     public IReadOnlyList<ReceivedProduction> All()
     {
-        // Nothing stored yet reads as an empty list rather than an error.
-        var json = _project.GetMeta(MetaKey);
-        if (string.IsNullOrWhiteSpace(json)) return Array.Empty<ReceivedProduction>();
         try
         {
-            // A stored literal null deserialises to null and is turned into an empty list here.
-            return JsonSerializer.Deserialize<List<ReceivedProduction>>(json, Json)
-                   ?? new List<ReceivedProduction>();
+            return LoadForWrite();
         }
         catch (JsonException)
         {
@@ -52,8 +47,10 @@ public sealed class ReceivedProductionStore
     /// <summary>The stored list for rewriting; unreadable metadata throws instead of reading as empty.</summary>
     private List<ReceivedProduction> LoadForWrite()
     {
+        // Nothing stored yet reads as an empty list rather than an error.
         var json = _project.GetMeta(MetaKey);
         if (string.IsNullOrWhiteSpace(json)) return new List<ReceivedProduction>();
+        // A stored literal null deserialises to null and is turned into an empty list here.
         return JsonSerializer.Deserialize<List<ReceivedProduction>>(json, Json)
                ?? new List<ReceivedProduction>();
     }
