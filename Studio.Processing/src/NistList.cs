@@ -98,8 +98,7 @@ public sealed class NistList : IDisposable
         {
             var mid = low + (high - low) / 2;
             _view.ReadArray(HeaderSize + mid * HashSize, b, 0, HashSize);
-            Key.TryParse(Convert.ToHexString(b), out var at);
-            var order = at.CompareTo(wanted);
+            var order = Key.Read(b).CompareTo(wanted);
             if (order == 0) return true;
             if (order < 0) low = mid + 1; else high = mid - 1;
         }
@@ -459,13 +458,17 @@ public sealed class NistList : IDisposable
             Span<byte> b = stackalloc byte[HashSize];
             key = default;
             if (Convert.FromHexString(hex, b, out _, out _) != OperationStatus.Done) return false;
-            // The third part starts at byte 16, which happens to equal HeaderSize: 8 bytes for A,
-            // 8 for B and the last 4 for C make the 20 of a SHA-1.
-            key = new(BinaryPrimitives.ReadUInt64BigEndian(b),
-                      BinaryPrimitives.ReadUInt64BigEndian(b[8..]),
-                      BinaryPrimitives.ReadUInt32BigEndian(b[HeaderSize..]));
+            key = Read(b);
             return true;
         }
+
+        /// <summary>A Key from the 20 bytes of a SHA-1, as the list's file holds them.</summary>
+        public static Key Read(ReadOnlySpan<byte> b) =>
+            // The third part starts at byte 16, which happens to equal HeaderSize: 8 bytes for A,
+            // 8 for B and the last 4 for C make the 20 of a SHA-1.
+            new(BinaryPrimitives.ReadUInt64BigEndian(b),
+                BinaryPrimitives.ReadUInt64BigEndian(b[8..]),
+                BinaryPrimitives.ReadUInt32BigEndian(b[HeaderSize..]));
 
         public void Write(Span<byte> b)
         {
@@ -534,7 +537,7 @@ public sealed class NistList : IDisposable
             Span<byte> b = stackalloc byte[HashSize];
             int k = 0;
             while (k < _runs[i].Length && _files[i].ReadAtLeast(b, HashSize, false) == HashSize)
-                _runs[i][k++] = new(BinaryPrimitives.ReadUInt64BigEndian(b), BinaryPrimitives.ReadUInt64BigEndian(b[8..]), BinaryPrimitives.ReadUInt32BigEndian(b[HeaderSize..]));
+                _runs[i][k++] = Key.Read(b);
             return k;
         }
 
