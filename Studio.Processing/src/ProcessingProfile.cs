@@ -290,11 +290,9 @@ public static class ProcessingProfiles
             if (!taken.Contains($"{start} {n}")) return $"{start} {n}";
     }
 
-    static Saved Load() => Load(forChange: false);
-
     // When loading for a change, a locked or unreadable file throws instead of reading as empty,
     // so the change doesn't write an empty list over the saved profiles.
-    static Saved Load(bool forChange)
+    static Saved Load(bool forChange = false)
     {
         Saved saved;
         try { saved = File.Exists(FilePath) ? JsonSerializer.Deserialize<Saved>(File.ReadAllText(FilePath), Json) ?? new Saved() : new Saved(); }
