@@ -446,13 +446,13 @@ public partial class ViewerPanel : UserControl
             MinPage = 1, MaxPage = (uint)sources.Count,
         };
         if (dialog.ShowDialog() != true) return;
-        // The dialog's page numbers are 1-based, while sources are 0-based.
+        // The dialog's page numbers are 1-based, while sources are 0-based; the current page is
+        // counted among the pictured pages, as PageSources skips pages with no picture.
+        var current = doc.Pages.Take(_page).Count(p => !string.IsNullOrWhiteSpace(p.ImagePath));
         var (from, to) = dialog.PageRangeSelection switch
         {
             System.Windows.Controls.PageRangeSelection.UserPages => (dialog.PageRange.PageFrom - 1, dialog.PageRange.PageTo - 1),
-            System.Windows.Controls.PageRangeSelection.CurrentPage => (
-                doc.Pages.Take(_page).Count(p => !string.IsNullOrWhiteSpace(p.ImagePath)),
-                doc.Pages.Take(_page).Count(p => !string.IsNullOrWhiteSpace(p.ImagePath))),
+            System.Windows.Controls.PageRangeSelection.CurrentPage => (current, current),
             _ => (0, sources.Count - 1),
         };
         // Out-of-range input is clamped, and "to" never falls below "from".
