@@ -154,20 +154,12 @@ internal sealed class AppUpdater {
 
         static bool SignerMatches(string signer, string expected) {
             if (string.Equals(signer.Trim(), expected, StringComparison.OrdinalIgnoreCase)) return true;
+            // 2.5.4.3 is the CN attribute and 2.5.4.10 the O attribute.
             try {
-                var parts = new X500DistinguishedName(signer).Format(true)
-                    .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                foreach (var part in parts) {
-                    var eq = part.IndexOf('=');
-                    if (eq <= 0) continue;
-                    var name = part[..eq].Trim();
-                    if (!name.Equals("CN", StringComparison.OrdinalIgnoreCase)
-                        && !name.Equals("O", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (string.Equals(part[(eq + 1)..].Trim().Trim('"'), expected, StringComparison.OrdinalIgnoreCase))
-                        return true;
-                }
-            } catch (CryptographicException) { }
-            return false;
+                return new X500DistinguishedName(signer).EnumerateRelativeDistinguishedNames().Any(rdn =>
+                    !rdn.HasMultipleElements && rdn.GetSingleElementType().Value is "2.5.4.3" or "2.5.4.10"
+                    && string.Equals(rdn.GetSingleElementValue(), expected, StringComparison.OrdinalIgnoreCase));
+            } catch (CryptographicException) { return false; }
         }
 
     /// <summary>
