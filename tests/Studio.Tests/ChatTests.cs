@@ -239,6 +239,18 @@ public sealed class ChatTests : IDisposable
     }
 
     [Fact]
+    public void TeamsJson_ABareArrayOfMessagesIsNamedAfterItsFile()
+    {
+        Write("teams/standup.json", """
+            [{"id":"1","chatId":"19:def","createdDateTime":"2024-05-02T09:00:00Z","from":{"user":{"id":"a1","displayName":"Ann Lee"}},"body":{"content":"Ready"}}]
+            """);
+
+        var set = ChatReaders.Read(Path.Combine(_dir, "teams"), null);
+
+        Assert.Equal(("19:def", "standup"), (set.Conversations.Single().Id, set.Conversations.Single().Name));
+    }
+
+    [Fact]
     public void AFolderWithNothingChatLike_IsRefused()
     {
         Write("plain/notes.md", "nothing here");

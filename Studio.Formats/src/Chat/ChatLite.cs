@@ -175,7 +175,7 @@ internal static class TeamsReader
       {
         conv = new ChatConversation
         {
-          Id = id, Name = ChatText.Str(doc?["topic"]) ?? ChatText.Str(doc?["displayName"]) ?? Path.GetFileNameWithoutExtension(path),
+          Id = id, Name = ChatText.Str((doc as JsonObject)?["topic"]) ?? ChatText.Str((doc as JsonObject)?["displayName"]) ?? Path.GetFileNameWithoutExtension(path),
           Platform = "Microsoft Teams", Type = channel != null ? ChatConversationType.Group : ChatConversationType.Direct
         };
         c.Conversations.Add(conv);
