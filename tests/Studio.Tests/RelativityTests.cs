@@ -104,6 +104,16 @@ public sealed class RelativityTests : IDisposable
     }
 
     [Fact]
+    public void BrowserSignInOpensTheSignInAddressWhenOneIsFilledIn()
+    {
+        var profile = new ConnectionProfile { Name = "firm", Host = "https://firm.relativity.one", ClientId = "studio", Auth = RelativityAuthKind.Browser };
+        Assert.Equal("firm.relativity.one", BrowserSignIn.SignInPage(profile, "s").Host);
+
+        profile.SignInAddress = "https://login.firm.com";
+        Assert.Equal("https://login.firm.com/Relativity/Identity/connect/authorize", BrowserSignIn.SignInPage(profile, "s").GetLeftPart(UriPartial.Path));
+    }
+
+    [Fact]
     public async Task GetBringsTheSearchsDocumentsFieldsTextAndFilesIntoAProject()
     {
         // Long text past the server's limit comes as Relativity's placeholder and is streamed on the side.

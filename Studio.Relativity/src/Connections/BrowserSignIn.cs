@@ -33,10 +33,10 @@ public static class BrowserSignIn
     public static Func<BrowserSignInRequest, CancellationToken, Task<BrowserSignInResult>>? Handler { get; set; }
 
     /// <summary>
-    /// The address the browser is sent to.
+    /// The address the browser is sent to, on the connection's sign-in address when one is filled in.
     /// </summary>
     public static Uri SignInPage(ConnectionProfile profile, string state) => new(
-        profile.BaseUrl
+        (!string.IsNullOrWhiteSpace(profile.SignInAddress) && ConnectionProfile.TryNormalizeHost(profile.SignInAddress, out var signIn) ? signIn : profile.BaseUrl)
         + "/Relativity/Identity/connect/authorize?"
         + string.Join(
             "&",
