@@ -18,9 +18,9 @@ public sealed class ColumnRow : INotifyPropertyChanged
     {
         Mapping  = mapping;
         Example  = example;
-        // The existing field is kept only for a column that creates a field; for any other role
-        // CanChangeType and TypeTip act as if no field matched.
-        _existing = mapping.Role == ColumnRole.Field ? existing : null;
+        // The existing field is kept whatever the role, so a column switched to a field role later
+        // still keeps that field's type.
+        _existing = existing;
         // A column brought in for its own role shows the file's name in the grid, so any stored
         // field name is cleared and never saved with it.
         if (UsesColumnName) mapping.FieldName = "";   // the grid displays the name; it isn't kept
