@@ -97,8 +97,8 @@ public partial class MainWindow
         var columns = _groupBy.Select(g => g.Column).ToList();
 
         // The narrowing by ticked groups is left out, so ticking a box doesn't shrink the other
-        // groups' counts to nothing. With filtering off, the groups count the whole library.
-        var filter = _filterOff ? null : FilterWithout(GroupKey);
+        // groups' counts to nothing. With filtering off, the groups count what the view shows.
+        var filter = _filterOff ? _viewFilter : FilterWithout(GroupKey);
 
         var families = _includeFamilies;
 
@@ -121,8 +121,8 @@ public partial class MainWindow
             }
 
             // The boxes that stay ticked across a recount, recognised by the same key they
-            // were counted under.
-            var keep = TickedPaths();
+            // were counted under; none once the narrowing is taken off.
+            var keep = _quick.ContainsKey(GroupKey) ? TickedPaths() : new HashSet<string>();
 
             // While this is set, GroupCheck_Click ignores clicks, so rebuilding the boxes doesn't
             // apply a narrowing halfway through.
@@ -167,6 +167,8 @@ public partial class MainWindow
         parts.AddRange(_quick.Where(q => q.Key != key).Select(q => q.Value));
 
         parts.AddRange(_headerFilters.Values);
+
+        if (_viewFilter is not null) parts.Add(_viewFilter);
 
         // With no filters the result is null. One filter is returned as it is, without a group
         // around it.
@@ -333,9 +335,10 @@ public partial class MainWindow
         }
         else
         {
-            // The column comes from the path's depth, so a box at level n filters on the nth
-            // grouped column by its own last value.
-            var conditions = paths.Select(path => Condition(_groupBy[path.Count - 1], path[^1]!)).ToList();
+            // A box at level n filters on the first n grouped columns by the values on its path,
+            // so a box under another narrows within its parent's group.
+            var conditions = paths.Select(path => path.Count == 1 ? Condition(_groupBy[0], path[0]!)
+                : new FilterGroup(path.Select((value, i) => Condition(_groupBy[i], value!)).ToList())).ToList();
 
             // A single condition is stored bare, without a group wrapped around it.
             _quick[GroupKey] = conditions.Count == 1 ? conditions[0] : new FilterGroup(conditions, Any: true);

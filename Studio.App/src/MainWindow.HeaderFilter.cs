@@ -466,7 +466,7 @@ public partial class MainWindow
         }
         if (chosen.Any(r => r.IsBlank)) parts.Add(new FilterCondition(info.Column, FilterOp.IsBlank));
         // Example: values "a" and "b" plus the blank row give two parts, OneOf(a, b) and Blank,
-        // wrapped in one group with All set. A single part is returned bare. No chosen rows give
+        // wrapped in one group with Any set. A single part is returned bare. No chosen rows give
         // an empty group.
         return parts.Count == 1 ? parts[0] : new FilterGroup(parts, Any: true);
     }
