@@ -36,7 +36,7 @@ public static class BrowserSignIn
     /// The address the browser is sent to, on the connection's sign-in address when one is filled in.
     /// </summary>
     public static Uri SignInPage(ConnectionProfile profile, string state) => new(
-        (!string.IsNullOrWhiteSpace(profile.SignInAddress) && ConnectionProfile.TryNormalizeHost(profile.SignInAddress, out var signIn) ? signIn : profile.BaseUrl)
+        (ConnectionProfile.TryNormalizeHost(profile.SignInAddress, out var signIn) ? signIn : profile.BaseUrl)
         + "/Relativity/Identity/connect/authorize?"
         + string.Join(
             "&",
